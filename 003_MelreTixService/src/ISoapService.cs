@@ -1,0 +1,29 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using MelreTix.Service.Contracts;
+using MelreTix.Service.Core;
+
+namespace MelreTix.Service {
+    /// <summary>
+    /// Process listing contract; GetProcesses carries no OperationContract, so WCF does not expose
+    /// it as an operation.
+    /// </summary>
+    [ServiceContract(Namespace = "api.obvetro.com")]
+    public interface ISoapService {
+        Contracts.Process.List GetProcesses(string permissionType);
+
+
+        /// <summary>
+        /// The {sid} segment of the path binds to sid; Bare sends the Process without a wrapper
+        /// element.
+        /// </summary>
+        [OperationContract]
+        [DynamicContentType]
+        [WebGet(
+            UriTemplate = "process/get/{sid}",
+            BodyStyle = WebMessageBodyStyle.Bare)]
+        Contracts.Process GetProcess(string sid, string permissionType);
+
+    }
+}
