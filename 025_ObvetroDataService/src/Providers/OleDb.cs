@@ -237,7 +237,7 @@ namespace Obvetro.DataService.Providers
         foreach (Match val in regex.Matches(sqlString))
         {
           sqlparam = val.Groups[0].ToString();
-          conv = sqlparam.Replace("@", "?");
+          conv = "?";
           // Replace changes every occurrence of the name, so a name that is a prefix of another
           // also alters the longer one.
           newSql = sqlString.Replace(sqlparam, conv);
