@@ -22,7 +22,6 @@ using System.Web.Caching;
 using Obvetro.DataService;
 using Obvetro.Common;
 using StackExchange.Redis;
-using Obvetro.Caching;
 using Newtonsoft.Json;
 using MongoDB.Driver;
 using MongoDB.Bson;

@@ -6,7 +6,7 @@ using System.Web;
 using System.Data;
 using Obvetro.DataService;
 using Obvetro.ObjConversionService;
-using Obvetro.Workflow.AppService.Token;
+using static Obvetro.Workflow.AppService.Token;
 using System.Configuration;
 using System.Xml;
 using Newtonsoft.Json;
@@ -28,7 +28,7 @@ namespace Obvetro.Workflow.AppService
         /// Stores the token so that properties such as Group, Role and DelegateName can query
         /// related data. The parameterless constructor leaves those lazy lookups empty.
         /// </summary>
-        public Contact(Token.Token t) 
+        public Contact(Token t) 
         {
             _token = t;
             tv = true;
@@ -36,7 +36,7 @@ namespace Obvetro.Workflow.AppService
         }
 
 
-        public Contact(Token.Token t, string id)
+        public Contact(Token t, string id)
         {
             Contact.ContactService cs = new Contact.ContactService(t);
             _token = t;
@@ -461,7 +461,7 @@ namespace Obvetro.Workflow.AppService
         public class ContactService : BaseService
         {
             #region Constructor
-            public ContactService(Token.Token t) : base(t) { }
+            public ContactService(Token t) : base(t) { }
             #endregion
 
             #region Select

@@ -4,9 +4,6 @@ using System.Web;
 using System.IO;
 
 using Obvetro.Common;
-using Obvetro.Interface;
-using Obvetro.Security;
-using Obvetro.ObvetroFormsConversion;
 using Obvetro.DataService;
 
 namespace Obvetro.Workflow.AppService

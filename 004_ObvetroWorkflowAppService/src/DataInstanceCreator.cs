@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Reflection;
 using System.IO;
-using Obvetro.TaskProcessor;
 
 namespace Obvetro.Workflow.AppService
 {

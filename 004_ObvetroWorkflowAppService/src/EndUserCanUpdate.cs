@@ -2,9 +2,6 @@ using System;
 using System.Web;
 
 using Obvetro.Common;
-using Obvetro.Interface;
-using Obvetro.Security;
-using Obvetro.ObvetroFormsConversion;
 using Obvetro.DataService;
 
 namespace Obvetro.Workflow.AppService

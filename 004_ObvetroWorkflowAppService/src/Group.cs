@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Obvetro.Common;
 using Obvetro.DataService;
-using Obvetro.WebConnectionService;
 using System.Xml.Serialization;
 using System.Xml;
 using StackExchange.Redis;

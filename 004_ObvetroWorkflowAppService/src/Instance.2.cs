@@ -1,15 +1,11 @@
 using Obvetro.Common;
-using Obvetro.Common.Constants;
+using static Obvetro.Common.Constants;
 using Obvetro.DataService;
 using Obvetro.ObjConversionService;
-using Obvetro.Workflow.AppService.Constants;
-using Obvetro.Workflow.AppService.RabbitMessages;
 using Obvetro.Workflow.IPlugIn.ITask;
 using ICSharpCode.SharpZipLib.Zip;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using MongoDB.Driver.Builders;
-using MongoDB.Driver.GridFS;
 using Newtonsoft.Json;
 using StackExchange.Redis;
 using System;
@@ -19,7 +15,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Services;
-using ExpressionEval;
 
 
 namespace Obvetro.Workflow.AppService

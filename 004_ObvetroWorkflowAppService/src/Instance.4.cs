@@ -7,7 +7,6 @@ namespace Obvetro.Workflow.AppService
     using MongoDB.Driver;
     using MongoDB.Driver.Core.Connections;
     using Newtonsoft.Json;
-    using Oracle.DataAccess.Client;
     using StackExchange.Redis;
     using System;
     using System.Collections.Generic;

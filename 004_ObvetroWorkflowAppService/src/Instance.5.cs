@@ -3,20 +3,14 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Obvetro.DAL;
 using System.Xml.Serialization;
 using System.Data;
 using Obvetro.Common;
-using Obvetro.Workflow.Security;
-using Obvetro.Workflow.AppService.Token;
+using static Obvetro.Workflow.AppService.Token;
 using System.IO;
 using System.Web;
-using Obvetro.Workflow.AppService.Domain;
-using Obvetro.Workflow.Scripting;
-using Obvetro.Workflow.AppService.NextGen;
 using MongoDB.Bson;
 
-using Obvetro.Workflow.Logging;
 
 namespace Obvetro.Workflow.AppService
 {

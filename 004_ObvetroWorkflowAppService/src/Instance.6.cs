@@ -9,14 +9,14 @@ using System.Text.RegularExpressions;
 using System.Security;
 using Obvetro.DataService;
 using Obvetro.Common;
-using Obvetro.Common.Constants;
+using static Obvetro.Common.Constants;
 using Newtonsoft.Json;
+using workflow = Obvetro.Workflow.AppService;
 
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Driver;
-using MongoDB.Driver.Builders;
 
 namespace Obvetro.Workflow.AppService
 {

@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Collections.Generic;
-using Obvetro.Common.Utility.CollectionHelper;
 
 namespace Obvetro.Workflow.AppService
 {
@@ -41,7 +40,7 @@ namespace Obvetro.Workflow.AppService
         private List<Instance> _children;
         private Instance _parent;
         private List<Instance> _siblings;
-        private Common.Constants.InstanceCompletionReqs _completion_requirement;
+        private Obvetro.Common.Constants.InstanceCompletionReqs _completion_requirement;
         private InstanceRecipientTaskList _currentUserOpenTasks;
 		
 
@@ -283,7 +282,7 @@ namespace Obvetro.Workflow.AppService
 		public int ProcessID{ get; set;}
 
         [XmlIgnore]
-        public Common.Constants.InstanceCompletionReqs CompletionRequirement
+        public Obvetro.Common.Constants.InstanceCompletionReqs CompletionRequirement
         {
             get
             {
@@ -664,7 +663,7 @@ namespace Obvetro.Workflow.AppService
                 instance.ParentTaskSID = parent_irt_sid;
                 // A null completion requirement becomes none; any other text must match an enum
                 // member name exactly, or Enum.Parse throws before anything is written.
-                instance.CompletionRequirement = completion_requirement == null ? Common.Constants.InstanceCompletionReqs.none : (Common.Constants.InstanceCompletionReqs)Enum.Parse(typeof(Common.Constants.InstanceCompletionReqs), completion_requirement);
+                instance.CompletionRequirement = completion_requirement == null ? Obvetro.Common.Constants.InstanceCompletionReqs.none : (Obvetro.Common.Constants.InstanceCompletionReqs)Enum.Parse(typeof(Obvetro.Common.Constants.InstanceCompletionReqs), completion_requirement);
                 // "0" is the default relatives value, and it contains none of the digits "1", "2"
                 // or "3" that the visibility flags test for.
                 instance.SeeRelatives = see_relatives == null ? "0" : see_relatives;

@@ -1,5 +1,5 @@
 using BCrypt.Net;
-using Obvetro.Workflow.AppService.Token;
+using static Obvetro.Workflow.AppService.Token;
 using Obvetro.Workflow.IPlugIn.ITask;
 using MailKit.Net.Smtp;
 using MailKit.Security;

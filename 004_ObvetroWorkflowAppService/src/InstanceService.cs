@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using ExpressionEvaluation;
 using Obvetro.Common;
-using RuleEngine2;
 
 namespace Obvetro.Workflow.AppService
 {

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq.Expressions;
-using Obvetro.Workflow.Compiler;
 using Microsoft.Scripting;
-using ExpressionEval;
-using Obvetro.Workflow.DataService.Entities;
 
 
 namespace Obvetro.Workflow.AppService

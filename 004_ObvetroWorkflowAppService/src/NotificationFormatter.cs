@@ -8,7 +8,6 @@ using System.Globalization;
 using Newtonsoft.Json;
 using HandlebarsDotNet;
 using Obvetro.Workflow.IPlugIn.ITask;
-using Obvetro.Workflow.AppService.Exceptions;
 using Obvetro.Workflow.AppService.Notification;
 
 namespace Obvetro.Workflow.AppService

@@ -1,4 +1,4 @@
-using Obvetro.Workflow.AppService.Task;
+using static Obvetro.Workflow.AppService.Task;
 using System.Web;
 
 namespace Obvetro.Workflow.AppService

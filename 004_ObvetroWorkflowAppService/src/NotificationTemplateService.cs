@@ -1,5 +1,5 @@
-using Obvetro.Workflow.AppService.Attachment;
-using Obvetro.Workflow.AppService.Task;
+using static Obvetro.Workflow.AppService.Attachment;
+using static Obvetro.Workflow.AppService.Task;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -5,11 +5,10 @@ using System.Configuration;
 
 using Obvetro.Common;
 using Obvetro.DataService;
-using Obvetro.UidService;
-using Obvetro.Workflow.AppService.Task;
+using static Obvetro.Workflow.AppService.Task;
 using Obvetro.Workflow.AppService.FormBuilder;
 using System.Reflection;
-using Obvetro.Workflow.AppService.Process;
+using static Obvetro.Workflow.AppService.Process;
 
 
 namespace Obvetro.Workflow.AppService

@@ -8,7 +8,6 @@ namespace Obvetro.Workflow.AppService
     using System.Collections;
     using System.Collections.Generic;
     using System.Security.Cryptography;
-    using Obvetro.Workflow.AppService.Recipients;
     using Microsoft.Win32;
     using System.Xml.Serialization;
     using System.Linq;

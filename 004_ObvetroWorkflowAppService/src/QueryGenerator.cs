@@ -5,7 +5,6 @@ using System.IO;
 using System.Data;
 using System.Data.Common;
 using System.Reflection;
-using ExpressionEval;
 using Obvetro.DataService;
 using Obvetro.ObjConversionService;
 using System.Text;

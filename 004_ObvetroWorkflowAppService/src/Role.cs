@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using System.Data;
 using System.Xml.Serialization;
 
-using Obvetro.Infrastructure.Caching;
-using Obvetro.Infrastructure.Logging;
 using Obvetro.Workflow.AppService.FormBuilder;
 using StackExchange.Redis;
 using Obvetro.ObjConversionService;

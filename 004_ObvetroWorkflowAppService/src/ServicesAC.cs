@@ -9,10 +9,10 @@ namespace Obvetro.Workflow.AppService
     using System.Linq;
     using System.Reflection;
     using System.Web.UI;
-    using Instance;
-    using InstanceRecipientTask;
-    using InstanceTask;
-    using InstanceTaskData;
+    using static Instance;
+    using static InstanceRecipientTask;
+    using static InstanceTask;
+    using static InstanceTaskData;
 
     public class PlugInService : BaseService
     {
@@ -344,7 +344,7 @@ namespace Obvetro.Workflow.AppService
         /// <summary>
         /// This is the meat and potatoes to retrieving execution data and return in some kind of common format
         /// </summary>
-        internal bool ExecuteRuntime(InstanceRecipientTask.InstanceRecipientTask ireciptask, object pluginInstance, out InstanceTaskDataList returnedData, out TaskState taskstate)
+        internal bool ExecuteRuntime(InstanceRecipientTask ireciptask, object pluginInstance, out InstanceTaskDataList returnedData, out TaskState taskstate)
         {
             // converts our generic object back to the expected type
             ITask.PlugIn plugin = (ITask.PlugIn)pluginInstance;
@@ -416,7 +416,7 @@ namespace Obvetro.Workflow.AppService
         /// This will execute runtime code in a web service "mode"
         /// </summary>
         /// <param name="ireciptask"></param>
-        public List<wsDataItem> ExecuteRuntimeWS_Get(InstanceRecipientTask.InstanceRecipientTask ireciptask)
+        public List<wsDataItem> ExecuteRuntimeWS_Get(InstanceRecipientTask ireciptask)
         {
 
             TaskEngine te = new TaskEngine(_token);
@@ -447,7 +447,7 @@ namespace Obvetro.Workflow.AppService
 
         }
 
-        public object[] ExecuteRuntimeWS_Post(wsDataItemList dataItems, InstanceRecipientTask.InstanceRecipientTask ireciptask)
+        public object[] ExecuteRuntimeWS_Post(wsDataItemList dataItems, InstanceRecipientTask ireciptask)
         {
             TaskEngine te = new TaskEngine(_token);
 
@@ -678,7 +678,7 @@ namespace Obvetro.Workflow.AppService
 
             e.PlugIn.InstanceData = dataitems;
         }
-        private InstanceTaskDataList GetPluginOutputData(ITask.PlugIn plugin, InstanceRecipientTask.InstanceRecipientTask ireciptask)
+        private InstanceTaskDataList GetPluginOutputData(ITask.PlugIn plugin, InstanceRecipientTask ireciptask)
         {
             InstanceTaskDataList dil = new InstanceTaskDataList();
             // Get data from the Key/value DataItem
@@ -810,7 +810,6 @@ namespace Obvetro.Workflow.AppService
     using System.Collections.Generic;
     using System.Linq;
     using Obvetro.DataService;
-    using Utility;
 
     public class PlugInAttributeService : BaseService
     {

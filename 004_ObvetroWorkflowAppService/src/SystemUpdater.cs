@@ -1,4 +1,4 @@
-using Attachment;
+using static Obvetro.Workflow.AppService.Attachment;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Obvetro.ObjConversionService;

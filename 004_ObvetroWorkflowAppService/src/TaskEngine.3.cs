@@ -4,8 +4,6 @@ using System.Data.Common;
 using System.Data;
 using System.Linq;
 using MongoDB.Driver;
-using Obvetro.DataAccess.Ref;
-using Obvetro.Workflow.Data;
 using Obvetro.ObjConversionService;
 using Obvetro.Workflow.IPlugIn.ITask;
 

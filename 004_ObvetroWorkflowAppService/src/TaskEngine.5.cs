@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
-using Obvetro.Workflow.AppService.FormBuilder.Form;
-using Obvetro.Workflow.AppService.FormBuilder.FormPage;
-using Obvetro.Workflow.AppService.FormBuilder.Question;
+using static Obvetro.Workflow.AppService.FormBuilder.Form;
+using static Obvetro.Workflow.AppService.FormBuilder.FormPage;
+using static Obvetro.Workflow.AppService.FormBuilder.Question;
 using System.Linq;
 using Obvetro.Workflow.AppService.FormBuilder;
-using Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
-using Obvetro.Workflow.AppService.FormBuilder.QuestionAttribute;
-using Obvetro.Workflow.AppService.FormBuilder.QuestionLineItemColumn;
-using Obvetro.Workflow.AppService.Attachment;
+using static Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
+using static Obvetro.Workflow.AppService.FormBuilder.QuestionAttribute;
+using static Obvetro.Workflow.AppService.FormBuilder.QuestionLineItemColumn;
+using static Obvetro.Workflow.AppService.Attachment;
 using System.Data.SqlClient;
 using Obvetro.ObjConversionService;
-using Obvetro.Workflow.AppService.Email;
 
 
 

@@ -2,23 +2,12 @@ namespace Obvetro.Workflow.AppService
 {
 	using System;
 	using System.Collections.Generic;
-	using Base;
-	using ContactFavorite;
-	using ContactRole;
-	using ContactQualification;
-	using DataAccessManager;
-	using Dictionary;
-	using DataObject;
-	using DataObjectType;
-	using DataObjectAttribute;
-	using DataObjectAttributeValue;
-	using EventDefinition;
-	using FormProcess;
-	using Group;
-	using GroupRole;
+	using static DataObject;
+	using static DataObjectType;
+	using static DataObjectAttributeValue;
+	using static Group;
 	using Obvetro.DataService;
-	using InstanceDataPerm;
-	using InstanceTask;
+	using static InstanceTask;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
 	using System.Data;
@@ -29,31 +18,25 @@ namespace Obvetro.Workflow.AppService
 	using System.Text;
 	using System.Text.RegularExpressions;
 	using System.Web.Configuration;
-	using Task;
+	using static Task;
 	using Microsoft.Scripting.Hosting;
 	using IronPython.Hosting;
-	using TaskType;
-	using Far;
+	using static TaskType;
 	using static System.Net.Mime.MediaTypeNames;
-	using Instance;
-	using ExpressionEval;
+	using static Instance;
 	using Newtonsoft.Json.Serialization;
 	using System.Web.UI.WebControls;
 	using System.Security.Policy;
-	using Property;
 	using StackExchange.Redis;
 	using System.Threading.Tasks;
 	using System.Globalization;
 	using static System.Activator;
 	using StringBuilder = System.Text.StringBuilder;
-	using Microsoft.Identity.Client;
 	using System.Reflection;
-	using Obvetro.Workflow.AppService.FormBuilder.Question;
+	using static Obvetro.Workflow.AppService.FormBuilder.Question;
 	using Obvetro.Workflow.AppService.FormBuilder;
-	using Obvetro.Workflow.AppService.FormBuilder.QuestionLineItemColumn;
+	using static Obvetro.Workflow.AppService.FormBuilder.QuestionLineItemColumn;
 	using MongoDB.Driver;
-	using Obvetro.Workflow.AppService.Base;
-	using static Obvetro.Workflow.AppService.GlobalDelegates;
 
 	public partial class TaskEngine : BaseService
 	{

@@ -1,11 +1,9 @@
 using Obvetro.DataService;
 using Obvetro.ObjConversionService;
 using Obvetro.Workflow.AppService.FormBuilder;
-using Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
+using static Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
 using Obvetro.Workflow.IPlugIn.ITask;
 using Newtonsoft.Json;
-using Oracle.DataAccess.Client;
-using Oracle.DataAccess.Types;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq.Expressions;

@@ -1,5 +1,5 @@
-using Obvetro.Workflow.AppService.Attachment;
-using Obvetro.Workflow.AppService.Task;
+using static Obvetro.Workflow.AppService.Attachment;
+using static Obvetro.Workflow.AppService.Task;
 using System.Collections.Generic;
 using Obvetro.Workflow.IPlugIn.ITask;
 

@@ -1,4 +1,4 @@
-using Obvetro.Workflow.AppService.TaskFlow;
+using static Obvetro.Workflow.AppService.TaskFlow;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;

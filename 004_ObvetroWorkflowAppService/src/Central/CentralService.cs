@@ -4,7 +4,7 @@ namespace Obvetro.Workflow.AppService.Central
     using System.Collections.Generic;
     using System.Web;
     using Obvetro.Workflow.AppService;
-    using Obvetro.Workflow.AppService.Token;
+    using static Obvetro.Workflow.AppService.Token;
 
     #region Central Service
 

@@ -4,10 +4,9 @@ namespace Obvetro.Workflow.AppService.Central
     using System.Net.Cache;
     using System.Web;
     using System.Security.Cryptography.X509Certificates;
-    using Obvetro.Workflow.ObjConversionService;
+    using Obvetro.ObjConversionService;
     using Obvetro.DataService;
     using Obvetro.Common;
-    using Obvetro.Workflow.AppService.Security;
 
     #region Push Notification Service
     

@@ -2,10 +2,9 @@ namespace Obvetro.Workflow.AppService.Central
 {
     using System.Web;
     using System.Security.Cryptography.X509Certificates;
-    using Obvetro.Workflow.ObjConversionService;
+    using Obvetro.ObjConversionService;
     using Obvetro.DataService;
     using Obvetro.Common;
-    using Obvetro.Workflow.AppService.Security;
 
     #region System Notification Service
 

@@ -15,7 +15,6 @@ using System.Threading;
 using System.Globalization;
 
 using Obvetro.Workflow.AppService.FormBuilder.FormControls;
-using Obvetro.Workflow.OfflineQueue;
 
 namespace Obvetro.Workflow.AppService.FormBuilder
 {

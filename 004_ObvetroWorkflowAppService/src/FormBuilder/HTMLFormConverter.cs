@@ -12,7 +12,6 @@ using System.Web.Security;
 using Obvetro.ObjConversionService;
 
 using MongoDB.Driver;
-using MongoDB.Driver.Builders;
 using MongoDB.Bson;
 using Obvetro.DataService;
 

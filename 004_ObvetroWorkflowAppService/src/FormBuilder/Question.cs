@@ -10,10 +10,9 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
     using System.Linq;
     using System.Collections;
     using Obvetro.ObjConversionService.OCExtensions;
-    using Obvetro.Analytics.AppService;
     using System.IO;
-    using Obvetro.Workflow.AppService.Task;
-    using Obvetro.Workflow.AppService.Process;
+    using static Obvetro.Workflow.AppService.Task;
+    using static Obvetro.Workflow.AppService.Process;
     public class Question : BaseObject {
         private string _questionsid;
         private string _clientid;

@@ -1,0 +1,8 @@
+using System;
+
+namespace Obvetro.Workflow.AppService
+{
+    public class SortProperty
+    {
+    }
+}
