@@ -44,9 +44,9 @@ namespace Obvetro.ObjConversionService
                 jsonText = JsonConvert.SerializeXmlNode(doc.DocumentElement);
                 JToken element = JObject.Parse(jsonText).First.First;
 
-                // If the first child has children of its own, the body is read as a list of
-                // records; otherwise the root's children form one record.
-                if (doc.DocumentElement.HasChildNodes && doc.DocumentElement.ChildNodes[0].HasChildNodes)
+                // If the first child has child elements of its own (text alone does not count), the
+                // body is read as a list of records; otherwise the root's children form one record.
+                if (doc.DocumentElement.FirstChild?.FirstChild is XmlElement)
                 {
                     // Steps into the first child element's value. Repeated items with the same
                     // name arrive as a JArray, and a single item arrives as one JObject.
@@ -112,7 +112,7 @@ namespace Obvetro.ObjConversionService
         {
             JContainer data = null;
 
-            if (convertFormat == MessageConvertFormat.List)
+            if (convertFormat == MessageConvertFormat.List || convertFormat == MessageConvertFormat.StringArray)
             {
                 // In List format the first row holds the column names and every later row holds
                 // values by the same index. A row longer than the header runs past propertyNames.
@@ -175,7 +175,7 @@ namespace Obvetro.ObjConversionService
             XmlTextWriter messageWriter = new XmlTextWriter(ms, Encoding.UTF8);
 
 
-            if (convertFormat == MessageConvertFormat.List)
+            if (convertFormat == MessageConvertFormat.List || convertFormat == MessageConvertFormat.StringArray)
             {
                 object[] propertyNames = (dataToSerialize as IEnumerable<object[]>).First().ToArray();
 
@@ -216,7 +216,7 @@ namespace Obvetro.ObjConversionService
                                 }
                                 else
                                 {
-                                    messageWriter.WriteValue(d[i]);
+                                    messageWriter.WriteValue(d[i] is Guid || d[i] is DBNull ? d[i].ToString() : d[i]);
                                 }
                             }
                             messageWriter.WriteEndElement();
@@ -294,12 +294,17 @@ namespace Obvetro.ObjConversionService
     }
 
     /// <summary>
-    /// Only List is checked by value. SingleObject and AutoDetect both take the key-value path.
+    /// List and StringArray take the header-plus-rows path; every other member takes the
+    /// key-value path.
     /// </summary>
     public enum MessageConvertFormat
     {
         List = 0,
         SingleObject = 1,
-        AutoDetect = 2
+        AutoDetect = 2,
+        None = 3,
+        Wrapped = 4,
+        Dictionary = 5,
+        StringArray = 6
     }
 }

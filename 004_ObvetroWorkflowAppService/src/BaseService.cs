@@ -87,7 +87,7 @@ namespace Obvetro.Workflow.AppService
 
             if (!string.IsNullOrEmpty(sql))
             {
-                DataService.DataService ds = new DataService.DataService(_token);
+                DataService ds = new DataService(_token);
                 ds.Provider.AddParameter("@contactSid", DbType.Guid, contactSid);
                 ds.Provider.AddParameter("@modifiedDate", DbType.DateTime, DateTime.UtcNow);
                 ds.Provider.AddParameter("@sid", DbType.Guid, sid);
@@ -1428,7 +1428,7 @@ namespace Obvetro.Workflow.AppService
 
         public string ObjectName(Token token, string object_sid, string object_type_name, string query_name)
         {
-            DataService.DataService ds = new DataService.DataService(token);
+            DataService ds = new DataService(token);
             ds.Provider.AddParameter("@object_guid", DbType.Guid, object_sid);
             string sql = string.Empty;
 
@@ -1623,7 +1623,7 @@ namespace Obvetro.Workflow.AppService
                     return;
                 }
 
-                DataService.DataService ds = new DataService.DataService(_token);
+                DataService ds = new DataService(_token);
                 ds.Provider.AddParameter("@mod_date", DbType.DateTime, mod_date);
                 ds.Provider.AddParameter("@mod_by", DbType.Guid, _token.UserID);
                 ds.Provider.AddParameter("@sid", DbType.Guid, sid);
@@ -1715,7 +1715,7 @@ namespace Obvetro.Workflow.AppService
         {
             if (!string.IsNullOrEmpty(email_address))
             {
-                DataService.DataService ds = new DataService.DataService(_token);
+                DataService ds = new DataService(_token);
                 string sql = "INSERT INTO EMAIL_HISTORY\r\n                          (EMAIL_GUID, EMAIL_TO, EMAIL_CC, EMAIL_FROM, EMAIL_SUBJ, EMAIL_BODY, SUCCESS, ERROR_MESSAGE, CREATED_DATE, CREATED_BY)\r\n                            VALUES\r\n                            (@email_guid, @email_to, @email_cc, @email_from, @email_subj, @email_body, @success, @error_message, @created_date, @created_by)";
 
                 ds.Provider.AddParameter("@email_guid", DbType.Guid, Guid.NewGuid().ToString());

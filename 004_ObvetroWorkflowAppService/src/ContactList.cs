@@ -77,7 +77,7 @@ namespace Obvetro.Workflow.AppService
 
             try
             {
-                Obvetro.SystemSettings.SystemSettingsService oSettings = new Obvetro.SystemSettings.SystemSettingsService();
+                SystemSettings.SystemSettingsService oSettings = new SystemSettings.SystemSettingsService();
                 System.Collections.SortedList slDataInstances = oSettings.LoadAllDataInstancesFromDB();
                 // Instances are keyed by lower-case ID, so the token's DataID is lowered before
                 // lookup; an unknown ID yields null and the next line throws into the catch below.

@@ -126,7 +126,10 @@ public enum TaskState
 	Evaluated = 7,
 	Failed = 8,
 	Queued = 9,
-	Scheduled = 10
+	Scheduled = 10,
+	None = 11,
+	NA = 12,
+	Assigned = 13
 }
 public enum TransitionType
 {
@@ -237,7 +240,8 @@ public enum DataType
 	Object = 5,
 	FileAttachment = 6,
 	LineItem = 7,
-	LineItemSum = 8
+	LineItemSum = 8,
+	Unknown = 9
 }
 public enum ConditionEvalState
 {
@@ -419,10 +423,21 @@ public enum UpdateLogEntryType
 /// </summary>
 public enum ContactType
 {
+	Unresolved = 0,
 	User = 1,
 	Group = 2,
 	Dynamic = 8,
-	Role = 4
+	Role = 4,
+	// The dynamic recipients below are CONTACT_DYNAMIC.DYNA_ID values; 1, 2, 4 and 5 are the
+	// requester ones that Instance.6.cs names by number.
+	TaskRecipient = 7,
+	TaskRecipientSupervisor = 9,
+	Initiator = 10,
+	InitiatorSupervisor = 11,
+	Prefill = 12,
+	TaskCompleter = 13,
+	TaskCompleterSupervisor = 14,
+	TaskAssigneeSupervisor = 15
 }
 public enum ObjectHistoryAction
 {

@@ -752,7 +752,7 @@ namespace Obvetro.Workflow.AppService
                                     // New tasks are created only when conditions pass on a Normal
                                     // transition; a failed Normal transition may add an Excluded
                                     // task, and a Cancellation transition cancels a task.
-                                    if (condition_eval == ConditionEvalState.Pass && t.Type == TransitionType.Normal)
+                                    if (condition_eval == ConditionEvalState.True && t.Type == TransitionType.Initiating)
                                     {
                                         // The scheduled start is checked for every task, but it
                                         // only applies when the task is neither an initialization
@@ -786,7 +786,7 @@ namespace Obvetro.Workflow.AppService
 
                                         //we don't need to do the rest of this stuff for computer tasks
                                         //confirmed -this is the case for inserting those child processes. 
-                                        if (t.Type == TransitionType.Normal) //enum for 'Normal' or 'Cancellation' and the nomral == 0 in enum
+                                        if (t.Type == TransitionType.Initiating) //enum for 'Normal' or 'Cancellation' and the nomral == 0 in enum
                                         {
                                             //Set an independent eval aside from the regular instance task grouping
                                             if (dest_task.IndependentEval == true)
@@ -986,7 +986,7 @@ namespace Obvetro.Workflow.AppService
                                             }
                                         }
                                     }
-                                    else if (t.Type == TransitionType.Normal)
+                                    else if (t.Type == TransitionType.Initiating)
                                     {
                                         //...offshoot the non-branching task
                                         //...new_itask should not be null at this point
@@ -1001,7 +1001,7 @@ namespace Obvetro.Workflow.AppService
                                         }
                                     }
 
-                                    else if (t.Type == TransitionType.Cancellation && condition_eval == ConditionEvalState.Pass)
+                                    else if (t.Type == TransitionType.Cancellation && condition_eval == ConditionEvalState.True)
                                     {
                                         // Cancels only the destination task at this exact
                                         // iteration, and only while it is still Initialized or

@@ -224,7 +224,7 @@ namespace Obvetro.Workflow.AppService
                         TaskQueueRank taskQueueRank =
                             (TaskQueueRank) (completedtask != null && completedtask.BaseTask != null
                                 ? completedtask.BaseTask.TaskQueueRank
-                                : TaskQueueRank.System);
+                                : TaskQueueRank.Initialization);
 
                         if (developerReassignSkip == false)
                         {
@@ -604,7 +604,7 @@ namespace Obvetro.Workflow.AppService
             /// </summary>
             public string CreateApprovalToken(string user_sid)
             {
-                Obvetro.Workflow.AppService.NextGen.OAuthService serv = new OAuthService();
+                OAuthService serv = new OAuthService();
 
                 //3 == approval
                 return serv.GenerateRestrictedAccessToken(this._token.GetDataInstance().ID, user_sid, new[] { 3 });

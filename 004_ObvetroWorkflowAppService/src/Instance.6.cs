@@ -459,7 +459,7 @@ namespace Obvetro.Workflow.AppService
                 {
                     // A parent that waits for its children is completed only if it is still
                     // pending and all of its own relationship rules are now met.
-                    if (instance.ParentSID != null && instance.CompletionRequirement == InstanceCompletionReqs.ParentIsComplete)
+                    if (instance.ParentSID != null && instance.CompletionRequirement == InstanceCompletionReqs.CHILD_FIRST)
                     {
                         Instance parentinstance = this.Select(instance.ParentSID);
                         List<Instance> pfchildren = this.ListLaunchedRequestChildren(parentinstance.SID, false);
@@ -484,9 +484,9 @@ namespace Obvetro.Workflow.AppService
                 {
                     for (int i = 0; i < children.Count; i++)
                     {
-                        // Only children whose requirement is ChildIsComplete are closed together
+                        // Only children whose requirement is PARENT_FIRST are closed together
                         // with this instance. Other children keep their state.
-                        if (InstanceCompletionReqs.ChildIsComplete == children[i].CompletionRequirement)
+                        if (InstanceCompletionReqs.PARENT_FIRST == children[i].CompletionRequirement)
                         {
                             Instance childinstance = this.Select( children[i].SID);
                             if (childinstance.State == InstanceState.Pending)
@@ -535,7 +535,7 @@ namespace Obvetro.Workflow.AppService
                     {
                         // Every child that waits for its parent must already be completed before
                         // this instance can complete.
-                        if (InstanceCompletionReqs.ParentIsComplete == children[i].CompletionRequirement)
+                        if (InstanceCompletionReqs.CHILD_FIRST == children[i].CompletionRequirement)
                         {
                             if (InstanceState.Completed != children[i].State)
                             {
@@ -546,7 +546,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 // An instance that completes as a child of its parent can complete only once that
                 // parent is completed.
-                if (instance.ParentSID != null && instance.CompletionRequirement == InstanceCompletionReqs.ChildIsComplete)
+                if (instance.ParentSID != null && instance.CompletionRequirement == InstanceCompletionReqs.PARENT_FIRST)
                 {
                     Instance r = this.Select(instance.ParentSID);
                     if (InstanceState.Completed != r.State)
@@ -641,7 +641,7 @@ namespace Obvetro.Workflow.AppService
 
                 // A newly linked child gets the This completion requirement, so it is not tied to
                 // the parent's completion.
-                sds.Provider.AddParameter("@completion_req", DbType.String, InstanceCompletionReqs.This.ToString());
+                sds.Provider.AddParameter("@completion_req", DbType.String, InstanceCompletionReqs.NO_DEPENDENCIES.ToString());
                 // "1200" contains "1" but not "3", so the linked child shows in viewable children
                 // lists but not in viewable sibling lists.
                 sds.Provider.AddParameter("@see_relatives", DbType.String, "1200");
@@ -701,7 +701,7 @@ namespace Obvetro.Workflow.AppService
 
                 // The parent is listed as pending when this instance completes only after its
                 // parent completes.
-                if (instance.ParentSID != null && instance.CompletionRequirement == InstanceCompletionReqs.ChildIsComplete)
+                if (instance.ParentSID != null && instance.CompletionRequirement == InstanceCompletionReqs.PARENT_FIRST)
                 {
                     Instance r = this.Select(instance.ParentSID);
                     if (InstanceState.Completed != r.State)
@@ -714,7 +714,7 @@ namespace Obvetro.Workflow.AppService
                 {
                     for (int i = 0; i < children.Count; i++)
                     {
-                        if (InstanceCompletionReqs.ParentIsComplete == children[i].CompletionRequirement)
+                        if (InstanceCompletionReqs.CHILD_FIRST == children[i].CompletionRequirement)
                         {
                             if (InstanceState.Completed != children[i].State)
                             {

@@ -663,7 +663,7 @@ namespace Obvetro.Workflow.AppService
                 instance.ParentTaskSID = parent_irt_sid;
                 // A null completion requirement becomes none; any other text must match an enum
                 // member name exactly, or Enum.Parse throws before anything is written.
-                instance.CompletionRequirement = completion_requirement == null ? Obvetro.Common.Constants.InstanceCompletionReqs.none : (Obvetro.Common.Constants.InstanceCompletionReqs)Enum.Parse(typeof(Obvetro.Common.Constants.InstanceCompletionReqs), completion_requirement);
+                instance.CompletionRequirement = completion_requirement == null ? Obvetro.Common.Constants.InstanceCompletionReqs.NO_DEPENDENCIES : (Obvetro.Common.Constants.InstanceCompletionReqs)Enum.Parse(typeof(Obvetro.Common.Constants.InstanceCompletionReqs), completion_requirement);
                 // "0" is the default relatives value, and it contains none of the digits "1", "2"
                 // or "3" that the visibility flags test for.
                 instance.SeeRelatives = see_relatives == null ? "0" : see_relatives;

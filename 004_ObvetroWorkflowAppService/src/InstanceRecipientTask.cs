@@ -2343,7 +2343,7 @@ namespace Obvetro.Workflow.AppService
                 filterList.ForEach(
                     delegate(Filter f)
                     {
-                        FieldMapping m = Obvetro.Common.FieldMapper.GetMatch("InstanceRecipientTask", f.Field);
+                        FieldMapping m = FieldMapper.GetMatch("InstanceRecipientTask", f.Field);
                         if (m != null)
                         {
                             f.Field = m.ColumnName;

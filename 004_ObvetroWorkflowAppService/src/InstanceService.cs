@@ -322,7 +322,7 @@ namespace Obvetro.Workflow.AppService
                             strCurrentStep = "10";
                             if (activeTask != null)
                             {
-                                if (transition.Type == TransitionType.Normal)
+                                if (transition.Type == TransitionType.Initiating)
                                 {
                                     strCurrentStep = "11";
                                     // When both ends are independently evaluated, execution always
@@ -358,7 +358,7 @@ namespace Obvetro.Workflow.AppService
                             strCurrentStep = "13";
                             if (activeTask != null)
                             {
-                                if (transition.Type == TransitionType.Normal)
+                                if (transition.Type == TransitionType.Initiating)
                                 {
                                     if (!transition.LoopBack)
                                     {
@@ -456,7 +456,7 @@ namespace Obvetro.Workflow.AppService
                     // The destination's latest instance task is passed only for Normal
                     // transitions. Cancellation transitions, or a null transition, evaluate
                     // without it.
-                    match = ProcessConditionMatches(c, idatalist, itask, transition, instance, destinationBaseTask, (transition != null && transition.Type == TransitionType.Normal) ? activeTask : null, recipient, out conditionIEA, out conditionDEA);
+                    match = ProcessConditionMatches(c, idatalist, itask, transition, instance, destinationBaseTask, (transition != null && transition.Type == TransitionType.Initiating) ? activeTask : null, recipient, out conditionIEA, out conditionDEA);
                     // An Equals test on "Task_State" that comes back with conditionDEA of 0 marks
                     // the result as still able to change. A false result is then reported as
                     // FalseEvalIncomplete instead of FalseEvalComplete.

@@ -176,7 +176,7 @@ namespace Obvetro.Workflow.AppService
                         // These will have special handling
                         if (currPrefill.DataType == DataType.LineItem)
                         {
-                            if (baseTask.EmailFormat == Notification.EmailFormat.HTML)
+                            if (baseTask.EmailFormat == EmailFormat.HTML)
                             {
                                 // In HTML mail a line item shows its Meta1 markup instead of its
                                 // value, and that markup is passed through without encoding.

@@ -383,7 +383,7 @@ namespace Obvetro.Workflow.AppService
             prov.AddParameter("@created_date", DbType.DateTime, DateTime.UtcNow);
             // New request tokens start Pending. Only AuthorizeRequestToken moves them on, and
             // ExchangeTokenForAccess accepts only Authorized.
-            prov.AddParameter("@status", DbType.Int32, (int)TokenStatus.Pending);
+            prov.AddParameter("@status", DbType.Int32, (int)TokenStatus.Created);
 
             prov.ExecuteNonQuery(strSql);
 
@@ -491,7 +491,7 @@ namespace Obvetro.Workflow.AppService
             {
                 throw new Exception("Request token/secret does not exist");
             }
-            else if (rToken.Status != TokenStatus.Pending && rToken.Status != TokenStatus.PreAuthorized)
+            else if (rToken.Status != TokenStatus.Created && rToken.Status != TokenStatus.PreAuthorized)
             {
                 throw new Exception("Token cannot be authorized. Current status is [" + rToken.Status.ToString() + "]");
             }

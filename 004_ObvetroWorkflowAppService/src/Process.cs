@@ -2401,7 +2401,7 @@ namespace Obvetro.Workflow.AppService
                         // match group with MatchOrder 1. condition.Value must be a TaskState name,
                         // or Enum.Parse throws.
                         if (condition.MatchCondition == null && condition.MatchOrder != 1 && condition.FieldType == "Task_State"
-                            && condition.Operator == ConditionOperator.Equal && condition.ConditionType == ConditionType.Transition)
+                            && condition.Operator == ConditionOperator.Is && condition.ConditionType == ConditionType.Transition)
                         {
                             Transition transition = new Transition();
                             transition.SID = NewGuid();

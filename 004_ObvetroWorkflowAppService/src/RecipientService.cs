@@ -445,11 +445,11 @@ namespace Obvetro.Workflow.AppService
                     //only set the task to queued if the processing is sequential, ordinal is greater than the previous orindal (so that it does not get set on subsequent runs through) and it is not the first ordinal
                     if (it.BaseTask.RecipientProcessing == "Sequential" && k > 0 && members[k].Ordinal>members[k - 1].Ordinal)
                     {
-                        ir.TaskState = Common.TaskState.Queued;
+                        ir.TaskState = TaskState.Queued;
                     }
                     else
                     {
-                        ir.TaskState = Common.TaskState.Initialized;
+                        ir.TaskState = TaskState.Initialized;
                     }
 
                     var recip_guid = string.Empty;

@@ -453,7 +453,7 @@ namespace Obvetro.Workflow.AppService
 
             InstanceTaskService InstanceTask_ = new InstanceTaskService(_token);
 
-            InstanceTask.InstanceTask it = InstanceTask_.Select(ireciptask.InstanceTaskSID);
+            InstanceTask it = InstanceTask_.Select(ireciptask.InstanceTaskSID);
 
             // Each item goes to the engine as id, key, value and values, in that order, for the
             // "script_soappost" step.
@@ -461,7 +461,7 @@ namespace Obvetro.Workflow.AppService
 
             // The engine result must be an InstanceRecipientTask; when it is not, the as-cast
             // yields null and the state reads below throw NullReferenceException.
-            ireciptask = te.ExecTaskInEngine(ireciptask, new object[][] { new object[] { "script_soappost", wsdata } }, TaskAction.Execute) as InstanceRecipientTask.InstanceRecipientTask;
+            ireciptask = te.ExecTaskInEngine(ireciptask, new object[][] { new object[] { "script_soappost", wsdata } }, TaskAction.Execute) as InstanceRecipientTask;
             // One more recipient is counted as complete on every post, whatever state the engine
             // returned, and the instance task takes that state.
             it.RecipientComplete++;
@@ -472,7 +472,7 @@ namespace Obvetro.Workflow.AppService
 
             InstanceService instance_service = new InstanceService(_token);
 
-            Instance.Instance instance = instance_service.Select(ireciptask.InstanceSID);
+            Instance instance = instance_service.Select(ireciptask.InstanceSID);
             // Evaluating the instance after the task is saved yields the recipient tasks it
             // creates next; their SIDs are returned, or null when there are none.
             InstanceRecipientTaskList newirl = instance_service.Evaluate(instance);
@@ -566,7 +566,7 @@ namespace Obvetro.Workflow.AppService
                     }
                     else
                     {
-                        InstanceTaskData.InstanceTaskData idata = new InstanceTaskData.InstanceTaskData();
+                        InstanceTaskData idata = new InstanceTaskData();
                         idata.InstanceRecipTaskSID = plugin.InstanceRecipientTaskSID;
 
                         idata.InstanceTaskSID = plugin.InstanceTaskSID;
@@ -595,8 +595,8 @@ namespace Obvetro.Workflow.AppService
                 InstanceTaskService instancetask_service = new InstanceTaskService(_token);
                 InstanceRecipientTaskService ireciptask_service = new InstanceRecipientTaskService(_token);
 
-                InstanceRecipientTask.InstanceRecipientTask ireciptask = ireciptask_service.Select(plugin.InstanceRecipientTaskSID);
-                InstanceTask.InstanceTask it = instancetask_service.Select(ireciptask.InstanceTaskSID);
+                InstanceRecipientTask ireciptask = ireciptask_service.Select(plugin.InstanceRecipientTaskSID);
+                InstanceTask it = instancetask_service.Select(ireciptask.InstanceTaskSID);
                 if (!e.IsSystem)
                 {
                     ireciptask.TaskState = TaskState.Completed;
@@ -633,7 +633,7 @@ namespace Obvetro.Workflow.AppService
                 if (ireciptask.BaseTask.TaskTypeName == "Milestone")
                 {
                     // Milestone tasks update the process instance milestone directly
-                    InstanceTaskData.InstanceTaskData milestonedata = dil.Find(idata => idata.Property == "Milestone");
+                    InstanceTaskData milestonedata = dil.Find(idata => idata.Property == "Milestone");
                     if (milestonedata != null)
                     {
                         Instance.InstanceService i_service = new Instance.InstanceService(_token);
@@ -718,7 +718,7 @@ namespace Obvetro.Workflow.AppService
                         }
                         else
                         {
-                            InstanceTaskData.InstanceTaskData idata = new InstanceTaskData.InstanceTaskData();
+                            InstanceTaskData idata = new InstanceTaskData();
                             idata.InstanceRecipTaskSID = ireciptask.SID;
                             idata.InstanceTaskSID = ireciptask.InstanceTaskSID;
                             idata.TaskSID = ireciptask.BaseTask.SID;

@@ -1008,7 +1008,7 @@ namespace Obvetro.Workflow.AppService
                         Task newSrcTask = Select(newStartingTaskSID).First();
                         trList.ForEach(tr =>
                         {
-                            var isplaceHolders = condService.List(tr.DestinationTaskID, TransitionType.Initiating).Where(c => c.FieldType == "Task_State" && c.ReferenceID == task.SID && c.Operator == ConditionOperator.Equal && !string.IsNullOrEmpty(c.Value));
+                            var isplaceHolders = condService.List(tr.DestinationTaskID, TransitionType.Initiating).Where(c => c.FieldType == "Task_State" && c.ReferenceID == task.SID && c.Operator == ConditionOperator.Is && !string.IsNullOrEmpty(c.Value));
 
                             foreach (Condition c in isplaceHolders)
                             {

@@ -675,10 +675,10 @@ namespace Obvetro.Workflow.AppService
 
         public void MarkTaskProcessUpdated(string task_sid)
         {
-            var taskService = new global::Obvetro.Workflow.Data.Task.TaskService(this._token);
+            var taskService = new Task.TaskService(this._token);
             var task = taskService.Select(task_sid).FirstOrDefault();
 
-            var processService = new global::Obvetro.Workflow.Data.Process.ProcessService(this._token);
+            var processService = new Process.ProcessService(this._token);
             processService.MarkProcessUpdated(task.ProcessID);
         }
 

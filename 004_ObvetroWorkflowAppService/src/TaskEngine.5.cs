@@ -96,7 +96,7 @@ namespace Obvetro.Workflow.AppService
 				foreach(object[] r_data in dynamicRecipData)
 				{
 					string group_sid = r_data[0] as string;
-					List<Group.GroupMember> recips = svc.RecipientList(group_sid);
+					List<GroupMember> recips = svc.RecipientList(group_sid);
 					// A flag of 0 removes this task's dynamic member with ID 6 from the group; any
 					// other value adds a new one. Repeated adds are not deduplicated here.
 					if((int)r_data[1] == 0)
@@ -110,10 +110,10 @@ namespace Obvetro.Workflow.AppService
 					}
 					else
 					{
-						Group.GroupMember dt = grpSvc.DynamicMemberSelect(6);
+						GroupMember dt = grpSvc.DynamicMemberSelect(6);
 						
 						dt.ReferenceObjectSID = ref_task_sid;
-						svc.AddMembers(new List<Group.GroupMember>() {dt}, group_sid);
+						svc.AddMembers(new List<GroupMember>() {dt}, group_sid);
 					}
 				}
 			}
@@ -197,7 +197,7 @@ namespace Obvetro.Workflow.AppService
 			}
 
 			EmailMonitorService emailMonSvc = new EmailMonitorService(_token);
-			Obvetro.Workflow.AppService.Email.EmailMonitor em = emailMonSvc.Select(instance.ParentSID);
+			EmailMonitor em = emailMonSvc.Select(instance.ParentSID);
 			
 			if(em != null)
 				return instance.ParentTaskSID;

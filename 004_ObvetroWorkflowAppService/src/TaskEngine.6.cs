@@ -79,7 +79,7 @@ namespace Obvetro.Workflow.AppService
             {
                 // Only Pending tasks change state, so calling this a second time has no effect on
                 // tasks that were already excluded or completed.
-                if (!irt.SID.Equals(itask_recipient_sid, StringComparison.OrdinalIgnoreCase) && (irt.TaskState == TaskState.Pending))
+                if (!irt.SID.Equals(itask_recipient_sid, StringComparison.OrdinalIgnoreCase) && (irt.TaskState == TaskState.Initialized || irt.TaskState == TaskState.Started))
                 {
                     irt.TaskState = TaskState.Excluded;
                     irt.EndDate = DateTime.UtcNow;

@@ -180,7 +180,7 @@ namespace Obvetro.Workflow.AppService
             }
             // Unlike the neighbouring fields, a null TASK_QUEUE_RANK is not handled. Its empty
             // string makes Enum.Parse throw.
-            tf.QueueRank = r.Table.Columns.Contains("TASK_QUEUE_RANK") ? (TaskQueueRank)Enum.Parse(typeof(TaskQueueRank), r["TASK_QUEUE_RANK"].ToString()) : TaskQueueRank.Normal;
+            tf.QueueRank = r.Table.Columns.Contains("TASK_QUEUE_RANK") ? (TaskQueueRank)Enum.Parse(typeof(TaskQueueRank), r["TASK_QUEUE_RANK"].ToString()) : TaskQueueRank.UserRanked;
             tf.Shape = r.Table.Columns.Contains("SHAPE") ? r["SHAPE"].ToString() : null;
             tf.Image = r.Table.Columns.Contains("IMAGE") ? r["IMAGE"].ToString() : null;
             tf.TaskTypeSID = r.Table.Columns.Contains("TASK_TYPE_GUID") ? ParseGuid(r["TASK_TYPE_GUID"]) : null;

@@ -270,14 +270,14 @@ namespace Obvetro.Workflow.AppService
 
                 // If the transition was not found, t is null and this throws; the outer catch logs
                 // it after the row has already been updated.
-                if (t.Type == TransitionType.success)
+                if (t.Type == TransitionType.Initiating)
                     try
                     {
                         // A failure in this EndProcess cleanup is swallowed, so the delete still
                         // stands.
-                        if (taskS.Select(t.DestinationTaskID)[0].TaskQueueRank == Task.TaskQueueRank.Completion)
+                        if (taskS.Select(t.DestinationTaskID)[0].TaskQueueRank == TaskQueueRank.Completion)
                         {
-                            Task.Task task = taskS.Select(t.SourceTaskID)[0];
+                            Task task = taskS.Select(t.SourceTaskID)[0];
                             if (task.EndProcess)
                             {
                                 task.EndProcess = false;
@@ -411,16 +411,16 @@ namespace Obvetro.Workflow.AppService
                         UpdateLoopBack(transition);
                     }
 
-                    if (transition.Type == TransitionType.success)
+                    if (transition.Type == TransitionType.Initiating)
                         try
                         {
-                            if (taskS.Select(transition.DestinationTaskID)[0].TaskQueueRank == Task.TaskQueueRank.Completion)
+                            if (taskS.Select(transition.DestinationTaskID)[0].TaskQueueRank == TaskQueueRank.Completion)
                             {
                                 // Only an edge taken on Completed marks EndProcess here; Update
                                 // below does not check the source state.
                                 if (transition.SourceState == TaskState.Completed)
                                 {
-                                    Obvetro.Workflow.AppService.Task.Task task = taskS.Select(transition.SourceTaskID)[0];
+                                    Obvetro.Workflow.AppService.Task task = taskS.Select(transition.SourceTaskID)[0];
                                     if (task.EndProcess == false)
                                     {
                                         task.EndProcess = true;
@@ -508,14 +508,14 @@ namespace Obvetro.Workflow.AppService
                             UpdateLoopBack(transition);
                         }
 
-                        if (transition.Type == TransitionType.success)
+                        if (transition.Type == TransitionType.Initiating)
                             try
                             {
-                                if (taskS.Select(transition.DestinationTaskID)[0].TaskQueueRank == Task.TaskQueueRank.Completion)
+                                if (taskS.Select(transition.DestinationTaskID)[0].TaskQueueRank == TaskQueueRank.Completion)
                                 {
                                     if (transition.SourceState == TaskState.Completed)
                                     {
-                                        Obvetro.Workflow.AppService.Task.Task task = taskS.Select(transition.SourceTaskID)[0];
+                                        Obvetro.Workflow.AppService.Task task = taskS.Select(transition.SourceTaskID)[0];
                                         if (task.EndProcess == false)
                                         {
                                             task.EndProcess = true;
@@ -591,12 +591,12 @@ namespace Obvetro.Workflow.AppService
                     UpdateLoopBack(transition);
                 }
 
-                if (transition.Type == TransitionType.success)
+                if (transition.Type == TransitionType.Initiating)
                     try
                     {
-                        if (taskS.Select(transition.DestinationTaskID)[0].TaskQueueRank == Task.TaskQueueRank.Completion)
+                        if (taskS.Select(transition.DestinationTaskID)[0].TaskQueueRank == TaskQueueRank.Completion)
                         {
-                            Task.Task task = taskS.Select(transition.SourceTaskID)[0];
+                            Task task = taskS.Select(transition.SourceTaskID)[0];
                             if (task.EndProcess == false)
                             {
                                 task.EndProcess = true;

@@ -9,7 +9,6 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
     using System.Xml.XPath;
     using System.Linq;
     using System.Collections;
-    using Obvetro.ObjConversionService.OCExtensions;
     using System.IO;
     using static Obvetro.Workflow.AppService.Task;
     using static Obvetro.Workflow.AppService.Process;
@@ -796,7 +795,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                     LogError(ex, query);
                 }
                 if (result > 0) {
-                    BaseService.LogHistory(this._token, question, Obvetro.Analytics.AppService.ObjectHistoryAction.Insert);
+                    BaseService.LogHistory(this._token, question, ObjectHistoryAction.Insert);
                     SetModifiedDate("FORM", DateTime.UtcNow, "FORM_GUID", question.FormSID);
                     if (addToLayout) {
                         question._token = this._token;
@@ -844,7 +843,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                     throw ex;
                 }
                 if (result > 0) {
-                    BaseService.LogHistory(this._token, question, Obvetro.Analytics.AppService.ObjectHistoryAction.Update);
+                    BaseService.LogHistory(this._token, question, ObjectHistoryAction.Update);
                     SetModifiedDate("FORM", DateTime.UtcNow, "FORM_GUID", question.FormSID);
                 }
                 return result;
@@ -869,7 +868,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                     LogError(ex, query);
                 }
                 if (result > 0) {
-                    BaseService.LogHistory(this._token, question, Obvetro.Analytics.AppService.ObjectHistoryAction.Update);
+                    BaseService.LogHistory(this._token, question, ObjectHistoryAction.Update);
                     SetModifiedDate("FORM", DateTime.UtcNow, "FORM_GUID", question.FormSID);
                 }
                 return result;
@@ -953,7 +952,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                         LogError(ex, curQuery);
                     }
                     if (result > 0) {
-                        BaseService.LogHistory(this._token, question, Obvetro.Analytics.AppService.ObjectHistoryAction.Delete);
+                        BaseService.LogHistory(this._token, question, ObjectHistoryAction.Delete);
                         SetModifiedDate("FORM", DateTime.UtcNow, "FORM_GUID", question.FormSID);
                     }
                     return result;

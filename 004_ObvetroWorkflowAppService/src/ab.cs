@@ -1,0 +1,27 @@
+using System;
+
+namespace Obvetro.Workflow.AppService
+{
+    /// <summary>
+    /// A pair of a property and its field mapping (decompiler-named; used by
+    /// QueryGenerator.MapDataToObjects).
+    /// </summary>
+    internal sealed class ab<TPropInfo, TMapping>
+    {
+        public ab(TPropInfo propInfo, TMapping mapping)
+        {
+            PropInfo = propInfo;
+            Mapping = mapping;
+        }
+
+        /// <summary>
+        /// The first item: the property.
+        /// </summary>
+        public TPropInfo PropInfo { get; }
+
+        /// <summary>
+        /// The second item: its mapping.
+        /// </summary>
+        public TMapping Mapping { get; }
+    }
+}
