@@ -213,7 +213,7 @@ namespace Obvetro.Workflow.AppService
                 return returnValue;
             }
 
-            public Dictionary<string, string> GetFileInfo(string owner_sid, string owner_type, string object_sid, string objtype)
+            public Dictionary<string, string> GetFileInfo(string owner_sid, string owner_type, string object_sid, string objtype = null)
             {
                 return GetFileInfo(owner_sid, owner_type, object_sid, objtype, null);
             }

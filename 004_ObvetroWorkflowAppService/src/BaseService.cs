@@ -181,7 +181,7 @@ namespace Obvetro.Workflow.AppService
             return File.Exists(path);
         }
 
-        public string StoragePathCombine(string[] segments)
+        public string StoragePathCombine(params string[] segments)
         {
             StringBuilder sgb = new StringBuilder(); // storage 
 
@@ -324,7 +324,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 else
                 {
-                    return "\\";
+                    return Path.DirectorySeparatorChar.ToString();
                 }
             }
         }
@@ -1740,7 +1740,7 @@ namespace Obvetro.Workflow.AppService
             }
         }
 
-        public void SendEmail(EmailFormat format, string email_address, string subj, string body, string cc, string from, string bcc)
+        public void SendEmail(EmailFormat format, string email_address, string subj, string body, string cc, string from, string bcc = null)
         {
             SendEmail(format, email_address, subj, body, cc, from, bcc, null);
         }
@@ -2075,7 +2075,7 @@ namespace Obvetro.Workflow.AppService
                     (emailParams["EMAIL_ATTACHMENTS"] as List<Dictionary<string, string>>).ForEach(fiDict =>
                     {
                         FileStream fs = File.OpenRead(fiDict["physical_path"]);
-                        msgMail.Attachments.Add(new Attachment(fs, fiDict["formatted_filename"]));
+                        msgMail.Attachments.Add(new System.Net.Mail.Attachment(fs, fiDict["formatted_filename"]));
                     });
                 }
 

@@ -279,7 +279,7 @@ namespace Obvetro.Workflow.AppService
             }
             else
             {
-                if (dbconn.DBProvider == Provider.enuProviders.SQLSERVER.ToString())
+                if (dbconn.DBProvider == Provider.enuProviders.SQLServer.ToString())
                 {
                     // The values are joined as they are, with no escaping. A ';' inside a password
                     // or server name would split the connection string.

@@ -50,6 +50,23 @@ public enum DiffType
 	Keys = 4,
 	All = 5
 }
+public enum RecipientProcessing
+{
+	Single = 0,
+	Sequential = 1
+}
+/// <summary>
+/// Endpoint permissions that a restricted token grants to a plug-in calling back into the
+/// services; they sit beside the EndpointAccess numbers of Obvetro.Common.Constants.
+/// </summary>
+public class OAuthCommand
+{
+	public enum Command
+	{
+		TaskService_Including_UAPs = 5,
+		PrefillService = 6
+	}
+}
 public enum LoginType
 {
 	Form = 0,
@@ -672,5 +689,17 @@ namespace Obvetro.Workflow.AppService.Notification
         Off = 0,
         EnabledButAllowLegacyNotifications = 1,
         Enabled = 2
+    }
+
+    public static class EnableFileSecurityChecksExtensions
+    {
+        /// <summary>
+        /// The setting's value by name or number, in any case; Off when it is empty or unknown.
+        /// </summary>
+        public static EnableFileSecurityChecks FromString(string value)
+        {
+            EnableFileSecurityChecks result;
+            return Enum.TryParse(value, true, out result) ? result : EnableFileSecurityChecks.Off;
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace Obvetro.Workflow.AppService
                         // the referenced step, newest first, so the current task never supplies
                         // its own condition input.
                         IEnumerable<InstanceRecipientTask> recipTasksComplete = _ireciptaskService.List(itask.InstanceSID, c.ReferenceID).Where(irt => irt.TaskState == TaskState.Completed && irt.InstanceTaskSID != itask.SID).OrderByDescending(irt => irt.CreatedDate);
-                        InstanceRecipientTask latestCompleteRecipTask = recipTasksComplete.Where(irt => irt.InstanceTaskState == InstanceTaskState.Complete).FirstOrDefault();
+                        InstanceRecipientTask latestCompleteRecipTask = recipTasksComplete.Where(irt => irt.InstanceTaskState == TaskState.Completed).FirstOrDefault();
                         if (latestCompleteRecipTask != null)//task inputs come from recip task only
                         {
                             var conditionMatchingReciptaskInputs = idatalist.Where(id => id.InstanceRecipTaskSID == latestCompleteRecipTask.SID);
@@ -76,7 +76,7 @@ namespace Obvetro.Workflow.AppService
                                 var result = irt_result.AsEnumerable();
                                 if (fieldType == ConditionFieldType.Task_Completer || fieldType == ConditionFieldType.Task_Completer_Manager)
                                 {
-                                    result = result.Where(irt => irt.InstanceTaskState == InstanceTaskState.Complete && irt.TaskState == TaskState.Completed); //recipient instance task
+                                    result = result.Where(irt => irt.InstanceTaskState == TaskState.Completed && irt.TaskState == TaskState.Completed); //recipient instance task
                                 }
                                 // Only recipients of the newest matching instance task are
                                 // gathered, so older runs of the same step are ignored.

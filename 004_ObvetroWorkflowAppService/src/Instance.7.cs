@@ -624,11 +624,11 @@ namespace Obvetro.Workflow.AppService
                                                {
                                                    if (contact.SID == instance.UserSID)
                                                    {
-                                                       instance.Requester = contact;
+                                                       instance.Requester = (ContactProfile)contact;
                                                    }
                                                    if (contact.SID == instance.ClientSID)
                                                    {
-                                                       instance.Client = contact;
+                                                       instance.Client = (ContactProfile)contact;
                                                    }
                                                });
                             }

@@ -1857,7 +1857,7 @@ namespace Obvetro.Workflow.AppService
                     {
                         // The next reminder is one reminder interval after the previous reminder
                         // date, measured in business time when ApplyBusinessTimes is set.
-                        ireciptask.ReminderDate = new BizHours(_token).CalcIntervalDate(ireciptask.ReminderDate, (TimeSpan)ireciptask.BaseTask.ReminderTime, ireciptask.UserSID, ireciptask.BaseTask.ApplyBusinessTimes);
+                        ireciptask.ReminderDate = new BizHours(_token).CalcIntervalDate(ireciptask.ReminderDate, (int)ireciptask.BaseTask.ReminderTime, ireciptask.UserSID, ireciptask.BaseTask.ApplyBusinessTimes);
                     }
 
                     this.SetReminderDate(ireciptask);
@@ -2068,7 +2068,7 @@ namespace Obvetro.Workflow.AppService
                                 // The due date is CreatedDate plus CompleteTime, measured by the
                                 // recipient's business hours when set. Insert sets CreatedDate
                                 // just before this, so the interval starts at insertion.
-                                duedate = bh.CalcIntervalDate(irt.CreatedDate, (TimeSpan)irt.BaseTask.CompleteTime, irt.UserSID, irt.BaseTask.ApplyBusinessTimes);
+                                duedate = bh.CalcIntervalDate(irt.CreatedDate, (int)irt.BaseTask.CompleteTime, irt.UserSID, irt.BaseTask.ApplyBusinessTimes);
                             }
                         }
                         if (remdate == null)
@@ -2085,7 +2085,7 @@ namespace Obvetro.Workflow.AppService
                         {
                             if (irt.BaseTask.TimeoutTime != null)
                             {
-                                timedate = bh.CalcIntervalDate(irt.CreatedDate, (TimeSpan)irt.BaseTask.TimeoutTime, irt.UserSID, irt.BaseTask.ApplyBusinessTimes);
+                                timedate = bh.CalcIntervalDate(irt.CreatedDate, (int)irt.BaseTask.TimeoutTime, irt.UserSID, irt.BaseTask.ApplyBusinessTimes);
                             }
                         }
                         // No dates row is written when every date is empty. OutstandingTasks

@@ -284,7 +284,7 @@ namespace Obvetro.Workflow.AppService
                     if (itask.BaseTask.IndependentEval && !destinationBaseTask.IndependentEval)
                     {
                         strCurrentStep = "2";
-                        InstanceTaskList idatalist = _itaskService.ThreadList(itask.GroupingSID);
+                        var idatalist = _itaskService.ThreadList(itask.GroupingSID);
                         strCurrentStep = "3";
                         List<InstanceTask> evalList = _latestInstanceTasks.FindAll(it => it.GroupingSID.Equals(itask.GroupingSID))
                             .OrderBy(it => it.ThreadSID)
@@ -460,13 +460,13 @@ namespace Obvetro.Workflow.AppService
                     // An Equals test on "Task_State" that comes back with conditionDEA of 0 marks
                     // the result as still able to change. A false result is then reported as
                     // FalseEvalIncomplete instead of FalseEvalComplete.
-                    if (c.Operator == Condition.Equation.Equals && c.FieldType == "Task_State" && conditionDEA == 0)
+                    if (c.Operator == ConditionOperator.Is && c.FieldType == "Task_State" && conditionDEA == 0)
                     {
                         evalTaskState = true;
                     }
                     // The condition with Ordinal 1 is always joined with AND, so whatever link it
                     // carries, it is combined with the leading "true" rather than ORed with it.
-                    if (c.BWLink == Condition.BooleanWhereLink.AND || c.Ordinal == 1)
+                    if (c.BWLink == ConditionBWLink.AND || c.Ordinal == 1)
                     {
                         evalstr += " & " + c.GroupStart.ToString() + (match.ToString().ToLower()) + c.GroupEnd.ToString();
                     }

@@ -354,7 +354,7 @@ namespace Obvetro.Workflow.AppService
                         #region Legacy data - QuestionType set to MultiFileAttachment but DataType as text
                         // Older rows saved MultiFileAttachment questions as Text. They are retyped
                         // on read so callers handle them as attachments.
-                        if ((itd.DataType == Workflow.AppService.DataType.Text) && (itd.QuestionType == "MultiFileAttachment"))
+                        if ((itd.DataType == Workflow.AppService.DataType.String) && (itd.QuestionType == "MultiFileAttachment"))
                             itd.DataType = Workflow.AppService.DataType.FileAttachment;
                         #endregion
 
@@ -395,7 +395,7 @@ namespace Obvetro.Workflow.AppService
                                     dateValue = DateTime.Parse(itd.Value);
                                     {
                                         var ba = new BaseObject();
-                                        DateTime stamp = BaseObject.StampUTC(dateValue);
+                                        DateTime stamp = ba.StampUTC(dateValue);
 
                                         // For 14:05 this gives "2022-11-02 02:05 PM". The property
                                         // is always "Task Scheduled" here, so " UTC" is always

@@ -730,7 +730,7 @@ namespace Obvetro.Workflow.AppService
         /// </summary>
         private string GetGridHtml(string gridJson)
         {
-            dynamic grid = System.Web.Helpers.Json.Decode(gridJson);
+            dynamic grid = DynamicJsonObject.Decode(gridJson);
             this.handleGrid(grid);
             return _template(grid);
         }

@@ -76,7 +76,7 @@ namespace Obvetro.Workflow.AppService
 
                 //do not track system process
 
-                if (_token.UserID == SecurityService.SystemToken(_token.DataID).UserID)
+                if (_token.UserID == Token.SecurityService.SystemToken(_token.DataID).UserID)
                 {
                     // Actions by the system token's user are never recorded, whatever the action.
                     saveFlag = false;

@@ -11,7 +11,7 @@ namespace Obvetro.Workflow.AppService
     using Microsoft.Win32;
     using System.Xml.Serialization;
     using System.Linq;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
     using Obvetro.Workflow.AppService.FormBuilder;
 
     #endregion Usings
@@ -2321,7 +2321,7 @@ namespace Obvetro.Workflow.AppService
 
 
                 //remap plugin to process defined flows
-                TaskList taskPlugins = tCopyResults.FindAll(t => t.TaskTypeSID.Equals("3CA34A27-2B31-4243-93F2-FE436083210A", StringComparison.InvariantCultureIgnoreCase));
+                List<Task> taskPlugins = tCopyResults.FindAll(t => t.TaskTypeSID.Equals("3CA34A27-2B31-4243-93F2-FE436083210A", StringComparison.InvariantCultureIgnoreCase));
                 TaskList flatChildren = new TaskList();
                 foreach (Task t in taskPlugins)
                 {
@@ -3006,7 +3006,7 @@ namespace Obvetro.Workflow.AppService
                 // Failures while resolving plugin children are ignored. Conditions then simply get
                 // no ParentRefID.
                 try{
-                    TaskList matchClasses = tCopyResults.FindAll(t => t.TaskTypeSID.Equals("3CA34A27-2B31-4243-93F2-FE436083210A", StringComparison.InvariantCultureIgnoreCase));
+                    List<Task> matchClasses = tCopyResults.FindAll(t => t.TaskTypeSID.Equals("3CA34A27-2B31-4243-93F2-FE436083210A", StringComparison.InvariantCultureIgnoreCase));
                     foreach (Task t in matchClasses)
                     {
                         TaskAttributeList tl = tas.List(t.SID, t.PlugInID);

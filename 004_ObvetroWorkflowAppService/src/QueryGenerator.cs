@@ -1230,7 +1230,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 try
                 {
-                    if (queryReturnType == QueryReturnType.Table)
+                    if (queryReturnType == QueryReturnType.DataTable)
                         return Provider.DataTable(sqlStatement);
                     else if (queryReturnType == QueryReturnType.Scalar)
                         return Provider.GetScalar(sqlStatement);
@@ -1269,7 +1269,7 @@ namespace Obvetro.Workflow.AppService
         /// <param name="dt">A <see cref="DataTable"/> containing the result set of a database query.</param>
         /// <param name="type">The type of object the data should be mapped to.</param>
         /// <param name="collectionType">The collection type to fill, or null to return the last mapped object.</param>
-        public object MapDataToObjects(System.Data.DataTable dt, Type type, Type collectionType)
+        public object MapDataToObjects(System.Data.DataTable dt, Type type, Type collectionType = null)
         {
             bool hasCollection = collectionType != null;
             object collectionObj = hasCollection ? collectionType.GetConstructor(Type.EmptyTypes).Invoke(null) : null;

@@ -550,7 +550,7 @@ namespace Obvetro.Workflow.AppService
         {
             //We need to pass down the institution of the token, but that's the only thing we pass
             var tokenService = new OAuthService();
-            var token = tokenService.GenerateRestrictedAccessToken(_token.GetDataInstance().ID, user_sid, new[]{(int)TokenGenerationMethod.ServerApprovalToken});
+            var token = tokenService.GenerateRestrictedAccessToken(_token.GetDataInstance().ID, user_sid, new[]{Obvetro.Common.Constants.EndpointAccess.APPROVAL_ENDPOINT});
             return token;
         }
 

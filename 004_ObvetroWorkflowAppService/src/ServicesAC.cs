@@ -22,7 +22,7 @@ namespace Obvetro.Workflow.AppService
 
         }
 
-        public PlugInList List(string filter)
+        public PlugInList List(string filter = null)
         {
             // The filter argument is not used; all plug-ins that are not soft-deleted are
             // returned.
@@ -504,7 +504,7 @@ namespace Obvetro.Workflow.AppService
                 // An empty type string maps to Undefined; any other value must name a
                 // PlugInPropertyDataType member exactly, since this parse is case-sensitive and
                 // throws otherwise.
-                item.DataType = TaskAttribute_.Type == "" ? PlugInPropertyDataType.Undefined : (PlugInPropertyDataType)Enum.Parse(typeof(PlugInPropertyDataType), TaskAttribute_.Type);
+                item.DataType = TaskAttribute_.Type == "" ? PlugInPropertyDataType.String : (PlugInPropertyDataType)Enum.Parse(typeof(PlugInPropertyDataType), TaskAttribute_.Type);
 
                 if (TaskAttribute_.ExtAttribute != string.Empty)
                 {
@@ -590,7 +590,7 @@ namespace Obvetro.Workflow.AppService
             }
 
             // State only moves on a final save or a system event; other saves just store data.
-            if (e.SaveMode == PlugInSaveMode.FinalSave || e.IsSystem)
+            if (e.SaveMode == PlugInSaveMode.SaveComplete || e.SaveMode == PlugInSaveMode.SaveCompleteNoRedirect || e.IsSystem)
             {
                 InstanceTaskService instancetask_service = new InstanceTaskService(_token);
                 InstanceRecipientTaskService ireciptask_service = new InstanceRecipientTaskService(_token);

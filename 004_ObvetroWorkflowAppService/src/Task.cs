@@ -199,7 +199,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 return lst;
             }
-            public List<Task> LaunchList(string process_id, string task_id)
+            public List<Task> LaunchList(string process_id, string task_id = null)
             {
                 List<Task> lst = new List<Task>();
                 DataService ds = new DataService(_token);

@@ -119,7 +119,7 @@ namespace Obvetro.Workflow.AppService
         /// Lists a step's live attributes in ORDINAL order, optionally limited to one plug-in, with
         /// extended text loaded. A null or empty plugin_id means all plug-ins.
         /// </summary>
-        public TaskAttributeList List(string task_id, string plugin_id)
+        public TaskAttributeList List(string task_id, string plugin_id = null)
         {
             string sql_str = @"SELECT PROCESS_TASK_ATTRIBUTE_GUID, PROCESS_TASK_GUID, PLUG_IN_GUID, ATTRIBUTE_KEY,  ATTRIBUTE_TYPE, ATTRIBUTE_VALUE, ORDINAL, ATTRIBUTE_EXT_GUID 
                         FROM PROCESS_TASK_ATTRIBUTE 

@@ -398,7 +398,7 @@ namespace Obvetro.Workflow.AppService
 			return GetTaskTypeMappings().Where(tt => tt.SID.Equals(task_type_sid, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 		}
 
-		public object[][] GetTaskConfigData(string task_sid, bool getObjs)
+		public object[][] GetTaskConfigData(string task_sid, bool getObjs = false)
 		{
 			TaskAttributeService tas = new TaskAttributeService(this._token);
 

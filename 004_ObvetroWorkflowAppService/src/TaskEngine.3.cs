@@ -594,7 +594,7 @@ namespace Obvetro.Workflow.AppService
             return keys;
         }
 
-        public void UpdateTaskConfig(string task_sid, string plug_in_guid, object[][] configData, bool batchOverwrite)
+        public void UpdateTaskConfig(string task_sid, string plug_in_guid, object[][] configData, bool batchOverwrite = false)
         {
             object[][] oldData = GetTaskConfigData(task_sid, true);
             Dictionary<string, int> attIndicies = new Dictionary<string, int>();
@@ -682,7 +682,7 @@ namespace Obvetro.Workflow.AppService
             processService.MarkProcessUpdated(task.ProcessID);
         }
 
-        public object SetPrefillValues(object prefills, string instance_sid, InstanceRecipientTask irtTask, string threadSID, string client_sid)
+        public object SetPrefillValues(object prefills, string instance_sid, InstanceRecipientTask irtTask, string threadSID, string client_sid = null)
         {
             bool passInputAsReturnObj = false;
             if (prefills != null)
@@ -837,6 +837,7 @@ namespace Obvetro.Workflow.AppService
                             }
                             break;
                         default:
+                            ResolvePrefill(pf, instance_sid, irtTask, threadSID, client_sid, instance, instanceData, contactService, irecipTaskService, instanceService, dAttVals);
                             break;
                     }
                 });

@@ -455,7 +455,7 @@ namespace Obvetro.Workflow.AppService
             {
                 contactProfile = new ContactProfile(this._token);
                 string sSid = contactProfile.SID;
-                string sId = contactProfile.ID;
+                string sId = contactProfile.ID.ToString();
             }
             Type t = typeof(ContactProfile);
 
@@ -701,7 +701,7 @@ namespace Obvetro.Workflow.AppService
             }
 
             Attachment.AttachmentService attService = new Attachment.AttachmentService(_token);
-            KeyValuePair<string, string>[] oSignatureArray = attService.GetFileInfo(cProfile.SID, "contact", cProfile.SignatureFileSid, null);
+            Dictionary<string, string> oSignatureArray = attService.GetFileInfo(cProfile.SID, "contact", cProfile.SignatureFileSid, null);
             return oSignatureArray.Select(fi => new object[] { fi.Key, fi.Value }).ToArray();
         }
     }

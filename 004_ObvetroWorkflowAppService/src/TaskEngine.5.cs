@@ -102,7 +102,7 @@ namespace Obvetro.Workflow.AppService
 					if((int)r_data[1] == 0)
 					{
 						//remove datato
-						var rm_dt = recips.Where(m => m.ContactType == Obvetro.Workflow.AppService.Group.ContactType.Dynamic && m.ID == 6 && m.ReferenceObjectSID == ref_task_sid);
+						var rm_dt = recips.Where(m => m.ContactType == Obvetro.Workflow.AppService.ContactType.Dynamic && m.ID == 6 && m.ReferenceObjectSID == ref_task_sid);
 						if(rm_dt.Count() > 0)
 						{
 							svc.RemoveMembers(rm_dt.ToList(), group_sid);
@@ -286,11 +286,11 @@ namespace Obvetro.Workflow.AppService
 					// rest stay null.
 					formDataArr[arrCnt] = new object[11];
 
-					formDataArr[arrCnt][0] = fp.SID;
-					formDataArr[arrCnt][1] = fp.ID;
-					formDataArr[arrCnt][2] = fp.Label;
-					formDataArr[arrCnt][3] = fp.ClientID;
-					formDataArr[arrCnt][4] = fp.Help;
+					formDataArr[arrCnt][0] = fp.FormID;
+					formDataArr[arrCnt][1] = fp.PageNumber;
+					formDataArr[arrCnt][2] = fp.FormName;
+					formDataArr[arrCnt][3] = fp.Layout;
+					formDataArr[arrCnt][4] = fp.FormDescription;
 					// Question rows in both branches share the same 14-field order, so clients
 					// read either form by the same positions.
 					formDataArr[arrCnt][5] = fp.Questions == null ? null : fp.Questions.Select(q => new object[]
@@ -320,7 +320,7 @@ namespace Obvetro.Workflow.AppService
 				var qList = qSvc.List(form_sid);
 				// Choices are loaded onto each question first, so the Choices field below is
 				// populated.
-				qList.ForEach(q => AssignQuestionChoices(q));
+				qList.ForEach(q => q.GetChoices());
 
 				formDataArr = qList.Select(q => new object[]{
 					q.SID, 

@@ -40,108 +40,104 @@ namespace Obvetro.Workflow.AppService
 
 	public partial class TaskEngine : BaseService
 	{
-		private sealed partial class bl
-		{
 			/// <summary>
 			/// Resolves one prefill entry in place: tp.Value, and for some sources DataType, Meta1,
 			/// Meta2, InstanceDataSID, QuestionType, PrefillField or Description, are overwritten
 			/// on the object passed in. Nothing is returned.
+			/// Called from SetPrefillValues for every prefill type it does not handle itself; the
+			/// other parameters are SetPrefillValues' own arguments and the lookups it prepared.
 			/// </summary>
-			internal void aex(TaskPrefill tp)
+			private void ResolvePrefill(TaskPrefill tp, string instance_sid, InstanceRecipientTask irtTask, string threadSID, string client_sid,
+				Instance instance, InstanceTaskDataList instanceData, Contact.ContactService contactService,
+				InstanceRecipientTask.InstanceRecipientTaskService irecipTaskService, Instance.InstanceService instanceService,
+				Dictionary<string, DataObjectAttributeValueList> dAttVals)
             {
-                var b = new bm
-                {
-                    tp = tp
-                };
                 // Display labels are mapped to enum names before parsing. Enum.Parse is
                 // case-sensitive and throws on any unmatched name, so every stored label must end
                 // up as an exact ConditionFieldType name.
-                if(b.tp.PrefillType == "Current Task")
+                if(tp.PrefillType == "Current Task")
                 {
-                    b.tp.PrefillType = ConditionFieldType.Current_Task.ToString();
+                    tp.PrefillType = ConditionFieldType.Current_Task.ToString();
                 }
-                if (b.tp.PrefillType == "(None)")
+                if (tp.PrefillType == "(None)")
                 {
-                    b.tp.PrefillType = ConditionFieldType.None.ToString();
+                    tp.PrefillType = ConditionFieldType.None.ToString();
                 }
-                if (b.tp.PrefillType == "Fixed Value")
+                if (tp.PrefillType == "Fixed Value")
                 {
-                    b.tp.PrefillType = ConditionFieldType.Fixed_Value.ToString();
+                    tp.PrefillType = ConditionFieldType.Fixed_Value.ToString();
                 }
                 // Generic label normalisation, for example "Requester's Manager" becomes
                 // "Requester_Manager". Spaces are replaced first, then "'s" is stripped. A null or
                 // empty PrefillType skips this and makes Enum.Parse throw.
-                if (!string.IsNullOrEmpty(b.tp.PrefillType))
+                if (!string.IsNullOrEmpty(tp.PrefillType))
                 {
-                    b.tp.PrefillType = b.tp.PrefillType.Replace(" ", "_");
-                    b.tp.PrefillType = b.tp.PrefillType.Replace("'s", "");
+                    tp.PrefillType = tp.PrefillType.Replace(" ", "_");
+                    tp.PrefillType = tp.PrefillType.Replace("'s", "");
                 }
-                switch ((ConditionFieldType)Enum.Parse(typeof(ConditionFieldType), b.tp.PrefillType))
+                switch ((ConditionFieldType)Enum.Parse(typeof(ConditionFieldType), tp.PrefillType))
                 {
                     case ConditionFieldType.Task_Input:
-                        var f = new bn
-                        {
-                            afa = b, matchRecipTaskSID = string.Empty
-                        };
+                        var matchRecipTaskSID = string.Empty;
                         // MappingVal is expected as three '|'-separated parts, with the task SID
                         // last. Any other part count leaves TaskSID empty.
-                        if(string.IsNullOrEmpty(f.afa.tp.TaskSID))
+                        if(string.IsNullOrEmpty(tp.TaskSID))
                         {
-                            var vals = f.afa.tp.MappingVal.Split('|');
+                            var vals = tp.MappingVal.Split('|');
                             if(vals.Length == 3)
                             {
-                                f.afa.tp.TaskSID = vals[2];
+                                tp.TaskSID = vals[2];
                             }
                         }
 
                         // Takes the most recently ended completed recipient task. When a thread is
                         // set, only rows with no thread or the same thread are kept. The filter
-                        // delegate is cached on aew so it is built once.
+                        // delegate is built on each call.
                         var recipTasks = new List<InstanceRecipientTask>();
-                        recipTasks = irecipTaskService.List(aew.instance_sid, f.afa.tp.TaskSID).FindAll(irt => irt.TaskState == TaskState.Completed);
-                        if (!string.IsNullOrEmpty(aew.threadSID)) recipTasks = recipTasks.FindAll(aew.aeq ?? (aew.aeq = irt => string.IsNullOrEmpty(irt.ThreadSID) || irt.ThreadSID == aew.threadSID));
+                        recipTasks = irecipTaskService.List(instance_sid, tp.TaskSID).FindAll(irt => irt.TaskState == TaskState.Completed);
+                        if (!string.IsNullOrEmpty(threadSID)) recipTasks = recipTasks.FindAll(irt => string.IsNullOrEmpty(irt.ThreadSID) || irt.ThreadSID == threadSID);
                         if (recipTasks.Count > 0)
                         {
                             recipTasks = recipTasks.OrderByDescending(mt => mt.EndDate).ToList();
-                            f.matchRecipTaskSID = recipTasks[0].SID;
+                            matchRecipTaskSID = recipTasks[0].SID;
                         }
                          
                         // The branches below are tried in order, and all but the last apply only
                         // when no direct answer was found. Suffix tests such as ";NONE;" must stay
                         // ahead of the plain ";" branch, which would otherwise capture them.
-                        var taskInput = instanceData.Find(f.afb);                        
+                        var taskInput = instanceData.Find(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && (idata.DataSID == tp.PrefillField || idata.Property == tp.PrefillField));                        
 						var regex = new Regex(@"^\d*$");
 						// An "ApprovalLink<optionSID>" field resolves to the option's text from
 						// the task attributes and writes only Description. When the option is
 						// missing, the raw SID is used as the text.
-						if (taskInput == null && f.afa.tp.PrefillField.StartsWith("ApprovalLink"))
+						if (taskInput == null && tp.PrefillField.StartsWith("ApprovalLink"))
 						{
 
-							var sOptionSID = f.afa.tp.PrefillField.Replace("ApprovalLink", "");
+							var sOptionSID = tp.PrefillField.Replace("ApprovalLink", "");
 
-							var taOption = new TaskAttributeService(aew.aep._token).List(f.afa.tp.TaskSID, null).Find(ta => ta.SID == sOptionSID);
+							var taOption = new TaskAttributeService(_token).List(tp.TaskSID, null).Find(ta => ta.SID == sOptionSID);
 							if(taOption != null)
 							{
-								f.afa.tp.Description = taOption.Value;
+								tp.Description = taOption.Value;
 							}
 							else
 							{
-								f.afa.tp.Description = sOptionSID;
+								tp.Description = sOptionSID;
 							}
 								
 						}
-						else if(taskInput == null && f.afa.tp.PrefillField.StartsWith("DATAOBJECT;"))
+						else if(taskInput == null && tp.PrefillField.StartsWith("DATAOBJECT;"))
 						{
-							var taService = new TaskAttributeService(aew.aep._token);
-							var taTypes = taService.List(f.afa.tp.TaskSID, null).Find(ta => ta.KeyID == "DataObjectTypeSid");
+							var taService = new TaskAttributeService(_token);
+							var taTypes = taService.List(tp.TaskSID, null).Find(ta => ta.KeyID == "DataObjectTypeSid");
 
-							var idaf = instanceData.Find(f.afc);
+							var idaf = instanceData.Find(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && idata.Property == "DataObjectId");
 
                             if (taTypes != null && idaf != null)
 							{
 								DataObjectAttributeValueList doavl = null;
-								var daService = new DataObjectAttributeValueService(aew.aep._token);
-								var sDataObjectProperty = f.afa.tp.PrefillField.Replace("DATAOBJECT;", "");
+								var daService = new DataObjectAttributeValueService(_token);
+								var sDataObjectProperty = tp.PrefillField.Replace("DATAOBJECT;", "");
 								// Attribute lists are cached in dAttVals for this object, keyed by
 								// data-object type SID here but by data-object SID in the
 								// Process_Data_Object case. Both share one dictionary.
@@ -158,30 +154,26 @@ namespace Obvetro.Workflow.AppService
 								// FirstOrDefault returns null when no column matches, and reading
 								// AttributeValue then throws.
 								var doav = doavl.Where(a => a.ColumnSID == sDataObjectProperty).FirstOrDefault();
-								f.afa.tp.Value = doav.AttributeValue;
+								tp.Value = doav.AttributeValue;
 							}
 							else
 							{
-								f.afa.tp.Value = null;
+								tp.Value = null;
 							}
 						}
-						else if (taskInput == null && (f.afa.tp.PrefillField.IndexOf(";DATA") > 0 || f.afa.tp.PrefillField.IndexOf(";JSON") > 0))
+						else if (taskInput == null && (tp.PrefillField.IndexOf(";DATA") > 0 || tp.PrefillField.IndexOf(";JSON") > 0))
                         {
-							var s = new bq
-							{
-								aff = f
-							};
-							s.sPrefillField = s.aff.afa.tp.PrefillField;
-							var tableDataArray = s.sPrefillField.Split(';');
-							s.sPrefillField = tableDataArray[0];
+							var sPrefillField = tp.PrefillField;
+							var tableDataArray = sPrefillField.Split(';');
+							sPrefillField = tableDataArray[0];
 
 							// Rows are ordered by MetaValue1 parsed as an int. A null sorts as row
 							// 0, and a non-numeric value throws FormatException.
-							var dbAttrs = instanceData.FindAll(s.afg).OrderBy(m => m.MetaValue1 != null ? int.Parse(m.MetaValue1.ToString()) : 0).ToList();
-							var fqService = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(aew.aep._token);
-							var fqlic = new QuestionLineItemColumnService(aew.aep._token);
+							var dbAttrs = instanceData.FindAll(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && (idata.DataSID == sPrefillField || idata.Property == sPrefillField)).OrderBy(m => m.MetaValue1 != null ? int.Parse(m.MetaValue1.ToString()) : 0).ToList();
+							var fqService = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(_token);
+							var fqlic = new QuestionLineItemColumnService(_token);
 							var Columns = new QuestionLineItemColumnList();
-							Columns = fqlic.List(s.sPrefillField);
+							Columns = fqlic.List(sPrefillField);
 							// Each stored row is ";;"-joined cells with a trailing ";;", so Split
 							// yields one empty extra element. That is why the cell loops stop at
 							// Length - 1.
@@ -265,11 +257,11 @@ namespace Obvetro.Workflow.AppService
 							jsonAns += "]";
 				
 							//Check for SUM line
-							s.lineItemSum = fqService.GetLineItemSumFromLineItem(s.sPrefillField);
+							var lineItemSum = fqService.GetLineItemSumFromLineItem(sPrefillField);
 							// A "sum" key is added only when the question has a sum line. It is an
 							// empty array when no sum row is stored, and otherwise holds only the
 							// first sum row after ordering.
-							if (s.lineItemSum != null)
+							if (lineItemSum != null)
 							{
 
 								jsonRaw += ",\"sum\":";
@@ -277,8 +269,8 @@ namespace Obvetro.Workflow.AppService
 
 								// Sum rows are ordered by MetaValue1 as a string, not as a number
 								// as the data rows are.
-								var sumAttrs = instanceData.FindAll(s.afh).OrderBy(d => d.MetaValue1).ToList();
-								var plusSUM = s.aff.afa.tp.PrefillField.IndexOf(";PLUSSUM") > 0;
+								var sumAttrs = instanceData.FindAll(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && idata.DataSID == lineItemSum.SID).OrderBy(d => d.MetaValue1).ToList();
+								var plusSUM = tp.PrefillField.IndexOf(";PLUSSUM") > 0;
 
 
 								if (sumAttrs != null && sumAttrs.Count() > 0)
@@ -327,86 +319,74 @@ namespace Obvetro.Workflow.AppService
 							// IndexOf > 0 requires the marker after a non-empty question SID.
 							// ";JSONRAW" also contains ";JSON", so it selects JSON output and then
 							// swaps in the unformatted variant.
-							var useJSON = s.aff.afa.tp.PrefillField.IndexOf(";JSON") > 0;
+							var useJSON = tp.PrefillField.IndexOf(";JSON") > 0;
 				
-							if (s.aff.afa.tp.PrefillField.IndexOf(";JSONRAW") > 0)
+							if (tp.PrefillField.IndexOf(";JSONRAW") > 0)
 							{
 								jsonRaw = jsonAns;
 							}
 				
 							// In JSON mode, Value and Meta1 both hold the JSON. Otherwise Value is
 							// tab text and Meta1 is HTML.
-							s.aff.afa.tp.Value = useJSON ? jsonRaw : strAns;
-							s.aff.afa.tp.Meta1 = useJSON ? jsonRaw : htmlAns;
-							s.aff.afa.tp.Meta2 = hdnLineItemSIDs;
-							s.aff.afa.tp.DataType = DataType.LineItem;
+							tp.Value = useJSON ? jsonRaw : strAns;
+							tp.Meta1 = useJSON ? jsonRaw : htmlAns;
+							tp.Meta2 = hdnLineItemSIDs;
+							tp.DataType = DataType.LineItem;
 						}
-						else if (taskInput == null && f.afa.tp.PrefillField.IndexOf(";COUNT") > 0)
+						else if (taskInput == null && tp.PrefillField.IndexOf(";COUNT") > 0)
 						{
-							var d = new br
-							{
-								afi = f
-							};
-							d.sPrefillField = d.afi.afa.tp.PrefillField;
-							var countArray = d.sPrefillField.Split(';');
-							d.sPrefillField = countArray[0];
+							var sPrefillField = tp.PrefillField;
+							var countArray = sPrefillField.Split(';');
+							sPrefillField = countArray[0];
 
-							var dbAttrs = instanceData.FindAll(d.afj);
-							d.afi.afa.tp.Value = dbAttrs.Count();
-							d.afi.afa.tp.DataType = DataType.String;
+							var dbAttrs = instanceData.FindAll(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && (idata.DataSID == sPrefillField || idata.Property == sPrefillField));
+							tp.Value = dbAttrs.Count();
+							tp.DataType = DataType.String;
 						}
-						else if (taskInput == null && f.afa.tp.PrefillField.IndexOf(";NONE;") > 0)
+						else if (taskInput == null && tp.PrefillField.IndexOf(";NONE;") > 0)
 						{
-							f.afa.tp.Value = "";
-							f.afa.tp.DataType = DataType.String;
+							tp.Value = "";
+							tp.DataType = DataType.String;
 						}
-						else if (taskInput == null && f.afa.tp.PrefillField.IndexOf(";ANY;") > 0)
+						else if (taskInput == null && tp.PrefillField.IndexOf(";ANY;") > 0)
 						{
 							try
 							{
-								var d = new bs
-								{
-									afk = f
-								};
-								d.sPrefillField = d.afk.afa.tp.PrefillField;
-								var prefillInfoArray = d.sPrefillField.Split(';');
-								var sVal = d.sPrefillField.Split(';')[1];
-								var sIndex = d.sPrefillField.Split(';')[2];
-								d.sPrefillField = prefillInfoArray[0];
+								var sPrefillField = tp.PrefillField;
+								var prefillInfoArray = sPrefillField.Split(';');
+								var sVal = sPrefillField.Split(';')[1];
+								var sIndex = sPrefillField.Split(';')[2];
+								sPrefillField = prefillInfoArray[0];
 
-								var dbAttrs = instanceData.FindAll(d.afl).OrderBy(m => m.MetaValue1 != null ? int.Parse(m.MetaValue1.ToString()) : 0).ToList();
-								var fqService = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(aew.aep._token);
-								var fqlic = new QuestionLineItemColumnService(aew.aep._token);
+								var dbAttrs = instanceData.FindAll(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && (idata.DataSID == sPrefillField || idata.Property == sPrefillField)).OrderBy(m => m.MetaValue1 != null ? int.Parse(m.MetaValue1.ToString()) : 0).ToList();
+								var fqService = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(_token);
+								var fqlic = new QuestionLineItemColumnService(_token);
 								var Column = new QuestionLineItemColumn();
 								var delimiter = new string[] { ";;" };
-								Column = fqlic.FindByLabel(d.sPrefillField, sIndex);
+								Column = fqlic.FindByLabel(sPrefillField, sIndex);
 								var colVals = dbAttrs[0].Value.Split(delimiter, StringSplitOptions.None);
-								d.afk.afa.tp.Value = colVals[Column.Ordinal];
-								d.afk.afa.tp.DataType = DataType.String;
+								tp.Value = colVals[Column.Ordinal];
+								tp.DataType = DataType.String;
 							}
 							catch (Exception ex)
 							{
-								f.afa.tp.Value = "";
-								f.afa.tp.DataType = DataType.String;
+								tp.Value = "";
+								tp.DataType = DataType.String;
 							}
 						}
-						else if (taskInput == null && f.afa.tp.PrefillField.IndexOf(";") > 0)
+						else if (taskInput == null && tp.PrefillField.IndexOf(";") > 0)
 						{
-							var d = new bt
-							{
-								afm = f
-							};
-							d.sPrefillField = d.afm.afa.tp.PrefillField;
-							var prefillInfoArray = d.sPrefillField.Split(';');
-							d.sPrefillField = prefillInfoArray[0];
+							var sPrefillField = tp.PrefillField;
+							var prefillInfoArray = sPrefillField.Split(';');
+							sPrefillField = prefillInfoArray[0];
 							var sIndex = prefillInfoArray[1];
 
-							var dbAttr = instanceData.Find(d.afn);
+							var dbAttr = instanceData.Find(idata => idata.InstanceRecipTaskSID == matchRecipTaskSID && idata.DataSID == sPrefillField);
 							if (dbAttr != null)
 							{
-								var fqService = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(aew.aep._token);
-								Obvetro.Workflow.AppService.FormBuilder.Question currLineItem = fqService.GetLineItemFromLineItemSum(d.sPrefillField);
-								var fqlic = new QuestionLineItemColumnService(aew.aep._token);
+								var fqService = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(_token);
+								Obvetro.Workflow.AppService.FormBuilder.Question currLineItem = fqService.GetLineItemFromLineItemSum(sPrefillField);
+								var fqlic = new QuestionLineItemColumnService(_token);
 								var Column = new QuestionLineItemColumn();
 								// FindByLabel or GetLineItemFromLineItemSum returning null throws
 								// here, because this branch has no catch.
@@ -415,33 +395,33 @@ namespace Obvetro.Workflow.AppService
 								var delimiter = new string[] { ";;" };
 								var colVals = dbAttr.Value.Split(delimiter, StringSplitOptions.None);
 
-								d.afm.afa.tp.Value = fqService.FormatLineItemValue(colVals[Column.Ordinal], Column.ColumnStyle);
-								d.afm.afa.tp.DataType = DataType.String;
+								tp.Value = fqService.FormatLineItemValue(colVals[Column.Ordinal], Column.ColumnStyle);
+								tp.DataType = DataType.String;
 							}
 						}
-                        else if (taskInput == null && regex.IsMatch(f.afa.tp.PrefillField) && aew.irtTask != null && aew.irtTask.BaseTask.TaskTypeName.ToLower() != "power form")
+                        else if (taskInput == null && regex.IsMatch(tp.PrefillField) && irtTask != null && irtTask.BaseTask.TaskTypeName.ToLower() != "power form")
                         {
-                            var idaf = instanceData.Where(f.afa.aey).FirstOrDefault();
+                            var idaf = instanceData.Where(idata => idata.TaskSID == tp.TaskSID && idata.DataID == tp.PrefillField).FirstOrDefault();
                             if (idaf != null)
                             {
-                                f.afa.tp.Value = idaf.Value;
+                                tp.Value = idaf.Value;
                             }
                         }
 						else if (taskInput != null)
 						{
-							f.afa.tp.Value = taskInput.Value;
-							f.afa.tp.Meta1 = taskInput.MetaValue1;
-							f.afa.tp.Meta2 = taskInput.MetaValue2;
-							f.afa.tp.DataType = taskInput.DataType;
-							f.afa.tp.InstanceDataSID = taskInput.SID;
-                            f.afa.tp.QuestionType = taskInput.QuestionType;
+							tp.Value = taskInput.Value;
+							tp.Meta1 = taskInput.MetaValue1;
+							tp.Meta2 = taskInput.MetaValue2;
+							tp.DataType = taskInput.DataType;
+							tp.InstanceDataSID = taskInput.SID;
+                            tp.QuestionType = taskInput.QuestionType;
                             
                             // For file answers with FilenameWithoutExt, each comma-separated name
                             // loses its extension, for example "a.pdf, b.docx" becomes "a,b".
                             // Whitespace around names is trimmed.
-                            if(f.afa.tp.QuestionType != null && 
-                               f.afa.tp.QuestionType.Contains("FileAttachment") &&
-                               f.afa.tp.FileAttribute == "FilenameWithoutExt" &&
+                            if(tp.QuestionType != null && 
+                               tp.QuestionType.Contains("FileAttachment") &&
+                               tp.FileAttribute == "FilenameWithoutExt" &&
                                !string.IsNullOrEmpty(taskInput.Value) )
 							{
 								var prefillValues = taskInput.Value.Split(',');
@@ -453,7 +433,7 @@ namespace Obvetro.Workflow.AppService
                                 }
 
 								var concatenatedValues = string.Join(",", valuesWithoutext);
-								f.afa.tp.Value = concatenatedValues;
+								tp.Value = concatenatedValues;
 							}
 
 							// The typed conversions below run after the filename change and
@@ -467,11 +447,11 @@ namespace Obvetro.Workflow.AppService
 								{
 									try
 									{
-										f.afa.tp.Value = new Guid(taskInput.Value);
+										tp.Value = new Guid(taskInput.Value);
 									}
 									catch
 									{
-										f.afa.tp.Value = null;
+										tp.Value = null;
 									}
 
 								}
@@ -481,7 +461,7 @@ namespace Obvetro.Workflow.AppService
 									// Dates are parsed with the en-US format whatever the user's
 									// locale, so "03/04/2024" reads as March 4. An unparsable
 									// value throws.
-									f.afa.tp.Value = DateTime.Parse(taskInput.Value, new CultureInfo("en-us").DateTimeFormat);
+									tp.Value = DateTime.Parse(taskInput.Value, new CultureInfo("en-us").DateTimeFormat);
 								}
 								else if (taskInput.DataType == DataType.Numeric)
 								{
@@ -489,7 +469,7 @@ namespace Obvetro.Workflow.AppService
 									// When parsing fails, Value keeps the original string.
 									if (decimal.TryParse(taskInput.Value, out valNum))
 									{
-										f.afa.tp.Value = valNum;
+										tp.Value = valNum;
 									}
 								}
 							}
@@ -505,7 +485,7 @@ namespace Obvetro.Workflow.AppService
 							// property name. A property whose name contains "SID" (case-sensitive
 							// here) is returned as a Guid, and empty becomes Guid.Empty. A
 							// non-GUID string throws.
-							var pInfo = instance.GetType().GetProperty(b.tp.PrefillField);
+							var pInfo = instance.GetType().GetProperty(tp.PrefillField);
 							object val = null;
 
 							if (pInfo != null)
@@ -523,31 +503,31 @@ namespace Obvetro.Workflow.AppService
 								// parent is not found, they are null.
 								if (instance.ParentSID != null)
 								{
-									if (b.tp.PrefillField.Equals("ParentProcessID")
-										|| b.tp.PrefillField.Equals("ParentProcessName")
-										|| b.tp.PrefillField.Equals("ParentID")
-										|| b.tp.PrefillField.Equals("ParentName")
-										|| b.tp.PrefillField.Equals("ParentLastMilestone")
+									if (tp.PrefillField.Equals("ParentProcessID")
+										|| tp.PrefillField.Equals("ParentProcessName")
+										|| tp.PrefillField.Equals("ParentID")
+										|| tp.PrefillField.Equals("ParentName")
+										|| tp.PrefillField.Equals("ParentLastMilestone")
 									   )
 									{
 
 										var parentInstance = instanceService.Select(instance.ParentSID);
 										if (parentInstance != null)
 										{
-											if (b.tp.PrefillField.Equals("ParentProcessID"))
-												b.tp.Value = parentInstance.ProcessID;
-											else if (b.tp.PrefillField.Equals("ParentProcessName"))
-												b.tp.Value = parentInstance.ProcessName;
-											else if (b.tp.PrefillField.Equals("ParentID"))
-												b.tp.Value = parentInstance.ID;
-											else if (b.tp.PrefillField.Equals("ParentName"))
-												b.tp.Value = parentInstance.Name;
-											else if (b.tp.PrefillField.Equals("ParentLastMilestone"))
-												b.tp.Value = parentInstance.LastMilestone;
+											if (tp.PrefillField.Equals("ParentProcessID"))
+												tp.Value = parentInstance.ProcessID;
+											else if (tp.PrefillField.Equals("ParentProcessName"))
+												tp.Value = parentInstance.ProcessName;
+											else if (tp.PrefillField.Equals("ParentID"))
+												tp.Value = parentInstance.ID;
+											else if (tp.PrefillField.Equals("ParentName"))
+												tp.Value = parentInstance.Name;
+											else if (tp.PrefillField.Equals("ParentLastMilestone"))
+												tp.Value = parentInstance.LastMilestone;
 										}
 										else
 										{
-											b.tp.Value = null;
+											tp.Value = null;
 										}
 									} //Load the parent information if exist
 
@@ -555,13 +535,13 @@ namespace Obvetro.Workflow.AppService
 
 								if (instance.ParentSID == null)
 								{
-									if (b.tp.PrefillField.Equals("ParentProcessID")
-										|| b.tp.PrefillField.Equals("ParentProcessName")
-										|| b.tp.PrefillField.Equals("ParentID")
-										|| b.tp.PrefillField.Equals("ParentName")
-										|| b.tp.PrefillField.Equals("ParentLastMilestone")
+									if (tp.PrefillField.Equals("ParentProcessID")
+										|| tp.PrefillField.Equals("ParentProcessName")
+										|| tp.PrefillField.Equals("ParentID")
+										|| tp.PrefillField.Equals("ParentName")
+										|| tp.PrefillField.Equals("ParentLastMilestone")
 									   )
-										b.tp.Value = null;
+										tp.Value = null;
 								}
 
 							}
@@ -570,7 +550,7 @@ namespace Obvetro.Workflow.AppService
 							// one, in place.
 							if (val != null)
 							{
-								b.tp.Value = val;
+								tp.Value = val;
 							}
 							
 						}
@@ -578,15 +558,15 @@ namespace Obvetro.Workflow.AppService
 						{
 							// With no request yet, only "Name" resolves: the task's instance name,
 							// or else the name of the first process returned.
-							if (b.tp.PrefillField == "Name")
+							if (tp.PrefillField == "Name")
 							{
-								if (aew.irtTask != null)
+								if (irtTask != null)
 								{
-									b.tp.Value = aew.irtTask.InstanceName;
+									tp.Value = irtTask.InstanceName;
 
-									if (string.IsNullOrEmpty(aew.irtTask.InstanceName) && aew.irtTask.BaseTask != null)
+									if (string.IsNullOrEmpty(irtTask.InstanceName) && irtTask.BaseTask != null)
 									{
-										b.tp.Value = new Obvetro.Workflow.AppService.Process.ProcessService(aew.aep._token).Select(aew.irtTask.BaseTask.ProcessID)[0].Name;
+										tp.Value = new Obvetro.Workflow.AppService.Process.ProcessService(_token).Select(irtTask.BaseTask.ProcessID)[0].Name;
 									}
 								}
 							}
@@ -594,11 +574,11 @@ namespace Obvetro.Workflow.AppService
 						break;
 
 					case ConditionFieldType.Process_Data_Object:
-						b.tp.DataType = DataType.String;
+						tp.DataType = DataType.String;
 
 						if (instance == null)
 						{
-							b.tp.Value = "";
+							tp.Value = "";
 						}
 						else
 						{
@@ -611,14 +591,14 @@ namespace Obvetro.Workflow.AppService
 							}
 							else
 							{
-								dobjAttrs = new DataObjectAttributeValueService(aew.aep._token).ListAttributesForDataObject(dobjtypeSID, dobjSID, null);
+								dobjAttrs = new DataObjectAttributeValueService(_token).ListAttributesForDataObject(dobjtypeSID, dobjSID, null);
 								dAttVals.Add(dobjSID, dobjAttrs);
 							}
 
 							// A missing column leaves dobjAttr null, and reading AttributeValue
 							// throws.
-							var dobjAttr = dobjAttrs.Where(a => a.ColumnSID == b.tp.PrefillField).FirstOrDefault();
-							b.tp.Value = dobjAttr.AttributeValue;
+							var dobjAttr = dobjAttrs.Where(a => a.ColumnSID == tp.PrefillField).FirstOrDefault();
+							tp.Value = dobjAttr.AttributeValue;
 						}
 
 						break;
@@ -626,10 +606,10 @@ namespace Obvetro.Workflow.AppService
 					case ConditionFieldType.Instance_Attribute:
 						// Value defaults to an empty string, so a missing attribute or request
 						// gives empty rather than the incoming value.
-						b.tp.Value = "";
+						tp.Value = "";
 						if (instance != null)
 						{
-							var instAttr = new InstanceAttributeService(aew.aep._token).Find(instance.SID, b.tp.PrefillField);
+							var instAttr = new InstanceAttributeService(_token).Find(instance.SID, tp.PrefillField);
 
 							if (instAttr != null)
 							{
@@ -644,7 +624,7 @@ namespace Obvetro.Workflow.AppService
 										// A missing "formatted_filename" key throws. Value gets
 										// the names, InstanceDataSID gets the first ID, and Meta2
 										// gets the raw ID list.
-										var fileInfo = aew.aep.GetInstanceAttributeAttachmentInfo(prefillValues[a], instance.SID).ToDictionary(p => p[0] as string, p => p[1]);
+										var fileInfo = GetInstanceAttributeAttachmentInfo(prefillValues[a], instance.SID).ToDictionary(p => p[0] as string, p => p[1]);
 										value = value + (fileInfo["formatted_filename"] as string) + ",";
 									}
 
@@ -652,15 +632,15 @@ namespace Obvetro.Workflow.AppService
 									// element, because Split never returns an empty array.
 									value = value.Substring(0, value.Length - 1);
 
-									b.tp.Value = value;
+									tp.Value = value;
 
-									b.tp.InstanceDataSID = prefillValues[0];
-									b.tp.Meta2 = instAttr.Value;
+									tp.InstanceDataSID = prefillValues[0];
+									tp.Meta2 = instAttr.Value;
 
 								}
 								else
 								{
-									b.tp.Value = instAttr.Value;
+									tp.Value = instAttr.Value;
 								}
 
 
@@ -671,56 +651,56 @@ namespace Obvetro.Workflow.AppService
 					case ConditionFieldType.Current_Task:
 						// A missing or unset date becomes a "#duedate#" or "#timeoutdate#"
 						// placeholder string instead of a value.
-						if(b.tp.PrefillField == "DueDate")
+						if(tp.PrefillField == "DueDate")
 						{
-							if (aew.irtTask != null && aew.irtTask.DueDate != DateTime.MinValue)
+							if (irtTask != null && irtTask.DueDate != DateTime.MinValue)
 							{
-								b.tp.Value = aew.irtTask.DueDate;
+								tp.Value = irtTask.DueDate;
 							}
 							else
 							{
-								b.tp.Value = "#duedate#";
+								tp.Value = "#duedate#";
 							}
 						}
-						else if(b.tp.PrefillField == "TimeoutDate")
+						else if(tp.PrefillField == "TimeoutDate")
 						{
-							if (aew.irtTask != null && aew.irtTask.TimeoutDate != DateTime.MinValue)
+							if (irtTask != null && irtTask.TimeoutDate != DateTime.MinValue)
 							{
-								b.tp.Value = aew.irtTask.TimeoutDate;
+								tp.Value = irtTask.TimeoutDate;
 							}
 							else
 							{
-								b.tp.Value = "#timeoutdate#";
+								tp.Value = "#timeoutdate#";
 							}
 						}
-						else if (aew.irtTask != null)
+						else if (irtTask != null)
 						{
 							object valCr = null;
-							if (b.tp.PrefillField == "Name")
+							if (tp.PrefillField == "Name")
 							{
 								// PrefillField is rewritten to "TaskName" on the shared object, so
 								// later reads see the new name.
-								b.tp.PrefillField = "TaskName";
-								valCr = aew.irtTask.TaskName ?? aew.irtTask.BaseTask.Name;
+								tp.PrefillField = "TaskName";
+								valCr = irtTask.TaskName ?? irtTask.BaseTask.Name;
 							}
-							else if (b.tp.PrefillField == "RecipientName" && !string.IsNullOrEmpty(aew.irtTask.UserSID))
+							else if (tp.PrefillField == "RecipientName" && !string.IsNullOrEmpty(irtTask.UserSID))
 							{
-								valCr = contactService.Select(aew.irtTask.UserSID)[0].Name;
+								valCr = contactService.Select(irtTask.UserSID)[0].Name;
 							}
-							else if (b.tp.PrefillField == "Priority" && aew.irtTask.BaseTask != null)
+							else if (tp.PrefillField == "Priority" && irtTask.BaseTask != null)
 							{
-								valCr = aew.irtTask.BaseTask.Priority;
+								valCr = irtTask.BaseTask.Priority;
 							}
-							else if (b.tp.PrefillField == "TaskType" && aew.irtTask.BaseTask != null)
+							else if (tp.PrefillField == "TaskType" && irtTask.BaseTask != null)
 							{
-								valCr = aew.irtTask.BaseTask.TaskTypeName;
+								valCr = irtTask.BaseTask.TaskTypeName;
 							}
 							else
 							{
-								var pInfo = aew.irtTask.GetType().GetProperty(b.tp.PrefillField);
+								var pInfo = irtTask.GetType().GetProperty(tp.PrefillField);
 								if (pInfo != null)
 								{
-									valCr = pInfo.GetValue(aew.irtTask, null);
+									valCr = pInfo.GetValue(irtTask, null);
 									// SID matching is case-insensitive here, unlike the Request
 									// case.
 									if (pInfo.Name.IndexOf("SID", StringComparison.OrdinalIgnoreCase) != -1)
@@ -732,7 +712,7 @@ namespace Obvetro.Workflow.AppService
 
 							if (valCr != null)
 							{
-								b.tp.Value = valCr;
+								tp.Value = valCr;
 							}
 						}
 
@@ -742,43 +722,43 @@ namespace Obvetro.Workflow.AppService
                         // "{TIMESTAMP}" gives the current time in the token's time zone, formatted
                         // with the global date format or, if that is empty, the locale's short
                         // date pattern. An unknown zone ID or locale throws.
-                        if (!string.IsNullOrEmpty(b.tp.PrefillField) && b.tp.PrefillField.ToString() == "{TIMESTAMP}")
+                        if (!string.IsNullOrEmpty(tp.PrefillField) && tp.PrefillField.ToString() == "{TIMESTAMP}")
                         {
-                            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(aew.aep._token.TimeZone);
+                            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(_token.TimeZone);
                             var currentTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, timeZone);
-                            string dateFormat = aew.aep._token.GetDataInstance().GlobalDateFormat;
+                            string dateFormat = _token.GetDataInstance().GlobalDateFormat;
                             if (string.IsNullOrEmpty(dateFormat))
                             {
-                                dateFormat = new CultureInfo(aew.aep._token.Locale).DateTimeFormat.ShortDatePattern;
+                                dateFormat = new CultureInfo(_token.Locale).DateTimeFormat.ShortDatePattern;
                             }
-                            b.tp.Value = currentTime.ToString(dateFormat);
+                            tp.Value = currentTime.ToString(dateFormat);
                         }
-                        else if (!string.IsNullOrEmpty(b.tp.PrefillField))
+                        else if (!string.IsNullOrEmpty(tp.PrefillField))
                         {
-                            b.tp.Value = b.tp.PrefillField;
+                            tp.Value = tp.PrefillField;
                         }
                         else
                         {
                             // With no fixed text, the value comes from the description minus its
                             // "Fixed Value - " prefix. A null Description throws.
-                            b.tp.Value = b.tp.Description.Replace("Fixed Value - ", "");
+                            tp.Value = tp.Description.Replace("Fixed Value - ", "");
                         }
 
-                        b.tp.DataType = DataType.String;
+                        tp.DataType = DataType.String;
                         break;
 
                     case ConditionFieldType.Task_State:
 						// The task SID falls back to PrefillField. The state is taken from the
 						// first recipient row returned, not the latest.
-						var taskTsSID = b.tp.TaskSID ?? b.tp.PrefillField;
+						var taskTsSID = tp.TaskSID ?? tp.PrefillField;
 						if(string.IsNullOrEmpty(taskTsSID)) break;
 
 						var recipTaskTss = new List<InstanceRecipientTask>();
-						recipTaskTss = irecipTaskService.List(aew.instance_sid, taskTsSID);
+						recipTaskTss = irecipTaskService.List(instance_sid, taskTsSID);
 						if(recipTaskTss.Count > 0)
 						{
-                            var tss = new InstanceTaskService(aew.aep._token).Select(recipTaskTss[0].InstanceTaskSID);
-                            b.tp.Value = Convert.ToString(tss.TaskState);
+                            var tss = new InstanceTaskService(_token).Select(recipTaskTss[0].InstanceTaskSID);
+                            tp.Value = Convert.ToString(tss.TaskState);
                         }
 						break;
 
@@ -787,62 +767,62 @@ namespace Obvetro.Workflow.AppService
                         // The task record is the first recipient row's task. Recipient-specific
                         // fields instead use the latest completed recipient, filtered by thread
                         // when one is set.
-                        var taskSID = b.tp.TaskSID ?? b.tp.PrefillField;
+                        var taskSID = tp.TaskSID ?? tp.PrefillField;
                         if (string.IsNullOrEmpty(taskSID)) break;
 
                         var recipTask = new List<InstanceRecipientTask>();
-                        recipTask = irecipTaskService.List(aew.instance_sid, taskSID);
+                        recipTask = irecipTaskService.List(instance_sid, taskSID);
                         if (recipTask.Count > 0)
                         {
-                            var instTask = new InstanceTaskService(aew.aep._token).Select(recipTask[0].InstanceTaskSID);
+                            var instTask = new InstanceTaskService(_token).Select(recipTask[0].InstanceTaskSID);
 
                             var completedRecipTasks = new List<InstanceRecipientTask>();
-                            // This query uses b.tp.TaskSID, not the taskSID fallback, so when only
+                            // This query uses tp.TaskSID, not the taskSID fallback, so when only
                             // PrefillField carries the SID, the list is queried with a null task.
-                            completedRecipTasks = irecipTaskService.List(aew.instance_sid, b.tp.TaskSID).FindAll(irt => irt.TaskState == TaskState.Completed);
+                            completedRecipTasks = irecipTaskService.List(instance_sid, tp.TaskSID).FindAll(irt => irt.TaskState == TaskState.Completed);
                             var recipTaskO = default(InstanceRecipientTask);
                             object val = null;
-                            if (!string.IsNullOrEmpty(aew.threadSID)) completedRecipTasks = completedRecipTasks.FindAll(aew.aer ?? (aew.aer = irt => string.IsNullOrEmpty(irt.ThreadSID) || irt.ThreadSID == aew.threadSID));
+                            if (!string.IsNullOrEmpty(threadSID)) completedRecipTasks = completedRecipTasks.FindAll(irt => string.IsNullOrEmpty(irt.ThreadSID) || irt.ThreadSID == threadSID);
                             if (completedRecipTasks.Count > 0)
                             {
                                 completedRecipTasks = completedRecipTasks.OrderByDescending(mt => mt.EndDate).ToList();
                                 recipTaskO = completedRecipTasks[0];
                             }
 
-                            if (b.tp.PrefillField == "Name" ||
-                                b.tp.PrefillField == "Priority" ||
-                                b.tp.PrefillField == "TaskType")
+                            if (tp.PrefillField == "Name" ||
+                                tp.PrefillField == "Priority" ||
+                                tp.PrefillField == "TaskType")
 							{
-								if(b.tp.PrefillField == "TaskType")
+								if(tp.PrefillField == "TaskType")
                                 {
-									b.tp.PrefillField = "TaskTypeName";
+									tp.PrefillField = "TaskTypeName";
                                 }
 
-								var pInfo = instTask.BaseTask.GetType().GetProperty(b.tp.PrefillField);
+								var pInfo = instTask.BaseTask.GetType().GetProperty(tp.PrefillField);
                                 if (pInfo != null)
                                 {
                                     val = pInfo.GetValue(instTask.BaseTask, null);
                                     if (val != null)
                                     {
-                                        b.tp.Value = val;
+                                        tp.Value = val;
                                     }
                                 }
                             }
-                            else if (b.tp.PrefillField == "ITaskSID" || b.tp.PrefillField == "SID")
+                            else if (tp.PrefillField == "ITaskSID" || tp.PrefillField == "SID")
                             {
-                                b.tp.Value = instTask.SID;
+                                tp.Value = instTask.SID;
                             }
-                            else if (b.tp.PrefillField == "RecipientName" && recipTaskO != null && !string.IsNullOrEmpty(recipTaskO.UserSID))
+                            else if (tp.PrefillField == "RecipientName" && recipTaskO != null && !string.IsNullOrEmpty(recipTaskO.UserSID))
                             {
-                                b.tp.Value = contactService.Select(recipTaskO.UserSID)[0].Name;
+                                tp.Value = contactService.Select(recipTaskO.UserSID)[0].Name;
                             }
-                            else if (recipTaskO != null && (b.tp.PrefillField == "StartDate" ||
-                                      b.tp.PrefillField == "DueDate" ||
-                                      b.tp.PrefillField == "ReminderDate" ||
-                                      b.tp.PrefillField == "TaskState" ||
-                                      b.tp.PrefillField == "TimeoutDate"))
+                            else if (recipTaskO != null && (tp.PrefillField == "StartDate" ||
+                                      tp.PrefillField == "DueDate" ||
+                                      tp.PrefillField == "ReminderDate" ||
+                                      tp.PrefillField == "TaskState" ||
+                                      tp.PrefillField == "TimeoutDate"))
 							{
-                                var pInfo = recipTaskO.GetType().GetProperty(b.tp.PrefillField);
+                                var pInfo = recipTaskO.GetType().GetProperty(tp.PrefillField);
                                 if (pInfo != null)
                                 {
                                     val = pInfo.GetValue(recipTaskO, null);
@@ -852,65 +832,65 @@ namespace Obvetro.Workflow.AppService
                                         // unchanged. TaskState is turned into its enum name.
                                         if (!(val is DateTime) || (DateTime)val != DateTime.MinValue)
                                         {
-                                            b.tp.Value = val;
+                                            tp.Value = val;
                                         }
 
-                                        if (b.tp.PrefillField == "TaskState")
+                                        if (tp.PrefillField == "TaskState")
                                         {
-                                            b.tp.Value = Convert.ToString((TaskState)val);
+                                            tp.Value = Convert.ToString((TaskState)val);
                                         }
                                     }
                                 }
                             }
-							else if(b.tp.PrefillField == "MinutesPastDue" && recipTaskO != null && 
+							else if(tp.PrefillField == "MinutesPastDue" && recipTaskO != null && 
 								recipTaskO.DueDate != DateTime.MinValue)
 							{
 								// The argument order differs between these minute fields, for
 								// example (now, due) against (start, end). The sign depends on
 								// TimeDifferenceInMinutes, which is not shown.
-								b.tp.Value = TaskEngine.TimeDifferenceInMinutes(DateTime.Now, recipTaskO.DueDate);
+								tp.Value = TaskEngine.TimeDifferenceInMinutes(DateTime.Now, recipTaskO.DueDate);
 							}
-							else if(b.tp.PrefillField == "MinutesAssignToStart" && recipTaskO != null && 
+							else if(tp.PrefillField == "MinutesAssignToStart" && recipTaskO != null && 
 								recipTaskO.StartDate != DateTime.MinValue && recipTaskO.CreatedDate != DateTime.MinValue)
 							{
-								b.tp.Value = TaskEngine.TimeDifferenceInMinutes(recipTaskO.StartDate, recipTaskO.CreatedDate);
+								tp.Value = TaskEngine.TimeDifferenceInMinutes(recipTaskO.StartDate, recipTaskO.CreatedDate);
 							}
-                            else if (b.tp.PrefillField == "RequestStartToTaskEndMinutes" && recipTaskO != null &&
+                            else if (tp.PrefillField == "RequestStartToTaskEndMinutes" && recipTaskO != null &&
                                 instance.StartDate != DateTime.MinValue && recipTaskO.EndDate != DateTime.MinValue)
                             {
-                                b.tp.Value = TaskEngine.TimeDifferenceInMinutes(instance.StartDate, recipTaskO.EndDate);
+                                tp.Value = TaskEngine.TimeDifferenceInMinutes(instance.StartDate, recipTaskO.EndDate);
                             }
-                            else if (b.tp.PrefillField == "RequestStartToTaskStartMinutes" && recipTaskO != null &&
+                            else if (tp.PrefillField == "RequestStartToTaskStartMinutes" && recipTaskO != null &&
                                 instance.StartDate != DateTime.MinValue && recipTaskO.StartDate != DateTime.MinValue)
                             {
-                                b.tp.Value = TaskEngine.TimeDifferenceInMinutes(instance.StartDate, recipTaskO.StartDate);
+                                tp.Value = TaskEngine.TimeDifferenceInMinutes(instance.StartDate, recipTaskO.StartDate);
                             }
-                            else if (b.tp.PrefillField == "MinutesStartToComplete" && recipTaskO != null &&
+                            else if (tp.PrefillField == "MinutesStartToComplete" && recipTaskO != null &&
                                 recipTaskO.StartDate != DateTime.MinValue && recipTaskO.EndDate != DateTime.MinValue)
                             {
-                                b.tp.Value = TaskEngine.TimeDifferenceInMinutes(recipTaskO.StartDate, recipTaskO.EndDate);
+                                tp.Value = TaskEngine.TimeDifferenceInMinutes(recipTaskO.StartDate, recipTaskO.EndDate);
                             }
-                            else if (b.tp.PrefillField == "MinutesAssignToComplete" && recipTaskO != null &&
+                            else if (tp.PrefillField == "MinutesAssignToComplete" && recipTaskO != null &&
                                 recipTaskO.CreatedDate != DateTime.MinValue && recipTaskO.EndDate != DateTime.MinValue)
                             {
-                                b.tp.Value = TaskEngine.TimeDifferenceInMinutes(recipTaskO.CreatedDate, recipTaskO.EndDate);
+                                tp.Value = TaskEngine.TimeDifferenceInMinutes(recipTaskO.CreatedDate, recipTaskO.EndDate);
                             }
 							//Return link to the complete task page
-							else if(b.tp.PrefillField == "CompletedFormLink" && recipTaskO != null)
+							else if(tp.PrefillField == "CompletedFormLink" && recipTaskO != null)
 							{
-								b.tp.Meta1 = recipTaskO.SID;
-								b.tp.Meta2 = recipTaskO.TaskSID;
+								tp.Meta1 = recipTaskO.SID;
+								tp.Meta2 = recipTaskO.TaskSID;
 							}
 							else
 							{
                                 // "ITaskState" reads TaskState from the task record rather than
                                 // from the recipient.
-                                if (b.tp.PrefillField == "ITaskState")
+                                if (tp.PrefillField == "ITaskState")
                                 {
-                                    b.tp.PrefillField = "TaskState";
+                                    tp.PrefillField = "TaskState";
                                 }
 
-                                var pInfo = instTask.GetType().GetProperty(b.tp.PrefillField);
+                                var pInfo = instTask.GetType().GetProperty(tp.PrefillField);
                                 if (pInfo != null)
                                 {
                                     val = pInfo.GetValue(instTask, null);
@@ -918,12 +898,12 @@ namespace Obvetro.Workflow.AppService
                                     {
                                         if (!(val is DateTime) || (DateTime)val != DateTime.MinValue)
                                         {
-                                            b.tp.Value = val;
+                                            tp.Value = val;
                                         }
 
-                                        if (b.tp.PrefillField == "TaskState")
+                                        if (tp.PrefillField == "TaskState")
                                         {
-                                            b.tp.Value = Convert.ToString((TaskState)val);
+                                            tp.Value = Convert.ToString((TaskState)val);
                                         }
                                     }
                                 }
@@ -944,7 +924,7 @@ namespace Obvetro.Workflow.AppService
 
 						// Inner dispatch picks which person's SID to use, then the shared code
 						// below reads a ContactProfile property for that person.
-						switch ((ConditionFieldType)Enum.Parse(typeof(ConditionFieldType), b.tp.PrefillType))
+						switch ((ConditionFieldType)Enum.Parse(typeof(ConditionFieldType), tp.PrefillType))
 						{
 							case ConditionFieldType.Task_Completer:
 							case ConditionFieldType.Task_Recipient:
@@ -954,41 +934,41 @@ namespace Obvetro.Workflow.AppService
 								// With no request and no task (a form being started), the
 								// recipient is the current user, or the current user's manager.
 								// The completer variants stay null.
-								if (instance == null && aew.irtTask == null)
+								if (instance == null && irtTask == null)
 								{
-									if(b.tp.PrefillType == ConditionFieldType.Task_Recipient.ToString())
+									if(tp.PrefillType == ConditionFieldType.Task_Recipient.ToString())
                                     {
-										persSid = aew.aep._token.UserID;
-                                    } else if (b.tp.PrefillType == ConditionFieldType.Task_Recipient_Manager.ToString())
+										persSid = _token.UserID;
+                                    } else if (tp.PrefillType == ConditionFieldType.Task_Recipient_Manager.ToString())
                                     {
-										persSid = ((ContactProfile)contactService.SelectDetail(aew.aep._token.UserID)[0]).ManagerSID;
+										persSid = ((ContactProfile)contactService.SelectDetail(_token.UserID)[0]).ManagerSID;
                                     }
 								}
 								else if (instance != null)
 								{
 									var recipients = new List<InstanceRecipientTask>();
-									if (b.tp.PrefillType == ConditionFieldType.Task_Completer.ToString() ||
-									    b.tp.PrefillType == ConditionFieldType.Task_Completer_Manager.ToString())
+									if (tp.PrefillType == ConditionFieldType.Task_Completer.ToString() ||
+									    tp.PrefillType == ConditionFieldType.Task_Completer_Manager.ToString())
 									{
-										recipients = irecipTaskService.List(aew.instance_sid, b.tp.TaskSID).FindAll(irtask => irtask.TaskState == TaskState.Completed);
+										recipients = irecipTaskService.List(instance_sid, tp.TaskSID).FindAll(irtask => irtask.TaskState == TaskState.Completed);
 									}
 									else
 									{
-										recipients = irecipTaskService.List(aew.instance_sid, b.tp.TaskSID);
+										recipients = irecipTaskService.List(instance_sid, tp.TaskSID);
 									}
 
 									// The thread filter here tests for null ThreadSID only, unlike
 									// the empty-string checks used in the other cases.
-									if (aew.threadSID != null) recipients = recipients.FindAll(aew.aes ?? (aew.aes = irt => irt.ThreadSID == null || irt.ThreadSID == aew.threadSID));
+									if (threadSID != null) recipients = recipients.FindAll(irt => irt.ThreadSID == null || irt.ThreadSID == threadSID);
 									if (recipients.Count > 0)
 									{
 										recipients = recipients.OrderByDescending(mt => mt.EndDate).ToList();
-										if (b.tp.PrefillType == ConditionFieldType.Task_Completer.ToString() ||
-									        b.tp.PrefillType == ConditionFieldType.Task_Recipient.ToString())
+										if (tp.PrefillType == ConditionFieldType.Task_Completer.ToString() ||
+									        tp.PrefillType == ConditionFieldType.Task_Recipient.ToString())
 										{
 											persSid = recipients[0].UserSID;
-										}else if (b.tp.PrefillType == ConditionFieldType.Task_Completer_Manager.ToString() ||
-									              b.tp.PrefillType == ConditionFieldType.Task_Recipient_Manager.ToString())
+										}else if (tp.PrefillType == ConditionFieldType.Task_Completer_Manager.ToString() ||
+									              tp.PrefillType == ConditionFieldType.Task_Recipient_Manager.ToString())
 										{
 											persSid = ((ContactProfile)contactService.SelectDetail(recipients[0].UserSID)[0]).ManagerSID;
 										}
@@ -998,25 +978,25 @@ namespace Obvetro.Workflow.AppService
 										// When no recipients match and there is no current task,
 										// this falls back to the current user. With a current task
 										// and no TaskSID, the current task's recipient is used.
-										if (aew.irtTask == null)
+										if (irtTask == null)
 										{
-											if (b.tp.PrefillType == ConditionFieldType.Task_Recipient.ToString())
+											if (tp.PrefillType == ConditionFieldType.Task_Recipient.ToString())
 											{
-												persSid = aew.aep._token.UserID;
+												persSid = _token.UserID;
 											}
-											else if (b.tp.PrefillType == ConditionFieldType.Task_Recipient_Manager.ToString())
+											else if (tp.PrefillType == ConditionFieldType.Task_Recipient_Manager.ToString())
 											{
-												persSid = ((ContactProfile)contactService.SelectDetail(aew.aep._token.UserID)[0]).ManagerSID;
+												persSid = ((ContactProfile)contactService.SelectDetail(_token.UserID)[0]).ManagerSID;
 											}
 										}
 									}
 
 									if (persSid == null &&
-									   b.tp.PrefillType == ConditionFieldType.Task_Recipient.ToString() &&
-									   b.tp.TaskSID == null &&
-									   aew.irtTask != null)
+									   tp.PrefillType == ConditionFieldType.Task_Recipient.ToString() &&
+									   tp.TaskSID == null &&
+									   irtTask != null)
 									{
-										persSid = aew.irtTask.UserSID;
+										persSid = irtTask.UserSID;
 									}
 								}
 
@@ -1028,62 +1008,62 @@ namespace Obvetro.Workflow.AppService
 							case ConditionFieldType.Client_Manager:
 								if (instance == null)
 								{
-                                    // aew.irtTask is not null-checked here. For Client types with
+                                    // irtTask is not null-checked here. For Client types with
                                     // no request, the task's ManagerSID is preferred over
                                     // client_sid.
-                                    if (b.tp.PrefillType.StartsWith("Client") && !string.IsNullOrEmpty(aew.irtTask.ManagerSID))
+                                    if (tp.PrefillType.StartsWith("Client") && !string.IsNullOrEmpty(irtTask.ManagerSID))
                                     {
-                                        persSid = aew.irtTask.ManagerSID;
+                                        persSid = irtTask.ManagerSID;
                                     }
-                                    else if (!string.IsNullOrEmpty(aew.client_sid) && b.tp.PrefillType == ConditionFieldType.Client.ToString())
+                                    else if (!string.IsNullOrEmpty(client_sid) && tp.PrefillType == ConditionFieldType.Client.ToString())
 									{
-										persSid = aew.client_sid;
+										persSid = client_sid;
 									}
 									else
 									{
-										persSid = aew.aep._token.UserID;
+										persSid = _token.UserID;
 									}
 								}
 								else
 								{
-									persSid = b.tp.PrefillType.StartsWith("Client") ? instance.ClientSID : instance.UserSID;
+									persSid = tp.PrefillType.StartsWith("Client") ? instance.ClientSID : instance.UserSID;
 								}
 
 								// Manager lookups take the first detail record's ManagerSID, which
 								// may be null and then makes the profile step below skip.
-								if (b.tp.PrefillType == ConditionFieldType.Requester_Manager.ToString())
+								if (tp.PrefillType == ConditionFieldType.Requester_Manager.ToString())
 								{
 									persSid = ((ContactProfile)contactService.SelectDetail(persSid)[0]).ManagerSID;
 								}
 								
-								if (b.tp.PrefillType == ConditionFieldType.Client_Manager.ToString())
+								if (tp.PrefillType == ConditionFieldType.Client_Manager.ToString())
 								{
 									// Client_Manager uses the explicit client_sid when one is set,
 									// even when a request supplied a client.
-									if (string.IsNullOrEmpty(aew.client_sid))
+									if (string.IsNullOrEmpty(client_sid))
 									{
 										persSid = ((ContactProfile)contactService.SelectDetail(persSid)[0]).ManagerSID;
 									}
 									else
 									{
-										persSid = ((ContactProfile)contactService.SelectDetail(aew.client_sid)[0]).ManagerSID;
+										persSid = ((ContactProfile)contactService.SelectDetail(client_sid)[0]).ManagerSID;
 									}
 								}
 
 								break;
 
 							case ConditionFieldType.Current_User:
-								persSid = aew.aep._token.UserID;
+								persSid = _token.UserID;
 								break;
 						}
 
 						// View_Preference comes from the session token, not the person's profile.
 						if (persSid != null && persSid != string.Empty)
 						{
-							if (b.tp.PrefillField == "View_Preference")
+							if (tp.PrefillField == "View_Preference")
 							{
-								b.tp.DataType = DataType.String;
-								b.tp.Value = (string.IsNullOrEmpty(aew.aep._token.ViewPreference) ? string.Empty : aew.aep._token.ViewPreference);
+								tp.DataType = DataType.String;
+								tp.Value = (string.IsNullOrEmpty(_token.ViewPreference) ? string.Empty : _token.ViewPreference);
 							}
 							else
 							{
@@ -1091,17 +1071,17 @@ namespace Obvetro.Workflow.AppService
 								// The profile property is read by reflection. SID properties
 								// become Guids, and SignatureFileSid also stores the owner's SID
 								// in Meta2.
-								var pInfo = typeof(ContactProfile).GetProperty(b.tp.PrefillField);
+								var pInfo = typeof(ContactProfile).GetProperty(tp.PrefillField);
 								if (pInfo != null)
 								{
-									b.tp.Value = pInfo.GetValue(pdr, null);
+									tp.Value = pInfo.GetValue(pdr, null);
 									if (pInfo.Name.IndexOf("SID", StringComparison.OrdinalIgnoreCase) != -1)
 									{
-										b.tp.Value = !string.IsNullOrEmpty(b.tp.Value as string) ? new Guid(b.tp.Value as string) : Guid.Empty;
+										tp.Value = !string.IsNullOrEmpty(tp.Value as string) ? new Guid(tp.Value as string) : Guid.Empty;
 
-										if (b.tp.PrefillField == "SignatureFileSid")
+										if (tp.PrefillField == "SignatureFileSid")
 										{
-											b.tp.Meta2 = pdr.SID;
+											tp.Meta2 = pdr.SID;
 										}
 									}
 								}
@@ -1111,7 +1091,6 @@ namespace Obvetro.Workflow.AppService
 						break;
 				};
             }
-        }
 
     }
 }

@@ -91,7 +91,7 @@ namespace Obvetro.Workflow.AppService
         /// licensed plugin SID, case-insensitively, are returned. With no list, all types are
         /// returned.
         /// </summary>
-        public TaskTypeList List(string filter)
+        public TaskTypeList List(string filter = null)
         {
             string sql = @"SELECT TASK_TYPE_GUID, TASK_TYPE_ID, TASK_TYPE_NAME, PLUG_IN_GUID, IS_SYSTEM, SHAPE, IMAGE
                           FROM TASK_TYPE WHERE DELETED_DATE IS NULL order by Upper(task_type_name)";

@@ -438,7 +438,7 @@ namespace Obvetro.Workflow.AppService
             }
             // The comparison is strict, so with AllowedUserCount 10 a tenant that already has 10
             // users cannot add another.
-            if (this.License.UserType == Licensing.UserType.Licensed && GetUserCount() < this.License.AllowedUserCount)
+            if (this.License.UserType == Licensing.UserType.Named && GetUserCount() < this.License.AllowedUserCount)
             {
                 return true;
             }

@@ -53,7 +53,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
             {
                 try
                 {
-                    DataRow dr = service.GetQuestionByClientID(clientid, _formpage.FormID);
+                    Question dr = service.GetQuestionByClientID(clientid, _formpage.FormID);
                     theanswer = true;
                 }
                 catch { }

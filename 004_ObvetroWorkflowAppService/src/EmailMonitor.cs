@@ -1,0 +1,426 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace Obvetro.Workflow.AppService
+{
+    /// <summary>
+    /// A mailbox that is polled for e-mails, each of which starts the process ProcessSID with its
+    /// content going to the task TaskForData. Active and UseSSL hold "Yes" or "No". Stored in
+    /// EMAIL_MONITOR.
+    /// </summary>
+    public class EmailMonitor : BaseObject
+    {
+        private string _name;
+        private string _description;
+        private string _active;
+        private string _mailserverurl;
+        private string _mailserverport;
+        private string _loginname;
+        private string _loginpassword;
+        private string _protocol;
+        private string _usessl;
+        private string _folder;
+        private string _destinationfolder;
+        private string _afterprocessaction;
+        private string _processsid;
+        private string _processname;
+        private string _taskfordata;
+        private string _taskname;
+        private DateTime _laskcheckdate = DateTime.MinValue;
+        private string _laskcheckdatef;
+
+        public EmailMonitor()
+        {
+        }
+
+        public string Name
+        {
+            get { return _name; }
+            set
+            {
+                _name = value;
+                _historyName = value;
+            }
+        }
+
+        public string Description
+        {
+            get { return _description; }
+            set { _description = value; }
+        }
+
+        /// <summary>
+        /// "Yes" when the mailbox is polled; the e-mail monitor service compares exactly.
+        /// </summary>
+        public string Active
+        {
+            get { return _active; }
+            set { _active = value; }
+        }
+
+        public string MailServerURL
+        {
+            get { return _mailserverurl; }
+            set { _mailserverurl = value; }
+        }
+
+        public string MailServerPort
+        {
+            get { return _mailserverport; }
+            set { _mailserverport = value; }
+        }
+
+        public string LoginName
+        {
+            get { return _loginname; }
+            set { _loginname = value; }
+        }
+
+        /// <summary>
+        /// Plain text in the object; stored encrypted.
+        /// </summary>
+        public string LoginPassword
+        {
+            get { return _loginpassword; }
+            set { _loginpassword = value; }
+        }
+
+        public string Protocol
+        {
+            get { return _protocol; }
+            set { _protocol = value; }
+        }
+
+        public string UseSSL
+        {
+            get { return _usessl; }
+            set { _usessl = value; }
+        }
+
+        public string Folder
+        {
+            get { return _folder; }
+            set { _folder = value; }
+        }
+
+        public string DestinationFolder
+        {
+            get { return _destinationfolder; }
+            set { _destinationfolder = value; }
+        }
+
+        public string AfterProcessAction
+        {
+            get { return _afterprocessaction; }
+            set { _afterprocessaction = value; }
+        }
+
+        public string ProcessSID
+        {
+            get { return _processsid; }
+            set { _processsid = value; }
+        }
+
+        /// <summary>
+        /// Name of the process ProcessSID, filled when read; not stored.
+        /// </summary>
+        public string ProcessName
+        {
+            get { return _processname; }
+            set { _processname = value; }
+        }
+
+        /// <summary>
+        /// SID of the process task that receives the e-mail's data.
+        /// </summary>
+        public string TaskForData
+        {
+            get { return _taskfordata; }
+            set { _taskfordata = value; }
+        }
+
+        /// <summary>
+        /// Name of the task TaskForData, filled when read; not stored.
+        /// </summary>
+        public string TaskName
+        {
+            get { return _taskname; }
+            set { _taskname = value; }
+        }
+
+        /// <summary>
+        /// When the mailbox was last read (UTC). Read from the database only; Insert and Update
+        /// do not write it.
+        /// </summary>
+        public DateTime LaskCheckDate
+        {
+            get { return StampUTC(_laskcheckdate); }
+            set { _laskcheckdate = value; }
+        }
+
+        /// <summary>
+        /// LaskCheckDate formatted for the user when read; empty when the mailbox was never read.
+        /// </summary>
+        public string LaskCheckDateF
+        {
+            get { return _laskcheckdatef; }
+            set { _laskcheckdatef = value; }
+        }
+    }
+
+    public class EmailMonitorList : List<EmailMonitor>
+    {
+    }
+
+    public class EmailMonitorService : BaseService
+    {
+        private const string SelectColumns = @"SELECT EMAIL_MONITOR_GUID, EMAIL_MONITOR_NAME, EMAIL_MONITOR_DESC, ACTIVE, MAIL_SERVER_URL, MAIL_SERVER_PORT,
+                            LOGIN_NAME, LOGIN_PASSWORD, PROTOCOL, USE_SSL, FOLDER, DESTINATION_FOLDER, AFTER_PROCESS_ACTION,
+                            PROCESS_GUID, TASK_FOR_DATA_GUID, LAST_CHECK_DATE, CREATED_DATE, CREATED_BY, MODIFIED_DATE, MODIFIED_BY,
+                            (SELECT MAX(PROCESS.PROCESS_NAME) FROM PROCESS WHERE PROCESS.PROCESS_GUID = EMAIL_MONITOR.PROCESS_GUID) AS PROCESS_NAME,
+                            (SELECT MAX(PROCESS_TASK.TASK_NAME) FROM PROCESS_TASK WHERE PROCESS_TASK.PROCESS_TASK_GUID = EMAIL_MONITOR.TASK_FOR_DATA_GUID) AS TASK_NAME
+                            FROM EMAIL_MONITOR ";
+
+        public EmailMonitorService(Token t) : base(t) { }
+
+        /// <summary>
+        /// The monitor with this SID, or null when there is none or the query fails. Soft-deleted
+        /// monitors are returned too, so instances started by a deleted monitor are still
+        /// recognised by their parent SID.
+        /// </summary>
+        public EmailMonitor Select(string sid)
+        {
+            string sSQL = SelectColumns + "WHERE EMAIL_MONITOR_GUID = @email_monitor_guid";
+
+            DataService ds = new DataService(_token);
+            ds.Provider.AddParameter("@email_monitor_guid", DbType.Guid, sid);
+
+            EmailMonitorList l = GetList(ds, sSQL);
+            return l.Count > 0 ? l[0] : null;
+        }
+
+        /// <summary>
+        /// All live monitors, active or not, by name. Errors are logged and yield an empty list.
+        /// </summary>
+        public EmailMonitorList List()
+        {
+            string sSQL = SelectColumns + "WHERE DELETED_DATE IS NULL ORDER BY EMAIL_MONITOR_NAME";
+
+            DataService ds = new DataService(_token);
+
+            return GetList(ds, sSQL);
+        }
+
+        /// <summary>
+        /// A monitor without a SID gets a new one. A failed insert is only logged; the SID is
+        /// returned either way.
+        /// </summary>
+        public object Insert(EmailMonitor emailmonitor)
+        {
+            if (string.IsNullOrEmpty(emailmonitor.SID))
+            {
+                emailmonitor.SID = NewGuid();
+            }
+            emailmonitor._token = _token;
+
+            string sSQL = @"INSERT INTO EMAIL_MONITOR
+                            (EMAIL_MONITOR_GUID, EMAIL_MONITOR_NAME, EMAIL_MONITOR_DESC, ACTIVE, MAIL_SERVER_URL, MAIL_SERVER_PORT,
+                            LOGIN_NAME, LOGIN_PASSWORD, PROTOCOL, USE_SSL, FOLDER, DESTINATION_FOLDER, AFTER_PROCESS_ACTION,
+                            PROCESS_GUID, TASK_FOR_DATA_GUID, CREATED_DATE, CREATED_BY)
+                            VALUES (@email_monitor_guid, @email_monitor_name, @email_monitor_desc, @active, @mail_server_url, @mail_server_port,
+                            @login_name, @login_password, @protocol, @use_ssl, @folder, @destination_folder, @after_process_action,
+                            @process_guid, @task_for_data_guid, @created_date, @created_by)";
+
+            DataService ds = new DataService(_token);
+            AddParameters(ds, emailmonitor);
+            ds.Provider.AddParameter("@created_date", DbType.DateTime, DateTime.UtcNow);
+            ds.Provider.AddParameter("@created_by", DbType.Guid, _token.UserID);
+
+            int nRecsAffected = 0;
+            try
+            {
+                nRecsAffected = ds.Provider.ExecuteNonQuery(sSQL);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, sSQL);
+            }
+
+            if (nRecsAffected > 0)
+            {
+                LogHistory(_token, emailmonitor, ObjectHistoryAction.Insert);
+            }
+
+            return emailmonitor.SID;
+        }
+
+        /// <summary>
+        /// Writes every stored field except the last check date. An empty password clears the
+        /// stored one. Returns the number of rows affected, 0 after a logged error.
+        /// </summary>
+        public int Update(EmailMonitor emailmonitor)
+        {
+            string sSQL = @"UPDATE EMAIL_MONITOR
+                            SET EMAIL_MONITOR_NAME = @email_monitor_name, EMAIL_MONITOR_DESC = @email_monitor_desc, ACTIVE = @active,
+                            MAIL_SERVER_URL = @mail_server_url, MAIL_SERVER_PORT = @mail_server_port,
+                            LOGIN_NAME = @login_name, LOGIN_PASSWORD = @login_password, PROTOCOL = @protocol, USE_SSL = @use_ssl,
+                            FOLDER = @folder, DESTINATION_FOLDER = @destination_folder, AFTER_PROCESS_ACTION = @after_process_action,
+                            PROCESS_GUID = @process_guid, TASK_FOR_DATA_GUID = @task_for_data_guid,
+                            MODIFIED_DATE = @modified_date, MODIFIED_BY = @modified_by
+                            WHERE EMAIL_MONITOR_GUID = @email_monitor_guid";
+
+            DataService ds = new DataService(_token);
+            AddParameters(ds, emailmonitor);
+            ds.Provider.AddParameter("@modified_date", DbType.DateTime, DateTime.UtcNow);
+            ds.Provider.AddParameter("@modified_by", DbType.Guid, _token.UserID);
+
+            int nRecsAffected = 0;
+            try
+            {
+                nRecsAffected = ds.Provider.ExecuteNonQuery(sSQL);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, sSQL);
+            }
+
+            if (nRecsAffected > 0)
+            {
+                LogHistory(_token, emailmonitor, ObjectHistoryAction.Update);
+            }
+
+            return nRecsAffected;
+        }
+
+        /// <summary>
+        /// Soft delete: only sets DELETED_DATE and DELETED_BY. Returns the number of rows
+        /// affected, 0 after a logged error.
+        /// </summary>
+        public int Delete(EmailMonitor emailmonitor)
+        {
+            string sSQL = @"UPDATE EMAIL_MONITOR
+                            SET DELETED_DATE = @deleted_date, DELETED_BY = @deleted_by WHERE EMAIL_MONITOR_GUID = @email_monitor_guid";
+
+            DataService ds = new DataService(_token);
+            ds.Provider.AddParameter("@email_monitor_guid", DbType.Guid, emailmonitor.SID);
+            ds.Provider.AddParameter("@deleted_date", DbType.DateTime, DateTime.UtcNow);
+            ds.Provider.AddParameter("@deleted_by", DbType.Guid, _token.UserID);
+
+            int nRecsAffected = 0;
+            try
+            {
+                nRecsAffected = ds.Provider.ExecuteNonQuery(sSQL);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, sSQL);
+            }
+
+            if (nRecsAffected > 0)
+            {
+                LogHistory(_token, emailmonitor, ObjectHistoryAction.Delete);
+            }
+
+            return nRecsAffected;
+        }
+
+        /// <summary>
+        /// Reads the monitor's mailbox and starts a request for each e-mail; returns the number
+        /// of e-mails processed.
+        /// </summary>
+        public int ProcessAllEmails(EmailMonitor emailmonitor)
+        {
+            throw new NotImplementedException("reading mailboxes comes with the e-mail monitor");
+        }
+
+        /// <summary>
+        /// The parameters Insert and Update share. A non-empty password is encrypted.
+        /// </summary>
+        private void AddParameters(DataService ds, EmailMonitor emailmonitor)
+        {
+            string pw = emailmonitor.LoginPassword;
+            if (!string.IsNullOrEmpty(pw))
+            {
+                pw = Common.Encryption.Encrypt(pw);
+            }
+
+            ds.Provider.AddParameter("@email_monitor_guid", DbType.Guid, emailmonitor.SID);
+            ds.Provider.AddParameter("@email_monitor_name", DbType.String, emailmonitor.Name);
+            ds.Provider.AddParameter("@email_monitor_desc", DbType.String, emailmonitor.Description);
+            ds.Provider.AddParameter("@active", DbType.String, emailmonitor.Active);
+            ds.Provider.AddParameter("@mail_server_url", DbType.String, emailmonitor.MailServerURL);
+            ds.Provider.AddParameter("@mail_server_port", DbType.String, emailmonitor.MailServerPort);
+            ds.Provider.AddParameter("@login_name", DbType.String, emailmonitor.LoginName);
+            ds.Provider.AddParameter("@login_password", DbType.String, pw);
+            ds.Provider.AddParameter("@protocol", DbType.String, emailmonitor.Protocol);
+            ds.Provider.AddParameter("@use_ssl", DbType.String, emailmonitor.UseSSL);
+            ds.Provider.AddParameter("@folder", DbType.String, emailmonitor.Folder);
+            ds.Provider.AddParameter("@destination_folder", DbType.String, emailmonitor.DestinationFolder);
+            ds.Provider.AddParameter("@after_process_action", DbType.String, emailmonitor.AfterProcessAction);
+            ds.Provider.AddParameter("@process_guid", DbType.Guid, emailmonitor.ProcessSID);
+            ds.Provider.AddParameter("@task_for_data_guid", DbType.Guid, emailmonitor.TaskForData);
+        }
+
+        private EmailMonitorList GetList(DataService ds, string sSQL)
+        {
+            EmailMonitorList l = new EmailMonitorList();
+
+            try
+            {
+                DataTable dt = ds.Provider.DataTable(sSQL);
+                foreach (DataRow r in dt.Rows)
+                {
+                    l.Add(GetEmailMonitorFromDataRow(r));
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, sSQL);
+            }
+
+            return l;
+        }
+
+        /// <summary>
+        /// Decrypts a non-empty password, so the returned object holds plain text.
+        /// </summary>
+        private EmailMonitor GetEmailMonitorFromDataRow(DataRow r)
+        {
+            EmailMonitor e = new EmailMonitor();
+            e._token = _token;
+
+            string pw = r["LOGIN_PASSWORD"].ToString();
+            if (!string.IsNullOrEmpty(pw))
+            {
+                pw = Common.Encryption.Decrypt(pw);
+            }
+
+            e.SID = ParseGuid(r["EMAIL_MONITOR_GUID"]);
+            e.Name = r["EMAIL_MONITOR_NAME"].ToString();
+            e.Description = r["EMAIL_MONITOR_DESC"].ToString();
+            e.Active = r["ACTIVE"].ToString();
+            e.MailServerURL = r["MAIL_SERVER_URL"].ToString();
+            e.MailServerPort = r["MAIL_SERVER_PORT"].ToString();
+            e.LoginName = r["LOGIN_NAME"].ToString();
+            e.LoginPassword = pw;
+            e.Protocol = r["PROTOCOL"].ToString();
+            e.UseSSL = r["USE_SSL"].ToString();
+            e.Folder = r["FOLDER"].ToString();
+            e.DestinationFolder = r["DESTINATION_FOLDER"].ToString();
+            e.AfterProcessAction = r["AFTER_PROCESS_ACTION"].ToString();
+            e.ProcessSID = ParseGuid(r["PROCESS_GUID"]);
+            e.ProcessName = r["PROCESS_NAME"].ToString();
+            e.TaskForData = ParseGuid(r["TASK_FOR_DATA_GUID"]);
+            e.TaskName = r["TASK_NAME"].ToString();
+            e.LaskCheckDate = r["LAST_CHECK_DATE"] == DBNull.Value ? DateTime.MinValue : DateTime.Parse(r["LAST_CHECK_DATE"].ToString());
+            e.LaskCheckDateF = e.CultureFormat(e.LaskCheckDate);
+            e.CreatedBy = ParseGuid(r["CREATED_BY"]);
+            e.ModifiedBy = ParseGuid(r["MODIFIED_BY"]);
+            e.CreatedDate = DateTime.Parse(r["CREATED_DATE"].ToString());
+            e.ModifiedDate = r["MODIFIED_DATE"] == DBNull.Value ? DateTime.MinValue : DateTime.Parse(r["MODIFIED_DATE"].ToString());
+
+            return e;
+        }
+    }
+}
