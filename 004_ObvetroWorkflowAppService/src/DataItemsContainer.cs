@@ -23,8 +23,27 @@ namespace Obvetro.Workflow.AppService
         [DataMember]
         public IEnumerable<object[]> ColumnInfo { get; set; }
 
+        /// <summary>
+        /// Type name of each column by position, the row CollectionConverter.ConvertDataTableToFlatArray
+        /// puts first when asked for data types; DiscreteFunctions.ParseDbType reads the names.
+        /// </summary>
+        [DataMember]
+        public object[] ColumnDataTypes { get; set; }
+
         [DataMember]
         public int PageSize { get; set; }
+
+        /// <summary>
+        /// The report's meta data as JSON.
+        /// </summary>
+        [DataMember]
+        public string Meta { get; set; }
+
+        /// <summary>
+        /// Values for internal use, such as the query behind the items ("Query").
+        /// </summary>
+        [DataMember]
+        public System.Collections.Hashtable Internal { get; set; }
 
     }
 }

@@ -34,7 +34,7 @@ namespace Obvetro.Workflow.AppService
         /// <see cref="DynamicComparer&lt;T&gt;"/> class.
         /// </summary>
         /// <param name="sortProperties">Sort properties.</param>
-        public DynamicComparer(SortProperty[] sortProperties)
+        public DynamicComparer(params SortProperty[] sortProperties)
         {
             this.Initialize(sortProperties);
         }

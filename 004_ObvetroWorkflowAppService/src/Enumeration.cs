@@ -245,7 +245,9 @@ public enum ConditionDataType
 	Object = 5,
 	Count = 6,
 	Sum = 7,
-	LineItem = 8
+	LineItem = 8,
+	// No data type given; condition matching treats it like Numeric (Instance.3.cs).
+	UNDEFINED = 9
 }
 public enum DataType
 {

@@ -203,7 +203,7 @@ namespace Obvetro.Workflow.AppService
             for (int i = 0; i < filters.Count; i++)
             {
                 Filter f = filters[i];
-                where.Append(Join(f, i, " OR ", " AND "));
+                where.Append(Prefix(f, i, " OR ", " AND "));
                 where.Append(SqlCondition(f, "@filter" + i, ds));
                 where.Append(new string(')', (f.GroupEnd ?? string.Empty).Count(c => c == ')')));
             }
@@ -226,7 +226,7 @@ namespace Obvetro.Workflow.AppService
             for (int i = 0; i < filters.Count; i++)
             {
                 Filter f = filters[i];
-                where.Append(Join(f, i, " || ", " && "));
+                where.Append(Prefix(f, i, " || ", " && "));
                 where.Append(LinqCondition(f));
                 where.Append(new string(')', (f.GroupEnd ?? string.Empty).Count(c => c == ')')));
             }
@@ -237,10 +237,9 @@ namespace Obvetro.Workflow.AppService
         /// <summary>
         /// Limits the filters to the objects the user holds <paramref name="permissionType"/> on
         /// for <paramref name="objectType"/>. A grant with no owner or on the root category adds
-        /// nothing. Otherwise the existing filters are bracketed and an "in" filter on the granted
-        /// SIDs is added: "SID" for groups, "ProcessSID" for processes and instances, with
-        /// category grants turned into the processes of those categories. haspermissions is
-        /// false when nothing is granted.
+        /// nothing. Otherwise an "in" filter on the granted SIDs is added: "SID" for groups,
+        /// "ProcessSID" for processes and instances, with category grants turned into the
+        /// processes of those categories. haspermissions is false when nothing is granted.
         /// </summary>
         public static List<Filter> AddUserPermissionFilters(Token token, List<Filter> filters, ObjectType objectType, PermissionType permissionType, ref bool haspermissions)
         {
@@ -271,7 +270,7 @@ namespace Obvetro.Workflow.AppService
                 return filters;
 
             // Bracketing keeps "or" filters from bypassing the permission filter.
-            if (filters.Count > 0)
+            if (filters.Exists(f => string.Equals(f.Conjunction, "or", StringComparison.OrdinalIgnoreCase)))
             {
                 filters[0].GroupStart = "(" + filters[0].GroupStart;
                 filters[filters.Count - 1].GroupEnd = filters[filters.Count - 1].GroupEnd + ")";
@@ -289,7 +288,7 @@ namespace Obvetro.Workflow.AppService
         /// <summary>
         /// The conjunction (none for the first filter) and the opening brackets of a filter.
         /// </summary>
-        private static string Join(Filter f, int index, string or, string and)
+        private static string Prefix(Filter f, int index, string or, string and)
         {
             string join = index == 0 ? string.Empty : string.Equals(f.Conjunction, "or", StringComparison.OrdinalIgnoreCase) ? or : and;
             return join + new string('(', (f.GroupStart ?? string.Empty).Count(c => c == '('));

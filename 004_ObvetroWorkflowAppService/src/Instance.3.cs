@@ -119,7 +119,7 @@ namespace Obvetro.Workflow.AppService
                                     var sField = c.Field.Split(';')[0];
                                     var TagetLineItemColumn = c.Field.Split(';')[1];
                                     var testLineItemColumn = c.Field.Split(';')[2];
-                                    var inputs = idatalist.Where(id => id.Field.Equals(sField));
+                                    var inputs = idatalist.Where(id => id.DataSID.Equals(sField));
                                     if (inputs != null && inputs.Count()  > 0)
                                     {
                                         bool is_match = false;
@@ -161,7 +161,7 @@ namespace Obvetro.Workflow.AppService
                             else if (c.DataType == ConditionDataType.Count)
                             {
                                 var sField = c.Field.Split(';')[0];
-                                var inputs = idatalist.Where(id => id.Field.Equals(sField));
+                                var inputs = idatalist.Where(id => id.DataSID.Equals(sField));
                                 // Count compares the number of answers for the field against
                                 // c.Value. For example, 3 rows with the condition "greater than 2"
                                 // gives cnt 1.
@@ -172,7 +172,7 @@ namespace Obvetro.Workflow.AppService
                                 var sField = c.Field.Split(';')[0];
                                 // If no answer exists for the field, input is null and the next
                                 // line throws; this branch has no catch.
-                                var input = idatalist.Where(id => id.Field.Equals(sField)).FirstOrDefault();
+                                var input = idatalist.Where(id => id.DataSID.Equals(sField)).FirstOrDefault();
                                 if (!String.IsNullOrEmpty(input.Value))
                                 {
                                     string[] separator = { ";;" };
@@ -196,16 +196,16 @@ namespace Obvetro.Workflow.AppService
                                 // DataObject
                                 TaskAttributeService tas = new TaskAttributeService(_token);
                                 var dataObjectTypeSid = tas.List(c.ReferenceID).Find(ta => ta.KeyID == "DataObjectTypeSid");
-                                var doi = idatalist.Where(id => id.Field == dataObjectTypeSid.Field ).FirstOrDefault();
+                                var doi = idatalist.Where(id => id.TaskSID == dataObjectTypeSid.TaskID && id.Property == "DataObjectId").FirstOrDefault();
                                 // Both the task's DataObjectTypeSid attribute and an answer for
                                 // its field must exist. The previous line already dereferences
-                                // dataObjectTypeSid.Field, so a missing attribute throws before
+                                // dataObjectTypeSid.TaskID, so a missing attribute throws before
                                 // this test.
                                 if (dataObjectTypeSid != null && doi != null)
                                 {   
                                     var dataObjectProperty = c.Field.Replace("DATAOBJECT;", "");
                                     DataObjectAttributeValueService doas = new DataObjectAttributeValueService(_token);
-                                    var attributeCount = doas.ListAttributesForDataObject(dataObjectTypeSid.Value, doi.Value, null).Where(x => x.Name.Equals(dataObjectProperty)).Count();
+                                    var attributeCount = doas.ListAttributesForDataObject(dataObjectTypeSid.Value, doi.Value, null).Where(x => x.AttributeName.Equals(dataObjectProperty)).Count();
                                     // cnt is the number of attributes with the given name, not the
                                     // result of comparing their values.
                                     cnt = attributeCount;
@@ -219,7 +219,7 @@ namespace Obvetro.Workflow.AppService
                             {
                                 // Match by field id first and fall back to the label. cnt is the
                                 // number of answers found; their values are not compared here.
-                                var inputs = idatalist.Where(id => id.Field == c.Field);
+                                var inputs = idatalist.Where(id => id.DataSID == c.Field);
                                 if (inputs == null || inputs.Count() == 0)
                                     inputs = idatalist.Where(id => id.Label == c.Field);
                                 cnt = inputs.Count();
@@ -254,7 +254,7 @@ namespace Obvetro.Workflow.AppService
                          * or equal to the number of loops for the task */
                         if (origConditionOperator == ConditionOperator.Majority)
                         {
-                            var answers = idatalist.Where(id => id.Field  == c.Field).OrderBy(id => id.Value);
+                            var answers = idatalist.Where(id => id.DataSID  == c.Field).OrderBy(id => id.Value);
                             string[] answeractuals = answers.Select(id => id.Value).Distinct().ToArray();
                             cnt = recipientComplete;
                             // This returns true when completed responses exceed twice the number
@@ -364,7 +364,7 @@ namespace Obvetro.Workflow.AppService
                         DataObjectAttributeValueService doavs = new DataObjectAttributeValueService(_token);
                         DataObjectAttributeValueList doavl = doavs.ListAttributesForDataObject(data_object_type_sid, data_object_id, null);
                         var sDataObjectProperty = c.Field.Replace("DATAOBJECT;", "");
-                        DataObjectAttributeValue doav = doavl.Where(x => x.Name.Equals(sDataObjectProperty)).FirstOrDefault();
+                        DataObjectAttributeValue doav = doavl.Where(x => x.AttributeName.Equals(sDataObjectProperty)).FirstOrDefault();
                         // If the data object has no attribute with that name, doav is null and
                         // this throws.
                         return CompareTaskInput(c, doav.AttributeValue);
@@ -440,7 +440,7 @@ namespace Obvetro.Workflow.AppService
                                 {
                                     irts.ForEach(delegate(InstanceRecipientTask irt) {
                                         if (irt.CreatedDate == compareLatestCompleteRecipTask.CreatedDate)
-                                            mergeSID += (fieldType == ConditionFieldType.Task_Completer || fieldType == ConditionFieldType.Task_Completer_Manager) ? irt.UserSID + "\r\n" : irt.RecipientSID + "\r\n";
+                                            mergeSID += (fieldType == ConditionFieldType.Task_Completer || fieldType == ConditionFieldType.Task_Completer_Manager) ? irt.UserSID + "\r\n" : irt.UserSID + "\r\n";
                                     });
                                 }
                                 if (mergeSID != null)
@@ -474,7 +474,7 @@ namespace Obvetro.Workflow.AppService
                         var contacts = _contactService.SelectDetail(mergeSID);
                         // A contact matches when its name contains c.Value as a substring. This is
                         // not an exact match.
-                        var contactmatches = contacts.FindAll(contact => contact.ContactName.Contains(c.Value) == true);
+                        var contactmatches = contacts.FindAll(contact => contact.Name.Contains(c.Value) == true);
                         if (fieldType == ConditionFieldType.Task_Completer || fieldType == ConditionFieldType.Task_Completer_Manager || 
                             fieldType == ConditionFieldType.Task_Recipient || fieldType == ConditionFieldType.Task_Recipient_Manager)
                         {
@@ -484,7 +484,7 @@ namespace Obvetro.Workflow.AppService
                                 // For task people, cnt counts recipient tasks whose recipient or
                                 // user equals the merged SID. The contact name match above is not
                                 // used on this path.
-                                cnt = irts.FindAll(irt => (irt.RecipientSID != null && irt.RecipientSID.Equals(mergeSID)) || (irt.UserSID != null && irt.UserSID.Equals(mergeSID))).Count();
+                                cnt = irts.FindAll(irt => irt.UserSID != null && irt.UserSID.Equals(mergeSID)).Count();
                                 recipientComplete = compareLatestCompleteRecipTask.RecipientComplete;
                             }
                             // As with task input, a zero count passes only for Is_Not.
@@ -506,7 +506,7 @@ namespace Obvetro.Workflow.AppService
                         {
                             // c.Value must be a TaskState name, otherwise Enum.Parse throws.
                             TaskState compareState = (TaskState)Enum.Parse(typeof(TaskState), c.Value);
-                            List<InstanceTask> _latests = _latestInstanceTasks.Where(it => ((TaskControlLibrary.IsMatch(c.ReferenceID, it.BaseTask.SID) || TaskControlLibrary.IsMatch(c.ReferenceID, it.BaseTask.LibrarySID))) && it.InstanceSID == itask.InstanceSID && it.ITaskSID != itask.ITaskSID).ToList();
+                            List<InstanceTask> _latests = _latestInstanceTasks.Where(it => ((string.Equals(c.ReferenceID, it.BaseTask.SID, StringComparison.OrdinalIgnoreCase) || string.Equals(c.ReferenceID, it.BaseTask.LibrarySID, StringComparison.OrdinalIgnoreCase))) && it.InstanceSID == itask.InstanceSID && it.SID != itask.SID).ToList();
                             if (!String.IsNullOrEmpty(itask.ThreadSID))
                                 _latests.RemoveAll(it => it.ThreadSID != itask.ThreadSID);
                             InstanceTask _sourcelatestInstanceTask = null;
@@ -547,7 +547,7 @@ namespace Obvetro.Workflow.AppService
                         else
                         {
                             TaskState compareState = (TaskState)Enum.Parse(typeof(TaskState), c.Value);
-                            List<InstanceTask> _latests = _latestInstanceTasks.Where(it => ((TaskControlLibrary.IsMatch(c.ReferenceID, it.BaseTask.SID) || TaskControlLibrary.IsMatch(c.ReferenceID, it.BaseTask.LibrarySID))) && it.InstanceSID == itask.InstanceSID).ToList();
+                            List<InstanceTask> _latests = _latestInstanceTasks.Where(it => ((string.Equals(c.ReferenceID, it.BaseTask.SID, StringComparison.OrdinalIgnoreCase) || string.Equals(c.ReferenceID, it.BaseTask.LibrarySID, StringComparison.OrdinalIgnoreCase))) && it.InstanceSID == itask.InstanceSID).ToList();
                             if (!String.IsNullOrEmpty(itask.ThreadSID))
                                 _latests.RemoveAll(it => it.ThreadSID != itask.ThreadSID);
                             // Counts tasks that have reached a settled state. It includes the

@@ -316,6 +316,34 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
+        /// Loads, for the DataObjectAttribute prefills, the attributes of the data object that the step
+        /// task_sid handled in the request: the step's "DataObjectTypeSid" attribute names the type and
+        /// the "DataObjectId" value the data-object plug-ins append to their runtime data names the
+        /// object. That value comes from the step's newest completed recipient task, kept to thread_sid
+        /// (or no thread) when one is given. values holds task_sid only when both exist.
+        /// </summary>
+        public void GetDataObjectAttributeValues(string task_sid, string instance_sid, string thread_sid, out Dictionary<string, DataObjectAttributeValueList> values)
+        {
+            values = new Dictionary<string, DataObjectAttributeValueList>();
+            TaskAttribute typeAttr = new TaskAttributeService(_token).List(task_sid).Find(ta => ta.KeyID == "DataObjectTypeSid");
+            if (typeAttr == null || string.IsNullOrEmpty(typeAttr.Value))
+                return;
+
+            List<InstanceRecipientTask> recipTasks = new InstanceRecipientTaskService(_token).List(instance_sid, task_sid).FindAll(irt => irt.TaskState == TaskState.Completed);
+            if (!string.IsNullOrEmpty(thread_sid))
+                recipTasks = recipTasks.FindAll(irt => string.IsNullOrEmpty(irt.ThreadSID) || irt.ThreadSID == thread_sid);
+            InstanceRecipientTask source = recipTasks.OrderByDescending(irt => irt.EndDate).FirstOrDefault();
+            if (source == null)
+                return;
+
+            InstanceTaskData objectId = new InstanceTaskData.InstanceTaskDataService(_token).ListByRecipient(source.SID).Find(idata => idata.Property == "DataObjectId");
+            if (objectId == null || string.IsNullOrEmpty(objectId.Value))
+                return;
+
+            values[task_sid] = new DataObjectAttributeValueService(_token).ListAttributesForDataObject(typeAttr.Value, objectId.Value, null);
+        }
+
+        /// <summary>
         /// Service for the InstanceRecipientTask class. Contains all the logic for working with the object and database.
         /// </summary>
         public class InstanceRecipientTaskService : BaseService

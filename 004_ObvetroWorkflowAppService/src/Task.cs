@@ -1856,6 +1856,13 @@ namespace Obvetro.Workflow.AppService
             get { return _parenttask_sid; }
             set { _parenttask_sid = value; }
         }
+        /// <summary>
+        /// SID of the library task this step was made from; a Task_State condition naming it also
+        /// matches the step (Instance.3.cs). PROCESS_TASK has no column for it in this product, so it
+        /// stays null unless a caller sets it.
+        /// </summary>
+        [WebServiceExpose(WSAttrType.Ignore)]
+        public string LibrarySID { get; set; }
         [WebServiceExpose(WSAttrType.Ignore)]
         public string ChildProcessName
         {

@@ -724,15 +724,15 @@ namespace Obvetro.Workflow.AppService
                             Contact cntct = null;
                             if (pf.PrefillField == "Me")
                             {
-                                cntct = contactService.Select(client_sid);
+                                cntct = contactService.Select(client_sid).FirstOrDefault();
                             }
                             else if (instance != null)
                             {
-                                cntct = contactService.Select(pf.PrefillField);
+                                cntct = contactService.Select(pf.PrefillField).FirstOrDefault();
 
                             }
                             if (cntct != null)
-                                pf.Value = cntct.FirstName + " " + cntct.LastName;
+                                pf.Value = cntct.NameFirst + " " + cntct.NameLast;
                             break;
                         case "DataObjectAttribute":
                             bool dAttValsLoadedForTask = dAttVals.ContainsKey(pf.TaskSID);
@@ -741,7 +741,7 @@ namespace Obvetro.Workflow.AppService
                             string itdCellValue = null;
                             if (itdSid)
                             {
-                                itdOrdinal = instanceData.IndexOfSID(pf.PrefillField);
+                                itdOrdinal = instanceData.FindIndex(itd => string.Equals(itd.SID, pf.PrefillField.TrimStart('#'), StringComparison.OrdinalIgnoreCase));
                                 if (itdOrdinal != -1)
                                     pf.Value = instanceData[itdOrdinal].Value;
                             }
@@ -779,9 +779,9 @@ namespace Obvetro.Workflow.AppService
                                                         pf = prefillsList.FirstOrDefault(pf2 => pf2.Ordinal == pf.Ordinal
                                                                 && pf2.TaskSID == splittedCommand[2]
                                                                 && pf2.PrefillType == "DataObjectAttribute"
-                                                                && dAttVals[pf2.TaskSID].Exists(dAttVal => dAttVal.ChoiceValue == listItemValue));
+                                                                && dAttVals[pf2.TaskSID].Exists(dAttVal => dAttVal.AttributeValue == listItemValue));
                                                         if (pf != null)
-                                                            pf.Value = dAttVals[pf.TaskSID].FirstOrDefault(dAttVal => dAttVal.ChoiceValue == listItemValue).Value;
+                                                            pf.Value = dAttVals[pf.TaskSID].FirstOrDefault(dAttVal => dAttVal.AttributeValue == listItemValue).AttributeValue;
                                                     }
                                                 }
                                                 break;
@@ -801,9 +801,9 @@ namespace Obvetro.Workflow.AppService
                                                         pf = prefillsList.FirstOrDefault(pf2 => pf2.Ordinal == pf.Ordinal
                                                                 && pf2.TaskSID == splittedCommand[2]
                                                                 && pf2.PrefillType == "DataObjectAttribute"
-                                                                && dAttVals[pf2.TaskSID].Exists(dAttVal => dAttVal.ChoiceValue == listItemValue));
+                                                                && dAttVals[pf2.TaskSID].Exists(dAttVal => dAttVal.AttributeValue == listItemValue));
                                                         if (pf != null)
-                                                            pf.Value = dAttVals[pf.TaskSID].FirstOrDefault(dAttVal => dAttVal.ChoiceValue == listItemValue).Value;
+                                                            pf.Value = dAttVals[pf.TaskSID].FirstOrDefault(dAttVal => dAttVal.AttributeValue == listItemValue).AttributeValue;
                                                     }
                                                 }
                                                 break;
@@ -824,14 +824,14 @@ namespace Obvetro.Workflow.AppService
                                         var matchingAtts = dAttVals[pf.TaskSID].Where(val => val.AttributeName == pf.PrefillField);
                                         if ((itdSid && matchingAtts.Count() > (itdOrdinal + 1)))
                                         {
-                                            pf.Value = matchingAtts.ElementAt(itdOrdinal).Value;
+                                            pf.Value = matchingAtts.ElementAt(itdOrdinal).AttributeValue;
                                         }
                                         else if (matchingAtts.Count() > 0)
                                         {
-                                            pf.Value = matchingAtts.First().Value;
+                                            pf.Value = matchingAtts.First().AttributeValue;
                                         }
 
-                                        dAttVals[pf.TaskSID].Remove(matchingAtts);
+                                        dAttVals[pf.TaskSID].RemoveAll(val => val.AttributeName == pf.PrefillField);
                                     }
                                 }
                             }
