@@ -1672,7 +1672,7 @@ namespace Obvetro.Workflow.AppService
             {
                 try
                 { 
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(AppDomain.CurrentDomain.BaseDirectory + fileName, true);
+                    System.IO.StreamWriter sw = new System.IO.StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName), true);
                     sw.WriteLine(msg);
                     sw.Close();
                 }
@@ -1684,7 +1684,7 @@ namespace Obvetro.Workflow.AppService
         {
             try
             {
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(AppDomain.CurrentDomain.BaseDirectory + fileName, true);
+                System.IO.StreamWriter sw = new System.IO.StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName), true);
                 sw.WriteLine(msg);
                 sw.Close();
             }

@@ -601,12 +601,12 @@ namespace Obvetro.Workflow.AppService
 
                 string instanceRoot = Path.Combine(Path.Combine(Path.Combine(
                     System.Configuration.ConfigurationManager.AppSettings["attachments_path"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "attachments"),
-                    _token.DataID), "instance"), string.Join("\\", sPath) + "\\" + instance_id.ToString());
+                    _token.DataID), "instance"), Path.Combine(string.Join(Path.DirectorySeparatorChar.ToString(), sPath), instance_id.ToString()));
 
                 string rPath = Path.Combine(instanceRoot, string.Join("\\", sPath) == null ? subdir : "") ;
                 // This assignment replaces the Path.Combine result above, so rPath is always the
-                // instance root joined to subdir with a backslash.
-                rPath = instanceRoot + "\\" + subdir;
+                // instance root joined to subdir.
+                rPath = Path.Combine(instanceRoot, subdir);
 
                 // Checked before the directory is created so that a subdir containing ".." or a
                 // rooted path never creates or returns a folder outside this instance's root.

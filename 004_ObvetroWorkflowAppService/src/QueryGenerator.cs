@@ -964,6 +964,8 @@ namespace Obvetro.Workflow.AppService
                             val = "'" + val + "'";
                         if (dbType == DbType.Guid && this.Provider.Name.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
                             val = "HEXTORAW(" + val.Replace("-", "").Replace(",", "),HEXTORAW(").ToUpperInvariant() + ")";
+                        else if (dbType == DbType.Guid && this.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase))
+                            val = "UNHEX(" + val.Replace("-", "").Replace(",", "),UNHEX(").ToUpperInvariant() + ")";
                     }
                     else
                         sWhereClause = "{0} " + comparison + "({1})";
@@ -1005,6 +1007,8 @@ namespace Obvetro.Workflow.AppService
                             val = "'" + val + "'";
                         if (dbType == DbType.Guid && this.Provider.Name.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
                             val = "HEXTORAW(" + val.Replace("-", "").Replace(",", "),HEXTORAW(").ToUpperInvariant() + ")";
+                        else if (dbType == DbType.Guid && this.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase))
+                            val = "UNHEX(" + val.Replace("-", "").Replace(",", "),UNHEX(").ToUpperInvariant() + ")";
                         whereClause = "(" + val + ")";
                     }
                     else

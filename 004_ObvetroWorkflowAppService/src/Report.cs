@@ -631,8 +631,8 @@ namespace Obvetro.Workflow.AppService{
 				// Check Storage
                 if (!FileExists(reportFile)) {
 					//Load Template since it doesn't exist yet
-                    if (object_type != null && File.Exists(Path.Combine(_reportingPath, "templates\\" + object_type.ToLowerInvariant() + ".xml"))) {
-                        reportDoc = XDocument.Load(Path.Combine(_reportingPath, "templates\\" + object_type.ToLowerInvariant() + ".xml"));
+                    if (object_type != null && File.Exists(Path.Combine(_reportingPath, "templates", object_type.ToLowerInvariant() + ".xml"))) {
+                        reportDoc = XDocument.Load(Path.Combine(_reportingPath, "templates", object_type.ToLowerInvariant() + ".xml"));
 					} else {
 						//Create Basic Report File
 						reportDoc = new XDocument(

@@ -574,8 +574,8 @@ namespace Obvetro.Workflow.AppService
                 try
                 {
                     // load consumer data
-                    FileInfo dataInstanceFile = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "DataInstances.config");
-                    FileInfo processedFile = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "config.processed");
+                    FileInfo dataInstanceFile = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataInstances.config"));
+                    FileInfo processedFile = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.processed"));
 
                     if (dataInstanceFile.Exists && !processedFile.Exists)
                     {
@@ -583,7 +583,7 @@ namespace Obvetro.Workflow.AppService
                         //Changed XML reader here to makes sure we treat child elements and attributes of XML element
                         //identically. I was experiencing issues with complex settings such as synchronizational which had extended XML nodes.
 
-                        XDocument xdoc = XDocument.Load(AppDomain.CurrentDomain.BaseDirectory + "DataInstances.config");
+                        XDocument xdoc = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataInstances.config"));
                         IEnumerable<XElement> xel = xdoc.Element("DataInstances").Elements("DataInstance");
                         foreach (XElement el in xel)
                         {
@@ -628,7 +628,7 @@ namespace Obvetro.Workflow.AppService
                         processedFile = null;
                         // config.processed is written only after every element succeeded; an
                         // exception skips it, so the next call imports the whole file again.
-                        StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "config.processed");
+                        StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.processed"));
                         sw.WriteLine("Processed on: " + DateTime.Now.ToString());
                         sw.Close();
 

@@ -53,7 +53,7 @@ namespace Obvetro.Workflow.AppService {
 
         public TaskEngine(Token token) : base(token) {
             this._plugins_path = ConfigurationManager.AppSettings["plugins_path"] ?? 
-                String.Concat(AppDomain.CurrentDomain.BaseDirectory, "plugins");
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins");
 
             // The handler is process-wide. Every TaskEngine constructed adds one more
             // subscription.

@@ -32,7 +32,7 @@ namespace Obvetro.Workflow.AppService
         /// </summary>
         public void ClearImages()
         {
-            DirectoryInfo di = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + "scratchimages\\");
+            DirectoryInfo di = new DirectoryInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scratchimages"));
             foreach (FileInfo file in di.GetFiles("*.png"))
             {
                 file.Delete();

@@ -7,15 +7,15 @@ using System.ServiceProcess;
 using System.Timers;
 using System.Configuration;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.SystemSettings;
-using Obvetro.Workflow.AppService.TaskEngine;
-using Obvetro.Workflow.AppService.InstanceRecipientTask;
-using Obvetro.Workflow.AppService.Instance;
-using Obvetro.Workflow.AppService.Token;
-using Obvetro.Workflow.AppService.Token.SecurityService;
-using Obvetro.Workflow.AppService.InstanceTask;
-using Obvetro.Workflow.AppService.InstanceTaskData;
-using Obvetro.Workflow.AppService.TaskType;
+using static Obvetro.Workflow.AppService.SystemSettings;
+using static Obvetro.Workflow.AppService.TaskEngine;
+using static Obvetro.Workflow.AppService.InstanceRecipientTask;
+using static Obvetro.Workflow.AppService.Instance;
+using static Obvetro.Workflow.AppService.Token;
+using static Obvetro.Workflow.AppService.Token.SecurityService;
+using static Obvetro.Workflow.AppService.InstanceTask;
+using static Obvetro.Workflow.AppService.InstanceTaskData;
+using static Obvetro.Workflow.AppService.TaskType;
 
 namespace Obvetro.Workflow.WindowsTaskProcessor
 {
@@ -59,15 +59,15 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
             timer.Enabled = true;
 
             // ensure required directories exist
-            if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\tp_logs"))
+            if (!Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_logs")))
             {
                 // Built from the service base directory, not the working directory. The log and
                 // status writes below depend on these folders.
-                Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\tp_logs");
+                Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_logs"));
             }
-            if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\tp_status"))
+            if (!Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_status")))
             {
-                Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\tp_status");
+                Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_status"));
             }
 
             timer.Start();
@@ -136,9 +136,9 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
 
                             foreach (InstanceRecipientTask outTask in outstanding)
                             {
-                                // Open tasks can time out or get a reminder. Cancelled tasks are
+                                // Open tasks can time out or get a reminder. Scheduled tasks are
                                 // candidates for a scheduled start. Completed tasks are ignored.
-                                if (outTask.TaskState != TaskState.Complete && outTask.TaskState != TaskState.Cancelled)
+                                if (outTask.TaskState != TaskState.Completed && outTask.TaskState != TaskState.Scheduled)
                                 {
                                     DateTime TaskReminderDate = outTask.ReminderDate;
                                     DateTime TaskTimeoutDate = DateTime.MinValue;
@@ -157,7 +157,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                                         // An in-progress task of this type with IgnoreTimeout
                                         // still times out when nothing has been saved against it.
                                         // Once data exists it is left open.
-                                        if (outTask.BaseTask.IgnoreTimeout && outTask.TaskState == TaskState.InProgress && outTask.BaseTask.TaskTypeSID == "b5aa194f-6a24-4c3e-949b-327413961ae8") // ignore timeout and this is a form based task
+                                        if (outTask.BaseTask.IgnoreTimeout && outTask.TaskState == TaskState.Started && outTask.BaseTask.TaskTypeSID == "b5aa194f-6a24-4c3e-949b-327413961ae8") // ignore timeout and this is a form based task
                                         {
                                             int count = (new InstanceTaskDataService(t)).ListByRecipient(outTask.SID).Count;
                                             if (count < 1)  // if there is no data saved in this task's form
@@ -175,7 +175,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                                         reminders.Add(outTask);
                                     }
                                 }
-                                else if (outTask.TaskState == TaskState.Cancelled)
+                                else if (outTask.TaskState == TaskState.Scheduled)
                                 {
                                     // ScheduledDate is converted with UniversalDate before
                                     // comparing. A date equal to now already counts as due.
@@ -200,7 +200,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                             DateTime timeoutDate = DateTime.UtcNow;
                             foreach (InstanceRecipientTask task in timeouts)
                             {
-                                task.TaskState = TaskState.Timeout;
+                                task.TaskState = TaskState.Timed_Out;
                                 task.EndDate = timeoutDate;
                                 irts.SetState(task);
 
@@ -222,9 +222,9 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
 
                             foreach (InstanceRecipientTask scheduledtask in scheduledtasks)
                             {
-                                // The recipient task moves from Cancelled back to Created before
+                                // The recipient task moves from Scheduled to Initialized before
                                 // it runs.
-                                scheduledtask.TaskState = TaskState.Created;
+                                scheduledtask.TaskState = TaskState.Initialized;
                                 irts.SetState(scheduledtask);
 
                                 InstanceTask executedInstanceTask = executedInstanceTasks.Find(delegate(InstanceTask it) { return (it.SID == scheduledtask.InstanceTaskSID); });
@@ -234,10 +234,10 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                                 }
 
                                 // The parent instance task is reopened as well, but only if it was
-                                // Cancelled.
-                                if (executedInstanceTask.TaskState == TaskState.Cancelled)
+                                // Scheduled.
+                                if (executedInstanceTask.TaskState == TaskState.Scheduled)
                                 {
-                                    executedInstanceTask.TaskState = TaskState.Created;
+                                    executedInstanceTask.TaskState = TaskState.Initialized;
                                     its.Update(executedInstanceTask);
                                 }
 
@@ -266,7 +266,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                                 else if (scheduledtask.BaseTask.TaskTypeName == "General Notification")
                                 {
                                     // A General Notification is sent and closed within this pass.
-                                    executedInstanceTask.TaskState = TaskState.InProgress;
+                                    executedInstanceTask.TaskState = TaskState.Started;
                                     its.UpdateStartTime(executedInstanceTask.SID);
 
                                     List<GroupMember> recipients = instanceService.InitializeRecipients(executedInstanceTask, scheduledInstance);
@@ -276,9 +276,9 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
 
                                     // Recipients must be initialized and dynamic ones resolved
                                     // before notifying.
-                                    instanceService.NotifyRecipients(executedInstanceTask, null, scheduledInstance, TaskState.Closed, recipients);
+                                    instanceService.NotifyRecipients(executedInstanceTask, null, scheduledInstance, TaskState.Completed, recipients);
 
-                                    scheduledtask.TaskState = TaskState.Closed;
+                                    scheduledtask.TaskState = TaskState.Completed;
                                     scheduledtask.EndDate = DateTime.UtcNow;
                                     irts.SetState(scheduledtask);
 
@@ -312,13 +312,13 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                             {
                                 // The file name and timestamp use local time, while task dates use
                                 // UTC. Lines are appended to the day's file.
-                                StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\tp_logs\\" + System.DateTime.Now.ToString("yyyyMMdd") + "_tp.log", true);
+                                StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_logs", System.DateTime.Now.ToString("yyyyMMdd") + "_tp.log"), true);
                                 sw.WriteLine(DateTime.Now.ToString() + "\t" + di.ID + " complete\t" + completedInstances.Count.ToString() + " timeouts\t" + reminders.Count.ToString() + " reminders");
                                 sw.Close();
                             }
                             else
                             {
-                                StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\tp_logs\\" + System.DateTime.Now.ToString("yyyyMMdd") + "_tp.log", true);
+                                StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_logs", System.DateTime.Now.ToString("yyyyMMdd") + "_tp.log"), true);
                                 sw.WriteLine(DateTime.Now.ToString() + "\t" + di.ID + " complete");
                                 sw.Close();
                             }
@@ -333,7 +333,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                         // swallowed so the loop continues with the next tenant.
                         try
                         {
-                            StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\tp_logs\\" + System.DateTime.Now.ToString("yyyyMMdd") + "_tp.error", true);
+                            StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_logs", System.DateTime.Now.ToString("yyyyMMdd") + "_tp.error"), true);
                             sw.WriteLine(DateTime.Now.ToString() + "\t" + di.ID + " error\t" + ex.Message + "\t" + ex.StackTrace);
                             sw.Close();
                         }
@@ -347,7 +347,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                 {
                     // Overwritten on every pass. It holds only the UTC time of the last finished
                     // pass and is written even when tenants failed.
-                    StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "\\tp_status\\tp_laststatus.htm", false);
+                    StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tp_status", "tp_laststatus.htm"), false);
                     sw.WriteLine(DateTime.UtcNow);
                     sw.Close();
                 }

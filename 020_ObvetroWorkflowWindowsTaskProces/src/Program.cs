@@ -18,8 +18,10 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
         /// </summary>
         static void Main(string[] args)
         {
-            //Create the application domain and run the application there
-            if (AppDomain.CurrentDomain.FriendlyName != m_sSHADOW_APPDOMAIN)
+            //Create the application domain and run the application there. Under Mono's
+            //mono-service the service runs in the domain it starts, where its RunService hook is set.
+            if (AppDomain.CurrentDomain.FriendlyName != m_sSHADOW_APPDOMAIN
+                && typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(null) == null)
             {
                 _CreateShadowCopyDomain(args);
                 return;

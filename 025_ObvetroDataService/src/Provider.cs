@@ -1279,11 +1279,12 @@ namespace Obvetro.DataService
     /// <returns></returns>
     public string ConcatChr()
     {
-      // Exact, case-sensitive compare with the constants; anything other than "Oracle" gets " + ".
+      // Exact, case-sensitive compare with the constants; Oracle and MySql (in PIPES_AS_CONCAT
+      // mode) get " || ", anything else " + ".
       if (Name == Globals.ValidProviders.SQLServer) {
         return " + ";
       }
-      if (Name == Globals.ValidProviders.Oracle) {
+      if (Name == Globals.ValidProviders.Oracle || Name == Globals.ValidProviders.MySql) {
         return " || ";
       }
 
@@ -1299,9 +1300,8 @@ namespace Obvetro.DataService
     public bool TableExists(string sTableName)
     {
       string sSQL = string.Format(this.m_oIProviderFactory.TableExistsQuery, sTableName);
-      // The provider query receives the table name as {0} and must return an int count; any other
-      // scalar type fails the cast.
-      return ((int)this.GetScalar(sSQL)) > 0;
+      // The provider query receives the table name as {0} and returns a count, an Int64 on MySql.
+      return Convert.ToInt64(this.GetScalar(sSQL)) > 0;
     }
 
 
@@ -1313,8 +1313,8 @@ namespace Obvetro.DataService
     public object ExecuteScript(string sSqlScript)
     {
       this.Connect();
-      // Opens the connection first, but the factory runs the script itself. Both the MySql and
-      // OleDb factories throw here.
+      // Opens the connection first, then the factory runs the script on it. The OleDb factory
+      // throws here.
       return this.m_oIProviderFactory.ExecuteScript(sSqlScript);
     }
 

@@ -45,9 +45,11 @@ namespace Enterprise.Tests
     }
 
     [Fact]
-    public void MySqlRewritesIsNull()
+    public void MySqlPagesWithLimitAndRewritesIsNullAndConcatenation()
     {
-      Assert.Equal("SELECT NVL(a,'') FROM T", new Provider("", "MySql").FormatSqlText("SELECT ISNULL(a,'') FROM T"));
+      Provider provider = new Provider("", "MySql") { FirstResult = 20, MaxResult = 10 };
+      Assert.Equal("SELECT IFNULL(a,'') || b FROM T ORDER BY a LIMIT 20, 10", provider.FormatSqlText("SELECT isnull(a,'') {{+}} b FROM T ORDER BY a"));
+      Assert.Equal(" || ", provider.ConcatChr());
     }
 
     [Fact]

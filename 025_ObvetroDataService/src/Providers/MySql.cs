@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Collections;
+using System.Text.RegularExpressions;
 using MySql.Data.MySqlClient;
 
 namespace Obvetro.DataService.Providers
@@ -11,6 +12,11 @@ namespace Obvetro.DataService.Providers
 	/// </summary>
 	internal class MySql: IProviderFactory
 	{
+		/// <summary>
+		/// The last connection created, on which ExecuteScript runs.
+		/// </summary>
+		private MySqlConnection m_oConnection;
+
 		/// <summary>
 		/// Constructor.
 		/// </summary>
@@ -24,7 +30,7 @@ namespace Obvetro.DataService.Providers
 		/// <returns>A MySql connection object.</returns>
 		public IDbConnection CreateConnection()
 		{
-			return new MySqlConnection();
+			return m_oConnection = new MySqlConnection();
 		}
 
 		/// <summary>
@@ -34,7 +40,7 @@ namespace Obvetro.DataService.Providers
 		/// <returns>A MySql connection object.</returns>
 		public IDbConnection CreateConnection(string connectionString)
 		{
-			return new MySqlConnection(connectionString);
+			return m_oConnection = new MySqlConnection(connectionString);
 		}
   
 		/// <summary>
@@ -229,35 +235,25 @@ namespace Obvetro.DataService.Providers
 
     public string AdaptSqlStatement(string sqlString, int start, int count, ArrayList guidparams)
     {
-      // Pages with a ROWNUM wrapper. E.g. start 20, count 10 keeps rows 21 to 30: inner ROWNUM <=
-      // 30, outer rn > 20. With start 0, only the ROWNUM <= count wrapper is used.
+      // Pages with LIMIT. E.g. start 20, count 10 keeps rows 21 to 30.
       if (count != 0)
       {
-        if (start > 0)
-        {
-          sqlString = "SELECT * FROM (SELECT results.*,ROWNUM rn FROM (" + sqlString + ") results WHERE ROWNUM <= " + (start + count).ToString() + ") WHERE rn > " + start.ToString();
-        }
-        else
-        {
-          sqlString = "SELECT *  FROM (" + sqlString + ") WHERE ROWNUM <= " + count.ToString();
-        }
+        sqlString = sqlString + " LIMIT " + start.ToString() + ", " + count.ToString();
       }
 
-      // Every "&" becomes AND and every ISNULL becomes NVL, including inside string literals and
-      // identifiers.
-      sqlString = sqlString.Replace("&", "AND");
-      if (sqlString.Contains("ISNULL"))
-      {
-        sqlString = sqlString.Replace("ISNULL", "NVL");
-      }
+      // ISNULL(a, b) in any case becomes IFNULL, and the {{+}} placeholder becomes the || that
+      // the server's PIPES_AS_CONCAT mode reads as concatenation.
+      sqlString = Regex.Replace(sqlString, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
+      sqlString = sqlString.Replace("{{+}}", "||");
 
       if(guidparams != null)
       {
-        // Each recorded GUID placeholder is wrapped, e.g. :id becomes UNHEX(:id). Replace hits
-        // every occurrence of that text.
+        // Each recorded GUID placeholder is wrapped, e.g. @id becomes UNHEX(@id). Only whole
+        // names are replaced, once each, so @id leaves @idx alone.
         for (int i = 0; i < guidparams.Count; i++)
         {
-          sqlString = sqlString.Replace((string)guidparams[i], "UNHEX(" + (string)guidparams[i] + ")");
+          if (guidparams.IndexOf(guidparams[i]) != i) continue;
+          sqlString = Regex.Replace(sqlString, Regex.Escape((string)guidparams[i]) + @"(?!\w)", "UNHEX(" + (string)guidparams[i] + ")");
         }
       }
       return sqlString;
@@ -267,14 +263,17 @@ namespace Obvetro.DataService.Providers
     {
       get
       {
-        throw new Exception("Not yet implemented");
+        return "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name = '{0}'";
       }
     }
 
 
+    /// <summary>
+    /// Runs a script of statements separated by semicolons on the last connection created.
+    /// </summary>
     public object ExecuteScript(string sSqlScript)
     {
-      throw new Exception("Not yet implemented");
+      return new MySqlScript(m_oConnection, sSqlScript).Execute();
     }
   }
 }
