@@ -24,6 +24,6 @@ INSERT INTO DATAINSTANCE_SETTINGS (SETTINGS_GUID, DATA_INSTANCE_GUID, SETTINGS_K
 SELECT m.SETTINGS_GUID, UNHEX('6D656D6F000040008000000000000001'), m.SETTINGS_KEY, v.val, UTC_TIMESTAMP()
 FROM MASTER_SETTINGS m JOIN (
   SELECT 'ID' k, 'demo' val
-  UNION ALL SELECT 'connection', 'Server=127.0.0.1;Port=3306;Database=tenant_demo;Uid=app;Pwd=app;SslMode=None'
+  UNION ALL SELECT 'connection', 'Server=127.0.0.1;Port=3307;Database=tenant_demo;Uid=app;Pwd=app;SslMode=None'
   UNION ALL SELECT 'provider', 'MySql'
 ) v ON v.k = m.SETTINGS_KEY;

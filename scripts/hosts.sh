@@ -6,11 +6,14 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=$root/.run
-db_port=${DB_PORT:-3306}
-redis_port=${REDIS_PORT:-6379}
+db_port=${DB_PORT:-3307}
+redis_port=${REDIS_PORT:-6380}
 mkdir -p "$run"
 
+alive() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
+
 start_db() {
+  alive "$run/mariadb.pid" && return 0
   local data=$run/mariadb
   cat > "$run/my.cnf" <<CNF
 [mariadbd]
@@ -41,6 +44,7 @@ CNF
 }
 
 start_redis() {
+  alive "$run/redis.pid" && return 0
   redis-server --bind 127.0.0.1 --port "$redis_port" --dir "$run" --pidfile "$run/redis.pid" \
     --daemonize yes --save "" --appendonly no --logfile "$run/redis.log"
   for _ in $(seq 1 20); do redis-cli -p "$redis_port" ping >/dev/null 2>&1 && break; sleep 0.25; done

@@ -257,4 +257,70 @@ namespace Enterprise.Tests
       Assert.Throws<ArgumentException>(() => new DynamicComparer<ObjectHistory>("NoSuchProperty"));
     }
   }
+
+  // On the MariaDB and Redis of scripts/hosts.sh.
+  public class TenantTests
+  {
+    [Fact]
+    public void TenantsLoadFromTheConsumersDatabaseAndOneWithoutLicenceIsNotCached()
+    {
+      object saved = AppDomain.CurrentDomain.GetData("DATA_INTANCES_HASH_TABLE");
+      AppDomain.CurrentDomain.SetData("DATA_INTANCES_HASH_TABLE", null);
+      try
+      {
+        var service = new SystemSettings.SystemSettingsService();
+        SortedList tenants = service.LoadAllDataInstancesFromDB();
+        Assert.False(tenants.ContainsKey("demo"));
+        Assert.Same(tenants, AppDomain.CurrentDomain.GetData("DATA_INTANCES_HASH_TABLE"));
+        // The tenant was read: its settings come with every master setting filled in.
+        SystemSettingsList settings = service.GetInstanceSystemSettings(Live.DemoTenantGuid);
+        Assert.Equal("MySql", settings.Find(s => s.Key == "provider").Value);
+        Assert.Equal("", settings.Find(s => s.Key == "licensekey").Value);
+      }
+      finally
+      {
+        AppDomain.CurrentDomain.SetData("DATA_INTANCES_HASH_TABLE", saved);
+      }
+    }
+
+    [Fact]
+    public void DataServiceOfTheTenantRunsParameterisedSqlWithPagingAndGuids()
+    {
+      // Behind the licence check: the tenant is built from its stored settings, as the loader does.
+      var instance = new DataInstance
+      {
+        SystemSettings = new SystemSettings.SystemSettingsService().GetInstanceSystemSettings(Live.DemoTenantGuid),
+        HasSystemAcount = true,
+      };
+      var cache = AppDomain.CurrentDomain.GetData("DATA_INTANCES_HASH_TABLE") as SortedList ?? new SortedList();
+      cache[instance.ID.ToLower()] = instance;
+      AppDomain.CurrentDomain.SetData("DATA_INTANCES_HASH_TABLE", cache);
+      Token token = Token.SecurityService.SystemToken(instance.ID);
+
+      new DataService(token).Provider.ExecuteNonQuery("DROP TABLE IF EXISTS T_ROWS");
+      new DataService(token).Provider.ExecuteNonQuery("CREATE TABLE T_ROWS (ROW_GUID BINARY(16), N INT, NAME VARCHAR(20))");
+      var guids = Enumerable.Range(0, 5).Select(i => BaseObject.NewGuid()).ToList();
+      for (int i = 0; i < 5; i++)
+      {
+        DataService insert = new DataService(token);
+        insert.Provider.AddParameter("@row_guid", DbType.Guid, guids[i]);
+        insert.Provider.AddParameter("@n", DbType.Int32, i);
+        insert.Provider.AddParameter("@name", DbType.String, "it's " + i);
+        insert.Provider.ExecuteNonQuery("INSERT INTO T_ROWS (ROW_GUID, N, NAME) VALUES (@row_guid, @n, @name)");
+      }
+
+      DataService page = new DataService(token);
+      page.Provider.FirstResult = 1;
+      page.Provider.MaxResult = 2;
+      page.Provider.AddParameter("@min", DbType.Int32, 0);
+      DataTable rows = page.Provider.DataTable("SELECT ROW_GUID, N, NAME FROM T_ROWS WHERE N >= @min ORDER BY N");
+      Assert.Equal(new[] { 1, 2 }, rows.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["N"])));
+      Assert.Equal(3, rows.Columns.Count);
+      Assert.Equal(guids[1], BaseObject.ParseGuid(rows.Rows[0]["ROW_GUID"]));
+
+      DataService byGuid = new DataService(token);
+      byGuid.Provider.AddParameter("@row_guid", DbType.Guid, guids[3]);
+      Assert.Equal("it's 3", byGuid.Provider.GetSingleItem("SELECT NAME FROM T_ROWS WHERE ROW_GUID = @row_guid"));
+    }
+  }
 }

@@ -71,5 +71,15 @@ namespace Enterprise.Tests
       provider.FormatSqlText("DELETE FROM CONTACTS");
       Assert.Single(audited);
     }
+  
+    [Fact]
+    public void MySqlRunsScriptsAndFindsTablesOnMariaDb()
+    {
+      Provider provider = new Provider(Live.TenantConnection, "MySql");
+      provider.ExecuteScript("DROP TABLE IF EXISTS T_SCRIPT; CREATE TABLE T_SCRIPT (ID INT); INSERT INTO T_SCRIPT VALUES (1), (2);");
+      Assert.True(provider.TableExists("T_SCRIPT"));
+      Assert.False(provider.TableExists("T_NONE"));
+      provider.CloseConnection();
+    }
   }
 }
