@@ -78,7 +78,7 @@ namespace Obvetro.Workflow.AppService
             public AttachmentList Select(string sid)
             {
                 string sql = "SELECT ATTACH_GUID, ATTACH_ID, OWNER_GUID, OWNER_TYPE, ATTACH_TYPE, ATTACH_NAME, ATTACH_DESC, FILE_PATH, " +
-                    "SOURCE_PATH, LINK_REF,CREATED_DATE, MODIFIED_DATE  FROM ATTACHMENTS WHERE cast(ATTACH_GUID as varchar(36)) = cast(isnull(@attach_guid,'') as varchar(36)) AND DELETED_DATE IS NULL ORDER BY CREATED_DATE";
+                    "SOURCE_PATH, LINK_REF,CREATED_DATE, MODIFIED_DATE  FROM ATTACHMENTS WHERE ATTACH_GUID = @attach_guid AND DELETED_DATE IS NULL ORDER BY CREATED_DATE";
 
                 AttachmentList list = new AttachmentList();
                 var ds = new DataService(_token);

@@ -236,23 +236,26 @@ namespace Obvetro.Workflow.AppService
 		public DataObjectLink UpdateDataObjectLinkTable(DataObjectLink doLink)
 		{
 			Provider provider = new DataService( _token ).Provider;
-			//EXEC sp_rename 'X', 'X_OLD'
+			//EXEC sp_rename 'X', 'X_OLD' (RENAME TABLE on MySql)
 			string sTable = doLink.TableName.ToUpper();
 			// Drops the X_OLD table left by the previous rebuild, since the rename below fails if
 			// that name is taken.
-			string sSQL = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(" + QuoteLiteral(QuoteName(doLink.TableName + "_OLD")) + ") AND type in (N'U')) DROP TABLE " + QuoteName(doLink.TableName + "_OLD");
-			provider.ExecuteNonQuery(sSQL);
+			bool bMySql = provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+			string sSQL = bMySql ? "DROP TABLE IF EXISTS " + QuoteName(doLink.TableName + "_OLD") :
+				"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(" + QuoteLiteral(QuoteName(doLink.TableName + "_OLD")) + ") AND type in (N'U')) DROP TABLE " + QuoteName(doLink.TableName + "_OLD");
+			provider.ExecuteNonQuery(DataObjectTypeService.AdaptDdl(provider, sSQL));
 			// The second argument to sp_rename is the bare new name and is not bracketed, because
 			// sp_rename would keep the brackets as part of the name.
-			sSQL = "EXEC sp_rename " + QuoteLiteral(QuoteName(sTable)) + ", " + QuoteLiteral(sTable + "_OLD");
-			provider.ExecuteNonQuery(sSQL);
+			sSQL = bMySql ? "RENAME TABLE " + QuoteName(sTable) + " TO " + QuoteName(sTable + "_OLD") :
+				"EXEC sp_rename " + QuoteLiteral(QuoteName(sTable)) + ", " + QuoteLiteral(sTable + "_OLD");
+			provider.ExecuteNonQuery(DataObjectTypeService.AdaptDdl(provider, sSQL));
 
 			//Now create the new table
 			CreateDataObjectLinkTable(sTable, doLink.LinkedTypes);
 
 			//Copy the old data over to the new table
 			sSQL = "SELECT * FROM " + QuoteName(sTable + "_OLD");
-			DataTable dtOldData = provider.DataTable(sSQL);
+			DataTable dtOldData = provider.DataTable(DataObjectTypeService.AdaptDdl(provider, sSQL));
 			string sColumnsToCopy = "";
 
 
@@ -285,7 +288,7 @@ namespace Obvetro.Workflow.AppService
 				sColumnsToCopy = sColumnsToCopy.Substring(0, sColumnsToCopy.Length - 1);
 
 				sSQL = "INSERT INTO " + QuoteName(sTable) + "(" + sColumnsToCopy + ") SELECT " + sColumnsToCopy + " FROM " + QuoteName(sTable + "_OLD");
-				provider.ExecuteNonQuery(sSQL);
+				provider.ExecuteNonQuery(DataObjectTypeService.AdaptDdl(provider, sSQL));
 			}
 			return doLink;
 		}
@@ -335,21 +338,24 @@ namespace Obvetro.Workflow.AppService
 				+ "MODIFIED_DATE datetime, MODIFIED_BY uniqueidentifier, "
 				+ "DELETED_DATE datetime, DELETED_BY uniqueidentifier "	
 				+ " ) ";
-			ds.Provider.ExecuteNonQuery( sSQL );
+			ds.Provider.ExecuteNonQuery( DataObjectTypeService.AdaptDdl(ds.Provider, sSQL) );
 
 			return sTableName;
 		}
 
 		/// <summary>
 		/// Runs OBJECT_ID on the bracketed name so that names with special characters resolve, and
-		/// counts only user tables (type 'U').
+		/// counts only user tables (type 'U'). On MySql it looks the bare name up in
+		/// information_schema.tables of the current database.
 		/// </summary>
 		private bool TableExists(string sTableName)
 		{
 			 DataService ds = new DataService( _token );
 
-			 string sSQL = @"SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(@table_name) AND type in (N'U')";
-			 ds.Provider.AddParameter("@table_name", DbType.String, QuoteName(sTableName) );
+			 bool bMySql = ds.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+			 string sSQL = bMySql ? "SELECT * FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name = @table_name" :
+				@"SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(@table_name) AND type in (N'U')";
+			 ds.Provider.AddParameter("@table_name", DbType.String, bMySql ? sTableName : QuoteName(sTableName) );
 			
 			DataTable dt = ds.Provider.DataTable(sSQL);
 			if (dt.Rows.Count > 0)

@@ -263,14 +263,15 @@ namespace Obvetro.Workflow.AppService
 				+ "DELETED_DATE datetime, DELETED_BY uniqueidentifier "	
 				+ " ) ";
 			provider.Connect();
-			provider.ExecuteNonQuery( sSQL );
+			provider.ExecuteNonQuery( AdaptDdl(provider, sSQL) );
 
 			return sTableName;
 		}
 
 		/// <summary>
 		/// Opens a new provider for each call. The lookup uses the bracketed name, like the link
-		/// version.
+		/// version; on MySql it uses the bare name in information_schema.tables of the current
+		/// database.
 		/// </summary>
 		private bool TableExists(DatabaseConnection dbconn, string sTableName)
 		{
@@ -278,8 +279,10 @@ namespace Obvetro.Workflow.AppService
 			Provider provider = dbconnService.GetDatabaseConnectionProvider(dbconn);
 			provider.Connect();
 
-			string sSQL = @"SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(@table_name) AND type in (N'U')";
-			provider.AddParameter("@table_name", DbType.String, QuoteName(sTableName) );
+			bool bMySql = provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+			string sSQL = bMySql ? "SELECT * FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name = @table_name" :
+				@"SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(@table_name) AND type in (N'U')";
+			provider.AddParameter("@table_name", DbType.String, bMySql ? sTableName : QuoteName(sTableName) );
 			
 			DataTable dt = provider.DataTable(sSQL);
 			if (dt.Rows.Count > 0)
@@ -297,6 +300,24 @@ namespace Obvetro.Workflow.AppService
 		private static string QuoteLiteral(string sValue)
 		{
 			return "N'" + sValue.Replace("'", "''") + "'";
+		}
+
+		/// <summary>
+		/// For the MySql provider (MariaDB) rewrites the SQL Server DDL built here and in
+		/// DataObjectLinkService: [a]]b] becomes `a]b`, uniqueidentifier BINARY(16), nvarchar(n)
+		/// VARCHAR(n) up to 255 and TEXT above (MariaDB caps a row's VARCHARs at 64 KB),
+		/// nvarchar(MAX) LONGTEXT. Other providers get sSQL unchanged.
+		/// </summary>
+		internal static string AdaptDdl(Provider provider, string sSQL)
+		{
+			if (!provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase))
+				return sSQL;
+			return System.Text.RegularExpressions.Regex.Replace(sSQL, @"\[((?:[^\]]|\]\])*)\]|\buniqueidentifier\b|\bnvarchar\((\d+|MAX)\)", m =>
+				m.Groups[1].Success ? "`" + m.Groups[1].Value.Replace("]]", "]").Replace("`", "``") + "`"
+				: !m.Groups[2].Success ? "BINARY(16)"
+				: m.Groups[2].Value.Equals("MAX", StringComparison.OrdinalIgnoreCase) ? "LONGTEXT"
+				: int.Parse(m.Groups[2].Value) <= 255 ? "VARCHAR(" + m.Groups[2].Value + ")" : "TEXT",
+				System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 		}
 
 		/// <summary>
@@ -327,14 +348,17 @@ namespace Obvetro.Workflow.AppService
 			DatabaseConnection dbconn = dbconnService.Select(doType.DatabaseConnectionSid);
 			Provider provider = dbconnService.GetDatabaseConnectionProvider(dbconn);
 
-			//EXEC sp_rename 'X', 'X_OLD'
+			//EXEC sp_rename 'X', 'X_OLD' (RENAME TABLE on MySql)
 			string sTable = doType.TableName.ToUpper();
 			provider.Connect();
 
-			string sSQL = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(" + QuoteLiteral(QuoteName(doType.TableName + "_OLD")) + ") AND type in (N'U')) DROP TABLE " + QuoteName(doType.TableName + "_OLD");
-			provider.ExecuteNonQuery(sSQL);
-			sSQL = "EXEC sp_rename " + QuoteLiteral(QuoteName(sTable)) + ", " + QuoteLiteral(sTable + "_OLD");
-			provider.ExecuteNonQuery(sSQL);
+			bool bMySql = provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase);
+			string sSQL = bMySql ? "DROP TABLE IF EXISTS " + QuoteName(doType.TableName + "_OLD") :
+				"IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(" + QuoteLiteral(QuoteName(doType.TableName + "_OLD")) + ") AND type in (N'U')) DROP TABLE " + QuoteName(doType.TableName + "_OLD");
+			provider.ExecuteNonQuery(AdaptDdl(provider, sSQL));
+			sSQL = bMySql ? "RENAME TABLE " + QuoteName(sTable) + " TO " + QuoteName(sTable + "_OLD") :
+				"EXEC sp_rename " + QuoteLiteral(QuoteName(sTable)) + ", " + QuoteLiteral(sTable + "_OLD");
+			provider.ExecuteNonQuery(AdaptDdl(provider, sSQL));
 
 			//Get the column list from the data object type
 			DataObjectTypeColumnService columnService = new DataObjectTypeColumnService(_token);
@@ -349,11 +373,11 @@ namespace Obvetro.Workflow.AppService
 			// Removes the trailing comma. When there are no columns, this removes the "(" instead.
 			sSQL = sSQL.Substring(0 , sSQL.Length - 1);
 			sSQL = sSQL + " )";
-			provider.ExecuteNonQuery(sSQL);
+			provider.ExecuteNonQuery(AdaptDdl(provider, sSQL));
 
 			//Copy the old data over to the new table
 			sSQL = "SELECT * FROM " + QuoteName(sTable + "_OLD");
-			DataTable dtOldData = provider.DataTable(sSQL);
+			DataTable dtOldData = provider.DataTable(AdaptDdl(provider, sSQL));
 			string sColumnsToCopy = "";
 
 			
@@ -374,15 +398,15 @@ namespace Obvetro.Workflow.AppService
 				sColumnsToCopy = sColumnsToCopy.Substring(0, sColumnsToCopy.Length - 1);
 
 				sSQL = "INSERT INTO " + QuoteName(sTable) + "(" + sColumnsToCopy + ") SELECT " + sColumnsToCopy + " FROM " + QuoteName(sTable + "_OLD");
-				provider.ExecuteNonQuery(sSQL);
+				provider.ExecuteNonQuery(AdaptDdl(provider, sSQL));
 			}
 			return null;
 		}
 
 		/// <summary>
-		/// Maps a column kind to its SQL type. Any name starting with "DOTYPE" is a
-		/// uniqueidentifier reference. Unknown kinds fall back to nvarchar with a checked width.
-		/// Keep this in step with GetParameterTypeForDB.
+		/// Maps a column kind to its SQL Server type (AdaptDdl gives the MySql one). Any name
+		/// starting with "DOTYPE" is a uniqueidentifier reference. Unknown kinds fall back to
+		/// nvarchar with a checked width. Keep this in step with GetParameterTypeForDB.
 		/// </summary>
 		public static string GetColumnTypeForDB(DataObjectTypeColumn col)
 		{

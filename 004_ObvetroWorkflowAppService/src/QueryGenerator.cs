@@ -325,7 +325,7 @@ namespace Obvetro.Workflow.AppService
                             if (this.Provider.Name.Equals("oracle", StringComparison.OrdinalIgnoreCase))
                                 field = aggregate + "(cast(replace(" + field + ", ',','') as number(10,2)))";
                             else
-                                field = aggregate + "(cast(replace(" + field + ", ',','') as numeric(10,2)))";
+                                field = aggregate + "(cast(replace(" + field + ", ',','') as decimal(10,2)))";
                         }
                         else
                             field = aggregate + "(" + field + ")";
@@ -885,7 +885,7 @@ namespace Obvetro.Workflow.AppService
                 if (baseType != null)
                 {
                     if (baseType == "numeric" || baseType == "number")
-                        sortCol = "TRY_PARSE(" + sortCol + " AS DECIMAL(10, 2))";
+                        sortCol = (this.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase) ? "CAST(" : "TRY_PARSE(") + sortCol + " AS DECIMAL(10, 2))";
                 }
                 sbSql.Append(sortCol + " " + dir );
                 if (cnt < total)

@@ -110,8 +110,7 @@ namespace Obvetro.Workflow.AppService
                     }
                     else
                     {                        
-                        databaseProvider = new Obvetro.DataService.Provider(connStr,
-                            (Obvetro.DataService.Provider.enuProviders)Enum.Parse(typeof(Obvetro.DataService.Provider.enuProviders), providerName, true));
+                        databaseProvider = new Obvetro.DataService.Provider(connStr, providerName);
                         databaseProvider.Connect();
                         databaseProvider.CreateCommand(sql);                        
                     }
@@ -371,7 +370,7 @@ namespace Obvetro.Workflow.AppService
 
                 sql = providerName.Equals("Oracle", StringComparison.OrdinalIgnoreCase) ?
                     "select * from " + tableName + " where rownum = 0" :
-                    "select top 0 * from " + tableName;
+                    "select * from " + tableName + " where 1 = 0";
 
                 if (!string.IsNullOrEmpty(dbConnectionId))
                 {
@@ -384,7 +383,7 @@ namespace Obvetro.Workflow.AppService
 
                     sql = providerName.Equals("Oracle", StringComparison.OrdinalIgnoreCase) ?
                     "select * from " + tableName + " where rownum = 0" :
-                    "select top 0 * from " + tableName;
+                    "select * from " + tableName + " where 1 = 0";
 
                     databaseProvider.Connect();
 
@@ -396,8 +395,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 else
                 {
-                    databaseProvider = new Obvetro.DataService.Provider(connStr,
-                        (Obvetro.DataService.Provider.enuProviders)Enum.Parse(typeof(Obvetro.DataService.Provider.enuProviders), providerName, true));
+                    databaseProvider = new Obvetro.DataService.Provider(connStr, providerName);
                     databaseProvider.Connect();
 
                     databaseProvider.CreateCommand(sql);
@@ -468,8 +466,7 @@ namespace Obvetro.Workflow.AppService
             }
             else
             {
-                databaseProvider = new Obvetro.DataService.Provider(connStr,
-                    (Obvetro.DataService.Provider.enuProviders)Enum.Parse(typeof(Obvetro.DataService.Provider.enuProviders), providerName, true));
+                databaseProvider = new Obvetro.DataService.Provider(connStr, providerName);
                 databaseProvider.Connect();                
             }
 
