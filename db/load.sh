@@ -16,6 +16,7 @@ GRANT ALL PRIVILEGES ON *.* TO 'app'@'localhost';
 SQL
 sql consumers < "$here/consumers.sql"
 sql consumers < "$here/seed.sql"
+sql dbo < "$here/dbo.sql"
 for f in "$here"/tenant*.sql; do
   [ -f "$f" ] && sql tenant_demo < "$f"
 done

@@ -365,12 +365,12 @@ namespace Obvetro.Workflow.AppService
             DataService dServ = new DataService(_token);
             string ptccsql = @"UPDATE PROCESS_TASK_TCONDITION SET DELETED_DATE = @deleted_date, DELETED_BY = @deleted_by
                             WHERE XREF_GUID = @source_task_guid AND DESTINATION_TASK_GUID = @dest_task_guid AND DESTINATION_ACTION = @destination_action AND VAL = @source_state AND DELETED_DATE IS NULL";
-            dServ.Provider.AddParameter("@source_task_guid", DbType.String, source_task_sid);
-            dServ.Provider.AddParameter("@dest_task_guid", DbType.String, dest_task_sid);
+            dServ.Provider.AddParameter("@source_task_guid", DbType.Guid, source_task_sid);
+            dServ.Provider.AddParameter("@dest_task_guid", DbType.Guid, dest_task_sid);
             dServ.Provider.AddParameter("@destination_action", DbType.String, type.ToString());
             dServ.Provider.AddParameter("@source_state", DbType.String, source_state);
             dServ.Provider.AddParameter("@deleted_date", DbType.DateTime, DateTime.UtcNow);
-            dServ.Provider.AddParameter("@deleted_by", DbType.String, _token.UserID);
+            dServ.Provider.AddParameter("@deleted_by", DbType.Guid, _token.UserID);
             object retval = null;
             try
             {

@@ -113,7 +113,7 @@ namespace Obvetro.Workflow.AppService
 			ds.Provider.AddParameter("@dataobjtype_guid", DbType.Guid, dataobjtype.SID );
 			ds.Provider.AddParameter("@dataobjtype_name", DbType.String, dataobjtype.Name );
 			ds.Provider.AddParameter("@dataobjtype_desc", DbType.String, dataobjtype.Description );
-			ds.Provider.AddParameter("@dbconnguid", DbType.String, dataobjtype.DatabaseConnectionSid );
+			ds.Provider.AddParameter("@dbconnguid", DbType.Guid, dataobjtype.DatabaseConnectionSid );
 			ds.Provider.AddParameter("@tablename", DbType.String, dataobjtype.TableName );
 			ds.Provider.AddParameter("@name_col", DbType.String, dataobjtype.NameColumn );
 			ds.Provider.AddParameter("@id_col", DbType.String, dataobjtype.IDColumn );

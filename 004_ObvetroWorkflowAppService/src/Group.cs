@@ -1595,7 +1595,7 @@ namespace Obvetro.Workflow.AppService
                 ds.Provider.DisposeParameters = false;
 
                 ds.Provider.AddParameter("@deleted_date", DbType.DateTime, DateTime.UtcNow);
-                ds.Provider.AddParameter("@deleted_by", DbType.String, _token.UserID);
+                ds.Provider.AddParameter("@deleted_by", DbType.Guid, _token.UserID);
                 ds.Provider.AddParameter("@group_guid", DbType.Guid, group_id);
 
                 int rc = 0;

@@ -77,7 +77,7 @@ namespace Obvetro.Workflow.AppService
 
                 // Bound as a parameter rather than concatenated into the SQL, so the task id
                 // cannot alter the statement.
-                ds.Provider.AddParameter("@itask_guid", DbType.String, itask_sid);
+                ds.Provider.AddParameter("@itask_guid", DbType.Guid, itask_sid);
 
                 try
                 {
@@ -113,15 +113,15 @@ namespace Obvetro.Workflow.AppService
 
                 // The order of these AddParameter calls fixes the Parameters[0..4] indexes used in
                 // the loop. Reordering them would write values into the wrong columns.
-                ds.Provider.AddParameter("@icr_guid", DbType.String, null);
-                ds.Provider.AddParameter("@itask_guid", DbType.String, null);
-                ds.Provider.AddParameter("@transition_guid", DbType.String, null);
-                ds.Provider.AddParameter("@condition_guid", DbType.String, null);
+                ds.Provider.AddParameter("@icr_guid", DbType.Guid, null);
+                ds.Provider.AddParameter("@itask_guid", DbType.Guid, null);
+                ds.Provider.AddParameter("@transition_guid", DbType.Guid, null);
+                ds.Provider.AddParameter("@condition_guid", DbType.Guid, null);
                 ds.Provider.AddParameter("@result", DbType.String, null);
                 // Evaluated once, so every row in a single Save shares the same CREATED_DATE and
                 // CREATED_BY.
                 ds.Provider.AddParameter("@created_date", DbType.String, DateTime.UtcNow);
-                ds.Provider.AddParameter("@created_by", DbType.String, _token.UserID);
+                ds.Provider.AddParameter("@created_by", DbType.Guid, _token.UserID);
 
                 foreach (InstanceConditionData instanceconditondata in instanceconditondatalist)
                 {

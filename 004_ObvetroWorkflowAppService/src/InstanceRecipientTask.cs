@@ -923,7 +923,7 @@ namespace Obvetro.Workflow.AppService
                         FROM VW_RECIPIENT_TASKS_ACTIVE
                         WHERE RECIPIENT_GUID = @contact_guid ";
 
-                if (dataSrvc.Provider.Name.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
+                if (dataSrvc.Provider.Name.Equals("Oracle", StringComparison.OrdinalIgnoreCase) || dataSrvc.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase))
                 {
                     query = query.Replace("dbo.fn_", "fn_");
                 }

@@ -153,7 +153,7 @@ namespace Obvetro.Workflow.AppService
             DataTable d = new DataTable();
             ObjectHistoryList o = new ObjectHistoryList();
             string qry = "select OBJECT_SID, OBJECT_TYPE,OBJECT_NAME, ACTION, ACTION_DATE, CONTACT_SID,CONTACT_NAME FROM V_OBJECT_ACTIVITY WHERE contact_sid = @CONTACT_SID";
-            s.Provider.AddParameter("@CONTACT_SID", DbType.String, ContactSID);
+            s.Provider.AddParameter("@CONTACT_SID", DbType.Guid, ContactSID);
 
             if (ObjectTypes.Length > 0)
             {
@@ -249,11 +249,11 @@ namespace Obvetro.Workflow.AppService
             DataTable d = new DataTable();
             ObjectHistoryList holder = new ObjectHistoryList();
             string qry = "select OBJECT_SID, OBJECT_TYPE, OBJECT_NAME, ACTION, ACTION_DATE, CONTACT_SID,CONTACT_NAME FROM V_OBJECT_HISTORY WHERE OBJECT_SID = @OBJECT_SID";
-            s.Provider.AddParameter("@OBJECT_SID", DbType.String, o.SID);
+            s.Provider.AddParameter("@OBJECT_SID", DbType.Guid, o.SID);
             if (ContactSID != string.Empty)
             {
                 qry += " and contact_sid = @CONTACT_SID";
-                s.Provider.AddParameter("@CONTACT_SID", DbType.String, ContactSID);
+                s.Provider.AddParameter("@CONTACT_SID", DbType.Guid, ContactSID);
             }
             if (StartRange != DateTime.MinValue)
             {
@@ -322,7 +322,7 @@ namespace Obvetro.Workflow.AppService
             if (ContactSid != string.Empty)
             {
                 qry += " and contact_sid = @CONTACT_SID";
-                s.Provider.AddParameter("@CONTACT_SID", DbType.String, ContactSid);
+                s.Provider.AddParameter("@CONTACT_SID", DbType.Guid, ContactSid);
             }
             if (StartRange != DateTime.MinValue)
             {
@@ -711,8 +711,8 @@ namespace Obvetro.Workflow.AppService
                             WHERE 
                                     URA_SID = @oh_sid";
 
-            s.Provider.AddParameter("@oh_sid", DbType.String, activityItem.SID);
-            s.Provider.AddParameter("@obj_sid", DbType.String, activityItem.ObjectSID);
+            s.Provider.AddParameter("@oh_sid", DbType.Guid, activityItem.SID);
+            s.Provider.AddParameter("@obj_sid", DbType.Guid, activityItem.ObjectSID);
             s.Provider.AddParameter("@obj_type", DbType.String, activityItem.ObjectType);
             s.Provider.AddParameter("@action", DbType.String, activityItem.Action.ToString());
             s.Provider.AddParameter("@source", DbType.String, activityItem.Source);

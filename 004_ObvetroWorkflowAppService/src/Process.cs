@@ -1411,7 +1411,7 @@ namespace Obvetro.Workflow.AppService
                 // Parameters are kept between executions so the one @category_guid parameter can
                 // be reused and reassigned on each loop pass.
                 ds.Provider.DisposeParameters = false;
-                ds.Provider.AddParameter("@category_guid", System.Data.DbType.String, null);
+                ds.Provider.AddParameter("@category_guid", System.Data.DbType.Guid, null);
                 string query_stem = "SELECT CATEGORY_GUID,CATEGORY_NAME FROM CATEGORY WHERE CATEGORY_GUID = \n" +
                                     "(SELECT PARENT_GUID FROM CATEGORY WHERE CATEGORY_GUID = @category_guid)";
 

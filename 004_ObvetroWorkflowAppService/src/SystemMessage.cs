@@ -46,7 +46,7 @@ public class SystemMessage : BaseObject
         private long Count(bool includeDeleted)
         {
             DataService d = new DataService(_token);
-            return d.Provider.GetCount("system_message", includeDeleted);
+            return d.Provider.GetCount("system_messages", includeDeleted);
         } 
 
         public List<SystemMessage> List(List<Filter> filterList)

@@ -183,7 +183,7 @@ namespace Obvetro.Workflow.AppService
                 DataService ds = new DataService(_token);
                 DataTable dt = new DataTable();
 
-                ds.Provider.AddParameter("@process_task_guid", DbType.String, filter);
+                ds.Provider.AddParameter("@process_task_guid", DbType.Guid, filter);
 
                 try
                 {

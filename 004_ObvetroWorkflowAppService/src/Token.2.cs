@@ -639,7 +639,7 @@ namespace Obvetro.Workflow.AppService
 				{
 					string sql = "delete from concurrent_logins where login_history_id = @login_history_id";
 					DataService db = new DataService(t);
-					db.Provider.AddParameter("@login_history_id", DbType.String, t.ConcurrentID);
+					db.Provider.AddParameter("@login_history_id", DbType.Guid, t.ConcurrentID);
 					db.Provider.ExecuteNonQuery(sql);
 				}
 				catch (Exception ex)

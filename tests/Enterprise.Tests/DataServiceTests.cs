@@ -34,7 +34,7 @@ namespace Enterprise.Tests
       Provider mysql = new Provider("", "MySql");
       mysql.AddParameter("@id", DbType.Guid, id);
       Assert.Equal("0F8FAD5BD9CB469FA16570867728950E", ((IDataParameter)mysql.Parameters[0]).Value);
-      Assert.Equal("SELECT * FROM T WHERE ID = UNHEX(@id)", mysql.FormatSqlText("SELECT * FROM T WHERE ID = @id"));
+      Assert.Equal("SELECT * FROM T WHERE ID = UNHEX(REPLACE(@id,'-',''))", mysql.FormatSqlText("SELECT * FROM T WHERE ID = @id"));
 
       Provider sql = new Provider("", "SQLServer");
       sql.AddParameter("@id", DbType.Guid, id);

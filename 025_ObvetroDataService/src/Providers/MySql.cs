@@ -248,12 +248,13 @@ namespace Obvetro.DataService.Providers
 
       if(guidparams != null)
       {
-        // Each recorded GUID placeholder is wrapped, e.g. @id becomes UNHEX(@id). Only whole
-        // names are replaced, once each, so @id leaves @idx alone.
+        // Each recorded GUID placeholder is wrapped, e.g. @id becomes UNHEX(REPLACE(@id,'-','')),
+        // so a value set later with its hyphens still matches. Only whole names are replaced,
+        // once each, so @id leaves @idx alone.
         for (int i = 0; i < guidparams.Count; i++)
         {
           if (guidparams.IndexOf(guidparams[i]) != i) continue;
-          sqlString = Regex.Replace(sqlString, Regex.Escape((string)guidparams[i]) + @"(?!\w)", "UNHEX(" + (string)guidparams[i] + ")");
+          sqlString = Regex.Replace(sqlString, Regex.Escape((string)guidparams[i]) + @"(?!\w)", "UNHEX(REPLACE(" + (string)guidparams[i] + ",'-',''))");
         }
       }
       return sqlString;
