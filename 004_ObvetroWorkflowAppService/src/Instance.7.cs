@@ -450,11 +450,11 @@ namespace Obvetro.Workflow.AppService
 
                 if (string.IsNullOrEmpty(sort))
                 {
-                     query.AppendSort("Instance", "CreatedDate", "Desc");
+                     query.AppendSort("Instance", "CreatedDate", "Desc", false);
                 }
                 else
                 {
-                    query.AppendSort("Instance", sort.Split(' ')[0], sort.Split(' ')[1]);
+                    query.AppendSort("Instance", sort.Split(' ')[0], sort.Split(' ')[1], false);
                 }
 
 
@@ -546,11 +546,11 @@ namespace Obvetro.Workflow.AppService
 
                 if (string.IsNullOrEmpty(sort))
                 {
-                    query.AppendSort("Instance", "CreatedDate", "Desc");
+                    query.AppendSort("Instance", "CreatedDate", "Desc", false);
                 }
                 else
                 {
-                    query.AppendSort("Instance", sort.Split(' ')[0], sort.Split(' ')[1]);
+                    query.AppendSort("Instance", sort.Split(' ')[0], sort.Split(' ')[1], false);
                 }
 
 

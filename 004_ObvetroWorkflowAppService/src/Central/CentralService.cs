@@ -42,7 +42,7 @@ namespace Obvetro.Workflow.AppService.Central
 
             // The count query's scalar result is cast to int, so a different numeric type returned
             // there would throw.
-            if ((int)qg.ExecuteQuery(QueryReturnType.Scalar) > 0)
+            if (Convert.ToInt32(qg.ExecuteQuery(QueryReturnType.Scalar)) > 0)
             {
                 return true;
             }
@@ -57,7 +57,7 @@ namespace Obvetro.Workflow.AppService.Central
             filters.Add(new Filter() { Field = "CUSTOMER_ID", Data = new FilterData() { Type = "String", Comparison = "eq", Value = _anonID.CustomerID } });
             qg.CreateCountStatement("CentralCustomer", "*", filters, false, true);
 
-            if ((int)qg.ExecuteQuery(QueryReturnType.Scalar) > 0)
+            if (Convert.ToInt32(qg.ExecuteQuery(QueryReturnType.Scalar)) > 0)
             {
                 return true;
             }
