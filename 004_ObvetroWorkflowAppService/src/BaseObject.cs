@@ -6,7 +6,8 @@ using TimeZoneConverter;
 namespace Obvetro.Workflow.AppService
 {
     /// <summary>
-    /// Base of every entity: its SID (a GUID) and ID (a number from a named sequence), the token
+    /// Base of every entity: its SID (a GUID, new for every object built) and ID (a number from the
+    /// named sequence _seqcolumn, taken when first read by an object that has a token), the token
     /// it was loaded or created with, the created, modified and deleted stamps, and the helpers the
     /// entities share for GUIDs, dates, enums and bit masks.
     /// </summary>
@@ -14,8 +15,8 @@ namespace Obvetro.Workflow.AppService
     {
         protected internal Token _token;
         /// <summary>
-        /// Set by the constructors that build a new object with a token: such an object gets a new
-        /// SID and the next ID of its sequence (_seqcolumn) when they are first read.
+        /// Set by the constructors that build a new object with a token: saving such an object
+        /// inserts it.
         /// </summary>
         protected internal bool tv;
         protected internal string _seqcolumn;
@@ -29,16 +30,14 @@ namespace Obvetro.Workflow.AppService
         protected internal string _deletedby;
         protected internal string _historyName;
 
+        public BaseObject()
+        {
+            _sid = NewGuid();
+        }
+
         public string SID
         {
-            get
-            {
-                if (string.IsNullOrEmpty(_sid) && tv)
-                {
-                    _sid = NewGuid();
-                }
-                return _sid;
-            }
+            get { return _sid; }
             set { _sid = value; }
         }
 
@@ -46,7 +45,7 @@ namespace Obvetro.Workflow.AppService
         {
             get
             {
-                if (_id == 0 && tv && !string.IsNullOrEmpty(_seqcolumn))
+                if (_id == 0 && _token != null && !string.IsNullOrEmpty(_seqcolumn))
                 {
                     _id = GetID(_seqcolumn);
                 }

@@ -537,7 +537,7 @@ namespace Obvetro.Workflow.AppService
                 
                 if (!cacheSetting.ToFile)
                 {
-                    if ((System.Web.HttpRuntime.AppDomainAppId != null))
+                    if (WebHosted)
                     {
                         return (System.Web.HttpRuntime.Cache.Get(key));
                     }
@@ -635,6 +635,10 @@ namespace Obvetro.Workflow.AppService
             }
         }
 
+        // Hosted by ASP.NET: the ".appId" that HttpRuntime.AppDomainAppId reads, read without touching
+        // HttpRuntime, whose first use on Mono swaps in the web configuration (appSettings then read empty).
+        private static bool WebHosted { get { return AppDomain.CurrentDomain.GetData(".appId") != null; } }
+
         public CacheSetting GetCacheSetting(CacheSettingKey settingKey)
         {
             CacheSetting cacheSetting = null;
@@ -671,12 +675,12 @@ namespace Obvetro.Workflow.AppService
             Object cacheSection = ConfigurationManager.GetSection("CacheSettings");
             if (cacheSection == null)
             {
-                cacheSection = System.Web.HttpRuntime.Cache.Get("CacheSettings");
+                cacheSection = WebHosted ? System.Web.HttpRuntime.Cache.Get("CacheSettings") : null;
                 if (cacheSection == null)
                 {
                     cacheSection = new CacheSetting.CacheSettingSectionHandler().Create(null, null, null);
 
-                    if (cacheSection != null)
+                    if (cacheSection != null && WebHosted)
                     {
                         System.Web.HttpRuntime.Cache.Insert("CacheSettings", cacheSection, null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.NotRemovable, null);
                     }
@@ -724,7 +728,7 @@ namespace Obvetro.Workflow.AppService
                 {
                     cacheKey += "_" + keyExt;
                 }
-                if ((System.Web.HttpRuntime.AppDomainAppId != null))
+                if (WebHosted)
                 {
                     if (System.Web.HttpRuntime.Cache[cacheKey] != null)
                     {
@@ -838,7 +842,7 @@ namespace Obvetro.Workflow.AppService
 
                 if (string.IsNullOrEmpty(depPath))
                 {
-                    depPath = (HttpRuntime.AppDomainAppId != null) ? HttpRuntime.AppDomainAppPath : AppDomain.CurrentDomain.BaseDirectory;
+                    depPath = WebHosted ? HttpRuntime.AppDomainAppPath : AppDomain.CurrentDomain.BaseDirectory;
                 }
 
                 string depValue = !string.IsNullOrEmpty(cacheSetting.DependencyFile) ? cacheSetting.DependencyFile : "_cache_" + _token.DataID + "_" + cacheSetting.Key.ToString() + ".dep";

@@ -1379,17 +1379,19 @@ namespace Obvetro.Workflow.AppService
                     Data = new FilterData() { Comparison = "like", Value = "%" + filter.ToLowerInvariant().Replace(" ", "%") + "%" },
                     Conjunction = "where"
                 });
+                // EVT-323, as in NonMemberSearchCnt: leave out the group's members
+                where.Add(new Filter() { Field = "sid", Data = new FilterData() { Comparison = "not in", Value = "(select member_guid from contact_xref_groups where group_guid = @group_guid)" }, Conjunction = "and" });
 
                 if ((includetypes & 0x01) == 0x01)
                 {
                     q.CreateSelectStatement("GroupMember", "Contact", where, false, true);
                 }
-                where[0].Mapping = null;
+                where.ForEach(w => w.Mapping = null);
                 if ((includetypes & 0x02) == 0x02)
                 {
                     q.CreateSelectStatement("GroupMember", "Group", where, false, true);
                 }
-                where[0].Mapping = null;
+                where.ForEach(w => w.Mapping = null);
                 if ((includetypes & 0x04) == 0x04)
                 {
                     q.CreateSelectStatement("GroupMember", "Role", where, false, true);

@@ -1585,14 +1585,14 @@ namespace Obvetro.Workflow.AppService
                     {
                         Task.TaskService ts = new Task.TaskService(_token);
 
-                        Task t = new Task();
+                        Task t = new Task(_token);
                         t.Name = "Start Process";
                         t.ProcessID = process.SID;
                         t.TaskQueueRank = TaskQueueRank.Initialization;
                         t.TaskTypeSID = "35B989BF-BC68-487A-B1BB-D225B1EE6057";
                         ts.Insert(t);
 
-                        t = new Task();
+                        t = new Task(_token);
                         t.Name = "End Process";
                         t.ProcessID = process.SID;
                         t.TaskQueueRank = TaskQueueRank.Completion;

@@ -54,7 +54,7 @@ namespace Obvetro.Workflow.AppService
         {
             _token = t;
             tv = true;
-            _seqcolumn = "PROCESS_ID";
+            _seqcolumn = "WIDGET_ID";
         }
 
         public class WidgetService : BaseService

@@ -73,13 +73,16 @@ namespace Enterprise.Tests
     }
 
     [Fact]
-    public void ObjectBuiltWithoutNewFlagTakesNoIdOrSid()
+    public void NewObjectsGetTheirOwnSidButNoIdWithoutAToken()
     {
-      // Process() is how loaders build objects read from the database: reading ID must not
-      // run the sequence (there is no database here, so it would fail or give 1).
+      // Without a token, reading ID must not run the sequence (it needs the tenant's database).
       var process = new Process();
       Assert.Equal(0, process.ID);
-      Assert.Null(process.SID);
+      Assert.True(BaseObject.IsGuid(process.SID));
+      Assert.NotEqual(process.SID, new Process().SID);
+      // A SID set empty stays empty: callers test it to add nobody.
+      var member = new GroupMember { SID = "" };
+      Assert.Equal("", member.SID);
     }
 
     [Fact]
@@ -286,16 +289,7 @@ namespace Enterprise.Tests
     [Fact]
     public void DataServiceOfTheTenantRunsParameterisedSqlWithPagingAndGuids()
     {
-      // Behind the licence check: the tenant is built from its stored settings, as the loader does.
-      var instance = new DataInstance
-      {
-        SystemSettings = new SystemSettings.SystemSettingsService().GetInstanceSystemSettings(Live.DemoTenantGuid),
-        HasSystemAcount = true,
-      };
-      var cache = AppDomain.CurrentDomain.GetData("DATA_INTANCES_HASH_TABLE") as SortedList ?? new SortedList();
-      cache[instance.ID.ToLower()] = instance;
-      AppDomain.CurrentDomain.SetData("DATA_INTANCES_HASH_TABLE", cache);
-      Token token = Token.SecurityService.SystemToken(instance.ID);
+      Token token = DemoTenant.Token();
 
       new DataService(token).Provider.ExecuteNonQuery("DROP TABLE IF EXISTS T_ROWS");
       new DataService(token).Provider.ExecuteNonQuery("CREATE TABLE T_ROWS (ROW_GUID BINARY(16), N INT, NAME VARCHAR(20))");
