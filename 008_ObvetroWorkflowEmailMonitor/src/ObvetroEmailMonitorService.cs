@@ -8,7 +8,7 @@ using System.Configuration;
 using System.Collections;
 using System.IO;
 using System.Diagnostics;
-using Obvetro.Workflow.AppService.SystemSettings;
+using static Obvetro.Workflow.AppService.SystemSettings;
 
 
 namespace Obvetro.Workflow.EmailMonitor
@@ -119,7 +119,7 @@ namespace Obvetro.Workflow.EmailMonitor
         {
             // This must be set before the first Log call, because Log builds its file path from
             // it.
-            _sLogDirectory = AppDomain.CurrentDomain.BaseDirectory + "\\em_logs";
+            _sLogDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "em_logs");
             if (!(Directory.Exists(_sLogDirectory)))
             {
                 System.IO.Directory.CreateDirectory(_sLogDirectory);
