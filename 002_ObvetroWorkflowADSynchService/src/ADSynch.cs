@@ -6,7 +6,7 @@ using System.IO;
 using System.Xml;
 using System.Configuration;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Contact;
+using static Obvetro.Workflow.AppService.Contact;
 namespace Obvetro.Workflow.ADSynchService
 {
 	/// <summary>
@@ -697,7 +697,7 @@ namespace Obvetro.Workflow.ADSynchService
 													+ "\\" + managerPropVal;
 											}
 											// Get the user from Obvetro that matches the active directory manager.
-											ContactList managers = contactService.List(managerPropVal, false, ContactSelectType.LoginAndNetworkId);
+											ContactList managers = contactService.List(managerPropVal, false, ContactSelectType.ByUsername, null);
 											// The manager is set only on an exact single match. No
 											// match, or several, leaves ManagerSID as it was,
 											// which for an existing contact is the stored value.

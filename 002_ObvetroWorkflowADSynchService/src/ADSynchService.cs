@@ -137,7 +137,7 @@ namespace Obvetro.Workflow.ADSynchService {
                         // The same list object goes to both synchronizers. Contacts they add and
                         // IsSynched flags they set are therefore visible to the one that runs
                         // later.
-                        ContactList allUsers = contactService.List(string.Empty, true, ContactSelectType.UserAndRoleID, null, -1, -1, true);
+                        ContactList allUsers = contactService.List(string.Empty, true, ContactSelectType.All, null, -1, -1, true);
                         sb.LogMessage(DateTime.Now.ToString() + "\tUsers retrieved " + allUsers.Count.ToString());
 
                         // Directory synchronization runs before database synchronization for every
@@ -634,8 +634,10 @@ namespace Obvetro.Workflow.ADSynchService {
         /// </summary>
         static void Main(string[] args) {
             // When service is executed by Windows OS, it executes Main() method with empty
-            // array of program arguments. It starts in original AppDomain.
-            if (AppDomain.CurrentDomain.FriendlyName != m_sSHADOW_APPDOMAIN) {
+            // array of program arguments. It starts in original AppDomain. Under Mono's
+            // mono-service the service runs in the domain it starts, where its RunService hook is set.
+            if (AppDomain.CurrentDomain.FriendlyName != m_sSHADOW_APPDOMAIN
+                && typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(null) == null) {
                 _CreateShadowCopyDomain(args);
             } else // When AppDomain is created and service runs in that AppDomain, it executes
               // Main() with cmd arguments that were provided when invoking AppDomain.ExecuteAssembly.

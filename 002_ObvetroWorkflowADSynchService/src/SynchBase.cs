@@ -29,7 +29,7 @@ namespace Obvetro.Workflow.ADSynchService {
         {
             try
             {
-                string fn = System.AppDomain.CurrentDomain.BaseDirectory + t.DataID + "_sync_log.xml";
+                string fn = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, t.DataID + "_sync_log.xml");
                 if (!System.IO.File.Exists(fn))
                 {
                     System.Xml.XmlTextWriter xtw = new System.Xml.XmlTextWriter(fn, System.Text.Encoding.UTF8);
@@ -69,7 +69,7 @@ namespace Obvetro.Workflow.ADSynchService {
             if (this.LogMode == "Full")
             {
                 // The file is opened in append mode and closed on each call.
-                System.IO.StreamWriter l = new System.IO.StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "sync_messages.log", true);
+                System.IO.StreamWriter l = new System.IO.StreamWriter(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sync_messages.log"), true);
                 l.WriteLine(msg);
                 l.Close();
             }
