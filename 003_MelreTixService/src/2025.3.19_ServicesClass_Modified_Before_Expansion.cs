@@ -6,7 +6,7 @@ namespace MelreTix.Service
 
 	using Obvetro.Workflow.AppService;
 	using Obvetro.Workflow.AppService.Central;
-	using Obvetro.Workflow.AppService.Report50;
+	using static Obvetro.Workflow.AppService.Report50;
 
 	using MelreTix.Service.Contracts;
 
@@ -17,13 +17,16 @@ namespace MelreTix.Service
 	using Process = Obvetro.Workflow.AppService.Process;
 	using ProcessService = Obvetro.Workflow.AppService.Process.ProcessService;
 	using Token = Obvetro.Workflow.AppService.Token;
+	using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+	using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+	using PublishStatus = Obvetro.Workflow.AppService.PublishStatus;
 
 
 	public partial class ObvetroService
 	{
-		protected Token _userToken;
-		protected Consumer _consumer;
-		protected string _oauthToken;
+		protected Token _userToken = IncomingProperty<Token>("iapi_user_token");
+		protected Consumer _consumer = IncomingProperty<Consumer>("iapi_consumer");
+		protected string _oauthToken = IncomingProperty<string>("iapi_oauth_token");
 
 		const string MASKED_PASSWORD = "********";
 

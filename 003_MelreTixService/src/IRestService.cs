@@ -1,7 +1,6 @@
 using Obvetro.Workflow.AppService;
 using Obvetro.Workflow.AppService.Central;
-using Obvetro.Workflow.AppService.Report50;
-using MelreTix.Service.Contracts;
+using static Obvetro.Workflow.AppService.Report50;
 using MelreTix.Service.Core;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +10,8 @@ using Task = MelreTix.Service.Contracts.Task;
 
 namespace MelreTix.Service
 {
+    using MelreTix.Service.Contracts;
+
     /// <summary>
     /// Every operation below is exposed over WCF Web HTTP, and this namespace forms part of the
     /// contract's identity. Changing it changes the contract that clients and bindings see.
@@ -1295,7 +1296,7 @@ namespace MelreTix.Service
 		[OperationContract]
         [DynamicContentType]
 		[WebGet(UriTemplate = "holidays/?start={start}&limit={limit}", BodyStyle = WebMessageBodyStyle.Bare)]
-		Obvetro.ObjConversionService.DataItemsContainer Holidays_List(string start, string limit);
+		Obvetro.Workflow.AppService.DataItemsContainer Holidays_List(string start, string limit);
 
         /// <summary>
         /// Returns the Holiday object with the specified sid
@@ -2768,7 +2769,7 @@ namespace MelreTix.Service
         [DynamicContentType]
 		[WebInvoke(UriTemplate = "query", Method = "POST", BodyStyle = WebMessageBodyStyle.Bare)]
         [EndpointAccess(AccessLevels=new []{EndpointContext.ApiUser, EndpointContext.DefaultUser}, Accessible = EndpointAccessible.ByUser)]
-		Obvetro.ObjConversionService.DataItemsContainer Query(OpenQuery queryObj);
+		Obvetro.Workflow.AppService.DataItemsContainer Query(OpenQuery queryObj);
         #endregion
 
         /*
@@ -3352,7 +3353,7 @@ namespace MelreTix.Service
 		[OperationContract]
 		[DynamicContentType]
 		[WebInvoke(UriTemplate = "reports/{sid}/query/?object_type={object_type}", BodyStyle = WebMessageBodyStyle.Bare, Method = "POST")]
-		Obvetro.ObjConversionService.DataItemsContainer GenerateReportQuery(string sid, string object_type, object[][] oArrReportParams);
+		Obvetro.Workflow.AppService.DataItemsContainer GenerateReportQuery(string sid, string object_type, object[][] oArrReportParams);
 
         /// <summary>
         /// Generate the SQL query used to run the report and return it as a string. Useful for debugging purposes
@@ -3769,7 +3770,7 @@ namespace MelreTix.Service
 		[OperationContract]
 		[DynamicContentType]
 		[WebGet(UriTemplate = "system/information/list", BodyStyle = WebMessageBodyStyle.Bare)]
-		Obvetro.ObjConversionService.DataItemsContainer GetSystemInformation();
+		Obvetro.Workflow.AppService.DataItemsContainer GetSystemInformation();
 
 		/// <summary>
 		/// Starts the System Update
@@ -3787,7 +3788,7 @@ namespace MelreTix.Service
 		[OperationContract]
 		[DynamicContentType]
 		[WebGet(UriTemplate = "system/update/{patch_sid}/monitor/?start={start}&limit={limit}&logtype={logtype}", BodyStyle = WebMessageBodyStyle.Bare)]
-		Obvetro.ObjConversionService.DataItemsContainer MonitorSystemUpdates(string patch_sid, string logtype, string start, string limit);
+		Obvetro.Workflow.AppService.DataItemsContainer MonitorSystemUpdates(string patch_sid, string logtype, string start, string limit);
 
 		/// <summary>
 		/// Downloads the system update log
@@ -3813,7 +3814,7 @@ namespace MelreTix.Service
 		[OperationContract]
 		[DynamicContentType]
 		[WebGet(UriTemplate = "system/update/logs", BodyStyle = WebMessageBodyStyle.Bare)]
-		Obvetro.ObjConversionService.DataItemsContainer SystemUpdateLogs();
+		Obvetro.Workflow.AppService.DataItemsContainer SystemUpdateLogs();
 
 		/// <returns>Object array with system update overrides</returns>
 		[OperationContract]

@@ -9,21 +9,18 @@ using System.Xml.Linq;
 using Obvetro.ObjConversionService;
 using FilterSvc = Obvetro.Workflow.AppService.Report50;
 using System.Xml;
-using Obvetro.Workflow.AppService.Report50;
+using static Obvetro.Workflow.AppService.Report50;
 using Report = MelreTix.Service.Contracts.Report;
-using DataItemsContainer = Obvetro.ObjConversionService.DataItemsContainer;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using System.Web.Script.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 using Obvetro.Common;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.ObvetroAppHandlers;
-using MindFusion.Diagramming;
-using Obvetro.Common.ErrorHandling;
-using Obvetro.Common.ObvetroApp;
-using Obvetro.Common.DatabaseAdapter;
 using System.Data.SqlClient;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
 
 namespace MelreTix.Service
 {

@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.ServiceModel;
 using Obvetro.ObjConversionService;
-using Obvetro.ObjConversionService.Spatial;
 using Obvetro.Workflow.AppService;
 using FormService = Obvetro.Workflow.AppService.FormBuilder.Form.FormService;
 using QuestionService = Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService;
@@ -17,17 +16,13 @@ using Question = Obvetro.Workflow.AppService.FormBuilder.Question;
 using QuestionChoice = Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
 using Obvetro.Workflow.AppService.FormBuilder;
 using MelreTix.Service.Contracts;
-using MelreTix.Service.Contracts.Designer;
 using Obvetro.Common;
-using Obvetro.Workflow.AppService.FormBuilder.Page;
 using Obvetro.Workflow.AppService.Licensing;
-using Obvetro.Workflow.AppService.Workflow.Action.ActionAttribute;
-using RespondentList = Obvetro.Workflow.AppService.FormBuilder.RespondentList;
-using Obvetro.Workflow.AppService.FormBuilder.CSSClasses;
-using Obvetro.Workflow.AppService.FormBuilder.Instance;
 using System.Data.SqlClient;
-using Obvetro.ObjConversionService.SqlClient;
 using System.Web;
+using QuestionLineItemColumn = Obvetro.Workflow.AppService.FormBuilder.QuestionLineItemColumn;
+using YesNo = Obvetro.Workflow.AppService.YesNo;
+using QuestionType = Obvetro.Workflow.AppService.FormBuilder.QuestionType;
 #endregion
 
 namespace MelreTix.Service {

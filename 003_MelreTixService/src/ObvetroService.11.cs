@@ -12,12 +12,7 @@ using System.Xml.Linq;
 
 
 using SPS = Obvetro.Workflow.AppService;
-using SP50 = Obvetro.Workflow.AppService.Opened50;
-using Options = Obvetro.Workflow.AppService.Opened50.OpenOptions;
-using TransitionStatus = Obvetro.Workflow.AppService.Opened50.TransitionResponse.TransitionStatus;
-using OpenDoc = Obvetro.Workflow.AppService.Opened50.OpenDoc;
 using CNTs = MelreTix.Service.Contracts;
-using AppPath = Obvetro.Workflow.AppService.Opened50.ProcessPath;
 using Obvetro.Common;
 using System.Net.Mail;
 using Obvetro.ObjConversionService;

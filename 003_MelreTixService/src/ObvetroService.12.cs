@@ -19,6 +19,10 @@ using Obvetro.ObjConversionService;
 using System.Drawing.Printing;
 using SearchItem = MelreTix.Service.Contracts.SearchItem;
 using SystemMessage = MelreTix.Service.Contracts.SystemMessage;
+using SystemSettings = Obvetro.Workflow.AppService.SystemSettings;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using PublishStatus = Obvetro.Workflow.AppService.PublishStatus;
 
 
 namespace MelreTix.Service

@@ -7,15 +7,9 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Obvetro.Workflow.AppService;
-using Obvetro.Widget;
 using System.Text;
-using MindFusion.Diagramming.Export;
-using MindFusion.Diagramming;
 using MelreTix.Service.Contracts;
 using Obvetro.ObjConversionService;
-using Obvetro.ObjConversionService.JSONConverter;
-using Obvetro.ObjConversionService.JSONConverter.ObjectTypes;
-using Obvetro.ObjConversionService.JSONConverter.Serializer;
 using System.ServiceModel;
 using Obvetro.Common;
 using System.Dynamic;
@@ -26,6 +20,12 @@ using System.Net.Mail;
 using System.IO;
 using System.Net.Mime;
 using Tab = Obvetro.Workflow.AppService.Tab;
+using TaskState = Obvetro.Workflow.AppService.TaskState;
+using UserPermission = Obvetro.Workflow.AppService.UserPermission;
+using Task = Obvetro.Workflow.AppService.Task;
+using FilterService = Obvetro.Workflow.AppService.FilterService;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
 
 namespace MelreTix.Service
 {
@@ -148,7 +148,7 @@ namespace MelreTix.Service
 
             if (string.IsNullOrEmpty(t.SID))
             {
-                if (tabService.CheckPermissions(ObjectTypes.Tab, Obvetro.Workflow.AppService.PermissionType.INSERT))
+                if (tabService.CheckPermissions(ObjectType.Tab, Obvetro.Workflow.AppService.PermissionType.INSERT))
                 {
                     Tab result = tabService.Insert(Contracts.Tab.Converter.Export(t));
 
@@ -175,7 +175,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (tabService.CheckPermissions(ObjectTypes.Tab, Obvetro.Workflow.AppService.PermissionType.UPDATE))
+                if (tabService.CheckPermissions(ObjectType.Tab, Obvetro.Workflow.AppService.PermissionType.UPDATE))
                 {
                     tabService.Update(Contracts.Tab.Converter.Export(t));
 
@@ -213,7 +213,7 @@ namespace MelreTix.Service
         public int TabsReorder(string[] tabSIDs)
         {
             Tab.TabService tabService = new Tab.TabService(_userToken);
-            if (tabService.CheckPermissions(ObjectTypes.Tab, PermissionTypes.INSERT))
+            if (tabService.CheckPermissions(ObjectType.Tab, PermissionTypes.INSERT))
             {
                 for (int i = 0; i < tabSIDs.Length; i++)
                 {
@@ -251,7 +251,7 @@ namespace MelreTix.Service
             List<string> listWidgetInTabSIDs = new List<string>();
             Contracts.TabWidget[] result = null;
 
-            if (tabService.CheckPermissions(ObjectTypes.Tab, PermissionTypes.UPDATE))
+            if (tabService.CheckPermissions(ObjectType.Tab, PermissionTypes.UPDATE))
             {
                 Tab tab = null;
                 if (!string.IsNullOrEmpty(TabSID))
@@ -366,7 +366,7 @@ namespace MelreTix.Service
 
             if (rootPermissions.Length == 0 && tabPermission.Count > 0)
             {
-                tabUP = tabPermission.Where(p => p.OwnerType.Equals(ObjectTypes.Tab)).ToArray();
+                tabUP = tabPermission.Where(p => p.OwnerType.Equals(ObjectType.Tab)).ToArray();
                 string ownerSIDs = string.Empty;
 
                 if (tabUP.Length != 0)
@@ -481,7 +481,7 @@ namespace MelreTix.Service
             taskService.SetModified("Process", process_sid, _userToken.UserID);
 
             var collConverter = new CollectionConverter();
-            mxGraphModel graphModel = (mxGraphModel)BaseService.Deserialize(json, typeof(mxGraphModel));
+            mxGraphModel graphModel = (mxGraphModel)taskService.Deserialize(json, typeof(mxGraphModel));
             graphModel.cells.RemoveAll(gc => gc.parent != "0" && gc.parent != "1");
 
             //delete all tasks that are in the database but no longer in the graph
@@ -490,7 +490,7 @@ namespace MelreTix.Service
             var transitionsToDelete = new List<Transition>();
             foreach (var task in tasksFromDatabase)
             {
-                var flowCell = graphModel.cells.FirstOrDefault(gc => gc.sid == task.SID);
+                var flowCell = graphModel.cells.FirstOrDefault(gc => gc.id == task.SID);
                 if (flowCell == null)
                 {
                     tasksToDelete.Add(task);
@@ -498,7 +498,7 @@ namespace MelreTix.Service
             }
 
             //first delete transitions in case one of the tasks attached to it needs to be deleted first
-            transitionsToDelete.ForEach(t => transitionService.Delete(t));
+            transitionsToDelete.ForEach(t => transitionService.Delete(t.SID));
 
             //delete all tasks that are no longer in the graph 
             //transitions should be deleted already from the above block of code

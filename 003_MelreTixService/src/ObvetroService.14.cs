@@ -1,5 +1,5 @@
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Instance;
+using static Obvetro.Workflow.AppService.Instance;
 using Obvetro.ObjConversionService;
 using System;
 using System.Collections.Generic;
@@ -17,11 +17,13 @@ using System.Net.Security;
 using MelreTix.Service.Contracts;
 using System.Net.Mail;
 using System.Xml.Schema;
-using Obvetro.Workflow.Model;
-using Obvetro.Workflow.AppService.MultiPageTask;
 // HTML to PDF converter
-using ephtmltopdf;
 using InstanceRecipientTask = Obvetro.Workflow.AppService.InstanceRecipientTask;
+using FilterService = Obvetro.Workflow.AppService.FilterService;
+using Task = Obvetro.Workflow.AppService.Task;
+using InstanceTaskData = Obvetro.Workflow.AppService.InstanceTaskData;
+using TaskAttribute = Obvetro.Workflow.AppService.TaskAttribute;
+using TaskState = Obvetro.Workflow.AppService.TaskState;
 
 namespace MelreTix.Service
 {

@@ -12,6 +12,16 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Widget = MelreTix.Service.Contracts.Widget;
+using InstanceTask = Obvetro.Workflow.AppService.InstanceTask;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using Contact = Obvetro.Workflow.AppService.Contact;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using InstanceTaskData = Obvetro.Workflow.AppService.InstanceTaskData;
+using InstanceRecipientTask = Obvetro.Workflow.AppService.InstanceRecipientTask;
+using UserPermission = Obvetro.Workflow.AppService.UserPermission;
+using FilterService = Obvetro.Workflow.AppService.FilterService;
+using WidgetType = Obvetro.Workflow.AppService.WidgetType;
+using DataType = Obvetro.Workflow.AppService.DataType;
 
 namespace MelreTix.Service
 {

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using MelreTix.Service.Contracts;
 using Obvetro.Common;
 using Obvetro.Workflow;
-using ephtmltopdf;
 using System.Globalization;
 
 namespace MelreTix.Service

@@ -18,7 +18,7 @@ namespace MelreTix.Service
                 {
                     BaseObjectSID = m.BaseObjectSID,
                     SID = m.SID,
-                    ContactType = m.ContactType,
+                    ContactType = (global::Obvetro.Workflow.AppService.ContactType)m.ContactType,
                     ReferenceObjectSID = m.ReferenceObjectSID,
                 };
             }
@@ -29,7 +29,7 @@ namespace MelreTix.Service
                 {
                     BaseObjectSID = m.BaseObjectSID,
                     SID = m.SID,
-                    ContactType = m.ContactType,
+                    ContactType = (global::Obvetro.Workflow.AppService.ContactType)m.ContactType,
                     ReferenceObjectSID = m.ReferenceObjectSID,
                 };
             }
@@ -40,7 +40,7 @@ namespace MelreTix.Service
                 {
                     BaseObjectSID = m.BaseObjectSID,
                     SID = m.SID,
-                    ContactType = m.ContactType,
+                    ContactType = (global::Obvetro.Workflow.AppService.ContactType)m.ContactType,
                     ReferenceObjectSID = m.ReferenceObjectSID,
                 };
             }
@@ -51,7 +51,7 @@ namespace MelreTix.Service
                 {
                     BaseObjectSID = m.BaseObjectSID,
                     SID = m.SID,
-                    ContactType = m.ContactType,
+                    ContactType = (global::Obvetro.Workflow.AppService.ContactType)m.ContactType,
                     ReferenceObjectSID = m.ReferenceObjectSID,
                 };
             }
@@ -62,7 +62,7 @@ namespace MelreTix.Service
                 {
                     BaseObjectSID = m.BaseObjectSID,
                     SID = m.SID,
-                    ContactType = m.ContactType,
+                    ContactType = (global::Obvetro.Workflow.AppService.ContactType)m.ContactType,
                     ReferenceObjectSID = m.ReferenceObjectSID,
                 };
             }
@@ -73,11 +73,11 @@ namespace MelreTix.Service
                 {
                     ID = p.ID,
                     SID = p.SID,
-                    OwnerType = p.OwnerType,
+                    OwnerType = (global::Obvetro.Workflow.AppService.ObjectType)p.OwnerType,
                     Permissions = p.Permissions,
-                    ObjectType = p.ObjectType,
+                    ObjectType = (global::Obvetro.Workflow.AppService.ObjectType)p.ObjectType,
                     OwnerSID = p.OwnerSID,
-                    Mode = p.Mode,
+                    Mode = (global::Obvetro.Workflow.AppService.PublishStatus)p.Mode,
                     RoleSID = p.RoleSID,
                 };
             }
@@ -103,7 +103,7 @@ namespace MelreTix.Service
                 {
                     BaseObjectSID = m.BaseObjectSID,
                     SID = instanceServ.CheckDelegation(m.SID, m.SID, instance, itask.BaseTask.TaskQueueRank, 0),
-                    ContactType = m.ContactType,
+                    ContactType = (global::Obvetro.Workflow.AppService.ContactType)m.ContactType,
                     ReferenceObjectSID = m.ReferenceObjectSID,
                 };
             }
@@ -508,7 +508,7 @@ namespace MelreTix.Service
                     // reorder remaining rules
                     var rule = new MelreTix.Service.Contracts.Condition
                     {
-                        DestinationAction = c.DestinationAction,
+                        DestinationAction = (global::MelreTix.Service.Contracts.TransitionType)c.DestinationAction,
                         ConditionType = MelreTix.Service.Contracts.ConditionType.Delete,
                         RecipientSID = c.RecipientSID
                     };

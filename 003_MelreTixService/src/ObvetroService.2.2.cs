@@ -3,6 +3,8 @@ using Obvetro.Workflow.AppService;
 using MelreTix.Service.Contracts;
 using System;
 using System.Linq;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
 
 namespace MelreTix.Service
 {
@@ -12,11 +14,11 @@ namespace MelreTix.Service
         /// Lists all holidays
         /// </summary>
         /// <returns></returns>
-        public Obvetro.ObjConversionService.DataItemsContainer Holidays_List(string start, string limit)
+        public Obvetro.Workflow.AppService.DataItemsContainer Holidays_List(string start, string limit)
         {
             Obvetro.Workflow.AppService.BizHours bizhours = new Obvetro.Workflow.AppService.BizHours(this._userToken);
             CollectionConverter cc = new CollectionConverter();
-            Obvetro.ObjConversionService.DataItemsContainer reslt = new Obvetro.ObjConversionService.DataItemsContainer();
+            Obvetro.Workflow.AppService.DataItemsContainer reslt = new Obvetro.Workflow.AppService.DataItemsContainer();
 
             reslt.Items = cc.ConvertCollectionToFlatArray(bizhours.Holidays, true, "SID", "ID", "HolidayName", "Country", "StartDate", "EndDate");
             reslt.ColumnHeaders = true;

@@ -16,6 +16,8 @@ using DataObjectType = MelreTix.Service.Contracts.DataObjectType;
 using DataObject = MelreTix.Service.Contracts.DataObject;
 using DataObjectTypeColumn = Obvetro.Workflow.AppService.DataObjectTypeColumn;
 using InstanceRecipientTask = Obvetro.Workflow.AppService.InstanceRecipientTask;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
 
 namespace MelreTix.Service
 {

@@ -1,9 +1,10 @@
 using MelreTix.Service.Contracts;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.InstanceTaskData;
+using static Obvetro.Workflow.AppService.InstanceTaskData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using InstanceTaskData = MelreTix.Service.Contracts.InstanceTaskData;
 
 namespace MelreTix.Service
 {

@@ -25,6 +25,9 @@ namespace MelreTix.Service
     using Obvetro.Common;
     using Attachment = Obvetro.Workflow.AppService.Attachment;
     using MelreTix.Service.Exceptions;
+    using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+    using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+    using PublishStatus = Obvetro.Workflow.AppService.PublishStatus;
 
     public partial class ObvetroService
     {   
@@ -512,7 +515,7 @@ namespace MelreTix.Service
 
         }
 
-        public Obvetro.ObjConversionService.DataItemsContainer Query(Obvetro.Workflow.AppService.OpenQuery queryObj)
+        public Obvetro.Workflow.AppService.DataItemsContainer Query(Obvetro.Workflow.AppService.OpenQuery queryObj)
         {
             return new Obvetro.Workflow.AppService.OpenQuery.Service(_userToken).RunQuery(queryObj);
         }

@@ -1,11 +1,14 @@
 using MelreTix.Service.Contracts;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Contact;
-using Obvetro.Workflow.AppService.Instance;
-using Obvetro.Workflow.AppService.InstanceTask;
+using static Obvetro.Workflow.AppService.Contact;
+using static Obvetro.Workflow.AppService.Instance;
+using static Obvetro.Workflow.AppService.InstanceTask;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Instance = MelreTix.Service.Contracts.Instance;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using InstanceState = Obvetro.Workflow.AppService.InstanceState;
 
 namespace MelreTix.Service
 {
@@ -77,8 +80,8 @@ namespace MelreTix.Service
                 {
                     req_t = ((Obvetro.Workflow.AppService.Contact)csvc.SelectDetail(client_sid)[0]);
                 }
-                req.Requester = req_s;
-                req.Client = req_t;
+                req.Requester = (ContactProfile)req_s;
+                req.Client = (ContactProfile)req_t;
             }
 
             if (!String.IsNullOrEmpty(process_sid))
@@ -294,6 +297,41 @@ namespace MelreTix.Service
         public Obvetro.Workflow.AppService.DataItemsContainer GetRequestsArray(string status, string start, string count, string sort, string dir, string filters, string total)
         {
             return this.GetRequestsArray(status, start, count, sort, dir, filters, total, null, null);
+        }
+
+        /// <summary>
+        /// One page of the instances that the filters select, as contracts; built like
+        /// UserTasksFiltered. start is a row offset, rounded down to a page of count rows.
+        /// </summary>
+        private Instance.List InstancesFiltered(string start, string count, string sort, string dir, List<Filter> filterList)
+        {
+            return InstancesFiltered(start, count, sort, dir, filterList, false);
+        }
+
+        /// <summary>
+        /// As InstancesFiltered, limited to the instances the current user requested or is the
+        /// client of.
+        /// </summary>
+        private Instance.List UserInstancesFiltered(string start, string count, string sort, string dir, List<Filter> filterList)
+        {
+            return InstancesFiltered(start, count, sort, dir, filterList, true);
+        }
+
+        private Instance.List InstancesFiltered(string start, string count, string sort, string dir, List<Filter> filterList, bool userInstances)
+        {
+            // Sort and direction are joined as raw text into the order-by clause.
+            BaseService.VerifySQLParams(sort, dir);
+
+            InstanceService iserv = new InstanceService(_userToken);
+            int page = System.Convert.ToInt32(int.Parse(start) / int.Parse(count));
+            string orderby = string.IsNullOrEmpty(sort) ? string.Empty : (sort + " " + dir);
+
+            GenericListContainer found = userInstances
+                ? iserv.UserInstanceList(page, int.Parse(count), orderby, filterList)
+                : iserv.InstanceList(page, int.Parse(count), orderby, filterList);
+
+            List<Instance> items = ((IEnumerable<Obvetro.Workflow.AppService.Instance>)found.Items).Select(i => Instance.Converter.Import(i)).ToList();
+            return new Instance.List() { TotalItemCnt = found.TotalItemCnt, Items = items };
         }
     }
 }

@@ -12,12 +12,19 @@ using System.Xml;
 using System.Xml.Linq;
 using Obvetro.Common;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.FormBuilder.Form;
-using Obvetro.Workflow.AppService.FormBuilder.Question;
-using Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
-using Obvetro.Workflow.AppService.Report50;
+using static Obvetro.Workflow.AppService.FormBuilder.Form;
+using static Obvetro.Workflow.AppService.FormBuilder.Question;
+using static Obvetro.Workflow.AppService.FormBuilder.QuestionChoice;
+using static Obvetro.Workflow.AppService.Report50;
 using MelreTix.Service.Contracts;
 using Report = Obvetro.Workflow.AppService.Report50.Report;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using ReportType = Obvetro.Workflow.AppService.Report50.ReportType;
+using FilterService = Obvetro.Workflow.AppService.FilterService;
+using Instance = Obvetro.Workflow.AppService.Instance;
+using ReportDataType = Obvetro.Workflow.AppService.Report50.ReportDataType;
+using InstanceTask = Obvetro.Workflow.AppService.InstanceTask;
 
 namespace MelreTix.Service
 {

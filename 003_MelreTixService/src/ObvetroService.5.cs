@@ -1,9 +1,12 @@
 using MelreTix.Service.Contracts;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Group;
+using static Obvetro.Workflow.AppService.Group;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Group = MelreTix.Service.Contracts.Group;
+using GroupMember = MelreTix.Service.Contracts.GroupMember;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
 
 namespace MelreTix.Service
 {

@@ -16,8 +16,8 @@ using System.ServiceModel;
 using Obvetro.Workflow.AppService;
 using Obvetro.ObjConversionService;
 using MelreTix.Service.Contracts;
+using TaskState = Obvetro.Workflow.AppService.TaskState;
 
-using MindFusion.Common;
 
 namespace MelreTix.Service
 {

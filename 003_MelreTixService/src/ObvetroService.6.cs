@@ -9,15 +9,15 @@ using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Xml.Serialization;
 using Obvetro.ObjConversionService;
 using Obvetro.Common;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Task;
-using Obvetro.Workflow.AppService.LanguageText;
-using Obvetro.Workflow.AppService.Language;
-using Obvetro.Workflow.AppService.InstanceTask;
+using static Obvetro.Workflow.AppService.Task;
+using static Obvetro.Workflow.AppService.LanguageText;
+using static Obvetro.Workflow.AppService.Language;
+using static Obvetro.Workflow.AppService.InstanceTask;
 
 namespace MelreTix.Service
 {
@@ -340,7 +340,7 @@ namespace MelreTix.Service
         {
             // The first matching task supplies the process ID, and [0] throws if the SID matches
             // nothing.
-            long did = new TaskService(_userToken).Select(task_sid)[0].ProcessID;
+            string did = new TaskService(_userToken).Select(task_sid)[0].ProcessID;
 
             List<Task> fullTaskList = new TaskService(_userToken).FullList(did);
 

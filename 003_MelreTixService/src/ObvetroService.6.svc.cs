@@ -8,8 +8,9 @@ using System.Web;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using Obvetro.Workflow.AppService;
-using EPEXPORT;
 using MelreTix.Service.Contracts;
+using Category = Obvetro.Workflow.AppService.Category;
+using PowerForm = Obvetro.Workflow.AppService.PowerForm;
 
 namespace MelreTix.Service
 {

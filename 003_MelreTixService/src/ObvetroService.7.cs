@@ -5,12 +5,14 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.LanguageText;
+using static Obvetro.Workflow.AppService.LanguageText;
 using MelreTix.Service.Contracts;
 using ObjectType = Obvetro.Workflow.AppService.ObjectType;
 using TaskAttribute = Obvetro.Workflow.AppService.TaskAttribute;
 using Form = MelreTix.Service.Contracts.Form;
 using PowerForm = MelreTix.Service.Contracts.PowerForm;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using PublishStatus = Obvetro.Workflow.AppService.PublishStatus;
 
 namespace MelreTix.Service
 {
@@ -30,7 +32,7 @@ namespace MelreTix.Service
 				filteredItems = filteredItems.Where(x => x.Text != "Email Monitors");
 			}
 
-			filteredItems = filteredItems.Where(i => i.ObjectType == ObjectType.Undefined || (i.PublishStatus == PublishStatus.Undefined ? bs.CheckPermissions(i.ObjectType, i.PermissionType) : bs.CheckPermissions(i.ObjectType, i.PermissionType, i.PublishStatus)));
+			filteredItems = filteredItems.Where(i => i.ObjectType == ObjectType.Undefined || (i.PublishStatus == PublishStatus.Undefined ? bs.CheckPermissions((ObjectType)i.ObjectType, (PermissionType)i.PermissionType) : bs.CheckPermissions((ObjectType)i.ObjectType, (PermissionType)i.PermissionType, (PublishStatus)i.PublishStatus)));
 			if (di.ExposeRequestRecords != "yes")
 			{
 				filteredItems = filteredItems.Where(i => i.ID != "myrequestrecords");

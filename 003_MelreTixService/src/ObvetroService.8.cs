@@ -6,11 +6,16 @@ using MelreTix.Service.Contracts;
 using Obvetro.Workflow.AppService;
 using System.Data;
 using System.Diagnostics;
-using Obvetro.Workflow.AppService.Reporter;
-using MindFusion.Diagramming;
-using MindFusion.Diagramming.Export;
 using System.ServiceModel;
-using Obvetro.Workflow.AppService.ServerDocumentStorageRuleStep;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using TaskState = Obvetro.Workflow.AppService.TaskState;
+using TaskAttribute = Obvetro.Workflow.AppService.TaskAttribute;
+using FieldMapper = MelreTix.Service.Contracts.FieldMapper;
+using Condition = Obvetro.Workflow.AppService.Condition;
+using TransitionType = Obvetro.Workflow.AppService.TransitionType;
+using ConditionOperator = Obvetro.Workflow.AppService.ConditionOperator;
+using TaskQueueRank = Obvetro.Workflow.AppService.TaskQueueRank;
 
 
 

@@ -24,19 +24,19 @@ using Obvetro.Common;
 using Obvetro.ObjConversionService;
 using MelreTix.Service.Contracts;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Account;
-using Obvetro.Workflow.AppService.Attachment;
-using Obvetro.Workflow.AppService.Datasource;
-using Obvetro.Workflow.AppService.Datasource.Query;
-using Obvetro.Workflow.AppService.FormBuilder.Question;
-using Obvetro.Workflow.AppService.Group;
-using Obvetro.Workflow.AppService.Language;
-using Obvetro.Workflow.AppService.Role;
-using Obvetro.Workflow.AppService.Setting;
-using Obvetro.Workflow.AppService.Task;
-using Obvetro.Workflow.AppService.TaskType;
-using MindFusion.Diagramming.Export;
-using EO.Pdf;
+using static Obvetro.Workflow.AppService.Attachment;
+using static Obvetro.Workflow.AppService.FormBuilder.Question;
+using static Obvetro.Workflow.AppService.Group;
+using static Obvetro.Workflow.AppService.Language;
+using static Obvetro.Workflow.AppService.Role;
+using static Obvetro.Workflow.AppService.Task;
+using static Obvetro.Workflow.AppService.TaskType;
+using Condition = MelreTix.Service.Contracts.Condition;
+using TaskQueueRank = Obvetro.Workflow.AppService.TaskQueueRank;
+using ConditionDataType = Obvetro.Workflow.AppService.ConditionDataType;
+using TransitionType = Obvetro.Workflow.AppService.TransitionType;
+using ConditionReferenceType = Obvetro.Workflow.AppService.ConditionReferenceType;
+using FieldMapper = MelreTix.Service.Contracts.FieldMapper;
 
 namespace MelreTix.Service
 {
@@ -434,7 +434,7 @@ namespace MelreTix.Service
             }
             else
             {
-                conds = condServ.List(task_sid, rule.DestinationAction);
+                conds = condServ.List(task_sid, (TransitionType)rule.DestinationAction);
             }
 
             int prevOrdinal = 0;
@@ -526,8 +526,8 @@ namespace MelreTix.Service
             return ReorderRules(process_sid, task_sid,
                 new Condition()
                 {
-                    DestinationAction = cond.DestinationAction,
-                    ConditionType = tType,
+                    DestinationAction = (Contracts.TransitionType)cond.DestinationAction,
+                    ConditionType = (Contracts.ConditionType)tType,
                     RecipientSID = cond.RecipientSID
                 });
         }

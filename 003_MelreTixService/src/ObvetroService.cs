@@ -3,21 +3,27 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.File;
 using Obvetro.Workflow.AppService.Files;
-using Obvetro.Workflow.AppService.Process;
-using Obvetro.Workflow.AppService.Attachment;
+using static Obvetro.Workflow.AppService.Process;
+using static Obvetro.Workflow.AppService.Attachment;
 using MelreTix.Service.Contracts;
 using System.IO;
 using System.Configuration;
-using MelreTix.Service.Contracts.Print;
-using Obvetro.Workflow.AppService.FormBuilder.Form;
+using static Obvetro.Workflow.AppService.FormBuilder.Form;
 using Obvetro.Workflow.AppService.FormBuilder;
-using Obvetro.Workflow.AppService.PowerForm;
-using Obvetro.Workflow.AppService.Report50;
+using static Obvetro.Workflow.AppService.PowerForm;
+using static Obvetro.Workflow.AppService.Report50;
 using System.Web;
-using Obvetro.Workflow.AppService.Process.File;
-using Obvetro.Workflow.AppService.Instance;
+using static Obvetro.Workflow.AppService.Instance;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using Process = Obvetro.Workflow.AppService.Process;
+using PublishStatus = Obvetro.Workflow.AppService.PublishStatus;
+using PowerForm = Obvetro.Workflow.AppService.PowerForm;
+using Category = Obvetro.Workflow.AppService.Category;
+using Report = Obvetro.Workflow.AppService.Report50.Report;
+using GroupMember = Obvetro.Workflow.AppService.GroupMember;
+using ContactType = Obvetro.Workflow.AppService.ContactType;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
 
 namespace MelreTix.Service
 {
@@ -649,7 +655,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.Contact.ContactService cService = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
             List<Obvetro.Workflow.AppService.Contact> cont = cService.List(contact_sid, true, Obvetro.Workflow.AppService.ContactSelectType.Individual, "", -1, -1, true);
             // Throws if no contact matches contact_sid; only the first match is returned.
-            return Contracts.Contact.Converter.Import(cont[0]);
+            return Contracts.Contact.Converter.Import((ContactProfile)cont[0]);
         }
     }
 }

@@ -17,6 +17,7 @@ using FilterService = MelreTix.Service.Contracts.FilterService;
 using GroupService = Obvetro.Workflow.AppService.Group.GroupService;
 using QuestionService = Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService;
 using RoleService = Obvetro.Workflow.AppService.Role.RoleService;
+using Group = Obvetro.Workflow.AppService.Group;
 
 namespace MelreTix.Service
 {

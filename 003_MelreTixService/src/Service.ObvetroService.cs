@@ -13,15 +13,24 @@ using IO = System.IO;
 
 using MelreTix.Service.Contracts;
 
-using Obvetro.Common.Constants;
+using static Obvetro.Common.Constants;
 using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Instance;
+using static Obvetro.Workflow.AppService.Instance;
 using Obvetro.Workflow.AppService.FormBuilder;
-using Obvetro.Workflow.AppService.Process;
-using Obvetro.Workflow.AppService.InstanceRecipientTask;
-using Obvetro.Workflow.AppService.InstanceTaskData;
-using Obvetro.Workflow.AppService.InstanceTask;
-using Obvetro.Workflow.AppService.Upload;
+using static Obvetro.Workflow.AppService.Process;
+using static Obvetro.Workflow.AppService.InstanceRecipientTask;
+using static Obvetro.Workflow.AppService.InstanceTaskData;
+using static Obvetro.Workflow.AppService.InstanceTask;
+using PermissionType = Obvetro.Workflow.AppService.PermissionType;
+using Instance = Obvetro.Workflow.AppService.Instance;
+using InstanceRecipientTask = Obvetro.Workflow.AppService.InstanceRecipientTask;
+using Question = Obvetro.Workflow.AppService.FormBuilder.Question;
+using InstanceTaskData = Obvetro.Workflow.AppService.InstanceTaskData;
+using ObjectType = Obvetro.Workflow.AppService.ObjectType;
+using InstanceTask = Obvetro.Workflow.AppService.InstanceTask;
+using TaskAttribute = Obvetro.Workflow.AppService.TaskAttribute;
+using DataType = Obvetro.Workflow.AppService.DataType;
+using TaskState = Obvetro.Workflow.AppService.TaskState;
 
 namespace MelreTix.Service
 {

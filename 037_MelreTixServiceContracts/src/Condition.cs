@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using MelreTix.Service.Contracts;
+namespace MelreTix.Service.Contracts;
 
 /// <summary>
 /// Routing condition contract; MatchCondition nests another Condition, so a condition can form a
@@ -72,10 +72,10 @@ public class Condition : BaseContract
             {
                 var contract = new Condition()
                 {
-                    BWLink = condition.BWLink,
-                    ConditionType = condition.ConditionType,
-                    DataType = condition.DataType,
-                    DestinationAction = condition.DestinationAction,
+                    BWLink = (ConditionBWLink)condition.BWLink,
+                    ConditionType = (ConditionType)condition.ConditionType,
+                    DataType = (ConditionDataType)condition.DataType,
+                    DestinationAction = (TransitionType)condition.DestinationAction,
                     DestinationTaskSID = condition.DestinationTaskSID,
                     Field = condition.Field,
                     FieldType = condition.FieldType,
@@ -84,13 +84,13 @@ public class Condition : BaseContract
                     MatchCondition = condition.MatchCondition == null ? null : Condition.Converter.Import(condition.MatchCondition),
                     MatchGuid = condition.MatchGuid,
                     MatchOrder = condition.MatchOrder,
-                    Operator = condition.Operator,
+                    Operator = (ConditionOperator)condition.Operator,
                     Ordinal = condition.Ordinal,
                     ParentRefID = condition.ParentRefID,
                     Percentage = condition.Percentage,
                     RecipientSID = condition.RecipientSID,
                     ReferenceID = condition.ReferenceID,
-                    ReferenceType = condition.ReferenceType,
+                    ReferenceType = (ConditionReferenceType)condition.ReferenceType,
                     Value = condition.Value
                 };
 
@@ -113,10 +113,10 @@ public class Condition : BaseContract
             {
                 var appCondition = new Obvetro.Workflow.AppService.Condition
                 {
-                    BWLink = condition.BWLink,
-                    ConditionType = condition.ConditionType,
-                    DataType = condition.DataType,
-                    DestinationAction = condition.DestinationAction,
+                    BWLink = (Obvetro.Workflow.AppService.ConditionBWLink)condition.BWLink,
+                    ConditionType = (Obvetro.Workflow.AppService.ConditionType)condition.ConditionType,
+                    DataType = (Obvetro.Workflow.AppService.ConditionDataType)condition.DataType,
+                    DestinationAction = (Obvetro.Workflow.AppService.TransitionType)condition.DestinationAction,
                     DestinationTaskSID = condition.DestinationTaskSID,
                     Field = condition.Field,
                     FieldType = condition.FieldType,
@@ -125,13 +125,13 @@ public class Condition : BaseContract
                     MatchCondition = condition.MatchCondition == null ? null : Condition.Converter.Export(condition.MatchCondition),
                     MatchGuid = condition.MatchGuid,
                     MatchOrder = condition.MatchOrder,
-                    Operator = condition.Operator,
+                    Operator = (Obvetro.Workflow.AppService.ConditionOperator)condition.Operator,
                     Ordinal = condition.Ordinal,
                     ParentRefID = condition.ParentRefID,
                     Percentage = condition.Percentage,
                     RecipientSID = condition.RecipientSID,
                     ReferenceID = condition.ReferenceID,
-                    ReferenceType = condition.ReferenceType,
+                    ReferenceType = (Obvetro.Workflow.AppService.ConditionReferenceType)condition.ReferenceType,
                     Value = condition.Value
                 };
 

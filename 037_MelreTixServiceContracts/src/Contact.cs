@@ -205,7 +205,8 @@ namespace MelreTix.Service.Contracts
             }
 
             /// <summary>
-            /// Export sends ID and SID explicitly, and DeletedDate is sent only in this direction.
+            /// Export sends ID and SID explicitly, and DeletedDate is sent only in this direction. The
+            /// engine formats its own ...DateF strings from the dates, so they are not sent.
             /// </summary>
             public static ContactProfile Export(Contact contact)
             {
@@ -251,9 +252,7 @@ namespace MelreTix.Service.Contracts
                         Title = contact.Title,
                         IsActive = contact.IsActive,
                         ModifiedDate = contact.ModifiedDate,
-                        ModifiedDateF = contact.ModifiedDateF,
                         CreatedDate = contact.CreatedDate,
-                        CreatedDateF = contact.CreatedDateF,
                         DeletedDate = contact.DeletedDate,
                         DelegationStart = contact.DelegationStart,
                         DelegationStartF = contact.DelegationStartF,

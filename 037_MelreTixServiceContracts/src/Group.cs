@@ -42,7 +42,7 @@ namespace MelreTix.Service.Contracts
                         AssociatedContacts = grp.AssociatedContacts != null ? grp.AssociatedContacts.Select(c => Contact.Converter.Import((Obvetro.Workflow.AppService.ContactProfile)c)).ToList() : null,
                         AssociatedGroups = grp.AssociatedGroups != null ? grp.AssociatedGroups.Select(subGroup => Group.Converter.Import(subGroup)).ToList() : null,
                         Description = grp.Description,
-                        Dynamic = grp.Dynamic,
+                        Dynamic = (YesNo)grp.Dynamic,
                         DynamicSQL = grp.DynamicSQL,
                         Name = grp.Name,
                     };
@@ -64,7 +64,7 @@ namespace MelreTix.Service.Contracts
                     ObvetroGroup g = new ObvetroGroup()
                     {
                         Description = grp.Description,
-                        Dynamic = grp.Dynamic,
+                        Dynamic = (Obvetro.Workflow.AppService.YesNo)grp.Dynamic,
                         DynamicSQL = grp.DynamicSQL == null ? "" : grp.DynamicSQL,
                         Name = grp.Name,
                         SID = grp.SID,

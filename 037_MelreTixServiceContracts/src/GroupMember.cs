@@ -4,8 +4,8 @@ using Obvetro.Workflow.AppService;
 namespace MelreTix.Service.Contracts
 {
     /// <summary>
-    /// Member of a group; only an Import converter exists, so members are never exported from this
-    /// side.
+    /// Member of a group. Export carries only the identity of the member (BaseObjectSID, SID,
+    /// ContactType, ReferenceObjectSID).
     /// </summary>
     [DataContract]
     public class GroupMember : BaseContract
@@ -60,7 +60,7 @@ namespace MelreTix.Service.Contracts
                     GroupMember data = new GroupMember()
                     {
                         BaseObjectSID = groupmember.BaseObjectSID,
-                        ContactType = groupmember.ContactType,
+                        ContactType = (ContactType)groupmember.ContactType,
                         Name = groupmember.Name,
                         Ordinal = groupmember.Ordinal,
                         OwnerSID = groupmember.OwnerSID,
@@ -77,6 +77,25 @@ namespace MelreTix.Service.Contracts
                     BaseContract.Converter.Import(groupmember, data);
 
                     return data;
+                }
+
+                return null;
+            }
+
+            /// <summary>
+            /// Returns null for null input.
+            /// </summary>
+            public static Obvetro.Workflow.AppService.GroupMember Export(GroupMember groupmember)
+            {
+                if (groupmember != null)
+                {
+                    return new Obvetro.Workflow.AppService.GroupMember()
+                    {
+                        BaseObjectSID = groupmember.BaseObjectSID,
+                        SID = groupmember.SID,
+                        ContactType = (Obvetro.Workflow.AppService.ContactType)groupmember.ContactType,
+                        ReferenceObjectSID = groupmember.ReferenceObjectSID
+                    };
                 }
 
                 return null;
@@ -116,7 +135,7 @@ namespace MelreTix.Service.Contracts
                     Recipient data = new Recipient()
                     {
                         BaseObjectSID = recipient.BaseObjectSID,
-                        ContactType = recipient.ContactType,
+                        ContactType = (ContactType)recipient.ContactType,
                         Name = recipient.Name,
                         Ordinal = recipient.Ordinal,
                         OwnerSID = recipient.OwnerSID,

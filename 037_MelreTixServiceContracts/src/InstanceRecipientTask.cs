@@ -93,7 +93,7 @@ namespace MelreTix.Service.Contracts {
 						ReminderDate = irTask.ReminderDate,
 						ScheduledDate = irTask.ScheduledDate,
 						StartDateF = irTask.StartDateF,
-						TaskState = irTask.TaskState,
+						TaskState = (TaskState)irTask.TaskState,
 						TaskStateF = irTask.TaskState.ToString(),
 						BaseTask = Task.Converter.Import(irTask.BaseTask),
 						Completer = Contact.Converter.Import(irTask.Completer),
@@ -132,7 +132,7 @@ namespace MelreTix.Service.Contracts {
 						ReminderDate = irTask.ReminderDate,
 						ScheduledDate = irTask.ScheduledDate,
 						StartDateF = irTask.StartDateF,
-						TaskState = irTask.TaskState,
+						TaskState = (TaskState)irTask.TaskState,
 						TaskStateF = irTask.TaskState.ToString(),
 						BaseTask = null,
 						Completer = null,
@@ -159,7 +159,7 @@ namespace MelreTix.Service.Contracts {
 					InstanceSID = irTask.InstanceSID,
 					InstanceTaskSID = irTask.InstanceTaskSID,
 					StartDate = irTask.StartDate,
-					TaskState = irTask.TaskState
+					TaskState = (Obvetro.Workflow.AppService.TaskState)irTask.TaskState
 				};
 				BaseContract.Converter.Export(irTask, iirTask);
 				return iirTask;

@@ -76,7 +76,7 @@ namespace MelreTix.Service.Contracts {
 						ScheduledDate = itask.ScheduledDate,
 						ScheduledDateF = itask.ScheduledDateF,
 						TaskSID = itask.TaskSID,
-						TaskState = itask.TaskState,
+						TaskState = (TaskState)itask.TaskState,
 						GroupingID = itask.GroupingID,
 						GroupingSID = itask.GroupingSID,
 						ThreadSID = itask.ThreadSID,

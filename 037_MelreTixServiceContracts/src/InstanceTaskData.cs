@@ -65,7 +65,7 @@ namespace MelreTix.Service.Contracts {
 					HideView = itaskdata.HideView,
 					InstanceRecipTaskSID = itaskdata.InstanceRecipTaskSID,
 					InstanceTaskSID = itaskdata.InstanceTaskSID,
-					TaskState = itaskdata.TaskState,
+					TaskState = (TaskState)itaskdata.TaskState,
 					Label = itaskdata.Label,
 					MetaValue1 = itaskdata.MetaValue1,
 					MetaValue2 = itaskdata.MetaValue2,
@@ -80,7 +80,7 @@ namespace MelreTix.Service.Contracts {
 					UserSID = itaskdata.UserSID,
 					RoleSID = itaskdata.RoleSID,
 					Ordinal = itaskdata.Ordinal,
-					DataType = itaskdata.DataType
+					DataType = (DataType)itaskdata.DataType
 				};
 				// Copies the base contract fields, which the initializer above does not set.
 				BaseContract.Converter.Import(itaskdata, sitaskdata);

@@ -41,7 +41,7 @@ namespace MelreTix.Service.Contracts
                     CategoryName = pform.CategoryName,
                     Description = pform.Description,
                     MongoID = pform.MongoID,
-                    PowerFormType = pform.PowerFormType,
+                    PowerFormType = (PowerFormType)pform.PowerFormType,
                     IsTemplate = pform.IsTemplate,
                     Version = pform.Version,
                     VersionOf = pform.VersionOf,
@@ -64,7 +64,7 @@ namespace MelreTix.Service.Contracts
                     Description = pform.Description,
                     CategoryName = pform.CategoryName,
                     MongoID = pform.MongoID,
-                    PowerFormType = pform.PowerFormType,
+                    PowerFormType = (Obvetro.Workflow.AppService.PowerFormType)pform.PowerFormType,
                     Version = pform.Version,
                     VersionOf = pform.VersionOf,
                 };

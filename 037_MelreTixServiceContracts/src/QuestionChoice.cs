@@ -35,7 +35,7 @@ namespace MelreTix.Service.Contracts
                     FormSID = questionChoice.FormSID,
                     Label = questionChoice.ChoiceLabel,
                     Value = questionChoice.ChoiceValue,
-                    Selected = questionChoice.Selected,
+                    Selected = (YesNo)questionChoice.Selected,
                     Ordinal = questionChoice.Ordinal,
                     QuestionSID = questionChoice.QuestionSID
                 };
@@ -55,7 +55,7 @@ namespace MelreTix.Service.Contracts
                     FormSID = questionChoice.FormSID,
                     ChoiceLabel = questionChoice.Label,
                     ChoiceValue = questionChoice.Value,
-                    Selected = questionChoice.Selected,
+                    Selected = (Obvetro.Workflow.AppService.YesNo)questionChoice.Selected,
                     Ordinal = questionChoice.Ordinal,
                     QuestionSID = questionChoice.QuestionSID
                 };

@@ -47,10 +47,10 @@ namespace MelreTix.Service.Contracts
                     , Name = report.Name
                     , Category = report.CategoryName
                     , Description = report.Description
-                    , ObjectType = report.ObjectType
+                    , ObjectType = (ObjectType)report.ObjectType
                     , ObjectSID = report.ObjectSID
-                    , ReportType = report.ReportType
-                    , DataType = report.DataType
+                    , ReportType = (ReportType)report.ReportType
+                    , DataType = (ReportDataType)report.DataType
                     , AllowChart = report.AllowChart
                     , HideInMyReports = report.HideInMyReports
                 };
@@ -72,11 +72,11 @@ namespace MelreTix.Service.Contracts
                     , Name = report.Name
                     , Description = report.Description
                     , CategoryName = report.Category
-                    , ObjectType = report.ObjectType
+                    , ObjectType = (Obvetro.Workflow.AppService.ObjectType)report.ObjectType
                     , ObjectName = report.ObjectName
                     , ObjectSID = report.ObjectSID
-                    , ReportType = report.ReportType
-                    , DataType = report.DataType
+                    , ReportType = (Obvetro.Workflow.AppService.Report50.ReportType)report.ReportType
+                    , DataType = (Obvetro.Workflow.AppService.Report50.ReportDataType)report.DataType
                     , AllowChart = report.AllowChart
                     , HideInMyReports = report.HideInMyReports
                 };

@@ -48,7 +48,7 @@ namespace MelreTix.Service.Contracts
                         , ExtendedDescription = role.ExtendedDescription
                         , Name = role.Name
                         , OwnerSID = role.OwnerSID
-                        , OwnerType = role.OwnerType
+                        , OwnerType = (ObjectType)role.OwnerType
                         , Permissions = role.Permissions != null ? role.Permissions.Select(p => UserPermission.Converter.Import(p)).ToList() : null
                     };
                     BaseContract.Converter.Import(role, rol);
@@ -82,7 +82,7 @@ namespace MelreTix.Service.Contracts
                         , ExtendedDescription = role.ExtendedDescription
                         , Name = role.Name
                         , OwnerSID = role.OwnerSID
-                        , OwnerType = role.OwnerType
+                        , OwnerType = (Obvetro.Workflow.AppService.ObjectType)role.OwnerType
                         , Permissions = permissions
                     };
 

@@ -40,7 +40,7 @@ namespace MelreTix.Service.Contracts
                         , EndDate = systemmessage.EndDate
                         , MessageBody = systemmessage.MessageBody
                         , MessageSubject = systemmessage.MessageSubject
-                        , MessageType = systemmessage.MessageType
+                        , MessageType = (SystemMessageType)systemmessage.MessageType
                         , Priority = systemmessage.Priority
                         , StartDate = systemmessage.StartDate
                     };
@@ -65,7 +65,7 @@ namespace MelreTix.Service.Contracts
                         , EndDate = systemmessage.EndDate
                         , MessageBody = systemmessage.MessageBody
                         , MessageSubject = systemmessage.MessageSubject
-                        , MessageType = systemmessage.MessageType
+                        , MessageType = (Obvetro.Workflow.AppService.SystemMessageType)systemmessage.MessageType
                         , Priority = systemmessage.Priority
                         , StartDate = systemmessage.StartDate
                     };

@@ -110,11 +110,11 @@ namespace MelreTix.Service.Contracts
                 {
                     var up = new UserPermission()
                     {
-                        ChildType = userpermission.ChildType,
-                        Mode = userpermission.Mode,
-                        ObjectType = userpermission.ObjectType,
+                        ChildType = (ObjectType)userpermission.ChildType,
+                        Mode = (PublishStatus)userpermission.Mode,
+                        ObjectType = (ObjectType)userpermission.ObjectType,
                         OwnerSID = userpermission.OwnerSID,
-                        OwnerType = userpermission.OwnerType,
+                        OwnerType = (ObjectType)userpermission.OwnerType,
                         Permissions = userpermission.Permissions,
                         AvailablePermissions = userpermission.AvailablePermissions,
                         RoleSID = userpermission.RoleSID
@@ -137,11 +137,11 @@ namespace MelreTix.Service.Contracts
                 {
                     var c = new Obvetro.Workflow.AppService.UserPermission()
                     {
-                        ChildType = userpermission.ChildType,
-                        Mode = userpermission.Mode,
-                        ObjectType = userpermission.ObjectType,
+                        ChildType = (Obvetro.Workflow.AppService.ObjectType)userpermission.ChildType,
+                        Mode = (Obvetro.Workflow.AppService.PublishStatus)userpermission.Mode,
+                        ObjectType = (Obvetro.Workflow.AppService.ObjectType)userpermission.ObjectType,
                         OwnerSID = userpermission.OwnerSID,
-                        OwnerType = userpermission.OwnerType,
+                        OwnerType = (Obvetro.Workflow.AppService.ObjectType)userpermission.OwnerType,
                         Permissions = userpermission.Permissions,
                         RoleSID = userpermission.RoleSID
                     };

@@ -55,7 +55,7 @@ namespace MelreTix.Service.Contracts
                         FileName = widget.FileName,
                         Name = widget.Name,
                         UserSelectable = widget.UserSelectable,
-                        Type = widget.Type
+                        Type = (WidgetType)widget.Type
                     };
 
                     BaseContract.Converter.Import(widget, w);
@@ -79,7 +79,7 @@ namespace MelreTix.Service.Contracts
                         FileName = widget.FileName,
                         UserSelectable = widget.UserSelectable,
                         Name = widget.Name,
-                        Type = widget.Type
+                        Type = (Obvetro.Workflow.AppService.WidgetType)widget.Type
                     };
 
                     BaseContract.Converter.Export(widget, f);

@@ -1,4 +1,4 @@
-using Obvetro.Workflow.AppService.MsgCache;
+using static Obvetro.Workflow.AppService.MsgCache;
 using System;
 using System.IO;
 using System.Net;

@@ -1,5 +1,6 @@
 using MelreTix.Service.Contracts;
 using MelreTix.Service.Core;
+using MelreTix.Service.Exceptions;
 using System;
 using System.Configuration;
 using System.Net;

@@ -1,4 +1,4 @@
-using Obvetro.Workflow.AppService.MsgCache;
+using static Obvetro.Workflow.AppService.MsgCache;
 using MelreTix.Service.Behaviors.CacheMsgBehaviors;
 using MelreTix.Service.Behaviors.ErrorHandling;
 using MelreTix.Service.Channels.Core;
@@ -72,9 +72,9 @@ namespace MelreTix.Service.Channels.CacheMsg {
                         String cacheId = qs["iapi_cid"];
 
                         MsgCacheService client = new MsgCacheService((Obvetro.Workflow.AppService.Token)message.Properties["iapi_user_token"]);
-                        MsgCache cachedMessage = null;
+                        Obvetro.Workflow.AppService.MsgCache cachedMessage = null;
 
-                        if (eaSettings == null || eaSettings.Access == EndpointAccessible.ByService) {
+                        if (eaSettings == null || eaSettings.Access == EndpointAccessible.ByUser) {
                             cachedMessage = client.RetrieveMessage(cacheId);
                         }
                         else if (eaSettings.Access == EndpointAccessible.ByConsumer) {
@@ -111,7 +111,7 @@ namespace MelreTix.Service.Channels.CacheMsg {
                 MsgCacheService client = new MsgCacheService((Obvetro.Workflow.AppService.Token)message.Properties["iapi_user_token"]);
 
                 //just do a redirect back to the client with the cache ID in the URL
-                if (endpointSettings.Access == EndpointAccessible.ByService && message.Properties.ContainsKey("iapi_rdir") && message.Properties["iapi_rdir"] != null) {
+                if (endpointSettings.Access == EndpointAccessible.ByUser && message.Properties.ContainsKey("iapi_rdir") && message.Properties["iapi_rdir"] != null) {
                     String cacheId = client.CacheMessage(msg);
 
                     String redirectUrl = (String)message.Properties["iapi_rdir"];

@@ -7,7 +7,7 @@ using System.ServiceModel.Channels;
 using MelreTix.Service.Core;
 using MelreTix.Service.Behaviors.ErrorHandling;
 
-using Obvetro.Common.Constants;
+using static Obvetro.Common.Constants;
 
 namespace MelreTix.Service.Channels.Core
 {

@@ -1,0 +1,53 @@
+using System;
+using System.Configuration;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Web;
+using System.Threading;
+using MelreTix.Service.Behaviors.EndpointBehaviors;
+using MelreTix.Service.Channels.HLRest;
+using MelreTix.Service.Channels.JsonpCallback;
+using MelreTix.Service.Channels.OAuth;
+using MelreTix.Service.Encoders;
+
+namespace MelreTix.Service
+{
+    /// <summary>
+    /// Start of the web service without IIS: opens ObvetroService at the appSetting
+    /// service_address with one endpoint per reply format (json, xml, script, html), each behind
+    /// the OAuth, high/low-method and JSONP channels and the multi-format encoder. It runs until
+    /// the process is stopped.
+    /// </summary>
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            string address = ConfigurationManager.AppSettings["service_address"];
+            if (string.IsNullOrEmpty(address))
+            {
+                throw new ConfigurationErrorsException("appSetting service_address (the service's base address) is missing.");
+            }
+
+            var host = new WebServiceHost(typeof(ObvetroService), new Uri(address));
+            foreach (string format in new[] { "json", "xml", "script", "html" })
+            {
+                var binding = new CustomBinding(
+                    new OAuthBindingElement(),
+                    new HLBindingElement(),
+                    new JsonpCallbackBindingElement(),
+                    new MultiMessageEncodingBindingElement(),
+                    new HttpTransportBindingElement { ManualAddressing = true, MaxReceivedMessageSize = 50000000 });
+
+                // Mono has no OutgoingWebResponseContext.Format, so each endpoint carries the
+                // reply format of its path segment.
+                host.AddServiceEndpoint(typeof(IRestService), binding, format).Behaviors.Add(new RestWebHttpBehavior
+                {
+                    DefaultOutgoingResponseFormat = format == "json" || format == "script" ? WebMessageFormat.Json : WebMessageFormat.Xml
+                });
+            }
+
+            host.Open();
+            Console.WriteLine("MelreTix.Service listening on " + address);
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
