@@ -72,7 +72,7 @@ namespace MelreTix.Service
 			if (workBiztime == null)
 				throw new Exception("Object not found");
 
-			if (!workBiztime.ObjectPermissions.HasFlag(PermissionType.Read))
+			if ((workBiztime.ObjectPermissions & (int)PermissionType.ViewConfig) == 0)
 				throw new Exception("Permission denied");
 
 			apiBiztime = Contracts.BizTime.Converter.Import(workBiztime);
@@ -86,7 +86,7 @@ namespace MelreTix.Service
 
 			// Write permission is checked on the biztime object type as a whole, not on the
 			// individual entry.
-			if (bizHours.CheckPermissions(ObjectType.Biztimes, PermissionType.Write))
+			if (bizHours.CheckPermissions(ObjectType.Biztimes, PermissionType.Edit))
 			{
 				bizHours.UpdateBizTime(Contracts.BizTime.Converter.Export(biztime));
 			}
@@ -138,7 +138,7 @@ namespace MelreTix.Service
 			// categories that lead to runnable reports; reportTypeVal is not used.
 			string[] relevantSids = new Obvetro.Workflow.AppService.Report50.Service(_userToken)
                 .List(null, ReportFilterType.All)
-                .Where(r => r.ObjectPermissions.HasFlag(PermissionType.Execute))
+                .Where(r => (r.ObjectPermissions & (int)PermissionType.Run) != 0)
                 .Select(r => r.CategorySID)
                 .ToArray();
 
@@ -160,7 +160,7 @@ namespace MelreTix.Service
         public Category.List Categories_List_Process(string viewMode)
 		{
             // Starts from processes the user can execute; the view mode then narrows them further.
-            IEnumerable<Process> processes = new ProcessService(_userToken).FilteredCacheList(null, PermissionType.Execute, false);
+            IEnumerable<Process> processes = new ProcessService(_userToken).FilteredCacheList(null, PermissionType.Run, false);
 
 
             // The two checks are independent, so a mode such as "request-mobile" applies both
@@ -195,7 +195,7 @@ namespace MelreTix.Service
         /// <returns>List of Process category</returns>
         public Category.List Category_List_Process(string category_sid)
         {
-            IEnumerable<Process> processes = new ProcessService(_userToken).FilteredCacheList(null, PermissionType.Execute, false);
+            IEnumerable<Process> processes = new ProcessService(_userToken).FilteredCacheList(null, PermissionType.Run, false);
 
             // for request module, we want only those that are marked to show on start menu
             processes = processes.Where(p => p.DisplayInStartMenu == true);
@@ -257,7 +257,7 @@ namespace MelreTix.Service
             switch (object_type.ToLowerInvariant())
             {
                 case ("process"):
-                    IEnumerable<Process> processes = new Obvetro.Workflow.AppService.Process.ProcessService(_userToken).FilteredCacheList(null, PermissionType.Read, false);
+                    IEnumerable<Process> processes = new Obvetro.Workflow.AppService.Process.ProcessService(_userToken).FilteredCacheList(null, PermissionType.ViewConfig, false);
                     // Null, empty or "any" in any case skips the filter; other values must name a
                     // PublishStatus member exactly, since Enum.Parse here is case-sensitive and
                     // throws on an unknown name.
@@ -272,13 +272,13 @@ namespace MelreTix.Service
 
                 case ("form"):
                     relevantSids = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(_userToken)
-                        .List().Where(f => f.ObjectPermissions.HasFlag(PermissionType.Read))
+                        .List().Where(f => (f.ObjectPermissions & (int)PermissionType.ViewConfig) != 0)
                         .ToList().Select(f => f.CategorySID).ToArray();
                     break;
                 case ("report"):
                     relevantSids = new Obvetro.Workflow.AppService.Report50.Service(_userToken)
                         .List(null, ReportFilterType.All)
-                        .Where(r => r.ObjectPermissions.HasFlag(PermissionType.Read))
+                        .Where(r => (r.ObjectPermissions & (int)PermissionType.ViewConfig) != 0)
                         .ToList().Select(r => r.CategorySID).ToArray();
                     break;
             }
@@ -305,7 +305,7 @@ namespace MelreTix.Service
 			if (category.Count() == 0)
 				throw new Exception("Object not found");
 
-			if (!category[0].ObjectPermissions.HasFlag(PermissionType.Read))
+			if ((category[0].ObjectPermissions & (int)PermissionType.ViewConfig) == 0)
 				throw new Exception("Permission denied");
 
 			apiCategory = Category.Converter.Import(category[0]);
@@ -330,7 +330,7 @@ namespace MelreTix.Service
 			if (string.IsNullOrEmpty(category.SID))
 			{
 				// A new category (empty SID) needs Admin on the parent named in CategorySID.
-				if (categorySvc.CheckPermissions(ObjectType.Category, category.CategorySID, PermissionType.Admin))
+				if (categorySvc.CheckPermissions(ObjectType.Category, category.CategorySID, PermissionType.Manage))
 				{
 					category.Token = _userToken;
 					categorySvc.Insert(Category.Converter.Export(category));
@@ -349,11 +349,11 @@ namespace MelreTix.Service
 				string storedParentSid = stored[0].CategorySID;
 				// An existing category may be updated by a user with Write on either its stored
 				// parent or the category itself.
-				bool canWriteExisting = categorySvc.CheckPermissions(ObjectType.Category, storedParentSid, PermissionType.Write) || categorySvc.CheckPermissions(ObjectType.Category, category.SID, PermissionType.Write);
+				bool canWriteExisting = categorySvc.CheckPermissions(ObjectType.Category, storedParentSid, PermissionType.Edit) || categorySvc.CheckPermissions(ObjectType.Category, category.SID, PermissionType.Edit);
 				// Keeping the same parent (compared case-insensitively) needs no extra check;
 				// moving it under another parent also requires Write on that new parent, so a user
 				// cannot move a category into a branch they cannot write.
-				bool canWriteTargetParent = string.Equals(category.CategorySID, storedParentSid, StringComparison.OrdinalIgnoreCase) || categorySvc.CheckPermissions(ObjectType.Category, category.CategorySID, PermissionType.Write);
+				bool canWriteTargetParent = string.Equals(category.CategorySID, storedParentSid, StringComparison.OrdinalIgnoreCase) || categorySvc.CheckPermissions(ObjectType.Category, category.CategorySID, PermissionType.Edit);
 
 				if (canWriteExisting && canWriteTargetParent)
 				{

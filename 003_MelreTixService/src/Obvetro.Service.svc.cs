@@ -86,7 +86,7 @@ namespace MelreTix.Service
             sf.Data.Value = category_sid;
             filters.Add(sf);
 
-            System.Collections.Generic.IEnumerable<Process> processList = service.FilteredCacheList(filters, PermissionType.Admin, false);
+            System.Collections.Generic.IEnumerable<Process> processList = service.FilteredCacheList(filters, PermissionType.Manage, false);
             List<MelreTix.Service.Contracts.Process> procList;
 
             // A null, empty or "any" status returns every process the caller administers; any

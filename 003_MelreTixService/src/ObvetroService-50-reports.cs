@@ -30,8 +30,8 @@ namespace MelreTix.Service
         {
             FilterSvc.Service filterSvc = new FilterSvc.Service(_userToken);
             var report = filterSvc.Select(sReportSID);
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.View) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.View))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.ViewConfig) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }
@@ -42,8 +42,8 @@ namespace MelreTix.Service
         {
             FilterSvc.Service filterSvc = new FilterSvc.Service(_userToken);
             var report = filterSvc.Select(sReportSID);
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.View) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.View))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.ViewConfig) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }
@@ -54,8 +54,8 @@ namespace MelreTix.Service
         {
             FilterSvc.Service filterSvc = new FilterSvc.Service(_userToken);
             var report = filterSvc.Select(sReportSID);
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.View) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.View))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.ViewConfig) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }
@@ -66,8 +66,8 @@ namespace MelreTix.Service
         {
             FilterSvc.Service filterSvc = new FilterSvc.Service(_userToken);
             var report = filterSvc.Select(sReportSID);
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.View) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.View))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.ViewConfig) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }
@@ -86,8 +86,8 @@ namespace MelreTix.Service
         {
             FilterSvc.Service filterSvc = new FilterSvc.Service(_userToken);
             var report = filterSvc.Select(sReportSID);
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.View) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.View))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.ViewConfig) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }
@@ -265,8 +265,8 @@ namespace MelreTix.Service
                 var rpt = filterSvc.Select(sReportSID);
 
                 //CHECK FOR PERMISSIONS to user EXEC query configuration
-                if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Execute) &&
-                    !filterSvc.CheckPermissions(ObjectType.Report, rpt.CategorySID, PermissionType.Execute))
+                if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Run) &&
+                    !filterSvc.CheckPermissions(ObjectType.Report, rpt.CategorySID, PermissionType.Run))
                 {
                     throw new Exception("Permission to run denied");
                 }
@@ -319,8 +319,8 @@ namespace MelreTix.Service
             var rpt = filterSvc.Select(sReportSID);
             
             //CHECK FOR PERMISSIONS to user EXEC query configuration
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Execute) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, rpt.CategorySID, PermissionType.Execute))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Run) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, rpt.CategorySID, PermissionType.Run))
             {
                 throw new Exception("Permission to run denied");
             }
@@ -491,8 +491,8 @@ namespace MelreTix.Service
             var report = filterSvc.Select(sReportSID);
 
             //CHECK FOR PERMISSIONS to user EXEC query configuration
-            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Execute) &&
-                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Execute))
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Run) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Run))
             {
                 throw new Exception("Permission to run denied");
             }
@@ -566,7 +566,7 @@ namespace MelreTix.Service
 
         public Report.List GetMyReportsByCategory(string category_sid, string report_type)
         {
-            return GetReportsByCategory(category_sid, PermissionType.Execute, (report_type == "queue" ? Obvetro.Workflow.AppService.Report50.ReportType.InternalReport : Obvetro.Workflow.AppService.Report50.ReportType.AbstractReport));
+            return GetReportsByCategory(category_sid, PermissionType.Run, (report_type == "queue" ? Obvetro.Workflow.AppService.Report50.ReportType.InternalReport : Obvetro.Workflow.AppService.Report50.ReportType.AbstractReport));
         }
     }
 }

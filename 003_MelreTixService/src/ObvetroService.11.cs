@@ -39,9 +39,9 @@ namespace MelreTix.Service
                 reports = reportServ.List(search, SPS.Report50.ReportFilterType.SubSidNameOrDesc, rt);
             }
 
-            if (reportServ.CheckPermissions(SPS.ObjectType.Report50, SPS.PermissionType.EXECUTE))
+            if (reportServ.CheckPermissions(SPS.ObjectType.Report50, SPS.PermissionType.Run))
             {
-                var items = reports.Where(r => r.HideInMyReports == false && (reportServ.CheckPermissions(SPS.ObjectType.Report50, r.SID, SPS.PermissionType.EXECUTE) || reportServ.CheckPermissions(SPS.ObjectType.Report50, r.CategorySID, SPS.PermissionType.EXECUTE))).Select(r => CNTs.Report.Converter.Import(r)).OrderBy(r => r.Category).ThenBy(r => r.Name).ToList<Contracts.Report>();
+                var items = reports.Where(r => r.HideInMyReports == false && (reportServ.CheckPermissions(SPS.ObjectType.Report50, r.SID, SPS.PermissionType.Run) || reportServ.CheckPermissions(SPS.ObjectType.Report50, r.CategorySID, SPS.PermissionType.Run))).Select(r => CNTs.Report.Converter.Import(r)).OrderBy(r => r.Category).ThenBy(r => r.Name).ToList<Contracts.Report>();
 
                 sr = new MelreTix.Service.Contracts.Report.List();
                 sr.TotalItemCnt = items.Count;
@@ -101,7 +101,7 @@ namespace MelreTix.Service
             SPS.Role r = new SPS.Role.RoleService(_userToken).Select(sid)[0];
             if (r == null)
                 throw new Exception("Object not found");
-            if ((r.ObjectPermissions & (int)SPS.PermissionType.VIEW) != (int)SPS.PermissionType.VIEW)
+            if ((r.ObjectPermissions & (int)SPS.PermissionType.ViewConfig) != (int)SPS.PermissionType.ViewConfig)
                 throw new Exception("Permission denied");
 
             role = CNTs.Role.Converter.Import(r);
@@ -266,7 +266,7 @@ namespace MelreTix.Service
             sps_obj = CNTs.Role.Converter.Export(role);
             if (String.IsNullOrEmpty(role.SID))
             {
-                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.UPDATE))
+                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.Edit))
                 {
 
                     service.Insert(sps_obj);
@@ -278,12 +278,12 @@ namespace MelreTix.Service
                     {
                         if (tp == SPS.ObjectType.Project)
                             up.Mode = SPS.PublishStatus.Opened;
-                        up.Permissions = (int)SPS.PermissionType.EXECUTE;
+                        up.Permissions = (int)SPS.PermissionType.Run;
                     }
                     else
                     {
                         up.Mode = SPS.PublishStatus.None;
-                        up.Permissions = (int)SPS.PermissionType.VIEW;
+                        up.Permissions = (int)SPS.PermissionType.ViewConfig;
                     }
                     up.RoleSID = sps_obj.SID;
                     service.InsertPermission(up);
@@ -299,7 +299,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.UPDATE))
+                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.Edit))
                 {
 
                     service.Update(sps_obj);
@@ -324,7 +324,7 @@ namespace MelreTix.Service
             SPS.Role role = service.Select(sid)[0];
             if (!string.IsNullOrEmpty(role.SID))
             {
-                if (service.CheckPermissions(SPS.ObjectType.Role, role.SID, SPS.PermissionType.DELETE))
+                if (service.CheckPermissions(SPS.ObjectType.Role, role.SID, SPS.PermissionType.Delete))
                 {
                     result = service.Delete(role);
                 }
@@ -345,7 +345,7 @@ namespace MelreTix.Service
             SPS.Role role = service.Select(sid)[0];
             if (!string.IsNullOrEmpty(role.SID))
             {
-                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), objectType), SPS.PermissionType.UPDATE))
+                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), objectType), SPS.PermissionType.Edit))
                 {
                     result = service.Delete(role);
                 }
@@ -412,7 +412,7 @@ namespace MelreTix.Service
                 List<SPS.GroupMember> members2 = members.Select(m => CNTs.GroupMember.Converter.Export(m)).ToList<SPS.GroupMember>();
                 if (role == null)
                     throw new Exception("Member list not found");
-                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.UPDATE) == false)
+                if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.Edit) == false)
                     throw new Exception("You do not have permission to update this role");
                 service.AddMembers(members2, sid, obj, object_sid);
             }
@@ -434,7 +434,7 @@ namespace MelreTix.Service
                 List<SPS.GroupMember> members2 = members.Select(m => CNTs.GroupMember.Converter.Export(m)).ToList<SPS.GroupMember>();
                 if (role == null)
                     throw new Exception("Member list not found");
-                if ((role.ObjectPermissions & (int)SPS.PermissionType.UPDATE) != (int)SPS.PermissionType.UPDATE)
+                if ((role.ObjectPermissions & (int)SPS.PermissionType.Edit) != (int)SPS.PermissionType.Edit)
                     throw new Exception("You do not have permission to update this role");
                 service.AddMembers(members2, sid, obj, object_sid);
             }
@@ -452,7 +452,7 @@ namespace MelreTix.Service
             List<SPS.GroupMember> members2 = members.Select(m => CNTs.GroupMember.Converter.Export(m)).ToList<SPS.GroupMember>();
             if (role == null)
                 throw new Exception("Member list not found");
-            if ((role.ObjectPermissions & (int)SPS.PermissionType.UPDATE) != (int)SPS.PermissionType.UPDATE)
+            if ((role.ObjectPermissions & (int)SPS.PermissionType.Edit) != (int)SPS.PermissionType.Edit)
                 throw new Exception("You do not have permission to update this role");
             service.RemoveMembers(members2, sid, (SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), scope_object), object_sid);
             return RoleMembers(sid, scope_object, object_sid);
@@ -465,7 +465,7 @@ namespace MelreTix.Service
             List<SPS.GroupMember> members2 = members.Select(m => CNTs.GroupMember.Converter.Export(m)).ToList<SPS.GroupMember>();
             if (role == null)
                 throw new Exception("Member list not found");
-            if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.UPDATE) == false)
+            if (service.CheckPermissions((SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type), SPS.PermissionType.Edit) == false)
                 throw new Exception("You do not have permission to update this role");
             service.RemoveMembers(members2, sid, (SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), scope_object), object_sid);
             return RoleMembers(sid, scope_object, object_sid);

@@ -360,7 +360,7 @@ namespace MelreTix.Service
                 SystemSettings.SystemSettingsService sysSettings = new SystemSettings.SystemSettingsService(_userToken);
                 BaseService baseService = new BaseService(_userToken);
 
-                if (!baseService.CheckPermissions(ObjectType.System, PermissionType.Update))
+                if (!baseService.CheckPermissions(ObjectType.System, PermissionType.Edit))
                 {
                     throw new Exception("You do not have permission to update system settings");
                 }
@@ -392,7 +392,7 @@ namespace MelreTix.Service
         public string UpdateSystem(object[][] patchUploadInfo)
         {
             BaseService baseService = new BaseService(_userToken);
-            if (baseService.CheckPermissions(ObjectType.System, PermissionType.Update))
+            if (baseService.CheckPermissions(ObjectType.System, PermissionType.Edit))
             {
                 SystemUpdater sysUpdater = new SystemUpdater();
                 CollectionConverter converter = new CollectionConverter();
@@ -475,7 +475,7 @@ namespace MelreTix.Service
         {   
             Obvetro.Workflow.AppService.SystemMessage.SystemMessageService service = new Obvetro.Workflow.AppService.SystemMessage.SystemMessageService(_userToken);
             SystemMessage.List list = new SystemMessage.List();
-            if (service.CheckPermissions(ObjectType.System, PermissionType.View))
+            if (service.CheckPermissions(ObjectType.System, PermissionType.ViewConfig))
             {
                 List<Filter> listFilters = Contracts.FilterService.Deserialize(filters);
                 List<SystemMessage> messages = 
@@ -497,7 +497,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.SystemMessage.SystemMessageService service = new Obvetro.Workflow.AppService.SystemMessage.SystemMessageService(_userToken);
             SystemMessage message = null;
-            if (service.CheckPermissions(ObjectType.System, PermissionType.View))
+            if (service.CheckPermissions(ObjectType.System, PermissionType.ViewConfig))
             {
                 message = SystemMessage.Converter.Import(service.Select(sid));
             }
@@ -530,7 +530,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.SystemMessage.SystemMessageService service = new Obvetro.Workflow.AppService.SystemMessage.SystemMessageService(_userToken);
             if (string.IsNullOrEmpty(message.SID)) // New Message
             {
-                if (service.CheckPermissions(ObjectType.System, PermissionType.Insert))
+                if (service.CheckPermissions(ObjectType.System, PermissionType.Create))
                 {
                     service.Insert(SystemMessage.Converter.Export(message));
                 }
@@ -541,7 +541,7 @@ namespace MelreTix.Service
             }
             else // Updated Message
             {
-                if (service.CheckPermissions(ObjectType.System, PermissionType.Update))
+                if (service.CheckPermissions(ObjectType.System, PermissionType.Edit))
                 {
                     service.Update(SystemMessage.Converter.Export(message));
                 }

@@ -77,8 +77,8 @@ namespace MelreTix.Service
             Contracts.Tab contractTab = null;
             Tab.TabService tabService = new Tab.TabService(_userToken);
             Tab appTab = tabService.Select(sid);
-            if ((appTab.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.RUN) != 0 ||
-                (appTab.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.VIEWCONFIG) != 0)
+            if ((appTab.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.Run) != 0 ||
+                (appTab.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.ViewConfig) != 0)
             {
                 contractTab = Contracts.Tab.Converter.Import(tabService.Select(sid));
             }
@@ -129,7 +129,7 @@ namespace MelreTix.Service
             Tab.TabService tabService = new Tab.TabService(_userToken);
             Tab appTab = tabService.Select(sid);
 
-            if ((appTab.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.DELETE) != 0)
+            if ((appTab.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.Delete) != 0)
             {
                 result = (int)tabService.Delete(appTab);
             }
@@ -148,7 +148,7 @@ namespace MelreTix.Service
 
             if (string.IsNullOrEmpty(t.SID))
             {
-                if (tabService.CheckPermissions(ObjectType.Tab, Obvetro.Workflow.AppService.PermissionType.INSERT))
+                if (tabService.CheckPermissions(ObjectType.Tab, Obvetro.Workflow.AppService.PermissionType.Create))
                 {
                     Tab result = tabService.Insert(Contracts.Tab.Converter.Export(t));
 
@@ -175,7 +175,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (tabService.CheckPermissions(ObjectType.Tab, Obvetro.Workflow.AppService.PermissionType.UPDATE))
+                if (tabService.CheckPermissions(ObjectType.Tab, Obvetro.Workflow.AppService.PermissionType.Edit))
                 {
                     tabService.Update(Contracts.Tab.Converter.Export(t));
 

@@ -276,7 +276,7 @@ namespace MelreTix.Service
 
             if (string.IsNullOrEmpty(w.SID))
             {
-                if (service.CheckPermissions(ObjectType.Widget, PermissionType.Insert))
+                if (service.CheckPermissions(ObjectType.Widget, PermissionType.Create))
                 {
                     service.Insert(Widget.Converter.Export(w));
                 }
@@ -287,7 +287,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (service.CheckPermissions(ObjectType.Widget, PermissionType.Update))
+                if (service.CheckPermissions(ObjectType.Widget, PermissionType.Edit))
                 {
                     service.Update(Widget.Converter.Export(w));
                 }

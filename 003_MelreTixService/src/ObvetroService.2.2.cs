@@ -45,7 +45,7 @@ namespace MelreTix.Service
             if (hol == null)
                 throw new Exception("Object not found");
 
-            if ((hol.ObjectPermissions & PermissionType.Read) != PermissionType.Read)
+            if ((hol.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
                 throw new Exception("Permission denied");
 
             CollectionConverter cc = new CollectionConverter();
@@ -69,14 +69,14 @@ namespace MelreTix.Service
 
             if (String.IsNullOrEmpty(holiday.SID))
             {
-                if (bizhours.CheckPermissions(ObjectType.Holiday, PermissionType.Insert))
+                if (bizhours.CheckPermissions(ObjectType.Holiday, PermissionType.Create))
                     hol = bizhours.InsertHoliday(MelreTix.Service.Contracts.Holiday.Converter.Export(holiday));
                 else
                     throw new Exception("Permission to insert denied");
             }
             else
             {
-                if (bizhours.CheckPermissions(ObjectType.Holiday, PermissionType.Write))
+                if (bizhours.CheckPermissions(ObjectType.Holiday, PermissionType.Edit))
                     hol = bizhours.UpdateHoliday(MelreTix.Service.Contracts.Holiday.Converter.Export(holiday));
                 else
                     throw new Exception("Permission to update denied");

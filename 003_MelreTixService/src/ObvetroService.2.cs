@@ -28,7 +28,7 @@ namespace MelreTix.Service
             DatabaseConnectionService dbConnService = new DatabaseConnectionService(_userToken);
 
 
-            if (!dbConnService.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.Read))
+            if (!dbConnService.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view connections denied");
             }
@@ -41,7 +41,7 @@ namespace MelreTix.Service
 
             DatabaseConnection.List retConnList = new DatabaseConnection.List();
 
-            if (!dbConnService.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.Update))
+            if (!dbConnService.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.Edit))
             {
                 //Clear out the details for users that don't have the permissions to see this data
                 dbConnList.ForEach(delegate(DatabaseConnection c)
@@ -168,7 +168,7 @@ namespace MelreTix.Service
                     throw new Exception("Unable to save object");
                 }
 
-                if ((link.ObjectPermissions & (int)PermissionType.Update) != (int)PermissionType.Update)
+                if ((link.ObjectPermissions & (int)PermissionType.Edit) != (int)PermissionType.Edit)
                 {
                     throw new Exception("You do not have permission to update data object types");
                 }
@@ -205,7 +205,7 @@ namespace MelreTix.Service
                 throw new Exception("Object not found");
             }
 
-            if ((link.ObjectPermissions & (int)PermissionType.Read) != (int)PermissionType.Read)
+            if ((link.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
             {
                 throw new Exception("Permission denied");
             }
@@ -265,7 +265,7 @@ namespace MelreTix.Service
                     throw new Exception("Unable to save object");
                 }
 
-                if ((doType.ObjectPermissions & (int)PermissionType.Update) != (int)PermissionType.Update)
+                if ((doType.ObjectPermissions & (int)PermissionType.Edit) != (int)PermissionType.Edit)
                 {
                     throw new Exception("You do not have permission to update data object types");
                 }
@@ -300,7 +300,7 @@ namespace MelreTix.Service
                 throw new Exception("Object not found");
             }
 
-            if ((doType.ObjectPermissions & (int)PermissionType.Read) != (int)PermissionType.Read)
+            if ((doType.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
             {
                 throw new Exception("Permission denied");
             }

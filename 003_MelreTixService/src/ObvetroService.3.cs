@@ -130,7 +130,7 @@ namespace MelreTix.Service
             {
                 throw new Exception("Object not found");
             }
-            else if ((monitor.ObjectPermissions & (int)PermissionType.View) != (int)PermissionType.View)
+            else if ((monitor.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
             {
                 throw new Exception("Permission denied");
             }
@@ -168,7 +168,7 @@ namespace MelreTix.Service
             {
                 throw new Exception("Object not found");
             }
-            else if ((emonitor.ObjectPermissions & (int)PermissionType.View) != (int)PermissionType.View)
+            else if ((emonitor.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
             {
                 throw new Exception("Permission denied");
             }
@@ -562,7 +562,7 @@ namespace MelreTix.Service
             {
                 throw new Exception("Object not found");
             }
-            else if ((group.ObjectPermissions & (int)PermissionType.View) != (int)PermissionType.View)
+            else if ((group.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
             {
                 throw new Exception("Permission denied");
             }

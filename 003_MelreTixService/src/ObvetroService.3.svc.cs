@@ -252,7 +252,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Process.ProcessService service = new Obvetro.Workflow.AppService.Process.ProcessService(_userToken);
 
-            var PermType = PermissionType.View;
+            var PermType = PermissionType.ViewConfig;
             if (permissionType != null && permissionType.GetType() == typeof(System.String))
             {
                 if (!string.IsNullOrEmpty(permissionType as string))
@@ -273,14 +273,14 @@ namespace MelreTix.Service
             {
                 processList = service.List(process_sid, ProcessFilterType.VER, PermType);
 
-                if (PermType == PermissionType.View)
+                if (PermType == PermissionType.ViewConfig)
                 {
                     target = processList
                         .Where(p => p.PublishStatus != PublishStatus.checkOut)
                         .OrderByDescending(p => p.Version).First();
                 }
             }
-            else if (PermType == PermissionType.View)
+            else if (PermType == PermissionType.ViewConfig)
             {
                 target = service.List(process_sid, ProcessFilterType.SID, PermType).Where(p => p.PublishStatus != PublishStatus.checkOut).FirstOrDefault();
             }
@@ -404,7 +404,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.Process.ProcessService service = new Obvetro.Workflow.AppService.Process.ProcessService(_userToken);
 
             return
-                service.List(data_obj_type_sid, ProcessFilterType.DSID, PermissionType.View, false)
+                service.List(data_obj_type_sid, ProcessFilterType.DSID, PermissionType.ViewConfig, false)
                     .Select(g => new object[] { g.SID, g.Name }).ToArray();
 
         }
@@ -528,7 +528,7 @@ namespace MelreTix.Service
         {
             Question.List returnQuestions = null;
             Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService client = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(_userToken);
-            if (client.CheckPermissions(ObjectType.Question, PermissionType.Admin))
+            if (client.CheckPermissions(ObjectType.Question, PermissionType.Manage))
             {
                 returnQuestions = new Question.List();
                 Obvetro.Workflow.AppService.FormBuilder.QuestionList qlist = client.List(form_sid);

@@ -107,7 +107,7 @@ namespace MelreTix.Service
             Contracts.Question result = null;
             QuestionService service = new QuestionService(_userToken);
 
-            if (service.CheckPermissions(ObjectType.FormQuestion, PermissionType.Update))
+            if (service.CheckPermissions(ObjectType.FormQuestion, PermissionType.Edit))
             {
                 Obvetro.Workflow.AppService.FormBuilder.Question question = Contracts.Question.Converter.Export(q);
 
@@ -238,14 +238,14 @@ namespace MelreTix.Service
 
         public Contracts.Report.List GetAdminReportsByCategory(string category_sid)
         {
-            return this.GetReportsByCategory(category_sid, PermissionType.Read, null);
+            return this.GetReportsByCategory(category_sid, PermissionType.ViewConfig, null);
         }
 
         public int SaveReportColumns(string sReportSID, IEnumerable<ReportColumn> reportColumns)
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Update) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Update))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Edit) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Edit))
             {
                 throw new Exception("Permission to edit denied");
             }
@@ -260,7 +260,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
 
-            if (!service.CheckPermissions(ObjectType.Report, PermissionType.Insert))
+            if (!service.CheckPermissions(ObjectType.Report, PermissionType.Create))
             {
                 throw new Exception("Permission to import denied");
             }
@@ -375,7 +375,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.Report50.Report wfReport = null;
             if (string.IsNullOrEmpty(report.SID))
             {
-                if (service.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Insert))
+                if (service.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Create))
                 {
                     wfReport = service.Insert(Contracts.Report.Converter.Export(report));
                 }
@@ -386,8 +386,8 @@ namespace MelreTix.Service
             }
             else
             {
-                if (service.CheckPermissions(ObjectType.Report, report.SID, PermissionType.Update) ||
-                    service.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Update))
+                if (service.CheckPermissions(ObjectType.Report, report.SID, PermissionType.Edit) ||
+                    service.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Edit))
                 {
                     wfReport = service.Update(Contracts.Report.Converter.Export(report), properties != null ? properties.Split(',') : null);
                 }
@@ -424,7 +424,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
 
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Read) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Read))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.ViewConfig) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to update denied");
             }
@@ -461,7 +461,7 @@ namespace MelreTix.Service
 
             Report report = service.Select(sid, true);
 
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sid, PermissionType.Read) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Read))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sid, PermissionType.ViewConfig) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }
@@ -493,7 +493,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Update) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Update))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Edit) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Edit))
             {
                 throw new Exception("Permission to edit denied");
             }
@@ -508,7 +508,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Update) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Update))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Edit) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Edit))
             {
                 throw new Exception("Permission to edit denied");
             }
@@ -523,7 +523,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Update) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Update))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Edit) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Edit))
             {
                 throw new Exception("Permission to edit denied");
             }
@@ -538,7 +538,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Update) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Update))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Edit) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Edit))
             {
                 throw new Exception("Permission to edit denied");
             }
@@ -553,7 +553,7 @@ namespace MelreTix.Service
         {
             Obvetro.Workflow.AppService.Report50.Service service = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
             Report report = service.Select(sReportSID);
-            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.Read) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.Read))
+            if (!service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, sReportSID, PermissionType.ViewConfig) && !service.CheckPermissions(Obvetro.Workflow.AppService.ObjectType.Report, report.CategorySID, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view denied");
             }

@@ -86,7 +86,7 @@ namespace MelreTix.Service
             {
                 var groupMembers = members.Select(m => GroupMember.Converter.Export(m)).ToList();
                 if (group == null) throw new Exception("Group not found");
-                if ((group.ObjectPermissions & Obvetro.Workflow.AppService.PermissionType.Manage) != Obvetro.Workflow.AppService.PermissionType.Manage) throw new Exception("You do not have permission to manage group membership");
+                if ((group.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.Manage) != (int)Obvetro.Workflow.AppService.PermissionType.Manage) throw new Exception("You do not have permission to manage group membership");
                 service.AddMembers(groupMembers, group_sid);
             }
             catch (Exception ex) { throw ex; }
@@ -107,7 +107,7 @@ namespace MelreTix.Service
 
             var groupMembers = members.Select(m => GroupMember.Converter.Export(m)).ToList();
             if (group == null) throw new Exception("Group not found");
-            if ((group.ObjectPermissions & Obvetro.Workflow.AppService.PermissionType.Manage) != Obvetro.Workflow.AppService.PermissionType.Manage) throw new Exception("You do not have permission to manage group membership");
+            if ((group.ObjectPermissions & (int)Obvetro.Workflow.AppService.PermissionType.Manage) != (int)Obvetro.Workflow.AppService.PermissionType.Manage) throw new Exception("You do not have permission to manage group membership");
             service.RemoveMembers(groupMembers, group_sid);
 
             return this.ListMembers(group_sid);

@@ -92,7 +92,7 @@ namespace MelreTix.Service
             // is updated or deleted.
             if (string.IsNullOrEmpty(translation.SID))
             {
-                if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Insert))
+                if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create))
                 {
                     langTextServ.Insert(Contracts.LanguageText.Converter.Export(translation));
                 }
@@ -103,7 +103,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Insert))
+                if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create))
                 {
                     // An empty translation for any language other than the default removes it.
                     if (string.IsNullOrEmpty(translation.TranslatedText) && (translation.LanguageName != "US English"))
@@ -136,7 +136,7 @@ namespace MelreTix.Service
             // Indexing [0] throws if the language SID matches nothing.
             string langName = langServ.Select(languagesid)[0].LanguageName;
 
-            if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Insert))
+            if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create))
             {
 
                 var filterList = Contracts.FilterService.Deserialize(filters) ?? new List<Filter>();
@@ -226,7 +226,7 @@ namespace MelreTix.Service
             var returnDictionary = langTextServ.UserList();
             // The extra "sysadmin" entry tells the client whether the caller may manage labels.
             // Add throws if UserList already contains that key.
-            returnDictionary.Add("sysadmin", langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Insert).ToString());
+            returnDictionary.Add("sysadmin", langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create).ToString());
             return returnDictionary;
         }
 

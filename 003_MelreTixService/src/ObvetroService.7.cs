@@ -73,7 +73,7 @@ namespace MelreTix.Service
 				{
 					if (powerForm.SID == null)
 					{
-						if (pfService.CheckPermissions(ObjectType.PowerForm, objectEntity.CategorySID, PermissionType.Add))
+						if (pfService.CheckPermissions(ObjectType.PowerForm, objectEntity.CategorySID, PermissionType.Create))
 							result = service.Insert(objectEntity);
 						else
 							throw new Exception("You do not have permission to create power forms");
@@ -164,7 +164,7 @@ namespace MelreTix.Service
 			Obvetro.Workflow.AppService.PowerForm.PowerFormService service = new Obvetro.Workflow.AppService.PowerForm.PowerFormService(this._userToken);
 			Obvetro.Workflow.AppService.Contact.ContactService cs = new Obvetro.Workflow.AppService.Contact.ContactService(this._userToken);
 
-			if (service.CheckPermissions(ObjectType.PowerForm, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.PowerForm, PermissionType.ViewConfig))
 			{
 				Obvetro.Workflow.AppService.PowerForm pf = null;
 
@@ -273,7 +273,7 @@ namespace MelreTix.Service
 
 			Obvetro.Workflow.AppService.FormBuilder.Form.FormService service = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(this._userToken);
 
-			if (service.CheckPermissions(ObjectType.Form, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.Form, PermissionType.ViewConfig))
 			{
 				Obvetro.Workflow.AppService.FormBuilder.Form form = service.GetForm(form_sid);
 				if (form != null)
@@ -324,7 +324,7 @@ namespace MelreTix.Service
 			Obvetro.Workflow.AppService.FormBuilder.Form.FormService service = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(this._userToken);
 			Obvetro.Workflow.AppService.Contact.ContactService cs = new Obvetro.Workflow.AppService.Contact.ContactService(this._userToken);
 
-			if (service.CheckPermissions(ObjectType.Form, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.Form, PermissionType.ViewConfig))
 			{
 				Obvetro.Workflow.AppService.FormBuilder.Form form = null;
 
@@ -375,7 +375,7 @@ namespace MelreTix.Service
 			Form.List formListResult = null;
 
 			Obvetro.Workflow.AppService.FormBuilder.Form.FormService service = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(this._userToken);
-			if (service.CheckPermissions(ObjectType.Form, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.Form, PermissionType.ViewConfig))
 			{
 				List<Form> formList = new List<Form>(service.ListCachedForms().OrderBy(f => f.Name).Select(form => Form.Converter.Import(form)));
 				formListResult = new Form.List();
@@ -395,9 +395,9 @@ namespace MelreTix.Service
 			Form.List formListResult = null;
 			Obvetro.Workflow.AppService.FormBuilder.Form.FormService svc = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(this._userToken);
 			IEnumerable<Obvetro.Workflow.AppService.FormBuilder.Form> formList = svc.ListCachedForms().Where(f => f.CategorySID.Equals(category_sid)).OrderBy(f => f.Name);
-			if (svc.CheckPermissions(ObjectType.Form, PermissionType.View))
+			if (svc.CheckPermissions(ObjectType.Form, PermissionType.ViewConfig))
 			{
-				List<Form> results = new List<Form>(formList.Where(form => svc.CheckPermissions(ObjectType.Form, form.SID, PermissionType.View) || svc.CheckPermissions(ObjectType.Form, form.CategorySID, PermissionType.View)).Select(form => Form.Converter.Import(form)));
+				List<Form> results = new List<Form>(formList.Where(form => svc.CheckPermissions(ObjectType.Form, form.SID, PermissionType.ViewConfig) || svc.CheckPermissions(ObjectType.Form, form.CategorySID, PermissionType.ViewConfig)).Select(form => Form.Converter.Import(form)));
 				formListResult = new Form.List();
 				formListResult.TotalItemCnt = results.Count;
 				formListResult.Items = results;
@@ -417,7 +417,7 @@ namespace MelreTix.Service
 			Obvetro.Workflow.AppService.FormBuilder.Form.FormService service = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(this._userToken);
 			IEnumerable<Obvetro.Workflow.AppService.FormBuilder.Form> formList = service.ListCachedForms().Where(f => f.CategorySID.Equals(category_sid)).OrderBy(f => f.Name);
 
-			if (service.CheckPermissions(ObjectType.Form, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.Form, PermissionType.ViewConfig))
 			{
 				List<Form> results = new List<Form>(formList.Select(form => Form.Converter.Import(form)));
 				formListResult = new Form.List();
@@ -440,7 +440,7 @@ namespace MelreTix.Service
 			List<object[]> results = new List<object[]>();
 
 			bool hasPermission = false;
-			hasPermission = service.CheckPermissions(ObjectType.Form, form_sid, PermissionType.View);
+			hasPermission = service.CheckPermissions(ObjectType.Form, form_sid, PermissionType.ViewConfig);
 
 			if (!hasPermission)
 			{
@@ -448,7 +448,7 @@ namespace MelreTix.Service
 				if (form != null)
 				{
 
-					hasPermission = service.CheckPermissions(ObjectType.Form, form.CategorySID, PermissionType.View);
+					hasPermission = service.CheckPermissions(ObjectType.Form, form.CategorySID, PermissionType.ViewConfig);
 				}
 			}
 
@@ -475,7 +475,7 @@ namespace MelreTix.Service
 			int pageNumber = int.Parse(page_number);
 			Obvetro.Workflow.AppService.FormBuilder.FormPage.FormPageService service = new Obvetro.Workflow.AppService.FormBuilder.FormPage.FormPageService(this._userToken, form_sid, pageNumber);
 
-			if (service.CheckPermissions(ObjectType.Form, form_sid, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.Form, form_sid, PermissionType.ViewConfig))
 			{
 				Obvetro.Workflow.AppService.FormBuilder.FormPage formPage = service.GetFormPage();
 				if (formPage != null)
@@ -498,7 +498,7 @@ namespace MelreTix.Service
 			int pageNumber = int.Parse(page_number);
 			Obvetro.Workflow.AppService.FormBuilder.FormPage.FormPageService service = new Obvetro.Workflow.AppService.FormBuilder.FormPage.FormPageService(this._userToken, form_sid, pageNumber);
 
-			if (service.CheckPermissions(ObjectType.Form, form_sid, PermissionType.View))
+			if (service.CheckPermissions(ObjectType.Form, form_sid, PermissionType.ViewConfig))
 			{
 				List<Obvetro.Workflow.AppService.FormBuilder.FormPage> formPages = service.GetFormPages();
 

@@ -118,7 +118,7 @@ namespace MelreTix.Service
             FormPage retPage = null;
             Obvetro.Workflow.AppService.FormBuilder.FormPage.FormPageService fpSvc = new Obvetro.Workflow.AppService.FormBuilder.FormPage.FormPageService(_userToken, form_sid, index);
 
-            if (fpSvc.CheckPermissions(ObjectType.Form, PermissionType.Read))
+            if (fpSvc.CheckPermissions(ObjectType.Form, PermissionType.ViewConfig))
             {
                 Contracts.Question.List pageQuestions = new Contracts.Question.List();
                 Obvetro.Workflow.AppService.FormBuilder.FormPage fp = fpSvc.GetFormPage();
@@ -159,13 +159,13 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.FormBuilder.Form frm = null;
             if (string.IsNullOrEmpty(form.SID))
             {
-                if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Insert))
+                if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Create))
                 {
                     frm = frmSvc.Insert(Form.Converter.Export(form));
                 }
                 else { throw new Exception("Permission to insert denied"); }
             }
-            else if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Update))
+            else if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Edit))
             {
                 frm = frmSvc.Update(Form.Converter.Export(form));
             }
@@ -215,10 +215,10 @@ namespace MelreTix.Service
         {
             Form retForm = null;
             Obvetro.Workflow.AppService.FormBuilder.Form.FormService frmSvc = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(_userToken);
-            bool allowed = frmSvc.CheckPermissions(ObjectType.Form, form_sid, PermissionType.Insert);
+            bool allowed = frmSvc.CheckPermissions(ObjectType.Form, form_sid, PermissionType.Create);
             if (!allowed)
             {
-                allowed = frmSvc.CheckPermissions(ObjectType.Form, frmSvc.Select(form_sid).CategorySID, PermissionType.Insert);
+                allowed = frmSvc.CheckPermissions(ObjectType.Form, frmSvc.Select(form_sid).CategorySID, PermissionType.Create);
             }
 
             if (allowed)
@@ -269,7 +269,7 @@ namespace MelreTix.Service
         {
 
             Obvetro.Workflow.AppService.FormBuilder.Form.FormService frmSvc = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(_userToken);
-            if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Update))
+            if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Edit))
             {
                 Obvetro.Workflow.AppService.FormBuilder.Form f = frmSvc.UpdateFormDetail(detailSettings);
                 return GetFormDetail(f.SID);
@@ -283,7 +283,7 @@ namespace MelreTix.Service
         {
             Form retForm = null;
             Obvetro.Workflow.AppService.FormBuilder.Form.FormService frmSvc = new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(_userToken);
-            if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Update))
+            if (frmSvc.CheckPermissions(ObjectType.Form, PermissionType.Edit))
             {
                 Obvetro.Workflow.AppService.FormBuilder.Form formArg = Contracts.Form.Converter.Export(f);
                 retForm = Form.Converter.Import(frmSvc.Update(formArg));

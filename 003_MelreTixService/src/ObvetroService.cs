@@ -31,7 +31,7 @@ namespace MelreTix.Service
     {
         public List<TreeNode> CategoryTreeList(string object_type, string publish_status, string permission_type, string view_mode, string sub_type, string category_sid)
         {
-            PermissionType objPermType = PermissionType.View;
+            PermissionType objPermType = PermissionType.ViewConfig;
             if (!string.IsNullOrEmpty(permission_type))
             {
                 // Enum.Parse is case sensitive and throws on unknown names. An empty
@@ -241,7 +241,7 @@ namespace MelreTix.Service
                     Obvetro.Workflow.AppService.Report50.Service rptService = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
 
                     // Keeps reports whose permission bits include every View bit.
-                    reportList = rptService.List(null, ReportFilterType.SID, null).Where(r => (r.ObjectPermissions & (short)PermissionType.View) == (short)PermissionType.View).ToList();
+                    reportList = rptService.List(null, ReportFilterType.SID, null).Where(r => (r.ObjectPermissions & (short)PermissionType.ViewConfig) == (short)PermissionType.ViewConfig).ToList();
                     // The category filter is taken before the HideInMyReports filter below, so
                     // categories holding only hidden reports still appear.
                     listFilterValue = reportList.Select(r => r.CategorySID).ToList();
@@ -348,7 +348,7 @@ namespace MelreTix.Service
                     // compared against UtcNow, so CommentDate is assumed to be UTC. Admin
                     // permission on the comment allows editing at any time.
                     if ((comment.CommenterSID == _userToken.UserID && System.DateTime.UtcNow <= comment.CommentDate.AddMinutes(10))
-                        || (comment.ObjectPermissions & (short)PermissionType.Admin) == (short)PermissionType.Admin)
+                        || (comment.ObjectPermissions & (short)PermissionType.Manage) == (short)PermissionType.Manage)
                     {
                         comment.CanEdit = true;
                     }

@@ -386,7 +386,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.Contact ct = svc.List(c.SID, true, ContactSelectType.Default)[0];
             Obvetro.Workflow.AppService.Contact cObj = Contact.Converter.Export(c);
 
-            if (!svc.CheckPermissions(ObjectType.Contact, c.SID, PermissionType.Update))
+            if (!svc.CheckPermissions(ObjectType.Contact, c.SID, PermissionType.Edit))
             {
                 throw new Exception("Permission to update user denied");
             }
@@ -495,12 +495,12 @@ namespace MelreTix.Service
 
             BaseService svc = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
 
-            if (!svc.CheckPermissions(ObjectType.Contact, sOldContactSid, PermissionType.Update))
+            if (!svc.CheckPermissions(ObjectType.Contact, sOldContactSid, PermissionType.Edit))
             {
                 throw new Exception("You do not have permissions to update the user selected");
             }
 
-            if (!svc.CheckPermissions(ObjectType.Contact, sReplacementContactSid, PermissionType.Update))
+            if (!svc.CheckPermissions(ObjectType.Contact, sReplacementContactSid, PermissionType.Edit))
             {
                 throw new Exception("You do not have permissions to update the user selected");
             }
@@ -616,7 +616,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.DatabaseConnectionService dcs = new Obvetro.Workflow.AppService.DatabaseConnectionService(_userToken);
 
             //Permission Denied
-            if (!dcs.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.Update))
+            if (!dcs.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.Edit))
             {
                 throw new Exception("Permission to save database connection denied");
             }
@@ -668,7 +668,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.DatabaseConnectionService dcs = new Obvetro.Workflow.AppService.DatabaseConnectionService(_userToken);
             Obvetro.Workflow.AppService.DatabaseConnection dbconn = dcs.Select(sid);
 
-            if (!dcs.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.Read))
+            if (!dcs.CheckPermissions(ObjectType.DatabaseConnection, PermissionType.ViewConfig))
             {
                 throw new Exception("Permission to view connection denied");
             }

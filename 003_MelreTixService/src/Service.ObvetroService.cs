@@ -457,7 +457,7 @@ namespace MelreTix.Service
                 {
                     return procServ.SelectCached(process_sid).BypassStart;
                 }
-                return procServ.List(process_sid, ProcessFilterType.name_exact, PermissionType.initiate).FirstOrDefault().BypassStart;
+                return procServ.List(process_sid, ProcessFilterType.name_exact, PermissionType.Run).FirstOrDefault().BypassStart;
             }
             catch
             {
@@ -599,11 +599,9 @@ namespace MelreTix.Service
         {
             int pPerms = instance.Process.ObjectPermissions;
 
-            if ((pPerms & (int)PermissionType.manage) == (int)PermissionType.manage
+            if ((pPerms & (int)PermissionType.Manage) == (int)PermissionType.Manage
                 ||
-                (pPerms & (int)PermissionType.monitor) == (int)PermissionType.monitor
-                ||
-                (pPerms & (int)PermissionType.administer) == (int)PermissionType.administer
+                (pPerms & (int)PermissionType.Monitor) == (int)PermissionType.Monitor
                 || instance.Requester.SID == _userToken.UserID
                 || instance.Client.SID == _userToken.UserID
                 )

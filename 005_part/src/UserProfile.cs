@@ -331,15 +331,15 @@ public class UserProfile: Task_Base
 
     public Object CompleteTask()
     {
-        // The task is Complete only when a result came back with no error; otherwise it reports
-        // NotApplicable.
+        // The task is Completed only when a result came back with no error; otherwise it reports
+        // NA (not applicable).
         if (_updatedProfiles!=null && String.IsNullOrEmpty(_updatedProfiles[0][4] as String))
         {
-            return TaskState.Complete.ToString();
+            return TaskState.Completed.ToString();
         }
 
         // If there was no profile to update, there is no real task
-        return TaskState.NotApplicable.ToString();
+        return TaskState.NA.ToString();
     }
     #endregion
 

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using MelreTix.TaskPlugin;
 using Obvetro.ObjConversionService;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using System.Diagnostics;
 using System.Security;
 
 public class CommandLineRunner : Task_Base
 {
-    private TaskState _currentTaskState = TaskState.Running;
+    private TaskState _currentTaskState = TaskState.Started;
     private string _out = string.Empty;
     private string _error = string.Empty;
     private string _commandline = string.Empty;
@@ -178,7 +179,7 @@ public class CommandLineRunner : Task_Base
             }
             
           } catch (Exception ex) {
-              _currentTaskState = TaskState.Error;
+              _currentTaskState = TaskState.Failed;
               _error = ex.Message + Environment.NewLine + ex.StackTrace;    
           }
         return rslt.Select(c => new[] { c.Key, c.Value }).ToArray();

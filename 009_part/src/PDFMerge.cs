@@ -1,6 +1,7 @@
 using Aspose.Pdf;
 using MelreTix.TaskPlugin;
 using Obvetro.ObjConversionService;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -578,12 +579,12 @@ public class PDFMerge : Task_Base
     /// <returns></returns>
     public object CompleteTask()
     {
-        return MelreTix.TaskPlugin.TaskState.Complete;
+        return MelreTix.TaskPlugin.TaskState.Completed;
     }
 
     public object CompleteTaskWithRecips()
     {
-        return MelreTix.TaskPlugin.TaskState.Complete;
+        return MelreTix.TaskPlugin.TaskState.Completed;
     }
 
     public object[][] ListRuleOptions()

@@ -8,6 +8,7 @@ namespace MelreTix.TaskPlugin.OpenURL
 	using System.Xml.Linq;
 	using MelreTix.TaskPlugin;
 	using Obvetro.ObjConversionService;
+	using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 	using System.Web;
 
 	/// <summary>
@@ -350,7 +351,7 @@ namespace MelreTix.TaskPlugin.OpenURL
 		public object CompleteTask()
 		{
 			// Return an enum to serialize
-			return TaskState.success;
+			return TaskState.Completed;
 		}
 		/// <summary>
 		/// Loads parameters that apply just to the current task

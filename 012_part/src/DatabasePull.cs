@@ -371,7 +371,7 @@ public class DatabasePull : Task_Base
             // passed on as error data.
             if (resultSet != null && resultSet.Count() > 0 && (resultSet[0][0] as string).Equals("!error", StringComparison.OrdinalIgnoreCase))
             {
-                _taskState = TaskState.Error;
+                _taskState = TaskState.Failed;
                 return ExportErrorData(resultSet);
             }
             else if (resultSet != null && resultSet.Count() > 0)
@@ -456,13 +456,13 @@ public class DatabasePull : Task_Base
                         "MetaValue1",metaValue1,"MetaValue2", metaValue2, "Ordinal", count + 1 });
                     count++;
                 });
-                // The state is Complete even when some mappings produced error rows.
-                _taskState = TaskState.Complete;
+                // The state is Completed even when some mappings produced error rows.
+                _taskState = TaskState.Completed;
                 return ExportRuntimeData().ToArray();
             }
             else
             {
-                _taskState = TaskState.Complete;
+                _taskState = TaskState.Completed;
                 // A null or empty result set is not treated as an error; the task completes with
                 // one explanatory row.
                 AppendToRuntimeData(new object[] { "Label", "Data return error", "Value", "No data returned from query", "DataType", "String", "Ordinal", 1 });
@@ -471,7 +471,7 @@ public class DatabasePull : Task_Base
         }
         catch (Exception ex)
         {
-            _taskState = TaskState.Error;
+            _taskState = TaskState.Failed;
             // The message carries the exception text and stack trace for whoever reads the runtime
             // data.
             AppendToRuntimeData(new object[] { "Label", "Unable to map data", "Value", "Please check your task configuration.  " + ex.Message + " " + ex.StackTrace, "DataType", "String", "Ordinal", 1 });

@@ -91,7 +91,7 @@ public class FTPPush : Task_Base
         SetRuntimeAttributes();
         if (_arFileInfos == null || _arFileInfos.Length < 1)
         {
-            _tsTaskStatus = TaskState.Exception;
+            _tsTaskStatus = TaskState.Failed;
             return MakeError("No file was submitted for upload.");
         }
         // Files are uploaded in order and the first failure stops the loop, so earlier files stay
@@ -102,7 +102,7 @@ public class FTPPush : Task_Base
             {
                 if (_arFileInfos[i] == null)
                 {
-                    _tsTaskStatus = TaskState.Exception;
+                    _tsTaskStatus = TaskState.Failed;
                     // A null entry at index 0 is reported as "no file submitted"; a null later on
                     // is reported by its index, and files before it have already been sent.
                     if (i == 0)
@@ -159,13 +159,13 @@ public class FTPPush : Task_Base
             }
             catch (Exception ex)
             {
-                // Transfer failures are marked Error, while missing input is marked Exception
+                // Transfer failures are marked Failed, as missing input is
                 // above; CompleteTask returns whichever state was set last.
-                _tsTaskStatus = TaskState.Error;
+                _tsTaskStatus = TaskState.Failed;
                 return MakeError(ex.Message);
             }
         }
-        _tsTaskStatus = TaskState.Complete;
+        _tsTaskStatus = TaskState.Completed;
         return ExportRuntimeData().ToArray();
     }
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Globalization;
 using System.Data;
 using Obvetro.ObjConversionService;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using MelreTix.TaskPlugin;
 
 namespace MelreTix.TaskPlugin
@@ -907,7 +908,7 @@ namespace MelreTix.TaskPlugin
 
         public TaskState CompleteTask()
         {
-            return TaskState.COMPLETE;
+            return TaskState.Completed;
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Linq;
 
 using System.Net.Mail;
 using MelreTix.TaskPlugin;
-using Obvetro.Common.Constants;
+using static Obvetro.Common.Constants;
 using Obvetro.Common;
 
     #region DYNAMIC NOTIFICATION TASK PLUGIN
@@ -373,7 +373,7 @@ using Obvetro.Common;
             //Bail if there's no notification configured
             if (notificationParts == null)
             {
-                _tsTaskStatus = TaskState.Blocked;
+                _tsTaskStatus = TaskState.Failed;
                 this.AppendToRuntimeData(new object[] {"Property","Notification Status","Label","Detail", "Value", "Notification not configured", "Ordinal", 0 });
                 
                 //return the runtime data
@@ -455,7 +455,7 @@ using Obvetro.Common;
             //without a result we send default of unspecified error
             if (result == null)
             {
-                _tsTaskStatus = TaskState.Blocked;
+                _tsTaskStatus = TaskState.Failed;
                 this.AppendToRuntimeData(new object[] { "Property", "Notification Status", "Label", "Detail", "Value", "Unspecified error, please see logs", "Ordinal", 0 });
               
                 //return the runtime data
@@ -492,7 +492,7 @@ using Obvetro.Common;
             }
             else if (@"Any Address" == GetConfigVal("EmailFailure") as string)
             {
-                _tsTaskStatus = TaskState.Blocked;
+                _tsTaskStatus = TaskState.Failed;
                 this.AppendToRuntimeData(new object[] { "Property", "Notification Status", "Label", "Detail", "Value", string.IsNullOrEmpty(sResult) ? @"No email addresses specified" : "Status returned was: " + EmailResults.mapResultDetail[iResult] + " for addresses " + sResult, "Ordinal", 0 });
                 
                 //return the runtime data
@@ -500,7 +500,7 @@ using Obvetro.Common;
             }
             else if (3 != iResult)
             {
-               _tsTaskStatus = TaskState.Blocked;
+               _tsTaskStatus = TaskState.Failed;
                 this.AppendToRuntimeData(new object[] { "Property", "Notification Status", "Label", "Detail", "Value", string.IsNullOrEmpty(sResult) ? @"No email addresses specified" : "Status returned was: " + EmailResults.mapResultDetail[iResult] + " for addresses " + sResult, "Ordinal", 0 });
                
                 //return the runtime data

@@ -187,8 +187,8 @@ public class TaskAssigner : Task_Base
     public object CompleteTask()
     {
         // Without ForceSelection the step always finishes; with it, at least one selected assignee
-        // is needed, and a null or empty selection leaves the state at None so the step is not
+        // is needed, and a null or empty selection leaves the state at Started so the step is not
         // counted as finished.
-        return (_forceSelection == false || (_forceSelection && _selectedAssignees != null && _selectedAssignees.Count() > 0)) ? TaskState.TaskFinished.ToString() : TaskState.None.ToString();
+        return (_forceSelection == false || (_forceSelection && _selectedAssignees != null && _selectedAssignees.Count() > 0)) ? TaskState.Completed.ToString() : TaskState.Started.ToString();
     }
 }

@@ -246,13 +246,13 @@ public class DatabasePush : Task_Base
     public IEnumerable<object[]> LoadDbReturn(IEnumerable<object[]> retVal)
     {
         // An error is reported only when there are at least two rows and the first row's first
-        // cell is "!error". A single row, null, or any other first cell counts as Complete.
+        // cell is "!error". A single row, null, or any other first cell counts as Completed.
         if (retVal != null && retVal.Count() > 1 && (retVal.First()[0] as string).Equals("!error", StringComparison.OrdinalIgnoreCase))
         {
-            _currentTaskState = TaskState.Error;
+            _currentTaskState = TaskState.Failed;
             return ExportErrorData(retVal);
         }
-        _currentTaskState = TaskState.Complete;
+        _currentTaskState = TaskState.Completed;
         return null;
     }
 

@@ -2,6 +2,7 @@ using Aspose.Pdf;
 using Aspose.Pdf.Facades;
 using Obvetro.Common;
 using Obvetro.ObjConversionService;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using MelreTix.TaskPlugin;
 using MelreTix.TaskPlugin.Files;
 using System;
@@ -669,15 +670,15 @@ using System.Configuration;
                         _msg, "DataType", "String", "Ordinal", 0);
             }
 
-            // Any error closes the task as Errored, and the error row is still exported. A clean
+            // Any error closes the task as Failed, and the error row is still exported. A clean
             // run closes it.
             if (bErr)
             {
-                _tsTaskStatus = TaskState.Errored;
+                _tsTaskStatus = TaskState.Failed;
             }
             else
             {
-                _tsTaskStatus = TaskState.Closed;
+                _tsTaskStatus = TaskState.Completed;
             }
             return ((List<object[]>)ExportRuntimeData()).ToArray();
 
@@ -984,12 +985,12 @@ using System.Configuration;
 
         public object CompleteSuccess()
         {
-            return TaskState.Closed;
+            return TaskState.Completed;
         }
 
         public object CompleteFail()
         {
-            return TaskState.Errored;
+            return TaskState.Failed;
         }
 
         #endregion

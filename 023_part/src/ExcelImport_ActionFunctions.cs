@@ -586,7 +586,7 @@ public partial class ExcelImport
             };
             files.UpdateFileOwners(_attachmentInfo["key"], fw);
         }
-        return TaskState.CompleteTask.ToString();
+        return TaskState.Completed.ToString();
     }
 
     public object[][] ListRuleOptions7()

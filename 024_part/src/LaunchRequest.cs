@@ -317,14 +317,14 @@ public class LaunchRequest : Task_Base
             instState = vals[1];
         }
         // With TaskCompletesWhen set to "1", this task stays incomplete until the launched
-        // instance reports Complete. Any other setting completes it at once.
-        if ( instState != TaskState.Complete.ToString() && "1" == GetConfigVal("TaskCompletesWhen") as string)
+        // instance reports Completed. Any other setting completes it at once.
+        if ( instState != TaskState.Completed.ToString() && "1" == GetConfigVal("TaskCompletesWhen") as string)
         {
-            _taskState = TaskState.Incomplete;
+            _taskState = TaskState.Started;
         }
         else
         {
-            _taskState = TaskState.Complete ;
+            _taskState = TaskState.Completed ;
         }
         // The export is cleared first, so the result holds only the single status row.
         _runtimeDataToExport = null;
@@ -414,6 +414,21 @@ public class LaunchRequest : Task_Base
     private TaskState _taskState;
     private IEnumerable<object[]> _processInfo;
 
+    // Runtime data column names, as the task engine reads them.
+    private const string eDataSID = "DataSID";
+    private const string eDataClientID = "DataClientID";
+    private const string eDataID = "DataID";
+    private const string eProperty = "Property";
+    private const string eLabel = "Label";
+    private const string eValue = "Value";
+    private const string eMetaValue1 = "MetaValue1";
+    private const string eMetaValue2 = "MetaValue2";
+    private const string eHideView = "HideView";
+    private const string eRoleSID = "RoleSID";
+    private const string eDataType = "DataType";
+    private const string eQuestionType = "QuestionType";
+    private const string eOrdinal = "Ordinal";
+
     #endregion Private Data
 
     /// <summary>
@@ -471,9 +486,9 @@ public class LaunchRequest : Task_Base
         // other caller code completes immediately.
         if ( iCallerCode == 0 && "1" == GetConfigVal("TaskCompletesWhen") as string)
         {
-            return TaskState.Incomplete;
+            return TaskState.Started;
         }
-        return TaskState.Complete;
+        return TaskState.Completed;
     }
 
     public object ReturnCompletedStatus()

@@ -1083,7 +1083,7 @@ public class WebService : Task_Base
         try
         {
             // Parse errors are ignored, so AssignData receives an empty document. Mappings then
-            // find nothing, and the task ends in Error when any mapping exists.
+            // find nothing, and the task ends in Failed when any mapping exists.
             doc.LoadXml(rtnResponse);
         
         }
@@ -1094,11 +1094,11 @@ public class WebService : Task_Base
         object[][] assignedData = null;
         if(AssignData(doc, "Inbound", out assignedData))
         {
-            _taskState = TaskState.Complete;
+            _taskState = TaskState.Completed;
         }
         else
         {
-            _taskState = TaskState.Error;
+            _taskState = TaskState.Failed;
         }
 
         return assignedData;
@@ -1124,18 +1124,18 @@ public class WebService : Task_Base
                 var sendOK = WebServicePost(body, out response);
                 var assignOK = AssignData(response, "Response", out assignedData);
                 // With no inbound template, a fully successful call completes the task. When an
-                // inbound message is still expected, a successful call waits in InProcess.
+                // inbound message is still expected, a successful call waits in Started.
                 if (string.IsNullOrEmpty(_inboundMsg) && assignOK != false && sendOK != false)
                 {
-                    _taskState = TaskState.Complete;
+                    _taskState = TaskState.Completed;
                 }
                 else if (!assignOK || !sendOK)
                 {
-                    _taskState = TaskState.Error;
+                    _taskState = TaskState.Failed;
                 }
                 else
                 {
-                    _taskState = TaskState.InProcess;
+                    _taskState = TaskState.Started;
                 }
             }
         }
@@ -1144,7 +1144,7 @@ public class WebService : Task_Base
             bool ret = false;
             response = LoadError(response, ex, out ret);
             AssignData(response, "Response", out assignedData);
-            _taskState = TaskState.InProcess;
+            _taskState = TaskState.Started;
         }
 
         return assignedData;

@@ -11,7 +11,11 @@ namespace MelreTix.TaskPlugin
         Completed = 1,
         Failed = 2,
         Cancelled = 3,
-        Timed_Out = 4
+        Timed_Out = 4,
+        /// <summary>
+        /// Not applicable: the task had nothing to do (UserProfile: no profile was updated); the
+        /// engine reads the same name.
+        /// </summary>
+        NA = 5
     }
-    public delegate object ExecuteServiceAction(Object sender, String sActionName, Object oInputData);
 }

@@ -720,13 +720,13 @@ public class FormAssigner : Task_Base
     public object CompleteTask()
     {
         // Completion carries no extra data.
-        return (TaskState.Complete).ToString();
+        return (TaskState.Completed).ToString();
     }
 
     public object[] CompleteTaskAndRelaunchPersistentTasks()
     {
         // The assigned task is returned with the state so it can be relaunched.
-        return new object[] { TaskState.Complete.ToString(), _assignedTaskSID };
+        return new object[] { TaskState.Completed.ToString(), _assignedTaskSID };
     }
 
     /// <summary>

@@ -8,8 +8,8 @@ using System.Net.Mime;
 using System.Text;
 using System.Xml;
 using System.Xml.Xsl;
-using Obvetro.Workflow.AppService;
-using Obvetro.Workflow.AppService.Instance;
+using Contact = Obvetro.Workflow.AppService.Contact;
+using static Obvetro.Workflow.AppService.Instance;
 using MelreTix.TaskPlugin;
 
 public class FormNotification : Task_Base
@@ -216,7 +216,7 @@ public class FormNotification : Task_Base
         // Null is reached only when the last send returned null and the outcome was not mixed.
         if (iRetVal == null)
         {
-            _tsTaskStatus = TaskState.Error;
+            _tsTaskStatus = TaskState.Failed;
             AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "Unspecified error, please see logs", "Ordinal", 0);
             return ((List<object[]>)ExportRuntimeData()).ToArray();
         }
@@ -230,12 +230,12 @@ public class FormNotification : Task_Base
             
             if (emailSent == 0) //This means the email was sent to EVERY email
             {
-                _tsTaskStatus = TaskState.Complete;
+                _tsTaskStatus = TaskState.Completed;
                 AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "Email successfully sent", "Ordinal", 0);
             }
             else if (emailSent != 0 && "Never Fail" == emailFailure)	//This email was sent out, but "Never Fail" parameter was on...
             {
-                _tsTaskStatus = TaskState.Complete;
+                _tsTaskStatus = TaskState.Completed;
                 AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "Email successfully sent", "Ordinal", 0);
             }
             //From this point on, all other scenarios are partial or failed attempts, so the failure status is determined
@@ -245,7 +245,7 @@ public class FormNotification : Task_Base
                 // case-sensitive text.
                 if (GetConfigVal("EmailFailure") as string == "Any Address")
                 {
-                    _tsTaskStatus = TaskState.Error;
+                    _tsTaskStatus = TaskState.Failed;
                     AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "Email failed to some recipients, please see logs", "Ordinal", 0);
                 }
                 else
@@ -254,12 +254,12 @@ public class FormNotification : Task_Base
                     // received the email.
                     if (emailSent != 3)	//If the email wasn't even sent to a single person, fail the attempt
                     {
-                        _tsTaskStatus = TaskState.Error;
+                        _tsTaskStatus = TaskState.Failed;
                         AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "Email failed to all recipients, please see logs", "Ordinal", 0);
                     }
                     else	//We have to be in the final situation of when the email failed to any person..
                     {
-                        _tsTaskStatus = TaskState.Complete;
+                        _tsTaskStatus = TaskState.Completed;
                         AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "TODO: FILEE THIS", "Ordinal", 0);
                     }
                 }
@@ -311,7 +311,7 @@ public class FormNotification : Task_Base
                 NameMiddle = o[eContact.NameMiddle] as string,
                 UserName = o[eContact.UserName] as string,
                 Email = o[eContact.Email] as string,
-                CreatedDateF = o[eContact.CreatedDateF] as string
+                CreatedDate = DateTime.TryParse(o[eContact.CreatedDateF] as string, out var createdDate) ? createdDate : DateTime.MinValue
             })
             .ToList();
     }

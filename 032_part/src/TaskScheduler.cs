@@ -1,5 +1,5 @@
 using MelreTix.TaskPlugin;
-using Obvetro.Workflow.AppService;
+using DataType = Obvetro.Workflow.AppService.DataType;
 using System;
 using System.Collections.Generic;
 using System.Linq;

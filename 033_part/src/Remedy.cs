@@ -1,4 +1,5 @@
 using Obvetro.ObjConversionService;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using MelreTix.TaskPlugin;
 using System;
 using System.Collections.Generic;
@@ -444,7 +445,7 @@ public class Remedy : WebService
                     }
                 }
 
-                bool success = WebServicePost(filledMsg, ref retMsg);
+                bool success = WebServicePost(filledMsg, out retMsg);
 
                 // The ticket id XPath can be overridden with an app setting. The fault mappings
                 // capture a SOAP fault string and detail instead of a ticket.
@@ -454,7 +455,7 @@ public class Remedy : WebService
                 _inboundDataMappings.Add(new InboundDataMapping() { DataType = "String", ParamName = "Error Message", MessageSource="Response", Path = "/soapenv:Envelope/soapenv:Body/soapenv:Fault/faultstring" });
                 _inboundDataMappings.Add(new InboundDataMapping() { DataType = "String", ParamName = "Error Detail", MessageSource = "Response", Path = "/soapenv:Envelope/soapenv:Body/soapenv:Fault/detail" });
 
-                bool successInData = AssignData(retMsg, "Response", ref destData);
+                bool successInData = AssignData(retMsg, "Response", out destData);
 
                 // The raw response is added after the mapped values, using the current row count
                 // as its ordinal.
@@ -465,11 +466,11 @@ public class Remedy : WebService
                 if (!successInData || !success)
                 {
                     //throw a failbot when we can't parse the expected inbound data. save the outbound anyway so people can see what went wrong
-                    _taskState = TaskState.Failure;
+                    _taskState = TaskState.Failed;
                 }
                 else
                 {
-                    _taskState = TaskState.Complete;
+                    _taskState = TaskState.Completed;
                 }
             }
 
@@ -478,7 +479,7 @@ public class Remedy : WebService
         }
         catch (Exception genex)
         {
-            _taskState = TaskState.Failure;
+            _taskState = TaskState.Failed;
             // The exception text is wrapped in CDATA so the error can be stored as XML.
             string errorMessage = "<error><message><![CDATA[" + ToCDataContent(genex.Message) + "]]></message>";
             errorMessage += "<source><![CDATA[" + ToCDataContent(genex.Source) + "]]></source>";
@@ -487,7 +488,7 @@ public class Remedy : WebService
 
             SetRuntimeDataAttributes(new string[] { "Property", "DataType", "Ordinal", "Value" });
             AppendToRuntimeData(0, new object[] { "Property", "Remedy Response", "DataType", "String", "Ordinal",  0, "Value", errorMessage });
-            _taskState = TaskState.Failure;
+            _taskState = TaskState.Failed;
             destData = ((List<object[]>)ExportRuntimeData()).ToArray();
         }
 

@@ -12,10 +12,10 @@ using MelreTix.TaskPlugin;
 public class UploadToSharePoint : Task_Base
 {
     /// <summary>
-    /// Stays Incomplete until MakeRuntimeData is called with success, and CompleteTask reports this
+    /// Stays Started until MakeRuntimeData is called with success, and CompleteTask reports this
     /// value.
     /// </summary>
-    TaskState _currentTaskState = TaskState.Incomplete;
+    TaskState _currentTaskState = TaskState.Started;
         
     public void PostGeneralSettings(IEnumerable<object[]> keyVals)
     {
@@ -116,8 +116,8 @@ public class UploadToSharePoint : Task_Base
 
     private object[][] MakeRuntimeData(string sMessage, bool bSuccess)
     {
-        // Only success changes the state, and a later failure never sets it back to Incomplete.
-        if (bSuccess) _currentTaskState = TaskState.Complete;
+        // Only success changes the state, and a later failure never sets it back to Started.
+        if (bSuccess) _currentTaskState = TaskState.Completed;
 
         SetRuntimeDataAttributes("Property", "Label", "Value", "Ordinal");
         AppendToRuntimeData("Property", "Upload Status", "Label", "Detail", "Value", sMessage, "Ordinal", 0);

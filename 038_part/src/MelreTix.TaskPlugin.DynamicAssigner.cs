@@ -322,16 +322,16 @@ public class DynamicAssigner : Task_Base
                      new object[] { "Property", "Assigned Recipients", "Value", _selectedAssignees[i][3] as String, "DataSID", _selectedAssignees[i][0] as String, "DataID", (Int32)_selectedAssignees[i][1], "Label", _selectedAssignees[i][2] as String, "MetaValue1", _selectedAssignees[i][3] as String, "Ordinal", _queueIndividuals ? i : 0 });
                 }
 
-                _taskState = TaskState.Complete;
+                _taskState = TaskState.Completed;
                 return ExportRuntimeData().ToArray();
             }
 
-            _taskState = TaskState.Suspended;
+            _taskState = TaskState.Started;
             return ExportErrorData(_selectedAssignees);
         }
 
         // An absent or empty assignee list also suspends the step instead of completing it.
-        _taskState = TaskState.Suspended;
+        _taskState = TaskState.Started;
         return ExportErrorMessage("No recipients assigned");
     }
 

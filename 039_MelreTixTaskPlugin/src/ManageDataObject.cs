@@ -1,6 +1,7 @@
 using System;
 using MelreTix.TaskPlugin;
 using Obvetro.ObjConversionService;
+using DataItemsContainer = Obvetro.Workflow.AppService.DataItemsContainer;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -61,7 +62,7 @@ namespace MelreTix.TaskPlugin
             //CHECK FOR DATA INTEGRITY
             if (base.HasConfigData && !base.ConfigSettingExists("ParameterName") && base.ConfigSettingExists("Paramters"))
             {
-                string sParams = base.GetConfigVal("Paramters");
+                string sParams = base.GetConfigVal("Paramters") as string;
             }
         }
 
@@ -135,7 +136,7 @@ namespace MelreTix.TaskPlugin
 
             // The task is marked complete even when the service returned no id, because
             // MakeorEditDataObject always returns true.
-            _tsTaskStatus = TaskState.COMPLETE;
+            _tsTaskStatus = TaskState.Completed;
 
             return this.ExportRuntimeData().ToArray();
         }
@@ -180,7 +181,7 @@ namespace MelreTix.TaskPlugin
 
             MakeorEditDataObject(attributes);
 
-            _tsTaskStatus = TaskState.COMPLETE;
+            _tsTaskStatus = TaskState.Completed;
 
             return this.ExportRuntimeData().ToArray();
         }
