@@ -86,7 +86,7 @@ namespace MelreTix.Service
 
 			// Write permission is checked on the biztime object type as a whole, not on the
 			// individual entry.
-			if (bizHours.CheckPermissions(ObjectType.Biztimes, PermissionType.Edit))
+			if (bizHours.CheckPermissions(ObjectType.BizTime, PermissionType.Edit))
 			{
 				bizHours.UpdateBizTime(Contracts.BizTime.Converter.Export(biztime));
 			}

@@ -203,7 +203,7 @@ namespace MelreTix.Service
                     filter.Field = "IsProfileUpdateProcess";
                     break;
                 
-                case SystemProcessType.PasswordReset:
+                case SystemProcessType.PasswordChange:
                     filter.Field = "IsPasswordChangeProcess";
                     break;
 
@@ -334,7 +334,7 @@ namespace MelreTix.Service
                 pt = (PermissionType)Enum.Parse(typeof(PermissionType), permissionType);
             }
 
-            List<Process> pcs = ProcServ.List(sid, ProcessFilterType.Template, pt);
+            List<Process> pcs = ProcServ.List(sid, ProcessFilterType.ById, pt);
             // pcs[0] throws on an empty list, so the null check below only covers a null first
             // element.
             Process pl = pcs[0];
@@ -459,7 +459,7 @@ namespace MelreTix.Service
                 pt = (PermissionType)Enum.Parse(typeof(PermissionType), permission_type);
             }
 
-            List<Process> pcs = ProcServ.List(sid, ProcessFilterType.Template, pt);
+            List<Process> pcs = ProcServ.List(sid, ProcessFilterType.ById, pt);
             Process pl = pcs[0];
             if (pl != null)
             {

@@ -362,7 +362,7 @@ namespace MelreTix.Service
             int startidx = 1;
             var oColumns = filterSvc.ListReportColumns(sReportSID);
 
-            if (rpt.ReportType == FilterSvc.ReportType.ExternalReport || oColumns.First().Alias.IndexOf("_LINK") == -1)
+            if (rpt.ReportType == FilterSvc.ReportType.Custom || oColumns.First().Alias.IndexOf("_LINK") == -1)
             {
                 startidx = 0;
             }
@@ -514,7 +514,7 @@ namespace MelreTix.Service
             {
                 var isdynamicExposeFilter = ((object[][])filterSvc.ListReportLimits(sReportSID)).Where(o => (o[0] as string).Equals("ExposeDateFilter") && (o[1] as string).Equals("Yes")).FirstOrDefault();
 
-                if (report.ReportType == MelreTix.Service.Contracts.ReportType.InternalReport)
+                if (report.ReportType == MelreTix.Service.Contracts.ReportType.Queue)
                 {
                     var exposedFilters = filterSvc.ListReportParameters(sReportSID);
 
@@ -566,7 +566,7 @@ namespace MelreTix.Service
 
         public Report.List GetMyReportsByCategory(string category_sid, string report_type)
         {
-            return GetReportsByCategory(category_sid, PermissionType.Run, (report_type == "queue" ? Obvetro.Workflow.AppService.Report50.ReportType.InternalReport : Obvetro.Workflow.AppService.Report50.ReportType.AbstractReport));
+            return GetReportsByCategory(category_sid, PermissionType.Run, (report_type == "queue" ? Obvetro.Workflow.AppService.Report50.ReportType.Queue : Obvetro.Workflow.AppService.Report50.ReportType.Process));
         }
     }
 }

@@ -474,7 +474,7 @@ namespace MelreTix.Service {
             Question question = questionServ.Select(question_sid).FirstOrDefault();
             // A summary question has no columns of its own. The columns come from the line-item
             // question named by its QuestionToSum setting.
-            if (question.QuestionType == QuestionType.LineItemSummary) {
+            if (question.QuestionType == QuestionType.LineItemSum) {
 
                 question_sid = question.ConfigAttributes.Where(ca => ca.Key == "QuestionToSum").FirstOrDefault().Value;
             }

@@ -26,22 +26,22 @@ namespace MelreTix.Service
             CNTs.Report.List sr = null;
             SPS.Report50.Service reportServ = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
 
-            SPS.Report50.ReportType rt = SPS.Report50.ReportType.All;
+            SPS.Report50.ReportType? rt = null;
 
             List<Obvetro.Workflow.AppService.Report50.Report> reports = null;
 
             if (String.IsNullOrEmpty(search) || search == "*")
             {
-                reports = reportServ.List("", SPS.Report50.ReportFilterType.Preview, rt);
+                reports = reportServ.List("", SPS.Report50.ReportFilterType.All, rt);
             }
             else
             {
-                reports = reportServ.List(search, SPS.Report50.ReportFilterType.SubSidNameOrDesc, rt);
+                reports = reportServ.List(search, SPS.Report50.ReportFilterType.NameSearch, rt);
             }
 
-            if (reportServ.CheckPermissions(SPS.ObjectType.Report50, SPS.PermissionType.Run))
+            if (reportServ.CheckPermissions(SPS.ObjectType.Report, SPS.PermissionType.Run))
             {
-                var items = reports.Where(r => r.HideInMyReports == false && (reportServ.CheckPermissions(SPS.ObjectType.Report50, r.SID, SPS.PermissionType.Run) || reportServ.CheckPermissions(SPS.ObjectType.Report50, r.CategorySID, SPS.PermissionType.Run))).Select(r => CNTs.Report.Converter.Import(r)).OrderBy(r => r.Category).ThenBy(r => r.Name).ToList<Contracts.Report>();
+                var items = reports.Where(r => r.HideInMyReports == false && (reportServ.CheckPermissions(SPS.ObjectType.Report, r.SID, SPS.PermissionType.Run) || reportServ.CheckPermissions(SPS.ObjectType.Report, r.CategorySID, SPS.PermissionType.Run))).Select(r => CNTs.Report.Converter.Import(r)).OrderBy(r => r.Category).ThenBy(r => r.Name).ToList<Contracts.Report>();
 
                 sr = new MelreTix.Service.Contracts.Report.List();
                 sr.TotalItemCnt = items.Count;
@@ -118,6 +118,12 @@ namespace MelreTix.Service
             return role;
         }
 
+        // Kept out of the build: TestReport is called by nothing (no IRestService operation) and
+        // needs an RTF report-template subsystem that exists nowhere in 004 or 037 (RTF folder and
+        // path members of Report50.Service and the Report contract, ReportOptions, Contract.File,
+        // DoStringReplacement, GetFileSystemRelativePath, Utilities). Define RTF_REPORT_TEMPLATES to
+        // compile it once that subsystem is written.
+#if RTF_REPORT_TEMPLATES
         public CNTs.Report TestReport(CNTs.Report report)
         {
             SPS.Report50.Service reportServ = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
@@ -191,6 +197,7 @@ namespace MelreTix.Service
             }
             return report;
         }
+#endif
 
 
         public CNTs.ObjectArrayList RolePermissionsList(string page, string count, string sort, string dir, string filters)
@@ -274,15 +281,15 @@ namespace MelreTix.Service
                     SPS.ObjectType tp = (SPS.ObjectType)Enum.Parse(typeof(SPS.ObjectType), object_type);
                     SPS.UserPermission up = new SPS.UserPermission();
                     up.ObjectType = tp;
-                    if (tp == SPS.ObjectType.Project || tp == SPS.ObjectType.Report50 || tp == SPS.ObjectType.Duuid || tp == SPS.ObjectType.ProjectSub)
+                    if (tp == SPS.ObjectType.Process || tp == SPS.ObjectType.Report || tp == SPS.ObjectType.Tab)
                     {
-                        if (tp == SPS.ObjectType.Project)
-                            up.Mode = SPS.PublishStatus.Opened;
+                        if (tp == SPS.ObjectType.Process)
+                            up.Mode = SPS.PublishStatus.Any;
                         up.Permissions = (int)SPS.PermissionType.Run;
                     }
                     else
                     {
-                        up.Mode = SPS.PublishStatus.None;
+                        up.Mode = SPS.PublishStatus.NA;
                         up.Permissions = (int)SPS.PermissionType.ViewConfig;
                     }
                     up.RoleSID = sps_obj.SID;

@@ -151,7 +151,7 @@ namespace MelreTix.Service
             }
 
             SearchService searchsvc = new SearchService(_userToken);
-            ObjectType objType = ObjectType.All;
+            ObjectType objType = ObjectType.Unknown;
             if (!string.IsNullOrEmpty(objectType))
             {
                 objType = (ObjectType)Enum.Parse(typeof(ObjectType), objectType, true);

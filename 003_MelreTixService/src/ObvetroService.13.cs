@@ -45,7 +45,7 @@ namespace MelreTix.Service
 
                 if (!String.IsNullOrEmpty(sysMessage.SID))
                 {
-                    if (sysMessageService.CheckPermissions(ObjectTypes.Message, sysMessage.SID, PermissionTypes.DELETE))
+                    if (sysMessageService.CheckPermissions(ObjectType.System, sysMessage.SID, PermissionType.Delete))
                     {
                         result = sysMessageService.Delete(sysMessage.SID);
                     }
@@ -213,7 +213,7 @@ namespace MelreTix.Service
         public int TabsReorder(string[] tabSIDs)
         {
             Tab.TabService tabService = new Tab.TabService(_userToken);
-            if (tabService.CheckPermissions(ObjectType.Tab, PermissionTypes.INSERT))
+            if (tabService.CheckPermissions(ObjectType.Tab, PermissionType.Create))
             {
                 for (int i = 0; i < tabSIDs.Length; i++)
                 {
@@ -251,7 +251,7 @@ namespace MelreTix.Service
             List<string> listWidgetInTabSIDs = new List<string>();
             Contracts.TabWidget[] result = null;
 
-            if (tabService.CheckPermissions(ObjectType.Tab, PermissionTypes.UPDATE))
+            if (tabService.CheckPermissions(ObjectType.Tab, PermissionType.Edit))
             {
                 Tab tab = null;
                 if (!string.IsNullOrEmpty(TabSID))
@@ -358,7 +358,7 @@ namespace MelreTix.Service
             Tab.TabService tabService = new Tab.TabService(_userToken);
             int permissionmask = (int)Enum.Parse(typeof(PermissionType), permissiontype, true);
 
-            List<UserPermission> tabPermission = tabService.GetUserPermissionsList().Where(p => p.ObjectType.Equals(Obvetro.Workflow.AppService.ObjectType.TAB)
+            List<UserPermission> tabPermission = tabService.GetUserPermissionsList().Where(p => p.ObjectType.Equals(Obvetro.Workflow.AppService.ObjectType.Tab)
                                                                                                 && (p.Permissions & permissionmask) == permissionmask).ToList();
 
             UserPermission[] rootPermissions = tabPermission.Where(p => p.OwnerSID.Equals("BB6CB26B-D179-4763-B2CB-69D107DFD1D8", StringComparison.InvariantCultureIgnoreCase)).ToArray();
@@ -483,6 +483,7 @@ namespace MelreTix.Service
             var collConverter = new CollectionConverter();
             mxGraphModel graphModel = (mxGraphModel)taskService.Deserialize(json, typeof(mxGraphModel));
             graphModel.cells.RemoveAll(gc => gc.parent != "0" && gc.parent != "1");
+            adminGraph = graphModel;
 
             //delete all tasks that are in the database but no longer in the graph
             var tasksFromDatabase = taskService.List(process_sid);
@@ -549,6 +550,59 @@ namespace MelreTix.Service
             return new MemoryStream(Encoding.UTF8.GetBytes(messageBody)) { Position = 0 };
         }
 
+        // One SaveAdminGraph call's graph and the edges, task SIDs and transition SIDs it adds; the
+        // service is created per call, so they hold one save's state. The steps below run the
+        // matching steps of GraphSync (ObvetroService.17.cs) on them.
+        private mxGraphModel adminGraph;
+        private List<mxCell> newTransitions;
+        private List<string> newTaskSIDs;
+        private List<string> newTransitionSIDs;
+
+        private GraphSync AdminGraphSync(string process_sid)
+        {
+            return new GraphSync
+            {
+                graphModel = adminGraph,
+                service = this,
+                process_sid = process_sid,
+                newTransitions = newTransitions,
+                newTaskSIDs = newTaskSIDs,
+                newTransitionSIDs = newTransitionSIDs,
+                taskService = new Task.TaskService(_userToken),
+                transitionService = new TransitionService(_userToken),
+                conditionService = new ConditionService(_userToken)
+            };
+        }
+
+        // Stores a task cell drawn in the designer (its id is still a number) and points its edges
+        // at the new task's SID.
+        private void SaveAdminTasks(Task.TaskService taskService, CollectionConverter collConverter, TaskTypeList taskTypes, string process_sid, mxCell taskCell)
+        {
+            GraphSync sync = AdminGraphSync(process_sid);
+            sync.taskService = taskService;
+            sync.collConverter = collConverter;
+            sync.taskTypes = taskTypes;
+            sync.CreateNewTask(taskCell);
+        }
+
+        // Stores an edge drawn in the designer as a transition into its target task.
+        private void SaveTransitions(TransitionService transitionService, ConditionService conditionService, mxCell edge)
+        {
+            GraphSync sync = AdminGraphSync(null);
+            sync.transitionService = transitionService;
+            sync.conditionService = conditionService;
+            sync.AddTransition(edge);
+        }
+
+        // Moves the rule of a stored transition to the edge's current ends when the edge was
+        // reconnected in the designer.
+        private void AddTransitChildren(Task.TaskService taskService, mxCell edge)
+        {
+            GraphSync sync = AdminGraphSync(null);
+            sync.taskService = taskService;
+            sync.UpdateTransition(edge);
+        }
+
         #endregion //Graph Methods
 
         #region Task Methods
@@ -569,7 +623,7 @@ namespace MelreTix.Service
 
             if (nt.UserSID == _userToken.UserID && nt.BaseTask.IsConfigured == "Yes")
             {
-                if (nt.TaskState == TaskState.OPEN || nt.TaskState == TaskState.READY)
+                if (nt.TaskState == TaskState.Started || nt.TaskState == TaskState.Initialized)
                 {
                     service.Open(nt.SID);
                 }

@@ -136,7 +136,7 @@ namespace MelreTix.Service
             object[][] scriptParams = new object[1][];
             scriptParams[0] = new object[] { "script_restdiscover", null };
 
-            IEnumerable<object[]> rows = new TaskEngine(_userToken).ExecTaskInEngine(itask, scriptParams, TaskAction.Discover) as IEnumerable<object[]>;
+            IEnumerable<object[]> rows = new TaskEngine(_userToken).ExecTaskInEngine(itask, scriptParams, TaskAction.Execute) as IEnumerable<object[]>;
             StreamMessageConverter converter = new StreamMessageConverter();
 
             // Only the exact lowercase value "xml" gives XML. Any other value, such as "XML",
@@ -310,7 +310,7 @@ namespace MelreTix.Service
 
             // Same discover script as the designer call, but run with the Open action on an
             // existing recipient task.
-            IEnumerable<object[]> results = new TaskEngine(_userToken).ExecTaskInEngine(itask, scriptParams, TaskAction.Open) as IEnumerable<object[]>;
+            IEnumerable<object[]> results = new TaskEngine(_userToken).ExecTaskInEngine(itask, scriptParams, TaskAction.Execute) as IEnumerable<object[]>;
 
             StreamMessageConverter converter = new StreamMessageConverter();
 

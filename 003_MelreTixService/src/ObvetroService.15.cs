@@ -644,6 +644,12 @@ namespace MelreTix.Service
                 return it.PersistenceVersion;
             }
 
+            // A persisted iteration of the same process task that came before the given one.
+            private static bool IsPreviousIteration(InstanceTask task, InstanceTask current)
+            {
+                return task.TaskSID == current.TaskSID && task.PersistenceVersion < current.PersistenceVersion;
+            }
+
             public XPathNavigator getPreviousRequestRecordIterations(string sid)
             {
                 XmlDocument doc = new XmlDocument();

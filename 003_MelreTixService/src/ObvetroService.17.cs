@@ -258,11 +258,11 @@ namespace MelreTix.Service
                 var f = (global::Obvetro.Workflow.AppService.ConditionFieldType)Enum.Parse(typeof(global::Obvetro.Workflow.AppService.ConditionFieldType), c.FieldType);
                 switch (f)
                 {
-                    case ConditionFieldType.Action:
+                    case ConditionFieldType.Instance_Attribute:
                         d[rule.Task] = "";
                         d[rule.Field] = c.Field;
                         break;
-                    case ConditionFieldType.Array:
+                    case ConditionFieldType.Fixed_Value:
                         d[rule.Field] = "";
                         break;
                     case ConditionFieldType.Request:
@@ -271,15 +271,15 @@ namespace MelreTix.Service
                         // then throws; a condition's Field must exist in requestConditionFields.
                         d[rule.Field] = requestConditionFields.Find(x => x.ObjectKey.Equals(c.Field, StringComparison.OrdinalIgnoreCase)).Name;
                         break;
-                    case ConditionFieldType.CurrentUser:
-                    case ConditionFieldType.InitiatingUser:
-                    case ConditionFieldType.SpawningUser:
-                    case ConditionFieldType.AssignedUser:
-                    case ConditionFieldType.ReviewingUsers:
-                    case ConditionFieldType.MonitoringUsers:
-                    case ConditionFieldType.AssignedGroup:
-                    case ConditionFieldType.Language:
-                    case ConditionFieldType.RequestOutcome:
+                    case ConditionFieldType.Current_User:
+                    case ConditionFieldType.Requester:
+                    case ConditionFieldType.Client:
+                    case ConditionFieldType.Task_Recipient:
+                    case ConditionFieldType.Task_Completer:
+                    case ConditionFieldType.Requester_Manager:
+                    case ConditionFieldType.Client_Manager:
+                    case ConditionFieldType.Task_Completer_Manager:
+                    case ConditionFieldType.Task_Recipient_Manager:
                         // FieldType values carrying a "Task_" prefix keep the task column, since
                         // those user fields are scoped to a task.
                         if (!c.FieldType.StartsWith("Task_", StringComparison.OrdinalIgnoreCase))
@@ -318,7 +318,7 @@ namespace MelreTix.Service
                         }
 
                         break;
-                    case ConditionFieldType.DataObject:
+                    case ConditionFieldType.Process_Data_Object:
                         var dataObjectService = new DataObjectTypeService(service._userToken);
                         // Data object fields are stored as "DATAOBJECT;" plus the column SID, and
                         // only the column SID is matched against attributes.
@@ -331,8 +331,8 @@ namespace MelreTix.Service
                         DataObjectAttributeValue a = dataObjectAttrValsServ.ListAttributesForDataObject(process.DataObjectTypeSID, null).Where(v => v.ColumnSID == sDataObjectProperty).FirstOrDefault();
                         d[rule.Field] = a.ColumnLabel;
                         break;
-                    case ConditionFieldType.TaskAttribute:
-                    case ConditionFieldType.TaskActionField:
+                    case ConditionFieldType.Task_Input:
+                    case ConditionFieldType.Task:
                         d[rule.Field] = c.Field;
 
                         //lookup to see if field name is in the task mapping table
@@ -373,7 +373,7 @@ namespace MelreTix.Service
                     {
                         // Matched Is and IsNot conditions compare against another field, so they
                         // read as "Is Equal To" and "Is Not Equal To".
-                        if (c.Operator == ConditionOperator.Is || c.Operator == ConditionOperator.IsNot)
+                        if (c.Operator == ConditionOperator.Is || c.Operator == ConditionOperator.Is_Not)
                         {
                             d[rule.Operator] = global::Obvetro.Workflow.AppService.StringEnum.GetStringValue((Enum)c.Operator) + " Equal To";
                         }
@@ -393,7 +393,7 @@ namespace MelreTix.Service
 
                 // Emptiness tests take no operand, so any stored value is hidden; this applies to
                 // matched rows too.
-                if (c.Operator == ConditionOperator.IsEmpty || c.Operator == ConditionOperator.IsNotEmpty)
+                if (c.Operator == ConditionOperator.Is_Empty || c.Operator == ConditionOperator.Is_Not_Empty)
                 {
                     d[rule.Value] = string.Empty;
                 }
@@ -476,7 +476,7 @@ namespace MelreTix.Service
 
                 // Tasks ranked Single are never queued for deletion, even when the graph no longer
                 // holds their vertex.
-                if (a.loopTask.TaskQueueRank != TaskQueueRank.Single && !graphModel.cells.Exists(new Predicate<mxCell>(a.IsTaskVertex)))
+                if (a.loopTask.TaskQueueRank != TaskQueueRank.Completion && !graphModel.cells.Exists(new Predicate<mxCell>(a.IsTaskVertex)))
                 {
                     tasksToDelete.Add(a.loopTask);
                 }
@@ -496,20 +496,20 @@ namespace MelreTix.Service
 
             internal void DeleteTransitionCondition(global::Obvetro.Workflow.AppService.Transition loopTransition)
             {
-                Condition c = conditionService.List(loopTransition.DestinationTaskID, TransitionType.Internal)
+                Condition c = conditionService.List(loopTransition.DestinationTaskID, TransitionType.Initiating)
                     .Where(iterCondition => iterCondition.Field == loopTransition.SID)
                     .FirstOrDefault();
                 // Only plain transition conditions are removed; matched or paired ones are kept so
                 // the pairs are not split.
                 if (c != null && string.IsNullOrEmpty(c.MatchGuid) && c.MatchOrder < 1)
                 {
-                    conditionService.Delete(c.SID, ConditionType.Delete);
+                    conditionService.Delete(c.SID, ConditionType.Transition);
 
                     // reorder remaining rules
                     var rule = new MelreTix.Service.Contracts.Condition
                     {
                         DestinationAction = (global::MelreTix.Service.Contracts.TransitionType)c.DestinationAction,
-                        ConditionType = MelreTix.Service.Contracts.ConditionType.Delete,
+                        ConditionType = MelreTix.Service.Contracts.ConditionType.Transition,
                         RecipientSID = c.RecipientSID
                     };
                     // A rule with no SID and Delete type tells ReorderRules to close the gap left
@@ -522,7 +522,7 @@ namespace MelreTix.Service
             {
                 // Transitions and conditions are not deleted here; they are handled through the
                 // graph sync lists.
-                taskService.Delete(iterTask, delTransitions: false, delConditions: false);
+                taskService.Delete(iterTask, dependentDataOnly: false, updateTransitions: false);
                 foreach (Condition delCondition in conditionService.ListByXREF(
                     iterTask.SID, false))
                 {
@@ -603,7 +603,7 @@ namespace MelreTix.Service
                 {
                     SourceParentTaskID = parentTask != null ? source.SID : null,
                     SourceTaskID = parentTask != null ? parentTask.SID : source.SID,
-                    SourceState = (parentTask ?? source).TaskQueueRank == TaskQueueRank.Concurrent ? TaskState.Completed : TaskState.None
+                    SourceState = (parentTask ?? source).TaskQueueRank == TaskQueueRank.UserRanked ? TaskState.Completed : TaskState.None
                 };
                 target.Transitions.Add(t);
                 taskService.UpdateTransitions(target);
@@ -623,7 +623,7 @@ namespace MelreTix.Service
                     if ((matchTransition.SourceTaskID != iterCell.source && (string.IsNullOrEmpty(matchTransition.SourceParentTaskID) || matchTransition.SourceParentTaskID != iterCell.source)) ||
                         matchTransition.DestinationTaskID != iterCell.target)
                     {
-                        Condition condition = conditionService.List(matchTransition.DestinationTaskID, TransitionType.Internal)
+                        Condition condition = conditionService.List(matchTransition.DestinationTaskID, TransitionType.Initiating)
                             .Where(iterCondition => iterCondition.Field == matchTransition.SID)
                             .FirstOrDefault();
                         if (condition != null)

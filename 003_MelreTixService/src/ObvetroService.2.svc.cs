@@ -161,7 +161,7 @@ namespace MelreTix.Service
             htResult.Add("CanLaunchChild",instance.Process.CanLaunchChild);
 
             htResult.Add("CanCancelRequest", instance.Process.CanCancelRequest
-                && instance.State != InstanceState.Complete 
+                && instance.State != InstanceState.Completed 
                 && (instance.Requester.SID == _userToken.UserID 
                 || instance.Client.SID == _userToken.UserID ));
 
@@ -203,7 +203,7 @@ namespace MelreTix.Service
                 htResult.Add("StyleTemplate", strStyleTemplate);
                 htResult.Add("CanLaunchChild", instance.Process.CanLaunchChild);
                 htResult.Add("CanCancelRequest", instance.Process.CanCancelRequest &&
-                    instance.State != InstanceState.Complete &&
+                    instance.State != InstanceState.Completed &&
                     (instance.Requester.SID == _userToken.UserID
                     || instance.Client.SID == _userToken.UserID));
 
@@ -252,7 +252,7 @@ namespace MelreTix.Service
                     var taskList = taskService.LaunchList(procID, null);
                     if (taskList != null)
                     {
-                        retVal = taskList.Find(t => t.TaskQueueRank == TaskQueueRank.StartingForm);
+                        retVal = taskList.Find(t => t.TaskQueueRank == TaskQueueRank.Initialization);
                     }
                 }
             }
@@ -364,7 +364,7 @@ namespace MelreTix.Service
             if (startingTask != null)
             {
                 // Find the itask fired as part of the latest iteration of the pogroxx
-                InstanceTask latestIteration = itasksAll.Where(it => it.BaseTask.TaskQueueRank == TaskQueueRank.StartingForm
+                InstanceTask latestIteration = itasksAll.Where(it => it.BaseTask.TaskQueueRank == TaskQueueRank.Initialization
                    && it.BaseTask.ProcessID == instance.ProcessSID).FirstOrDefault();
                 
                 List<InstanceTask> itasksToDelete = null;
@@ -386,7 +386,7 @@ namespace MelreTix.Service
                     // possibly be involved in the starting of this itask
                     itask_to_restart = refireEvaluationOnly ? startingTask : (from it in itasksAll
                                                                   where startingTransitions.Exists(st => st.SourceTaskID == it.TaskSID && st.SourceState == it.TaskState)
-                                                                  && (it.BaseTask.TaskQueueRank  == TaskQueueRank.StartingForm || // If the itask is to a form, don't check start/end dates. They could 
+                                                                  && (it.BaseTask.TaskQueueRank  == TaskQueueRank.Initialization || // If the itask is to a form, don't check start/end dates. They could 
                                                                                                                                    // be a replication of the itask and could have been fired after our itask
                                                                       it.EndDate <= instanceTask.CreatedDate) // If the itask is not to a form itask, make sure it ends before our itask starts
                                                                                                               // or ends before our task finished.
@@ -415,7 +415,7 @@ namespace MelreTix.Service
 
                 // Update the instance state to active, and clear the endate
                 instance.EndDate = DateTime.MinValue;
-                instance.State = InstanceState.Active;
+                instance.State = InstanceState.Started;
                 instanceService.Update(instance);
 
                 // This will fire the BC to determine the outbound transitions to refire
@@ -610,7 +610,7 @@ namespace MelreTix.Service
                         retVal.Add(new object[] { "Iteration", itasks.Length - Array.IndexOf(itasks, itask_sid)});
                     }
                     // If this is a form, show all the recipients and their status
-                    if (it.BaseTask.TaskQueueRank == TaskQueueRank.Form)
+                    if (it.BaseTask.TaskQueueRank == TaskQueueRank.UserRanked)
                     {
                         retVal.Add(new object[] { "Current State", it.TaskState.ToString().Replace("Started", "In Progress") });
                         retVal.Add(new object[] { "Assigned Date", it.CreatedDate });

@@ -358,7 +358,7 @@ namespace MelreTix.Service
         {
             InstanceTaskDataService ts = new InstanceTaskDataService(_userToken);
             List<InstanceTaskData> data = ts.List(instance_sid)
-                .Where(f => f.DataType == DataType.Attachment && !String.IsNullOrEmpty(f.MetaValue2))
+                .Where(f => f.DataType == DataType.FileAttachment && !String.IsNullOrEmpty(f.MetaValue2))
                 .ToList();
 
 
@@ -723,7 +723,7 @@ namespace MelreTix.Service
         public object[][] ListGroupsForSimpleSelect()
         {
             GroupService service = new GroupService(_userToken);
-            GroupList data = service.List(null, GroupSelectType.None);
+            GroupList data = service.List(null, GroupSelectType.All);
             return data.Select(g => new object[] {
                 g.SID,
                 g.Name}).ToArray();
@@ -732,7 +732,7 @@ namespace MelreTix.Service
         public object[][] ListNonDynamicGroupsForSimpleSelect()
         {
             GroupService service = new GroupService(_userToken);
-            GroupList data = service.List(null, GroupSelectType.None);
+            GroupList data = service.List(null, GroupSelectType.All);
             return data.Where(group => group.Dynamic.ToString() == "No").Select(g => new object[] {
                 g.SID,
                 g.Name}).ToArray();

@@ -192,7 +192,7 @@ namespace MelreTix.Service
             serviceProcess.CanLaunchChild = false;
             serviceProcess.IgnoreIterationCnt = true;
             serviceProcess.StyleTemplate = "forms_on_top.xsl";
-            serviceProcess.PublishStatus = PublishStatus.draft;
+            serviceProcess.PublishStatus = PublishStatus.Development;
 
             serviceProcess = service.Insert(serviceProcess, true, false);
 
@@ -271,22 +271,22 @@ namespace MelreTix.Service
             int pVersion = 0;
             if (int.TryParse(process_sid, out pVersion))
             {
-                processList = service.List(process_sid, ProcessFilterType.VER, PermType);
+                processList = service.List(process_sid, ProcessFilterType.ByIntID, PermType);
 
                 if (PermType == PermissionType.ViewConfig)
                 {
                     target = processList
-                        .Where(p => p.PublishStatus != PublishStatus.checkOut)
+                        .Where(p => p.PublishStatus != PublishStatus.Development)
                         .OrderByDescending(p => p.Version).First();
                 }
             }
             else if (PermType == PermissionType.ViewConfig)
             {
-                target = service.List(process_sid, ProcessFilterType.SID, PermType).Where(p => p.PublishStatus != PublishStatus.checkOut).FirstOrDefault();
+                target = service.List(process_sid, ProcessFilterType.ById, PermType).Where(p => p.PublishStatus != PublishStatus.Development).FirstOrDefault();
             }
             else
             {
-                target = service.List(process_sid, ProcessFilterType.SID, PermType).FirstOrDefault();
+                target = service.List(process_sid, ProcessFilterType.ById, PermType).FirstOrDefault();
             }
 
             return target;
@@ -345,7 +345,7 @@ namespace MelreTix.Service
                     service.SaveFileToStorage(fqname, attPath + service.StorageDelimeter + filename);
                     service.SaveFileToStorage(fqname + "_meta", attPath + service.StorageDelimeter + filename + "_meta");
 
-                    a.AttachmentType = AttachmentType.Local;
+                    a.AttachmentType = AttachmentType.File;
                     a.Name = meta["formatted_filename"];
                     a.SID = filename;
                     a.Description = description;
@@ -404,7 +404,7 @@ namespace MelreTix.Service
             Obvetro.Workflow.AppService.Process.ProcessService service = new Obvetro.Workflow.AppService.Process.ProcessService(_userToken);
 
             return
-                service.List(data_obj_type_sid, ProcessFilterType.DSID, PermissionType.ViewConfig, false)
+                service.List(data_obj_type_sid, ProcessFilterType.ByDataObjectType, PermissionType.ViewConfig, false)
                     .Select(g => new object[] { g.SID, g.Name }).ToArray();
 
         }
@@ -528,7 +528,7 @@ namespace MelreTix.Service
         {
             Question.List returnQuestions = null;
             Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService client = new Obvetro.Workflow.AppService.FormBuilder.Question.QuestionService(_userToken);
-            if (client.CheckPermissions(ObjectType.Question, PermissionType.Manage))
+            if (client.CheckPermissions(ObjectType.Form, PermissionType.Manage))
             {
                 returnQuestions = new Question.List();
                 Obvetro.Workflow.AppService.FormBuilder.QuestionList qlist = client.List(form_sid);

@@ -157,7 +157,7 @@ namespace MelreTix.Service
 
             InstanceTaskService task_service = new InstanceTaskService(this._userToken);
             request.EndDate = DateTime.UtcNow;
-            request.State = InstanceState.Stopped;
+            request.State = InstanceState.Cancelled;
             request.LastMilestone = "Cancelled By " + (request.Requester.SID == this._userToken.UserID ? "Requester" : "Client");
             request.LastMilestoneDate = DateTime.UtcNow;
 

@@ -67,9 +67,9 @@ namespace MelreTix.Service
                     FormService formServ = new FormService(_userToken);
                     pageNumber = formServ.GetPageCount(formSID);
 
-                    if (formServ.IsCacheEnabled(CacheSettingKey.FormPage))
+                    if (formServ.IsCacheEnabled(CacheSettingKey.FormList))
                     {
-                        formServ.UpdateDependency(CacheSettingKey.FormPage, "Update");
+                        formServ.UpdateDependency(CacheSettingKey.FormList, "Update");
                     }
                 }
             }
@@ -107,7 +107,7 @@ namespace MelreTix.Service
             Contracts.Question result = null;
             QuestionService service = new QuestionService(_userToken);
 
-            if (service.CheckPermissions(ObjectType.FormQuestion, PermissionType.Edit))
+            if (service.CheckPermissions(ObjectType.Form, PermissionType.Edit))
             {
                 Obvetro.Workflow.AppService.FormBuilder.Question question = Contracts.Question.Converter.Export(q);
 
@@ -475,7 +475,7 @@ namespace MelreTix.Service
             items.Add(new object[] { "AllowChart", "Show options for building charts?", report.AllowChart ? "Yes" : "No", null, false });
             items.Add(new object[] { "HideInMyReports", "Hide in My Reports?", report.HideInMyReports ? "Yes" : "No", null, false });
             items.Add(new object[] { "ReportType", "Report Type", report.ReportType.ToString(), null, true });
-            if (report.ReportType != ReportType.TimeTracking && !string.IsNullOrEmpty(report.ObjectSID))
+            if (report.ReportType != ReportType.Custom && !string.IsNullOrEmpty(report.ObjectSID))
             {
                 items.Add(new object[] { "ObjectSID", "Process", report.ObjectName, report.ObjectSID, false });
             }

@@ -146,26 +146,26 @@ namespace MelreTix.Service
                 TaskAction modeAct = (TaskAction)Enum.ToObject(typeof(TaskAction), Int32.Parse(mode));
                 Obvetro.Workflow.AppService.InstanceRecipientTask _irtask = null;
 
-                if (modeAct == TaskAction.Compute)
+                if (modeAct == TaskAction.Execute)
                 {
                     //Compute
                     Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService _serviceir = new Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService(_userToken);
                     _irtask = _serviceir.Open(object_sid);
 
-                    if (_irtask.TaskState != TaskState.Pending && _irtask.TaskState != TaskState.Viewed)
+                    if (_irtask.TaskState != TaskState.Initialized && _irtask.TaskState != TaskState.Started)
                     {
                         ret = new MelreTix.Service.Contracts.ReturnData();
                         ret.Description = "The status for this task is now set to " + _irtask.TaskState.ToString().ToLower() + ". Please review the request summary";
                         _irtask = null;
                     }
                 }
-                else if (modeAct == TaskAction.ResendAssignments)
+                else if (modeAct == TaskAction.ReadOnly)
                 {
                     // Resend assignments
                     Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService _serviceir = new Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService(_userToken);
                     _irtask = _serviceir.Select(object_sid);
                 }
-                else if (modeAct == TaskAction.New || modeAct == TaskAction.Evaluate)
+                else if (modeAct == TaskAction.Preview || modeAct == TaskAction.Config)
                 {
                     Obvetro.Workflow.AppService.Task.TaskService es = new Obvetro.Workflow.AppService.Task.TaskService(_userToken);
                     Obvetro.Workflow.AppService.Task ltask = es.Select(object_sid).FirstOrDefault();
@@ -187,14 +187,14 @@ namespace MelreTix.Service
                 {
                     Obvetro.Workflow.AppService.Instance.InstanceService _serviceir = new Obvetro.Workflow.AppService.Instance.InstanceService(_userToken);
                     Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService _serviceReciptask = new Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService(_userToken);
-                    string autoCompleteRequirements = (parent_sid == null) ? null : Obvetro.Common.Constants.InstanceCompletionReqs.Full.ToString();
+                    string autoCompleteRequirements = (parent_sid == null) ? null : Obvetro.Common.Constants.InstanceCompletionReqs.CHILD_FIRST.ToString();
                     string viewLockTime = (parent_sid == null || isCopiedRequest) ? null : "1200"; //1200 seconds = 20 minutes
                     Obvetro.Workflow.AppService.Instance _instance = _serviceir.Create(object_sid, _userToken.UserID, client_sid, request_name, parent_sid, null, autoCompleteRequirements, viewLockTime, dataSourceType, dataSourceSID);
                     _irtask = _serviceir.Evaluate(_instance, (parent_sid == null)).FirstOrDefault();
 					if(_irtask != null)
 					    _irtask = _serviceReciptask.Open(_irtask.SID);
                 }
-                else if (modeAct == TaskAction.NotifyOnly)
+                else if (modeAct == TaskAction.Direct)
                 {
                     _irtask = new Obvetro.Workflow.AppService.InstanceRecipientTask();
                     _irtask.BaseTask = new Obvetro.Workflow.AppService.Task();
@@ -214,7 +214,7 @@ namespace MelreTix.Service
                         ret.Data = resultEval;
                 }
 
-                if (modeAct == TaskAction.Compute || modeAct == TaskAction.StartRequest)
+                if (modeAct == TaskAction.Execute || modeAct == TaskAction.StartRequest)
                 {
                     if (resultEval != null)
                     {
@@ -334,7 +334,7 @@ namespace MelreTix.Service
             object[][] customData = new object[1][];
             customData[0] = new object[] { "script_restpost", info2 };
 
-            object resultEval = new TaskEngine(_userToken).ExecTaskInEngine(_irtask, customData, TaskAction.Compute);
+            object resultEval = new TaskEngine(_userToken).ExecTaskInEngine(_irtask, customData, TaskAction.Execute);
 
             HttpResponseMessageProperty responseProperty = new HttpResponseMessageProperty();
             string resContentType = contenttype.Equals("xml") ? "text/xml" : "application/json";
@@ -386,12 +386,12 @@ namespace MelreTix.Service
             OperationContext.Current.OutgoingMessageProperties["iapi_ctype"] = contenttype.Equals("xml") ? "text/xml" : "application/json";
             OperationContext.Current.OutgoingMessageProperties["WebBodyFormatMessageProperty"] = new WebBodyFormatMessageProperty(WebContentFormat.Raw);
 
-            if (_irtask.UserSID == _userToken.UserID && (_irtask.TaskState == Obvetro.Workflow.AppService.TaskState.Pending || _irtask.TaskState == Obvetro.Workflow.AppService.TaskState.Viewed))
+            if (_irtask.UserSID == _userToken.UserID && (_irtask.TaskState == Obvetro.Workflow.AppService.TaskState.Initialized || _irtask.TaskState == Obvetro.Workflow.AppService.TaskState.Started))
             {
                 if (_irtask.BaseTask.IsConfigured == "Yes")
                 {
                     _serviceReciptask.Open(_irtask.SID);
-                    object retVal =  _engineer.ExecTaskInEngine(_irtask, customData, TaskAction.Compute);
+                    object retVal =  _engineer.ExecTaskInEngine(_irtask, customData, TaskAction.Execute);
                     if (retVal is InstanceRecipientTaskList && (retVal as InstanceRecipientTaskList).Count > 0)
                     {
                         IEnumerable<Object[]> recipients = new CollectionConverter().ConvertCollectionToFlatArray(retVal as InstanceRecipientTaskList, true, new string[] { "SID", "BaseTask.Name", "BaseTask.TaskTypeName" });
@@ -469,7 +469,7 @@ namespace MelreTix.Service
 			}
 
 			// Don't do anything if the ireceiptask is already completed
-			if (!(iRecipttask.TaskState == Obvetro.Workflow.AppService.TaskState.Pending || iRecipttask.TaskState == Obvetro.Workflow.AppService.TaskState.Viewed))
+			if (!(iRecipttask.TaskState == Obvetro.Workflow.AppService.TaskState.Initialized || iRecipttask.TaskState == Obvetro.Workflow.AppService.TaskState.Started))
 			{
 				return ReturnHTML("ALREADYFINISHED", iRecipttask, !bFromCommentPage);
 			}
@@ -488,7 +488,7 @@ namespace MelreTix.Service
 			object[][] customData = new object[1][];
 			object[] scriptOption = new object[2] { choice_sid, comments_to_add };
 			customData[0] = new object[] { "script_emailapprove", scriptOption };
-			new TaskEngine(_userToken).ExecTaskInEngine(iRecipttask, customData, TaskAction.Compute);
+			new TaskEngine(_userToken).ExecTaskInEngine(iRecipttask, customData, TaskAction.Execute);
 			// did the script alook ok?
 			if (_serviceReciptask.Select(ireciptask_sid).TaskState != Obvetro.Workflow.AppService.TaskState.Completed)
 			{

@@ -32,7 +32,7 @@ namespace MelreTix.Service
             // Only tasks in the current queue rank that are not excluded from history are listed,
             // newest first.
             var instTasks = instTaskServ.List(instance_sid)                                   
-                                    .Where(it=> it.BaseTask.TaskQueueRank.Equals(Obvetro.Workflow.AppService.TaskQueueRank.Current) && it.BaseTask.ExcludeHistory == false)
+                                    .Where(it=> it.BaseTask.TaskQueueRank.Equals(Obvetro.Workflow.AppService.TaskQueueRank.UserRanked) && it.BaseTask.ExcludeHistory == false)
                                     .OrderByDescending(auditTask=>auditTask.CreatedDate);
 
             CollectionConverter cc = new CollectionConverter();
@@ -92,7 +92,7 @@ namespace MelreTix.Service
             // is updated or deleted.
             if (string.IsNullOrEmpty(translation.SID))
             {
-                if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create))
+                if (langTextServ.CheckPermissions(ObjectType.System, PermissionType.Create))
                 {
                     langTextServ.Insert(Contracts.LanguageText.Converter.Export(translation));
                 }
@@ -103,7 +103,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create))
+                if (langTextServ.CheckPermissions(ObjectType.System, PermissionType.Create))
                 {
                     // An empty translation for any language other than the default removes it.
                     if (string.IsNullOrEmpty(translation.TranslatedText) && (translation.LanguageName != "US English"))
@@ -136,7 +136,7 @@ namespace MelreTix.Service
             // Indexing [0] throws if the language SID matches nothing.
             string langName = langServ.Select(languagesid)[0].LanguageName;
 
-            if (langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create))
+            if (langTextServ.CheckPermissions(ObjectType.System, PermissionType.Create))
             {
 
                 var filterList = Contracts.FilterService.Deserialize(filters) ?? new List<Filter>();
@@ -226,7 +226,7 @@ namespace MelreTix.Service
             var returnDictionary = langTextServ.UserList();
             // The extra "sysadmin" entry tells the client whether the caller may manage labels.
             // Add throws if UserList already contains that key.
-            returnDictionary.Add("sysadmin", langTextServ.CheckPermissions(ObjectType.Language, PermissionType.Create).ToString());
+            returnDictionary.Add("sysadmin", langTextServ.CheckPermissions(ObjectType.System, PermissionType.Create).ToString());
             return returnDictionary;
         }
 

@@ -278,7 +278,7 @@ namespace MelreTix.Service
             BaseService service = new Obvetro.Workflow.AppService.BaseService(token);
             // The list is cached under one key for all callers of this service, so files added,
             // removed or edited later are not seen until that entry is dropped.
-            var result = service.GetCachedObject(CacheSettingKey.StyleTemplate);
+            var result = service.GetCachedObject(CacheSettingKey.StyleTemplates);
             if (result == null)
             {
                 // Tenant folder is listed before the shared folder, so a tenant file shadows a
@@ -348,7 +348,7 @@ namespace MelreTix.Service
 
                 // An empty list is cached too, so a missing template folder is not rechecked on
                 // later calls.
-                service.SetCachedObject(CacheSettingKey.StyleTemplate, templateList);
+                service.SetCachedObject(CacheSettingKey.StyleTemplates, templateList);
                 return templateList;
             }
             else

@@ -32,7 +32,7 @@ namespace MelreTix.Service
 				filteredItems = filteredItems.Where(x => x.Text != "Email Monitors");
 			}
 
-			filteredItems = filteredItems.Where(i => i.ObjectType == ObjectType.Undefined || (i.PublishStatus == PublishStatus.Undefined ? bs.CheckPermissions((ObjectType)i.ObjectType, (PermissionType)i.PermissionType) : bs.CheckPermissions((ObjectType)i.ObjectType, (PermissionType)i.PermissionType, (PublishStatus)i.PublishStatus)));
+			filteredItems = filteredItems.Where(i => i.ObjectType == MelreTix.Service.Contracts.ObjectType.Unknown || (i.PublishStatus == MelreTix.Service.Contracts.PublishStatus.NA ? bs.CheckPermissions((ObjectType)i.ObjectType, (PermissionType)i.PermissionType) : bs.CheckPermissions((ObjectType)i.ObjectType, (PermissionType)i.PermissionType, (PublishStatus)i.PublishStatus)));
 			if (di.ExposeRequestRecords != "yes")
 			{
 				filteredItems = filteredItems.Where(i => i.ID != "myrequestrecords");

@@ -334,10 +334,10 @@ namespace MelreTix.Service
                 tr.SourceTaskID = existingTransition.SourceTaskID;
 
                 // set to "do nothing" initially
-                tr.SourceState = TaskState.NoAction;
+                tr.SourceState = TaskState.None;
                 
                 // switching conditions to new point back to this SID
-                copiedCondition = condSvc.List(existingTransition.DestinationTaskID, TransitionType.OnEvaluateSourceTask)
+                copiedCondition = condSvc.List(existingTransition.DestinationTaskID, TransitionType.Initiating)
                     .Where(c =>  c.FieldType == "Task_State" && c.Operator == ConditionOperator.Is && c.Value == existingTransition.SourceState.ToString()
                     ).First() ;
 
@@ -346,7 +346,7 @@ namespace MelreTix.Service
             {
                 tr.SourceTaskID = nTaskArgs["SourceTaskSID"] as string;
                 Obvetro.Workflow.AppService.Task sourceTask = tSvc.Select(tr.SourceTaskID).First();
-                tr.SourceState = sourceTask.TaskQueueRank == TaskQueueRank.AutomaticTask ? TaskState.Active : TaskState.NoAction;
+                tr.SourceState = sourceTask.TaskQueueRank == TaskQueueRank.Initialization ? TaskState.Started : TaskState.None;
             }
             else
             {

@@ -106,7 +106,7 @@ namespace MelreTix.Service
                 "SID", task_sid
             });
             kvNotification.Add(new object[] {
-                "EmailFormat", EmailFormat.Html.ToString()
+                "EmailFormat", EmailFormat.HTML.ToString()
             });
             kvNotification.Add(new object[] {
                 "EmailUrlOverride", string.Empty
@@ -204,12 +204,12 @@ namespace MelreTix.Service
 
             // Non-launch rows are ordered by ID. Their ID, configuration, recipient and
             // type-setting columns are left null.
-            lstTasks.AddRange(tasks.Where(t => t.TaskQueueRank != TaskQueueRank.Launch)
+            lstTasks.AddRange(tasks.Where(t => t.TaskQueueRank != TaskQueueRank.Initialization)
                 .OrderBy(t => t.ID).Select(t => new object[]{
                         t.SID, null, t.Name, t.TaskTypeName, t.TaskTypeSID, t.TaskQueueRank.ToString(), null, null, null, null, t.CreatedDate, t.ModifiedDate
                     }));
 
-            var filtered = tasks.Where(t => t.TaskQueueRank == TaskQueueRank.Launch);
+            var filtered = tasks.Where(t => t.TaskQueueRank == TaskQueueRank.Initialization);
             if (!string.IsNullOrEmpty(sort))
             {
                 // sort must name a public property of Task, because GetProperty is matched against
@@ -357,7 +357,7 @@ namespace MelreTix.Service
             FieldMapper.MapFieldsToObject(props, cond);
 
             // A rule with no RecipientSID is a task rule, otherwise a recipient rule.
-            cond.ConditionType = ((cond.RecipientSID == null) ? Obvetro.Workflow.AppService.ConditionType.Task : Obvetro.Workflow.AppService.ConditionType.Recipient);
+            cond.ConditionType = ((cond.RecipientSID == null) ? Obvetro.Workflow.AppService.ConditionType.Transition : Obvetro.Workflow.AppService.ConditionType.Recipient);
             // MatchOrder 0 marks the primary condition; its paired match condition below gets 1.
             cond.MatchOrder = 0;
             cond.DestinationTaskSID = task_sid;
@@ -370,11 +370,11 @@ namespace MelreTix.Service
             }
 
             cond.FieldType = props["SourceType"] as string;
-            cond.ReferenceType = ConditionReferenceType.System;
+            cond.ReferenceType = ConditionReferenceType.Task;
 
             if (cond.FieldType == "Process_Data_Object")
             {
-                cond.ReferenceType = ConditionReferenceType.DataObject;
+                cond.ReferenceType = ConditionReferenceType.Process;
                 cond.Field = props["DataObjectAttribute"] as string;
             }
             if (props.ContainsKey("RuleDataType") && props["RuleDataType"] != null)
@@ -491,7 +491,7 @@ namespace MelreTix.Service
             rules.ToList().ForEach(rule =>
             {
                 condServ.UpdateGrouping(rule.SID, rule.GroupStart, rule.GroupEnd, rule.BWLink.ToString(),
-                rule.RecipientSID == null ? Obvetro.Workflow.AppService.ConditionType.Task : Obvetro.Workflow.AppService.ConditionType.Recipient);
+                rule.RecipientSID == null ? Obvetro.Workflow.AppService.ConditionType.Transition : Obvetro.Workflow.AppService.ConditionType.Recipient);
             });
 
             // The destination and recipient of the first rule decide which list is returned, so
@@ -599,10 +599,10 @@ namespace MelreTix.Service
                c.ReferenceID,
                c.FieldType,
                c.Field,
-               c.CondOperator,
+               c.Operator,
                c.AddtValueType,
                c.DataType,
-               c.AddtValue,
+               c.Value,
                c.PrefillType,
                c.ApplyNot,
                c.MatchGuid
@@ -615,7 +615,7 @@ namespace MelreTix.Service
                     if (refObj != null)
                     {
                         formattedRules[rulecount][rule.Source] = (refObj as ConditionField).Name;
-                        formattedRules[rulecount][rule.SourceType] = (refObj as ConditionField).FieldType;
+                        formattedRules[rulecount][rule.SourceType] = (refObj as ConditionField).Type;
                     }
                     else
                     {
@@ -628,7 +628,7 @@ namespace MelreTix.Service
                         {
                             formattedRules[rulecount][rule.Field] = (obj as ConditionField).Name;
                             RoleService tRoleServ = new RoleService(_userToken);
-                            DataTable tasks = tRoleServ.ListByTask((t as Obvetro.Workflow.AppService.Task).PersistentRole);
+                            DataTable tasks = tRoleServ.ListByTask((t as Obvetro.Workflow.AppService.Task).SID);
                             List<string> ignoreStackFields = new List<string>()
                         {
                             "i.PROCESS_ID", "i.PROCESS_NUMBER"
@@ -654,11 +654,11 @@ namespace MelreTix.Service
                                 formattedRules[rulecount][rule.SourceType] = "Task_Attribute";
                             }
                         }
-                        if ((t as Obvetro.Workflow.AppService.Task).TaskQueueRank != TaskQueueRank.Launch)
+                        if ((t as Obvetro.Workflow.AppService.Task).TaskQueueRank != TaskQueueRank.Initialization)
                         {
                             // For tasks that are not launch tasks, the field key is shown through
                             // the task's name mapping when a mapping exists.
-                            var arrMappings = t.NameMapping as object[][];
+                            var arrMappings = taskMappingServ.List(t.SID).Select(m => new object[] { m.Text, m.KeyID }).ToArray();
                             var reference = arrMappings.Where(map => map[1].Equals(c.Field)).FirstOrDefault();
                             if (reference != null)
                             {
@@ -673,7 +673,7 @@ namespace MelreTix.Service
 
                     // The field shows as "Source:Field", with a language SID replaced by the
                     // language name.
-                    formattedRules[rulecount][rule.Field] = c.SourceName + ":" + (lang == null ? c.Field : lang.Name);
+                    formattedRules[rulecount][rule.Field] = c.SourceName + ":" + (lang == null ? c.Field : lang.LanguageName);
                     if (contactConditionFields.Where(f => f.ObjectKey.Equals(c.ReferenceID)).FirstOrDefault() != null)
                     {
                         //// Contact.Comments.1.Body
@@ -716,17 +716,17 @@ namespace MelreTix.Service
                         if (c.MSRecipient.Substring(0, 6) == "Group:")
                         {
                             var group = groupServ.Select(c.MSRecipient.Substring(6))[0];
-                            formattedRules[rulecount][rule.MatchGuid] = "Group:" + group.FriendlyName;
+                            formattedRules[rulecount][rule.MatchGuid] = "Group:" + group.Name;
                         }
                         else if (c.MSRecipient.Substring(0, 5) == "Role:")
                         {
-                            var role = roleServ.List(process_sid).Where(r => r.SID == c.MSRecipient.Substring(5)).FirstOrDefault();
+                            var role = roleServ.ProcessRolesList(process_sid, "").Where(r => r.SID == c.MSRecipient.Substring(5)).FirstOrDefault();
                             formattedRules[rulecount][rule.MatchGuid] = "Role:" + role.Name;
                         }
                         else if (c.MSRecipient.StartsWith("Mapping==>"))
                         {
-                            var mapping = taskMappingServ.Select(c.MSRecipient.Substring(10))[0];
-                            formattedRules[rulecount][rule.MatchGuid] = "Recipient: " + mapping.Name;
+                            var mapping = taskMappingServ.Select(c.ReferenceID, c.MSRecipient.Substring(10));
+                            formattedRules[rulecount][rule.MatchGuid] = "Recipient: " + mapping.Text;
                         }
                     }
                 }
@@ -742,12 +742,12 @@ namespace MelreTix.Service
                 // null-to-empty pass, so the Field text built above is replaced here.
                 formattedRules[rulecount][5] = ((Condition)Condition.Converter.Import(c)).FormatReferences;
                 formattedRules[rulecount][9] = ((Condition)Condition.Converter.Import(c)).FormatReferences;
-                if (c.DataType == ConditionDataType.Date)
+                if (c.DataType == ConditionDataType.DateTime)
                 {
                     string param = formattedRules[rulecount][rule.DataType] as string;
                     if (param == "ToDate" || param == "FromDate")
                     {
-                        DateTime dt = DateTime.Parse(c.AddtValue);
+                        DateTime dt = DateTime.Parse(c.Value);
                         // JavaScript Date months start at zero, so month 3 is written as 2. The
                         // outer string.Format gets no arguments and returns the inner string
                         // unchanged.

@@ -241,7 +241,7 @@ namespace MelreTix.Service
                     Obvetro.Workflow.AppService.Report50.Service rptService = new Obvetro.Workflow.AppService.Report50.Service(_userToken);
 
                     // Keeps reports whose permission bits include every View bit.
-                    reportList = rptService.List(null, ReportFilterType.SID, null).Where(r => (r.ObjectPermissions & (short)PermissionType.ViewConfig) == (short)PermissionType.ViewConfig).ToList();
+                    reportList = rptService.List(null, ReportFilterType.ById, null).Where(r => (r.ObjectPermissions & (short)PermissionType.ViewConfig) == (short)PermissionType.ViewConfig).ToList();
                     // The category filter is taken before the HideInMyReports filter below, so
                     // categories holding only hidden reports still appear.
                     listFilterValue = reportList.Select(r => r.CategorySID).ToList();
@@ -505,7 +505,7 @@ namespace MelreTix.Service
                 {
                     Obvetro.Workflow.AppService.GroupMember g = new GroupMember();
                     g.SID = recipSids[recipInstance] as string;
-                    g.ContactType = ContactType.Individual;
+                    g.ContactType = ContactType.User;
                     recips.Add(g);
                 }
 
@@ -553,7 +553,7 @@ namespace MelreTix.Service
                 iService.SaveFileToStorage(sourceFilePath + "_meta", sInstanceAttachmentRootPath + iService.StorageDelimeter + fileKey + "_meta");
 
                 Attachment attachmt = new Attachment();
-                attachmt.AttachmentType = AttachmentType.Original;
+                attachmt.AttachmentType = AttachmentType.File;
                 // The metadata must contain "formatted_filename", otherwise the dictionary lookup
                 // throws and no attachment row is inserted.
                 attachmt.Name = metaData["formatted_filename"];
@@ -632,7 +632,7 @@ namespace MelreTix.Service
         public string CreateContact(Contracts.Contact c)
         {
             Obvetro.Workflow.AppService.Contact.ContactService cService = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
-            if (!cService.CheckPermissions(ObjectType.User, PermissionType.Create))
+            if (!cService.CheckPermissions(ObjectType.Contact, PermissionType.Create))
             {
                 throw new Exception("Permission to create user denied");
             }
@@ -653,7 +653,7 @@ namespace MelreTix.Service
         public Contracts.Contact GetContact(string contact_sid)
         {
             Obvetro.Workflow.AppService.Contact.ContactService cService = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
-            List<Obvetro.Workflow.AppService.Contact> cont = cService.List(contact_sid, true, Obvetro.Workflow.AppService.ContactSelectType.Individual, "", -1, -1, true);
+            List<Obvetro.Workflow.AppService.Contact> cont = cService.List(contact_sid, true, Obvetro.Workflow.AppService.ContactSelectType.ById, "", -1, -1, true);
             // Throws if no contact matches contact_sid; only the first match is returned.
             return Contracts.Contact.Converter.Import((ContactProfile)cont[0]);
         }

@@ -182,7 +182,7 @@ namespace MelreTix.Service
         public Contact.List ContactSearch(string search)
         {
             Obvetro.Workflow.AppService.Contact.ContactService contactService = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
-            var contacts = from c in contactService.List("%" + search + "%", true, ContactSelectType.FullName, (string)null) select Contact.Converter.Import((Obvetro.Workflow.AppService.ContactProfile)c);
+            var contacts = from c in contactService.List("%" + search + "%", true, ContactSelectType.NameSearch, (string)null) select Contact.Converter.Import((Obvetro.Workflow.AppService.ContactProfile)c);
             List<Contact> contactsList = contacts.ToList();
             return new Contact.List { Items = contactsList, TotalItemCnt = contactsList.Count };
         }
@@ -308,7 +308,7 @@ namespace MelreTix.Service
         public object[][] GetContactAttributes(string contact_sid)
         {
             ContactService contactService = new ContactService(_userToken);
-            ContactProfile contact = (ContactProfile)contactService.List(contact_sid, true, ContactSelectType.Default).FirstOrDefault();
+            ContactProfile contact = (ContactProfile)contactService.List(contact_sid, true, ContactSelectType.ById).FirstOrDefault();
 
             if (contact != null)
             {
@@ -383,7 +383,7 @@ namespace MelreTix.Service
         {
             bool returnvalue = true;
             ContactService svc = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
-            Obvetro.Workflow.AppService.Contact ct = svc.List(c.SID, true, ContactSelectType.Default)[0];
+            Obvetro.Workflow.AppService.Contact ct = svc.List(c.SID, true, ContactSelectType.ById)[0];
             Obvetro.Workflow.AppService.Contact cObj = Contact.Converter.Export(c);
 
             if (!svc.CheckPermissions(ObjectType.Contact, c.SID, PermissionType.Edit))
@@ -561,7 +561,7 @@ namespace MelreTix.Service
         private bool ReplaceContactInGroups(string sOldUserSid, string sNewUserSid)
         {
             GroupService gs = new GroupService(_userToken);
-            GroupList lstGroups = gs.ListGroupsByMember(sOldUserSid, ContactType.Contact);
+            GroupList lstGroups = gs.ListGroupsByMember(sOldUserSid, ContactType.User);
             List<GroupMember> lstMembersToRemove = MakeMemberListFromSingleMember(sOldUserSid);
             List<GroupMember> lstMembersToAdd = MakeMemberListFromSingleMember(sNewUserSid);
 
@@ -602,7 +602,7 @@ namespace MelreTix.Service
         {
             GroupMember gm = new GroupMember();
             gm.SID = sMemberSid;
-            gm.ContactType = ContactType.Contact;
+            gm.ContactType = ContactType.User;
 
             return new List<GroupMember> { gm };
         }
@@ -632,12 +632,12 @@ namespace MelreTix.Service
                     throw new Exception("Object not found");
                 }
 
-                if (d.SID != null && (dc.ObjectPermissions & (int)Permission.Write) != (int)Permission.Write)
+                if (d.SID != null && (dc.ObjectPermissions & (int)PermissionType.Edit) != (int)PermissionType.Edit)
                 {
                     throw new Exception("You do not have permission to update database connections");
                 }
 
-                if (d.SID == null && (dc.ObjectPermissions & (int)Permission.Create) != (int)Permission.Create)
+                if (d.SID == null && (dc.ObjectPermissions & (int)PermissionType.Create) != (int)PermissionType.Create)
                 {
                     throw new Exception("You do not have permission to create database connections");
                 }
@@ -678,7 +678,7 @@ namespace MelreTix.Service
                 throw new Exception("Object not found");
             }
 
-            if ((dbconn.ObjectPermissions & (int)Permission.Read) != (int)Permission.Read)
+            if ((dbconn.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
             {
                 throw new Exception("Permission denied");
             }

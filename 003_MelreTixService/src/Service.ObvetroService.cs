@@ -216,7 +216,7 @@ namespace MelreTix.Service
                 throw new Exception("You do not have permission to start this process.");
             }
 
-            var instanceCompletionReq = parent_sid == null ? null : InstanceCompletionReqs.None.ToString();
+            var instanceCompletionReq = parent_sid == null ? null : InstanceCompletionReqs.NO_DEPENDENCIES.ToString();
             var instanceCompletionReqWaitTime = parent_sid == null ? null : "1200";
 
             if ("909ab4e4-ceaa-46b4-82cc-10ea2a9f321b" == process_sid) //prefill process
@@ -272,7 +272,7 @@ namespace MelreTix.Service
             itd.Label = question.Label;
             itd.ObjectType = "Form";
             itd.Property = "Form Data";
-            itd.DataType = DataType.File;
+            itd.DataType = DataType.FileAttachment;
             itd.Ordinal = 1;
             itd.ObjectSID = form_task_sid;
 
@@ -292,7 +292,7 @@ namespace MelreTix.Service
             irt.UserSID = _userToken.UserID;
             irt.OriginalUserSID = _userToken.UserID;
             irt.CreatedDate = DateTime.UtcNow;
-            irt.TaskState = TaskState.Complete;
+            irt.TaskState = TaskState.Completed;
 
             irts.Insert(irt);
 
@@ -366,7 +366,7 @@ namespace MelreTix.Service
                 InstanceService serv = new InstanceService(_userToken);
                 Instance pReq = serv.Select(evalRequest.SID);
                 pReq.EndDate = DateTime.UtcNow;
-                pReq.State = Obvetro.Workflow.AppService.InstanceState.Complete;
+                pReq.State = Obvetro.Workflow.AppService.InstanceState.Completed;
                 serv.Update(pReq);
             }
 
@@ -457,7 +457,7 @@ namespace MelreTix.Service
                 {
                     return procServ.SelectCached(process_sid).BypassStart;
                 }
-                return procServ.List(process_sid, ProcessFilterType.name_exact, PermissionType.Run).FirstOrDefault().BypassStart;
+                return procServ.List(process_sid, ProcessFilterType.NameSearch, PermissionType.Run).FirstOrDefault().BypassStart;
             }
             catch
             {
@@ -531,7 +531,7 @@ namespace MelreTix.Service
 
                            new object[] {"script_loadformattedhtml",                        null},
             };
-            string[] t = taskEngine.ExecTaskInEngine(task, transform, TaskAction.Transform) as string[];
+            string[] t = taskEngine.ExecTaskInEngine(task, transform, TaskAction.Execute) as string[];
 
             string resourceURL = _userToken.GetDataInstance().ResourceURL;
 

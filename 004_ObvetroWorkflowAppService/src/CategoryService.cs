@@ -728,7 +728,7 @@ namespace Obvetro.Workflow.AppService
         /// <summary>
         /// Filter matching is case-insensitive, and a null filter throws on the first Equals.
         /// </summary>
-        public CategoryList TreeListFiltered(string filter,IEnumerable<string> categorySids, string view_mode)
+        public CategoryList TreeListFiltered(string filter,IEnumerable<string> categorySids, string view_mode = null)
         {
             string sql = "";
             DataService ds = new DataService(_token);
@@ -927,7 +927,7 @@ namespace Obvetro.Workflow.AppService
         /// Returns only the direct children of parentSID, or the roots when it is null, with
         /// SubCategories cleared so no nested data is sent.
         /// </summary>
-        public List<Category> TreeListBranchFiltered(string filter, IEnumerable<string> categorySids, string parentSID, string view_mode)
+        public List<Category> TreeListBranchFiltered(string filter, IEnumerable<string> categorySids, string parentSID, string view_mode = null)
         {
             CategoryList list=TreeListFiltered(filter, categorySids,view_mode);
             List<Category> returnCategories = new List<Category>();

@@ -117,6 +117,15 @@ namespace Obvetro.Workflow.AppService
         /// this class keeps them in step with each other.
         /// </summary>
         public Condition MatchCondition { get { return _matchCondition; } set { _matchCondition = value; } }
+        /// <summary>
+        /// Shown by the rule designer's rule list (003 ListRules). No column stores them, so they
+        /// hold only what a caller sets on this object.
+        /// </summary>
+        public string AddtValueType { get; set; }
+        public string PrefillType { get; set; }
+        public bool ApplyNot { get; set; }
+        public string SourceName { get; set; }
+        public string MSRecipient { get; set; }
         
     }
     // The conditions for a route

@@ -927,7 +927,7 @@ namespace Obvetro.Workflow.AppService
                 return new DataItemsContainer() { ColumnHeaders = true, Items = result, TotalItemCnt = resCount };
             }
             #region List
-            public ContactList List(string filter, bool includeprofile, ContactSelectType selecttype, string filter2)
+            public ContactList List(string filter, bool includeprofile, ContactSelectType selecttype, string filter2 = null)
             {
                 return List(filter, includeprofile, selecttype, filter2, -1, -1);
             }

@@ -101,7 +101,7 @@ namespace Obvetro.Workflow.AppService
 		{
 		}
 
-		public DataObjectAttributeValueList ListAttributesForDataObject(string data_obj_type_sid, string dataobjectid, object[][] prefillValues)
+		public DataObjectAttributeValueList ListAttributesForDataObject(string data_obj_type_sid, string dataobjectid, object[][] prefillValues = null)
 		{
 			DataObjectTypeService typeService = new DataObjectTypeService(_token);
 			DataObjectType otype = typeService.Select(data_obj_type_sid);

@@ -118,7 +118,7 @@ namespace Obvetro.Workflow.AppService
             /// Upsert by consumer and key: the lookup must run first so an existing entry keeps its
             /// id and is updated rather than duplicated.
             /// </summary>
-            public string CacheConsumerMessage(string messageBody, string endpoint, string key, string consumer_guid, DateTime? expires)
+            public string CacheConsumerMessage(string messageBody, string endpoint, string key, string consumer_guid, DateTime? expires = null)
             {
                 // The lookup ignores expiry and deletion, so an expired or deleted row is reused
                 // and updated, not replaced.

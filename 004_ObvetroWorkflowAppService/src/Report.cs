@@ -420,7 +420,7 @@ namespace Obvetro.Workflow.AppService{
 			/// Lists reports sorted by Name in memory. A null reportType lists every type, Queue
 			/// lists Queue only, and any other value lists Custom and Process.
 			/// </summary>
-			public List<Report> List(string filter, ReportFilterType filterType, object reportType){
+			public List<Report> List(string filter, ReportFilterType filterType, object reportType = null){
 			
 				QueryGenerator query = new QueryGenerator(_token, true);
 				List<Filter> filterList = new List<Filter>();

@@ -1747,6 +1747,22 @@ namespace Obvetro.Workflow.AppService
             }
 
             /// <summary>
+            /// The role recipients of a task, each with the task it refers to: columns RoleName and
+            /// TaskSID (null when the role refers to no task). A role that refers back to the task
+            /// itself is left out, as callers follow TaskSID until no row comes back.
+            /// </summary>
+            public DataTable ListByTask(string task_sid)
+            {
+                DataTable table = new DataTable();
+                table.Columns.Add("RoleName");
+                table.Columns.Add("TaskSID");
+                if (!string.IsNullOrEmpty(task_sid))
+                    foreach (GroupMember m in new RecipientService(_token).RecipientList(task_sid).Where(m => m.ContactType == ContactType.Role && m.ReferenceObjectSID != task_sid))
+                        table.Rows.Add(m.Name, m.ReferenceObjectSID);
+                return table;
+            }
+
+            /// <summary>
             /// This methods lists directly associated roles 
             /// </summary>
             /// <param name="contact_sid"></param>

@@ -205,7 +205,7 @@ namespace Obvetro.Workflow.AppService
         /// Finds the live transition for an exact source, destination and source-state triple, or
         /// returns null.
         /// </summary>
-        public Transition Select(string source_task_sid, string dest_task_sid, TaskState source_state)
+        public Transition Select(string source_task_sid, string dest_task_sid, TaskState source_state = TaskState.Completed)
         {
             string sql = @"SELECT PROCESS_TASK_TRANSITION_GUID, TRANSITION_TYPE, SOURCE_TASK_GUID, SOURCE_PARENT_TASK_GUID, SOURCE_TASK_STATE, DESTINATION_TASK_GUID, LOOPBACK
                          FROM PROCESS_TASK_TRANSITION 

@@ -57,6 +57,8 @@ public class Condition : BaseContract
     public ConditionReferenceType ReferenceType { get; set; }
     [DataMember()]
     public string Value { get; set; }
+    /// <summary>The field the rule reads, as the rule designer's list shows it (not sent).</summary>
+    public string FormatReferences { get { return Field; } }
     #endregion
 
     #region Converter

@@ -53,7 +53,7 @@ namespace MelreTix.Service.Channels.TestAccount
                     }
                 }
 
-                Token userToken = new Token.SecurityService().Authenticate(parameters["username"], parameters["password"], parameters["group"], AuthenticationType.None);
+                Token userToken = new Token.SecurityService().Authenticate(parameters["username"], parameters["password"], parameters["group"], AuthenticationType.Database);
                 message.Properties["iapi_user_token"] = userToken;
             }
             catch (RESTException ex)
