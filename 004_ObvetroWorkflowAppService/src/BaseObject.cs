@@ -6,10 +6,10 @@ using TimeZoneConverter;
 namespace Obvetro.Workflow.AppService
 {
     /// <summary>
-    /// Base of every entity: its SID (a GUID, new for every object built) and ID (a number from the
-    /// named sequence _seqcolumn, taken when first read by an object that has a token), the token
-    /// it was loaded or created with, the created, modified and deleted stamps, and the helpers the
-    /// entities share for GUIDs, dates, enums and bit masks.
+    /// Base of every entity: its SID (a GUID, made when first read if none was given) and ID (a
+    /// number from the named sequence _seqcolumn, taken when first read by an object that has a
+    /// token), the token it was loaded or created with, the created, modified and deleted stamps,
+    /// and the helpers the entities share for GUIDs, dates, enums and bit masks.
     /// </summary>
     public class BaseObject
     {
@@ -30,14 +30,19 @@ namespace Obvetro.Workflow.AppService
         protected internal string _deletedby;
         protected internal string _historyName;
 
-        public BaseObject()
-        {
-            _sid = NewGuid();
-        }
-
+        /// <summary>
+        /// A new GUID when none was ever given (null); a SID set empty stays empty.
+        /// </summary>
         public string SID
         {
-            get { return _sid; }
+            get
+            {
+                if (_sid == null)
+                {
+                    _sid = NewGuid();
+                }
+                return _sid;
+            }
             set { _sid = value; }
         }
 

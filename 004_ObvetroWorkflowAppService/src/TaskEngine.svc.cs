@@ -130,8 +130,10 @@ namespace Obvetro.Workflow.AppService {
                 }          
             }
             // This must be set before any plug-in type is touched through the engine, because
-            // AssemblyResolve reads it from here.
-            AppDomain.CurrentDomain.SetData("dependencyPaths", _dependencyPaths);
+            // AssemblyResolve reads it from here. A later load that found every template already
+            // loaded has no paths of its own and keeps the list already published.
+            if (_dependencyPaths.Count > 0 || AppDomain.CurrentDomain.GetData("dependencyPaths") == null)
+                AppDomain.CurrentDomain.SetData("dependencyPaths", _dependencyPaths);
             // Runs after all templates, so every plug-in assembly collected above is handed to the
             // engine.
             LoadPluginsInEngine();
