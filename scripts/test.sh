@@ -5,4 +5,5 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 bash scripts/hosts.sh start
 trap 'bash scripts/hosts.sh stop' EXIT
-dotnet test Enterprise.sln
+dotnet build Enterprise.sln
+dotnet test Enterprise.sln --no-build
