@@ -1,13 +1,17 @@
 #!/usr/bin/env bash
 # Starts or stops the loopback hosts the programs and tests use: MariaDB (the consumers database and
-# the tenant databases) and Redis, each with a private data folder under .run/, stopped by pid.
-#   scripts/hosts.sh start   creates the data folders and the schema on first use, then starts both
+# the tenant databases), Redis and Dovecot (the IMAP/POP3 mailboxes the e-mail monitor reads), each
+# with a private data folder under .run/, stopped by pid.
+#   scripts/hosts.sh start   creates the data folders and the schema on first use, then starts them;
+#                            Dovecot only where it is installed (.ci/run installs it)
 #   scripts/hosts.sh stop
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=$root/.run
 db_port=${DB_PORT:-3307}
 redis_port=${REDIS_PORT:-6380}
+imap_port=${IMAP_PORT:-1143}
+pop3_port=${POP3_PORT:-1110}
 mkdir -p "$run"
 
 alive() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
@@ -50,6 +54,75 @@ start_redis() {
   for _ in $(seq 1 20); do redis-cli -p "$redis_port" ping >/dev/null 2>&1 && break; sleep 0.25; done
 }
 
+# Dovecot on 127.0.0.1 (IMAP imap_port, POP3 pop3_port; no TLS, plain-text logins), its config, state,
+# sockets and pid under .run/dovecot/, log .run/dovecot.log. One mailbox user, monitor / monitor
+# (passwd-file .run/dovecot/users), with a maildir under .run/dovecot/mail/monitor. Run as root, the
+# mail files belong to nobody (Dovecot refuses uid 0) and its own processes to Debian's dovecot users;
+# otherwise everything runs as the calling user.
+start_mail() {
+  command -v dovecot >/dev/null || { echo "dovecot not installed: no IMAP/POP3 host" >&2; return 0; }
+  local d=$run/dovecot
+  alive "$d/run/master.pid" && return 0
+  mkdir -p "$d/run" "$d/state" "$d/mail"
+  local internal internal_group login mail_uid mail_gid
+  if [ "$(id -u)" = 0 ]; then
+    internal=dovecot internal_group=dovecot login=dovenull
+    mail_uid=$(id -u nobody) mail_gid=$(id -g nobody)
+    chown -R "$mail_uid:$mail_gid" "$d/mail"
+  else
+    internal=$(id -un) internal_group=$(id -gn) login=$(id -un)
+    mail_uid=$(id -u) mail_gid=$(id -g)
+  fi
+  echo 'monitor:{PLAIN}monitor' > "$d/users"
+  cat > "$d/dovecot.conf" <<CNF
+instance_name = enterprise-dovecot
+base_dir = $d/run
+state_dir = $d/state
+log_path = $run/dovecot.log
+protocols = imap pop3
+listen = 127.0.0.1
+ssl = no
+disable_plaintext_auth = no
+auth_mechanisms = plain login
+default_internal_user = $internal
+default_internal_group = $internal_group
+default_login_user = $login
+first_valid_uid = 1
+mail_location = maildir:$d/mail/%u
+passdb {
+  driver = passwd-file
+  args = scheme=PLAIN username_format=%u $d/users
+}
+userdb {
+  driver = static
+  args = uid=$mail_uid gid=$mail_gid home=$d/mail/%u
+}
+service imap-login {
+  chroot =
+  inet_listener imap {
+    port = $imap_port
+  }
+  inet_listener imaps {
+    port = 0
+  }
+}
+service pop3-login {
+  chroot =
+  inet_listener pop3 {
+    port = $pop3_port
+  }
+  inet_listener pop3s {
+    port = 0
+  }
+}
+service anvil {
+  chroot =
+}
+CNF
+  dovecot -c "$d/dovecot.conf"
+  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$imap_port") 2>/dev/null && break; sleep 0.25; done
+}
+
 stop_pid() {
   local f=$1
   if [ -f "$f" ]; then
@@ -61,7 +134,7 @@ stop_pid() {
 }
 
 case "${1:-}" in
-  start) start_db; start_redis ;;
-  stop) stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
+  start) start_db; start_redis; start_mail ;;
+  stop) stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
   *) echo "usage: $0 start|stop" >&2; exit 2 ;;
 esac

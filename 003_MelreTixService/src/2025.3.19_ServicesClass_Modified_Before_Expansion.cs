@@ -24,9 +24,9 @@ namespace MelreTix.Service
 
 	public partial class ObvetroService
 	{
-		protected Token _userToken = IncomingProperty<Token>("iapi_user_token");
-		protected Consumer _consumer = IncomingProperty<Consumer>("iapi_consumer");
-		protected string _oauthToken = IncomingProperty<string>("iapi_oauth_token");
+		protected Token _userToken => IncomingProperty<Token>("iapi_user_token");
+		protected Consumer _consumer => IncomingProperty<Consumer>("iapi_consumer");
+		protected string _oauthToken => IncomingProperty<string>("iapi_oauth_token");
 
 		const string MASKED_PASSWORD = "********";
 

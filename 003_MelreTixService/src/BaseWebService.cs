@@ -5,7 +5,8 @@ namespace MelreTix.Service
     /// <summary>
     /// Base of the service class. The OAuth and TestAccount channels put the caller into the
     /// incoming message properties (iapi_user_token, iapi_consumer, iapi_oauth_token); the
-    /// service's fields read them from there when WCF builds the instance for the call.
+    /// service's members read them from there during the call (Mono builds the instance
+    /// outside the call's OperationContext).
     /// </summary>
     public abstract class BaseWebService
     {

@@ -67,9 +67,8 @@ namespace MelreTix.Service
             if (!_consumer.AllowProgrammaticAccess)
                 throw new AuthorizationException("This consumer may not request API tokens.");
             string location = _consumer.DataInstanceID;
+            RequireLicensedInstance(location);
             Token system = Token.SecurityService.SystemToken(location);
-            if (system.GetDataInstance() == null || system.GetDataInstance().License == null)
-                throw new AuthenticationException("No licensed data instance " + location + ".");
             var contacts = new Contact.ContactService(system);
             Obvetro.Workflow.AppService.Contact contact = (contacts.IsGuid(user_id)
                 ? contacts.List(user_id, false, ContactSelectType.ById)
@@ -120,6 +119,7 @@ namespace MelreTix.Service
                 throw new BadRequestException("Credentials need an email (or username) and a password.");
 
             string location = _consumer.DataInstanceID;
+            RequireLicensedInstance(location);
             Token user = new Token.SecurityService().Authenticate(Encoding.UTF8.GetString(Convert.FromBase64String(name.ToString())), password.ToString(), location, AuthenticationType.Database);
             if (user == null)
                 throw new AuthenticationException("Invalid user name or password.");
@@ -140,6 +140,7 @@ namespace MelreTix.Service
             CheckRequestTokenSecret(oauth, token, secret);
 
             string location = _consumer.DataInstanceID;
+            RequireLicensedInstance(location);
             // The consumer vouches for the user, so no password is checked (the pass-through path
             // of Windows sign-in); the data instance must still be licensed.
             Token signedIn = new Token.SecurityService().Authenticate(Encoding.UTF8.GetString(Convert.FromBase64String(user)), string.Empty, location, AuthenticationType.Windows);
@@ -196,11 +197,21 @@ namespace MelreTix.Service
             return "OK";
         }
 
+        // Only a licensed tenant is loaded (SystemSettings); one that is not has no system account or
+        // users, and 004's SystemToken fails on it, so a sign-in checks this first.
+        private static void RequireLicensedInstance(string location)
+        {
+            var instance = new SystemSettings.SystemSettingsService().LoadAllDataInstancesFromDB()[(location ?? string.Empty).ToLowerInvariant()] as DataInstance;
+            if (instance == null || instance.License == null)
+                throw new AuthenticationException("No licensed data instance " + location + ".");
+        }
+
         // The guest account of a data instance that the signing consumer serves.
         private Token GuestInstance(string di)
         {
             if (!string.IsNullOrEmpty(_consumer.DataInstanceID) && !string.Equals(_consumer.DataInstanceID, di, StringComparison.OrdinalIgnoreCase))
                 throw new AuthorizationException("This consumer does not serve " + di + ".");
+            RequireLicensedInstance(di);
             Token guest = new Token.SecurityService().AuthenticateAsGuest(di);
             if (guest == null)
                 throw new AuthenticationException("Guest access is not available for " + di + ".");

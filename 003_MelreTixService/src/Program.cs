@@ -1,5 +1,8 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Threading;
@@ -15,7 +18,7 @@ namespace MelreTix.Service
     /// Start of the web service without IIS: opens ObvetroService at the appSetting
     /// service_address with one endpoint per reply format (json, xml, script, html), each behind
     /// the OAuth, high/low-method and JSONP channels and the multi-format encoder. It runs until
-    /// the process is stopped.
+    /// the process is stopped; its id is in MelreTix.Service.lock beside the exe.
     /// </summary>
     public static class Program
     {
@@ -27,7 +30,9 @@ namespace MelreTix.Service
                 throw new ConfigurationErrorsException("appSetting service_address (the service's base address) is missing.");
             }
 
-            var host = new WebServiceHost(typeof(ObvetroService), new Uri(address));
+            // ServiceHost, not WebServiceHost: ObvetroService implements two contracts (IObvetroService),
+            // and Mono's WebServiceHost then refuses to open without an endpoint at the base address.
+            var host = new ServiceHost(typeof(ObvetroService), new Uri(address));
             foreach (string format in new[] { "json", "xml", "script", "html" })
             {
                 var binding = new CustomBinding(
@@ -46,6 +51,8 @@ namespace MelreTix.Service
             }
 
             host.Open();
+            // The process id, for stopping: kill $(cat MelreTix.Service.lock)
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelreTix.Service.lock"), Process.GetCurrentProcess().Id.ToString());
             Console.WriteLine("MelreTix.Service listening on " + address);
             Thread.Sleep(Timeout.Infinite);
         }

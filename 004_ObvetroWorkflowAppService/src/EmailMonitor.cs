@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using MailKit;
 
 namespace Obvetro.Workflow.AppService
 {
@@ -150,8 +151,8 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// When the mailbox was last read (UTC). Read from the database only; Insert and Update
-        /// do not write it.
+        /// When the mailbox was last read (UTC). Written by ProcessAllEmails only; Insert and
+        /// Update do not write it.
         /// </summary>
         public DateTime LaskCheckDate
         {
@@ -326,12 +327,287 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// Reads the monitor's mailbox and starts a request for each e-mail; returns the number
-        /// of e-mails processed.
+        /// Reads the monitor's mailbox once and starts a request of ProcessSID for each new
+        /// e-mail; returns the number of requests started.
+        /// IMAP reads Folder (INBOX when empty); new means not seen. POP3 reads the whole mailbox,
+        /// which has no read flag and no folders, so every message is deleted once its request
+        /// has started, whatever AfterProcessAction says.
+        /// The request's parent is the monitor (ParentSID) and its parent task SID names a
+        /// completed recipient task on the request's start task that holds the e-mail's data:
+        /// Subject, From, Date (UTC), Body (the text part, else the HTML part) and Attachments
+        /// (the attached files, stored like an uploaded form file), each with TaskForData as its
+        /// object; TaskEngine reads them back there (GetParentTaskIfApplicable).
+        /// After its request started a message gets AfterProcessAction: "Delete", "Move" (into
+        /// DestinationFolder), anything else marks it read. A message whose request fails is
+        /// logged and left as it was, so the next pass tries it again. Connection and login
+        /// errors are thrown. The last check date is written after the mailbox was read.
         /// </summary>
         public int ProcessAllEmails(EmailMonitor emailmonitor)
         {
-            throw new NotImplementedException("reading mailboxes comes with the e-mail monitor");
+            if (emailmonitor == null)
+            {
+                throw new ArgumentNullException("emailmonitor");
+            }
+
+            bool pop3 = string.Equals((emailmonitor.Protocol ?? "").Trim(), Obvetro.Common.Constants.AppSetting.EMAIL_TYPE_POP3, StringComparison.OrdinalIgnoreCase);
+            bool ssl = string.Equals((emailmonitor.UseSSL ?? "").Trim(), "Yes", StringComparison.OrdinalIgnoreCase);
+            int port;
+            if (!int.TryParse(emailmonitor.MailServerPort, out port))
+            {
+                port = pop3 ? (ssl ? 995 : 110) : (ssl ? 993 : 143);
+            }
+            MailKit.Security.SecureSocketOptions security = ssl ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.None;
+
+            int count = pop3 ? ProcessPop3(emailmonitor, port, security) : ProcessImap(emailmonitor, port, security);
+
+            UpdateLastCheckDate(emailmonitor);
+            return count;
+        }
+
+        private int ProcessImap(EmailMonitor emailmonitor, int port, MailKit.Security.SecureSocketOptions security)
+        {
+            string action = (emailmonitor.AfterProcessAction ?? "").Trim();
+            bool delete = action.StartsWith("Delete", StringComparison.OrdinalIgnoreCase);
+            bool move = action.StartsWith("Move", StringComparison.OrdinalIgnoreCase);
+            int count = 0;
+
+            using (MailKit.Net.Imap.ImapClient client = new MailKit.Net.Imap.ImapClient())
+            {
+                client.Connect(emailmonitor.MailServerURL, port, security);
+                client.Authenticate(emailmonitor.LoginName, emailmonitor.LoginPassword ?? "");
+
+                MailKit.IMailFolder folder = string.IsNullOrEmpty(emailmonitor.Folder) || emailmonitor.Folder.Equals("INBOX", StringComparison.OrdinalIgnoreCase)
+                    ? client.Inbox : client.GetFolder(emailmonitor.Folder);
+                // The destination is looked up before any request starts: a missing one would
+                // otherwise leave every message new, to be started again at each pass.
+                MailKit.IMailFolder destination = null;
+                if (move)
+                {
+                    if (string.IsNullOrEmpty(emailmonitor.DestinationFolder))
+                    {
+                        throw new InvalidOperationException("E-mail monitor " + emailmonitor.Name + ": the after-process action moves messages, but no destination folder is set");
+                    }
+                    destination = client.GetFolder(emailmonitor.DestinationFolder);
+                }
+
+                folder.Open(MailKit.FolderAccess.ReadWrite);
+                foreach (MailKit.UniqueId uid in folder.Search(MailKit.Search.SearchQuery.NotSeen))
+                {
+                    // GetMessage peeks, so the message stays unseen until its request has started.
+                    if (!StartRequestFromEmail(emailmonitor, folder.GetMessage(uid)))
+                    {
+                        continue;
+                    }
+                    count++;
+
+                    if (move)
+                    {
+                        folder.AddFlags(uid, MailKit.MessageFlags.Seen, true);
+                        folder.MoveTo(uid, destination);
+                    }
+                    else if (delete)
+                    {
+                        folder.AddFlags(uid, MailKit.MessageFlags.Deleted, true);
+                        if (client.Capabilities.HasFlag(MailKit.Net.Imap.ImapCapabilities.UidPlus))
+                        {
+                            folder.Expunge(new[] { uid });
+                        }
+                        else
+                        {
+                            folder.Expunge();
+                        }
+                    }
+                    else
+                    {
+                        folder.AddFlags(uid, MailKit.MessageFlags.Seen, true);
+                    }
+                }
+
+                client.Disconnect(true);
+            }
+
+            return count;
+        }
+
+        private int ProcessPop3(EmailMonitor emailmonitor, int port, MailKit.Security.SecureSocketOptions security)
+        {
+            int count = 0;
+
+            using (MailKit.Net.Pop3.Pop3Client client = new MailKit.Net.Pop3.Pop3Client())
+            {
+                client.Connect(emailmonitor.MailServerURL, port, security);
+                client.Authenticate(emailmonitor.LoginName, emailmonitor.LoginPassword ?? "");
+
+                int messages = client.Count;
+                for (int i = 0; i < messages; i++)
+                {
+                    if (StartRequestFromEmail(emailmonitor, client.GetMessage(i)))
+                    {
+                        count++;
+                        client.DeleteMessage(i);
+                    }
+                }
+
+                // Deletions take effect when the session ends this way.
+                client.Disconnect(true);
+            }
+
+            return count;
+        }
+
+        /// <summary>
+        /// Starts one request of the monitor's process for the message and stores the message's
+        /// data with it. Returns false when the request could not be created; an error after that
+        /// is logged and the message counts as processed, so that it does not start a second
+        /// request at the next pass.
+        /// </summary>
+        private bool StartRequestFromEmail(EmailMonitor emailmonitor, MimeKit.MimeMessage message)
+        {
+            Instance.InstanceService iservice;
+            Instance instance;
+            string dataIrtSid = NewGuid();
+            try
+            {
+                iservice = new Instance.InstanceService(_token);
+                instance = iservice.Create(emailmonitor.ProcessSID, null, null, null, emailmonitor.SID, dataIrtSid, null, null);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, "E-mail monitor " + emailmonitor.SID + ": no request started for message " + message.MessageId);
+                return false;
+            }
+
+            try
+            {
+                // The data hangs on the start task (the one instance task so far) through a
+                // completed recipient task whose SID is the request's parent task SID.
+                InstanceTask start = new InstanceTask.InstanceTaskService(_token).List(instance.SID)[0];
+                InstanceRecipientTask dataIrt = new InstanceRecipientTask();
+                dataIrt.Token = _token;
+                dataIrt.SID = dataIrtSid;
+                dataIrt.InstanceSID = instance.SID;
+                dataIrt.InstanceTaskSID = start.SID;
+                dataIrt.Instance = instance;
+                dataIrt.BaseTask = start.BaseTask;
+                dataIrt.UserSID = _token.UserID;
+                dataIrt.OriginalUserSID = _token.UserID;
+                dataIrt.CreatedDate = DateTime.UtcNow;
+                dataIrt.TaskState = TaskState.Completed;
+                new InstanceRecipientTask.InstanceRecipientTaskService(_token).Insert(dataIrt);
+
+                InstanceTaskDataList data = new InstanceTaskDataList();
+                Func<string, DataType, string, InstanceTaskData> field = (name, type, value) =>
+                {
+                    InstanceTaskData itd = new InstanceTaskData();
+                    itd.SID = NewGuid();
+                    itd.InstanceRecipTaskSID = dataIrtSid;
+                    itd.InstanceTaskSID = start.SID;
+                    itd.TaskSID = start.BaseTask.SID;
+                    itd.UserSID = _token.UserID;
+                    itd.ObjectSID = emailmonitor.TaskForData;
+                    itd.ObjectType = ObjectType.EmailMonitor.ToString();
+                    itd.Property = name;
+                    itd.Label = name;
+                    itd.DataClientID = name;
+                    itd.DataType = type;
+                    itd.Value = value;
+                    itd.Ordinal = data.Count + 1;
+                    data.Add(itd);
+                    return itd;
+                };
+                field("Subject", DataType.String, message.Subject ?? "");
+                field("From", DataType.String, message.From.ToString());
+                field("Date", DataType.DateTime, message.Date.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+                field("Body", DataType.String, message.TextBody ?? message.HtmlBody ?? "");
+
+                string keys = SaveAttachmentsToTemp(message);
+                if (keys.Length > 0)
+                {
+                    // As an uploaded form file: moved into the request's data folder, Value
+                    // becomes the file names and MetaValue2 the keys.
+                    InstanceTaskData files = field("Attachments", DataType.FileAttachment, keys);
+                    new TaskEngine(_token).UpdateDataAttachment(files, null, instance.ID);
+                }
+
+                new InstanceTaskData.InstanceTaskDataService(_token).Save(data);
+                iservice.Evaluate(instance);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, "E-mail monitor " + emailmonitor.SID + ": request " + instance.SID + " started for message " + message.MessageId);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Writes each attachment of the message into the temporary folder under a new key, with
+        /// its meta file, and returns the keys joined by commas (empty when there are none).
+        /// </summary>
+        private string SaveAttachmentsToTemp(MimeKit.MimeMessage message)
+        {
+            List<string> keys = new List<string>();
+            string temp = TempStoragePath;
+            Attachment.AttachmentService attachments = new Attachment.AttachmentService(_token);
+
+            foreach (MimeKit.MimeEntity entity in message.Attachments)
+            {
+                if (keys.Count == 0)
+                {
+                    System.IO.Directory.CreateDirectory(temp);
+                }
+
+                string key = NewGuid();
+                string path = System.IO.Path.Combine(temp, key);
+                string name;
+                using (System.IO.FileStream fs = System.IO.File.Create(path))
+                {
+                    MimeKit.MimePart part = entity as MimeKit.MimePart;
+                    if (part != null)
+                    {
+                        part.Content.DecodeTo(fs);
+                        name = part.FileName;
+                    }
+                    else
+                    {
+                        // An attached e-mail is kept whole.
+                        ((MimeKit.MessagePart)entity).Message.WriteTo(fs);
+                        name = entity.ContentDisposition != null ? entity.ContentDisposition.FileName : null;
+                        if (string.IsNullOrEmpty(name))
+                        {
+                            name = "message.eml";
+                        }
+                    }
+                }
+                if (string.IsNullOrEmpty(name))
+                {
+                    name = "attachment" + (keys.Count + 1);
+                }
+
+                attachments.MakeMetaFile(path, key, System.IO.Path.GetFileName(name));
+                keys.Add(key);
+            }
+
+            return string.Join(",", keys);
+        }
+
+        private void UpdateLastCheckDate(EmailMonitor emailmonitor)
+        {
+            string sSQL = "UPDATE EMAIL_MONITOR SET LAST_CHECK_DATE = @last_check_date WHERE EMAIL_MONITOR_GUID = @email_monitor_guid";
+            DateTime now = DateTime.UtcNow;
+
+            DataService ds = new DataService(_token);
+            ds.Provider.AddParameter("@last_check_date", DbType.DateTime, now);
+            ds.Provider.AddParameter("@email_monitor_guid", DbType.Guid, emailmonitor.SID);
+            try
+            {
+                ds.Provider.ExecuteNonQuery(sSQL);
+                emailmonitor.LaskCheckDate = now;
+                emailmonitor.LaskCheckDateF = emailmonitor.CultureFormat(emailmonitor.LaskCheckDate);
+            }
+            catch (Exception ex)
+            {
+                LogError(ex, sSQL);
+            }
         }
 
         /// <summary>

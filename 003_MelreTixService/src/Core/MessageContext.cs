@@ -113,12 +113,12 @@ namespace MelreTix.Service.Core
             var baseUri = new Uri(String.Format("{0}://{1}", message.Headers.To.Scheme, Headers[HttpRequestHeader.Host.ToString()]));
 
             // When present, X-REWRITE-URL is resolved against the base address in place of the
-            // transport path. Via contributes only its path, so its query string never reaches
-            // RequestUri.
+            // transport path. The To address (the request address; Mono's Via is the endpoint's
+            // address) contributes only its path, so its query string never reaches RequestUri.
             if (Headers.AllKeys.Contains("X-REWRITE-URL"))
                 RequestUri = new Uri(baseUri, Headers["X-REWRITE-URL"]);
             else
-                RequestUri = new Uri(baseUri, message.Properties.Via.AbsolutePath);
+                RequestUri = new Uri(baseUri, message.Headers.To.AbsolutePath);
         }
 
         private void PopulateFormEncodedParameters(HttpRequestMessageProperty requestProperty, Message message)

@@ -260,24 +260,33 @@ namespace MelreTix.Service.Encoders
 
             }
             
-            ArraySegment<byte> results = new ArraySegment<byte>();
-
-            if (customMessageSent)
+            if (!customMessageSent)
             {
-                results = ReturnCustomizedMessage(messageStream, bufferManager, messageOffset);
-            }
-            else
-            {
-                results = _encoder.WriteMessage(message, maxMessageSize, bufferManager, messageOffset);
+                // Mono's web encoder writes only to a stream (its buffered overload is not implemented).
+                _encoder.WriteMessage(message, messageStream);
             }
 
-            return results;
+            return ReturnCustomizedMessage(messageStream, bufferManager, messageOffset);
 
         }
 
+        // Mono's HTTP transport calls only this overload, so it goes through the buffered one,
+        // which holds the error bodies, callbacks, script variables and Html unwrapping.
         public override void WriteMessage(Message message, Stream stream)
         {
-            _encoder.WriteMessage(message, stream);
+            BufferManager bufferManager = BufferManager.CreateBufferManager(0, int.MaxValue);
+            ArraySegment<byte> bytes = WriteMessage(message, int.MaxValue, bufferManager, 0);
+            stream.Write(bytes.Array, bytes.Offset, bytes.Count);
+
+            // Mono's transport takes the content type from the response property, else from
+            // ContentType (Xml): a Json body that has none there (an error body) names it.
+            object property;
+            if (message.Properties.TryGetValue("WebBodyFormatMessageProperty", out property) && ((WebBodyFormatMessageProperty)property).Format == WebContentFormat.Json)
+            {
+                var response = message.Properties.TryGetValue(HttpResponseMessageProperty.Name, out property) ? (HttpResponseMessageProperty)property : new HttpResponseMessageProperty();
+                response.Headers[HttpResponseHeader.ContentType] = response.Headers[HttpResponseHeader.ContentType] ?? "application/json; charset=utf-8";
+                message.Properties[HttpResponseMessageProperty.Name] = response;
+            }
         }
 
         public ArraySegment<byte> ReformatMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)

@@ -36,7 +36,10 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
             }
             else {
                 fault = new RestErrorMessage(System.Net.HttpStatusCode.InternalServerError, error, String.Empty, null);
-                WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = false;
+                // Mono calls this without a web context for an address that matches no operation.
+                if (WebOperationContext.Current != null) {
+                    WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = false;
+                }
             }
         }
     }

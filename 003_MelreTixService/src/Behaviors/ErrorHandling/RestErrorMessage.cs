@@ -74,7 +74,8 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
             };
 
             EndpointContentType dynamicContentType = EndpointContentType.Xml;
-            if (System.ServiceModel.Web.WebOperationContext.Current != null) {
+            // On Mono an address that matches no operation has no UriTemplateMatch.
+            if (System.ServiceModel.Web.WebOperationContext.Current != null && System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.UriTemplateMatch != null) {
                 this.Properties["iapi_error"] = restErrorObject;
                 dynamicContentType = ContentTypeMatcher.GetDynamicContentTypeFromUri(System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.AbsolutePath);
                 this.Properties["WebBodyFormatMessageProperty"] = new System.ServiceModel.Channels.WebBodyFormatMessageProperty(ContentTypeMatcher.GetFormatDynamicContentType(dynamicContentType));
@@ -83,6 +84,10 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
                     httpResponse.StatusCode = System.Net.HttpStatusCode.OK;
                     this.Properties[HttpResponseMessageProperty.Name] = httpResponse;
                     
+                }
+                else {
+                    // Mono drops the outgoing response context on a fault: the status travels on the message.
+                    this.Properties[HttpResponseMessageProperty.Name] = new HttpResponseMessageProperty() { StatusCode = statusCode };
                 }
                 System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.StatusCode = statusCode;
                 System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
@@ -116,7 +121,8 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
             };
 
             EndpointContentType dynamicContentType = EndpointContentType.Xml;
-            if (System.ServiceModel.Web.WebOperationContext.Current != null) {
+            // On Mono an address that matches no operation has no UriTemplateMatch.
+            if (System.ServiceModel.Web.WebOperationContext.Current != null && System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.UriTemplateMatch != null) {
                 this.Properties["iapi_error"] = restErrorObject;
                 dynamicContentType = ContentTypeMatcher.GetDynamicContentTypeFromUri(System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.AbsolutePath);
                 this.Properties["WebBodyFormatMessageProperty"] = new System.ServiceModel.Channels.WebBodyFormatMessageProperty(ContentTypeMatcher.GetFormatDynamicContentType(dynamicContentType));
@@ -125,6 +131,10 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
                     httpResponse.StatusCode = System.Net.HttpStatusCode.OK;
                     this.Properties[HttpResponseMessageProperty.Name] = httpResponse;
                    
+                }
+                else {
+                    // Mono drops the outgoing response context on a fault: the status travels on the message.
+                    this.Properties[HttpResponseMessageProperty.Name] = new HttpResponseMessageProperty() { StatusCode = statusCode };
                 }
                 System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.StatusCode = statusCode;
                 System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;

@@ -1,4 +1,5 @@
 using System;
+using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using MelreTix.Service.Behaviors.ErrorHandling;
@@ -45,11 +46,25 @@ namespace MelreTix.Service.Channels.HLRest
 
         protected override void OnSend(ref Message message)
         {
+            // The JSONP channel put callback and iapi_var on the request; the branches below and
+            // the encoder read them from the reply.
+            object value;
+            foreach (string key in new[] { "callback", "iapi_var" })
+            {
+                if (!message.Properties.ContainsKey(key) && OperationContext.Current != null && OperationContext.Current.IncomingMessageProperties.TryGetValue(key, out value))
+                {
+                    message.Properties[key] = value;
+                }
+            }
+
             // A body format set by the operation is kept. Otherwise the format follows the request
             // path, so ".../script/x" becomes Json.
             if (!message.Properties.ContainsKey("WebBodyFormatMessageProperty"))
             {
-                var contentType = ContentTypeMatcher.GetDynamicContentTypeFromUri(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.AbsolutePath);
+                // Mono replies to an address that matches no operation without a template match, and
+                // to an error outside an operation without any context: then the path is unknown (Text).
+                var requestUri = WebOperationContext.Current?.IncomingRequest.UriTemplateMatch?.RequestUri ?? OperationContext.Current?.IncomingMessageHeaders.To;
+                var contentType = requestUri == null ? EndpointContentType.Text : ContentTypeMatcher.GetDynamicContentTypeFromUri(requestUri.AbsolutePath);
                 message.Properties["WebBodyFormatMessageProperty"] = new WebBodyFormatMessageProperty(ContentTypeMatcher.GetFormatDynamicContentType(contentType));
 
                 // Html is recorded separately because its body format is Xml, and the text/html

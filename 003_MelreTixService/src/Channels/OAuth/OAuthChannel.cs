@@ -75,7 +75,7 @@ namespace MelreTix.Service.Channels.OAuth
             catch (Exception ex)
             {
                 // If there is any unauthenticated error, return error immediately for not call any service.
-                var errorMessage = new RestErrorMessage(System.Net.HttpStatusCode.OK, ex, ex.Message, Context.RequestUri.AbsolutePath);
+                var errorMessage = new RestErrorMessage(System.Net.HttpStatusCode.OK, ex, ex.Message, Context?.RequestUri?.AbsolutePath);
                 SendErrorMessage(ref message, errorMessage);
             }
         }
