@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
 # Starts or stops the loopback hosts the programs and tests use: MariaDB (the consumers database and
-# the tenant databases), Redis and Dovecot (the IMAP/POP3 mailboxes the e-mail monitor reads), each
+# the tenant databases), Redis, Dovecot (the IMAP/POP3 mailboxes the e-mail monitor reads) and an SMTP
+# sink (aiosmtpd, the tenant's EmailServer/EmailPort), and slapd (the test directory in place of Active
+# Directory, from tests/ldap), each
 # with a private data folder under .run/, stopped by pid.
 #   scripts/hosts.sh start   creates the data folders and the schema on first use, then starts them;
-#                            Dovecot only where it is installed (.ci/run installs it)
+#                            Dovecot, the SMTP sink and slapd only where installed (.ci/run installs them)
 #   scripts/hosts.sh stop
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -12,6 +14,8 @@ db_port=${DB_PORT:-3307}
 redis_port=${REDIS_PORT:-6380}
 imap_port=${IMAP_PORT:-1143}
 pop3_port=${POP3_PORT:-1110}
+smtp_port=${SMTP_PORT:-2525}
+ldap_port=${LDAP_PORT:-3389}
 mkdir -p "$run"
 
 alive() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
@@ -50,7 +54,7 @@ CNF
 start_redis() {
   alive "$run/redis.pid" && return 0
   redis-server --bind 127.0.0.1 --port "$redis_port" --dir "$run" --pidfile "$run/redis.pid" \
-    --daemonize yes --save "" --appendonly no --logfile "$run/redis.log"
+    --daemonize yes --save "" --appendonly no --logfile "$run/redis.log" </dev/null >/dev/null 2>&1
   for _ in $(seq 1 20); do redis-cli -p "$redis_port" ping >/dev/null 2>&1 && break; sleep 0.25; done
 }
 
@@ -119,8 +123,49 @@ service anvil {
   chroot =
 }
 CNF
-  dovecot -c "$d/dovecot.conf"
+  dovecot -c "$d/dovecot.conf" </dev/null >>"$run/dovecot.log" 2>&1
   for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$imap_port") 2>/dev/null && break; sleep 0.25; done
+}
+
+# The SMTP sink on 127.0.0.1:smtp_port (aiosmtpd from Debian's python3-aiosmtpd, no TLS, no login): every
+# message the programs send is stored as one file in the maildir .run/smtp/mail (new/), log .run/smtp.log,
+# pid .run/smtp.pid. Only where some python3 can import aiosmtpd (.ci/run installs python3-aiosmtpd).
+start_smtp() {
+  alive "$run/smtp.pid" && return 0
+  local py
+  for py in python3 /usr/bin/python3 ""; do
+    [ -n "$py" ] && "$py" -c 'import aiosmtpd' 2>/dev/null && break
+  done
+  [ -n "$py" ] || { echo "python3-aiosmtpd not installed: no SMTP host" >&2; return 0; }
+  mkdir -p "$run/smtp/mail/new" "$run/smtp/mail/cur" "$run/smtp/mail/tmp"
+  "$py" -m aiosmtpd -n -l "127.0.0.1:$smtp_port" -c aiosmtpd.handlers.Mailbox "$run/smtp/mail" \
+    </dev/null >>"$run/smtp.log" 2>&1 &
+  echo $! > "$run/smtp.pid"
+  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$smtp_port") 2>/dev/null && break; sleep 0.25; done
+}
+
+# slapd (stands in for Active Directory) on ldap://127.0.0.1:ldap_port/, config (cn=config, slapd -F) and
+# mdb data under .run/slapd/, pid .run/slapd/slapd.pid, log .run/slapd.log. Built on first use with slapadd
+# from the files shipped with the tests (tests/ldap: config.ldif, the small AD schema ad.ldif, the entries
+# seed.ldif); suffix dc=example,dc=org, bind cn=admin,dc=example,dc=org / admin, anonymous read. Only where
+# slapd is installed (.ci/run installs slapd and ldap-utils).
+start_ldap() {
+  local slapd slapadd
+  slapd=$(command -v slapd || echo /usr/sbin/slapd)
+  slapadd=$(command -v slapadd || echo /usr/sbin/slapadd)
+  [ -x "$slapd" ] && [ -x "$slapadd" ] || { echo "slapd not installed: no LDAP host" >&2; return 0; }
+  local d=$run/slapd src=$root/tests/ldap
+  alive "$d/slapd.pid" && return 0
+  if [ ! -f "$d/ready" ]; then
+    rm -rf "$d"
+    mkdir -p "$d/config" "$d/data"
+    sed -e "s|@RUN@|$d|g" -e "s|@SCHEMA@|/etc/ldap/schema|g" -e "s|@AD@|$src/ad.ldif|g" "$src/config.ldif" > "$d/config.ldif"
+    "$slapadd" -n 0 -F "$d/config" -l "$d/config.ldif" >>"$run/slapd.log" 2>&1
+    "$slapadd" -n 1 -F "$d/config" -l "$src/seed.ldif" >>"$run/slapd.log" 2>&1
+    touch "$d/ready"
+  fi
+  "$slapd" -F "$d/config" -h "ldap://127.0.0.1:$ldap_port/" </dev/null >>"$run/slapd.log" 2>&1
+  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$ldap_port") 2>/dev/null && break; sleep 0.25; done
 }
 
 stop_pid() {
@@ -134,7 +179,7 @@ stop_pid() {
 }
 
 case "${1:-}" in
-  start) start_db; start_redis; start_mail ;;
-  stop) stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
+  start) start_db; start_redis; start_mail; start_smtp; start_ldap ;;
+  stop) stop_pid "$run/slapd/slapd.pid"; stop_pid "$run/smtp.pid"; stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
   *) echo "usage: $0 start|stop" >&2; exit 2 ;;
 esac

@@ -1805,7 +1805,7 @@ namespace Obvetro.Workflow.AppService
             }
             else
             {
-                client.UseDefaultCredentials = true;
+                UseDefaultSmtpCredentials(client);
             }
 
             if (emailParams.ContainsKey("EMAIL_ALT_SERVER_SSL") && (bool)emailParams["EMAIL_ALT_SERVER_SSL"])
@@ -1816,12 +1816,23 @@ namespace Obvetro.Workflow.AppService
             return SendEmail(client, emailParams);
         }
 
+        // The logged-on Windows user's credentials, where the runtime has them. Mono's SmtpClient has no
+        // default credentials and throws on UseDefaultCredentials = true ("Default credentials are not
+        // supported"), so there the client sends without a login.
+        private static void UseDefaultSmtpCredentials(SmtpClient client)
+        {
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                client.UseDefaultCredentials = true;
+            }
+        }
+
         public static void ApplyEmailServerSettings(SmtpClient client, DataInstance di)
         {
             if (client == null) { return; }
             if (di == null)
             {
-                client.UseDefaultCredentials = true;
+                UseDefaultSmtpCredentials(client);
                 return;
             }
 
@@ -1844,7 +1855,7 @@ namespace Obvetro.Workflow.AppService
             else
             {
                 // Otherwise use the default credentials.
-                client.UseDefaultCredentials = true;
+                UseDefaultSmtpCredentials(client);
             }
 
             // Turn on TLS if configured.

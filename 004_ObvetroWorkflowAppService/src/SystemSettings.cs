@@ -539,9 +539,9 @@ namespace Obvetro.Workflow.AppService
                     {
                         if (systemSettings.Find(delegate (SystemSettings s) { return s.Key.ToString().ToLower() == sysMaster[cnt].Key.ToLower(); }) == null)
                         {
-                            // The master item added here has KeyDefaultValue set but an empty
-                            // Value, even though the row inserted for it stores the default as its
-                            // value.
+                            // The master item added here takes its default as its value, as the
+                            // row inserted for it stores it.
+                            sysMaster[cnt].Value = sysMaster[cnt].KeyDefaultValue;
                             systemSettings.Add(sysMaster[cnt]);
                             InsertDataInstanceSetting(DataInstanceGUID, sysMaster[cnt].SID, sysMaster[cnt].Key, sysMaster[cnt].KeyDefaultValue);
                         }
