@@ -2,8 +2,7 @@
 -- sit in each tenant's dbo schema; on MariaDB "dbo." names a database, so they live here once, shared
 -- by every tenant database. A function in this database cannot read a tenant's tables (it does not
 -- know which tenant called it, and a function may not run dynamic SQL), so only functions that work
--- on their arguments belong here; fn_getcontactname has its working copy in each tenant database
--- (db/tenant.sql) and only a stand-in here, see below.
+-- on their arguments belong here; fn_getcontactname is in each tenant database (db/tenant.sql).
 -- Dates in the tenant databases are UTC (the code writes DateTime.UtcNow), so "now" is UTC_TIMESTAMP().
 
 DELIMITER //
@@ -23,17 +22,6 @@ BEGIN
     IFNULL(first_name, ''), ' ',
     CASE WHEN IFNULL(middle_name, '') = '' THEN '' ELSE CONCAT(LEFT(middle_name, 1), ' ') END,
     IFNULL(last_name, '')));
-END //
-
--- Called as dbo.fn_getcontactname(REQUESTER_GUID) by InstanceRecipientTask.cs (REQUESTER_NAME,
--- CLIENT_NAME). The name lives in the calling tenant's CONTACT table, which a function in this
--- database cannot reach, so this stand-in returns NULL and the query still runs (the names come back
--- empty). The working function is fn_getcontactname in each tenant database: the call works once it
--- is made without the "dbo." prefix, as the code already does for Oracle.
-CREATE FUNCTION fn_getcontactname(p_contact_guid BINARY(16))
-RETURNS VARCHAR(600) DETERMINISTIC
-BEGIN
-  RETURN NULL;
 END //
 
 -- The amount to add to a bit mask column so that one bit ends up set or cleared

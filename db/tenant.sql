@@ -1598,28 +1598,13 @@ CREATE TABLE WIDGET (
 -- ---------------------------------------------------------------------------------------------
 DELIMITER //
 
--- A contact's display name as Contact.Name builds it ("Ann M Lee"), NULL when all three parts are
--- NULL (no contact); the views use it. The same function is in the database dbo for the SQL that
--- calls dbo.fn_formatname.
-CREATE FUNCTION fn_formatname(first_name VARCHAR(255), middle_name VARCHAR(255), last_name VARCHAR(255))
-RETURNS VARCHAR(600) DETERMINISTIC
-BEGIN
-  IF first_name IS NULL AND middle_name IS NULL AND last_name IS NULL THEN
-    RETURN NULL;
-  END IF;
-  RETURN TRIM(CONCAT(
-    IFNULL(first_name, ''), ' ',
-    CASE WHEN IFNULL(middle_name, '') = '' THEN '' ELSE CONCAT(LEFT(middle_name, 1), ' ') END,
-    IFNULL(last_name, '')));
-END //
-
 -- The display name of this tenant's contact with the given GUID (NULL when there is none). The code
--- calls it as dbo.fn_getcontactname (InstanceRecipientTask.cs); only this copy, in the tenant's own
--- database, can read the tenant's CONTACT table.
+-- writes dbo.fn_getcontactname (InstanceRecipientTask.cs) and drops the "dbo." prefix on MySql: only
+-- a function in the tenant's own database can read the tenant's CONTACT table.
 CREATE FUNCTION fn_getcontactname(p_contact_guid BINARY(16))
 RETURNS VARCHAR(600) READS SQL DATA
 BEGIN
-  RETURN (SELECT fn_formatname(FIRST_NAME, MIDDLE_NAME, LAST_NAME)
+  RETURN (SELECT dbo.fn_formatname(FIRST_NAME, MIDDLE_NAME, LAST_NAME)
           FROM CONTACT WHERE CONTACT_GUID = p_contact_guid);
 END //
 
@@ -1655,7 +1640,7 @@ SELECT
   c.FIRST_NAME,
   c.MIDDLE_NAME,
   c.LAST_NAME,
-  fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS NAME,
+  dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS NAME,
   c.EMAIL,
   c.PHONE,
   c.LOCATION,
@@ -1678,7 +1663,7 @@ SELECT
   c.SIGNATURE_GUID,
   c.REPORTS_TO_GUID,
   m.CONTACT_ID AS REPORTS_TO_ID,
-  fn_formatname(m.FIRST_NAME, m.MIDDLE_NAME, m.LAST_NAME) AS REPORTS_TO_NAME,
+  dbo.fn_formatname(m.FIRST_NAME, m.MIDDLE_NAME, m.LAST_NAME) AS REPORTS_TO_NAME,
   c.CREATED_DATE,
   c.CREATED_BY,
   c.MODIFIED_DATE,
@@ -1704,7 +1689,7 @@ SELECT
   ic.FIRST_NAME,
   ic.MIDDLE_NAME,
   ic.LAST_NAME,
-  fn_formatname(ic.FIRST_NAME, ic.MIDDLE_NAME, ic.LAST_NAME) AS NAME,
+  dbo.fn_formatname(ic.FIRST_NAME, ic.MIDDLE_NAME, ic.LAST_NAME) AS NAME,
   ic.EMAIL,
   ic.PHONE,
   ic.LOCATION,
@@ -1726,7 +1711,7 @@ SELECT
   ic.SIGNATURE_GUID,
   ic.REPORTS_TO_GUID,
   m.CONTACT_ID AS REPORTS_TO_ID,
-  fn_formatname(m.FIRST_NAME, m.MIDDLE_NAME, m.LAST_NAME) AS REPORTS_TO_NAME,
+  dbo.fn_formatname(m.FIRST_NAME, m.MIDDLE_NAME, m.LAST_NAME) AS REPORTS_TO_NAME,
   ic.CREATED_DATE,
   ic.CREATED_BY,
   ic.MODIFIED_DATE,
@@ -1812,10 +1797,10 @@ SELECT
   dot.DATA_OBJECT_TYPE_NAME,
   p.CREATED_DATE AS PROCESS_CREATED_DATE,
   p.CREATED_BY AS PROCESS_CREATED_BY,
-  fn_formatname(cb.FIRST_NAME, cb.MIDDLE_NAME, cb.LAST_NAME) AS CREATED_BY_NAME,
+  dbo.fn_formatname(cb.FIRST_NAME, cb.MIDDLE_NAME, cb.LAST_NAME) AS CREATED_BY_NAME,
   p.MODIFIED_DATE AS PROCESS_MODIFIED_DATE,
   p.MODIFIED_BY AS PROCESS_MODIFIED_BY,
-  fn_formatname(mb.FIRST_NAME, mb.MIDDLE_NAME, mb.LAST_NAME) AS MODIFIED_BY_NAME,
+  dbo.fn_formatname(mb.FIRST_NAME, mb.MIDDLE_NAME, mb.LAST_NAME) AS MODIFIED_BY_NAME,
   p.DELETED_DATE AS PROCESS_DELETED_DATE,
   p.DELETED_BY AS PROCESS_DELETED_BY
 FROM PROCESS p
@@ -1947,7 +1932,7 @@ SELECT
   ptr.RECIP_GUID,
   ptr.RECIP_TYPE,
   COALESCE(c.CONTACT_ID, g.GROUP_ID, r.ROLE_ID, d.DYNA_ID) AS RECIP_ID,
-  COALESCE(fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME), g.GROUP_NAME, r.ROLE_NAME, d.DYNA_NAME) AS RECIP_NAME,
+  COALESCE(dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME), g.GROUP_NAME, r.ROLE_NAME, d.DYNA_NAME) AS RECIP_NAME,
   c.EMAIL,
   ptr.REFERENCE_TASK_GUID,
   rt.TASK_NAME,
@@ -2243,7 +2228,7 @@ SELECT
   irt.TASK_STATE,
   irt.ORDINAL,
   c.CONTACT_ID,
-  fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS NAME,
+  dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS NAME,
   c.EMAIL,
   irt.END_DATE,
   irt.DELETED_DATE AS IRECIPTASK_DELETED_DATE
@@ -2263,7 +2248,7 @@ SELECT
   x.MEMBER_GUID,
   x.MEMBER_TYPE,
   COALESCE(c.CONTACT_ID, mg.GROUP_ID) AS MEMBER_ID,
-  COALESCE(fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME), mg.GROUP_NAME) AS MEMBER_NAME,
+  COALESCE(dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME), mg.GROUP_NAME) AS MEMBER_NAME,
   c.EMAIL,
   a.USER_NAME,
   c.NT_ID,
@@ -2289,7 +2274,7 @@ SELECT
   x.MEMBER_GUID,
   x.MEMBER_TYPE,
   COALESCE(c.CONTACT_ID, g.GROUP_ID, d.DYNA_ID) AS MEMBER_ID,
-  COALESCE(fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME), g.GROUP_NAME, d.DYNA_NAME) AS MEMBER_NAME,
+  COALESCE(dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME), g.GROUP_NAME, d.DYNA_NAME) AS MEMBER_NAME,
   c.EMAIL,
   a.USER_NAME,
   c.NT_ID,
@@ -2393,7 +2378,7 @@ SELECT PROCESS_GUID AS OBJECT_GUID, PROCESS_NAME AS OBJECT_NAME, 'Process' AS OB
 UNION ALL SELECT CATEGORY_GUID, CATEGORY_NAME, 'Category', 'CATEGORY' FROM CATEGORY
 UNION ALL SELECT FORM_GUID, FORM_NAME, 'Form', 'FORM' FROM FORM
 UNION ALL SELECT GROUP_GUID, GROUP_NAME, 'Group', 'CONTACT_GROUPS' FROM CONTACT_GROUPS
-UNION ALL SELECT CONTACT_GUID, fn_formatname(FIRST_NAME, MIDDLE_NAME, LAST_NAME), 'Contact', 'CONTACT' FROM CONTACT
+UNION ALL SELECT CONTACT_GUID, dbo.fn_formatname(FIRST_NAME, MIDDLE_NAME, LAST_NAME), 'Contact', 'CONTACT' FROM CONTACT
 UNION ALL SELECT ROLE_GUID, ROLE_NAME, 'Role', 'ROLE' FROM ROLE
 UNION ALL SELECT REPORT_GUID, REPORT_NAME, 'Report', 'REPORT' FROM REPORT
 UNION ALL SELECT WIDGET_GUID, NAME, 'Widget', 'WIDGET' FROM WIDGET
@@ -2456,7 +2441,7 @@ SELECT
   m.MESSAGE_BODY,
   m.START_DATE,
   m.END_DATE,
-  fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS CREATOR_NAME,
+  dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS CREATOR_NAME,
   c.EMAIL,
   m.CREATED_DATE,
   m.CREATED_BY,
@@ -2477,7 +2462,7 @@ SELECT
   h.ACTION,
   h.ACTION_DATE,
   h.CONTACT_SID,
-  fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS CONTACT_NAME,
+  dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS CONTACT_NAME,
   h.ACTIVE
 FROM OBJECT_HISTORY h
 LEFT JOIN CONTACT c ON c.CONTACT_GUID = h.CONTACT_SID;
@@ -2581,7 +2566,7 @@ SELECT
   c.CONTACT_GUID AS search_guid,
   c.CONTACT_GUID AS sid,
   c.LANGUAGE_GUID AS language_guid,
-  fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS name,
+  dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS name,
   c.EMAIL AS description,
   a.USER_NAME AS text,
   c.MODIFIED_DATE AS modified_date
@@ -2672,7 +2657,7 @@ FROM CONTACT_GROUPS g WHERE g.DELETED_DATE IS NULL;
 
 CREATE VIEW stats_contact AS
 SELECT c.CONTACT_GUID AS stat_guid, c.CONTACT_GUID AS sid,
-  fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS name,
+  dbo.fn_formatname(c.FIRST_NAME, c.MIDDLE_NAME, c.LAST_NAME) AS name,
   'views' AS STAT_KEY,
   (SELECT COUNT(*) FROM OBJECT_HISTORY h WHERE h.OBJECT_SID = c.CONTACT_GUID AND h.ACTION = 'View') AS STAT_VAL,
   'Times viewed' AS description, UTC_TIMESTAMP() AS updated
