@@ -104,12 +104,7 @@ namespace Enterprise.Tests
       var process = new Process(token) { Name = DemoTenant.Unique("Process"), CategorySID = category.SID };
       new Process.ProcessService(token).Insert(process);
       process = new Process.ProcessService(token).Select(process.SID)[0]; // as stored, as InstanceService.Create copies it
-      string instanceSid = BaseObject.NewGuid();
-      DemoTenant.Execute("INSERT INTO INSTANCE (INSTANCE_GUID, INSTANCE_ID, INSTANCE_NAME, INSTANCE_STATE, START_DATE, REQUESTER_GUID, CLIENT_GUID,"
-        + " PROCESS_GUID, PROCESS_ID, PROCESS_NAME, PUBLISH_STATUS, CREATED_DATE, CREATED_BY)"
-        + " VALUES (@g, 0, @n, 'Started', UTC_TIMESTAMP(), @u, @u, @p, @pid, @pn, @ps, UTC_TIMESTAMP(), @u)",
-        "@g", DbType.Guid, instanceSid, "@n", DbType.String, marker, "@u", DbType.Guid, token.UserID, "@p", DbType.Guid, process.SID,
-        "@pid", DbType.Int32, process.ID, "@pn", DbType.String, process.Name, "@ps", DbType.String, process.PublishStatus.ToString());
+      string instanceSid = DemoTenant.InsertInstance(token, process, marker);
       new Process.ProcessService(token).InsertInstanceCopy(process, instanceSid);
       new Contact.ContactService(token).InsertInstanceCopy(token.UserID, instanceSid, null); // the requester, as Create copies it
       Task start = new Task.TaskService(token).List(process.SID).Single(t => t.TaskQueueRank == TaskQueueRank.Initialization);
