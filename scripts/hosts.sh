@@ -61,18 +61,21 @@ start_redis() {
 # Dovecot on 127.0.0.1 (IMAP imap_port, POP3 pop3_port; no TLS, plain-text logins), its config, state,
 # sockets and pid under .run/dovecot/, log .run/dovecot.log. One mailbox user, monitor / monitor
 # (passwd-file .run/dovecot/users), with a maildir under .run/dovecot/mail/monitor. Run as root, the
-# mail files belong to nobody (Dovecot refuses uid 0) and its own processes to Debian's dovecot users;
-# otherwise everything runs as the calling user.
+# mail files belong to nobody (Dovecot refuses uid 0), its auth runs as root and its mail processes
+# chroot into .run/dovecot/mail, so that none has to pass a private folder above the checkout; the
+# login processes run as Debian's dovenull. Otherwise everything runs as the calling user.
 start_mail() {
   command -v dovecot >/dev/null || { echo "dovecot not installed: no IMAP/POP3 host" >&2; return 0; }
   local d=$run/dovecot
   alive "$d/run/master.pid" && return 0
   mkdir -p "$d/run" "$d/state" "$d/mail"
-  local internal internal_group login mail_uid mail_gid
+  local internal internal_group login mail_uid mail_gid home=$d/mail chroot=""
   if [ "$(id -u)" = 0 ]; then
-    internal=dovecot internal_group=dovecot login=dovenull
+    internal=root internal_group=root login=dovenull
     mail_uid=$(id -u nobody) mail_gid=$(id -g nobody)
     chown -R "$mail_uid:$mail_gid" "$d/mail"
+    home="" chroot="valid_chroot_dirs = $d/mail
+mail_chroot = $d/mail"
   else
     internal=$(id -un) internal_group=$(id -gn) login=$(id -un)
     mail_uid=$(id -u) mail_gid=$(id -g)
@@ -92,14 +95,15 @@ default_internal_user = $internal
 default_internal_group = $internal_group
 default_login_user = $login
 first_valid_uid = 1
-mail_location = maildir:$d/mail/%u
+mail_location = maildir:~
+$chroot
 passdb {
   driver = passwd-file
   args = scheme=PLAIN username_format=%u $d/users
 }
 userdb {
   driver = static
-  args = uid=$mail_uid gid=$mail_gid home=$d/mail/%u
+  args = uid=$mail_uid gid=$mail_gid home=$home/%u
 }
 service imap-login {
   chroot =
