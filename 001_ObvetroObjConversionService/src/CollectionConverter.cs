@@ -169,7 +169,7 @@ namespace Obvetro.ObjConversionService
                 return null;
             if (rawGuids && value is byte[] bytes && bytes.Length == 16)
                 value = new Guid(BitConverter.ToString(bytes).Replace("-", ""));
-            return value is Guid ? value.ToString().ToUpperInvariant() : value;
+            return value is Guid ? value.ToString() : value;
         }
 
         // "Source=>Target": the property read, and the name it is given.

@@ -264,7 +264,7 @@ namespace Obvetro.Workflow.AppService
 
         public static string NewGuid()
         {
-            return Guid.NewGuid().ToString().ToUpperInvariant();
+            return Guid.NewGuid().ToString();
         }
 
         /// <summary>
@@ -280,13 +280,13 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// A GUID as upper-case text, from a Guid, a string, or the 16 bytes of a BINARY(16) column
+        /// A GUID as text (lower case, as Guid.ToString gives it), from a Guid, a string, or the 16 bytes of a BINARY(16) column
         /// (in textual order); empty for null, DBNull or anything that is not a GUID.
         /// </summary>
         public static string ParseGuid(Object val)
         {
             Guid? guid = ParseToGuid(val);
-            return guid.HasValue ? guid.Value.ToString().ToUpperInvariant() : string.Empty;
+            return guid.HasValue ? guid.Value.ToString() : string.Empty;
         }
 
         public static Guid? ParseToGuid(Object val)

@@ -51,9 +51,9 @@ namespace Enterprise.Tests
     [Fact]
     public void ParseGuidReadsEachStoredForm()
     {
-      const string text = "0F8FAD5B-D9CB-469F-A165-70867728950E";
+      const string text = "0f8fad5b-d9cb-469f-a165-70867728950e";
       Assert.Equal(text, BaseObject.ParseGuid(new Guid(text)));
-      Assert.Equal(text, BaseObject.ParseGuid(text.ToLowerInvariant()));
+      Assert.Equal(text, BaseObject.ParseGuid(text.ToUpperInvariant()));
       // MariaDB BINARY(16) returns the bytes in textual order, not Guid.ToByteArray's order.
       byte[] binary = { 0x0F, 0x8F, 0xAD, 0x5B, 0xD9, 0xCB, 0x46, 0x9F, 0xA1, 0x65, 0x70, 0x86, 0x77, 0x28, 0x95, 0x0E };
       Assert.Equal(text, BaseObject.ParseGuid(binary));

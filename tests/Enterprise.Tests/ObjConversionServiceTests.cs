@@ -145,7 +145,7 @@ namespace Enterprise.Tests
       table.Columns.Add("ID", typeof(Guid));
       table.Columns.Add("Note", typeof(string));
       table.Rows.Add(new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), DBNull.Value);
-      Assert.Equal(new[] { new object[] { "ID", "Note" }, new object[] { "0F8FAD5B-D9CB-469F-A165-70867728950E", null } }, converter.ConvertDataTableToFlatArray(table, "SQLServer"));
+      Assert.Equal(new[] { new object[] { "ID", "Note" }, new object[] { "0f8fad5b-d9cb-469f-a165-70867728950e", null } }, converter.ConvertDataTableToFlatArray(table, "SQLServer"));
     }
 
     [Fact]
@@ -157,7 +157,7 @@ namespace Enterprise.Tests
       table.Rows.Add(Enumerable.Range(1, 16).Select(b => (byte)b).ToArray(), 5);
       var rows = converter.ConvertDataTableToFlatArray(table, "MySql", true).ToArray();
       Assert.Equal(new object[] { "Guid", "Int32" }, rows[0]);
-      Assert.Equal(new object[] { "01020304-0506-0708-090A-0B0C0D0E0F10", 5 }, rows[2]);
+      Assert.Equal(new object[] { "01020304-0506-0708-090a-0b0c0d0e0f10", 5 }, rows[2]);
       Assert.Equal(DbType.Guid, DiscreteFunctions.ParseDbType((string)rows[0][0]));
     }
 
