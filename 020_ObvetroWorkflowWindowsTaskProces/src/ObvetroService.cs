@@ -83,6 +83,10 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
             if (!running)
             {
                 running = true;
+                // Reset in the finally below, so that a pass that fails early (loading the tenants
+                // or the task types) does not stop every later pass.
+                try
+                {
 
                 // Load all data instances
                 SystemSettingsService sss = new SystemSettingsService();
@@ -354,8 +358,11 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                 catch
                 {
                 }
-
+                }
+                finally
+                {
                 running = false;
+                }
             }
         }
 
