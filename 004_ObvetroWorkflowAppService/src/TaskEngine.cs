@@ -561,6 +561,7 @@ namespace Obvetro.Workflow.AppService
                             itdColl.ForEach(delegate(InstanceTaskData itd)
                             {
                                 itd.InstanceRecipTaskSID = irtTask.SID;
+                                itd.InstanceTaskSID = irtTask.InstanceTaskSID;
                             });
 
                             if (itdColl.Count > 0)
