@@ -2706,6 +2706,28 @@ INSERT INTO CONTACT_DYNAMIC (DYNA_GUID, DYNA_ID, DYNA_NAME) VALUES
   (UNHEX('D7A0000000004000800000000000000E'), 14, 'Task Completer Supervisor'),
   (UNHEX('D7A0000000004000800000000000000F'), 15, 'Task Assignee Supervisor');
 
+-- The object types that roles grant permissions on, with the PermissionType bits each offers (Role.cs
+-- ListRolePermissions joins them and reads one by type, as 003 SaveRole does after adding a role;
+-- ListBasePermissionObjects lists them). OBJECT_MODE (YesNo) is Yes where grants are kept per publish status.
+-- Run, Participate, Monitor and Publish (16, 32, 256, 512) are the process's; reports and tabs are run (16).
+INSERT INTO ROLE_OBJECT_TYPE (OBJECT_TYPE, CHILD_TYPE, OBJECT_MODE, PERMISSIONS) VALUES
+  ('Process', NULL, 'Yes', 1023),
+  ('Report', NULL, 'No', 223),
+  ('Tab', NULL, 'No', 223),
+  ('Category', NULL, 'No', 207),
+  ('Form', NULL, 'No', 207),
+  ('Group', NULL, 'No', 207),
+  ('System', NULL, 'No', 207),
+  ('Contact', NULL, 'No', 207),
+  ('Role', NULL, 'No', 207),
+  ('Widget', NULL, 'No', 207),
+  ('BizTime', NULL, 'No', 207),
+  ('Holiday', NULL, 'No', 207),
+  ('DataObjectType', NULL, 'No', 207),
+  ('DatabaseConnection', NULL, 'No', 207),
+  ('EmailMonitor', NULL, 'No', 207),
+  ('PowerForm', NULL, 'No', 207);
+
 -- Choices of the enumerations that EnumChoice.EnumService reads (FDisplayLabel.cs: YesNo). The key
 -- is the member name, the string the text shown.
 INSERT INTO ENUM (ENUM_TYPE, ENUM_KEY, ENUM_STRING) VALUES

@@ -218,11 +218,11 @@ namespace Obvetro.Workflow.AppService
                             else
                             {
                                 // Match by field id first and fall back to the label. cnt is the
-                                // number of answers found; their values are not compared here.
+                                // number of those answers whose value meets the condition.
                                 var inputs = idatalist.Where(id => id.DataSID == c.Field);
                                 if (inputs == null || inputs.Count() == 0)
                                     inputs = idatalist.Where(id => id.Label == c.Field);
-                                cnt = inputs.Count();
+                                cnt = inputs.Count(id => CompareTaskInput(c, id.Value));
                             }
                             // Totals come from the newest completed recipient task: how many
                             // recipients there are, how many completed, and how many are required.
