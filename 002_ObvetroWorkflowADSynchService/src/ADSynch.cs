@@ -667,7 +667,7 @@ namespace Obvetro.Workflow.ADSynchService
 									if (userMappings == null && sr.Properties.Contains("manager") || userMappings != null && userMappings.SelectSingleNode("Manager") != null && sr.Properties.Contains(propertyName))
 									{
 										LogMessage("Attempting to resolve manager " + sr.Properties[propertyName][0].ToString());
-										string managerPath = "LDAP://" + sr.Properties[propertyName][0].ToString();
+										string managerPath = "LDAP://" + new Uri(configNode.Attributes["searchRoot"].Value).Authority + "/" + sr.Properties[propertyName][0].ToString();
 										if (configNode.Attributes["searchRoot"].Value.ToString().ToUpper().StartsWith("GC://"))
 										{
 											managerPath = managerPath.Replace("LDAP://", "GC://");
@@ -837,11 +837,13 @@ namespace Obvetro.Workflow.ADSynchService
 		{
 			try
 			{
-				// Any error here, including a bad group path, is treated as "not a member". A
-				// failing blocked-group check therefore lets the user through.
+				// Any error here is treated as "not a member". A failing blocked-group check
+				// therefore lets the user through. The group's path ends with one of the user's
+				// memberOf values when the user is a member.
 				user.RefreshCache();
-				DirectoryEntry group = new DirectoryEntry(groupPath);
-				return (bool)group.Invoke("IsMember", user.Path);
+				foreach (string memberOf in user.Properties["memberOf"])
+					if (groupPath.EndsWith("/" + memberOf, StringComparison.OrdinalIgnoreCase)) return true;
+				return false;
 			}
 			catch (Exception e)
 			{

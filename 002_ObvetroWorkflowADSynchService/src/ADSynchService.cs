@@ -228,9 +228,11 @@ namespace Obvetro.Workflow.ADSynchService {
                     dataService = new AppService.DataService(t);
                     dataService.Provider.ConnectionString = DBSynchNode.Attributes["connection"].Value.Trim();
                     // The command is created first because its connection string is set through
-                    // the command.
+                    // the command. A provider that has not connected yet has no connection; the
+                    // query then connects with the connection string set above.
                     dataService.Provider.CreateCommand();
-                    dataService.Provider.DbCommand.Connection.ConnectionString = dataService.Provider.ConnectionString;
+                    if (dataService.Provider.DbCommand.Connection != null)
+                        dataService.Provider.DbCommand.Connection.ConnectionString = dataService.Provider.ConnectionString;
 
                     LogMessage(DateTime.Now.ToString() + "\tGetting data from remote table.");
                     externalResults = dataService.Provider.DataTable(externalQuery);
