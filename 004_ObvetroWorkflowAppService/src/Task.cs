@@ -711,7 +711,9 @@ namespace Obvetro.Workflow.AppService
                     ret = ds.Provider.ExecuteNonQuery(query);
                     if(ret != 0)
                     {
-                       UpdateTaskNotification(task);
+                       UpdateTaskNotification(new object[][] { new object[] { "SID", task.SID }, new object[] { "EmailFormat", task.EmailFormat.ToString() },
+                           new object[] { "EmailUrlOverride", task.EmailUrlOverride }, new object[] { "EmailFromOverride", task.EmailFromOverride }, new object[] { "IncludeAttachments", task.IncludeAttachments },
+                           new object[] { "AttachmentsAsLinks", task.AttachmentsAsLinks }, new object[] { "NotifyPreviousTaskCompleter", task.NotifyPreviousTaskCompleter }, new object[] { "NotifySubj", task.NotifySubj }, new object[] { "NotifyBody", task.NotifyBody } });
                     }
                     this.UpdateTransitions(task);
                     MarkTaskProcessUpdated(task);
@@ -811,10 +813,13 @@ namespace Obvetro.Workflow.AppService
                 settings.Remove("EmailUrlOverride");
                 settings.Remove("EmailFromOverride");
 
-                //update settings for this object
-                qg = new QueryGenerator(_token, true);
-                qg.CreateUpdateStatement("ProcessTask", "SID", null, settings);
-                qg.Provider.ExecuteNonQuery(qg.Statement);
+                //update settings for this object: a generated update writes the first key's table only, so one per table
+                foreach (var table in settings.Keys.Where(k => k != "SID" && FieldMapper.GetMatch("ProcessTask", k) != null).GroupBy(k => FieldMapper.GetMatch("ProcessTask", k).TableName))
+                {
+                    qg = new QueryGenerator(_token, true);
+                    qg.CreateUpdateStatement("ProcessTask", "SID", settings["SID"], table.ToDictionary(k => k, k => settings[k]));
+                    qg.Provider.ExecuteNonQuery(qg.Statement);
+                }
 
                 Task task = Select(qg.LastKey).First();
 
