@@ -106,9 +106,9 @@ using System.Linq;
                 //the date and time to UTC using the time zone passed in
                 if (!String.IsNullOrEmpty(selectedTimeZone))
                 {
-                    // The value must match a system time zone id, or a TimeZoneNotFoundException
-                    // is thrown.
-                    TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(selectedTimeZone);
+                    // A Windows or an IANA time zone id, whichever the system knows; an unknown id
+                    // throws a TimeZoneNotFoundException.
+                    TimeZoneInfo timeZone = TimeZoneConverter.TZConvert.GetTimeZoneInfo(selectedTimeZone);
                     // This throws if the local time falls in a gap skipped by a daylight saving
                     // change in that zone.
                     parsedRequestDate = TimeZoneInfo.ConvertTimeToUtc(parsedRequestDate, timeZone);
