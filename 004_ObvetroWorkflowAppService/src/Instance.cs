@@ -380,7 +380,7 @@ namespace Obvetro.Workflow.AppService
 				if(string.IsNullOrEmpty(_milestone)) 
                     return this._instancestate.ToString();
                 else
-                    return System.Web.HttpUtility.HtmlDecode(_milestone);
+                    return System.Net.WebUtility.HtmlDecode(_milestone);
 			}
 			set{ _milestone = value; }
 		}
