@@ -276,7 +276,7 @@ public class LaunchRequest : Task_Base
                 eDataType, _fdOldFormData[i][eTaskData.DataType] != null ? QuestionToDataType(_fdOldFormData[i][eTaskData.DataType].ToString()) : "String", 
                 eOrdinal, i+1 });
         }
-        return (_runtimeDataToExport as List<object[]>).ToArray();
+        return ExportRuntimeData().ToArray();
     }
 
     private void AddToRuntimeData(Question q, object[] answer, int iCount, string sDestForm)
