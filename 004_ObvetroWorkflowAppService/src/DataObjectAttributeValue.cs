@@ -194,7 +194,7 @@ namespace Obvetro.Workflow.AppService
                 sql_insert += "@param" + i + ",";
             sql_insert += "@created_date, @created_by)";
 
-            p.AddParameter("@objectID", DbType.String, dataobj.ObjectID);
+            p.AddParameter("@objectID", DbType.Guid, dataobj.ObjectID);
             p.AddParameter("@created_date", DbType.DateTime, DateTime.UtcNow);
             p.AddParameter("@created_by", DbType.Guid, _token.UserID);
 
@@ -252,7 +252,7 @@ namespace Obvetro.Workflow.AppService
 			sql_update += "MODIFIED_DATE = @updated_date, MODIFIED_BY = @updated_by ";
 			sql_update += " WHERE " + otype.IDColumn + "=@dataojbectid";
 
-			p.AddParameter("@dataojbectid", DbType.String, dataobjectid);
+			p.AddParameter("@dataojbectid", DbType.Guid, dataobjectid);
 			for (int i = 0; i < attributes.Length; i++)
             {
                 DataObjectTypeColumn col = tcList.Find(delegate (DataObjectTypeColumn t) { return t.Name == attributes[i][0] as string; });

@@ -372,9 +372,9 @@ namespace Obvetro.Workflow.AppService
 
                 InstanceTaskDataList datalist = new InstanceTaskData.InstanceTaskDataService(_token).List(itask.InstanceSID);//input values are primary - so this must be fetched in any case
                 // Matches data rows that name this task, either as an "Assigned Task" value or
-                // through MetaValue2, and only from instance tasks still Initialized. Newest
+                // through MetaValue2, and only from completed instance tasks. Newest
                 // InstanceTaskID first, so First() below is the most recent assigner.
-                IEnumerable<InstanceTaskData> matchingAssignedTasks = datalist.Where(idata => ((idata.Property == "Assigned Task" && idata.Value == itask.BaseTask.SID) || idata.MetaValue2 == itask.BaseTask.SID) && _allInstanceTasks.Exists(it => it.TaskState == TaskState.Initialized && it.SID == idata.InstanceTaskSID)).OrderByDescending(id => id.InstanceTaskID); //MetaValue2 contains reference key for match to target task sid
+                IEnumerable<InstanceTaskData> matchingAssignedTasks = datalist.Where(idata => ((idata.Property == "Assigned Task" && idata.Value == itask.BaseTask.SID) || idata.MetaValue2 == itask.BaseTask.SID) && _allInstanceTasks.Exists(it => it.TaskState == TaskState.Completed && it.SID == idata.InstanceTaskSID)).OrderByDescending(id => id.InstanceTaskID); //MetaValue2 contains reference key for match to target task sid
                
                 if (matchingAssignedTasks.Count() > 0)
                 {
@@ -424,7 +424,7 @@ namespace Obvetro.Workflow.AppService
                             // Matches assigner tasks outside any thread or in this task's own
                             // thread. The last match is taken as the current run of that assigner.
                             List<InstanceTask> matchTaskelement = _allInstanceTasks.FindAll(it => it.TaskSID == recipient.ReferenceObjectSID && (string.IsNullOrEmpty(it.ThreadSID) || it.ThreadSID.Equals(itask.ThreadSID)));
-                            if (matchTaskelement.Count > 0 && matchTaskelement[matchTaskelement.Count - 1].TaskState == TaskState.Initialized)
+                            if (matchTaskelement.Count > 0 && matchTaskelement[matchTaskelement.Count - 1].TaskState == TaskState.Completed)
                             {
 
                                 string itask_sid = matchTaskelement[matchTaskelement.Count - 1].SID;

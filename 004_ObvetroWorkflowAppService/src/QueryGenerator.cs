@@ -627,7 +627,7 @@ namespace Obvetro.Workflow.AppService
                     AddUserRecordParams("modified");
                 }
                 else
-                    sbUpdate.Remove(sbUpdate.Length - 3, 1);
+                    sbUpdate.Remove(sbUpdate.Length - Environment.NewLine.Length - 1, 1);
                 sbUpdate.AppendLine("where");
                 string paramKey = null;
                 AddObjectParam(keyMapping, keyVal, "p" + _paramCnt.ToString(), out paramKey);

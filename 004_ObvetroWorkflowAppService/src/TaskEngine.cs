@@ -562,6 +562,7 @@ namespace Obvetro.Workflow.AppService
                             {
                                 itd.InstanceRecipTaskSID = irtTask.SID;
                                 itd.InstanceTaskSID = irtTask.InstanceTaskSID;
+                                itd.TaskSID = irtTask.BaseTask.SID;
                             });
 
                             if (itdColl.Count > 0)
