@@ -618,7 +618,8 @@ namespace Obvetro.Workflow.AppService
 
                     if (!string.IsNullOrEmpty(task.NotifySubj)) { template.Subject = task.NotifySubj; }
 
-                    if (!type.IsSystem || template.TaskTypeName != "_default" || type.ExecutionMode == TaskExecutionMode.SystemWithNotification)
+                    // The execution mode is the task type template's (TASK_TYPE rows carry none).
+                    if (!type.IsSystem || template.TaskTypeName != "_default" || new TaskEngine(_token).GetTaskTypeMappings().Exists(m => m.SID.Equals(type.SID, StringComparison.OrdinalIgnoreCase) && m.TaskType.ExecutionMode == TaskExecutionMode.SystemWithNotification))
                     {
                         DataService ds = new DataService(_token);
 

@@ -172,6 +172,7 @@ public class CommandLineRunner : Task_Base
             pProcess.Start();
             String sOutput = pProcess.StandardOutput.ReadToEnd();
             pProcess.WaitForExit();
+            _currentTaskState = TaskState.Completed;
 
             if (bCaptureOutput.ToLowerInvariant() == "yes")
             {

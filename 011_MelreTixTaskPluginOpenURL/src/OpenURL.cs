@@ -293,7 +293,7 @@ namespace MelreTix.TaskPlugin.OpenURL
 					if (!string.IsNullOrEmpty(encodedValue))
 					{
 						// Replace spaces with %20 to avoid space with plus sign in URL
-						encodedValue = System.Web.HttpUtility.UrlEncode(encodedValue).Replace("+", "%20");
+						encodedValue = System.Net.WebUtility.UrlEncode(encodedValue).Replace("+", "%20");
 					}
 
 					// Each parameter is substituted in list order on the string left by earlier

@@ -122,7 +122,7 @@ using Obvetro.Common;
         /// </summary>
         public void LoadSelectedQuestions()
         {
-            _lsqSelectedQuestions = _configData.Where(c => GetConfigVal("SelectedQuestion")!=null).Select(c => new SelectedQuestion { SelectedValue = GetConfigVal("SelectedQuestion",c) as string, QuestionSID = GetConfigVal("QuestionID",c) as string }).ToList();
+            _lsqSelectedQuestions = _configData.Where(c => GetConfigVal("SelectedQuestion", c)!=null).Select(c => new SelectedQuestion { SelectedValue = GetConfigVal("SelectedQuestion",c) as string, QuestionSID = GetConfigVal("QuestionID",c) as string }).ToList();
         }
         /// <summary>
         /// Gets an array of object[] representing the question selections for the task plugin 
