@@ -2,10 +2,11 @@
 # Starts or stops the loopback hosts the programs and tests use: MariaDB (the consumers database and
 # the tenant databases), Redis, Dovecot (the IMAP/POP3 mailboxes the e-mail monitor reads) and an SMTP
 # sink (aiosmtpd, the tenant's EmailServer/EmailPort), and slapd (the test directory in place of Active
-# Directory, from tests/ldap), each
+# Directory, from tests/ldap), an FTP server (pyftpdlib, for FTPPush), and the SOAP and SharePoint
+# stand-ins of stubs/ (for WebService/Remedy and UploadToSharePoint), each
 # with a private data folder under .run/, stopped by pid.
 #   scripts/hosts.sh start   creates the data folders and the schema on first use, then starts them;
-#                            Dovecot, the SMTP sink and slapd only where installed (.ci/run installs them)
+#                            Dovecot, the SMTP sink, slapd and the FTP server only where installed (.ci/run installs them)
 #   scripts/hosts.sh stop
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -16,6 +17,9 @@ imap_port=${IMAP_PORT:-1143}
 pop3_port=${POP3_PORT:-1110}
 smtp_port=${SMTP_PORT:-2525}
 ldap_port=${LDAP_PORT:-3389}
+ftp_port=${FTP_PORT:-2121}
+soap_port=${SOAP_PORT:-8091}
+sharepoint_port=${SHAREPOINT_PORT:-8092}
 mkdir -p "$run"
 
 alive() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
@@ -172,6 +176,42 @@ start_ldap() {
   for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$ldap_port") 2>/dev/null && break; sleep 0.25; done
 }
 
+# The FTP server on 127.0.0.1:ftp_port (pyftpdlib from Debian's python3-pyftpdlib; passive mode, no TLS):
+# one user, transfer / transfer, with write access to the folder .run/ftp/root (it holds a folder
+# incoming/); log .run/ftp.log, pid .run/ftp.pid. Only where some python3 can import pyftpdlib.
+start_ftp() {
+  alive "$run/ftp.pid" && return 0
+  local py
+  for py in python3 /usr/bin/python3 ""; do
+    [ -n "$py" ] && "$py" -c 'import pyftpdlib' 2>/dev/null && break
+  done
+  [ -n "$py" ] || { echo "python3-pyftpdlib not installed: no FTP host" >&2; return 0; }
+  mkdir -p "$run/ftp/root/incoming"
+  "$py" -m pyftpdlib -i 127.0.0.1 -p "$ftp_port" -w -d "$run/ftp/root" -u transfer -P transfer \
+    </dev/null >>"$run/ftp.log" 2>&1 &
+  echo $! > "$run/ftp.pid"
+  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$ftp_port") 2>/dev/null && break; sleep 0.25; done
+}
+
+# The stand-ins of stubs/ (python3's standard library only): the SOAP ticket service of
+# stubs/SoapService on 127.0.0.1:soap_port (tickets in .run/soap/tickets, log .run/soap.log, pid
+# .run/soap.pid) and the SharePoint folder of stubs/SharePoint on 127.0.0.1:sharepoint_port (user
+# sharepoint / sharepoint, files in .run/sharepoint/files, log .run/sharepoint.log, pid .run/sharepoint.pid).
+start_stub() {
+  local name=$1; shift
+  alive "$run/$name.pid" && return 0
+  python3 "$@" </dev/null >>"$run/$name.log" 2>&1 &
+  echo $! > "$run/$name.pid"
+}
+start_stubs() {
+  start_stub soap "$root/stubs/SoapService/soap_service.py" "$soap_port" "$run/soap/tickets"
+  start_stub sharepoint "$root/stubs/SharePoint/sharepoint.py" "$sharepoint_port" "$run/sharepoint/files" sharepoint sharepoint
+  local port
+  for port in "$soap_port" "$sharepoint_port"; do
+    for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.25; done
+  done
+}
+
 stop_pid() {
   local f=$1
   if [ -f "$f" ]; then
@@ -183,7 +223,7 @@ stop_pid() {
 }
 
 case "${1:-}" in
-  start) start_db; start_redis; start_mail; start_smtp; start_ldap ;;
-  stop) stop_pid "$run/slapd/slapd.pid"; stop_pid "$run/smtp.pid"; stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
+  start) start_db; start_redis; start_mail; start_smtp; start_ldap; start_ftp; start_stubs ;;
+  stop) stop_pid "$run/sharepoint.pid"; stop_pid "$run/soap.pid"; stop_pid "$run/ftp.pid"; stop_pid "$run/slapd/slapd.pid"; stop_pid "$run/smtp.pid"; stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
   *) echo "usage: $0 start|stop" >&2; exit 2 ;;
 esac

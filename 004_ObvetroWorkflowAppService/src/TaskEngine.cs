@@ -517,10 +517,11 @@ namespace Obvetro.Workflow.AppService
                     List<InstanceTaskData> itdColl = MapInstanceTaskData(arrITD);
 
                     // Every row is forced onto the target recipient task, overriding any SID
-                    // carried in the input.
+                    // carried in the input, and onto its instance task, which ListByRecipient joins on.
                     itdColl.ForEach(delegate(InstanceTaskData itd)
                     {
                         itd.InstanceRecipTaskSID = sIRTSID;
+                        itd.InstanceTaskSID = irtTask.InstanceTaskSID;
                     });
 
                     if (itdColl.Count > 0)

@@ -5,7 +5,8 @@ using System.Dynamic;
 using System.Transactions;
 using System.Configuration;
 using Obvetro.Common;
-using System.Data.OleDb;
+using System.IO;
+using ExcelDataReader;
 using System.Data;
 using MelreTix.TaskPlugin;
 using MelreTix.TaskPlugin.Files;
@@ -274,7 +275,7 @@ public partial class ExcelImport
         return qryMappings.ToArray();
     }
 
-    private OleDbConnection GetOleConnection(string filePath)
+    private DataSet GetOleConnection(string filePath)
     {
         var fileLoc = filePath;
         // The path is treated as local only when it contains "temp" in any case, and any other
@@ -284,48 +285,42 @@ public partial class ExcelImport
             //If the file path is not a temp directory then it's in the cloud storage and we need to copy it to a local directory first
             fileLoc = CallServiceAction("iapi.getlocalfilepath", filePath) as string;
         }
-        // HDR=NO treats the first row as data, and IMEX=1 reads mixed-type columns as text, so
-        // cell values come back as strings.
-        string connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + fileLoc + ";Extended Properties=\"Excel 12.0;HDR=NO;IMEX=1\"";
-        return new OleDbConnection(connectionString);
+        // ExcelDataReader in place of the ACE OLE DB provider (Windows only): one table per sheet,
+        // named as ACE names it ("Sheet1$"), the first row as data (HDR=NO) and every cell as
+        // text (IMEX=1).
+        var workbook = new DataSet();
+        using (var stream = File.OpenRead(fileLoc))
+        using (var reader = ExcelReaderFactory.CreateReader(stream))
+        {
+            do
+            {
+                var sheet = workbook.Tables.Add(reader.Name + "$");
+                while (reader.Read())
+                {
+                    while (sheet.Columns.Count < reader.FieldCount) sheet.Columns.Add();
+                    sheet.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)?.ToString()).ToArray());
+                }
+            } while (reader.NextResult());
+        }
+        return workbook;
     }
 
     private string[] LoadSchemaFromFile()
     {
         string[] worksheets = null;
         var conn = GetOleConnection(_attachmentInfo["physical_path"]);
-        try
+        // The table names are the sheet names as ACE reports them, and these are the names later
+        // used in the sheet part of the coordinates.
+        if (conn.Tables.Count > 0)
         {
-            conn.Open();
-
-            // TABLE_NAME values come back as the provider reports them, and these are the names
-            // later used in the sheet part of the coordinates.
-            DataTable sheetData = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null });
-            if (sheetData.Rows.Count > 0)
+            worksheets = new string[conn.Tables.Count];
+            int i = 0;
+            foreach (DataTable dr in conn.Tables)
             {
-                worksheets = new string[sheetData.Rows.Count];
-                int i = 0;
-                foreach (DataRow dr in sheetData.Rows)
-                {
-                    worksheets[i] = dr["TABLE_NAME"].ToString();
-                    i++;
-                }
-                _sheets = worksheets;
+                worksheets[i] = dr.TableName;
+                i++;
             }
-        }
-        catch (Exception ex)
-        {
-            throw ex;
-        }
-        finally
-        {
-            // The connection is disposed only when it is still open, so a connection that failed
-            // to open is never disposed here.
-            if (conn != null && conn.State == ConnectionState.Open)
-            {
-                conn.Close();
-                conn.Dispose();
-            }
+            _sheets = worksheets;
         }
         return worksheets;
     }
@@ -440,27 +435,12 @@ public partial class ExcelImport
     private DataTable LoadSpecifiedSheet(string filePath, string sheetName)
     {
         var conn = GetOleConnection(filePath);
-        DataTable dtexcel = null;
-        try
+        // As ACE's "select * from [sheet]": the named sheet, and an error for a name the workbook
+        // lacks.
+        DataTable dtexcel = conn.Tables[sheetName];
+        if (dtexcel == null)
         {
-            conn.Open();
-            // Closing brackets are removed so that the sheet name cannot end the bracketed
-            // identifier early.
-            OleDbDataAdapter dataAdapter = new OleDbDataAdapter("select * from [" + sheetName.Replace("]", string.Empty) + "]", conn);
-            dtexcel = new DataTable();
-            dataAdapter.Fill(dtexcel);
-        }
-        catch (Exception ex)
-        {
-            throw ex;
-        }
-        finally
-        {
-            if (conn != null && conn.State == ConnectionState.Open)
-            {
-                conn.Close();
-                conn.Dispose();
-            }
+            throw new Exception("The workbook has no sheet " + sheetName);
         }
         return dtexcel;
     }

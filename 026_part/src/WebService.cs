@@ -678,6 +678,9 @@ public class WebService : Task_Base
             WebResponse responseData = request.EndGetResponse(r);
             StreamReader reader = new StreamReader(responseData.GetResponseStream(), true);
             returnString = reader.ReadToEnd();
+            // Closing the response frees its connection; the host's connection limit counts
+            // unclosed ones, and further posts to the same host would wait for them and time out.
+            responseData.Close();
             try
             {
                 response = new XmlDocument();

@@ -302,7 +302,7 @@ public class Remedy : WebService
 
                 if (questionSIDs == null || questionSIDs.Contains(id["DataSID"] as string))
                 {
-                    if (id["DataType"] as string == "FileAttachment")
+                    if (id["DataType"]?.ToString() == "FileAttachment")
                     {
                         // A file answer with a value is written as a streaming URL that carries
                         // the file access token. An empty file answer is written as a plain label
@@ -418,7 +418,7 @@ public class Remedy : WebService
             else
             {
                 // The summary is wrapped in CDATA so that form answers containing markup do not
-                // break the XML.
+                // break the XML; it is merged apart, unescaped, as "&" stays literal in CDATA.
                 messageParameters.Add("@description", "<![CDATA[" + ToCDataContent(instanceSummaryBuf.ToString()) + "]]>");
             }
 
@@ -426,7 +426,8 @@ public class Remedy : WebService
             // branch.
             if (xml != string.Empty)
             {
-                string filledMsg = MergeParametersIntoMessage(xml, messageParameters);
+                string filledMsg = MergeParametersIntoMessage(xml, messageParameters.Where(p => p.Key != "@description").ToDictionary(p => p.Key, p => p.Value));
+                if (messageParameters.ContainsKey("@description")) filledMsg = filledMsg.Replace("@description", messageParameters["@description"]);
 
                 if (ConfigurationManager.AppSettings["remedy_log_requests"] == "yes")
                 {

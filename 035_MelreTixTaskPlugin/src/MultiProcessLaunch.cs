@@ -5,8 +5,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
-using System.Data.OleDb;
 using System.IO;
+using ExcelDataReader;
 using System.Linq;
 
 namespace MelreTix.TaskPlugin
@@ -419,38 +419,18 @@ namespace MelreTix.TaskPlugin
         {
             string[] schemaTables = null;
             var conn = GetOleConnection(_attachmentInfo["physical_path"]);
-            try
+            // Every sheet of the workbook, named as ACE names it, is offered as a sheet choice.
+            if (conn.Tables.Count > 0)
             {
-                conn.Open();
-                // The Tables schema lists every table the provider exposes, and each TABLE_NAME is
-                // offered as a sheet choice.
-                var schemaTable = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null });
-
-                if (schemaTable.Rows.Count > 0)
+                schemaTables = new string[conn.Tables.Count];
+                int i = 0;
+                foreach (DataTable row in conn.Tables)
                 {
-                    schemaTables = new string[schemaTable.Rows.Count];
-                    int i = 0;
-                    foreach (DataRow row in schemaTable.Rows)
-                    {
-                        schemaTables[i] = row["TABLE_NAME"].ToString();
-                        i++;
-                    }
+                    schemaTables[i] = row.TableName;
+                    i++;
+                }
 
-                    _sheets = schemaTables;
-                }
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
-            finally
-            {
-                // The connection is closed and disposed only when it reached the Open state.
-                if (conn != null && conn.State == ConnectionState.Open)
-                {
-                    conn.Close();
-                    conn.Dispose();
-                }
+                _sheets = schemaTables;
             }
 
             return schemaTables;
@@ -458,7 +438,7 @@ namespace MelreTix.TaskPlugin
         /// <summary>
         /// returns connection for excel 
         /// </summary>
-        private OleDbConnection GetOleConnection(string filePath)
+        private DataSet GetOleConnection(string filePath)
         {
             var localPath = filePath;
             // Paths containing "temp" are opened as they are; all others are first resolved to a
@@ -467,10 +447,24 @@ namespace MelreTix.TaskPlugin
             {
                 localPath = CallServiceAction("iapi.getlocalfilepath", filePath) as string;
             }
-            // HDR=YES - first row is used as column names
-            // HDR=NO - first row is data - underlying connection will create f1 through fn column names
-            // IMEX=1 756,763 - import everything as text - numbers will be mixed to text information though
-            return new OleDbConnection("Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + localPath + ";Extended Properties=\"Excel 12.0;HDR=NO;IMEX=1\"");
+            // ExcelDataReader in place of the ACE OLE DB provider (Windows only): one table per
+            // sheet, named as ACE names it ("Sheet1$"), the first row as data (HDR=NO) and every
+            // cell as text (IMEX=1).
+            var workbook = new DataSet();
+            using (var stream = File.OpenRead(localPath))
+            using (var reader = ExcelReaderFactory.CreateReader(stream))
+            {
+                do
+                {
+                    var sheet = workbook.Tables.Add(reader.Name + "$");
+                    while (reader.Read())
+                    {
+                        while (sheet.Columns.Count < reader.FieldCount) sheet.Columns.Add();
+                        sheet.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)?.ToString()).ToArray());
+                    }
+                } while (reader.NextResult());
+            }
+            return workbook;
         }
         public object GetLaunchedFormTaskList(object[][] passedTaskData)
         {
@@ -603,54 +597,20 @@ namespace MelreTix.TaskPlugin
         {
             var conn = GetOleConnection(filePath);
 
-            string tableName = "";
-            try
-            {
-                conn.Open();
-                // The first row of the Tables schema decides which sheet is used to launch
-                // requests.
-                tableName = conn.GetSchema("Tables").Rows[0]["TABLE_NAME"] as string;
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
-            finally
-            {
-                if (conn != null && conn.State == ConnectionState.Open)
-                {
-                    conn.Close();
-                    conn.Dispose();
-                }
-            }
+            // The first sheet decides which sheet is used to launch requests.
+            string tableName = conn.Tables[0].TableName;
 
             return LoadSpecifiedSheet(filePath, tableName);
         }
         private DataTable LoadSpecifiedSheet(string filePath, string sheetName)
         {
             var conn = GetOleConnection(filePath);
-            DataTable mydata = null;
-            try
+            // As ACE's "select * from [sheet]": the named sheet, and an error for a name the
+            // workbook lacks.
+            DataTable mydata = conn.Tables[sheetName ?? string.Empty];
+            if (mydata == null)
             {
-                conn.Open();
-
-                // sheet names cannot contain brackets, so strip them to keep the identifier closed
-                string safeSheetName = (sheetName ?? string.Empty).Replace("]", string.Empty);
-                OleDbDataAdapter adapter = new OleDbDataAdapter("select * from [" + safeSheetName + "]", conn);
-                mydata = new DataTable();
-                adapter.Fill(mydata);
-            }
-            catch (Exception ex)
-            {
-                throw ex;
-            }
-            finally
-            {
-                if(conn != null && conn.State == ConnectionState.Open)
-                {
-                    conn.Close();
-                    conn.Dispose();
-                }
+                throw new Exception("The workbook has no sheet " + sheetName);
             }
 
             return mydata;
