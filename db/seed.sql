@@ -27,3 +27,8 @@ FROM MASTER_SETTINGS m JOIN (
   UNION ALL SELECT 'connection', 'Server=127.0.0.1;Port=3307;Database=tenant_demo;Uid=app;Pwd=app;SslMode=None'
   UNION ALL SELECT 'provider', 'MySql'
 ) v ON v.k = m.SETTINGS_KEY;
+
+-- The OAuth consumer of this local service (README, "Start the web service"): it signs requests for the tenant
+-- demo and may ask for API tokens and sign users in remotely (ALLOW_PROGRAMMATIC_ACCESS 3 = both flags).
+INSERT INTO OAUTH_CONSUMER (CONSUMER_GUID, CONSUMER_KEY, SECRET, ALLOW_PROGRAMMATIC_ACCESS, DATAINSTANCE_ID, CREATED_DATE)
+VALUES (UNHEX('6D656D6F000040008000000000000002'), 'local-workflow', 'local-workflow-secret', 3, 'demo', UTC_TIMESTAMP());

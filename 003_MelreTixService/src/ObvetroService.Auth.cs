@@ -119,7 +119,6 @@ namespace MelreTix.Service
                 throw new BadRequestException("Credentials need an email (or username) and a password.");
 
             string location = _consumer.DataInstanceID;
-            RequireLicensedInstance(location);
             Token user = new Token.SecurityService().Authenticate(Encoding.UTF8.GetString(Convert.FromBase64String(name.ToString())), password.ToString(), location, AuthenticationType.Database);
             if (user == null)
                 throw new AuthenticationException("Invalid user name or password.");
@@ -140,7 +139,6 @@ namespace MelreTix.Service
             CheckRequestTokenSecret(oauth, token, secret);
 
             string location = _consumer.DataInstanceID;
-            RequireLicensedInstance(location);
             // The consumer vouches for the user, so no password is checked (the pass-through path
             // of Windows sign-in); the data instance must still be licensed.
             Token signedIn = new Token.SecurityService().Authenticate(Encoding.UTF8.GetString(Convert.FromBase64String(user)), string.Empty, location, AuthenticationType.Windows);
@@ -163,9 +161,9 @@ namespace MelreTix.Service
         /// </summary>
         public int Precache(string data_instance_id, string cachetype)
         {
-            Token system = Token.SecurityService.SystemToken(data_instance_id);
-            if (system.GetDataInstance() == null)
+            if (new SystemSettings.SystemSettingsService().LoadAllDataInstancesFromDB()[(data_instance_id ?? string.Empty).ToLowerInvariant()] == null)
                 throw new BadRequestException("No loaded data instance " + data_instance_id + ".");
+            Token system = Token.SecurityService.SystemToken(data_instance_id);
             switch ((cachetype ?? string.Empty).ToLowerInvariant())
             {
                 case "notification-custom":
@@ -198,7 +196,7 @@ namespace MelreTix.Service
         }
 
         // Only a licensed tenant is loaded (SystemSettings); one that is not has no system account or
-        // users, and 004's SystemToken fails on it, so a sign-in checks this first.
+        // users, and 004's SystemToken fails on it, so an API token checks this first.
         private static void RequireLicensedInstance(string location)
         {
             var instance = new SystemSettings.SystemSettingsService().LoadAllDataInstancesFromDB()[(location ?? string.Empty).ToLowerInvariant()] as DataInstance;
@@ -211,7 +209,6 @@ namespace MelreTix.Service
         {
             if (!string.IsNullOrEmpty(_consumer.DataInstanceID) && !string.Equals(_consumer.DataInstanceID, di, StringComparison.OrdinalIgnoreCase))
                 throw new AuthorizationException("This consumer does not serve " + di + ".");
-            RequireLicensedInstance(di);
             Token guest = new Token.SecurityService().AuthenticateAsGuest(di);
             if (guest == null)
                 throw new AuthenticationException("Guest access is not available for " + di + ".");

@@ -26,7 +26,7 @@ namespace MelreTix.Service
         public Contact GetContactByUserId(string user_id)
         {
             ContactService contactService = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
-            List<Obvetro.Workflow.AppService.Contact> contacts = contactService.List(user_id, true, ContactSelectType.All);
+            List<Obvetro.Workflow.AppService.Contact> contacts = contactService.List(user_id, true, ContactSelectType.ByUsername);
 
             return Contact.Converter.Import((ContactProfile)contacts[0]);
         }
@@ -383,7 +383,7 @@ namespace MelreTix.Service
         {
             bool returnvalue = true;
             ContactService svc = new Obvetro.Workflow.AppService.Contact.ContactService(_userToken);
-            Obvetro.Workflow.AppService.Contact ct = svc.List(c.SID, true, ContactSelectType.ById)[0];
+            Obvetro.Workflow.AppService.Contact ct = svc.List(c.SID, true, ContactSelectType.ById, "", -1, -1, true)[0]; // with its delegation, which an update may clear
             Obvetro.Workflow.AppService.Contact cObj = Contact.Converter.Export(c);
 
             if (!svc.CheckPermissions(ObjectType.Contact, c.SID, PermissionType.Edit))

@@ -24,6 +24,16 @@ namespace MelreTix.Service
     {
         public static void Main(string[] args)
         {
+            ServiceHost host = Open();
+            // The process id, for stopping: kill $(cat MelreTix.Service.lock)
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelreTix.Service.lock"), Process.GetCurrentProcess().Id.ToString());
+            Console.WriteLine("MelreTix.Service listening on " + host.BaseAddresses[0]);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>The service opened at service_address with its endpoints, as Main runs it.</summary>
+        public static ServiceHost Open()
+        {
             string address = ConfigurationManager.AppSettings["service_address"];
             if (string.IsNullOrEmpty(address))
             {
@@ -51,10 +61,7 @@ namespace MelreTix.Service
             }
 
             host.Open();
-            // The process id, for stopping: kill $(cat MelreTix.Service.lock)
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelreTix.Service.lock"), Process.GetCurrentProcess().Id.ToString());
-            Console.WriteLine("MelreTix.Service listening on " + address);
-            Thread.Sleep(Timeout.Infinite);
+            return host;
         }
     }
 }

@@ -48,6 +48,8 @@ namespace Obvetro.Workflow.AppService
 
                 dt = ds.Provider.DataTable(sql);
                 list.Add(GetCategoryFromDataRow(dt.Rows[0]));
+                // The user's permissions on it, which the web service checks before it shows it.
+                list[0].ObjectPermissions = GetPermissions(ObjectType.Category, sid);
             }
             catch (Exception ex)
             {

@@ -655,7 +655,8 @@ namespace Obvetro.Workflow.AppService
 
                 try
                 {
-                    _ds.Provider.AddParameter("@oldUserSid", System.Data.DbType.Guid, contact_sid);
+                    // VALUE is text: the user's SID is compared as the text it is stored as.
+                    _ds.Provider.AddParameter("@oldUserSid", System.Data.DbType.String, contact_sid);
                     // These GUIDs match the MetaData attributes on DelegateSid and DelegationEnd,
                     // so the query reads the same metadata those properties are stored under.
                     _ds.Provider.AddParameter("@delegateGuid", System.Data.DbType.Guid, "B67C581A-C046-4E1A-A033-E93DA40CD441");
@@ -692,7 +693,7 @@ namespace Obvetro.Workflow.AppService
                 foreach (DataRow row in dt.Rows)
                 {
                     Contact c = new Contact();
-                    c.SID = row["OWNER_SID"].ToString();
+                    c.SID = ParseGuid(row["OWNER_SID"]);
                     c.Name = this.GetNameFromSid(c.SID);
                     cl.Add(c);
                 }
@@ -717,9 +718,9 @@ namespace Obvetro.Workflow.AppService
                 foreach (DataRow row in dt.Rows)
                 {
                     MetaDataValue mtdtaval = new MetaDataValue();
-                    mtdtaval.SID = row["METADATA_VALUE_GUID"].ToString();
+                    mtdtaval.SID = ParseGuid(row["METADATA_VALUE_GUID"]);
                     mtdtaval.Value = sNewUserSid;
-                    mtdtaval.OwnerSid = row["OWNER_SID"].ToString();
+                    mtdtaval.OwnerSid = ParseGuid(row["OWNER_SID"]);
                     _mds.Update(mtdtaval);
                 }
 

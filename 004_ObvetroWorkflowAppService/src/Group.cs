@@ -51,6 +51,12 @@ namespace Obvetro.Workflow.AppService
         [XmlAttribute]
         public string Name { get => _name; set => _name = value; }
 
+        /// <summary>
+        /// The token user's permissions on groups, from their roles: the web service checks them before it
+        /// shows, saves or deletes a group or changes its members.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.Group, SID);
+
 
         /// <summary>
         /// Description of group

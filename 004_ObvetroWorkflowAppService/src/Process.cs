@@ -1030,7 +1030,8 @@ namespace Obvetro.Workflow.AppService
             /// </summary>
             public List<Filter> MapDBFilters(List<Filter> filterList)
             {
-                filterList.ForEach(delegate(Filter f)
+                // Callers list every process with no filters (null).
+                filterList?.ForEach(delegate(Filter f)
                 {
                     FieldMapping map = FieldMapper.GetMatch("Process", f.Field);
                     if (map != null)

@@ -279,11 +279,10 @@ namespace Obvetro.Workflow.AppService
 				string sql = string.Empty;
 				DataService dataservice;
 
-				// The lookup runs as the system account because the caller is not signed in yet.
-				Token systemToken = SecurityService.SystemToken(location.ToLower());
-
 				try
 				{
+					// The lookup runs as the system account because the caller is not signed in yet.
+					Token systemToken = SecurityService.SystemToken(location.ToLower());
 					dataservice = new DataService(systemToken);
 					//System settings will be cached by the datainstance infomation when the application is started
 					inst = systemToken.GetDataInstance();

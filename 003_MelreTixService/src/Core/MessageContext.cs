@@ -130,7 +130,8 @@ namespace MelreTix.Service.Core
                 // charset=UTF-8" is not parsed, and neither is an empty body.
                 if (contentType == "application/x-www-form-urlencoded" && !message.IsEmpty)
                 {
-                    var text = HttpStreamReader.ReadRawEntityBody(message);
+                    // Reading the body would use up the message the operation reads: the encoder kept its text.
+                    var text = message.Properties.ContainsKey("iapi_form") ? (string)message.Properties["iapi_form"] : HttpStreamReader.ReadRawEntityBody(message);
                     RawEntityBody = text;
                     FormEncodedParameters = HttpUtility.ParseQueryString(text);
                 }

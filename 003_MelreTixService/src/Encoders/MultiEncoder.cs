@@ -62,6 +62,17 @@ namespace MelreTix.Service.Encoders
 
         public override Message ReadMessage(Stream stream, int maxSizeOfHeaders, string contentType)
         {
+            // Mono's transport reads only through this overload: a form body becomes JSON here too,
+            // and its text stays on the message for MessageContext.
+            if (contentType == "application/x-www-form-urlencoded")
+            {
+                var form = new MemoryStream();
+                stream.CopyTo(form);
+                ArraySegment<byte> json = ReformatMessage(new ArraySegment<byte>(form.ToArray()), BufferManager.CreateBufferManager(0, int.MaxValue), contentType);
+                Message message = _encoder.ReadMessage(new MemoryStream(json.Array, json.Offset, json.Count), maxSizeOfHeaders, "application/json");
+                message.Properties["iapi_form"] = Encoding.UTF8.GetString(form.ToArray());
+                return message;
+            }
             return _encoder.ReadMessage(stream, maxSizeOfHeaders, contentType);
         }
 
@@ -69,7 +80,8 @@ namespace MelreTix.Service.Encoders
         {
             var messageBytes = messageStream.ToArray();
             var totalLength = messageBytes.Length + messageOffset;
-            var buffer = bufferManager.TakeBuffer(totalLength);
+            // Mono's buffer manager fails on a size of 0 (the empty reply of a void operation).
+            var buffer = totalLength == 0 ? new byte[0] : bufferManager.TakeBuffer(totalLength);
             Array.Copy(messageBytes, 0, buffer, messageOffset, messageBytes.Length);
 
             return new ArraySegment<byte>(buffer, messageOffset, messageBytes.Length);

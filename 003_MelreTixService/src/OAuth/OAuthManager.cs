@@ -277,7 +277,8 @@ namespace MelreTix.Service.OAuth
 
         private string GetTokenSecret(string token, string consumerKey, string uriPath)
         {
-            TokenType tokenType = uriPath.EndsWith("_token", StringComparison.OrdinalIgnoreCase) ? TokenType.Request : TokenType.Access;
+            // authenticate carries the request token that the sign-in authorizes.
+            TokenType tokenType = uriPath.EndsWith("_token", StringComparison.OrdinalIgnoreCase) || uriPath.EndsWith("/authenticate", StringComparison.OrdinalIgnoreCase) ? TokenType.Request : TokenType.Access;
             var service = new OAuthService();
 
             if (tokenType == TokenType.Access)

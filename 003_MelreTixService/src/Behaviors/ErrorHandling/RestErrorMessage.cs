@@ -99,6 +99,7 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
                     restErrorObject.referralUrl = ConfigurationManager.AppSettings["oauth_request_url"];
                     restErrorObject.referralDescription = "Token request endpoint";
                 }
+                this.Properties[HttpResponseMessageProperty.Name] = httpResponse;
             }
 
             this.Properties["iapi_error"] = restErrorObject;
@@ -146,6 +147,7 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
                     restErrorObject.referralUrl = ConfigurationManager.AppSettings["oauth_request_url"];
                     restErrorObject.referralDescription = "Token request endpoint";
                 }
+                this.Properties[HttpResponseMessageProperty.Name] = httpResponse;
             }
             
             this.Properties["iapi_error"] = restErrorObject;
