@@ -31,6 +31,12 @@ namespace Obvetro.Workflow.AppService
         private UserPermissionList _permissions;
         private bool _defaultuserrole;
         #endregion
+
+        /// <summary>
+        /// The token user's permissions on roles, from their roles: the web service checks them before it
+        /// shows a role or changes its members.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.Role, SID);
         #region Public Constructors
         ///<summary>
         ///	Constructor for the Role class.

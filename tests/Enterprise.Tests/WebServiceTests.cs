@@ -329,7 +329,7 @@ namespace Enterprise.Tests
       // A role on the process (it grants Run) and one on the report, with the user as member; the user's cached
       // permissions refreshed (CacheUserPerms fills the Redis permission cache).
       JToken processRole = admin.Post("roles/save/Process", new { Name = DemoTenant.Unique("Runners"), OwnerType = 1, OwnerSID = process }).Json;
-      admin.Post("roles/members/" + processRole["SID"] + "/Process/" + process + "/addcheckobjecttype/Process", new[] { new { SID = member.SID, ContactType = 1 } });
+      admin.Post("roles/members/" + processRole["SID"] + "/Process/" + process + "/add", new[] { new { SID = member.SID, ContactType = 1 } });
       JToken reportRole = admin.Post("roles/save/Report", new { Name = DemoTenant.Unique("Readers"), OwnerType = 8, OwnerSID = report.SID }).Json;
       admin.Post("roles/members/" + reportRole["SID"] + "/Report/" + report.SID + "/addcheckobjecttype/Report", new[] { new { SID = member.SID, ContactType = 1 } });
       Assert.Equal(200, user.Get("roles/permissions/user/cache/redis").Status);
