@@ -162,10 +162,10 @@ namespace Enterprise.Tests
 
   public class WebServiceTests : IClassFixture<WebService>
   {
-    private const string Password = "Secret-1";
+    internal const string Password = "Secret-1";
 
     // A user of the demo tenant with a password, added as EngineTests add theirs.
-    private static ContactProfile NewUser(Token token, string name)
+    internal static ContactProfile NewUser(Token token, string name)
     {
       string user = name.Replace(" ", "");
       var contact = new ContactProfile(token)
@@ -178,7 +178,7 @@ namespace Enterprise.Tests
 
     // A user in a role of its own that grants every permission on every object type across the root category, as
     // the tenant's administrators hold it; made through RoleService as 003's role operations make roles.
-    private static ContactProfile NewAdmin(Token token, string name)
+    internal static ContactProfile NewAdmin(Token token, string name)
     {
       ContactProfile admin = NewUser(token, name);
       var roles = new Role.RoleService(token);
@@ -191,14 +191,14 @@ namespace Enterprise.Tests
     }
 
     // Signed in as a new administrator / a new user without roles.
-    private static Caller Admin(Token token)
+    internal static Caller Admin(Token token)
     {
       var caller = new Caller();
       caller.SignIn(NewAdmin(token, DemoTenant.Unique("Admin")).UserName, Password);
       return caller;
     }
 
-    private static Caller Plain(Token token)
+    internal static Caller Plain(Token token)
     {
       var caller = new Caller();
       caller.SignIn(NewUser(token, DemoTenant.Unique("Plain")).UserName, Password);
