@@ -20,6 +20,7 @@ ldap_port=${LDAP_PORT:-3389}
 ftp_port=${FTP_PORT:-2121}
 soap_port=${SOAP_PORT:-8091}
 sharepoint_port=${SHAREPOINT_PORT:-8092}
+mongo_port=${MONGO_PORT:-27018}
 mkdir -p "$run"
 
 alive() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
@@ -196,7 +197,9 @@ start_ftp() {
 # The stand-ins of stubs/ (python3's standard library only): the SOAP ticket service of
 # stubs/SoapService on 127.0.0.1:soap_port (tickets in .run/soap/tickets, log .run/soap.log, pid
 # .run/soap.pid) and the SharePoint folder of stubs/SharePoint on 127.0.0.1:sharepoint_port (user
-# sharepoint / sharepoint, files in .run/sharepoint/files, log .run/sharepoint.log, pid .run/sharepoint.pid).
+# sharepoint / sharepoint, files in .run/sharepoint/files, log .run/sharepoint.log, pid .run/sharepoint.pid)
+# and the MongoDB server of stubs/MongoServer on 127.0.0.1:mongo_port (appSetting mongo_connection; its
+# databases in .run/mongo, log .run/mongo.log, pid .run/mongo.pid).
 start_stub() {
   local name=$1; shift
   alive "$run/$name.pid" && return 0
@@ -206,8 +209,9 @@ start_stub() {
 start_stubs() {
   start_stub soap "$root/stubs/SoapService/soap_service.py" "$soap_port" "$run/soap/tickets"
   start_stub sharepoint "$root/stubs/SharePoint/sharepoint.py" "$sharepoint_port" "$run/sharepoint/files" sharepoint sharepoint
+  start_stub mongo "$root/stubs/MongoServer/mongo_server.py" "$mongo_port" "$run/mongo"
   local port
-  for port in "$soap_port" "$sharepoint_port"; do
+  for port in "$soap_port" "$sharepoint_port" "$mongo_port"; do
     for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.25; done
   done
 }
@@ -224,6 +228,6 @@ stop_pid() {
 
 case "${1:-}" in
   start) start_db; start_redis; start_mail; start_smtp; start_ldap; start_ftp; start_stubs ;;
-  stop) stop_pid "$run/sharepoint.pid"; stop_pid "$run/soap.pid"; stop_pid "$run/ftp.pid"; stop_pid "$run/slapd/slapd.pid"; stop_pid "$run/smtp.pid"; stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
+  stop) stop_pid "$run/mongo.pid"; stop_pid "$run/sharepoint.pid"; stop_pid "$run/soap.pid"; stop_pid "$run/ftp.pid"; stop_pid "$run/slapd/slapd.pid"; stop_pid "$run/smtp.pid"; stop_pid "$run/dovecot/run/master.pid"; stop_pid "$run/redis.pid"; stop_pid "$run/mariadb.pid" ;;
   *) echo "usage: $0 start|stop" >&2; exit 2 ;;
 esac

@@ -25,9 +25,6 @@ namespace Enterprise.Tests
     private const string RemedyType = "36f32d0a-bd1d-49c6-bffe-d50eb23286d7";
     private const string ExcelImportType = "f9547bf6-46a7-4501-b19c-c284b13f0a18";
     private const string MultiProcessLaunchType = "9e04cbb6-67f2-439d-8ef3-d7c304929096";
-    // ExcelImport and MultiProcessLaunch hand the workbook's file record to its new owner in MongoDB
-    // (027 Files, appSetting mongo_connection) as they complete: their tests need that host.
-    private const string NeedsMongo = "needs the MongoDB host (appSetting mongo_connection) of the web service's part 3";
     // The loopback hosts of scripts/hosts.sh.
     private const string SoapService = "http://127.0.0.1:8091";
     private const string FtpSite = "ftp://127.0.0.1:2121";
@@ -395,7 +392,7 @@ namespace Enterprise.Tests
     // 023 ExcelImport: the ranges (sheet|TL|BR) of the task's workbook, read by ExcelDataReader, become the
     // answers of the mapped form questions: a cell, and a column range joined by commas; the workbook is
     // recorded as the task's file.
-    [Fact(Skip = NeedsMongo)]
+    [Fact]
     public void ExcelImportMapsSheetRangesIntoFormAnswers()
     {
       Token token = DemoTenant.Token();
@@ -423,7 +420,7 @@ namespace Enterprise.Tests
     // 035 MultiProcessLaunch: one child request of the configured process per row of the workbook's first sheet
     // (the header row skipped), named from its row ({sheet|A1|A1}), each with its row's mapped cell stored as the
     // answer of the receiving task's form question; the number launched is stored with the task.
-    [Fact(Skip = NeedsMongo)]
+    [Fact]
     public void MultiProcessLaunchStartsOneChildRequestPerRowWithItsMappedData()
     {
       Token token = DemoTenant.Token();
