@@ -49,7 +49,7 @@ namespace MelreTix.Service
                 throw new Exception("Permission denied");
 
             CollectionConverter cc = new CollectionConverter();
-            return cc.ConvertObjectToKeyValArray(hol, "SID", "ID", "HolidayName", "Country", "StartDateF", "EndDateF", "ObjectPermissions").ToArray();
+            return cc.ConvertObjectToKeyValArray(hol, "SID", "ID", "HolidayName", "Country", "StartDate=>StartDateF", "EndDate=>EndDateF", "ObjectPermissions").ToArray();
         }
 
         /// <summary>

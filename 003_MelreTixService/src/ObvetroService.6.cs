@@ -451,7 +451,7 @@ namespace MelreTix.Service
             if (appData == null)
             {
                 // Load data wide navigation.
-                string navPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "navigation\\" + _userToken.DataID);
+                string navPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "navigation", _userToken.DataID);
                 string path = NavigationFilePath(navPath, navfilename);
                 XmlDocument doc = new XmlDocument();
                 if (!File.Exists(path))

@@ -47,6 +47,12 @@ namespace Obvetro.Workflow.AppService
             set { _active = value; }
         }
 
+        /// <summary>
+        /// The token user's permissions on business times, from their roles: the web service checks them before it
+        /// shows one.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.BizTime, SID);
+
         public BizTime(string sid, DayOfWeek weekday, int starthour, int startminute, int endhour, int endminute, bool active)
         {
             this._weekday = weekday;

@@ -8,7 +8,7 @@ namespace Obvetro.Workflow.AppService
     /// the attribute too.
     /// </summary>
     [DataContract]
-
+    [KnownType(typeof(UpdateLogEntryType))] // the rows of a system update's log (SystemUpdater.MonitorFileUpdates)
     public class DataItemsContainer
     {
         [DataMember]

@@ -35,6 +35,12 @@ namespace Obvetro.Workflow.AppService
         {
         }
 
+        /// <summary>
+        /// The token user's permissions on e-mail monitors, from their roles: the web service checks them before it
+        /// shows, saves or deletes a monitor.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.EmailMonitor, SID);
+
         public string Name
         {
             get { return _name; }

@@ -20,6 +20,12 @@ namespace Obvetro.Workflow.AppService
             set { _holidayname = value; } 
         }
 
+        /// <summary>
+        /// The token user's permissions on holidays, from their roles: the web service checks them before it shows
+        /// one.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.Holiday, SID);
+
         public Holiday(string sid,DateTime startdate, DateTime enddate, string country, string holidayname)
         {
             this.StartDate = startdate.ToString("yyyy-MM-dd");

@@ -203,7 +203,7 @@ namespace Obvetro.Workflow.AppService
 						_sid = ParseGuid(r["language_GUID"]),
 						_languagename = r["language_name"].ToString(),
 						_languagedescription = r["LANGUAGE_DESC"].ToString(),
-						_ordinal = int.Parse(r["ordinal"].ToString()),
+						_ordinal = (r["ordinal"]==DBNull.Value) ? 0 : int.Parse(r["ordinal"].ToString()),
 						_isdefault = (r["DEFAULT_LANGUAGE"]==DBNull.Value) ? false : true,
 						_translationcode= r["TRANSLATION_CODE"].ToString(),
 						_createdby = ParseGuid(r["CREATED_BY"]),

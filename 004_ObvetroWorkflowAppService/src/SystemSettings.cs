@@ -1114,7 +1114,7 @@ namespace Obvetro.Workflow.AppService
                 DataTable dt = new DataTable();
                 string dataInstanceGUID = oAuthService.GetDataInstanceSID(_token.DataID.ToString());
 
-                provider.AddParameter("@datainstanceGUID", DbType.Guid, dataInstanceGUID);
+                provider.AddParameter("@DataInstanceGUID", DbType.Guid, dataInstanceGUID);
 
                 try
                 {

@@ -261,7 +261,7 @@ namespace Obvetro.Workflow.AppService
 
             var configDoc = BaseService.SerializeToDoc(OverridesTable);
 
-            configDoc.Save(Path.Combine(PatchPath, @"settings\patch_settings.config"));
+            configDoc.Save(Path.Combine(Path.Combine(PatchPath, "settings"), "patch_settings.config"));
         }
 
         public string UpdateSystem(Hashtable updateOptions)
@@ -481,7 +481,7 @@ namespace Obvetro.Workflow.AppService
         {
             UpdateLogEntry updateLog = new UpdateLogEntry { EntryType = UpdateLogEntryType.File };
 
-            var fileParts = patchFilePath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).SkipWhile((s) => s.Equals("obvetro5", StringComparison.OrdinalIgnoreCase) || s.Equals("web", StringComparison.OrdinalIgnoreCase)).ToArray();
+            var fileParts = patchFilePath.Split(new char[] { '\\', Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).SkipWhile((s) => s.Equals("obvetro5", StringComparison.OrdinalIgnoreCase) || s.Equals("web", StringComparison.OrdinalIgnoreCase)).ToArray();
 
             updateLog.FileName = Path.GetFileName(patchFilePath);
             updateLog.SourcePath = Path.Combine(PatchPath, PatchFolder) + patchFilePath;
