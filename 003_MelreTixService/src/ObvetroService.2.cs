@@ -743,7 +743,7 @@ namespace MelreTix.Service
                 }
                 else
                 {
-                    dobj = new Obvetro.Workflow.AppService.DataObject(_userToken);
+                    dobj = new Obvetro.Workflow.AppService.DataObject(_userToken) { SID = newData[0] as string };
                 }
                 dobj.Name = newData[1] as string; //Name
 

@@ -94,7 +94,6 @@ namespace Obvetro.Workflow.AppService
 			string sql_update = "UPDATE " + otype.TableName + " SET " + otype.NameColumn + "=@objectName,  MODIFIED_DATE = @updated_date, MODIFIED_BY = @updated_by" +
 				" WHERE " + otype.IDColumn + "=@objectID";
 			p.AddParameter("@objectID", DbType.Guid, dataobj.ObjectID);
-			p.AddParameter("@objectID", DbType.String, dataobj.ObjectID);
 			p.AddParameter("@objectName", DbType.String, dataobj.Name);
 			p.AddParameter("@updated_date", DbType.DateTime, DateTime.UtcNow);
 			p.AddParameter("@updated_by", DbType.Guid, _token.UserID);

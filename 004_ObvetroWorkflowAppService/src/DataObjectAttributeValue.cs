@@ -122,7 +122,7 @@ namespace Obvetro.Workflow.AppService
 				// remove last comma
 				sql_select = sql_select.Substring(0, sql_select.Length - 1);
 				sql_select += " FROM " + otype.TableName + " WHERE " + otype.IDColumn + "=@dataojbectid";
-				p.AddParameter("@dataojbectid", DbType.String, dataobjectid);
+				p.AddParameter("@dataojbectid", DbType.Guid, dataobjectid);
 
 				try
 				{

@@ -21,6 +21,12 @@ namespace Obvetro.Workflow.AppService
 		private string _tablename;
 		private string _linkedtypes;
 
+		/// <summary>
+		/// The token user's permissions on data object types, from their roles: the web service checks them
+		/// before it shows, saves or deletes a link between types.
+		/// </summary>
+		public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.DataObjectType, SID);
+
 		[XmlAttribute]
 		public string Name
 		{

@@ -14,6 +14,12 @@ namespace Obvetro.Workflow.AppService
 		private string _namecolumn;
 		private string _desccolumn;
 
+		/// <summary>
+		/// The token user's permissions on data object types, from their roles: the web service checks them
+		/// before it shows, saves or deletes a type.
+		/// </summary>
+		public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.DataObjectType, SID);
+
 		public DataObjectType()
 		{
 			// Names the sequence column that BaseObject uses to assign ID.

@@ -13,6 +13,12 @@ namespace Obvetro.Workflow.AppService
         private string _customconnstring;
 
         /// <summary>
+        /// The token user's permissions on database connections, from their roles: the web service checks
+        /// them before it shows, saves or deletes a connection.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.DatabaseConnection, SID);
+
+        /// <summary>
         /// Sets the key column name that BaseObject code uses to locate this record's numeric ID.
         /// </summary>
         public DatabaseConnection()

@@ -433,7 +433,7 @@ namespace Obvetro.Workflow.AppService
 
                 var groupByClause = aggregateFields.Select(sf => 
                     sf.OverrideColumn != null ? sf.OverrideColumn : 
-                    sf.IsComputed ? sf.ColumnName :
+                    sf.IsComputed && !UseDerivedTable ? sf.ColumnName :
                     UseDerivedTable ? sf.ColAlias ?? sf.ColumnName : (sf.TableAlias ?? sf.TableName) + "." + sf.ColumnName).ToArray();
                 sbQuery.AppendLine("group by");
                 sbQuery.AppendLine("\t" + string.Join(", ", groupByClause));
@@ -594,6 +594,10 @@ namespace Obvetro.Workflow.AppService
                 {
                     mappings = FieldMapper.GetMatches(objectType, valToInsert.Keys.ToArray()).ToList();
                     mappings.OrderBy(m => m.TableName).ThenBy(m => m.ColumnName).ThenBy(m => m.Alias);
+                    // Only the table's own stored columns: no joined or computed alias, no bit of a mask given whole, no audit column (set below).
+                    var wholeColumns = mappings.Where(m => m.ValType != "bit").Select(m => m.ColumnName).ToList();
+                    mappings.RemoveAll(m => m.IsComputed || m.TableName != fm.TableName || (m.ValType == "bit" && wholeColumns.Contains(m.ColumnName)) ||
+                        (!ExcludeAutoDates && new[] { "CREATED_BY", "CREATED_DATE", "MODIFIED_BY", "MODIFIED_DATE" }.Contains(m.ColumnName)));
                 }
                 string priorColumnName = "";
                 int cnt = 0;
@@ -866,7 +870,7 @@ namespace Obvetro.Workflow.AppService
                 if (fm != null)
                 {
                     string col = (fm.TableAlias ?? fm.TableName) + "." + (fm.OverrideColumn ?? fm.ColumnName);
-                    if (fm.IsComputed)
+                    if (fm.IsComputed && !UseDerivedTable)
                         col = fm.OverrideColumn ?? fm.ColumnName;
                     else if (useAliases && fm.ColAlias != null)
                         col = "\"" + fm.ColAlias + "\"";

@@ -23,6 +23,12 @@ namespace Obvetro.Workflow.AppService
 
         public int Settings { get { return _settings; } set { _settings = value; } }
 
+        /// <summary>
+        /// The token user's permissions on tabs, from their roles: the web service checks them before it
+        /// shows or deletes a tab.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.Tab, SID);
+
         [WebServiceExposeAttribute(WSAttrType.Ignore)]
         public bool DefaultTab
         {

@@ -21,6 +21,12 @@ namespace Obvetro.Workflow.AppService
         public int Settings { get { return _settings; } set { _settings = value; } }
 
         /// <summary>
+        /// The token user's permissions on widgets, from their roles: the web service checks them before it
+        /// shows or deletes a widget.
+        /// </summary>
+        public new int ObjectPermissions => _token == null ? 0 : new BaseService(_token).GetPermissions(ObjectType.Widget, SID);
+
+        /// <summary>
         /// Stored as flag 1 inside Settings, so it is saved and loaded through the settings column.
         /// It is marked to be ignored when web service members are exposed.
         /// </summary>
