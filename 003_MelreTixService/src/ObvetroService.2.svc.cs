@@ -50,7 +50,7 @@ namespace MelreTix.Service
             }
             
             // Style template
-            var st = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates\\" + _userToken.DataID);
+            var st = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates/" + _userToken.DataID);
             var sttname = instance.Process.StyleTemplate;
             if (!string.IsNullOrEmpty(itask_sid))
             {
@@ -106,11 +106,11 @@ namespace MelreTix.Service
             }
             if (!File.Exists(xsltPath))
             {
-                xsltPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates\\" + sttname);
+                xsltPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates/" + sttname);
             }
             if (!File.Exists(xsltPath))
             {
-                xsltPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates\\default.xsl");
+                xsltPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates/default.xsl");
             }
 
 
@@ -121,7 +121,7 @@ namespace MelreTix.Service
                 xsltPath = xsltPath.Replace(".xsl", "_export.xsl");
                 if (!File.Exists(xsltPath))
                 {
-                    xsltPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates\\forms_on_top_export.xsl");
+                    xsltPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "styletemplates/forms_on_top_export.xsl");
                 }
             }
 

@@ -400,7 +400,7 @@ namespace Obvetro.Workflow.AppService
                         string comp = f.Data.Comparison == "eval" ? fm.EvalFormat : f.Data.Comparison;
                         whereClause = FormatFilter(col, comp, fm.DbType, f.Data.Value, f.Data.AdditionalData);
                     }
-                    sbQuery.AppendLine(f.Conjunction + " " + f.GroupStart + whereClause + f.GroupEnd);
+                    sbQuery.AppendLine((f.Conjunction ?? "and") + " " + f.GroupStart + whereClause + f.GroupEnd);
                 }
                 else
                 {

@@ -100,7 +100,8 @@ namespace MelreTix.Service.Contracts
         [EnumMember]Object,
         [EnumMember]FileAttachment,
         [EnumMember]LineItem,
-        [EnumMember]LineItemSum
+        [EnumMember]LineItemSum,
+        [EnumMember]Unknown
     }
 
     [DataContract]
