@@ -39,10 +39,10 @@ namespace MelreTix.Service
 
         public object[][] GetTaskTypes()
         {
-            // The task type mappings come from application-wide data; only mappings whose SID also
-            // appears in the caller's cached task types are returned, matched without regard to
-            // case.
-            List<TaskTypeMapping> tskMap = AppDomain.CurrentDomain.GetData("task_types") as List<TaskTypeMapping>;
+            // The task type mappings come from application-wide data, loaded from the templates on
+            // first use; only mappings whose SID also appears in the caller's cached task types are
+            // returned, matched without regard to case.
+            List<TaskTypeMapping> tskMap = new TaskEngine(_userToken).GetTaskTypeMappings();
             List<TaskType> taskTypes = new TaskTypeService(_userToken).ListCached();
 
             return tskMap.Where(tt =>

@@ -516,7 +516,6 @@ namespace MelreTix.Service
 				}
 
 				string outStr = content;
-				outStr += content;
 
 				outStr += "<body onload=\"Obvetro.scriptLoader.load(['field-extensions'],function() {Obvetro.renderFormFields(document.body);})\""
 					+ "><script language=\"javascript\"></script>" + retStr + "</body></html>";

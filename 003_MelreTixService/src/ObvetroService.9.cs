@@ -67,9 +67,10 @@ namespace MelreTix.Service
             // Only the first task returned for the SID is used.
             Obvetro.Workflow.AppService.Task t = taskServ.Select(task_sid)[0];
             CollectionConverter converter = new CollectionConverter();
+            // EmailFormat goes out by its name, as it is posted back: the reply's serializer knows no enum types.
             object[][] converted = converter.ConvertObjectToKeyValArray(t, new string[] { 
                 "NotifySubj", "NotifyBody", "EmailFormat", "SendEmail", "TaskTypeSID", "NotifyAttachmentSIDs", "NotifyAttachmentNames",
-            }).ToArray();
+            }).Select(kv => kv[1] is Enum ? new object[] { kv[0], kv[1].ToString() } : kv).ToArray();
 
             return converted;
         }
@@ -731,12 +732,15 @@ namespace MelreTix.Service
                     }
                 }
                 
-                // Nulls become empty strings so every output cell holds a value.
+                // Nulls become empty strings so every output cell holds a value, and enum values
+                // their names (the reply's serializer knows no enum types).
                 int i = 0;
                 for (i = 0; i < formattedRules[rulecount].Length; i++)
                 {
                     if (formattedRules[rulecount][i] == null)
                         formattedRules[rulecount][i] = string.Empty;
+                    else if (formattedRules[rulecount][i] is Enum)
+                        formattedRules[rulecount][i] = formattedRules[rulecount][i].ToString();
                 }
                 // Indexes 5 and 9 are rule.Field and rule.Prefill. They are overwritten after the
                 // null-to-empty pass, so the Field text built above is replaced here.

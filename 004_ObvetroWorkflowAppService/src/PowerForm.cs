@@ -474,6 +474,8 @@ namespace Obvetro.Workflow.AppService
 				PowerForm p	= new PowerForm ();
 				
 				p.SID					= this.ParseGuid(r["POWER_FORM_GUID"]);
+				// The token user's permissions on it, which the web service checks before it shows or deletes it.
+				p.ObjectPermissions		= GetPermissions(ObjectType.PowerForm, p.SID);
                 p.Name                 = r["POWER_FORM_NAME"].ToString();
                 p.Description           = r["POWER_FORM_DESCRIPTION"].ToString();
                 p.CategorySID           = r["CATEGORY_GUID"].ToString();

@@ -1680,9 +1680,9 @@ namespace Obvetro.Workflow.AppService
 
             /// <summary>
             /// Applies a partial update built from detailSettings. The same parameters are kept so
-            /// the statement can be rerun against INSTANCE_PROCESS when applyToInstances is set.
-            /// The text replacement needs the generated statement to start exactly with "update
-            /// PROCESS".
+            /// the statement can be rerun against INSTANCE_PROCESS when applyToInstances is set:
+            /// a statement on PROCESS or on PROCESS_CATEGORY (the category, whose copy is
+            /// INSTANCE_PROCESS.CATEGORY_GUID) becomes one on INSTANCE_PROCESS.
             /// </summary>
             public Process UpdateProcessDetail(object detailSettings, bool applyToInstances)
             {
@@ -1697,7 +1697,7 @@ namespace Obvetro.Workflow.AppService
 
                 if (applyToInstances)
                 {
-                    qg.Provider.ExecuteNonQuery(qg.Statement.Replace("update PROCESS", "update INSTANCE_PROCESS"));
+                    qg.Provider.ExecuteNonQuery(qg.Statement.Replace("update PROCESS_CATEGORY", "update PROCESS").Replace("update PROCESS", "update INSTANCE_PROCESS"));
                 }
 
                 // LastKey is the SID used by the generated statement, so the updated process can

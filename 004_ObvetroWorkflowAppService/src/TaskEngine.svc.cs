@@ -134,6 +134,8 @@ namespace Obvetro.Workflow.AppService {
             // loaded has no paths of its own and keeps the list already published.
             if (_dependencyPaths.Count > 0 || AppDomain.CurrentDomain.GetData("dependencyPaths") == null)
                 AppDomain.CurrentDomain.SetData("dependencyPaths", _dependencyPaths);
+            // The types the web service's posted data may carry (PostData's known types).
+            AppDomain.CurrentDomain.SetData("knownTypes", knownTypes);
             // Runs after all templates, so every plug-in assembly collected above is handed to the
             // engine.
             LoadPluginsInEngine();
