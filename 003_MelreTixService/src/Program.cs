@@ -45,6 +45,9 @@ namespace MelreTix.Service
             knownTypes["InstanceRecipientTask.List"] = typeof(Contracts.InstanceRecipientTask.List);
             knownTypes["ArrayOfArrayOfanyType"] = typeof(System.Collections.Generic.List<object[]>);
             AppDomain.CurrentDomain.SetData("knownTypes", knownTypes);
+            // The task templates (plugins_path), loaded once at start as the task processor loads them: posted task
+            // actions are read with the types they register, and the task type lists read them.
+            new Obvetro.Workflow.AppService.TaskEngine(null).LoadTaskTypes();
 
             // ServiceHost, not WebServiceHost: ObvetroService implements two contracts (IObvetroService),
             // and Mono's WebServiceHost then refuses to open without an endpoint at the base address.
