@@ -286,6 +286,19 @@ namespace MelreTix.Service.Encoders
         // which holds the error bodies, callbacks, script variables and Html unwrapping.
         public override void WriteMessage(Message message, Stream stream)
         {
+            // Mono appends the operation's outgoing properties after the formatter's own response property
+            // and its transport reads only the first: the operation's headers (a streamed file's name and
+            // type) are carried into that one.
+            HttpResponseMessageProperty first = null;
+            foreach (var p in message.Properties)
+            {
+                if (p.Key == HttpResponseMessageProperty.Name && first == null)
+                    first = (HttpResponseMessageProperty)p.Value;
+                else if (p.Key == HttpResponseMessageProperty.Name)
+                    foreach (string header in ((HttpResponseMessageProperty)p.Value).Headers)
+                        first.Headers[header] = ((HttpResponseMessageProperty)p.Value).Headers[header];
+            }
+
             BufferManager bufferManager = BufferManager.CreateBufferManager(0, int.MaxValue);
             ArraySegment<byte> bytes = WriteMessage(message, int.MaxValue, bufferManager, 0);
             stream.Write(bytes.Array, bytes.Offset, bytes.Count);
