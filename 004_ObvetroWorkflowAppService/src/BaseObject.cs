@@ -11,10 +11,8 @@ namespace Obvetro.Workflow.AppService
     /// token), the token it was loaded or created with, the created, modified and deleted stamps,
     /// and the helpers the entities share for GUIDs, dates, enums and bit masks.
     /// </summary>
-    [Serializable]
     public class BaseObject
     {
-        [NonSerialized]
         protected internal Token _token;
         /// <summary>
         /// Set by the constructors that build a new object with a token: saving such an object
@@ -138,10 +136,8 @@ namespace Obvetro.Workflow.AppService
         public int ObjectPermissions { get; set; }
 
         [XmlIgnore]
-        [field: NonSerialized]
         public Exception Exception { get; set; }
 
-        [field: NonSerialized]
         public MetaDataValueList MetaData { get; set; }
 
         /// <summary>
