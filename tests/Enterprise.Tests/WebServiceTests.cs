@@ -293,6 +293,10 @@ namespace Enterprise.Tests
       // The script endpoint wraps the reply in the caller's JSONP callback.
       Assert.Equal("cb(\"OK\");", new WebClient().DownloadString(ConfigurationManager.AppSettings["service_address"] + "script/healthcheck?callback=cb"));
       Assert.Equal(200, (int)open.Get("boot/precache/demo/notification-custom").Json);
+      // Help (Central HelpService): a feature's help gets its search entry on first view, and the help map lists it.
+      string feature = DemoTenant.Unique("orders").Replace(" ", "-");
+      Assert.Contains(open.Get("central/" + BaseObject.NewGuid() + "/demo/help/" + feature).Json, h => (string)h["Title"] == "Search Help For: " + feature);
+      Assert.Contains(open.Get("central/" + BaseObject.NewGuid() + "/demo/help/helpmap").Json, m => (string)m["FeatureID"] == feature);
       Assert.Equal("Unknown cache type nothing.", open.Get("boot/precache/demo/nothing").Error);
       Caller.Reply unloaded = open.Get("boot/precache/no-such-tenant/file");
       Assert.Equal(400, unloaded.Status);

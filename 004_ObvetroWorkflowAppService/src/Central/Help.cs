@@ -10,7 +10,6 @@ namespace Obvetro.Workflow.AppService.Central
 
     #region Help Mapping
 
-    [System.Runtime.Serialization.DataContractAttribute()]
     public class HelpMap : BaseObject
     { 
         [System.Runtime.Serialization.DataMemberAttribute()]
@@ -30,7 +29,6 @@ namespace Obvetro.Workflow.AppService.Central
 
     #endregion
 
-    [System.Runtime.Serialization.DataContractAttribute()]
     public class Help : HelpMap
     {
         [System.Runtime.Serialization.DataMemberAttribute()]
