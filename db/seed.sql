@@ -15,6 +15,7 @@ SELECT UNHEX(REPLACE(UUID(), '-', '')), k, d, NULL, k FROM (
   UNION ALL SELECT 'globaldateformat', '' UNION ALL SELECT 'synchs', '' UNION ALL SELECT 'Theme', ''
   UNION ALL SELECT 'EmailLinkURL', '' UNION ALL SELECT 'EnableFileSecurityChecks', 'Off'
   UNION ALL SELECT 'InactivityLogoutMinutes', '' UNION ALL SELECT 'ResourcePath', '' UNION ALL SELECT 'ResourceURL', ''
+  UNION ALL SELECT 'SSOUrl', ''
 ) keys_;
 
 INSERT INTO DATA_INSTANCE (DATA_INSTANCE_GUID, INSTANCE_NAME, CREATED_DATE)

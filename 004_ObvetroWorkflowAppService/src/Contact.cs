@@ -1252,7 +1252,7 @@ else if (basePath.EndsWith("\\"))
 else
     basePath += "\\..\\";
                     
-                    doc.Load(basePath+"\\notifications.xml");
+                    doc.Load(System.IO.Path.Combine(basePath, "notifications.xml"));
 
                     //if using sso, select a different passwrod Reset email temapltes
                     if (this._token.GetDataInstance().SSOUrl != string.Empty)

@@ -91,6 +91,24 @@ namespace Enterprise.Tests
         new[] { row["EMAIL_TO"], row["EMAIL_FROM"], row["SUCCESS"], row["ERROR_MESSAGE"] });
     }
 
+    // W3's password reset (ContactService.ResetPassword): the new password is stored and mailed with the text of
+    // notifications.xml beside the program.
+    [Fact]
+    public void APasswordResetStoresANewPasswordAndMailsIt()
+    {
+      Token token = DemoTenant.Token();
+      ContactProfile contact = NewContact(token, DemoTenant.Unique("Reset").Replace(" ", ""));
+      string password = new Contact.ContactService(token).ResetPassword(contact);
+
+      Assert.Equal(8, password.Length);
+      Assert.NotNull(new Token.SecurityService().Authenticate(contact.UserName, password, "demo", AuthenticationType.Database));
+      MimeMessage message = null;
+      for (int i = 0; i < 40 && message == null; i++, Thread.Sleep(250))
+        message = Directory.GetFiles(SmtpSink.MailDir).Select(f => MimeMessage.Load(f)).FirstOrDefault(m => m.To.Mailboxes.Any(a => a.Address == contact.Email));
+      Assert.Equal("Your new password", message.Subject);
+      Assert.Contains("as " + contact.UserName + " with the password " + password + ".", message.TextBody);
+    }
+
     [Fact]
     public void ReminderOfARecipientTaskIsFormattedFromTheTaskNotificationAndMailedToTheRecipient()
     {
