@@ -83,6 +83,22 @@ namespace Enterprise.Tests
       return contact;
     }
 
+    // A contact's token as 003's sign-in gives it (NewContact's password is "x").
+    public static Token SignIn(ContactProfile contact)
+    {
+      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
+    }
+
+    // 003 UpdateRule on the rule CreateTask stored with a task's transition from a user task ("do nothing",
+    // Task_State None): the task starts when its source is completed.
+    public static void WhenCompleted(Token token, Task task)
+    {
+      var service = new ConditionService(token);
+      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
+      rule.Value = TaskState.Completed.ToString();
+      service.Update(rule);
+    }
+
     // 003 StartRequest: Create, then Evaluate.
     public static Instance Start(Token token, Process process, string name, out InstanceRecipientTaskList next)
     {

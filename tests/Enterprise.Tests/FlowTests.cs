@@ -29,7 +29,7 @@ namespace Enterprise.Tests
       Task rejected = design.AddTask("Rejected", DesignedProcess.ApprovalType, approve);
       Task join = design.AddTask("Join", DesignedProcess.ApprovalType, left);
       foreach (Task t in new[] { left, right, rejected, join })
-        WhenCompleted(token, t);
+        Engine.WhenCompleted(token, t);
       design.Connect(right, join);
       design.Connect(join, design.End);
       design.Connect(rejected, design.End);
@@ -97,7 +97,7 @@ namespace Enterprise.Tests
         Dynamic(token, 1), Dynamic(token, 4));
       design.Publish();
 
-      Instance instance = Engine.Start(SignIn(requester), design.Process, marker, out InstanceRecipientTaskList next);
+      Instance instance = Engine.Start(Engine.SignIn(requester), design.Process, marker, out InstanceRecipientTaskList next);
 
       InstanceRecipientTask[] assigned = new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(instance.SID)
         .Where(t => t.TaskSID == review.SID).ToArray();
@@ -115,11 +115,6 @@ namespace Enterprise.Tests
       return new Group.GroupService(token).DynamicMemberSelect(id);
     }
 
-    // A user's token as 003's sign-in gives it (Engine.NewContact's password is "x").
-    private static Token SignIn(ContactProfile contact)
-    {
-      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
-    }
 
     // The Approval task's choices, stored as its configuration (iapi.configdata SET: TaskEngine.UpdateTaskConfig).
     private static void Choices(Token token, Task task, params string[] choices)
@@ -128,15 +123,6 @@ namespace Enterprise.Tests
         new[] { new object[] { "Approval", "ApprovalComplete" } }.Concat(choices.Select(c => new object[] { c, "No" })).ToArray());
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the task's transition from a user task ("do nothing",
-    // Task_State None): the task starts when its source is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
     // 003 UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
     private static void Rule(Token token, Task destination, Task source, string field, string value)
@@ -153,7 +139,7 @@ namespace Enterprise.Tests
     // 003 CompleteTask as the recipient: Select, Open, then the task's script_restpost with the posted choice.
     private static object Complete(ContactProfile recipient, InstanceRecipientTask assigned, string choice)
     {
-      Token token = SignIn(recipient);
+      Token token = Engine.SignIn(recipient);
       object posted = new StreamMessageConverter().ConvertStreamMessageToDictionary(
         new MemoryStream(Encoding.UTF8.GetBytes("[{\"approval\":\"" + choice + "\"}]")));
       var service = new InstanceRecipientTask.InstanceRecipientTaskService(token);

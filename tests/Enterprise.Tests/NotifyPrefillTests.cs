@@ -19,7 +19,7 @@ namespace Enterprise.Tests
     private static Token SignIn(Token token, string name, out ContactProfile contact)
     {
       contact = Engine.NewContact(token, name);
-      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
+      return Engine.SignIn(contact);
     }
 
     // 003 SaveTaskNotification: the task's mail settings and text as the notification editor posts them.

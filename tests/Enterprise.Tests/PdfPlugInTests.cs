@@ -26,15 +26,6 @@ namespace Enterprise.Tests
       new TaskEngine(token).UpdateTaskConfig(task.SID, task.PlugInID, rows);
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the task's transition ("do nothing", Task_State None):
-    // the task starts when its source is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
     // Start -> Review (an Approval task of the worker) -> the system tasks given, one after the other -> End.
     private static DesignedProcess ReviewThen(Token token, string marker, ContactProfile worker, out Task review, params (string name, string type)[] steps)
@@ -45,7 +36,7 @@ namespace Enterprise.Tests
       foreach (var step in steps)
       {
         last = design.AddTask(step.name, step.type, last);
-        WhenCompleted(token, last);
+        Engine.WhenCompleted(token, last);
       }
       design.Connect(last, design.End);
       design.AddRecipients(review, DesignedProcess.User(worker));
@@ -90,7 +81,7 @@ namespace Enterprise.Tests
         new InstanceTaskData.InstanceTaskDataService(token).Save(new List<InstanceTaskData> { answer });
         System.Threading.Thread.Sleep(1100);
       }
-      Token signedIn = new Token.SecurityService().Authenticate(worker.UserName, "x", "demo", AuthenticationType.Database);
+      Token signedIn = Engine.SignIn(worker);
       object posted = new StreamMessageConverter().ConvertStreamMessageToDictionary(new MemoryStream(Encoding.UTF8.GetBytes("[{\"approval\":\"Done\"}]")));
       var service = new InstanceRecipientTask.InstanceRecipientTaskService(signedIn);
       service.Open(service.Select(irt.SID).SID);

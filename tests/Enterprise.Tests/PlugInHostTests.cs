@@ -38,21 +38,7 @@ namespace Enterprise.Tests
         new object[][] { header }.Concat(rows).ToArray(), "SET");
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the task's transition from its source ("do nothing",
-    // Task_State None): the task starts when its source is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
-    // A user's token as 003's sign-in gives it (Engine.NewContact's password is "x").
-    private static Token SignIn(ContactProfile contact)
-    {
-      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
-    }
 
     // Start -> Review (an Approval task of the worker) -> the system task of the given type -> End.
     private static DesignedProcess ReviewThen(Token token, string marker, ContactProfile worker, string taskType, out Task review, out Task system)
@@ -60,7 +46,7 @@ namespace Enterprise.Tests
       var design = new DesignedProcess(token, DemoTenant.Unique(marker.Split(' ')[0]));
       review = design.AddTask("Review", DesignedProcess.ApprovalType, design.Start);
       system = design.AddTask(marker.Split(' ')[0], taskType, review);
-      WhenCompleted(token, system);
+      Engine.WhenCompleted(token, system);
       design.Connect(system, design.End);
       design.AddRecipients(review, DesignedProcess.User(worker));
       new TaskEngine(token).UpdateTaskConfig(review.SID, review.PlugInID, new[] { new object[] { "Approval", "ApprovalComplete" }, new object[] { "Done", "No" } });
@@ -85,7 +71,7 @@ namespace Enterprise.Tests
       engine.UpdateDataAttachment(answer, irt, instance.ID);
       new InstanceTaskData.InstanceTaskDataService(token).Save(new List<InstanceTaskData> { answer });
 
-      Token signedIn = SignIn(worker);
+      Token signedIn = Engine.SignIn(worker);
       object posted = new StreamMessageConverter().ConvertStreamMessageToDictionary(new MemoryStream(Encoding.UTF8.GetBytes("[{\"approval\":\"Done\"}]")));
       var service = new InstanceRecipientTask.InstanceRecipientTaskService(signedIn);
       service.Open(service.Select(irt.SID).SID);
@@ -147,7 +133,7 @@ namespace Enterprise.Tests
         var d = new DesignedProcess(token, DemoTenant.Unique("Database"));
         Task pull = d.AddTask("Pull", DatabasePullType, d.Start);
         Task push = d.AddTask("Push", DatabasePushType, pull);
-        WhenCompleted(token, push);
+        Engine.WhenCompleted(token, push);
         d.Connect(push, d.End);
         Configure(token, pull, new[] { "Remote Query", "DatabaseConnectionSID", "ParameterName", "Prefill Field Type", "Prefill Field",
             "Coordinates", "Question ID", "Question Client ID", "Question Label", "Mapping SID" },
@@ -317,7 +303,7 @@ namespace Enterprise.Tests
       Configure(token, remedy, new[] { "Summary", "InitialTask", "AssignedGroup", "IncludeComments", "Attachment" },
         new object[] { "Printer jam " + marker, review.SID, "Service Desk", "True", "No" });
       design.Publish();
-      Token signedIn = SignIn(requester);
+      Token signedIn = Engine.SignIn(requester);
       Instance instance = Engine.Start(signedIn, design.Process, marker, out _);
       new Instance.InstanceService(signedIn).InsertComment(new Instance.Comment { SID = BaseObject.NewGuid(), Subject = "Tray", Message = "Tray 2 jams " + marker }, instance.SID);
 

@@ -31,7 +31,7 @@ namespace Enterprise.Tests
     private static Token SignIn(Token token, string name, out ContactProfile contact)
     {
       contact = Engine.NewContact(token, name);
-      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
+      return Engine.SignIn(contact);
     }
 
     // The task's plug-in settings as its configuration scripts store them (iapi.configdata SET): a header
@@ -49,15 +49,6 @@ namespace Enterprise.Tests
         new object[] { "SendEmail", true }, new object[] { "NotifyPreviousTaskCompleter", false } });
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the task's transition from a user task ("do nothing",
-    // Task_State None): the task starts when its source is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
     // A recipient answers a task as its plug-in's script_restpost does: the answers stored as the task's
     // runtime data (a header row of column names, then a row per answer), then the task completed, which
@@ -311,8 +302,8 @@ namespace Enterprise.Tests
       Task form = design.AddTask("Form", DesignedProcess.ApprovalType, design.Start);
       Task create = design.AddTask("Create profile", UserProfileType, form);
       Task update = design.AddTask("Update profile", UserProfileType, create);
-      WhenCompleted(token, create);
-      WhenCompleted(token, update);
+      Engine.WhenCompleted(token, create);
+      Engine.WhenCompleted(token, update);
       design.Connect(update, design.End);
       design.AddRecipients(form, DesignedProcess.User(applicant));
       Configure(token, create, ProfileSettings(null, true, true, group.SID, form,
@@ -370,7 +361,7 @@ namespace Enterprise.Tests
       Task copy = design.AddTask("Copy", DynamicNotificationType, form);
       foreach (Task t in new[] { notify, copy })
       {
-        WhenCompleted(token, t);
+        Engine.WhenCompleted(token, t);
         design.Connect(t, design.End);
         SaveNotification(token, t, t.Name + " " + marker, "<pf prefill=\"Request|Name\" /> was filled in.");
       }
@@ -411,7 +402,7 @@ namespace Enterprise.Tests
       design.AddRecipients(form, DesignedProcess.User(filler));
       Configure(token, form, new object[] { "Form ID" }, new object[] { questions[0].FormSID });
       Task mail = design.AddTask("Mail the form", FormNotificationType, form);
-      WhenCompleted(token, mail);
+      Engine.WhenCompleted(token, mail);
       design.Connect(mail, design.End);
       design.AddRecipients(mail, DesignedProcess.User(reader));
       Configure(token, mail, new object[] { "Subject", "FormContainingData", "Format", "IncludeComments", "EmailFailure", "Version" },

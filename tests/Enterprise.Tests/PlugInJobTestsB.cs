@@ -34,20 +34,7 @@ namespace Enterprise.Tests
         new[] { new object[] { later.SID, 1 } }, "SET");
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the task's transition from a user task: the task
-    // starts when its source is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
-    private static Token SignIn(ContactProfile contact)
-    {
-      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
-    }
 
     private static InstanceRecipientTask Assigned(Token token, Instance instance, Task task)
     {
@@ -59,7 +46,7 @@ namespace Enterprise.Tests
     // recipient's task opened, then the script run on it.
     private static object Post(ContactProfile recipient, InstanceRecipientTask assigned, string script, object[][] rows)
     {
-      Token token = SignIn(recipient);
+      Token token = Engine.SignIn(recipient);
       InstanceRecipientTask task = new InstanceRecipientTask.InstanceRecipientTaskService(token).Open(assigned.SID);
       return new TaskEngine(token).ExecTaskInEngine(task, new[] { new object[] { script, rows } }, TaskAction.Execute);
     }
@@ -85,7 +72,7 @@ namespace Enterprise.Tests
     // (iapi.taskstatus, which evaluates the request).
     private static void Answer(ContactProfile recipient, InstanceRecipientTask assigned, params object[][] rows)
     {
-      Token token = SignIn(recipient);
+      Token token = Engine.SignIn(recipient);
       InstanceRecipientTask task = new InstanceRecipientTask.InstanceRecipientTaskService(token).Open(assigned.SID);
       var engine = new TaskEngine(token);
       engine.ExecuteCoreServiceAction(task, "iapi.runtimedata", rows, "SET");
@@ -125,7 +112,7 @@ namespace Enterprise.Tests
     private static Task Then(Token token, DesignedProcess design, string name, string type, Task source)
     {
       Task task = design.AddTask(name, type, source);
-      WhenCompleted(token, task);
+      Engine.WhenCompleted(token, task);
       return task;
     }
 

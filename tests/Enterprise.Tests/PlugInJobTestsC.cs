@@ -19,17 +19,12 @@ namespace Enterprise.Tests
     private const string ChildProcessType = "3ca34a27-2b31-4243-93f2-fe436083210a"; // plugins/ChildProcess/task_childprocess.xml
     private const string TaskSchedulerType = "786edbd7-3ccd-42cf-82da-1ac265f7132d"; // plugins/TaskScheduler/task_taskscheduler.xml
 
-    // A user's token as 003's sign-in gives it (Engine.NewContact's password is "x").
-    private static Token SignIn(ContactProfile contact)
-    {
-      return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
-    }
 
     // 003 CompleteTask / ExecuteTask as the recipient: the task selected and opened, then the named script of its
     // template run in the engine with the posted data.
     private static object Run(ContactProfile recipient, InstanceRecipientTask assigned, string script, object posted)
     {
-      Token token = SignIn(recipient);
+      Token token = Engine.SignIn(recipient);
       var service = new InstanceRecipientTask.InstanceRecipientTaskService(token);
       InstanceRecipientTask task = service.Select(assigned.SID);
       service.Open(task.SID);
@@ -66,15 +61,6 @@ namespace Enterprise.Tests
       return (string)DemoTenant.Rows("SELECT INSTANCE_STATE FROM INSTANCE WHERE INSTANCE_GUID = @g", "@g", DbType.Guid, instanceSid).Rows[0][0];
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the task's transition ("do nothing", Task_State None):
-    // the task starts when its source is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
     // 003 UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
     private static void Rule(Token token, Task destination, Task source, string field, string value)
@@ -105,7 +91,7 @@ namespace Enterprise.Tests
       Task rejected = design.AddTask("Rejected", DesignedProcess.ApprovalType, approve);
       foreach (Task t in new[] { approved, rejected })
       {
-        WhenCompleted(token, t);
+        Engine.WhenCompleted(token, t);
         design.Connect(t, design.End);
         design.AddRecipients(t, DesignedProcess.User(approver));
       }
@@ -159,7 +145,7 @@ namespace Enterprise.Tests
       var parent = new DesignedProcess(token, "Parent " + marker);
       Task ask = parent.AddTask("Ask", DesignedProcess.ApprovalType, parent.Start);
       Task launch = parent.AddTask("Launch", LaunchRequestType, ask);
-      WhenCompleted(token, launch);
+      Engine.WhenCompleted(token, launch);
       parent.Connect(launch, parent.End);
       parent.AddRecipients(ask, DesignedProcess.User(approver));
       new TaskEngine(token).UpdateTaskConfig(ask.SID, DesignedProcess.ApprovalType,
@@ -183,7 +169,7 @@ namespace Enterprise.Tests
       string childSid = BaseObject.ParseGuid(row["INSTANCE_GUID"]);
       InstanceRecipientTask reviewing = Assigned(token, childSid, review);
       Assert.Equal(approver.SID, reviewing.UserSID);
-      PrefillValue[] prefilled = new TaskEngine(SignIn(approver)).GetTaskPrefillValuesByPriority(review.SID, reviewing.SID, null, null);
+      PrefillValue[] prefilled = new TaskEngine(Engine.SignIn(approver)).GetTaskPrefillValuesByPriority(review.SID, reviewing.SID, null, null);
       Assert.Equal(new object[] { "Approval", "Approve" }, prefilled.SelectMany(v => new[] { v.ClientID, v.Value }));
     }
 
@@ -208,7 +194,7 @@ namespace Enterprise.Tests
       new TaskEngine(token).UpdateTaskConfig(sub.SID, ChildProcessType, new[] { new object[] { "Process ID" }, new object[] { child.Process.SID } });
       Task after = NewTask(token, parent, "After");
       ConnectFrom(token, sub, after);
-      WhenCompleted(token, after);
+      Engine.WhenCompleted(token, after);
       parent.Connect(after, parent.End);
       parent.AddRecipients(after, DesignedProcess.User(worker));
       foreach (Task t in new[] { step, after })
@@ -263,7 +249,7 @@ namespace Enterprise.Tests
       var design = new DesignedProcess(token, marker);
       Task schedule = design.AddTask("Schedule", TaskSchedulerType, design.Start);
       Task followUp = design.AddTask("Follow-up", DesignedProcess.ApprovalType, schedule);
-      WhenCompleted(token, followUp);
+      Engine.WhenCompleted(token, followUp);
       design.Connect(followUp, design.End);
       design.AddRecipients(schedule, DesignedProcess.User(worker));
       design.AddRecipients(followUp, DesignedProcess.User(worker));

@@ -61,10 +61,7 @@ namespace Enterprise.Tests
       var scheduling = new DesignedProcess(token, marker + " scheduled");
       Task schedule = scheduling.AddTask("Schedule " + marker, "786edbd7-3ccd-42cf-82da-1ac265f7132d", scheduling.Start);
       Task followUp = scheduling.AddTask("Follow-up " + marker, DesignedProcess.ApprovalType, schedule);
-      var rules = new ConditionService(token);
-      Condition rule = rules.List(followUp.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString(); // 003 UpdateRule: Follow-up starts when Schedule completes
-      rules.Update(rule);
+      Engine.WhenCompleted(token, followUp); // 003 UpdateRule: Follow-up starts when Schedule completes
       scheduling.Connect(followUp, scheduling.End);
       scheduling.AddRecipients(schedule, DesignedProcess.User(worker));
       scheduling.AddRecipients(followUp, DesignedProcess.User(worker));
@@ -73,7 +70,7 @@ namespace Enterprise.Tests
       scheduling.Publish();
       Instance scheduled = Engine.Start(token, scheduling.Process, "Scheduled " + marker, out _);
       // 003 ExecuteTask as the worker: the task's script_restpost with the picked [date, hour, AM/PM, zone].
-      Token workerToken = new Token.SecurityService().Authenticate(worker.UserName, "x", "demo", AuthenticationType.Database);
+      Token workerToken = Engine.SignIn(worker);
       InstanceRecipientTask scheduler = new InstanceRecipientTask.InstanceRecipientTaskService(workerToken).Select(Assigned(token, scheduled, schedule).SID);
       new TaskEngine(workerToken).ExecTaskInEngine(scheduler, new[] { new object[] { "script_restpost",
         new[] { new object[] { DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), "9", "AM", "Etc/UTC" } } } }, TaskAction.Execute);

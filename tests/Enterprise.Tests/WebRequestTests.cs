@@ -30,7 +30,7 @@ namespace Enterprise.Tests
         Design = new DesignedProcess(token, marker);
         Request = Design.AddTask("Request", DesignedProcess.ApprovalType, Design.Start);
         Approve = Design.AddTask("Approve", DesignedProcess.ApprovalType, Request);
-        WhenCompleted(token, Approve);
+        Engine.WhenCompleted(token, Approve);
         Design.Connect(Approve, Design.End);
         Design.AddRecipients(Request, new Group.GroupService(token).DynamicMemberSelect(1));
         Design.AddRecipients(Approve, DesignedProcess.User(Approver));
@@ -76,14 +76,6 @@ namespace Enterprise.Tests
       });
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with the transition from a user task: start when it is completed.
-    private static void WhenCompleted(Token token, Task task)
-    {
-      var service = new ConditionService(token);
-      Condition rule = service.List(task.SID, TransitionType.Initiating).Single(c => c.FieldType == "Task_State" && c.Value == "None");
-      rule.Value = TaskState.Completed.ToString();
-      service.Update(rule);
-    }
 
     private static string State(string instance)
     {
