@@ -42,7 +42,7 @@ namespace MelreTix.Service
             GuestInstance(di);
             var oauth = new OAuthService();
             string requestToken = TokenOf(oauth.CreateRequestTokenSecret(_consumer));
-            oauth.AuthorizeRequestToken(null, requestToken, di, true, EndpointContext.GuestUser);
+            oauth.AuthorizeRequestToken(null, requestToken, di, true, Obvetro.Common.Constants.EndpointAccess.GUEST_ENDPOINT);
             return JsonConvert.SerializeObject(new object[] { null, TempGuestTokenSeconds, requestToken });
         }
 
@@ -54,7 +54,7 @@ namespace MelreTix.Service
         {
             Token guest = GuestInstance(di);
             int expires = (int)(DateTime.UtcNow.AddSeconds(GuestTokenSeconds) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-            string accessToken = TokenOf(IssueAccessToken(guest.UserID, di, expires, EndpointContext.GuestUser));
+            string accessToken = TokenOf(IssueAccessToken(guest.UserID, di, expires, Obvetro.Common.Constants.EndpointAccess.GUEST_ENDPOINT));
             return JsonConvert.SerializeObject(new object[] { guest.UserID, GuestTokenSeconds, accessToken });
         }
 

@@ -192,12 +192,12 @@ namespace Enterprise.Tests
         new[] { "FileKey", "FileName", "QuestionLabel", "TaskSID", "FilePath" }.Select(k => listed[k].ToString()));
       Assert.Equal(text, admin.Get("files/stream/", "owner_sid", instance.SID, "owner_type", "instance", "object_sid", answer.SID, "object_type", "data", "file_id", second).Body);
 
-      // Its external link (unsigned: only oauth_token): a guest-level token opens it; the attachment-level token
-      // that notifications and the Remedy plug-in put in such links is refused, as is an unknown token.
+      // Its external link (unsigned: only oauth_token), as the Remedy plug-in makes it with the tenant's
+      // FileAccessToken (an attachment-level token), opens it; a guest's token is refused, as is an unknown token.
       Func<string, Tuple<int, byte[], WebHeaderCollection>> external = linkToken => Raw("GET", "files/streamexternal/", null, null,
         "owner_sid", instance.SID, "object_sid", answer.SID, "oauth_token", linkToken);
-      Assert.Equal(content, external(new OAuthService().GenerateRestrictedAccessToken(token.DataID, token.UserID, new[] { 1 })).Item2);
-      Assert.Equal("You do not have access to this file.", Error(external(new OAuthService().GenerateRestrictedAccessToken(token.DataID, token.UserID, new[] { 4 }))));
+      Assert.Equal(content, external((string)new TaskEngine(token).GetDataInstanceSetting("FileAccessToken")).Item2);
+      Assert.Equal("You do not have access to this file.", Error(external(new OAuthService().GenerateRestrictedAccessToken(token.DataID, token.UserID, new[] { Obvetro.Common.Constants.EndpointAccess.GUEST_ENDPOINT }))));
       Assert.StartsWith("Invalid token access attempted.", Error(external(Guid.NewGuid().ToString("N"))));
 
       // Verified with a place to move it to: moved into that folder (attachments_path) of the tenant.

@@ -264,7 +264,7 @@ namespace Enterprise.Tests
       {
         allowGuest.Value = "yes";
         JArray guest = JArray.Parse(consumer.Get("request_guest_token/demo").Text);
-        Assert.Equal(Tuple.Create(guest[0].ToString(), true), AccessToken(guest[2].ToString(), MelreTix.Service.Core.EndpointContext.GuestUser));
+        Assert.Equal(Tuple.Create(guest[0].ToString(), true), AccessToken(guest[2].ToString(), Obvetro.Common.Constants.EndpointAccess.GUEST_ENDPOINT));
         Assert.Equal("64ec8fc9-b426-4376-a1a4-3ad16f0f9906", guest[0].ToString());
         JArray temporary = JArray.Parse(consumer.Get("request_temp_guest_token", "di", "demo").Text);
         Assert.Equal(3600, (int)temporary[1]);
