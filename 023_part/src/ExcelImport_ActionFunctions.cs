@@ -5,8 +5,6 @@ using System.Dynamic;
 using System.Transactions;
 using System.Configuration;
 using Obvetro.Common;
-using System.IO;
-using ExcelDataReader;
 using System.Data;
 using MelreTix.TaskPlugin;
 using MelreTix.TaskPlugin.Files;
@@ -285,24 +283,7 @@ public partial class ExcelImport
             //If the file path is not a temp directory then it's in the cloud storage and we need to copy it to a local directory first
             fileLoc = CallServiceAction("iapi.getlocalfilepath", filePath) as string;
         }
-        // ExcelDataReader in place of the ACE OLE DB provider (Windows only): one table per sheet,
-        // named as ACE names it ("Sheet1$"), the first row as data (HDR=NO) and every cell as
-        // text (IMEX=1).
-        var workbook = new DataSet();
-        using (var stream = File.OpenRead(fileLoc))
-        using (var reader = ExcelReaderFactory.CreateReader(stream))
-        {
-            do
-            {
-                var sheet = workbook.Tables.Add(reader.Name + "$");
-                while (reader.Read())
-                {
-                    while (sheet.Columns.Count < reader.FieldCount) sheet.Columns.Add();
-                    sheet.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)?.ToString()).ToArray());
-                }
-            } while (reader.NextResult());
-        }
-        return workbook;
+        return ReadWorkbook(fileLoc);
     }
 
     private string[] LoadSchemaFromFile()

@@ -346,6 +346,30 @@ namespace MelreTix.TaskPlugin
         }
 
         /// <summary>
+        /// Reads a workbook with ExcelDataReader in place of the ACE OLE DB provider (Windows only):
+        /// one table per sheet, named as ACE names it ("Sheet1$"), the first row as data (HDR=NO) and
+        /// every cell as text (IMEX=1).
+        /// </summary>
+        protected static System.Data.DataSet ReadWorkbook(string path)
+        {
+            var workbook = new System.Data.DataSet();
+            using (var stream = System.IO.File.OpenRead(path))
+            using (var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(stream))
+            {
+                do
+                {
+                    var sheet = workbook.Tables.Add(reader.Name + "$");
+                    while (reader.Read())
+                    {
+                        while (sheet.Columns.Count < reader.FieldCount) sheet.Columns.Add();
+                        sheet.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)?.ToString()).ToArray());
+                    }
+                } while (reader.NextResult());
+            }
+            return workbook;
+        }
+
+        /// <summary>
         /// Maps a question type to the matching mapping data type.
         /// </summary>
         protected string QuestionToDataType(string questionType)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.IO;
-using ExcelDataReader;
 using System.Linq;
 
 namespace MelreTix.TaskPlugin
@@ -447,24 +446,7 @@ namespace MelreTix.TaskPlugin
             {
                 localPath = CallServiceAction("iapi.getlocalfilepath", filePath) as string;
             }
-            // ExcelDataReader in place of the ACE OLE DB provider (Windows only): one table per
-            // sheet, named as ACE names it ("Sheet1$"), the first row as data (HDR=NO) and every
-            // cell as text (IMEX=1).
-            var workbook = new DataSet();
-            using (var stream = File.OpenRead(localPath))
-            using (var reader = ExcelReaderFactory.CreateReader(stream))
-            {
-                do
-                {
-                    var sheet = workbook.Tables.Add(reader.Name + "$");
-                    while (reader.Read())
-                    {
-                        while (sheet.Columns.Count < reader.FieldCount) sheet.Columns.Add();
-                        sheet.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)?.ToString()).ToArray());
-                    }
-                } while (reader.NextResult());
-            }
-            return workbook;
+            return ReadWorkbook(localPath);
         }
         public object GetLaunchedFormTaskList(object[][] passedTaskData)
         {
