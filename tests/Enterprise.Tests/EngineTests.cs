@@ -99,6 +99,18 @@ namespace Enterprise.Tests
       service.Update(rule);
     }
 
+    // 003 UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
+    public static void Rule(Token token, Task destination, Task source, string field, string value)
+    {
+      var service = new ConditionService(token);
+      var rule = new Condition { ConditionType = ConditionType.Transition, MatchOrder = 0, DestinationTaskSID = destination.SID,
+        DestinationAction = TransitionType.Initiating, ReferenceID = source.SID, ReferenceType = ConditionReferenceType.Task,
+        FieldType = ConditionFieldType.Task_Input.ToString(), Field = field, Operator = ConditionOperator.Is, Value = value,
+        DataType = ConditionDataType.String };
+      rule.Ordinal = service.List(destination.SID, rule.DestinationAction).Count(c => string.IsNullOrEmpty(c.MatchGuid)) + 1;
+      service.Insert(rule);
+    }
+
     // 003 StartRequest: Create, then Evaluate.
     public static Instance Start(Token token, Process process, string name, out InstanceRecipientTaskList next)
     {

@@ -33,9 +33,9 @@ namespace Enterprise.Tests
       design.Connect(right, join);
       design.Connect(join, design.End);
       design.Connect(rejected, design.End);
-      Rule(token, left, approve, "Approval", "Approve");
-      Rule(token, right, approve, "Approval", "Approve");
-      Rule(token, rejected, approve, "Approval", "Reject");
+      Engine.Rule(token, left, approve, "Approval", "Approve");
+      Engine.Rule(token, right, approve, "Approval", "Approve");
+      Engine.Rule(token, rejected, approve, "Approval", "Reject");
       design.AddRecipients(approve, DesignedProcess.User(approver));
       foreach (Task t in new[] { left, right, rejected, join })
         design.AddRecipients(t, DesignedProcess.User(worker));
@@ -123,18 +123,6 @@ namespace Enterprise.Tests
         new[] { new object[] { "Approval", "ApprovalComplete" } }.Concat(choices.Select(c => new object[] { c, "No" })).ToArray());
     }
 
-
-    // 003 UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
-    private static void Rule(Token token, Task destination, Task source, string field, string value)
-    {
-      var service = new ConditionService(token);
-      var rule = new Condition { ConditionType = ConditionType.Transition, MatchOrder = 0, DestinationTaskSID = destination.SID,
-        DestinationAction = TransitionType.Initiating, ReferenceID = source.SID, ReferenceType = ConditionReferenceType.Task,
-        FieldType = ConditionFieldType.Task_Input.ToString(), Field = field, Operator = ConditionOperator.Is, Value = value,
-        DataType = ConditionDataType.String };
-      rule.Ordinal = service.List(destination.SID, rule.DestinationAction).Count(c => string.IsNullOrEmpty(c.MatchGuid)) + 1;
-      service.Insert(rule);
-    }
 
     // 003 CompleteTask as the recipient: Select, Open, then the task's script_restpost with the posted choice.
     private static object Complete(ContactProfile recipient, InstanceRecipientTask assigned, string choice)

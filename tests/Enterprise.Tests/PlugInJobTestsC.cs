@@ -62,18 +62,6 @@ namespace Enterprise.Tests
     }
 
 
-    // 003 UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
-    private static void Rule(Token token, Task destination, Task source, string field, string value)
-    {
-      var service = new ConditionService(token);
-      var rule = new Condition { ConditionType = ConditionType.Transition, MatchOrder = 0, DestinationTaskSID = destination.SID,
-        DestinationAction = TransitionType.Initiating, ReferenceID = source.SID, ReferenceType = ConditionReferenceType.Task,
-        FieldType = ConditionFieldType.Task_Input.ToString(), Field = field, Operator = ConditionOperator.Is, Value = value,
-        DataType = ConditionDataType.String };
-      rule.Ordinal = service.List(destination.SID, rule.DestinationAction).Count(c => string.IsNullOrEmpty(c.MatchGuid)) + 1;
-      service.Insert(rule);
-    }
-
     // 007: the approver's choice completes the task and picks its branch; with RequireComments set to Required
     // (Approval.SaveOptions' key) a choice needs its comment. The inbox's post (003 CompleteTask, script_restpost)
     // carries none: PostDataFromREST saves through SaveData(null), which throws where comments are Required, so
@@ -95,8 +83,8 @@ namespace Enterprise.Tests
         design.Connect(t, design.End);
         design.AddRecipients(t, DesignedProcess.User(approver));
       }
-      Rule(token, approved, approve, "Approval", "Approve");
-      Rule(token, rejected, approve, "Approval", "Reject");
+      Engine.Rule(token, approved, approve, "Approval", "Approve");
+      Engine.Rule(token, rejected, approve, "Approval", "Reject");
       design.AddRecipients(approve, DesignedProcess.User(approver));
       new TaskEngine(token).UpdateTaskConfig(approve.SID, DesignedProcess.ApprovalType, new[]
       {

@@ -87,30 +87,7 @@ namespace Enterprise.Tests
     {
       string url = ConfigurationManager.AppSettings["service_address"] + "json/" + path + "?"
         + string.Join("&", Enumerable.Range(0, query.Length / 2).Select(i => query[2 * i] + "=" + Uri.EscapeDataString(query[2 * i + 1])));
-      var request = (HttpWebRequest)WebRequest.Create(url);
-      request.Method = method;
-      if (body != null)
-      {
-        request.ContentType = contentType;
-        byte[] bytes = Encoding.UTF8.GetBytes(body);
-        using (Stream s = request.GetRequestStream())
-          s.Write(bytes, 0, bytes.Length);
-      }
-      HttpWebResponse response;
-      try
-      {
-        response = (HttpWebResponse)request.GetResponse();
-      }
-      catch (WebException e) when (e.Response != null)
-      {
-        response = (HttpWebResponse)e.Response;
-      }
-      using (response)
-      using (var read = new MemoryStream())
-      {
-        response.GetResponseStream().CopyTo(read);
-        return Tuple.Create((int)response.StatusCode, read.ToArray(), response.Headers);
-      }
+      return Caller.Call(method, url, body, contentType);
     }
 
     private static string Error(Tuple<int, byte[], WebHeaderCollection> reply)

@@ -103,7 +103,15 @@ namespace Enterprise.Tests
       using (var hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Encode(_secret) + "&" + Encode(TokenSecret ?? ""))))
         p.Add(new KeyValuePair<string, string>("oauth_signature", Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(signatureBase)))));
 
-      var request = (HttpWebRequest)WebRequest.Create(url + "?" + string.Join("&", p.Select(kv => Encode(kv.Key) + "=" + Encode(kv.Value))));
+      Tuple<int, byte[], WebHeaderCollection> reply = Call(method, url + "?" + string.Join("&", p.Select(kv => Encode(kv.Key) + "=" + Encode(kv.Value))), body, contentType);
+      using (var reader = new StreamReader(new MemoryStream(reply.Item2)))
+        return new Reply { Status = reply.Item1, Body = reader.ReadToEnd() };
+    }
+
+    // One HTTP call, the reply of an error status included: status, bytes and headers.
+    internal static Tuple<int, byte[], WebHeaderCollection> Call(string method, string url, string body, string contentType)
+    {
+      var request = (HttpWebRequest)WebRequest.Create(url);
       request.Method = method;
       if (body != null)
       {
@@ -122,8 +130,11 @@ namespace Enterprise.Tests
         response = (HttpWebResponse)e.Response;
       }
       using (response)
-      using (var reader = new StreamReader(response.GetResponseStream()))
-        return new Reply { Status = (int)response.StatusCode, Body = reader.ReadToEnd() };
+      using (var read = new MemoryStream())
+      {
+        response.GetResponseStream().CopyTo(read);
+        return Tuple.Create((int)response.StatusCode, read.ToArray(), response.Headers);
+      }
     }
 
     // The "oauth_token=...&oauth_token_secret=..." reply of the token operations becomes this caller's token.
