@@ -24,6 +24,10 @@ mongo_port=${MONGO_PORT:-27018}
 mkdir -p "$run"
 
 alive() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
+# Waits up to ten seconds for a listener on 127.0.0.1:$1.
+wait_port() { for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && break; sleep 0.25; done; }
+# Prints the first python3 that can import the module $1; fails where none can.
+python_with() { local py; for py in python3 /usr/bin/python3; do "$py" -c "import $1" 2>/dev/null && { echo "$py"; return 0; }; done; return 1; }
 
 start_db() {
   alive "$run/mariadb.pid" && return 0
@@ -133,7 +137,7 @@ service anvil {
 }
 CNF
   dovecot -c "$d/dovecot.conf" </dev/null >>"$run/dovecot.log" 2>&1
-  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$imap_port") 2>/dev/null && break; sleep 0.25; done
+  wait_port "$imap_port"
 }
 
 # The SMTP sink on 127.0.0.1:smtp_port (aiosmtpd from Debian's python3-aiosmtpd, no TLS, no login): every
@@ -142,15 +146,12 @@ CNF
 start_smtp() {
   alive "$run/smtp.pid" && return 0
   local py
-  for py in python3 /usr/bin/python3 ""; do
-    [ -n "$py" ] && "$py" -c 'import aiosmtpd' 2>/dev/null && break
-  done
-  [ -n "$py" ] || { echo "python3-aiosmtpd not installed: no SMTP host" >&2; return 0; }
+  py=$(python_with aiosmtpd) || { echo "python3-aiosmtpd not installed: no SMTP host" >&2; return 0; }
   mkdir -p "$run/smtp/mail/new" "$run/smtp/mail/cur" "$run/smtp/mail/tmp"
   "$py" -m aiosmtpd -n -l "127.0.0.1:$smtp_port" -c aiosmtpd.handlers.Mailbox "$run/smtp/mail" \
     </dev/null >>"$run/smtp.log" 2>&1 &
   echo $! > "$run/smtp.pid"
-  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$smtp_port") 2>/dev/null && break; sleep 0.25; done
+  wait_port "$smtp_port"
 }
 
 # slapd (stands in for Active Directory) on ldap://127.0.0.1:ldap_port/, config (cn=config, slapd -F) and
@@ -174,7 +175,7 @@ start_ldap() {
     touch "$d/ready"
   fi
   "$slapd" -F "$d/config" -h "ldap://127.0.0.1:$ldap_port/" </dev/null >>"$run/slapd.log" 2>&1
-  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$ldap_port") 2>/dev/null && break; sleep 0.25; done
+  wait_port "$ldap_port"
 }
 
 # The FTP server on 127.0.0.1:ftp_port (pyftpdlib from Debian's python3-pyftpdlib; passive mode, no TLS):
@@ -183,15 +184,12 @@ start_ldap() {
 start_ftp() {
   alive "$run/ftp.pid" && return 0
   local py
-  for py in python3 /usr/bin/python3 ""; do
-    [ -n "$py" ] && "$py" -c 'import pyftpdlib' 2>/dev/null && break
-  done
-  [ -n "$py" ] || { echo "python3-pyftpdlib not installed: no FTP host" >&2; return 0; }
+  py=$(python_with pyftpdlib) || { echo "python3-pyftpdlib not installed: no FTP host" >&2; return 0; }
   mkdir -p "$run/ftp/root/incoming"
   "$py" -m pyftpdlib -i 127.0.0.1 -p "$ftp_port" -w -d "$run/ftp/root" -u transfer -P transfer \
     </dev/null >>"$run/ftp.log" 2>&1 &
   echo $! > "$run/ftp.pid"
-  for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$ftp_port") 2>/dev/null && break; sleep 0.25; done
+  wait_port "$ftp_port"
 }
 
 # The stand-ins of stubs/ (python3's standard library only): the SOAP ticket service of
@@ -212,7 +210,7 @@ start_stubs() {
   start_stub mongo "$root/stubs/MongoServer/mongo_server.py" "$mongo_port" "$run/mongo"
   local port
   for port in "$soap_port" "$sharepoint_port" "$mongo_port"; do
-    for _ in $(seq 1 40); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.25; done
+    wait_port "$port"
   done
 }
 
