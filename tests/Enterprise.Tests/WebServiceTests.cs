@@ -113,6 +113,9 @@ namespace Enterprise.Tests
     {
       var request = (HttpWebRequest)WebRequest.Create(url);
       request.Method = method;
+      // Each test class opens and closes its own host on the same port: a kept-alive connection to the closed one
+      // would fail the next class's first call.
+      request.KeepAlive = false;
       if (body != null)
       {
         request.ContentType = contentType;
