@@ -113,8 +113,8 @@ namespace Enterprise.Tests
     {
       var request = (HttpWebRequest)WebRequest.Create(url);
       request.Method = method;
-      // Each test class opens and closes its own host on the same port: a kept-alive connection to the closed one
-      // would fail the next class's first call.
+      // A kept-alive connection that the host has closed meanwhile (idle while a test works in-process, or the host of
+      // an earlier test class closed) would fail the call: each call opens its own.
       request.KeepAlive = false;
       if (body != null)
       {
