@@ -481,9 +481,9 @@ public class Approval : Task_Base
             else
                 _selectedValue = objValue.ToString();
 
-            // SaveData is passed null, so the comments row is never reached safely here: when
-            // RequireComments is Required or Optional, data[0][0] throws on the null array.
-            return SaveData(null);
+            // The comments come in the row after the choice's, if any.
+            var objComments = passedData.ElementAtOrDefault(1)?[2];
+            return SaveData(new[] { new object[] { objComments is XmlNode[] ? ((XmlNode[])objComments)[0].Value : objComments?.ToString() } });
 
         }
         else
@@ -499,9 +499,8 @@ public class Approval : Task_Base
             //Get selected value
             _selectedValue = passedData.ElementAt(0).Values.First().ToString();
 
-            // Same path as the SOAP post: a null data array means a comments setting of Required
-            // or Optional makes SaveData throw.
-            return SaveData(null);
+            // The comments are the posted object's value after the choice, if any.
+            return SaveData(new[] { new object[] { passedData.ElementAt(0).Values.ElementAtOrDefault(1)?.ToString() } });
 
         }
         else

@@ -62,13 +62,11 @@ namespace Enterprise.Tests
     }
 
 
-    // 007: the approver's choice completes the task and picks its branch; with RequireComments set to Required
-    // (Approval.SaveOptions' key) a choice needs its comment. The inbox's post (003 CompleteTask, script_restpost)
-    // carries none: PostDataFromREST saves through SaveData(null), which throws where comments are Required, so
-    // the task stays open with nothing written. The e-mailed choice with its comment (003 ApproveTaskWithComments
-    // from the comment page 003 shows for Required: script_emailapprove with [choice link, comments]) completes it.
+    // 007: the approver's choice completes the task and picks its branch; with RequireComments Required or Optional
+    // (Approval.SaveOptions' key) the inbox's post (003 CompleteTask, script_restpost) saves the comment posted beside
+    // the choice, and with Optional a choice posted without one completes the task too.
     [Fact]
-    public void ARejectWithItsRequiredCommentCompletesTheApprovalAndPicksTheRejectBranch()
+    public void AnInboxChoiceWithItsCommentCompletesTheApprovalAndPicksItsBranch()
     {
       Token token = DemoTenant.Token();
       string marker = DemoTenant.Unique("Approval");
@@ -86,28 +84,33 @@ namespace Enterprise.Tests
       Engine.Rule(token, approved, approve, "Approval", "Approve");
       Engine.Rule(token, rejected, approve, "Approval", "Reject");
       design.AddRecipients(approve, DesignedProcess.User(approver));
-      new TaskEngine(token).UpdateTaskConfig(approve.SID, DesignedProcess.ApprovalType, new[]
+      foreach (string comments in new[] { "Required", "Optional" })
       {
-        new object[] { "AllowEmail", "RequireComments", "Approval", "ApprovalComplete" },
-        new object[] { "Yes", "Required", "Approve", null },
-        new object[] { null, null, "Reject", null },
-      });
-      design.Publish();
-      Instance instance = Engine.Start(token, design.Process, marker, out _);
-      InstanceRecipientTask irt = Assigned(token, instance.SID, approve);
+        new TaskEngine(token).UpdateTaskConfig(approve.SID, DesignedProcess.ApprovalType, new[]
+        {
+          new object[] { "RequireComments", "Approval", "ApprovalComplete" },
+          new object[] { comments, "Approve", null },
+          new object[] { null, "Reject", null },
+        });
+        design.Publish();
+        Instance instance = Engine.Start(token, design.Process, marker + comments, out _);
+        InstanceRecipientTask irt = Assigned(token, instance.SID, approve);
 
-      Assert.ThrowsAny<Exception>(() => Run(approver, irt, "script_restpost", Posted("[{\"approval\": \"Reject\"}]")));
-      Assert.Equal(new[] { "Approve" }, Open(token, instance.SID));
-      Assert.Empty(Data(irt.SID, "DATA_PROPERTY"));
-
-      // The choice's link in the approval mail is the SID of its Approval setting (iapi.configdatawithguid).
-      string reject = new TaskAttributeService(token).List(approve.SID, null).Single(a => a.KeyID == "Approval" && a.Value == "Reject").SID;
-      Run(approver, irt, "script_emailapprove", new object[] { reject, "Not this quarter " + marker });
-
-      Assert.Equal(TaskState.Completed, Assigned(token, instance.SID, approve).TaskState);
-      Assert.Equal(new[] { new object[] { "Approval", "Reject" }, new object[] { "ApprovalComments", "Not this quarter " + marker } },
-        Data(irt.SID, "DATA_PROPERTY, DATA_VALUE"));
-      Assert.Equal(new[] { "Rejected" }, Open(token, instance.SID));
+        if (comments == "Required")
+        {
+          Run(approver, irt, "script_restpost", Posted("[{\"approval\": \"Reject\", \"comments\": \"Not this quarter " + marker + "\"}]"));
+          Assert.Equal(new[] { new object[] { "Approval", "Reject" }, new object[] { "ApprovalComments", "Not this quarter " + marker } },
+            Data(irt.SID, "DATA_PROPERTY, DATA_VALUE"));
+          Assert.Equal(new[] { "Rejected" }, Open(token, instance.SID));
+        }
+        else
+        {
+          Run(approver, irt, "script_restpost", Posted("[{\"approval\": \"Approve\"}]"));
+          Assert.Contains(new object[] { "Approval", "Approve" }, Data(irt.SID, "DATA_PROPERTY, DATA_VALUE"));
+          Assert.Equal(new[] { "Approved" }, Open(token, instance.SID));
+        }
+        Assert.Equal(TaskState.Completed, Assigned(token, instance.SID, approve).TaskState);
+      }
     }
 
     // 024: a Launch Request task starts a request of another process with the answers of the form it names
