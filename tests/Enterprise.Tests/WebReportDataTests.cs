@@ -65,6 +65,8 @@ namespace Enterprise.Tests
       string createdBy = summary.Single(r => r[0] == "CreatedByName")[2];
       Assert.StartsWith("Admin ", createdBy);
       Assert.Equal(createdBy, summary.Single(r => r[0] == "ModifiedByName")[2]);
+      // Listed among the reports, found by its name (reports/list/, not reports/{report_sid}/).
+      Assert.Equal(sid, admin.Get("reports/list/", "report_type", "0", "search", added.Name, "start", "0", "count", "25").Json["Items"].Single()["SID"].ToString());
 
       // Run: the process's requests of the window that the filter keeps, in the column's sort, then sorted by
       // the caller on the computed Requester; a user without a role may not run it.
