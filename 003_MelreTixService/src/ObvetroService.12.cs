@@ -303,13 +303,14 @@ namespace MelreTix.Service
                 string settingsKey = systemSetting[0][1].ToString();
                 string settingsValue = systemSetting[1][1].ToString();
                 
-                // if the field is the Email Password and contains the updated string value
-                if (string.Equals(settingsKey, "EmailPassword", StringComparison.OrdinalIgnoreCase) && settingsValue == MASKED_PASSWORD)
+                // if the field (settingsKey is its SID) is the Email Password and contains the masked string value
+                if (settingsValue == MASKED_PASSWORD && string.Equals(sysSettings.List().FirstOrDefault(s => s.SID == settingsKey)?.Key, "EmailPassword", StringComparison.OrdinalIgnoreCase))
                 {   // leave out the masked password from being updated
                     return success;
                 }
                 
                 sysSettings.UpdateSystemSetting(settingsKey, settingsValue);
+                success = true;
                 RefreshDataInstanceCache();
             }
             catch (Exception ex)

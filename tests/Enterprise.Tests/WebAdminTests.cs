@@ -106,15 +106,22 @@ namespace Enterprise.Tests
         List<Dictionary<string, JToken>> settings = Rows(Items(admin.Get("systemsettings/list")));
         Assert.Equal("***************", settings.Single(s => s["KeyName"].ToString() == "connection")["KeyValue"].ToString());
         string themeSid = settings.Single(s => s["KeyName"].ToString() == "Theme")["SID"].ToString();
-        string theme = admin.Get("systemsettings/select/" + themeSid).Text;
+        string mailSid = settings.Single(s => s["KeyName"].ToString() == "EmailPassword")["SID"].ToString();
+        string theme = admin.Get("systemsettings/select/" + themeSid).Text, mailPassword = token.GetDataInstance().EmailPassword;
         try
         {
-          admin.Post("systemsettings/save", new[] { new[] { "SID", themeSid }, new[] { "KeyValue", "w20" } });
+          Assert.True((bool)admin.Post("systemsettings/save", new[] { new[] { "SID", themeSid }, new[] { "KeyValue", "w20" } }).Json);
           Assert.Equal("w20", admin.Get("systemsettings/theme").Text);
+          // The e-mail password is listed masked; the mask saved back is left out.
+          Assert.True((bool)admin.Post("systemsettings/save", new[] { new[] { "SID", mailSid }, new[] { "KeyValue", "w20-secret" } }).Json);
+          string masked = Rows(Items(admin.Get("systemsettings/list"))).Single(s => s["KeyName"].ToString() == "EmailPassword")["KeyValue"].ToString();
+          Assert.False((bool)admin.Post("systemsettings/save", new[] { new[] { "SID", mailSid }, new[] { "KeyValue", masked } }).Json);
+          Assert.Equal("w20-secret", token.GetDataInstance().EmailPassword);
         }
         finally
         {
           admin.Post("systemsettings/save", new[] { new[] { "SID", themeSid }, new[] { "KeyValue", theme } });
+          admin.Post("systemsettings/save", new[] { new[] { "SID", mailSid }, new[] { "KeyValue", mailPassword } });
         }
 
         // Password policy: read, a password tested against an expression, a setting changed (not by a user
