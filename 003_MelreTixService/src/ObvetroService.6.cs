@@ -234,7 +234,7 @@ namespace MelreTix.Service
         {
             // Culture precedence is the token's locale first, then the "iapi_culture" message
             // property, then the server thread's culture.
-            if (!String.IsNullOrEmpty(_userToken.Locale))
+            if (_userToken != null && !String.IsNullOrEmpty(_userToken.Locale))
             {
                 return _userToken.Locale;
             }

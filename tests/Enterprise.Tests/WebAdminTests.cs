@@ -305,6 +305,8 @@ namespace Enterprise.Tests
       Func<Caller, Dictionary<string, string>> userLabels = caller => ((JArray)caller.Get("localization/user-label-list").Json).ToDictionary(p => p["Key"].ToString(), p => p["Value"].ToString());
       Assert.Equal(phrase, userLabels(admin)[phrase]);
       Assert.Equal(new[] { "True", "False" }, new[] { userLabels(admin)["sysadmin"], userLabels(plain)["sysadmin"] });
+      // The culture code, also for a call signed by the consumer alone (no user, so the thread's culture).
+      Assert.Equal(System.Globalization.CultureInfo.CurrentCulture.Name, new Caller().Get("localization/culture-codes").Text);
 
       // Time zones and locales; the XPath tree of an XML document.
       Assert.Contains((JArray)admin.Get("utilities/timezone").Json, z => z[0].ToString() == "Europe/Berlin");
