@@ -106,15 +106,22 @@ namespace Enterprise.Tests
         List<Dictionary<string, JToken>> settings = Rows(Items(admin.Get("systemsettings/list")));
         Assert.Equal("***************", settings.Single(s => s["KeyName"].ToString() == "connection")["KeyValue"].ToString());
         string themeSid = settings.Single(s => s["KeyName"].ToString() == "Theme")["SID"].ToString();
-        string theme = admin.Get("systemsettings/select/" + themeSid).Text;
+        string mailSid = settings.Single(s => s["KeyName"].ToString() == "EmailPassword")["SID"].ToString();
+        string theme = admin.Get("systemsettings/select/" + themeSid).Text, mailPassword = token.GetDataInstance().EmailPassword;
         try
         {
-          admin.Post("systemsettings/save", new[] { new[] { "SID", themeSid }, new[] { "KeyValue", "w20" } });
+          Assert.True((bool)admin.Post("systemsettings/save", new[] { new[] { "SID", themeSid }, new[] { "KeyValue", "w20" } }).Json);
           Assert.Equal("w20", admin.Get("systemsettings/theme").Text);
+          // The e-mail password is listed masked; the mask saved back is left out.
+          Assert.True((bool)admin.Post("systemsettings/save", new[] { new[] { "SID", mailSid }, new[] { "KeyValue", "w20-secret" } }).Json);
+          string masked = Rows(Items(admin.Get("systemsettings/list"))).Single(s => s["KeyName"].ToString() == "EmailPassword")["KeyValue"].ToString();
+          Assert.False((bool)admin.Post("systemsettings/save", new[] { new[] { "SID", mailSid }, new[] { "KeyValue", masked } }).Json);
+          Assert.Equal("w20-secret", token.GetDataInstance().EmailPassword);
         }
         finally
         {
           admin.Post("systemsettings/save", new[] { new[] { "SID", themeSid }, new[] { "KeyValue", theme } });
+          admin.Post("systemsettings/save", new[] { new[] { "SID", mailSid }, new[] { "KeyValue", mailPassword } });
         }
 
         // Password policy: read, a password tested against an expression, a setting changed (not by a user
@@ -298,6 +305,8 @@ namespace Enterprise.Tests
       Func<Caller, Dictionary<string, string>> userLabels = caller => ((JArray)caller.Get("localization/user-label-list").Json).ToDictionary(p => p["Key"].ToString(), p => p["Value"].ToString());
       Assert.Equal(phrase, userLabels(admin)[phrase]);
       Assert.Equal(new[] { "True", "False" }, new[] { userLabels(admin)["sysadmin"], userLabels(plain)["sysadmin"] });
+      // The culture code, also for a call signed by the consumer alone (no user, so the thread's culture).
+      Assert.Equal(System.Globalization.CultureInfo.CurrentCulture.Name, new Caller().Get("localization/culture-codes").Text);
 
       // Time zones and locales; the XPath tree of an XML document.
       Assert.Contains((JArray)admin.Get("utilities/timezone").Json, z => z[0].ToString() == "Europe/Berlin");
