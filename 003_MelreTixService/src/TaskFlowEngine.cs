@@ -101,7 +101,7 @@ namespace MelreTix.Service
                 {
                     cells.Add(new mxCell
                     {
-                        id = t.SID, edge = "1", parent = "1", source = t.SourceParentTaskID ?? t.SourceTaskID, target = task.SID,
+                        id = t.SID, edge = "1", parent = "1", source = string.IsNullOrEmpty(t.SourceParentTaskID) ? t.SourceTaskID : t.SourceParentTaskID, target = task.SID,
                         mxGeometry = new GraphGeometry { relative = "1", asval = "geometry" }
                     });
                 }

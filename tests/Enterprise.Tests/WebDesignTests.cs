@@ -176,6 +176,11 @@ namespace Enterprise.Tests
       var transitions = new TransitionService(token);
       Assert.Contains(transitions.List(count.SID), t => t.SourceTaskID == review && t.SourceState == TaskState.Completed);
       Assert.Contains(transitions.List(end.SID), t => t.SourceTaskID == count.SID);
+      // The drawn edge from Start kept its source: a request of the published process reaches the review.
+      Assert.Contains(transitions.List(review), t => t.SourceTaskID == start.SID);
+      Ok(admin.Post("processes/detail/save/", new[] { new object[] { "SID", sid }, new object[] { "PublishStatus", "Production" } }, "apply_instance", "false"));
+      Instance instance = Engine.Start(token, new Process.ProcessService(token).Select(sid)[0], DemoTenant.Unique("Graph"), out InstanceRecipientTaskList next);
+      Assert.Contains(new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(instance.SID), t => t.TaskSID == review && t.UserSID == approver.SID);
     }
 
     // A form made through form/save in a new category.
