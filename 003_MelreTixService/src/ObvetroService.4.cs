@@ -200,7 +200,7 @@ namespace MelreTix.Service
         /// <returns></returns>
         public Instance.List AllInstances(string start, string count, string sort, string dir, string filters)
         {
-            return this.InstancesFiltered(start, count, sort, dir, MelreTix.Service.Contracts.FilterService.Deserialize(filters));
+            return this.InstancesFiltered(start, count, sort, dir, MelreTix.Service.Contracts.FilterService.Deserialize(filters) ?? new List<Filter>());
         }
 
         /// <summary>

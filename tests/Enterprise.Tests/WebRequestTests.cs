@@ -188,6 +188,7 @@ namespace Enterprise.Tests
       // Lists and detail.
       Assert.Contains((JArray)admin.Get("requests/", "start", "0", "count", "25", "sort", "", "dir", "",
         "filters", "[{\"field\":\"SID\",\"data\":{\"type\":\"guid\",\"comparison\":\"eq\",\"value\":\"" + request + "\"}}]").Json["Items"], r => r["SID"].ToString() == request);
+      Assert.Contains((JArray)admin.Get("requests/", "start", "0", "count", "25", "sort", "", "dir", "").Json["Items"], r => r["SID"].ToString() == request);
       Assert.Equal(marker, flow.AsRequester.Get("request/" + request + "/detail").Json["Name"].ToString());
       Assert.Equal(marker, flow.AsRequester.Get("requests/" + request).Json["Name"].ToString());
 
