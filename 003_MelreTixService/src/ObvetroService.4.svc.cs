@@ -124,12 +124,12 @@ namespace MelreTix.Service
 
         public Contracts.Question.List QuestionDetailSearch(string start, string count, string sort, string dir, string filters)
         {
-            return this.QuestionDetailFiltered(start, count, sort, dir, FilterService.Deserialize(filters));
+            return this.QuestionDetailFiltered(start, count, sort, dir, FilterService.Deserialize(filters) ?? new List<Filter>());
         }
 
         public Contracts.Question.List QuestionDetailSearchByPage(string start, string count, string sort, string dir, string filters)
         {
-            return this.QuestionDetailFiltered(start, count, sort, dir, FilterService.Deserialize(filters));
+            return this.QuestionDetailFiltered(start, count, sort, dir, FilterService.Deserialize(filters) ?? new List<Filter>());
         }
 
         private Contracts.Question.List QuestionDetailFiltered(string start, string limit, string sort, string dir, List<Filter> filterList)

@@ -439,7 +439,7 @@ namespace Obvetro.Workflow.AppService
                         // If this is a top-level category or the parent guid is empty, bug out.
                         if(int.Parse(dr["NODE_LEVEL"].ToString()) <= 0 ||
                             dr["PARENT_GUID"] == DBNull.Value ||
-                            dr["PARENT_GUID"].ToString() == String.Empty)
+                            ParseGuid(dr["PARENT_GUID"]) == String.Empty)
                         {
                             // The loop stops at the first matching root and ignores all later
                             // rows.

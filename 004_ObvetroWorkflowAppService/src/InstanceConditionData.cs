@@ -161,10 +161,10 @@ namespace Obvetro.Workflow.AppService
             {
                 InstanceConditionData instanceconditondata = new InstanceConditionData();
 
-                instanceconditondata.SID = r["ICR_GUID"].ToString();
-                instanceconditondata.TransitionSID = r["TRANSITION_GUID"].ToString();
-                instanceconditondata.InstanceTaskSID = r["ITASK_GUID"].ToString();
-                instanceconditondata.ConditionSID = r["PTTC_GUID"].ToString();
+                instanceconditondata.SID = ParseGuid(r["ICR_GUID"]);
+                instanceconditondata.TransitionSID = ParseGuid(r["TRANSITION_GUID"]);
+                instanceconditondata.InstanceTaskSID = ParseGuid(r["ITASK_GUID"]);
+                instanceconditondata.ConditionSID = ParseGuid(r["PTTC_GUID"]);
                 // Lowercases the stored "True"/"False" text before Convert.ToBoolean. Any other
                 // text, including an empty value, throws a FormatException, which List catches and
                 // logs.

@@ -478,7 +478,7 @@ namespace Obvetro.Workflow.AppService
 				p.ObjectPermissions		= GetPermissions(ObjectType.PowerForm, p.SID);
                 p.Name                 = r["POWER_FORM_NAME"].ToString();
                 p.Description           = r["POWER_FORM_DESCRIPTION"].ToString();
-                p.CategorySID           = r["CATEGORY_GUID"].ToString();
+                p.CategorySID           = this.ParseGuid(r["CATEGORY_GUID"]);
                 p.CategoryName          = r["CATEGORY_NAME"].ToString();
 				p.MongoID				= r["MONGO_ID"].ToString();
                 // Enum.Parse accepts numeric text, so a stored 1 maps to the member with value 1.
@@ -531,7 +531,7 @@ namespace Obvetro.Workflow.AppService
 				p.SID					= this.ParseGuid(r["POWER_FORM_GUID"]);
 				p.Name					= r["POWER_FORM_NAME"].ToString();
                 p.Description = r["POWER_FORM_DESCRIPTION"].ToString();
-                p.CategorySID = r["CATEGORY_GUID"].ToString();
+                p.CategorySID = this.ParseGuid(r["CATEGORY_GUID"]);
                 p.CategoryName = r["CATEGORY_NAME"].ToString();
 				p.MongoID				= r["MONGO_ID"].ToString();
 				p._createddate			= (DateTime)r["Created_Date"];

@@ -1433,7 +1433,7 @@ namespace Obvetro.Workflow.AppService
                     currentGuid = null;
                     if (schema.Rows.Count == 1)
                     {
-                        currentGuid = schema.Rows[0]["CATEGORY_GUID"].ToString();
+                        currentGuid = ParseGuid(schema.Rows[0]["CATEGORY_GUID"]);
                         currentName = schema.Rows[0]["CATEGORY_NAME"].ToString();
                     }
                 }

@@ -854,7 +854,7 @@ namespace Obvetro.Workflow.AppService
         private PlugInAttribute GetPlugInAttrFromDataRow(DataRow r)
         {
             PlugInAttribute p = new PlugInAttribute();
-            p.SID = r["ATTRIBUTE_GUID"].ToString();
+            p.SID = ParseGuid(r["ATTRIBUTE_GUID"]);
             p.Label = r["ATTRIBUTE_LABEL"].ToString();
             p.Ordinal = int.Parse(r["ATTRIBUTE_ORDINAL"].ToString());
             p.IsRunTime = Convert.ToBoolean(r["IS_RUNTIME"]);

@@ -237,7 +237,9 @@ namespace Enterprise.Tests
       Assert.Equal("You do not have permission to create power forms", plain.Post("powerform/save", new { Name = name, CategorySID = category }).Error);
       JToken power = Ok(admin.Post("powerform/save", new { Name = name + " power", CategorySID = category, Description = "power" })).Json;
       string powerSid = power["SID"].ToString();
-      Assert.Equal(name + " power", Ok(admin.Get("powerform/" + powerSid)).Json["Name"].ToString());
+      JToken fetched = Ok(admin.Get("powerform/" + powerSid)).Json;
+      Assert.Equal(new[] { name + " power", category }, new[] { fetched["Name"].ToString(), fetched["CategorySID"].ToString() });
+      Assert.Equal(category, Ok(admin.Post("powerform/save", fetched)).Json["CategorySID"].ToString());
       Ok(admin.Get("powerform/" + powerSid + "/setting/", "name", "PowerFormType", "value", "1"));
       JToken powerDetail = Ok(admin.Post("powerform/detail/save", new[] { new object[] { "SID", powerSid }, new object[] { "Description", "edited" } })).Json;
       Assert.Equal("edited", Row(powerDetail, "Description")[2].ToString());
@@ -258,6 +260,10 @@ namespace Enterprise.Tests
       Func<JArray> questions = () => (JArray)Ok(admin.Get("forms/" + form + "/questions/", "page", "1")).Json["Items"];
       Assert.Equal(types, questions().Skip(1).Select(q => q[3].ToString()));
       Assert.Equal(Enumerable.Range(1, types.Length), questions().Skip(1).Select(q => (int)q[7]));
+      // The question search of a grid with nothing filtered (no filters): a full page of the tenant's questions.
+      JToken search = Ok(admin.Get("questions/questiondetailsearch/", "start", "0", "limit", "25", "sort", "", "dir", "")).Json;
+      Assert.Equal(25, ((JArray)search["Items"]).Count);
+      Assert.True((int)search["TotalItemCnt"] >= types.Length);
       Func<string, string> sidOf = type => questions().Skip(1).Single(q => q[3].ToString() == type)[0].ToString();
 
       // Choices of a select list: added, listed, reordered, one deleted.
