@@ -39,8 +39,8 @@ namespace MelreTix.Service
             string[] fields = new string[]{"SID", "BaseTask.Name", "BaseTask.TaskTypeSID", "StartDate", "EndDate", "TaskState"};
 
             // Each row holds the values of the listed fields in that order, flattened from the
-            // nested BaseTask properties.
-            return cc.ConvertCollectionToFlatArray(instTasks, true, fields).ToArray();
+            // nested BaseTask properties; the TaskState by name.
+            return cc.ConvertCollectionToFlatArray(instTasks, true, fields).Select(row => row.Select(v => v is Enum ? v.ToString() : v).ToArray()).ToArray();
         }
         #endregion
         #region Instance Actions

@@ -191,6 +191,7 @@ namespace Enterprise.Tests
       Assert.Contains((JArray)admin.Get("requests/", "start", "0", "count", "25", "sort", "", "dir", "").Json["Items"], r => r["SID"].ToString() == request);
       Assert.Equal(marker, flow.AsRequester.Get("request/" + request + "/detail").Json["Name"].ToString());
       Assert.Equal(marker, flow.AsRequester.Get("requests/" + request).Json["Name"].ToString());
+      Assert.Equal(new[] { "Approve Initialized", "Request Completed" }, ((JArray)admin.Get("requests/" + request + "/tasks").Json).Skip(1).Select(t => t[1] + " " + t[5]));
 
       // The HTML view (the process's style template) and the PDF view; a stranger may not view it.
       JArray html = (JArray)flow.AsRequester.Get("request/" + request + "/htmldetail/", "resource_url", "").Json;
