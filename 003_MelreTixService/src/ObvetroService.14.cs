@@ -485,14 +485,13 @@ namespace MelreTix.Service
 
         public Contracts.InstanceRecipientTask.List AllTasks(string start, string count, string sort, string dir, string filters)
         {
-            // An empty or missing filter string is passed on as whatever FilterService.Deserialize
-            // returns for it.
-            return AllTasksFiltered(start, count, sort, dir, FilterService.Deserialize(filters));
+            // An empty or missing filter string is an empty filter list.
+            return AllTasksFiltered(start, count, sort, dir, FilterService.Deserialize(filters) ?? new List<Filter>());
         }
 
         public Contracts.InstanceRecipientTask.List UserTasks(string start, string count, string sort, string dir, string filters)
         {
-            return UserTasksFiltered(start, count, sort, dir, FilterService.Deserialize(filters));
+            return UserTasksFiltered(start, count, sort, dir, FilterService.Deserialize(filters) ?? new List<Filter>());
         }
 
         public Contracts.InstanceRecipientTask.List UserOpenTasks(string start, string count, string sort, string dir, string filters)

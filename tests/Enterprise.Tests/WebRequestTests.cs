@@ -130,6 +130,7 @@ namespace Enterprise.Tests
         string request = flow.Start(marker, "Approve");
         string task = flow.Assigned(token, request, flow.Approve).SID;
         Assert.Contains((JArray)flow.AsApprover.Get("myopentasks/0/25/DueDate/ASC/", "filters", "").Json["Items"], t => t["SID"].ToString() == task);
+        Assert.Contains((JArray)flow.AsApprover.Get("mytasks/0/25/DueDate/ASC/").Json["Items"], t => t["SID"].ToString() == task);
         Assert.Contains((JArray)flow.AsApprover.Get("task/openlist/" + flow.Approver.SID).Json["Items"], t => t["SID"].ToString() == task);
         Assert.Equal(JTokenType.Null, flow.AsRequester.Get("task/open/" + task).Json.Type);
         Assert.Equal("Task is not configured, does not exist or is not assigned to you",

@@ -26,16 +26,6 @@ namespace Enterprise.Tests
 
     public WebService()
     {
-      // Mono: System.Web's first use (003's MessageContext reads the query with HttpUtility) swaps in its web
-      // configuration, which outside a process's first AppDomain (xunit runs the tests in one of their own) reads only
-      // machine.config, leaving appSettings empty. The swap is made here once and undone.
-      FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-      FieldInfo settings = typeof(ConfigurationSettings).GetField("config", BindingFlags.NonPublic | BindingFlags.Static);
-      object systemValue = system.GetValue(null), settingsValue = settings.GetValue(null);
-      RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
-      system.SetValue(null, systemValue);
-      settings.SetValue(null, settingsValue);
-
       DemoTenant.Token();
       // Mono's ServiceHost.Open leaves a transaction as the opening thread's ambient one, which the tests' database
       // calls would enlist in: the service is opened on a thread of its own.
