@@ -70,7 +70,11 @@ namespace Obvetro.Workflow.AppService
 			if(!string.IsNullOrEmpty(attachment_sid))
 			{
 				Attachment.AttachmentService attSvc = new Attachment.AttachmentService(_token);
-				return attSvc.GetFileInfo(instance_sid,"instance",attachment_sid,"data").Select(fi => new object[]{fi.Key,fi.Value}).ToArray();
+				Dictionary<string, string> fileInfo = attSvc.GetFileInfo(instance_sid,"instance",attachment_sid,"data");
+				// A generated file (GeneratedPDF of PDF Generator or PDF Merge) stays in temp, its key the row's value.
+				if(fileInfo == null)
+					return GetTempFileInfo(new InstanceTaskData.InstanceTaskDataService(_token).Select(attachment_sid)?.Value);
+				return fileInfo.Select(fi => new object[]{fi.Key,fi.Value}).ToArray();
 			}
 			else
 				return null;

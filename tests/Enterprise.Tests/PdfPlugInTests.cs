@@ -143,7 +143,8 @@ namespace Enterprise.Tests
     // repeating group Item_1..Item_3 from the three answers to one question ("Item (multiple values)", in the
     // order given), and the signature field with the image of a file answer. One task flattens the form (no
     // fields left, their appearances drawn on the page), one keeps it editable (KeepEditable Yes: the values
-    // in the fields); each file in temp with its _meta and its MongoDB record.
+    // in the fields); each file in temp with its _meta and its MongoDB record. A PDF Merge task after them joins
+    // the two generated files (FirstPDF, SecondPDF: the PDF tasks, as GetPDFOptionsList offers them).
     [Fact]
     public void PdfGeneratorFillsTheFormTemplateFromAnswersFlattenedOrEditable()
     {
@@ -151,8 +152,9 @@ namespace Enterprise.Tests
       string marker = DemoTenant.Unique("PdfForm");
       ContactProfile worker = Engine.NewContact(token, marker.Replace("PdfForm", "Worker"));
       string customer = BaseObject.NewGuid(), item = BaseObject.NewGuid(), signature = BaseObject.NewGuid();
-      DesignedProcess design = ReviewThen(token, marker, worker, out Task review, ("Fill", PdfGeneratorType), ("Keep", PdfGeneratorType));
-      foreach (Task task in new Task.TaskService(token).List(design.Process.SID).Where(t => t.Name == "Fill" || t.Name == "Keep"))
+      DesignedProcess design = ReviewThen(token, marker, worker, out Task review, ("Fill", PdfGeneratorType), ("Keep", PdfGeneratorType), ("Merge", PdfMergeType));
+      List<Task> tasks = new Task.TaskService(token).List(design.Process.SID);
+      foreach (Task task in tasks.Where(t => t.Name == "Fill" || t.Name == "Keep"))
       {
         string template = TaskFile(token, task, "order form.pdf", FormTemplate());
         Configure(token, task, new object[] { "PDFTemplateSID", "GeneratedFileName", "KeepEditable", "ParameterName", "PrefillType", "PrefillField", "TaskSID", "Description" },
@@ -160,6 +162,8 @@ namespace Enterprise.Tests
           new object[] { null, null, null, "Item (multiple values)", "Task Input", item, review.SID, null },
           new object[] { null, null, null, "Signature", "Task Input", signature, review.SID, null });
       }
+      Configure(token, tasks.Single(t => t.Name == "Merge"), new object[] { "GeneratedFileName", "FirstPDF", "SecondPDF" },
+        new object[] { "Both.pdf", tasks.Single(t => t.Name == "Fill").SID, tasks.Single(t => t.Name == "Keep").SID });
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
 
@@ -188,6 +192,10 @@ namespace Enterprise.Tests
           Assert.Equal(new[] { "Acme", "bolts", "nuts", "washers" }, new[] { "Customer", "Item_1", "Item_2", "Item_3" }.Select(f => values[f]));
         }
       }
+      InstanceRecipientTask merged = Generated(token, instance, "Merge", design, out byte[] both, out var bothMeta, out _, out _);
+      Assert.True(merged.TaskState == TaskState.Completed && both != null, Trace(token, instance, design));
+      Assert.Equal(2, PageTexts(both).Length);
+      Assert.Equal("Both.pdf", bothMeta["filename"]);
     }
 
     // ---- PDF files written and read here, byte by byte ----
