@@ -210,8 +210,10 @@ namespace MelreTix.Service
                     ret = new MelreTix.Service.Contracts.ReturnData();
                     ret.InstanceSID = _irtask.InstanceSID;
 
+                    // object[][] shares List<object[]>'s data contract name, so it can't be a second known type of
+                    // ReturnData.Data: its rows travel as the registered List<object[]>.
                     if (resultEval != null && !(resultEval is Obvetro.Workflow.AppService.InstanceRecipientTask))
-                        ret.Data = resultEval;
+                        ret.Data = resultEval is object[][] ? ((object[][])resultEval).ToList() : resultEval;
                 }
 
                 if (modeAct == TaskAction.Execute || modeAct == TaskAction.StartRequest)
@@ -269,7 +271,7 @@ namespace MelreTix.Service
             MelreTix.Service.Contracts.PostDataItem dataItem = new Contracts.PostDataItem { Action = script, Data = null };
             postObj = new MelreTix.Service.Contracts.PostData();
             postObj.Items = new MelreTix.Service.Contracts.PostDataItem[] { dataItem };
-            return ExecutePostTaskAction(task_sid, "4", null, null, postObj).Data as object[][];
+            return (ExecutePostTaskAction(task_sid, "4", null, null, postObj).Data as List<object[]>)?.ToArray();
         }
 
 
@@ -292,7 +294,7 @@ namespace MelreTix.Service
             MelreTix.Service.Contracts.PostDataItem dataItem = new Contracts.PostDataItem { Action = script, Data = dataObj};
             postObj = new MelreTix.Service.Contracts.PostData();
             postObj.Items = new MelreTix.Service.Contracts.PostDataItem[] { dataItem };
-            return ExecutePostTaskAction(task_sid, "4", null, null, postObj).Data as object[][];
+            return (ExecutePostTaskAction(task_sid, "4", null, null, postObj).Data as List<object[]>)?.ToArray();
         }
         
         /// Returns a stream instead of a returndata which gives LOTS of XML

@@ -747,6 +747,8 @@ namespace MelreTix.TaskPlugin
         {
             // Only one row is ever written, so this always returns 0.
             int index = 0; // which Config row is being processed.
+            if (configPropertyNames != null && configPropertyNames.Length == 0)
+                configPropertyNames = null; // called with no names: C# passes an empty array, not null
             if (configArray.Count() > 0)
             {
                 // Each input pair is treated as one column: element 0 is the column name and

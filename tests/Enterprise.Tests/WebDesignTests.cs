@@ -124,6 +124,36 @@ namespace Enterprise.Tests
       JArray listed = (JArray)Ok(admin.Get("processes/" + sid + "/tasks/", "sort", "Name", "dir", "ASC")).Json["Items"];
       Assert.Subset(new HashSet<string>(listed.Select(t => t[0].ToString())), new HashSet<string>(added.Values));
       string review = added[DesignedProcess.ApprovalType];
+
+      // Plug-in settings saved through the engine in configuration mode as each settings page posts them (the
+      // task's settings loaded, the page's rows posted, iapi.configdata stored), then read back the same way.
+      Func<string, string> taskOf = name => added[types.Single(t => t[1].ToString() == name)[0].ToString()];
+      Func<string, object[], JToken> settings = (task, lines) =>
+        Ok(admin.Post("task/execute-submit/" + task + "/4/", new { Items = lines }, "request_name", "", "client_sid", "")).Json["Data"];
+      string counter = taskOf("Counter"), ftp = taskOf("FTP Push"), assigner = taskOf("Task Assigner"), launch = taskOf("Launch Request");
+      settings(counter, new object[] { new { Action = "_.LoadConfigData(iapi.configdata)" }, new { Action = "_.PostTaskSettings([data])", Data = new[] { new[] { "Delay", "5" } } },
+        new { Action = "iapi.configdata = _.SaveSettings()" } });
+      Assert.Equal("[[\"Delay\",5]]", settings(counter, new object[] { new { Action = "_.LoadConfigData(iapi.configdata)" }, new { Action = "_.GetConfigSettings()" } }).ToString(Newtonsoft.Json.Formatting.None));
+      settings(ftp, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostFileSettings([data])", Data = new[] {
+        new[] { "FTPSite", "ftp://127.0.0.1:2121" }, new[] { "FTPUsername", "transfer" }, new[] { "FTPPassword", "transfer" }, new[] { "PickDirectory", "Yes" } } },
+        new { Action = "iapi.configdata = _.ExportConfigData().ToArray()" } });
+      Assert.Equal("ftp://127.0.0.1:2121", settings(ftp, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetFileSettings()" } })
+        .Single(r => r[0].ToString() == "FTPSite")[1].ToString());
+      Assert.Contains(settings(ftp, new object[] { new { Action = "script_restdiscover" } }), f => f[0].ToString() == "incoming");
+      settings(assigner, new object[] { new { Action = "_.LoadOptions(iapi.configdata)" }, new { Action = "_.PostTaskSettings([data])", Data = new[] { new[] { "AssignedTask", counter } } },
+        new { Action = "_.PostAllowableAssignees([data])", Data = new[] { new object[] { approver.SID, approver.UserName, 1 } } },
+        new { Action = "iapi.configdata = _.SaveSettings()" }, new { Action = "iapi.dynamicrecip = _.UpdateRecipsForTasks()" } });
+      Assert.Equal(approver.SID, settings(assigner, new object[] { new { Action = "script_restdiscover" } }).Single()[0].ToString());
+      Assert.Equal(counter, new TaskAttributeService(token).List(assigner, null).Single(a => a.KeyID == "Assigned Task").Value);
+      settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostGeneralSettings([data])", Data = new[] {
+        new[] { "ProcessSID", sid }, new[] { "RequestName", "Child" }, new[] { "FormContainingData", review }, new[] { "FormReceivingData", review } } },
+        new { Action = "_.PostPermissionSettings([data])", Data = new[] { new[] { "TaskCompletesWhen", "0" } } },
+        new { Action = "iapi.configdata = _.ExportConfigData().ToArray()" } });
+      JToken general = settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetGeneralSettings()" } });
+      Assert.Equal(new[] { sid, "Child", review, review }, new[] { "ProcessSID", "RequestName", "FormContainingData", "FormReceivingData" }.Select(k => general.Single(r => r[0].ToString() == k)[1].ToString()));
+      Assert.Equal("0", settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetPermissionSettings()" } })
+        .Single(r => r[0].ToString() == "TaskCompletesWhen")[1].ToString());
+
       Assert.Equal(types.Count - 1, (int)Ok(admin.Post("processes/tasks/deletemultiple", added.Values.Where(t => t != review).ToArray())).Json);
       Assert.Equal(new[] { start.SID, review, end.SID }.OrderBy(t => t), tasks.List(sid).Select(t => t.SID).OrderBy(t => t));
 
