@@ -148,8 +148,8 @@ namespace Obvetro.ObjConversionService
             }
             else
             {
-                // Each row here is a [name, value] pair.
-                data = new JObject((dataToSerialize as IEnumerable<object[]>).Select(d => (d[1] == null || !d[1].GetType().IsEnum) ? new JProperty(d[0].ToString().ToLowerInvariant(), d[1]) : new JProperty(d[0].ToString().ToLowerInvariant(), d[1].ToString())));
+                // Each row here is a [name, value] pair; a one-column row (Milestone's choices) is its own value.
+                data = new JObject((dataToSerialize as IEnumerable<object[]>).Select(d => d.Length > 1 ? d : new[] { d[0], d[0] }).Select(d => (d[1] == null || !d[1].GetType().IsEnum) ? new JProperty(d[0].ToString().ToLowerInvariant(), d[1]) : new JProperty(d[0].ToString().ToLowerInvariant(), d[1].ToString())));
             }
 
             // Wraps the payload under rootName, e.g. {"response":[{...},{...}]}.

@@ -229,6 +229,49 @@ namespace Enterprise.Tests
       Assert.DoesNotContain(request, flow.AsRequester.Get("requests/myrequests/", "start", "0", "count", "25", "sort", "", "dir", "", "filters", "").Body);
     }
 
+    // A Milestone task, then a Launch Request, their settings saved over HTTP as their settings pages post them: the
+    // milestone's recipient sees its choices in the task's detail and picks one; the Launch Request then starts the
+    // child request (with the milestone's answer) and completes at once (TaskCompletesWhen 0), and the request ends.
+    [Fact]
+    public void W12_MilestoneChoicesInTheTaskDetailThenALaunchedRequest()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("Launch");
+      Caller admin = WebServiceTests.Admin(token), chooser = new Caller();
+      ContactProfile person = WebServiceTests.NewUser(token, marker.Replace(" ", "") + "Chooser");
+      var child = new DesignedProcess(token, "Child " + marker);
+      Task review = child.AddTask("Review", DesignedProcess.ApprovalType, child.Start);
+      child.Connect(review, child.End);
+      child.AddRecipients(review, DesignedProcess.User(person));
+      child.Publish();
+      var parent = new DesignedProcess(token, "Parent " + marker);
+      Task phase = parent.AddTask("Phase", "00d7a8be-94e0-4795-911c-a86b118e0bb4", parent.Start);
+      Task launch = parent.AddTask("Launch", "30baf3f9-59a2-4288-a1ce-e139447ff39e", phase);
+      Engine.WhenCompleted(token, launch);
+      parent.Connect(launch, parent.End);
+      parent.AddRecipients(phase, DesignedProcess.User(person));
+      Func<Task, object[], Caller.Reply> settings = (task, lines) => admin.Post("task/execute-submit/" + task.SID + "/4/", new { Items = lines }, "request_name", "", "client_sid", "");
+      Assert.Equal(200, settings(phase, new object[] { new { Action = "_.LoadOptions(iapi.configdata)" },
+        new { Action = "_.UpdateOptions([data])", Data = new[] { new[] { "Design" }, new[] { "Build" } } }, new { Action = "iapi.configdata = _.SaveOptions()" } }).Status);
+      Assert.Equal(200, settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostGeneralSettings([data])", Data = new[] {
+          new[] { "ProcessSID", child.Process.SID }, new[] { "RequestName", "Child " + marker }, new[] { "FormContainingData", phase.SID }, new[] { "FormReceivingData", review.SID } } },
+        new { Action = "_.PostPermissionSettings([data])", Data = new[] { new[] { "TaskCompletesWhen", "0" } } },
+        new { Action = "iapi.configdata = _.ExportConfigData().ToArray()" } }).Status);
+      parent.Publish();
+      Instance request = Engine.Start(token, parent.Process, "Parent " + marker, out _);
+      string task = new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(request.SID).Single(t => t.TaskSID == phase.SID).SID;
+
+      chooser.SignIn(person.UserName, WebServiceTests.Password);
+      Caller.Reply detail = chooser.Get("requests/tasks/" + task + "/detail/json");
+      Assert.True(detail.Status == 200, detail.Body);
+      Assert.Equal(new[] { "Design", "Build" }, ((JObject)detail.Json["task"]["data"]["milestoneoptions"]).Properties().Skip(1).Select(p => p.Value.ToString()));
+      Caller.Reply completed = chooser.Send("POST", "requests/tasks/" + task + "/complete/json", "[{\"milestone\":\"Build\"}]", "text/plain");
+      Assert.True(completed.Status == 200, completed.Body);
+
+      Assert.Equal("Completed", State(request.SID));
+      Assert.Equal("Child " + marker, DemoTenant.Rows("SELECT INSTANCE_NAME FROM INSTANCE WHERE PARENT_INSTANCE_GUID = @g", "@g", DbType.Guid, request.SID).Rows[0][0]);
+    }
+
     // The one mail to that contact whose subject holds the marker.
     private static MimeMessage Mail(string marker, ContactProfile to)
     {
