@@ -111,6 +111,17 @@ namespace Enterprise.Tests
       service.Insert(rule);
     }
 
+    // A plug-in's settings saved as its settings page posts them (003 ExecutePostTaskAction in configuration mode,
+    // task/execute-submit/{task}/4/): the task's settings loaded, each Post*Settings member given its rows, then
+    // the settings stored (iapi.configdata).
+    public static void Settings(Token token, Task task, params (string member, object[][] rows)[] posts)
+    {
+      var lines = new List<object[]> { new object[] { "_.InitializeConfigData(iapi.configdata)" } };
+      lines.AddRange(posts.Select(p => new object[] { "_." + p.member + "([data])", p.rows }));
+      lines.Add(new object[] { "iapi.configdata = _.ExportConfigData().ToArray()" });
+      new TaskEngine(token).ExecTaskInEngine(new InstanceRecipientTask { BaseTask = new Task.TaskService(token).Select(task.SID)[0] }, lines.ToArray(), TaskAction.Config);
+    }
+
     // 003 StartRequest: Create, then Evaluate.
     public static Instance Start(Token token, Process process, string name, out InstanceRecipientTaskList next)
     {

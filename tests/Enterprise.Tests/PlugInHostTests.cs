@@ -220,10 +220,11 @@ namespace Enterprise.Tests
       string marker = DemoTenant.Unique("SharePoint");
       ContactProfile worker = Engine.NewContact(token, marker.Replace("SharePoint", "Worker"));
       string question = BaseObject.NewGuid(), folder = SharePointSite + "/sites/" + marker.Split(' ')[1] + "/Documents";
-      string[] header = { "FormTaskSID", "FolderURL", "AttachmentQuestion", "SharePointUserName", "SharePointPassword" };
+      Func<string, string, string, string, (string, object[][])> general = (form, url, user, password) => ("PostGeneralSettings", new[] { new object[] { "FormTaskSID", form },
+        new object[] { "FolderURL", url }, new object[] { "AttachmentQuestion", question }, new object[] { "SharePointUserName", user }, new object[] { "SharePointPassword", password } });
 
       DesignedProcess design = ReviewThen(token, marker, worker, SharePointType, out Task review, out Task upload);
-      Configure(token, upload, header, new object[] { review.SID, folder, question, "sharepoint", "sharepoint" });
+      Engine.Settings(token, upload, general(review.SID, folder, "sharepoint", "sharepoint"));
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
       AttachAndComplete(token, worker, instance, review, question, "minutes.txt", "Minutes of " + marker);
@@ -235,7 +236,7 @@ namespace Enterprise.Tests
         Assert.Equal("Minutes of " + marker, web.DownloadString(folder + "/minutes.txt"));
 
       DesignedProcess refused = ReviewThen(token, marker, worker, SharePointType, out Task review2, out Task upload2);
-      Configure(token, upload2, header, new object[] { review2.SID, folder + "/refused", question, "sharepoint", "wrong" });
+      Engine.Settings(token, upload2, general(review2.SID, folder + "/refused", "sharepoint", "wrong"));
       refused.Publish();
       Instance failing = Engine.Start(token, refused.Process, marker + " refused", out _);
       AttachAndComplete(token, worker, failing, review2, question, "minutes.txt", "Not for you");
@@ -300,8 +301,8 @@ namespace Enterprise.Tests
       contacts.Update(profile, false);
       string question = BaseObject.NewGuid();
       DesignedProcess design = ReviewThen(token, marker, requester, RemedyType, out Task review, out Task remedy);
-      Configure(token, remedy, new[] { "Summary", "InitialTask", "AssignedGroup", "IncludeComments", "Attachment" },
-        new object[] { "Printer jam " + marker, review.SID, "Service Desk", "True", "No" });
+      Engine.Settings(token, remedy, ("PostCoreSettings", new[] { new object[] { "Summary", "Printer jam " + marker }, new object[] { "InitialTask", review.SID },
+        new object[] { "AssignedGroup", "Service Desk" }, new object[] { "IncludeComments", "True" }, new object[] { "Attachment", "No" } }));
       design.Publish();
       Token signedIn = Engine.SignIn(requester);
       Instance instance = Engine.Start(signedIn, design.Process, marker, out _);

@@ -326,19 +326,16 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", Request(instance)["INSTANCE_STATE"]);
     }
 
-    // 017 DynamicNotification's settings as its configuration screens store them: the general settings on
-    // the first row, then every question of the form with the role picked for it: none for the name on the
-    // first row, which must not hide the role of the e-mail question on the next.
-    private static object[][] NotificationSettings(Task form, Obvetro.Workflow.AppService.FormBuilder.Question[] questions, params object[] settings)
+    // 017 DynamicNotification's settings as its configuration screens post them: the general settings, then
+    // every question of the form with the role picked for it: none for the name on the first row, which must
+    // not hide the role of the e-mail question on the next.
+    private static void NotificationSettings(Token token, Task task, Task form, Obvetro.Workflow.AppService.FormBuilder.Question[] questions, params object[] settings)
     {
-      var header = new List<object> { "FormForEmails", "SingleEmail", "EmailFailure", "SelectedQuestion", "QuestionID" };
-      var first = new List<object> { form.SID, "No", "Any Address", null, questions[0].SID };
+      var general = new List<object[]> { new object[] { "FormForEmails", form.SID }, new object[] { "SingleEmail", "No" }, new object[] { "EmailFailure", "Any Address" } };
       for (int i = 0; i < settings.Length; i += 2)
-      {
-        header.Add(settings[i]);
-        first.Add(settings[i + 1]);
-      }
-      return new[] { header.ToArray(), first.ToArray(), new object[] { null, null, null, "Yes", questions[1].SID } };
+        general.Add(new[] { settings[i], settings[i + 1] });
+      Engine.Settings(token, task, ("PostGeneralSettings", general.ToArray()),
+        ("PostSelectedQuestions", new[] { new object[] { null, questions[0].SID }, new object[] { "Yes", questions[1].SID } }));
     }
 
     // 017: each Dynamic Notification mails its task's notification to the address answered on the form,
@@ -366,9 +363,9 @@ namespace Enterprise.Tests
         SaveNotification(token, t, t.Name + " " + marker, "<pf prefill=\"Request|Name\" /> was filled in.");
       }
       string desk = "desk" + id + "@example.test", audit = "audit" + id + "@example.test", customer = "customer" + id + "@example.test";
-      Configure(token, notify, NotificationSettings(form, questions, "EmailFromOption", "FixedValue", "EmailFrom", desk, "EmailFromName", "Help Desk",
-        "EmailCCOption", "Requester"));
-      Configure(token, copy, NotificationSettings(form, questions, "EmailFromOption", "Requester", "EmailCCOption", "FixedValue", "EmailCC", audit));
+      NotificationSettings(token, notify, form, questions, "EmailFromOption", "FixedValue", "EmailFrom", desk, "EmailFromName", "Help Desk",
+        "EmailCCOption", "Requester");
+      NotificationSettings(token, copy, form, questions, "EmailFromOption", "Requester", "EmailCCOption", "FixedValue", "EmailCC", audit);
       design.Publish();
       Instance instance = Engine.Start(requesterToken, design.Process, marker, out _);
 
@@ -405,8 +402,8 @@ namespace Enterprise.Tests
       Engine.WhenCompleted(token, mail);
       design.Connect(mail, design.End);
       design.AddRecipients(mail, DesignedProcess.User(reader));
-      Configure(token, mail, new object[] { "Subject", "FormContainingData", "Format", "IncludeComments", "EmailFailure", "Version" },
-        new object[] { "Form of " + marker, form.SID, "{Label}: {Value}", "Yes", "Any Address", "7" });
+      Engine.Settings(token, mail, ("PostGeneralSettings", new[] { new object[] { "Subject", "Form of " + marker }, new object[] { "FormContainingData", form.SID },
+        new object[] { "Format", "{Label}: {Value}" }, new object[] { "IncludeComments", "Yes" }, new object[] { "EmailFailure", "Any Address" }, new object[] { "Version", "7" } }));
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
       new Instance.InstanceService(fillerToken).InsertComment(new Instance.Comment { Subject = "Rush", Message = "Needed by Friday " + id }, instance.SID);

@@ -230,7 +230,7 @@ namespace Enterprise.Tests
       // The object's name and description from the answers "Name" and "Desc" of Ask.
       Configure(token, make, new object[] { "DataObjectTypeSid", "ParameterName", "PrefillType", "PrefillField", "TaskSID" },
         new object[] { type.SID, type.NameColumn, "Task Input", "Name", ask.SID }, new object[] { null, type.DescColumn, "Task Input", "Desc", ask.SID });
-      Configure(token, pick, new object[] { "DataObjectTypeSid", "SetProcessObject" }, new object[] { type.SID, "Yes" });
+      Engine.Settings(token, pick, ("PostGeneralSettings", new[] { new object[] { "DataObjectTypeSid", type.SID }, new object[] { "SetProcessObject", "Yes" } }));
       design.Publish();
 
       Instance instance = Engine.Start(token, design.Process, marker, out _);
@@ -278,11 +278,13 @@ namespace Enterprise.Tests
       Task grid = design.AddTask("Grid", CustomGridType, design.Start);
       design.Connect(grid, design.End);
       design.AddRecipients(grid, DesignedProcess.User(editor));
-      // Its settings and, one per row, its columns (alias, source column, destination column).
-      Configure(token, grid, new object[] { "Query", "SourceConnectionSID", "PageSize", "DestinationTable", "DestinationPrimaryKey", "PrimaryKeyDataType", "DestConnectionSID",
-          "Alias", "InboundMapping", "OutboundMapping", "DataType" },
-        new object[] { "SELECT ID, NAME FROM " + source + " ORDER BY ID", connection.SID, "2", destination, "ID", "Integer", connection.SID, "Id", "ID", "ID", "Integer" },
-        new object[] { null, null, null, null, null, null, null, "Name", "NAME", "NAME", "String" });
+      // Its settings and, one per row, its columns (alias, source column, destination column), as its settings page
+      // posts them.
+      Engine.Settings(token, grid, ("PostCoreSettings", new[] { new object[] { "Query", "SELECT ID, NAME FROM " + source + " ORDER BY ID" },
+          new object[] { "SourceConnectionSID", connection.SID }, new object[] { "PageSize", "2" }, new object[] { "DestinationTable", destination },
+          new object[] { "DestinationPrimaryKey", "ID" }, new object[] { "PrimaryKeyDataType", "Integer" }, new object[] { "DestConnectionSID", connection.SID } }),
+        ("PostColumnSettings", new[] { new object[] { "Alias", "InboundMapping", "OutboundMapping", "DataType" },
+          new object[] { "Id", "ID", "ID", "Integer" }, new object[] { "Name", "NAME", "NAME", "String" } }));
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
 

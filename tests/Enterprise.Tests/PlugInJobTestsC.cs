@@ -138,11 +138,9 @@ namespace Enterprise.Tests
       parent.AddRecipients(ask, DesignedProcess.User(approver));
       new TaskEngine(token).UpdateTaskConfig(ask.SID, DesignedProcess.ApprovalType,
         new[] { new object[] { "Approval", "ApprovalComplete" }, new object[] { "Approve", null } });
-      new TaskEngine(token).UpdateTaskConfig(launch.SID, LaunchRequestType, new[]
-      {
-        new object[] { "ProcessSID", "RequestName", "FormContainingData", "FormReceivingData", "TaskCompletesWhen" },
-        new object[] { child.Process.SID, "Child request " + marker, ask.SID, review.SID, "0" },
-      });
+      Engine.Settings(token, launch, ("PostGeneralSettings", new[] { new object[] { "ProcessSID", child.Process.SID }, new object[] { "RequestName", "Child request " + marker },
+          new object[] { "FormContainingData", ask.SID }, new object[] { "FormReceivingData", review.SID } }),
+        ("PostPermissionSettings", new[] { new object[] { "TaskCompletesWhen", "0" } }));
       parent.Publish();
       Instance request = Engine.Start(token, parent.Process, "Parent " + marker, out _);
 

@@ -178,11 +178,8 @@ namespace Enterprise.Tests
       var parent = new DesignedProcess(token, "Parent " + marker);
       Task launch = parent.AddTask("Launch " + marker, LaunchRequestType, parent.Start);
       parent.Connect(launch, parent.End);
-      new TaskEngine(token).UpdateTaskConfig(launch.SID, LaunchRequestType, new[]
-      {
-        new object[] { "ProcessSID", "RequestName", "TaskCompletesWhen" },
-        new object[] { child.Process.SID, "Child request " + marker, "1" },
-      });
+      Engine.Settings(token, launch, ("PostGeneralSettings", new[] { new object[] { "ProcessSID", child.Process.SID }, new object[] { "RequestName", "Child request " + marker } }),
+        ("PostPermissionSettings", new[] { new object[] { "TaskCompletesWhen", "1" } }));
       parent.Publish();
 
       Instance request = Engine.Start(token, parent.Process, "Parent " + marker, out _);
