@@ -310,7 +310,9 @@ namespace MelreTix.Service
 
             // Same discover script as the designer call, but run with the Open action on an
             // existing recipient task.
-            IEnumerable<object[]> results = new TaskEngine(_userToken).ExecTaskInEngine(itask, scriptParams, TaskAction.Execute) as IEnumerable<object[]>;
+            object discovered = new TaskEngine(_userToken).ExecTaskInEngine(itask, scriptParams, TaskAction.Execute);
+            // A grid's discovery (Custom Grid) is a DataItemsContainer: its Items, a header row then the rows.
+            IEnumerable<object[]> results = discovered is DataItemsContainer ? ((DataItemsContainer)discovered).Items : discovered as IEnumerable<object[]>;
 
             StreamMessageConverter converter = new StreamMessageConverter();
 
@@ -339,7 +341,7 @@ namespace MelreTix.Service
                 sDataLabel = "milestoneoptions";
             }
 
-            object objRecords = converter.ConvertEnumerableToSerializable(results, MessageConvertFormat.None, contentType, sDataLabel);
+            object objRecords = converter.ConvertEnumerableToSerializable(results, discovered is DataItemsContainer ? MessageConvertFormat.List : MessageConvertFormat.None, contentType, sDataLabel);
 
             // This keeps the dates and the state as well as the name and type, which
             // DiscoverTaskConfiguration leaves out.

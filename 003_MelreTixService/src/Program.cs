@@ -44,6 +44,7 @@ namespace MelreTix.Service
             var knownTypes = AppDomain.CurrentDomain.GetData("knownTypes") as System.Collections.Generic.Dictionary<string, Type> ?? new System.Collections.Generic.Dictionary<string, Type>();
             knownTypes["InstanceRecipientTask.List"] = typeof(Contracts.InstanceRecipientTask.List);
             knownTypes["ArrayOfArrayOfanyType"] = typeof(System.Collections.Generic.List<object[]>);
+            knownTypes["DataItemsContainer"] = typeof(Obvetro.Workflow.AppService.DataItemsContainer);
             AppDomain.CurrentDomain.SetData("knownTypes", knownTypes);
             // The task templates (plugins_path), loaded once at start as the task processor loads them: posted task
             // actions are read with the types they register, and the task type lists read them.

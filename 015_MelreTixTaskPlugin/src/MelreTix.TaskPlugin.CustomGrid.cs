@@ -375,8 +375,8 @@ namespace MelreTix.TaskPlugin
 
         public Dictionary<string, object> ReturnQueryToService (object[][] filterParams)
         {
-            //Convert the posted parameters array to dictionary
-            var qParams = new CollectionConverter().ConvertArrayToDictionary(filterParams);
+            //Convert the posted parameters array to dictionary (none posted, as by the task detail: the first page)
+            var qParams = new CollectionConverter().ConvertArrayToDictionary(filterParams ?? new object[0][]);
 
             Dictionary<string,object> queryParams = new Dictionary<string, object>();
             queryParams["Sql"] = GetConfigVal("Query") as string;

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Obvetro.Workflow.AppService;
 using Xunit;
 
@@ -11,7 +12,7 @@ namespace Enterprise.Tests
   // DesignedProcess, configured as the design operations store task settings (iapi.configdata SET,
   // iapi.dynamicrecip SET) and run through their templates by the engine (script_systemexecute) or by the
   // task inbox (003 ExecutePostTaskAction: Open, then the task's script with the posted rows).
-  public class PlugInJobTestsB
+  public class PlugInJobTestsB : IClassFixture<WebService>
   {
     private const string CustomGridType = "4264555f-6c68-4f76-b448-0ee124737b82";
     private const string TaskAssignerType = "ff7f44b2-331b-4919-9290-43364ea1c69c";
@@ -288,9 +289,18 @@ namespace Enterprise.Tests
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
 
-      var page = (DataItemsContainer)Post(editor, Assigned(token, instance, grid), "script_restdiscover", new[] { new object[] { "start", 2 }, new object[] { "limit", 2 } });
-      Assert.Equal(new[] { new object[] { "Id", "Name" }, new object[] { 3, "three" }, new object[] { 4, "four" } }, page.Items);
-      Assert.Equal(5, page.TotalItemCnt);
+      // The editor's inbox over HTTP: the second page (the discover post with its paging rows), and the task's detail
+      // (its first page).
+      var inbox = new Caller();
+      inbox.SignIn(editor.UserName, "x");
+      string irt = Assigned(token, instance, grid).SID;
+      JToken page = inbox.Post("task/execute-submit/" + irt + "/0/", new { Items = new[] { new { Action = "script_restdiscover",
+        Data = new[] { new object[] { "start", 2 }, new object[] { "limit", 2 } } } } }, "request_name", "", "client_sid", "").Json["Data"];
+      Assert.Equal("[[\"Id\",\"Name\"],[3,\"three\"],[4,\"four\"]]", page["Items"].ToString(Newtonsoft.Json.Formatting.None));
+      Assert.Equal(5, (int)page["TotalItemCnt"]);
+      Caller.Reply detail = inbox.Get("requests/tasks/" + irt + "/detail/json");
+      Assert.True(detail.Status == 200, detail.Body);
+      Assert.Equal("[{\"id\":1,\"name\":\"one\"},{\"id\":2,\"name\":\"two\"}]", detail.Json["task"]["data"]["items"].ToString(Newtonsoft.Json.Formatting.None));
 
       Post(editor, Assigned(token, instance, grid), "script_restpost", new[] {
         new object[] { "Id", "Name" }, new object[] { 2, "two again" }, new object[] { 9, "nine" }, new object[] { "!DELETE", 1 } });
