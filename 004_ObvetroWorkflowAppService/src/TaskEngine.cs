@@ -34,9 +34,10 @@ namespace Obvetro.Workflow.AppService
                 case "iapi.configdata":
                 {
                     // Only the exact string "SET" writes the config; any other action type,
-                    // including null or "set", reads it instead.
+                    // including null or "set", reads it instead. The rows come as an array (a plug-in's
+                    // Save* member) or as Task_Base.ExportConfigData's list (the Post*Settings plug-ins).
                     if (sActionType == "SET")
-                        UpdateTaskConfig(irtTask.BaseTask.SID, irtTask.BaseTask.PlugInID, oInputData as Object[][]);
+                        UpdateTaskConfig(irtTask.BaseTask.SID, irtTask.BaseTask.PlugInID, oInputData as Object[][] ?? (oInputData as IEnumerable<object[]>)?.ToArray());
                     else
                         returnval = GetTaskConfigData(irtTask.BaseTask.SID);
                     break;

@@ -118,7 +118,7 @@ namespace Enterprise.Tests
     {
       var lines = new List<object[]> { new object[] { "_.InitializeConfigData(iapi.configdata)" } };
       lines.AddRange(posts.Select(p => new object[] { "_." + p.member + "([data])", p.rows }));
-      lines.Add(new object[] { "iapi.configdata = _.ExportConfigData().ToArray()" });
+      lines.Add(new object[] { "iapi.configdata = _.ExportConfigData()" });
       new TaskEngine(token).ExecTaskInEngine(new InstanceRecipientTask { BaseTask = new Task.TaskService(token).Select(task.SID)[0] }, lines.ToArray(), TaskAction.Config);
     }
 

@@ -136,7 +136,7 @@ namespace Enterprise.Tests
       Assert.Equal("[[\"Delay\",5]]", settings(counter, new object[] { new { Action = "_.LoadConfigData(iapi.configdata)" }, new { Action = "_.GetConfigSettings()" } }).ToString(Newtonsoft.Json.Formatting.None));
       settings(ftp, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostFileSettings([data])", Data = new[] {
         new[] { "FTPSite", "ftp://127.0.0.1:2121" }, new[] { "FTPUsername", "transfer" }, new[] { "FTPPassword", "transfer" }, new[] { "PickDirectory", "Yes" } } },
-        new { Action = "iapi.configdata = _.ExportConfigData().ToArray()" } });
+        new { Action = "iapi.configdata = _.ExportConfigData()" } });
       Assert.Equal("ftp://127.0.0.1:2121", settings(ftp, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetFileSettings()" } })
         .Single(r => r[0].ToString() == "FTPSite")[1].ToString());
       Assert.Contains(settings(ftp, new object[] { new { Action = "script_restdiscover" } }), f => f[0].ToString() == "incoming");
@@ -148,7 +148,7 @@ namespace Enterprise.Tests
       settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostGeneralSettings([data])", Data = new[] {
         new[] { "ProcessSID", sid }, new[] { "RequestName", "Child" }, new[] { "FormContainingData", review }, new[] { "FormReceivingData", review } } },
         new { Action = "_.PostPermissionSettings([data])", Data = new[] { new[] { "TaskCompletesWhen", "0" } } },
-        new { Action = "iapi.configdata = _.ExportConfigData().ToArray()" } });
+        new { Action = "iapi.configdata = _.ExportConfigData()" } });
       JToken general = settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetGeneralSettings()" } });
       Assert.Equal(new[] { sid, "Child", review, review }, new[] { "ProcessSID", "RequestName", "FormContainingData", "FormReceivingData" }.Select(k => general.Single(r => r[0].ToString() == k)[1].ToString()));
       Assert.Equal("0", settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetPermissionSettings()" } })

@@ -256,7 +256,7 @@ namespace Enterprise.Tests
       Assert.Equal(200, settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostGeneralSettings([data])", Data = new[] {
           new[] { "ProcessSID", child.Process.SID }, new[] { "RequestName", "Child " + marker }, new[] { "FormContainingData", phase.SID }, new[] { "FormReceivingData", review.SID } } },
         new { Action = "_.PostPermissionSettings([data])", Data = new[] { new[] { "TaskCompletesWhen", "0" } } },
-        new { Action = "iapi.configdata = _.ExportConfigData().ToArray()" } }).Status);
+        new { Action = "iapi.configdata = _.ExportConfigData()" } }).Status);
       parent.Publish();
       Instance request = Engine.Start(token, parent.Process, "Parent " + marker, out _);
       string task = new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(request.SID).Single(t => t.TaskSID == phase.SID).SID;
