@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Obvetro.Workflow.AppService;
 using Xunit;
 
@@ -11,7 +12,7 @@ namespace Enterprise.Tests
   // DesignedProcess, configured as the design operations store task settings (iapi.configdata SET,
   // iapi.dynamicrecip SET) and run through their templates by the engine (script_systemexecute) or by the
   // task inbox (003 ExecutePostTaskAction: Open, then the task's script with the posted rows).
-  public class PlugInJobTestsB
+  public class PlugInJobTestsB : IClassFixture<WebService>
   {
     private const string CustomGridType = "4264555f-6c68-4f76-b448-0ee124737b82";
     private const string TaskAssignerType = "ff7f44b2-331b-4919-9290-43364ea1c69c";
@@ -230,7 +231,7 @@ namespace Enterprise.Tests
       // The object's name and description from the answers "Name" and "Desc" of Ask.
       Configure(token, make, new object[] { "DataObjectTypeSid", "ParameterName", "PrefillType", "PrefillField", "TaskSID" },
         new object[] { type.SID, type.NameColumn, "Task Input", "Name", ask.SID }, new object[] { null, type.DescColumn, "Task Input", "Desc", ask.SID });
-      Configure(token, pick, new object[] { "DataObjectTypeSid", "SetProcessObject" }, new object[] { type.SID, "Yes" });
+      Engine.Settings(token, pick, ("PostGeneralSettings", new[] { new object[] { "DataObjectTypeSid", type.SID }, new object[] { "SetProcessObject", "Yes" } }));
       design.Publish();
 
       Instance instance = Engine.Start(token, design.Process, marker, out _);
@@ -278,17 +279,28 @@ namespace Enterprise.Tests
       Task grid = design.AddTask("Grid", CustomGridType, design.Start);
       design.Connect(grid, design.End);
       design.AddRecipients(grid, DesignedProcess.User(editor));
-      // Its settings and, one per row, its columns (alias, source column, destination column).
-      Configure(token, grid, new object[] { "Query", "SourceConnectionSID", "PageSize", "DestinationTable", "DestinationPrimaryKey", "PrimaryKeyDataType", "DestConnectionSID",
-          "Alias", "InboundMapping", "OutboundMapping", "DataType" },
-        new object[] { "SELECT ID, NAME FROM " + source + " ORDER BY ID", connection.SID, "2", destination, "ID", "Integer", connection.SID, "Id", "ID", "ID", "Integer" },
-        new object[] { null, null, null, null, null, null, null, "Name", "NAME", "NAME", "String" });
+      // Its settings and, one per row, its columns (alias, source column, destination column), as its settings page
+      // posts them.
+      Engine.Settings(token, grid, ("PostCoreSettings", new[] { new object[] { "Query", "SELECT ID, NAME FROM " + source + " ORDER BY ID" },
+          new object[] { "SourceConnectionSID", connection.SID }, new object[] { "PageSize", "2" }, new object[] { "DestinationTable", destination },
+          new object[] { "DestinationPrimaryKey", "ID" }, new object[] { "PrimaryKeyDataType", "Integer" }, new object[] { "DestConnectionSID", connection.SID } }),
+        ("PostColumnSettings", new[] { new object[] { "Alias", "InboundMapping", "OutboundMapping", "DataType" },
+          new object[] { "Id", "ID", "ID", "Integer" }, new object[] { "Name", "NAME", "NAME", "String" } }));
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
 
-      var page = (DataItemsContainer)Post(editor, Assigned(token, instance, grid), "script_restdiscover", new[] { new object[] { "start", 2 }, new object[] { "limit", 2 } });
-      Assert.Equal(new[] { new object[] { "Id", "Name" }, new object[] { 3, "three" }, new object[] { 4, "four" } }, page.Items);
-      Assert.Equal(5, page.TotalItemCnt);
+      // The editor's inbox over HTTP: the second page (the discover post with its paging rows), and the task's detail
+      // (its first page).
+      var inbox = new Caller();
+      inbox.SignIn(editor.UserName, "x");
+      string irt = Assigned(token, instance, grid).SID;
+      JToken page = inbox.Post("task/execute-submit/" + irt + "/0/", new { Items = new[] { new { Action = "script_restdiscover",
+        Data = new[] { new object[] { "start", 2 }, new object[] { "limit", 2 } } } } }, "request_name", "", "client_sid", "").Json["Data"];
+      Assert.Equal("[[\"Id\",\"Name\"],[3,\"three\"],[4,\"four\"]]", page["Items"].ToString(Newtonsoft.Json.Formatting.None));
+      Assert.Equal(5, (int)page["TotalItemCnt"]);
+      Caller.Reply detail = inbox.Get("requests/tasks/" + irt + "/detail/json");
+      Assert.True(detail.Status == 200, detail.Body);
+      Assert.Equal("[{\"id\":1,\"name\":\"one\"},{\"id\":2,\"name\":\"two\"}]", detail.Json["task"]["data"]["items"].ToString(Newtonsoft.Json.Formatting.None));
 
       Post(editor, Assigned(token, instance, grid), "script_restpost", new[] {
         new object[] { "Id", "Name" }, new object[] { 2, "two again" }, new object[] { 9, "nine" }, new object[] { "!DELETE", 1 } });
