@@ -5,8 +5,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
