@@ -153,6 +153,19 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { sid, "Child", review, review }, new[] { "ProcessSID", "RequestName", "FormContainingData", "FormReceivingData" }.Select(k => general.Single(r => r[0].ToString() == k)[1].ToString()));
       Assert.Equal("0", settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetPermissionSettings()" } })
         .Single(r => r[0].ToString() == "TaskCompletesWhen")[1].ToString());
+      // A template plug-in: the uploaded spreadsheet (files/key, files/upload) kept as the task's own through its key's
+      // line and UpdateAttachmentSID, with the form and a mapping, then stored; the Counter's rule options listed.
+      string excel = taskOf("Excel Import"), key = admin.Get("files/key").Text, temp = new BaseService(token).TempStoragePath;
+      Directory.CreateDirectory(temp);
+      File.WriteAllText(Path.Combine(temp, key), "Customer");
+      WebFileTests.Raw("POST", "files/upload", Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new[] { "key", key }, new[] { "filepath", "orders.xlsx" }, new[] { "temppath", "" } }),
+        "application/json", "oauth_token", admin.Token);
+      settings(excel, new object[] { new { Action = "_.LoadConfigData(iapi.configdata)" },
+        new { Action = "_.PostTaskSettings([data])", Data = new[] { new[] { "FormSID", NewForm(token, admin, DemoTenant.Unique("Imported")) }, new[] { "AttachmentSID", key } } },
+        new { Action = "\"" + key + "\"" }, new { Action = "_.UpdateAttachmentSID(iapi.attachment)" },
+        new { Action = "_.PostExcelMappings([data])", Data = new[] { new object[] { "Sheet1$|A2|A2", null, "Customer" } } }, new { Action = "iapi.configdata = _.SaveSettings()" } });
+      Assert.Equal(key, new TaskAttributeService(token).List(excel, null).Single(a => a.KeyID == "Template Attachment").Value);
+      Assert.Equal("[[\"Count\",\"Count\",\"numeric\"]]", Ok(admin.Get("task/config/ruleoptions/" + counter + "/", "op", "_.ListRuleOptions()")).Json.ToString(Newtonsoft.Json.Formatting.None));
 
       Assert.Equal(types.Count - 1, (int)Ok(admin.Post("processes/tasks/deletemultiple", added.Values.Where(t => t != review).ToArray())).Json);
       Assert.Equal(new[] { start.SID, review, end.SID }.OrderBy(t => t), tasks.List(sid).Select(t => t.SID).OrderBy(t => t));

@@ -83,7 +83,7 @@ namespace Enterprise.Tests
     }
 
     // An HTTP call carrying only the given query (no OAuth signature): status, bytes and headers.
-    private static Tuple<int, byte[], WebHeaderCollection> Raw(string method, string path, string body, string contentType, params string[] query)
+    internal static Tuple<int, byte[], WebHeaderCollection> Raw(string method, string path, string body, string contentType, params string[] query)
     {
       string url = ConfigurationManager.AppSettings["service_address"] + "json/" + path + "?"
         + string.Join("&", Enumerable.Range(0, query.Length / 2).Select(i => query[2 * i] + "=" + Uri.EscapeDataString(query[2 * i + 1])));
