@@ -632,7 +632,7 @@ namespace Obvetro.Workflow.AppService
         /// its columns in this same order. The match row is still inserted one at a time, through
         /// Insert.
         /// </summary>
-        public void BulkInsertTransitionConditionBuilder(Condition condition, StringBuilder sb)
+        public void BulkInsertTransitionConditionBuilder(Condition condition, StringBuilder sb, string provider)
         {
 
             if (condition.MatchCondition != null)
@@ -646,29 +646,30 @@ namespace Obvetro.Workflow.AppService
                 condition.Value = string.Empty;
             }
 
-            // Text values are placed inside single quotes. Guid values go through SqlText, and an
-            // empty reference or match guid becomes an unquoted NULL.
-            string ins = @"('{0}', '{1}', '{2}', '{3}', {4}, '{5}', '{6}', '{7}', '{8}', '{9}', {10}, {11}, {12}, '{13}', {14}, {15}, {16}, '{17}', '{18}'),";
+            // Text values are placed inside single quotes. Guid values go through SqlText and
+            // FormatGuidString (as the provider reads them), and an empty reference or match guid
+            // becomes an unquoted NULL; the date is written as yyyy-MM-ddTHH:mm:ss.
+            string ins = @"({0}, {1}, '{2}', '{3}', {4}, '{5}', '{6}', '{7}', '{8}', '{9}', {10}, {11}, {12}, '{13}', {14}, {15}, {16}, '{17}', {18}),";
             sb.AppendFormat(ins,
-                SqlText(condition.SID),
-                SqlText(condition.DestinationTaskSID),
+                FormatGuidString(SqlText(condition.SID), provider),
+                FormatGuidString(SqlText(condition.DestinationTaskSID), provider),
                 condition.DestinationAction.ToString(),
                 condition.ReferenceType.ToString(),
-                (condition.ReferenceID.Length > 0) ? "'" + SqlText(condition.ReferenceID) + "'" : "NULL",
+                (condition.ReferenceID.Length > 0) ? FormatGuidString(SqlText(condition.ReferenceID), provider) : "NULL",
                 SqlText(condition.Field),
                 SqlText(condition.FieldType),
                 condition.DataType,
                 condition.Operator,
                 condition.Value.Replace("'", ""), // bulk insert doesn't care about quotes
                 (condition.Percentage == 0) ? int.MinValue : condition.Percentage,
-                (condition.MatchGuid.Length > 0) ? "'" + SqlText(condition.MatchGuid) + "'" : "NULL",
+                (condition.MatchGuid.Length > 0) ? FormatGuidString(SqlText(condition.MatchGuid), provider) : "NULL",
                 (string.IsNullOrEmpty(condition.MatchGuid) && condition.MatchOrder != 1) ? int.MinValue : condition.MatchOrder,
                 condition.BWLink,
                 condition.Ordinal,
                 condition.GroupStart.Length,
                 condition.GroupEnd.Length,
-                DateTime.UtcNow,
-                _token.UserID
+                DateTime.UtcNow.ToString("s"),
+                FormatGuidString(_token.UserID, provider)
                 );
         }
 
@@ -680,10 +681,10 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// Same as the transition builder, but with recipient columns. Here ReferenceID is always
-        /// quoted, even when empty.
+        /// Same as the transition builder, but with recipient columns. Here ReferenceID always goes
+        /// through FormatGuidString, which gives NULL when it is empty.
         /// </summary>
-        public void BulkInsertRecipientConditionBuilder(Condition condition, StringBuilder sb)
+        public void BulkInsertRecipientConditionBuilder(Condition condition, StringBuilder sb, string provider)
         {
 
             if (condition.MatchCondition != null)
@@ -697,26 +698,26 @@ namespace Obvetro.Workflow.AppService
                 condition.Value = string.Empty;
             }
 
-            string ins = @"('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', {9}, {10}, {11}, '{12}', {13}, {14}, {15}, '{16}', '{17}'),";
+            string ins = @"({0}, {1}, '{2}', {3}, '{4}', '{5}', '{6}', '{7}', '{8}', {9}, {10}, {11}, '{12}', {13}, {14}, {15}, '{16}', {17}),";
             sb.AppendFormat(ins,
-                SqlText(condition.SID),
-                SqlText(condition.RecipientSID),
+                FormatGuidString(SqlText(condition.SID), provider),
+                FormatGuidString(SqlText(condition.RecipientSID), provider),
                 condition.ReferenceType.ToString(),
-                SqlText(condition.ReferenceID),
+                FormatGuidString(SqlText(condition.ReferenceID), provider),
                 SqlText(condition.Field),
                 SqlText(condition.FieldType),
                 condition.DataType,
                 condition.Operator,
                 condition.Value.Replace("'", ""), // bulk insert doesn't care about quotes
                 (condition.Percentage == 0) ? int.MinValue : condition.Percentage,
-                (condition.MatchGuid.Length > 0) ? "'" + SqlText(condition.MatchGuid) + "'" : "NULL",
+                (condition.MatchGuid.Length > 0) ? FormatGuidString(SqlText(condition.MatchGuid), provider) : "NULL",
                 (string.IsNullOrEmpty(condition.MatchGuid) && condition.MatchOrder != 1) ? int.MinValue : condition.MatchOrder,
                 condition.BWLink,
                 condition.Ordinal,
                 condition.GroupStart.Length,
                 condition.GroupEnd.Length,
-                DateTime.UtcNow,
-                _token.UserID
+                DateTime.UtcNow.ToString("s"),
+                FormatGuidString(_token.UserID, provider)
                 );
         }
 

@@ -1441,13 +1441,14 @@ namespace Obvetro.Workflow.AppService
                         sidconds += ",";
                 }
 
+                DataService ds = new DataService(_token);
+                sidconds = FormatGuidString(sidconds, ds.Provider.Name);
                 sql = "select contact_guid sid from contact where contact_guid in (" + sidconds + ") and deleted_date is null union ";
                 sql += "select group_guid sid from contact_groups where group_guid in (" + sidconds + ")  and deleted_date is null";
 
-                DataService ds = new DataService(_token);
                 foreach (DataRow r in ds.Provider.DataTable(sql).Rows)
                 {
-                    returnvals.Add(r["sid"].ToString());
+                    returnvals.Add(ParseGuid(r["sid"]));
                 }
 
                 return returnvals;

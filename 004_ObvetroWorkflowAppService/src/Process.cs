@@ -2414,7 +2414,7 @@ namespace Obvetro.Workflow.AppService
                             // The condition's Field now holds the new transition SID. The flow
                             // edge remap below reads it back through transitionRemap.
                             condition.Field = transition.SID;
-                            tss.BulkInsertBuilder(transition, transitionInsert);
+                            tss.BulkInsertBuilder(transition, transitionInsert, bulkDs.Provider.Name);
                             transitions.Add(transition);
                         }
                     }
@@ -2437,12 +2437,12 @@ namespace Obvetro.Workflow.AppService
                     {
                         if (c.ConditionType == ConditionType.Transition)
                         {
-                            cs.BulkInsertTransitionConditionBuilder(c, transitionConditionInsert);
+                            cs.BulkInsertTransitionConditionBuilder(c, transitionConditionInsert, bulkDs.Provider.Name);
                             hasTransitionConditions = true;
                         }
                         else if (c.ConditionType == ConditionType.Recipient)
                         {
-                            cs.BulkInsertRecipientConditionBuilder(c, recipientConditionInsert);
+                            cs.BulkInsertRecipientConditionBuilder(c, recipientConditionInsert, bulkDs.Provider.Name);
                             hasRecipientConditions = true;
                         }
                     }

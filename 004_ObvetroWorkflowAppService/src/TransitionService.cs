@@ -444,23 +444,23 @@ namespace Obvetro.Workflow.AppService
 
         /// <summary>
         /// Appends one VALUES tuple with a trailing comma; the caller must remove the last comma
-        /// and add the INSERT prefix.
+        /// and add the INSERT prefix. GUIDs are written for the given provider (FormatGuidString).
         /// </summary>
-        public void BulkInsertBuilder(Transition transition, System.Text.StringBuilder sb)
+        public void BulkInsertBuilder(Transition transition, System.Text.StringBuilder sb, string provider)
         {
             if (!string.IsNullOrEmpty(transition.DestinationTaskID))
             {
-                string insert = "('{0}', '{1}', {2}, {3}, '{4}', '{5}', '{6}', '{7}', '{8}'),";
+                string insert = "({0}, {1}, {2}, {3}, {4}, '{5}', '{6}', '{7}', {8}),";
                 sb.AppendFormat(insert,
-                EscapeSqlLiteral(transition.SID),
-                EscapeSqlLiteral(transition.SourceTaskID),
-                string.IsNullOrEmpty(transition.SourceParentTaskID) ? "NULL" : "'" + EscapeSqlLiteral(transition.SourceParentTaskID) + "'",
+                FormatGuidString(EscapeSqlLiteral(transition.SID), provider),
+                FormatGuidString(EscapeSqlLiteral(transition.SourceTaskID), provider),
+                string.IsNullOrEmpty(transition.SourceParentTaskID) ? "NULL" : FormatGuidString(EscapeSqlLiteral(transition.SourceParentTaskID), provider),
                 Convert.ToInt32(transition.LoopBack),
-                EscapeSqlLiteral(transition.DestinationTaskID),
+                FormatGuidString(EscapeSqlLiteral(transition.DestinationTaskID), provider),
                 transition.Type.ToString(),
                 transition.SourceState.ToString(),
-                DateTime.UtcNow,
-                _token.UserID);
+                DateTime.UtcNow.ToString("s"),
+                FormatGuidString(_token.UserID, provider));
             }
         }
 

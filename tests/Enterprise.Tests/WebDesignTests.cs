@@ -45,9 +45,19 @@ namespace Enterprise.Tests
       string sid = process["SID"].ToString();
       Assert.Equal(new[] { "Development", "forms_on_top.xsl" }, new[] { process["PublishStatusF"].ToString(), process["StyleTemplate"].ToString() });
       Assert.Equal(2, new Task.TaskService(token).List(sid).Count);
-      // A task after the Start task, as the designer adds one.
+      // A task after the Start task, as the designer adds one, with a user as its recipient.
       Task start = new Task.TaskService(token).List(sid).Single(t => t.TaskQueueRank == TaskQueueRank.Initialization);
-      Ok(admin.Post("processes/" + sid + "/tasks/save", new[] { new object[] { "Name", "Review" }, new object[] { "TaskTypeSID", DesignedProcess.ApprovalType }, new object[] { "SourceTaskSID", start.SID } }));
+      string review = Ok(admin.Post("processes/" + sid + "/tasks/save", new[] { new object[] { "Name", "Review" }, new object[] { "TaskTypeSID", DesignedProcess.ApprovalType }, new object[] { "SourceTaskSID", start.SID } })).Json["SID"].ToString();
+      ContactProfile reviewer = WebServiceTests.NewUser(token, DemoTenant.Unique("Reviewer"));
+      Ok(admin.Post("processes/tasks/" + review + "/recipients/add", new[] { new { SID = reviewer.SID, ContactType = 1 } }));
+      // A published process's request reaches the reviewer at its Review task (its transition from Start and its recipient kept).
+      Action<string> reaches = p =>
+      {
+        Ok(admin.Post("processes/detail/save/", new[] { new object[] { "SID", p }, new object[] { "PublishStatus", "Production" } }, "apply_instance", "false"));
+        Instance request = Engine.Start(token, new Process.ProcessService(token).Select(p)[0], DemoTenant.Unique("Reached"), out _);
+        string task = new Task.TaskService(token).List(p).Single(t => t.Name == "Review").SID;
+        Assert.Contains(new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(request.SID), t => t.TaskSID == task && t.UserSID == reviewer.SID);
+      };
       Assert.Contains((JArray)admin.Get("processes/", "permission_type", "Manage").Json["Items"], p => p["SID"].ToString() == sid);
       Assert.DoesNotContain((JArray)plain.Get("processes/", "permission_type", "Manage").Json["Items"], p => p["SID"].ToString() == sid);
 
@@ -84,6 +94,8 @@ namespace Enterprise.Tests
       Assert.Contains(new Task.TaskService(token).List(copy), t => t.Name == "Review");
       JToken versioned = admin.Get("processes/" + version + "/", "permission_type", "Manage").Json;
       Assert.Equal(2, (int)versioned["Version"]);
+      reaches(copy);
+      reaches(version);
       Assert.Contains("Permission to copy this process is denied", plain.Get("processes/" + sid + "/copy").Error);
 
       // Export, then import the file (as the upload leaves it in the temp folder) into a new process.
@@ -95,7 +107,7 @@ namespace Enterprise.Tests
       string imported = Ok(admin.Post("processes/import", new[] { new object[] { "importFile", key }, new object[] { "CategorySID", process["CategorySID"].ToString() },
         new object[] { "ProcessName", name + " imported" }, new object[] { "CreateLocalIds", true } })).Text;
       Assert.Equal(name + " imported", admin.Get("processes/" + imported + "/name").Text);
-      Assert.Contains(new Task.TaskService(token).List(imported), t => t.Name == "Review");
+      reaches(imported);
       Assert.False(File.Exists(Path.Combine(temp, key)));
 
       // Delete: refused to a plain user; gone from the list.
