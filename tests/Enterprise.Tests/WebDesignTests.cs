@@ -29,6 +29,16 @@ namespace Enterprise.Tests
       return reply;
     }
 
+    // The process published through its detail save: a request of it reaches the user at its Review task (the task's
+    // transition from Start and its recipient kept).
+    private static void Reaches(Token token, Caller admin, string process, ContactProfile user)
+    {
+      Ok(admin.Post("processes/detail/save/", new[] { new object[] { "SID", process }, new object[] { "PublishStatus", "Production" } }, "apply_instance", "false"));
+      Instance request = Engine.Start(token, new Process.ProcessService(token).Select(process)[0], DemoTenant.Unique("Reached"), out _);
+      string task = new Task.TaskService(token).List(process).Single(t => t.Name == "Review").SID;
+      Assert.Contains(new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(request.SID), t => t.TaskSID == task && t.UserSID == user.SID);
+    }
+
     // A row of a key/label/value detail array by key.
     private static JToken Row(JToken detail, string key) => detail.First(r => r[0].ToString() == key);
 
@@ -50,14 +60,6 @@ namespace Enterprise.Tests
       string review = Ok(admin.Post("processes/" + sid + "/tasks/save", new[] { new object[] { "Name", "Review" }, new object[] { "TaskTypeSID", DesignedProcess.ApprovalType }, new object[] { "SourceTaskSID", start.SID } })).Json["SID"].ToString();
       ContactProfile reviewer = WebServiceTests.NewUser(token, DemoTenant.Unique("Reviewer"));
       Ok(admin.Post("processes/tasks/" + review + "/recipients/add", new[] { new { SID = reviewer.SID, ContactType = 1 } }));
-      // A published process's request reaches the reviewer at its Review task (its transition from Start and its recipient kept).
-      Action<string> reaches = p =>
-      {
-        Ok(admin.Post("processes/detail/save/", new[] { new object[] { "SID", p }, new object[] { "PublishStatus", "Production" } }, "apply_instance", "false"));
-        Instance request = Engine.Start(token, new Process.ProcessService(token).Select(p)[0], DemoTenant.Unique("Reached"), out _);
-        string task = new Task.TaskService(token).List(p).Single(t => t.Name == "Review").SID;
-        Assert.Contains(new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(request.SID), t => t.TaskSID == task && t.UserSID == reviewer.SID);
-      };
       Assert.Contains((JArray)admin.Get("processes/", "permission_type", "Manage").Json["Items"], p => p["SID"].ToString() == sid);
       Assert.DoesNotContain((JArray)plain.Get("processes/", "permission_type", "Manage").Json["Items"], p => p["SID"].ToString() == sid);
 
@@ -94,8 +96,8 @@ namespace Enterprise.Tests
       Assert.Contains(new Task.TaskService(token).List(copy), t => t.Name == "Review");
       JToken versioned = admin.Get("processes/" + version + "/", "permission_type", "Manage").Json;
       Assert.Equal(2, (int)versioned["Version"]);
-      reaches(copy);
-      reaches(version);
+      Reaches(token, admin, copy, reviewer);
+      Reaches(token, admin, version, reviewer);
       Assert.Contains("Permission to copy this process is denied", plain.Get("processes/" + sid + "/copy").Error);
 
       // Export, then import the file (as the upload leaves it in the temp folder) into a new process.
@@ -107,7 +109,7 @@ namespace Enterprise.Tests
       string imported = Ok(admin.Post("processes/import", new[] { new object[] { "importFile", key }, new object[] { "CategorySID", process["CategorySID"].ToString() },
         new object[] { "ProcessName", name + " imported" }, new object[] { "CreateLocalIds", true } })).Text;
       Assert.Equal(name + " imported", admin.Get("processes/" + imported + "/name").Text);
-      reaches(imported);
+      Reaches(token, admin, imported, reviewer);
       Assert.False(File.Exists(Path.Combine(temp, key)));
 
       // Delete: refused to a plain user; gone from the list.
@@ -167,11 +169,7 @@ namespace Enterprise.Tests
         .Single(r => r[0].ToString() == "TaskCompletesWhen")[1].ToString());
       // A template plug-in: the uploaded spreadsheet (files/key, files/upload) kept as the task's own through its key's
       // line and UpdateAttachmentSID, with the form and a mapping, then stored; the Counter's rule options listed.
-      string excel = taskOf("Excel Import"), key = admin.Get("files/key").Text, temp = new BaseService(token).TempStoragePath;
-      Directory.CreateDirectory(temp);
-      File.WriteAllText(Path.Combine(temp, key), "Customer");
-      WebFileTests.Raw("POST", "files/upload", Newtonsoft.Json.JsonConvert.SerializeObject(new[] { new[] { "key", key }, new[] { "filepath", "orders.xlsx" }, new[] { "temppath", "" } }),
-        "application/json", "oauth_token", admin.Token);
+      string excel = taskOf("Excel Import"), key = WebFileTests.Upload(admin, new BaseService(token).TempStoragePath, "orders.xlsx", System.Text.Encoding.ASCII.GetBytes("Customer"));
       settings(excel, new object[] { new { Action = "_.LoadConfigData(iapi.configdata)" },
         new { Action = "_.PostTaskSettings([data])", Data = new[] { new[] { "FormSID", NewForm(token, admin, DemoTenant.Unique("Imported")) }, new[] { "AttachmentSID", key } } },
         new { Action = "\"" + key + "\"" }, new { Action = "_.UpdateAttachmentSID(iapi.attachment)" },
@@ -233,9 +231,7 @@ namespace Enterprise.Tests
       Assert.Contains(transitions.List(end.SID), t => t.SourceTaskID == count.SID);
       // The drawn edge from Start kept its source: a request of the published process reaches the review.
       Assert.Contains(transitions.List(review), t => t.SourceTaskID == start.SID);
-      Ok(admin.Post("processes/detail/save/", new[] { new object[] { "SID", sid }, new object[] { "PublishStatus", "Production" } }, "apply_instance", "false"));
-      Instance instance = Engine.Start(token, new Process.ProcessService(token).Select(sid)[0], DemoTenant.Unique("Graph"), out InstanceRecipientTaskList next);
-      Assert.Contains(new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(instance.SID), t => t.TaskSID == review && t.UserSID == approver.SID);
+      Reaches(token, admin, sid, approver);
     }
 
     // A form made through form/save in a new category.

@@ -82,8 +82,20 @@ namespace Enterprise.Tests
       Assert.NotEqual(DBNull.Value, DemoTenant.Rows("SELECT DELETED_DATE FROM INSTANCE_COMMENT WHERE INSTANCE_COMMENT_GUID = @g", "@g", DbType.Guid, sid).Rows[0][0]);
     }
 
+    // Upload: a key; the upload handler stores the body in the temp folder under it; the upload call, unsigned
+    // (only oauth_token), records the file's metadata beside it. The file's key.
+    internal static string Upload(Caller caller, string temp, string name, byte[] content)
+    {
+      string key = caller.Get("files/key").Text;
+      Directory.CreateDirectory(temp);
+      File.WriteAllBytes(Path.Combine(temp, key), content);
+      string rows = Newtonsoft.Json.JsonConvert.SerializeObject(Rows("key", key, "filepath", name, "contenttype", "text/plain", "length", content.Length.ToString(), "temppath", ""));
+      Assert.Equal("\"true\"", Encoding.UTF8.GetString(Raw("POST", "files/upload", rows, "application/json", "oauth_token", caller.Token).Item2));
+      return key;
+    }
+
     // An HTTP call carrying only the given query (no OAuth signature): status, bytes and headers.
-    internal static Tuple<int, byte[], WebHeaderCollection> Raw(string method, string path, string body, string contentType, params string[] query)
+    private static Tuple<int, byte[], WebHeaderCollection> Raw(string method, string path, string body, string contentType, params string[] query)
     {
       string url = ConfigurationManager.AppSettings["service_address"] + "json/" + path + "?"
         + string.Join("&", Enumerable.Range(0, query.Length / 2).Select(i => query[2 * i] + "=" + Uri.EscapeDataString(query[2 * i + 1])));
@@ -108,18 +120,8 @@ namespace Enterprise.Tests
       string name = DemoTenant.Unique("report").Replace(" ", "_") + ".txt";
       string text = Encoding.ASCII.GetString(content);
 
-      // Upload: a key; the upload handler stores the body in the temp folder under it; the upload call, unsigned
-      // (only oauth_token), records the file's metadata beside it. Refused: a key outside the temp folder, no token,
-      // an unknown token.
-      Func<string> upload = () =>
-      {
-        string key = admin.Get("files/key").Text;
-        Directory.CreateDirectory(temp);
-        File.WriteAllBytes(Path.Combine(temp, key), content);
-        string rows = Newtonsoft.Json.JsonConvert.SerializeObject(Rows("key", key, "filepath", name, "contenttype", "text/plain", "length", content.Length.ToString(), "temppath", ""));
-        Assert.Equal("\"true\"", Encoding.UTF8.GetString(Raw("POST", "files/upload", rows, "application/json", "oauth_token", admin.Token).Item2));
-        return key;
-      };
+      // Upload (Upload); refused: a key outside the temp folder, no token, an unknown token.
+      Func<string> upload = () => Upload(admin, temp, name, content);
       string first = upload();
       Assert.Equal(new[] { "key|" + first, "filepath|" + name, "contenttype|text/plain", "length|" + content.Length, "filename|" + name, "formatted_filename|" + name },
         File.ReadAllLines(Path.Combine(temp, first + "_meta")));
