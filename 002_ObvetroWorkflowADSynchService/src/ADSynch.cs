@@ -672,7 +672,7 @@ namespace Obvetro.Workflow.ADSynchService
 										{
 											managerPath = managerPath.Replace("LDAP://", "GC://");
 										}
-										DirectoryEntry managerUser = new DirectoryEntry(managerPath);
+										DirectoryEntry managerUser = usernameParameter == string.Empty ? new DirectoryEntry(managerPath) : new DirectoryEntry(managerPath, usernameParameter, passwordParameter, at);
 										if (managerUser != null)
 										{
 											XmlNode userNameMapping = userMappings == null ? null : userMappings.SelectSingleNode("UserName");
@@ -681,13 +681,11 @@ namespace Obvetro.Workflow.ADSynchService
 											{
 												loginProp = userNameMapping.InnerText;
 											}
-											// When a prefix is set, loginProp becomes a prefixed
-											// user name rather than an attribute name, and the
-											// property lookup below then misses. The resulting
-											// exception is caught and logged as a manager error.
+											// When a prefix is set, loginProp stays the attribute
+											// name, and the prefix is added to the value read below.
 											if (userNameMapping != null && userNameMapping.Attributes["prefix"]!= null)
 											{
-												loginProp = userNameMapping.Attributes["prefix"].Value + "\\" + cp.UserName;
+												loginProp = userNameMapping.InnerText;
 											}
 											LogMessage("Attempting to get Manager from Obvetro on matching " + loginProp);
 											string managerPropVal = managerUser.Properties[loginProp][0].ToString();
@@ -762,12 +760,16 @@ namespace Obvetro.Workflow.ADSynchService
 					AppendDetailLog("</user>");
 				}
 				AppendDetailLog("</ADSearchResults>");
+				src.Dispose();
+				ds.Dispose();
+				de.Dispose();
 
-				// Deletion runs only when the UserMappings element exists and deleteNonADUsers is
-				// exactly "true" with that case. With the default mappings, no users are ever
-				// deleted.
+				// Deletion runs only after the last ActiveDirectory node, when its UserMappings
+				// element exists and deleteNonADUsers is exactly "true" with that case. With the
+				// default mappings, no users are ever deleted.
 				if (userMappings != null && userMappings.Attributes["deleteNonADUsers"] != null &&
-					userMappings.Attributes["deleteNonADUsers"].Value.ToString() == "true")
+					userMappings.Attributes["deleteNonADUsers"].Value.ToString() == "true" &&
+					configNode.SelectSingleNode("following-sibling::ActiveDirectory") == null)
 				{
 					// Now look to see if any users in the database were not synchronized.
 					// Those users are not represented in the AD tree specified.
