@@ -117,6 +117,7 @@ namespace Obvetro.Workflow.ADSynchService {
 
                 DataInstance di = null;
 
+                try {
                 while (dataInstanceList.MoveNext()) {
                     sb.LogMessage(DateTime.Now.ToString() + "\tChecking data instance.");
                     di = ((DataInstance)dataInstanceList.Value);
@@ -145,6 +146,9 @@ namespace Obvetro.Workflow.ADSynchService {
                         new ADSynch(systemToken) { LogMode = logMode }.RunADSynch(di, systemToken, contactService, allUsers);
                         new DBSynch(systemToken) { LogMode = logMode }.RunDBSynch(di, systemToken, contactService, allUsers);
                     }
+                }
+                } catch (Exception ex) {
+                    sb.LogMessage(DateTime.Now.ToString() + "\t" + ex.Message + " " + ex.StackTrace);
                 }
                 running = false;
             }
@@ -372,10 +376,10 @@ namespace Obvetro.Workflow.ADSynchService {
                 }
                 AppendDetailLog("</DBSearchResults>");
 
-                // Deletion runs only when the attribute is exactly "true", which is
-                // case-sensitive. It runs after each Database node and sees only the flags set so
-                // far in this run.
-                if (DBSynchNode != null && DBSynchNode.Attributes["deleteNonADUsers"] != null && DBSynchNode.Attributes["deleteNonADUsers"].Value.ToString() == "true") {
+                // Deletion runs only when a Database node has the attribute exactly "true", which
+                // is case-sensitive. It runs once, after the last Database node, and sees the flags
+                // set by all nodes in this run.
+                if (DBSynchNode != null && DBSynchNode.SelectSingleNode("following-sibling::Database") == null && di.UserSynchs.SelectSingleNode("Database[@deleteNonADUsers='true']") != null) {
                     foreach (var user in allUsers) {
                         try {
                             if (!user.IsSynched) {
@@ -714,6 +718,7 @@ namespace Obvetro.Workflow.ADSynchService {
                     ti.Uninstall(null);
                 } catch (Exception uninstallExp) {
                     System.Diagnostics.EventLog myLog = new System.Diagnostics.EventLog();
+                    myLog.Source = new ADSynchService().ServiceName;
                     myLog.WriteEntry(uninstallExp.Message, System.Diagnostics.EventLogEntryType.Error);
                 }
 
