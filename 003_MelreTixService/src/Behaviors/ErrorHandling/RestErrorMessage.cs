@@ -116,7 +116,7 @@ namespace MelreTix.Service.Behaviors.ErrorHandling {
 
             var restErrorObject = new RestErrorObject() {
                 errorMessage = error.Message,
-                errorStack = error.StackTrace,
+                errorStack = null,
                 statusCode = statusCode,
                 statusDescription = statusDescription
             };
