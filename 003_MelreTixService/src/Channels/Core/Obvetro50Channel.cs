@@ -86,7 +86,7 @@ namespace MelreTix.Service.Channels.Core
                 requestContext = new InterceptingRequestContext(this, requestContext);
 
                 bool shortCircuitMessage = false;
-                if (incomingMessage.Properties.ContainsKey("SHORTCIRCUITMESSAGE"))
+                if (incomingMessage != null && incomingMessage.Properties.ContainsKey("SHORTCIRCUITMESSAGE"))
                 {
                     shortCircuitMessage = Convert.ToBoolean(incomingMessage.Properties["SHORTCIRCUITMESSAGE"]);
                 }
