@@ -31,7 +31,7 @@ namespace MelreTix.Service.Core
         {
             get
             {
-                if (Headers.AllKeys.Contains("Authorization"))
+                if (Headers.AllKeys.Contains("Authorization", StringComparer.OrdinalIgnoreCase))
                     return Headers["Authorization"];
                 else
                     return null;
@@ -115,7 +115,7 @@ namespace MelreTix.Service.Core
             // When present, X-REWRITE-URL is resolved against the base address in place of the
             // transport path. The To address (the request address; Mono's Via is the endpoint's
             // address) contributes only its path, so its query string never reaches RequestUri.
-            if (Headers.AllKeys.Contains("X-REWRITE-URL"))
+            if (Headers.AllKeys.Contains("X-REWRITE-URL", StringComparer.OrdinalIgnoreCase))
                 RequestUri = new Uri(baseUri, Headers["X-REWRITE-URL"]);
             else
                 RequestUri = new Uri(baseUri, message.Headers.To.AbsolutePath);
@@ -125,7 +125,7 @@ namespace MelreTix.Service.Core
         {
             if (requestProperty.Method == "POST" || requestProperty.Method == "PUT")
             {
-                String contentType = Headers.AllKeys.Contains("Content-Type") ? Headers["Content-Type"] : String.Empty;
+                String contentType = Headers.AllKeys.Contains("Content-Type", StringComparer.OrdinalIgnoreCase) ? Headers["Content-Type"] : String.Empty;
                 // Only an exact content type matches. "application/x-www-form-urlencoded;
                 // charset=UTF-8" is not parsed, and neither is an empty body.
                 if (contentType == "application/x-www-form-urlencoded" && !message.IsEmpty)
