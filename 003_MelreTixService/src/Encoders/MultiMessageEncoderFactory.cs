@@ -10,6 +10,7 @@ namespace MelreTix.Service.Encoders
         internal MultiMessageEncoderFactory()
         {
             encoder = new MultiEncoder();
+            version = MessageVersion.None;
         }
 
         public override MessageEncoder Encoder
