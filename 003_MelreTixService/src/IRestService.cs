@@ -3018,7 +3018,7 @@ namespace MelreTix.Service
         /// <returns>sid of deleted question</returns>
         [OperationContract]
         [DynamicContentType]
-        [WebGet(UriTemplate = "forms/questions/choices/{choice_sid}                                                           /delete", BodyStyle = WebMessageBodyStyle.Bare)]
+        [WebGet(UriTemplate = "forms/questions/choices/{choice_sid}/delete", BodyStyle = WebMessageBodyStyle.Bare)]
         string DeleteChoice(string choice_sid);
 
         /// <summary>
