@@ -21,7 +21,7 @@ namespace MelreTix.Service {
         [OperationContract]
         [DynamicContentType]
         [WebGet(
-            UriTemplate = "process/get/{sid}",
+            UriTemplate = "process/get/{sid}?permissionType={permissionType}",
             BodyStyle = WebMessageBodyStyle.Bare)]
         Contracts.Process GetProcess(string sid, string permissionType);
 
