@@ -36,7 +36,7 @@ namespace MelreTix.Service.OAuth
         public static bool IsOAuth(MessageContext context)
         {   
             if (context.QueryParameters.AllKeys.Contains("oauth_consumer_key")) { return true; }
-            if (!string.IsNullOrEmpty(context.AuthorizationHeader) && context.AuthorizationHeader.ToUpper().StartsWith("Authorization"))
+            if (!string.IsNullOrEmpty(context.AuthorizationHeader) && context.AuthorizationHeader.ToUpper().StartsWith("OAUTH"))
             {
                 return true;
             }
@@ -103,7 +103,7 @@ namespace MelreTix.Service.OAuth
                     if (accessSetting.Access != EndpointAccessible.ByConsumer)
                     {
                         var plusSign = "+";
-                        OAuthSigner.RequestParameters["oauth_signature"].Replace(" ", plusSign);
+                        OAuthSigner.RequestParameters["oauth_signature"] = OAuthSigner.RequestParameters["oauth_signature"].Replace(" ", plusSign);
                     }
 
                     var s = OAuthSigner.DigitalSignature;
@@ -183,7 +183,7 @@ namespace MelreTix.Service.OAuth
                 {
                     var kvp = par.Split('=');
                     kvp[1] = par.Replace(string.Format("{0}=", kvp[0].Trim()), string.Empty).Replace("\"", "");
-                    RetVal.RequestParameters.Add(kvp[0], HttpUtility.UrlDecode(kvp[1]));
+                    RetVal.RequestParameters.Add(kvp[0].Trim(), HttpUtility.UrlDecode(kvp[1]));
                 }
             }
             else
