@@ -130,11 +130,11 @@ namespace MelreTix.Service
 
             DataItemsContainer container = GenerateReportQuery(sReportSID, null, reportParams.ToArray(),true);
 
-            string chartType = chartSettings["DefaultChartType"].ToString().ToLower();
+            string chartType = chartSettings.ContainsKey("DefaultChartType") && chartSettings["DefaultChartType"] != null ? chartSettings["DefaultChartType"].ToString().ToLower() : null;
 
             if (string.IsNullOrEmpty(chartType))
             {
-                chartType = "Column";
+                chartType = "column";
             }
             string sOutput = null;
 
