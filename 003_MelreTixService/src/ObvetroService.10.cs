@@ -45,9 +45,9 @@ namespace MelreTix.Service {
             Question question = questionServ.GetQuestion(question_sid);
             int question_id = question != null ? question.ID : 0;
             // A question matches on the resolved ID or on the client id. When the sid is unknown
-            // the ID is 0, so only the client id can match; when no client id was given it stays
-            // null, which also matches questions whose ClientID is null.
-            Question retQ = questionServ.List(form_sid).Where(q => q.ID == question_id || q.ClientID == client_id).FirstOrDefault();
+            // the ID is 0, so only the client id can match; when no client id was given, only the
+            // ID can match.
+            Question retQ = questionServ.List(form_sid).Where(q => q.ID == question_id || (client_id != null && q.ClientID == client_id)).FirstOrDefault();
             if (retQ != null && retQ.Help != null)
             {
                 // Help that already holds a paragraph, line break, table or div tag is treated as
@@ -476,7 +476,11 @@ namespace MelreTix.Service {
             // question named by its QuestionToSum setting.
             if (question.QuestionType == QuestionType.LineItemSum) {
 
-                question_sid = question.ConfigAttributes.Where(ca => ca.Key == "QuestionToSum").FirstOrDefault().Value;
+                var sumAttr = question.ConfigAttributes.Where(ca => ca.Key == "QuestionToSum").FirstOrDefault();
+                if (sumAttr == null) {
+                    return new object[0][];
+                }
+                question_sid = sumAttr.Value;
             }
             QuestionLineItemColumnService columnServ = new QuestionLineItemColumnService(_userToken);
 
@@ -528,7 +532,8 @@ namespace MelreTix.Service {
                 QuestionService QS = new QuestionService(_userToken);
 
                 if (!string.IsNullOrEmpty(qaSum.Value)) {
-                    QuestionLineItemColumnList c_columns = QS.Select(qaSum.Value).FirstOrDefault().Columns;
+                    Question sumQuestion = QS.Select(qaSum.Value).FirstOrDefault();
+                    QuestionLineItemColumnList c_columns = sumQuestion != null ? sumQuestion.Columns : null;
                     if (c_columns != null) {
                         for (int i = 0; i < c_columns.Count; i++) {
                             columns = columns + c_columns[i].ColumnLabel + ";";
