@@ -167,7 +167,7 @@ namespace MelreTix.Service
                     {
                         report.RTFMainFile = (new CNTs.Contract.File()
                         {
-                            Path = report.RTFFolder + "/" + report.RTFMainFileName,
+                            Path = report.RTFFolder + "/" + System.IO.Path.GetFileName(report.RTFMainFileName),
                             FileName = report.RTFMainFileName,
                             IgnoreFileExistence = ignoreFileExistence
                         }).GetContent();
