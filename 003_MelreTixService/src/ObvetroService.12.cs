@@ -463,6 +463,11 @@ namespace MelreTix.Service
 
         public object[][] SaveSystemOverrideSettings(object[][] overrideSettings)
         {
+            BaseService baseService = new BaseService(_userToken);
+            if (!baseService.CheckPermissions(ObjectType.System, PermissionType.Edit))
+            {
+                throw new Exception("You do not have permission to update the system.");
+            }
             SystemUpdater updater = new SystemUpdater();
             updater.SaveOverrideSettings(overrideSettings);
             return overrideSettings;
