@@ -156,6 +156,7 @@ namespace MelreTix.Service
                     {
                         foreach (Contracts.TabWidget contractWidget in t.Widgets)
                         {
+                            contractWidget.TabSID = result.SID;
                             if (string.IsNullOrEmpty(contractWidget.SID))
                             {
                                 tabService.InsertTabWidget(Contracts.TabWidget.Converter.Export(contractWidget));
@@ -312,7 +313,7 @@ namespace MelreTix.Service
                 {
                     tabService.DeleteTabWidgets(listWidgetInTabSIDs, TabSID);
                 }
-                result = tabService.ListTabWidget(TabSID).Select(w => Contracts.TabWidget.Converter.Import(w)).ToArray();
+                result = tabService.ListTabWidget(tab.SID).Select(w => Contracts.TabWidget.Converter.Import(w)).ToArray();
             }
             else
             {
@@ -734,7 +735,7 @@ namespace MelreTix.Service
         public string TaskName(string task_sid)
         {
             Task.TaskService taskService = new Task.TaskService(_userToken);
-            return taskService.GetTaskName("Task");
+            return taskService.GetTaskName(task_sid);
         }
         #endregion //Task Methods
     }
