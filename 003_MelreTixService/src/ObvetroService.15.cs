@@ -470,7 +470,7 @@ namespace MelreTix.Service
                 {
                     Regex r = new Regex(@"(http|ftp|https):\/\/[\w\-_]+(\.[\w\-_]+)+([\w\-\.,@?^=%&amp;:/~\+#]*[\w\-\@?^=%&amp;/~\+#])?", RegexOptions.IgnoreCase);
 
-                    sDataValue = r.Replace(sDataValue, delegate(Match m)
+                    sDataValue = r.Replace(WebUtility.HtmlEncode(sDataValue), delegate(Match m)
                     {
                         return "<a href=\"" + m.Value + "\" target=\"_blank\">" + m.Value + "</a>";
                     });
