@@ -491,6 +491,7 @@ namespace MelreTix.Service
             int hour = int.Parse((times["TimeBasedHour"] as string) ?? "9");
             if (times.ContainsKey("TimeBasedAMPM"))
             {
+                hour %= 12;
                 if ((times["TimeBasedAMPM"] as string) == "PM")
                 {
                     hour += 12;
