@@ -465,7 +465,7 @@ namespace MelreTix.Service
 			// if the base task doesn't allow email
 			TaskAttributeService ta_service = new TaskAttributeService(_userToken);
 			TaskAttributeList taskAttributes = ta_service.List(iRecipttask.TaskSID, null);
-			if (taskAttributes.Where<Obvetro.Workflow.AppService.TaskAttribute>(t => t.KeyID == "AllowEmail").FirstOrDefault().Value != "Yes")
+			if (taskAttributes.Where<Obvetro.Workflow.AppService.TaskAttribute>(t => t.KeyID == "AllowEmail").Select(t => t.Value).FirstOrDefault() != "Yes")
 			{
 				return ReturnHTML("NOTALLOWED", iRecipttask, !bFromCommentPage);
 			}
@@ -535,7 +535,7 @@ namespace MelreTix.Service
 			if (bCommentsRequired) buttonHTML = "<INPUT TYPE=SUBMIT VALUE='Submit' onclick='return CheckComments();'/>"
 			    + "<SCRIPT language=\"JavaScript\">\nfunction CheckComments() { \nif (document.comment_form.comments.value == \"\"){\n alert('Comments are required.'); \nreturn false;\n}\n}\n"
 				+ "</SCRIPT>\n";
-			string messageHTML = "Please enter comments below to complete task '" + ireciptask.TaskName
+			string messageHTML = "Please enter comments below to complete task '" + WebUtility.HtmlEncode(ireciptask.TaskName)
 																+ "'.</BR>"
 															+ "<TEXTAREA NAME='comments' ROWS='5' COLS='50'></TEXTAREA>"
 															+ "<INPUT TYPE=HIDDEN NAME='choice' VALUE='" + WebUtility.HtmlEncode(choice_sid) + "' />"
