@@ -339,7 +339,7 @@ namespace MelreTix.Service
                 // switching conditions to new point back to this SID
                 copiedCondition = condSvc.List(existingTransition.DestinationTaskID, TransitionType.Initiating)
                     .Where(c =>  c.FieldType == "Task_State" && c.Operator == ConditionOperator.Is && c.Value == existingTransition.SourceState.ToString()
-                    ).First() ;
+                    ).FirstOrDefault() ;
 
             }
             else if (nTaskArgs.ContainsKey("SourceTaskSID"))
