@@ -263,7 +263,7 @@ namespace MelreTix.Service
 
                 ContactProfile c = (ContactProfile)cs.SelectDetail(members[i].SID).FirstOrDefault();
 
-                outobj[i + 1] = new object[] { i + 1, members[i].SID, members[i].ID, email, members[i].Name, c.Title };
+                outobj[i + 1] = new object[] { i + 1, members[i].SID, members[i].ID, email, members[i].Name, c != null ? c.Title : "" };
             }
 
             return new DataItemsContainer
@@ -324,7 +324,7 @@ namespace MelreTix.Service
                 firstOut.Add(new object[] { "CostCenter", "Cost Center", contact.CostCenter });
                 firstOut.Add(new object[] { "CreatedDate", "User Since", contact.CreatedDate });
 
-                firstOut.RemoveAll(a => a[2].GetType() == typeof(string) && string.IsNullOrEmpty((a[2] as string).Trim()));
+                firstOut.RemoveAll(a => a[2] == null || (a[2].GetType() == typeof(string) && string.IsNullOrEmpty((a[2] as string).Trim())));
 
                 return firstOut.ToArray();
             }
