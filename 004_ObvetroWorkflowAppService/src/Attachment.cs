@@ -236,7 +236,11 @@ namespace Obvetro.Workflow.AppService
                     //if we have a reference (custom attachment id), use that
                     string sFilenameFromObject = null;
                     if (objtype == "attribute")
+                    {
+                        if (!string.IsNullOrEmpty(file_id) && !IsInsideFolder(AppDomain.CurrentDomain.BaseDirectory, file_id))
+                            return null;
                         sFilenameFromObject = string.IsNullOrEmpty(file_id) ? object_sid : file_id;
+                    }
                     else if (objtype == "data")
                     {
                         InstanceTaskData.InstanceTaskDataService _datasvc = new InstanceTaskData.InstanceTaskDataService(_token);
@@ -362,7 +366,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 else if (owner_type.Equals("contact", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!IsPlainFileName(object_sid))
+                    if (!IsPlainFileName(object_sid) || !IsPlainFileName(owner_sid))
                         return null;
 
                     sPath = StoragePathCombine(AttachmentsBasePath, _token.DataID, "contacts", owner_sid, "signature") + StorageDelimeter + object_sid;
@@ -370,7 +374,7 @@ namespace Obvetro.Workflow.AppService
                 }
                 else if (owner_type.Equals("form", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!IsPlainFileName(object_sid))
+                    if (!IsPlainFileName(object_sid) || !IsPlainFileName(owner_sid))
                         return null;
 
                     sPath = StoragePathCombine(AttachmentsBasePath, _token.DataID, "form", owner_sid) + StorageDelimeter + object_sid;
