@@ -757,7 +757,7 @@ namespace Obvetro.Workflow.AppService
                     if (cacheSetting.FixedExpirationTimeSpan != TimeSpan.Zero)
                     {
                         //Absoulute - exact time
-                        cacheExp = new DateTime(cacheExp.Year, cacheExp.Month, cacheExp.Day, cacheSetting.FixedExpirationTimeSpan.Hours, cacheSetting.FixedExpirationTimeSpan.Minutes, 0);
+                        cacheExp = new DateTime(absoluteExp.Year, absoluteExp.Month, absoluteExp.Day, cacheSetting.FixedExpirationTimeSpan.Hours, cacheSetting.FixedExpirationTimeSpan.Minutes, 0);
 
                         if (cacheExp < absoluteExp)
                         {
@@ -2099,23 +2099,27 @@ namespace Obvetro.Workflow.AppService
                     if (client.Port == 465)
                     {
                         SendViaMailKit(client, msgMail);
+                        msgMail.Attachments.Dispose();
                         LogEmail(emailParams["EMAIL_TO"] as string, emailParams["EMAIL_SUBJECT"] as string, emailParams["EMAIL_BODY"] as string,
                                  emailParams.ContainsKey("EMAIL_CC") ? (emailParams["EMAIL_CC"] as string) : null, emailParams["EMAIL_FROM"] as string, true, null);
                     }
                     else if (emailParams["EMAIL_ASYNC"] == null || !(bool)emailParams["EMAIL_ASYNC"])
                     {
                         client.Send(msgMail);
+                        msgMail.Attachments.Dispose();
 
                         LogEmail(emailParams["EMAIL_TO"] as string, emailParams["EMAIL_SUBJECT"] as string, emailParams["EMAIL_BODY"] as string,
                                      emailParams.ContainsKey("EMAIL_CC") ? (emailParams["EMAIL_CC"] as string) : null, emailParams["EMAIL_FROM"] as string, true, null);
                     }
                     else
                     {
+                        client.SendCompleted += (s, e) => msgMail.Attachments.Dispose();
                         client.SendAsync(msgMail, null);
                     }
                 }
                 catch (Exception ex)
                 {
+                    msgMail.Attachments.Dispose();
                     LogEmail(emailParams["EMAIL_TO"] as string, emailParams["EMAIL_SUBJECT"] as string, emailParams["EMAIL_BODY"] as string,
                              emailParams.ContainsKey("EMAIL_CC") ? (emailParams["EMAIL_CC"] as string) : null, emailParams["EMAIL_FROM"] as string, false, ex.Message);
                     return 1;
@@ -2283,11 +2287,11 @@ namespace Obvetro.Workflow.AppService
                 // get rid of # for security reasons
                 str = str.Replace("#", "");
 
+                str = str.Replace("&", "&amp;");
                 str = str.Replace("<", "&lt;");
                 str = str.Replace(">", "&gt;");
                 str = str.Replace("'", "&apos;");
                 str = str.Replace("\"", "&quot;");
-                str = str.Replace("&", "&amp;");
 
                 return str;
             }
@@ -2303,11 +2307,11 @@ namespace Obvetro.Workflow.AppService
                 // get rid of # for security reasons
                 str = str.Replace("#", "");
 
+                str = str.Replace("&", "&amp;");
                 str = str.Replace("<", "&lt;");
                 str = str.Replace(">", "&gt;");
                 str = str.Replace("'", "&apos;");
                 str = str.Replace("\"", "&quot;");
-                str = str.Replace("&", "&amp;");
 
                 return str;
             }
