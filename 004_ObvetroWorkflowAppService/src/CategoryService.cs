@@ -98,8 +98,9 @@ namespace Obvetro.Workflow.AppService
             {
 
                 LogError(ex, sql);
+                throw;
             }
-            // History is written even when the INSERT failed and only the error was logged.
+            // History is written only after the INSERT succeeded; a failed INSERT is logged and rethrown.
             LogHistory(_token, category, ObjectHistoryAction.Insert);
             // Returns the caller-supplied SID, not a value read back from the database.
             return category.SID;
@@ -107,10 +108,12 @@ namespace Obvetro.Workflow.AppService
 
         public object Update(Category category)
         {
-            // Rejects only direct self-parenting; assigning a descendant as the parent is not
-            // checked here and would form a cycle.
+            // Rejects direct self-parenting and assigning a descendant as the parent, either of
+            // which would form a cycle.
             if (category.SID == category.CategorySID)
                 throw new Exception("A category cannot be its own parent");
+            if (!string.IsNullOrEmpty(category.CategorySID) && ChildCategorySIDs(category.SID).Contains(category.CategorySID, StringComparer.OrdinalIgnoreCase))
+                throw new Exception("A category cannot be placed under one of its own subcategories");
             DataService ds = new DataService(_token);
             int node_level = 0;
             // DisposeParameters stays false while the parent lookup runs so @parent_guid survives
@@ -162,8 +165,8 @@ namespace Obvetro.Workflow.AppService
                     // parent's level plus one. Example: moving a category from level 0 under a
                     // level-2 parent makes it 3, and each direct child still at 1 no longer sits
                     // one below its parent, so it is reset to 4. One pass fixes only rows whose
-                    // parent is already right, so grandchildren of the moved category can still
-                    // hold stale levels after this statement.
+                    // parent is already right, so the statement is repeated until no row changes,
+                    // which reaches grandchildren and deeper descendants of the moved category.
                     string sql2 = @"UPDATE CATEGORY
                     SET NODE_LEVEL = (SELECT PC.NODE_LEVEL + 1 FROM CATEGORY PC WHERE PC.CATEGORY_GUID = CATEGORY.PARENT_GUID)
                     WHERE CATEGORY_GUID
@@ -174,7 +177,14 @@ namespace Obvetro.Workflow.AppService
                     AND DELETED_DATE IS NULL";
                     // retVal is overwritten with the number of repaired rows, so the caller sees
                     // that count rather than the 1 from the main update.
-                    retVal = ds.Provider.ExecuteNonQuery(sql2);
+                    int repaired = ds.Provider.ExecuteNonQuery(sql2);
+                    retVal = repaired;
+                    int maxPasses = ChildCategorySIDs(category.SID).Length;
+                    for (int pass = 1; repaired > 0 && pass < maxPasses; pass++)
+                    {
+                        repaired = ds.Provider.ExecuteNonQuery(sql2);
+                        retVal += repaired;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -524,6 +534,7 @@ namespace Obvetro.Workflow.AppService
             catch (Exception ex)
             {
                 LogError(ex, sql);
+                return list;
             }
             //insert into cache
             SetCachedObject(CacheSettingKey.ProcessCategoryList, list,list.Count);
@@ -1029,8 +1040,10 @@ namespace Obvetro.Workflow.AppService
                             {
                                 // Every returned row has the same parent, which is never in this
                                 // list, so a row with HasItems and a parent makes FindParent
-                                // return null and throw here.
+                                // return null and the walk stops here.
                                 Category parent = FindParent(list, pSid);
+                                if (parent == null)
+                                    break;
                                 parent.HasItems = true;
                                 pSid = parent.CategorySID;
                             }
