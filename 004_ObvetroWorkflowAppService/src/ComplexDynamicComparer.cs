@@ -80,6 +80,11 @@ namespace Obvetro.Workflow.AppService
 
             // Only the first value's type is checked, so both values at the end of the path must
             // share that type.
+            if (firstSorted == null || secondSorted == null)
+            {
+                return (firstSorted == null ? 0 : 1) - (secondSorted == null ? 0 : 1);
+            }
+
             if (first.GetType() == typeof(string) || first.GetType() == typeof(string))
             {
                 //apply sort order for values
