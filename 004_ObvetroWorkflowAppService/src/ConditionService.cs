@@ -184,11 +184,11 @@ namespace Obvetro.Workflow.AppService
                 {
                     Condition c = GetConditionFromDataRow(r, ConditionType.Recipient);
                     // Recipient match rows are attached to the previous entry like transition
-                    // ones. GroupEnd is not copied here, so the match keeps its own closing
-                    // brackets.
+                    // ones, and their closing brackets move to that entry as well.
                     if (forEvaluation && c.MatchOrder == 1)
                     {
                         list[list.Count - 1].MatchCondition = c;
+                        list[list.Count - 1].GroupEnd = c.GroupEnd;
                     }
                     else
                     {
@@ -969,7 +969,7 @@ namespace Obvetro.Workflow.AppService
                     {
                         ConditionField cf = new ConditionField();
                         cf.Name = ra.Name;
-                        cf.Type = "Contact";
+                        cf.Type = type;
                         cf.ObjectKey = pi.Name;
                         cf.DataType = GetDataType(pi.PropertyType.Name);
                         lst.Add(cf);
