@@ -508,9 +508,16 @@ namespace Obvetro.Workflow.AppService
 
                 if (filter != null)
                 {
-                    result = this.List(filter.Replace(" ", "%"), false, ContactSelectType.NameSearch, null,pageindex,pagesize);
+                    result = this.List(filter.Replace(" ", "%"), false, ContactSelectType.NameSearch, null);
                     DynamicComparer<Contact> comparer = new DynamicComparer<Contact>(sort);
                     result.Sort(comparer.Compare);
+                    if (pageindex != -1)
+                    {
+                        int start_index = Math.Min(Math.Max(pageindex * pagesize, 0), result.Count);
+                        result.RemoveRange(0, start_index);
+                        if (pagesize >= 0 && result.Count > pagesize)
+                            result.RemoveRange(pagesize, result.Count - pagesize);
+                    }
                 }
                 else
                     result = new ContactList();
