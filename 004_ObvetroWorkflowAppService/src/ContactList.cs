@@ -212,9 +212,8 @@ namespace Obvetro.Workflow.AppService
 
                 try
                 {
-                    // Parameters are added to the shared provider and are not removed until the
-                    // Clear at the end, so the count query and the later insert or update share
-                    // one parameter list.
+                    // Parameters are added to the shared provider and are cleared again before
+                    // the later insert or update adds its own.
                     service.Provider.AddParameter("@user_sid", System.Data.DbType.Guid, _oToken.UserID);
 
                     // GetSingleItem returns text, so the count is parsed; a non-numeric result
@@ -250,9 +249,10 @@ namespace Obvetro.Workflow.AppService
 
                 if (!String.IsNullOrEmpty(_oToken.UserID) && !_exception)
                 {
+                    service.Provider.Parameters.Clear();
                     service.Provider.AddParameter("@activity_date", System.Data.DbType.DateTime, DateTime.UtcNow);
-                    // Added again after the count query; the Clear at the end of this method
-                    // removes both copies.
+                    // Added again after the count query's parameters are cleared; the Clear at
+                    // the end of this method removes it.
                     service.Provider.AddParameter("@user_sid", System.Data.DbType.Guid, _oToken.UserID);
 
                     // A count of 0 inserts a new row; any other count updates the existing row or
