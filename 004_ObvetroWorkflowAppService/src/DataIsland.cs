@@ -100,6 +100,7 @@ namespace Obvetro.Workflow.AppService
 				}
 				catch
 				{
+					throw;
 				}
 			
 				return dataIsland;
