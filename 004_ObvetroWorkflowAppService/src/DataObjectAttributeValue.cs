@@ -220,6 +220,7 @@ namespace Obvetro.Workflow.AppService
             catch (Exception e)
             {
                 LogError(e, sql_insert);
+                throw;
             }
 
             return dataobj.ObjectID;
@@ -279,6 +280,7 @@ namespace Obvetro.Workflow.AppService
 			catch (Exception e)
 			{
 				LogError(e, sql_update);
+				throw;
 			}
 
 			return dataobjectid;
@@ -296,7 +298,7 @@ namespace Obvetro.Workflow.AppService
 				aObj.DataObjectID = dataobjectid;
 				aObj.DataObjectTypeSID = dotype.SID;
 				aObj.AttributeName = tc.Name;
-				if (tc.IsFileAttribute() && r[tc.Name] != null)
+				if (tc.IsFileAttribute() && !r.IsNull(tc.Name))
 				{
 					aObj.AttributeValue = ParseGuid(r[tc.Name]) + "|" + atService.GetFileName(ParseGuid(r[tc.Name]));
 				}
@@ -337,6 +339,8 @@ namespace Obvetro.Workflow.AppService
 		{
             if (string.IsNullOrEmpty(fileKey))
                 return null;
+            if (fileKey != System.IO.Path.GetFileName(fileKey) || fileKey == "." || fileKey == "..")
+                throw new ArgumentException("Invalid file key", "fileKey");
 
 			Attachment.AttachmentService atService = new Attachment.AttachmentService(_token);
 			Attachment attachment = new Attachment();
