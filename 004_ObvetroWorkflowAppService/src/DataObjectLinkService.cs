@@ -229,9 +229,10 @@ namespace Obvetro.Workflow.AppService
 
 		/// <summary>
 		/// Rebuilds a link table after its linked types change: drops any leftover X_OLD table,
-		/// renames X to X_OLD, creates a new X, then copies only the GUID columns that exist in
-		/// both tables. X_OLD is kept afterwards. No transaction wraps these steps, so a failure
-		/// part-way can leave X missing while X_OLD holds the data.
+		/// renames X to X_OLD, creates a new X, then copies the row's own GUID and audit columns
+		/// with the linked GUID columns that exist in both tables. X_OLD is kept afterwards. No
+		/// transaction wraps these steps, so a failure part-way can leave X missing while X_OLD
+		/// holds the data.
 		/// </summary>
 		public DataObjectLink UpdateDataObjectLinkTable(DataObjectLink doLink)
 		{
@@ -286,6 +287,7 @@ namespace Obvetro.Workflow.AppService
 			{
 				// Removes the trailing comma.
 				sColumnsToCopy = sColumnsToCopy.Substring(0, sColumnsToCopy.Length - 1);
+				sColumnsToCopy = QuoteName(sTable + "_GUID") + ", CREATED_DATE, CREATED_BY, MODIFIED_DATE, MODIFIED_BY, DELETED_DATE, DELETED_BY, " + sColumnsToCopy;
 
 				sSQL = "INSERT INTO " + QuoteName(sTable) + "(" + sColumnsToCopy + ") SELECT " + sColumnsToCopy + " FROM " + QuoteName(sTable + "_OLD");
 				provider.ExecuteNonQuery(DataObjectTypeService.AdaptDdl(provider, sSQL));
