@@ -66,8 +66,8 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// Returns the SID even when the insert failed. Errors are only logged, and history is
-        /// written either way.
+        /// Returns null when the insert fails. Errors are logged, and history is written only
+        /// when the row was stored.
         /// </summary>
         public object Insert(DatabaseConnection dbconn)
         {
@@ -111,7 +111,7 @@ namespace Obvetro.Workflow.AppService
             catch (Exception e)
             {
                 LogError(e, SQL);
-
+                return null;
             }
             BaseService.LogHistory(_token, dbconn, ObjectHistoryAction.Insert);
             return dbconn.SID;
