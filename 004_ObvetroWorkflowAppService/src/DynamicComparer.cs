@@ -134,6 +134,10 @@ namespace Obvetro.Workflow.AppService
                 foreach (SortProperty sortProperty in sortProperties)
                 {
                     Type type = sortProperty.ValueType;
+                    // Reference values are ordered by Comparer<>.Default, which places null first.
+                    Type defaultComparerType = type.IsValueType ? null : typeof(Comparer<>).MakeGenericType(type);
+                    if (defaultComparerType != null)
+                        generator.EmitCall(OpCodes.Call, defaultComparerType.GetProperty("Default").GetGetMethod(), null);
 
                     // load the values of the @object being compared onto the stack
                     generator.Emit(OpCodes.Ldarg_0); // load object x onto the stack
@@ -191,6 +195,8 @@ namespace Obvetro.Workflow.AppService
                             new Type[] { type.GetGenericArguments()[0] });
                         generator.EmitCall(OpCodes.Call, nullableComparison, null);
                     }
+                    else if (defaultComparerType != null)
+                        generator.EmitCall(OpCodes.Callvirt, defaultComparerType.GetMethod("Compare", new Type[] { type, type }), null);
                     else
                     {
                         // Expects an overload taking the property's own type, e.g.
