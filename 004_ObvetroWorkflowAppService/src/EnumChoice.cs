@@ -59,6 +59,7 @@ namespace Obvetro.Workflow.AppService
                 : this(t, EnumType)
             {
                 _sort = sort;
+                _enumlist = GetEnumList();
             }
 
             public EnumList EnumChoices
