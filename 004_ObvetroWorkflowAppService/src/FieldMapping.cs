@@ -399,12 +399,12 @@ namespace Obvetro.Workflow.AppService
     public static IEnumerable<FieldMapping> GetMatchesByParent(string objectType, string parent)
     {
       FieldMappingEntry mappingEntry = FieldMapper.GetMappingEntry(objectType);
-      // "*" returns every mapping. Other values throw on mappings whose Parent is null, and a null
+      // "*" returns every mapping. Other values skip mappings whose Parent is null, and a null
       // entry from GetMappingEntry throws as well.
       if (parent == "*")
         return (IEnumerable<FieldMapping>) mappingEntry.Mappings;
       else
-        return mappingEntry.Mappings.Where<FieldMapping>((Func<FieldMapping, bool>) (fp => fp.Parent.Equals(parent, StringComparison.OrdinalIgnoreCase)));
+        return mappingEntry.Mappings.Where<FieldMapping>((Func<FieldMapping, bool>) (fp => string.Equals(fp.Parent, parent, StringComparison.OrdinalIgnoreCase)));
     }
 
     /// <summary>
