@@ -147,7 +147,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
            string[] q = m.ToString().Split(".".ToCharArray());
            if (q[0] == "QUESTION")
            {
-               replace = _instanceData.Find(delegate(InstanceTaskData s) { return s.DataID.ToString() == q[1].Replace("}",""); }).Value; 
+               replace = (_instanceData.Find(delegate(InstanceTaskData s) { return s.DataID.ToString() == q[1].Replace("}",""); }).Value ?? string.Empty).Replace("'", "''"); 
            }
 
            return replace;
@@ -165,7 +165,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
                {
                   //  go pickup correct row
 
-                  return this.List(FormID, FormFilterType.ById, string.Empty)[0]; 
+                  return this.List(FormID, FormFilterType.ById, string.Empty).FirstOrDefault(); 
                }
  
 
