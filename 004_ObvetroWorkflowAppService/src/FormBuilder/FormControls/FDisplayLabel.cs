@@ -368,9 +368,9 @@ namespace Obvetro.Workflow.AppService.FormBuilder.FormControls
         public string Value
         {
             get { return _value; }
-            // SetDefault appends to Text, so setting Value after construction adds a second set of
-            // radios, now with the matching one checked.
-            set { _value = value; SetDefault(); }
+            // SetDefault appends to Text, so setting Value clears Text and renders the radios again,
+            // now with the matching one checked. Nothing is rendered until Question is set.
+            set { _value = value; if (_question != null) { this.Text = string.Empty; SetDefault(); } }
         }
 
         public FRadioButtonList()
