@@ -100,14 +100,14 @@ namespace Obvetro.Workflow.AppService.FormBuilder.FormControls{
             if (_question.QuestionType == QuestionType.SearchBox)
             {
                 // The Clear button empties only the visible search box.
-                Text = Text + " <button class=\"button\" onclick=\"document.getElementById('" + c.ID + "').value = ''\">Clear</button>";
+                Text = Text + " <button type=\"button\" class=\"button\" onclick=\"document.getElementById('" + c.ID + "').value = ''\">Clear</button>";
             }
 
             if (_question.QuestionType == QuestionType.ContactSearch)
             {
                 // Both the hidden id field and the visible name box are emptied together, so they
                 // never hold a mismatched pair.
-                Text = Text + " <button class=\"button\" onclick=\"document.getElementById('" + qid + "').value = '';document.getElementById('" + qid + "_name').value = ''\">Clear</button>";
+                Text = Text + " <button type=\"button\" class=\"button\" onclick=\"document.getElementById('" + qid + "').value = '';document.getElementById('" + qid + "_name').value = ''\">Clear</button>";
             }
         }
     }
