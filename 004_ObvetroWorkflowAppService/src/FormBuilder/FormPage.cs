@@ -138,7 +138,8 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 						li.Add(c);
 					}
 
-					q.Choices = li;
+					if (q != null)
+						q.Choices = li;
 				}
 			}
 		}
@@ -386,7 +387,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 
 				// An empty rendered layout soft-deletes the page's rows instead of saving. Exactly
 				// one live row is updated in place; zero or several live rows lead to a new row
-				// being inserted.
+				// being inserted, several live rows being soft-deleted first.
 				if (string.IsNullOrEmpty(layout))
 					RemoveLayout();
 				else if (iRecCount == 1)
@@ -404,6 +405,9 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 				}
 				else
 				{
+					if (iRecCount > 1)
+						RemoveLayout();
+
 					strSQL = "insert into form_page_source (FORM_GUID, PAGE_NUMBER, SOURCE, CREATED_DATE, CREATED_BY) values (@FORM_GUID, @PAGE_NUMBER, @SOURCE, @CREATED_DATE, @CREATED_BY)";
 
 					s.Provider.AddParameter("@FORM_GUID", DbType.Guid, _formid);
