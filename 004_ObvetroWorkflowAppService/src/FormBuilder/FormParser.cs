@@ -75,6 +75,8 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 			_formpage = formPage;
 			_questionservice = new Question.QuestionService(formPage.Token);
 			_questionchoiceservice = new QuestionChoice.QuestionChoiceService(_formpage.Token);
+			_questionAttrService = new QuestionAttributeService(_formpage.Token);
+			_localizer = new Common.Localizer(_formpage.Token);
 			LoadHTML(SourceHTML);
 
 		}
@@ -161,7 +163,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
                     
 					try
 					{
-						int.Parse(control.Attributes["maxlength"].Value);
+						newquestion.Maxlength = int.Parse(control.Attributes["maxlength"].Value);
 					}
 					catch
 					{
@@ -518,8 +520,8 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 						}
 
 
-						//add additional inputs of same type and id ignoring the 1st one found above
-						XmlNodeList radiogroup = _root.SelectNodes("//input[@id='" + clientID + "']");
+						//add additional inputs of same type and id or name ignoring the 1st one found above
+						XmlNodeList radiogroup = _root.SelectNodes("//input[@type='" + inputType.ToString() + "' and (@id='" + clientID + "' or @name='" + clientID + "' or starts-with(@id, '" + clientID + "_') or starts-with(@name, '" + clientID + "_'))]");
 						for(int a=0; a < radiogroup.Count; a++) 
 						{
 							if(questionList[x].OuterXml != radiogroup[a].OuterXml)
@@ -945,8 +947,6 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 							{
 								node = nl[nl.Count - 1];
 							}
-
-							node = nl[nl.Count - 1].NextSibling;
 							FillRadio(qtest, full_qvalue);
 						}
 						break;
@@ -1053,7 +1053,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 						node = _xDoc.SelectSingleNode("//input[@name='" + qtest.ClientID + "']");
 						if(full_qvalue != string.Empty)
 						{
-							rx = new Regex(@"^([^@\t\r\n]+@[^@\t\r\n]+\.[^@\t\r\n]{2,3},?)+$");
+							rx = new Regex(@"^([^@\t\r\n]+@[^@\t\r\n]+\.[^@\t\r\n]{2,},?)+$");
 							if(!rx.Match(full_qvalue).Success)
 							{
 								if(qtest.ValidatorMessage != null && qtest.ValidatorMessage != string.Empty)
@@ -1527,7 +1527,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 
 				if(node2 != null && node2.Attributes["value"] != null)
 				{
-					node2.Attributes["value"].Value = qvalue;
+					node2.Attributes["value"].Value = qvalue2;
 				}
 				else
 				{
