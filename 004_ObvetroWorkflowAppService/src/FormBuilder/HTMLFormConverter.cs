@@ -146,13 +146,15 @@ namespace Obvetro.Workflow.AppService.FormBuilder
             string id = inputNode.Attributes["id"].Value;
             int tempStart = id.IndexOf("_Q");
             if (tempStart == -1) tempStart = 0;
-            int tempEnd = id.IndexOf("_", tempStart);
+            int tempEnd = tempStart < id.Length ? id.IndexOf("_", tempStart + 1) : -1;
+            if (tempEnd == -1) tempEnd = id.Length;
             return id.Substring(tempStart, tempEnd - tempStart);
         }
 
         private void convertTextAreas(bool createnew, bool deleteold)
         {
             XmlNodeList nds = root.SelectNodes("//textarea");
+            int count = nds.Count;
 
             foreach (XmlNode xNode in nds)
             {
@@ -166,6 +168,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
         private void convertSelectLists(bool createnew, bool deleteold)
         {
             XmlNodeList nds = root.SelectNodes("//select");
+            int count = nds.Count;
             foreach (XmlNode xNode in nds)
             {
                 XmlDocumentFragment xmlNewDocFrag = xDoc.CreateDocumentFragment();
@@ -202,16 +205,16 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 
                 XmlDocumentFragment xmlNewDocFrag2 = xDoc.CreateDocumentFragment();
                 xmlNewDocFrag2.InnerXml = makeListItem(firstItem);
-                xmlNewDocFrag.AppendChild(xmlNewDocFrag2);
+                xmlNewDocFrag.FirstChild.AppendChild(xmlNewDocFrag2);
                 XmlNodeList nds = root.SelectNodes("//input[@id[contains(.,'" + listID.Replace("'", "") + "')]]");
 
                 foreach (XmlNode xNode2 in nds)
                 {
-                    if (firstItem.OuterXml != xNode2.OuterXml)
+                    if (firstItem.OuterXml != xNode2.OuterXml && GetListID(xNode2) == listID)
                     {
                         XmlDocumentFragment xmlNewDocFrag3 = xDoc.CreateDocumentFragment();
                         xmlNewDocFrag3.InnerXml = makeListItem(xNode2);
-                        xmlNewDocFrag.AppendChild(xmlNewDocFrag3);
+                        xmlNewDocFrag.FirstChild.AppendChild(xmlNewDocFrag3);
                         xNode2.ParentNode.RemoveChild(xNode2);
                     }
                 }
@@ -474,7 +477,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
                     }
                 }
                 htmlout += ">";
-                htmlout += EscapeXml(sourceXMLNode.Attributes["value"].Value);
+                htmlout += EscapeXml(sourceXMLNode.InnerText != "" ? sourceXMLNode.InnerText : sourceXMLNode.Attributes["value"].Value);
                 htmlout += "</asp:ListItem>";
             }
             catch (Exception ex)
