@@ -152,6 +152,7 @@ namespace Obvetro.Workflow.AppService
                 catch (Exception e)
                 {
                     LogError(e, sql);
+                    throw;
                 }
                 LogHistory(_token, group, ObjectHistoryAction.Insert);
                 return group.SID;
@@ -318,7 +319,7 @@ namespace Obvetro.Workflow.AppService
                 DataTable dt = new DataTable();
                 GroupList returnlist = new GroupList();
 
-                sql = @" SELECT GROUP_GUID, GROUP_ID, GROUP_NAME, GROUP_DESC,PARENT_GUID FROM CONTACT_GROUPS 
+                sql = @" SELECT GROUP_GUID, GROUP_ID, GROUP_NAME, GROUP_DESC, DYNAMIC, GROUP_SQL,PARENT_GUID FROM CONTACT_GROUPS 
                         WHERE DELETED_DATE IS NULL AND GROUP_GUID != @group_guid ORDER BY NODE_LEVEL, GROUP_NAME";
                 ds.Provider.AddParameter("@group_guid", DbType.Guid, filter);
 
@@ -430,7 +431,7 @@ namespace Obvetro.Workflow.AppService
                     IDatabase redis_db = GetRedisDB();
                     StreamMessageConverter converter = new StreamMessageConverter();
                     //Get user mapping from the table
-                    RedisValue rvall = redis_db.HashGet(_token.DataID.ToLowerInvariant() + ".usergroupmap", _token.UserID);
+                    RedisValue rvall = redis_db.HashGet(_token.DataID.ToLowerInvariant() + ".usergroupmap", contact_sid);
                     string allvalue = rvall.ToString();
                     //Get dynamic group list from the table
                     RedisValue rvall0 = redis_db.StringGet(_token.DataID.ToLowerInvariant() + ".dynamicgroups");
@@ -932,7 +933,7 @@ namespace Obvetro.Workflow.AppService
                     if (groups.Count > 1)
                         sql += " AND DYNAMIC = 'No' "; //We don't support dynamic groups at the parent level
 
-                    sort = sort.ToUpper();
+                    sort = (sort ?? string.Empty).ToUpper();
 
                     if (sort.StartsWith("NAME "))
                         sort = sort.Replace("NAME ", "MEMBER_NAME ");
@@ -950,7 +951,7 @@ namespace Obvetro.Workflow.AppService
                     if (!string.IsNullOrEmpty(filter))
                     {
                         sql += " LOWER(NAME) LIKE @search AND ";
-                        ds.Provider.AddParameter("@search", DbType.String, filter.ToLower());
+                        ds.Provider.AddParameter("@search", DbType.String, "%" + filter.ToLower() + "%");
                     }
                     Group groupSel = Select(group.SID)[0];
                     sql += " (" + groupSel.DynamicSQL + ") ";
@@ -1530,6 +1531,8 @@ namespace Obvetro.Workflow.AppService
                             //Check for infinite recursion problems if adding a member that's a parent of the group
                             List<GroupMember> submembers = new List<GroupMember>();
                             this.ExtractGroups(m, submembers);
+                            if (submembers.Exists(sg => sg.SID != null && sg.SID.Equals(group_id, StringComparison.InvariantCultureIgnoreCase)))
+                                return 0;
                         }
                     }
                 }
