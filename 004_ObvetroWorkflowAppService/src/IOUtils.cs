@@ -111,7 +111,7 @@ namespace Obvetro.Workflow.AppService
             XmlSerializer localSerializer = new XmlSerializer(type);
             if (localSerializer.CanDeserialize(localReader))
             {
-                localSerializer.Deserialize(localReader);
+                return localSerializer.Deserialize(localReader);
             }
             return localSerializer.Deserialize(localReader, "UTF-8");
         }
