@@ -85,13 +85,14 @@ namespace Obvetro.Workflow.AppService
                                     if (irt.InstanceTaskSID == match_itaskguid)
                                     {
                                         // Builds a quoted, comma-separated list of user SIDs for
-                                        // the contact lookup.
+                                        // the contact lookup; its outer quotes and last comma are
+                                        // cut below, so a single SID is passed bare.
                                         contact_in_clause += "'" + irt.UserSID + "',";
                                     }
                                 });
                                 if (contact_in_clause != null)
                                 {
-                                    contact_in_clause = contact_in_clause.Substring(0, contact_in_clause.Length - 3);
+                                    contact_in_clause = contact_in_clause.Substring(1, contact_in_clause.Length - 3);
                                 }
                                 break;
                             case ConditionFieldType.Requester:
@@ -332,7 +333,7 @@ namespace Obvetro.Workflow.AppService
                             {
                                 string itask_sid = matchingAssignerTask[matchingAssignerTask.Count - 1].SID;
                                 var taskAssignerData = datalist.FindAll(idata => idata.Property.Equals("Assigned Task") && idata.Value.Equals(itask.BaseTask.SID, StringComparison.OrdinalIgnoreCase) && idata.InstanceTaskSID.Equals(itask_sid));
-                                List<InstanceTaskData> assignedTasks = datalist.FindAll(idata => idata.Property == "Assigned Recipients" && idata.TaskSID.Equals(taskAssignerData[0].TaskSID) && idata.InstanceTaskSID.Equals(itask_sid));
+                                List<InstanceTaskData> assignedTasks = taskAssignerData.Count > 0 ? datalist.FindAll(idata => idata.Property == "Assigned Recipients" && idata.TaskSID.Equals(taskAssignerData[0].TaskSID) && idata.InstanceTaskSID.Equals(itask_sid)) : new List<InstanceTaskData>();
 
                                 // Newest iteration first, then by ordinal, so recipients come out
                                 // in the order they were assigned.
@@ -441,7 +442,7 @@ namespace Obvetro.Workflow.AppService
                                 {
                                     // Rows with an empty MetaValue2 are also accepted, so
                                     // untargeted recipient lists apply to every assigned task.
-                                    assignedTasks = idataOfAssignerTask.Where(idata => idata.Property == "Assigned Recipients" && (idata.TaskSID == taskAssignerData.First().TaskSID) && idata.InstanceTaskSID.Equals(itask_sid) && (idata.MetaValue2 == "all" || idata.MetaValue2.Equals(itask.BaseTask.SID) || string.IsNullOrEmpty(idata.MetaValue2))).ToList();
+                                    assignedTasks = idataOfAssignerTask.Where(idata => idata.Property == "Assigned Recipients" && (idata.TaskSID == taskAssignerData.First().TaskSID) && idata.InstanceTaskSID.Equals(itask_sid) && (idata.MetaValue2 == "all" || idata.MetaValue2 == itask.BaseTask.SID || string.IsNullOrEmpty(idata.MetaValue2))).ToList();
                                 } 
                                 
                                 {
