@@ -271,7 +271,7 @@ namespace Obvetro.Workflow.AppService
                         // myFileSids and myOauthAccessTokens are read as parallel lists. The token
                         // at index i grants this assignment access to the file at index i, so the
                         // token list must be at least as long as the file list.
-                        for (int i = 0; i < myFileSids.Count; i++)
+                        for (int i = 0; myFileSids != null && i < myFileSids.Count; i++)
                         {
                             string fileSid = myFileSids[i];
                             string theOauthAccessToken = myOauthAccessTokens[i];
@@ -886,7 +886,10 @@ namespace Obvetro.Workflow.AppService
                             // Dates the transform produced in the calling user's zone are
                             // converted to UTC here. Recipients later see them converted back into
                             // their own zone by LocalizeDatesInText.
-                            subj = this.UtcDatesInText(subj, this._token.TimeZone, dateregex);
+                            if (k == 0)
+                            {
+                                subj = this.UtcDatesInText(subj, this._token.TimeZone, dateregex);
+                            }
                             body = this.UtcDatesInText(body, this._token.TimeZone, dateregex);
                         }
                     }
