@@ -252,7 +252,7 @@ namespace Obvetro.Workflow.AppService
                                 // example, with recipient IDs 12 and 11 on task B and 9 on task A,
                                 // sorting gives 12, 11, 9, topSID becomes B, and the recipient on
                                 // task A is skipped.
-                                var topSID = currrecips[0].InstanceTaskSID;   // don't include older tasks(by taskno) to sets
+                                var topSID = currrecips.Count > 0 ? currrecips[0].InstanceTaskSID : null;   // don't include older tasks(by taskno) to sets
 
                                 foreach (var r in currrecips)
                                 {
@@ -324,7 +324,7 @@ namespace Obvetro.Workflow.AppService
                     // =", stripped of quotes, which is Task_Input|NameField. This splits into type
                     // Task_Input and field NameField, and TaskSID is null because there is no
                     // third part.
-                    var tprefill = prefillregex.Match(match.Value).Value.Split(new string[] { "=\"" }, StringSplitOptions.None)[1].Replace("\"", "").Split('|');  // Task_Input|NameField|*fieldsid*
+                    var tprefill = prefillregex.Match(match.Value).Value.Split(new char[] { '=' }, 2)[1].Replace("\"", "").Replace("'", "").Split('|');  // Task_Input|NameField|*fieldsid*
                     // Ordinal records the tag's position in the text so that each resolved value
                     // can be matched back to its tag.
                     TaskPrefill tpre = new TaskPrefill() { Ordinal = matchcnt, PrefillType = tprefill[0], PrefillField = tprefill[1], TaskSID = tprefill.Length > 2 ? tprefill[2] : null };
