@@ -817,6 +817,12 @@ namespace Obvetro.Workflow.AppService
                             strWhereClause += " AND ";
                         }
 
+                        if (searchparams[controlDotProp] == null)
+                        {
+                            strWhereClause += strSQLAttrib + " " + opSplit[1] + " NULL";
+                            continue;
+                        }
+
                         DbType _type;
 
                         switch (strProperty)
