@@ -873,7 +873,8 @@ namespace Obvetro.Workflow.AppService
                 // get current milestone in instance
                 inst = this.Select(instance_sid);
                 // update milestone in parent
-                NotifyParentOfChangedMilestone(inst);
+                if (inst != null)
+                    NotifyParentOfChangedMilestone(inst);
                 return ret_val;
             }
 
