@@ -933,6 +933,8 @@ namespace Obvetro.Workflow.AppService
                     // A search disables the in-memory paging below by setting count to -1, and
                     // returns every match.
                     count = -1;
+                    dataSrvc.Provider.MaxResult = 0;
+                    dataSrvc.Provider.FirstResult = 0;
                     if (search.InstanceID != string.Empty)
                     {
                         dataSrvc.Provider.AddParameter("@id", System.Data.DbType.Int32, int.Parse(search.InstanceID));
@@ -1038,11 +1040,11 @@ namespace Obvetro.Workflow.AppService
                 InstanceRecipientTaskList newireciptasks = new  InstanceRecipientTaskList();
 
                 //We can distinguish the matched priority with not matched results in default.js, but the rest columns are empty, so we directly return the results according to search criteria here
-                if (ireciptasks.Count > (count * page) + count && count != -1)
+                if (ireciptasks.Count > (count * page) && count != -1)
                 {
                     // GetRange takes a start index and a count. With page 1 and count 10 it starts
-                    // at index 11 and takes 20 items.
-                    newireciptasks.AddRange(ireciptasks.GetRange((count * page) + 1, (count * page) + count));
+                    // at index 10 and takes up to 10 items.
+                    newireciptasks.AddRange(ireciptasks.GetRange(count * page, Math.Min(count, ireciptasks.Count - (count * page))));
                 }
 
                 else
@@ -1180,7 +1182,7 @@ namespace Obvetro.Workflow.AppService
 
                 dataSrvc.Provider.DisposeParameters = false;
 
-                if (!string.IsNullOrEmpty(sort) || sort.Equals(sort.ToUpperInvariant()))
+                if (!string.IsNullOrEmpty(sort) && sort.Equals(sort.ToUpperInvariant()))
                 {
                     dataSrvc.Provider.MaxResult = count;
                     dataSrvc.Provider.FirstResult = page * count;
@@ -1356,9 +1358,9 @@ namespace Obvetro.Workflow.AppService
 
                 InstanceRecipientTaskList newireciptasks = new InstanceRecipientTaskList();
 
-                if (ireciptasks.Count > (count * page) + count && count != -1)
+                if (ireciptasks.Count > (count * page) && count != -1)
                 {
-                    newireciptasks.AddRange(ireciptasks.GetRange((count * page) + 1, (count * page) + count));
+                    newireciptasks.AddRange(ireciptasks.GetRange(count * page, Math.Min(count, ireciptasks.Count - (count * page))));
                 }
 
                 else
@@ -1700,6 +1702,7 @@ namespace Obvetro.Workflow.AppService
 
                 DateTime currDate = DateTime.UtcNow;
                 string origrecipsid = null;
+                bool wasQueued = ireciptask.TaskState == TaskState.Queued;
 
                 if (ireciptask.BaseTask.ReassignAll)
                 {
@@ -1732,7 +1735,7 @@ namespace Obvetro.Workflow.AppService
                 ir_new.TaskState = TaskState.Initialized;
                 // A Queued recipient stays Queued after reassignment, so sequential ordering is
                 // kept. Any other state restarts as Initialized.
-                if (ireciptask.TaskState == TaskState.Queued)
+                if (wasQueued)
                     ir_new.TaskState = TaskState.Queued;
                 ir_new.OriginalUserSID = origrecipsid;
                 ir_new.UserSID = contact_sid;
@@ -2128,8 +2131,8 @@ namespace Obvetro.Workflow.AppService
                 }
                 else
                 {
-                    // With calcDates false, the object's dates are stored as they stand, so a
-                    // MinValue date is passed through rather than turned into NULL.
+                    // With calcDates false, the object's dates are passed as they stand; the
+                    // provider's AddParameter writes a MinValue date as NULL.
                     this.InsertRecipDates(irt.SID, irt.InstanceTaskSID, irt.UserSID, irt.DueDate, irt.ReminderDate, irt.TimeoutDate, irt.ScheduledDate, ds);
                 }
             }
