@@ -220,9 +220,9 @@ namespace Obvetro.Workflow.AppService
                             {
                                 if (c.Field == "Group" || c.Field == "Role")
                                 {
-                                    // No trailing delimiter is added here, so for Group and Role
-                                    // the last list item never matches.
-                                    bRet = ("|||" + value.Replace(",", "|||")).Contains("|||" + c.Value + "|||");
+                                    // Delimiters are added on both sides, so for Group and Role
+                                    // every list item, including the last, can match.
+                                    bRet = ("|||" + value.Replace(",", "|||") + "|||").Contains("|||" + c.Value + "|||");
                                 }
                             }
                         }
@@ -249,7 +249,7 @@ namespace Obvetro.Workflow.AppService
                         {
                             if (c.Field == "Group" || c.Field == "Role")
                             {
-                                bRet = !("|||" + value.Replace(",", "|||")).Contains("|||" + c.Value + "|||");
+                                bRet = !("|||" + value.Replace(",", "|||") + "|||").Contains("|||" + c.Value + "|||");
 
                                 return bRet;
                             }
