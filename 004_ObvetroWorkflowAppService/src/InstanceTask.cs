@@ -1094,20 +1094,21 @@ namespace Obvetro.Workflow.AppService {
 			public InstanceTask UpdateRecipientsComplete(string itask_sid) {
 				InstanceTask itask = Select(itask_sid);
 		
-				// This reads the stored count, adds one in memory and writes the result back. The
-				// step is a read followed by a write, not a single atomic SQL increment.
+				// The count is raised by one in memory, while the stored count is raised by a
+				// single atomic SQL increment and then read back.
 				itask.RecipientComplete ++;
 
 				DataService ds = new DataService(_token);
 				ds.Provider.AddParameter("@itask_guid",DbType.Guid,itask.SID);
-				ds.Provider.AddParameter("@recip_complete",DbType.Int32,itask.RecipientComplete);
 
-				string sql = @"UPDATE INSTANCE_TASK SET RECIPIENT_COMPLETE = @recip_complete WHERE ITASK_GUID = @itask_guid";		
+				string sql = @"UPDATE INSTANCE_TASK SET RECIPIENT_COMPLETE = RECIPIENT_COMPLETE + 1 WHERE ITASK_GUID = @itask_guid";		
 				try {
 					ds.Provider.ExecuteNonQuery(sql);
 				} catch (Exception ex){					
 					LogError(ex,sql);
 				}
+				InstanceTask updated = Select(itask_sid);
+				if (updated != null) itask = updated;
 				return itask;
 			}
 
