@@ -389,10 +389,9 @@ namespace Obvetro.Workflow.AppService
                                         itd.Value = itd.Value + " (Invalid date entered, please correct)";
                                     }
                                 }
-                                else
+                                else if (DateTime.TryParse(itd.Value, out dateValue))
                                 {
                                     // Converts the stored date to UTC for display
-                                    dateValue = DateTime.Parse(itd.Value);
                                     {
                                         var ba = new BaseObject();
                                         DateTime stamp = ba.StampUTC(dateValue);
@@ -478,9 +477,9 @@ namespace Obvetro.Workflow.AppService
                         {
                             if (itd.DataType == Workflow.AppService.DataType.DateTime && itd.Value != string.Empty && itd.ObjectType == "Form")
                             {
-                                // A form date that fails to parse throws here, the error is caught
-                                // below, and only the rows already added are returned.
-                                DateTime dateValue = DateTime.Parse(itd.Value);
+                                // A form date that fails to parse is left as stored.
+                                DateTime dateValue;
+                                if (DateTime.TryParse(itd.Value, out dateValue))
                                 {
                                     itd.Value = dateValue.ToString("yyyy-MM-dd");
 
