@@ -204,7 +204,7 @@ namespace Obvetro.Workflow.AppService
 						_languagename = r["language_name"].ToString(),
 						_languagedescription = r["LANGUAGE_DESC"].ToString(),
 						_ordinal = (r["ordinal"]==DBNull.Value) ? 0 : int.Parse(r["ordinal"].ToString()),
-						_isdefault = (r["DEFAULT_LANGUAGE"]==DBNull.Value) ? false : true,
+						_isdefault = (r["DEFAULT_LANGUAGE"]==DBNull.Value) ? false : Convert.ToBoolean(r["DEFAULT_LANGUAGE"]),
 						_translationcode= r["TRANSLATION_CODE"].ToString(),
 						_createdby = ParseGuid(r["CREATED_BY"]),
 						_deletedby = ParseGuid(r["DELETED_BY"]),
