@@ -142,9 +142,9 @@ namespace Obvetro.Workflow.AppService
 
                     queryGenerator.CreateSelectStatement("LanguageText", "*", filterList, false, true);
                     if (string.IsNullOrEmpty(sort))
-                        queryGenerator.AppendSort("LanguageText", "DefualtText", "Desc", false);
+                        queryGenerator.AppendSort("LanguageText", "DefaultText", "Desc", false);
                     else
-                        queryGenerator.AppendSort("LanguageText", sort.Split(' ')[0], sort.Split(' ')[1], false);
+                        queryGenerator.AppendSort("LanguageText", sort.Split(' ')[0], sort.Split(' ').Length > 1 ? sort.Split(' ')[1] : "Asc", false);
                     queryGenerator.Provider.MaxResult = count;
                     queryGenerator.Provider.FirstResult = page * count;
 
