@@ -107,6 +107,7 @@ namespace Obvetro.Workflow.AppService
                                     SET MESSAGE = @message,
                                         ENDPOINT = @endpoint,
                                         EXPIRATION_DATE = @expires,
+                                        DELETED_DATE = null,
                                         MODIFIED_BY = @modified_by,
                                         MODIFIED_DATE = @modified_date
                                     WHERE CCACHE_GUID = @ccache_guid";
