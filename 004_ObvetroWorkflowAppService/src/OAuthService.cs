@@ -264,6 +264,11 @@ namespace Obvetro.Workflow.AppService
 
                 }
 
+                if (delegateToken == null)
+                {
+                    return null;
+                }
+
                 Token systemToken = new Token(null, "consumers", null,null,null,null, null, DateTime.MinValue);
                 sqlid = "13";
                 // don't set the cache key to the delegate token
@@ -274,8 +279,8 @@ namespace Obvetro.Workflow.AppService
                 sec.UpdateConcurrentUser(delegateToken);
                 sqlid = "15";
 
-                // This is called before the null check that follows, so a missing contact fails
-                // here.
+                // A missing contact has already returned null above, so this runs only for a
+                // found user.
                 DataInstance di = delegateToken.GetDataInstance();
 
                 sqlid = "16";
@@ -426,6 +431,14 @@ namespace Obvetro.Workflow.AppService
             string token = overrideAccessTokenVal ?? GenerateToken();
             string secret = RandomString(10);
 
+            if (overrideAccessTokenVal != null)
+            {
+                Provider delProv = GetConsumersProvider();
+                delProv.AddParameter("@acc_token", DbType.Guid, new Guid(token).ToString());
+                delProv.AddParameter("@now", DbType.DateTime, DateTime.UtcNow);
+                delProv.ExecuteNonQuery(@"delete from OAUTH_ACCESS_TOKEN where ACC_TOKEN = @acc_token and EXPIRES < @now");
+            }
+
             // Will not allow database SID generation here because they want to compare the token generated with the
             // token we send back...
             prov.AddParameter("@acc_token", DbType.Guid, new Guid(token).ToString());
@@ -551,9 +564,9 @@ namespace Obvetro.Workflow.AppService
         public string GenerateRestrictedAccessToken(string sDataInstanceID, string sUserSID,string overrideTokenVal, params int[] iArrEndpointPermissions)
         {
             // With an override value, an existing unexpired access token under that value is
-            // returned as is. A missing one makes GetAccessToken throw rather than create it, and
-            // an expired one gets a new token under the same value.
-            if (overrideTokenVal != null)
+            // returned as is. A missing one is created, and an expired one gets a new token under
+            // the same value.
+            if (overrideTokenVal != null && !string.IsNullOrEmpty(GetTokenDelegate(overrideTokenVal)))
             {
                 OAuthToken oathToken = GetAccessToken(overrideTokenVal);
                 if (oathToken != null)
@@ -829,9 +842,9 @@ namespace Obvetro.Workflow.AppService
             prov.AddParameter("@acc_token", DbType.Guid, new Guid(accessTokenStr).ToString());
 
             Token token = new Token(null, "consumers", null,null,null,null, accessTokenStr, DateTime.MinValue);
-            // The cache and concurrent-user updates use this service's _token, not the token built
-            // from accessTokenStr.
-            new BaseService(token).SetCachedObject(CacheSettingKey.DelegateToken, _token, null);
+            // The cache entry keyed by accessTokenStr is cleared. The concurrent-user update uses
+            // this service's _token.
+            new BaseService(token).SetCachedObject(CacheSettingKey.DelegateToken, null, accessTokenStr);
             new Token.SecurityService().RemoveConcurrentUser(_token);
 
             // The request token is deleted first, because the subquery needs the access token row
