@@ -436,7 +436,10 @@ namespace Obvetro.Workflow.AppService
 
             }
 
-            holder[user_sid] = historyItems;
+            lock (holder)
+            {
+                holder[user_sid] = historyItems;
+            }
             AppDomain.CurrentDomain.SetData("activityCache_" + _token.DataID, holder);
         }
 
@@ -530,7 +533,7 @@ namespace Obvetro.Workflow.AppService
             // The short type name is stored here, while LogHistory stores the full name. The two
             // tables therefore hold type strings in different forms.
             string obj_type = t.Name;
-            string obj_name = null;
+            string obj_name = string.Empty;
             if (t.GetProperty("Name") != null)
             {
                 //if instance, set name to Instance Number so that user can see the instance number
