@@ -61,7 +61,7 @@ namespace Obvetro.Workflow.AppService
 
                         // If several exported types derive from the plug-in base, the last one
                         // wins. If none does, t stays null and CreateInstance throws.
-                        foreach (Type x in a.GetExportedTypes()) if (x.BaseType.FullName == "Obvetro.Workflow.IPlugIn.ITask.PlugIn") t = x;
+                        foreach (Type x in a.GetExportedTypes()) if (x.BaseType != null && x.BaseType.FullName == "Obvetro.Workflow.IPlugIn.ITask.PlugIn") t = x;
 
                         object o = Activator.CreateInstance(t, true);
 
