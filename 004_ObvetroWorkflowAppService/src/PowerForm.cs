@@ -193,7 +193,7 @@ namespace Obvetro.Workflow.AppService
                 
                 if (string.IsNullOrEmpty(sid))
                 {
-                    sid = "5aa8f7c2-c0fa-4913-8df7-3a5a4430e39a";
+                    return null;
                 }
 			
 				DataService db		= new DataService(_token);
