@@ -2748,10 +2748,13 @@ namespace Obvetro.Workflow.AppService
                         validMembersSids = gs.ValidUserOrGroupSids(memSids);
 
                         // Role recipients are pointed at the new role through the map. A role that
-                        // has no entry in the map gets a null SID.
+                        // has no entry in the map keeps its SID, so shared roles stay referenced.
                         foreach (Recipient rcr in t.Recipients.Where(r => r.ContactType == ContactType.Role))
                         {
-                            rcr.SID = roleCopyOrgSIDMap[rcr.SID] as string;
+                            if (roleCopyOrgSIDMap.ContainsKey(rcr.SID))
+                            {
+                                rcr.SID = roleCopyOrgSIDMap[rcr.SID] as string;
+                            }
                         }
                     }
 
