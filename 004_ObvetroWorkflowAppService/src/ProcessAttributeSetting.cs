@@ -133,15 +133,15 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// Checks only process and key. Soft-deleted rows count as existing, so a deleted key
-        /// blocks re-adding it through AddEmailAttributesToProcess.
+        /// Checks only process and key among live rows. Soft-deleted rows do not count as
+        /// existing, so a deleted key can be re-added through AddEmailAttributesToProcess.
         /// </summary>
         public bool Exists(string process_sid, string key)
         {
             string sql = @"SELECT PROCESS_ATTRIBUTE_SETTING_GUID, PROCESS_GUID, ATTRIBUTE_KEY,  
                         ATTRIBUTE_TYPE, ORDINAL
                         FROM PROCESS_ATTRIBUTE_SETTING 
-                        WHERE PROCESS_GUID = @process_guid AND ATTRIBUTE_KEY = @attribute_key";
+                        WHERE PROCESS_GUID = @process_guid AND ATTRIBUTE_KEY = @attribute_key AND DELETED_DATE IS NULL";
             DataService db = new DataService(_token);
             DataTable dt = new DataTable();
             db.Provider.AddParameter("@process_guid", DbType.Guid, process_sid);
