@@ -54,7 +54,10 @@ namespace Obvetro.Workflow.AppService
         {
             if (System.Configuration.ConfigurationManager.AppSettings["querygen_trace"] != null &&
                 System.Configuration.ConfigurationManager.AppSettings["querygen_trace"].ToLowerInvariant() == "true")
+            {
                 this.Trace = true;
+                TraceParams = new Dictionary<string, object>();
+            }
         }
 
         public QueryGenerator(Token token, bool createProvider)
@@ -347,13 +350,12 @@ namespace Obvetro.Workflow.AppService
                 bool commaOutput = false;
                 if (!arSelects.Contains(field))
                 {
+                    if (arSelects.Count > 0)
+                        sbQuery.AppendLine(",");
                     arSelects.Add(field);
                     sbQuery.Append(field);
                     commaOutput = true;
                 }
-
-                if (commaOutput && fieldCnt < selectAliasFlds.Count - 1)
-                    sbQuery.AppendLine(",");
                 fieldCnt++;
             });
             _selectAliases = selectAliasFlds;
@@ -420,7 +422,7 @@ namespace Obvetro.Workflow.AppService
                 {
                     string tableCode = nonZeroTables.ElementAt(i);
                     string alias = tableCode.IndexOf(' ') != -1 ? tableCode.Split(' ')[1] : tableCode;
-                    if( filters.Count()==0 && i ==0 )
+                    if( !filters.Exists(f => !f.InQuery) && i ==0 )
                         sbQuery.AppendLine("where " + alias + ".DELETED_DATE is null");
                     else
                         sbQuery.AppendLine("and " + alias + ".DELETED_DATE is null");
@@ -1109,7 +1111,7 @@ namespace Obvetro.Workflow.AppService
                             if (!this.InlineBMaskUpdates || mapping.DefaultVal == null)
                             {
                                 int origVal = existingPar != null ? (int)existingPar.Value : 0;
-                                if (mapping.DefaultVal != null && (bool) val)
+                                if (mapping.DefaultVal != null && IsTrueValue(val))
                                     typeVal = origVal + int.Parse(mapping.DefaultVal);
                                 else
                                     typeVal = origVal + Convert.ToInt32(val);
@@ -1143,7 +1145,7 @@ namespace Obvetro.Workflow.AppService
             if (dbType == DbType.Boolean)
             {
                 dbType = DbType.Int32;
-                typeVal = (bool) val ? 1 : 0;
+                typeVal = IsTrueValue(val) ? 1 : 0;
             }
 
             if (existingPar == null)
@@ -1154,7 +1156,11 @@ namespace Obvetro.Workflow.AppService
                 isDuplicatePar = true;
             }
             if( this.Trace  || this.Capture )
+            {
+                if (this.TraceParams == null)
+                    this.TraceParams = new Dictionary<string, object>();
                 this.TraceParams["@" + (paramName ?? (mapping.ColumnName).ToLowerInvariant())] = typeVal;
+            }
             return isDuplicatePar;
         }
         #endregion
@@ -1264,7 +1270,7 @@ namespace Obvetro.Workflow.AppService
             }
             catch
             {
-                return null;
+                throw;
             }
         }
         #endregion
@@ -1324,12 +1330,22 @@ namespace Obvetro.Workflow.AppService
             {
                 Type myType = o.GetType();
                 IEnumerable<PropertyInfo> props = allowableProperties[0] != null ? 
-                    myType.GetProperties().Where(p => Array.IndexOf(allowableProperties, p.Name) != -1) : myType.GetProperties(BindingFlags.Public);
+                    myType.GetProperties().Where(p => Array.IndexOf(allowableProperties, p.Name) != -1) : myType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
                 return props.ToDictionary(p => p.Name, p => p.PropertyType.IsEnum ? p.GetValue(o, 
                     null).ToString() : p.GetValue(o, null));
             }
             else
                 return null;
+        }
+
+        private static bool IsTrueValue(object val)
+        {
+            if (val is bool)
+                return (bool)val;
+            bool b;
+            if (bool.TryParse(val.ToString(), out b))
+                return b;
+            return Convert.ToInt32(val) != 0;
         }
         #endregion
 
