@@ -423,9 +423,9 @@ namespace Obvetro.Workflow.AppService
 
             // k counts successful inserts only.
             int k = 0;
-            // Members are iterated in ordinal order, but the Queued check below reads members[k]
-            // from the unsorted list. Both orders agree only when the caller passes members
-            // already sorted.
+            int prevOrdinal = 0;
+            // Members are iterated in ordinal order, and the Queued check below compares against
+            // the ordinal of the previously inserted member.
             foreach (GroupMember m in members.OrderBy(m=> m.Ordinal))
             {
                 ds.Provider.AddParameter("@itask_guid", DbType.Guid, itask_sid);
@@ -443,7 +443,7 @@ namespace Obvetro.Workflow.AppService
                     ir.InstanceTaskSID = itask_sid;
                     ir.BaseTask = it.BaseTask;
                     //only set the task to queued if the processing is sequential, ordinal is greater than the previous orindal (so that it does not get set on subsequent runs through) and it is not the first ordinal
-                    if (it.BaseTask.RecipientProcessing == "Sequential" && k > 0 && members[k].Ordinal>members[k - 1].Ordinal)
+                    if (it.BaseTask.RecipientProcessing == "Sequential" && k > 0 && m.Ordinal > prevOrdinal)
                     {
                         ir.TaskState = TaskState.Queued;
                     }
@@ -464,6 +464,7 @@ namespace Obvetro.Workflow.AppService
                         update = 1;
 
                         k = k + 1;
+                        prevOrdinal = m.Ordinal;
                         //if there are any dates in the first recip record, set its recip dates
                         if (copyDates)
                         {
@@ -509,7 +510,7 @@ namespace Obvetro.Workflow.AppService
 
             }//foreach
             // Instance counters change only when the last insert in the loop succeeded. They grow
-            // by members.Count, including members skipped as already present.
+            // by the number of members actually inserted.
             if (update == 1)
             {
                 if (it.BaseTask.RecipientProcessing != "Single")
@@ -517,8 +518,8 @@ namespace Obvetro.Workflow.AppService
                     // Under non-Single processing, both the required count and the recipient count
                     // grow. Under Single, only RECIPIENT_COUNT changes, so one completion is still
                     // enough.
-                    it.RecipientReq = it.RecipientReq + members.Count;
-                    it.RecipientCnt = it.RecipientCnt + members.Count;
+                    it.RecipientReq = it.RecipientReq + k;
+                    it.RecipientCnt = it.RecipientCnt + k;
                     its.UpdateRecipientsRequired(it);
                 }
                 else
@@ -530,7 +531,7 @@ namespace Obvetro.Workflow.AppService
                             MODIFIED_BY = @modified_by
                         WHERE ITASK_GUID = @itask_guid";
                     ds.Provider.AddParameter("@itask_guid", DbType.Guid, itask_sid);
-                    ds.Provider.AddParameter("@recip_count", DbType.Int32, members.Count);
+                    ds.Provider.AddParameter("@recip_count", DbType.Int32, k);
                     ds.Provider.AddParameter("@modified_date", DbType.DateTime, DateTime.UtcNow);
                     ds.Provider.AddParameter("@modified_by", DbType.Guid, _token.UserID);
                     ds.Provider.ExecuteNonQuery(sql);
@@ -556,9 +557,8 @@ namespace Obvetro.Workflow.AppService
 
         /// <summary>
         /// Soft-deletes instance recipients and, for each removed row, its dates, data and instance
-        /// contact copy. Only the last member's result decides whether the instance counters are
-        /// reduced. When they are, they drop by members.Count regardless of how many rows were
-        /// actually removed.
+        /// contact copy. The instance counters drop by the number of recipient rows actually
+        /// removed. The return value reflects the last member only.
         /// </summary>
         public Object RemoveInstanceMembers(List<GroupMember> members, string itask_sid)
         {
@@ -567,6 +567,7 @@ namespace Obvetro.Workflow.AppService
 
             DateTime dt = DateTime.UtcNow;
             int update = 0;
+            int removed = 0;
 
             foreach (GroupMember m in members)
             {
@@ -589,6 +590,7 @@ namespace Obvetro.Workflow.AppService
                 try
                 {
                     update = ds.Provider.ExecuteNonQuery(sql);
+                    removed += update;
                     // Child rows are deleted only when exactly one recipient row was updated.
                     if (update == 1)
                     {
@@ -625,15 +627,15 @@ namespace Obvetro.Workflow.AppService
 
             }
 
-            if (update == 1)
+            if (removed > 0)
             {
                 InstanceTask.InstanceTaskService its = new InstanceTask.InstanceTaskService(_token);
                 InstanceTask it = its.Select(itask_sid);
                 if (it.BaseTask.RecipientProcessing != "Single")
                 {
 
-                    it.RecipientReq = it.RecipientReq - members.Count;
-                    it.RecipientCnt = it.RecipientCnt - members.Count;
+                    it.RecipientReq = it.RecipientReq - removed;
+                    it.RecipientCnt = it.RecipientCnt - removed;
 
                     its.UpdateRecipientsRequired(it);
 
@@ -646,7 +648,7 @@ namespace Obvetro.Workflow.AppService
                             MODIFIED_BY = @modified_by
                         WHERE ITASK_GUID = @itask_guid";
                     ds.Provider.AddParameter("@itask_guid", DbType.Guid, itask_sid);
-                    ds.Provider.AddParameter("@recip_count", DbType.Int32, members.Count);
+                    ds.Provider.AddParameter("@recip_count", DbType.Int32, removed);
                     ds.Provider.AddParameter("@modified_date", DbType.DateTime, DateTime.UtcNow);
                     ds.Provider.AddParameter("@modified_by", DbType.Guid, _token.UserID);
                     ds.Provider.ExecuteNonQuery(sql);
