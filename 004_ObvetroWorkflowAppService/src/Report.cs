@@ -815,6 +815,7 @@ namespace Obvetro.Workflow.AppService{
                 var currColumns = ListReportColumns(report_sid);
 				this.SaveReportColumns(report_sid, returnColumns);
 				
+				try {
 				if (this.Select(report_sid).ReportType == ReportType.Custom && 
 				    reportDoc.Element("report").Element("query") != null && 
 				    reportDoc.Element("report").Element("query").Element("Query") != null){
@@ -853,7 +854,9 @@ namespace Obvetro.Workflow.AppService{
 					}
 				}
 				
+				} finally {
 				this.SaveReportColumns(report_sid, currColumns);
+				}
 				
 				return returnColumns.ToArray();
 			}
@@ -1545,7 +1548,7 @@ namespace Obvetro.Workflow.AppService{
                 // and negated. With PageSize 10, page -30 becomes 3, and integer division drops
                 // any remainder.
                 if (count < 0) {
-                    count = int.Parse(reportLimits["PageSize"] ?? "10");
+                    count = int.Parse((reportLimits.ContainsKey("PageSize") ? reportLimits["PageSize"] : null) ?? "10");
                     page = page / count * -1;
                 }
 
