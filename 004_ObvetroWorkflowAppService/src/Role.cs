@@ -1491,8 +1491,7 @@ namespace Obvetro.Workflow.AppService
                     {
                         UserPermission temp = GetUserPermissionFromDataRow(rw);
 
-                        if (ot != ObjectType.Unknown && temp.ObjectType == ot) list.Add(temp);
-                        else list.Add(temp);
+                        if (ot == ObjectType.Unknown || temp.ObjectType == ot) list.Add(temp);
                     }
                 }
                 catch (Exception e)
@@ -1789,7 +1788,7 @@ namespace Obvetro.Workflow.AppService
                                     role.DELETED_DATE IS NULL ";
 
                     ds.Provider.AddParameter("@memGUID", DbType.Guid, contact_sid);
-                    ds.Provider.AddParameter("@memType", DbType.Guid, ContactType.User.ToString());
+                    ds.Provider.AddParameter("@memType", DbType.String, ContactType.User.ToString());
 
                     DataTable dt = ds.Provider.DataTable(sqlstr1);
 
