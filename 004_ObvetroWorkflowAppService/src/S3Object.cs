@@ -148,8 +148,8 @@ namespace Obvetro.Workflow.AppService
 
 
 			/// <summary>
-			/// Uses the caller's SID as the key, so SID must be set before the call. The SID is
-			/// returned even if the insert failed and was only logged.
+			/// Uses the caller's SID as the key, so SID must be set before the call. If the insert
+			/// fails, the error is logged and null is returned.
 			/// </summary>
 			public Object Insert(S3Object s3object)
 			{
@@ -178,6 +178,7 @@ namespace Obvetro.Workflow.AppService
 				catch (Exception ex)
 				{
 					LogError(ex, sql);
+					return null;
 				}
 				return s3object.SID;
 			}
