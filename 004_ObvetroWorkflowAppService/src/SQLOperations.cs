@@ -19,7 +19,7 @@ namespace Obvetro.Workflow.AppService
         public bool TableExists(string table_name)
         {
             string q = null;
-            var safeName = table_name?.Replace("'", "''");
+            var safeName = table_name?.Replace("'", "''").ToLowerInvariant();
             if (_provider == "oracle") q = $@"select count(*) from USER_TABLES where LOWER(TABLE_NAME) = '{safeName}'";
             else if (_provider == "sqlserver") q = $@"select count(*) from sys.objects where  LOWER(name) = '{safeName}'";
             var ds = new DataService(_token);
