@@ -55,7 +55,8 @@ namespace Obvetro.Workflow.AppService
             {
                 cacheNo = o.ToString().ToLower();
             }
-            object cachedObject = GetCachedObject(CacheSettingKey.Search,cacheNo);
+            // With stat keys the list is built anew, as a cached one may lack their stats.
+            object cachedObject = statkeys == null ? GetCachedObject(CacheSettingKey.Search,cacheNo) : null;
             if (cachedObject == null)
             {
                 items = ListFromDB(o,view_name);
