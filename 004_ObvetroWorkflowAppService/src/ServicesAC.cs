@@ -323,7 +323,7 @@ namespace Obvetro.Workflow.AppService
             // Only a runtime control whose direct base type is Control counts here; a control
             // derived from a Control subclass fails this test and falls through to the web-service
             // check.
-            if (plugin.RuntimeControl.GetType().BaseType == typeof(Control))
+            if (plugin.RuntimeControl != null && plugin.RuntimeControl.GetType().BaseType == typeof(Control))
             {
                 return pluginclass;
             }
