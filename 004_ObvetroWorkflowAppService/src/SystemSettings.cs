@@ -553,6 +553,7 @@ namespace Obvetro.Workflow.AppService
                 {
                     // Handle any exceptions that might have been thrown.
                     LogError(e);
+                    throw;
                 }
 
                 // Return the collection.
@@ -657,7 +658,7 @@ namespace Obvetro.Workflow.AppService
                     hParameters = (SortedList)AppDomain.CurrentDomain.GetData("DATA_INTANCES_HASH_TABLE");
                     DataInstance thisInstance;
                     thisInstance = (DataInstance)hParameters[ID.ToLower()];
-                    SystemSettingsList systemSettings = List();
+                    SystemSettingsList systemSettings = new SystemSettingsService(Token.SecurityService.SystemToken(ID)).List();
                     thisInstance.SystemSettings = systemSettings;
 
                     hParameters[ID.ToLower()] = thisInstance;
