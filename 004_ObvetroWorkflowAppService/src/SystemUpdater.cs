@@ -528,12 +528,13 @@ namespace Obvetro.Workflow.AppService
             var destFile = new FileInfo(destinationPath);
             var update = true;
 
-            if (!updateLog.IsNew)
-            {
-                update = !FileComparer.CompareFiles(Path.Combine(PatchPath, PatchFolder) + patchFilePath, destinationPath);
-            }
             try
             {
+                if (!updateLog.IsNew)
+                {
+                    update = !FileComparer.CompareFiles(Path.Combine(PatchPath, PatchFolder) + patchFilePath, destinationPath);
+                }
+
                 if (!Directory.Exists(Path.GetDirectoryName(destinationPath)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
@@ -871,8 +872,8 @@ namespace Obvetro.Workflow.AppService
             using (var md5 = HashAlgorithm.Create())
             {
 
-                using (var stream = new FileStream(filePath1, FileMode.Open))
-                using (var stream2 = new FileStream(filePath2, FileMode.Open))
+                using (var stream = new FileStream(filePath1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var stream2 = new FileStream(filePath2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var md5Hash = md5.ComputeHash(stream);
                     var md5Hash2 = md5.ComputeHash(stream2);
