@@ -79,9 +79,10 @@ namespace Obvetro.Workflow.AppService
                         else if (ConfigurationManager.AppSettings["valid_actions"] != null && !string.IsNullOrEmpty(ConfigurationManager.AppSettings["valid_actions"]))
                         {
                             string[] valid_actions = ConfigurationManager.AppSettings["valid_actions"].Split(';');
+                            Match called = Regex.Match(cleaned_action, @"^(iapi\.\w+\s*=\s*)?_\.(\w+)\((iapi\.\w+|\[data\])?\)$");
                             for (int j = 0; j < valid_actions.Length; j++)
                             {
-                                if (!string.IsNullOrEmpty(valid_actions[j]) && cleaned_action.IndexOf(valid_actions[j], StringComparison.CurrentCultureIgnoreCase) > 0)
+                                if (!string.IsNullOrEmpty(valid_actions[j]) && called.Success && called.Groups[2].Value.Equals(valid_actions[j].Trim(), StringComparison.CurrentCultureIgnoreCase))
                                 {
                                     valid = true;
                                 }
@@ -103,7 +104,7 @@ namespace Obvetro.Workflow.AppService
 
                         if (current_action.StartsWith("if ("))
                         {
-                            current_action.Replace("if (", "").Replace(")", "").Trim();
+                            current_action = current_action.Replace("if (", "").Replace(")", "").Trim();
                             string[] ifparams = current_action.Split('!', '=', ' ');
                             string if_matching_task_obj = GetMatchingTaskObject(ifparams[0].Trim(), TaskObjectType.Output);
                             if (if_matching_task_obj != null)
@@ -315,7 +316,7 @@ namespace Obvetro.Workflow.AppService
 			var ireciptask = info.ireciptask;
 			try
 			{
-				var response = request.GetResponse();
+				using (var response = request.GetResponse()) { }
 			}
 			catch (Exception ex)
 			{
