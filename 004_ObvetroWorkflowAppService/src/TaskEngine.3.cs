@@ -241,7 +241,7 @@ namespace Obvetro.Workflow.AppService
                                     ColumnDataTypes = dataItems.First(),
                                     Items = dataItems.Skip(1),
                                     ColumnHeaders = true,
-                                    TotalItemCnt = dataItems.Count()
+                                    TotalItemCnt = dataItems.Count() - 2
                                 };
                             }
                         }
@@ -485,8 +485,8 @@ namespace Obvetro.Workflow.AppService
             foreach (var row in rows)
             {
                 //allow parameters for update statements to shadow the row for eaiser customization of individual values
-                var updateRow = updateParametersSpecified ? row.Concat(templateParameters).ToDictionary(o => o.Key, o => o.Value) : row;
-                var insertRow = insertParametersSpecified ? row.Concat(templateParameters).ToDictionary(o => o.Key, o => o.Value) : row;
+                var updateRow = updateParametersSpecified ? row.Concat(templateParameters).GroupBy(o => o.Key).ToDictionary(g => g.Key, g => g.Last().Value) : row;
+                var insertRow = insertParametersSpecified ? row.Concat(templateParameters).GroupBy(o => o.Key).ToDictionary(g => g.Key, g => g.Last().Value) : row;
 
 
                 if (pkUsed == null)
@@ -742,7 +742,7 @@ namespace Obvetro.Workflow.AppService
                                 if (itdOrdinal != -1)
                                     pf.Value = instanceData[itdOrdinal].Value;
                             }
-                            if (!itdSid || instanceData[itdOrdinal].Ordinal == pf.Ordinal)
+                            if (!itdSid || (itdOrdinal != -1 && instanceData[itdOrdinal].Ordinal == pf.Ordinal))
                             {
                                 if (!dAttValsLoadedForTask)
                                 {
