@@ -465,11 +465,11 @@ namespace Obvetro.Workflow.AppService
                 PropertyInfo pi = t.GetProperty(keys[i]);
                 if (pi !=null)
                 {
-                    if (typeof(Guid) == values[i].GetType())
+                    if (values[i] is Guid)
                     {
                         pi.SetValue(contactProfile, values[i].ToString(), null);
                     }  
-                    else if (pi.PropertyType.Name == "DateTime") 
+                    else if (pi.PropertyType.Name == "DateTime" && values[i] != null) 
                     {
                         pi.SetValue(contactProfile, DateTime.ParseExact(values[i].ToString(), "yyyy-MM-dd", CultureInfo.InvariantCulture), null);
                     } 
