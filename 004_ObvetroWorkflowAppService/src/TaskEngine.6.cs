@@ -948,8 +948,8 @@ namespace Obvetro.Workflow.AppService
 
         /// <summary>
         /// Returns the next number of the named sequence. The row is created with 1 when it is
-        /// missing, then the stored procedure "proc_newid" hands out the number. Any error returns
-        /// 1, which can repeat a number already given out.
+        /// missing, then the stored procedure "proc_newid" hands out the number. Any error is
+        /// passed on to the caller.
         /// </summary>
         public int GetNextSequence(string seqcol)
         {
@@ -990,7 +990,7 @@ namespace Obvetro.Workflow.AppService
             }
             catch
             {
-                return 1;
+                throw;
             }
 
         }
