@@ -35,6 +35,7 @@ namespace Obvetro.Workflow.AppService {
         private List<String> _iapiTaskObjectList;
         private InstanceRecipientTask _irtCurrentExecutingTask;
         private Regex _returnObjMatchRegEx = new Regex(@"iapi\..*= ");
+        private static int _assemblyResolveHooked;
 
         private Assembly AssemblyResolve(object sender, ResolveEventArgs args) {
             // This list is published by LoadTaskTypes. Until that has run, nothing resolves here
@@ -55,9 +56,11 @@ namespace Obvetro.Workflow.AppService {
             this._plugins_path = ConfigurationManager.AppSettings["plugins_path"] ?? 
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins");
 
-            // The handler is process-wide. Every TaskEngine constructed adds one more
+            // The handler is process-wide. Only the first TaskEngine constructed adds the
             // subscription.
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolve);
+            if(System.Threading.Interlocked.Exchange(ref _assemblyResolveHooked, 1) == 0) {
+                AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolve);
+            }
 
             this._js_plugins_path = ConfigurationManager.AppSettings["js_plugins_path"] ??
                 String.Concat(AppDomain.CurrentDomain.BaseDirectory, @"..\webserver\app\plugins\data\_temp-plugins.yml");
@@ -115,6 +118,8 @@ namespace Obvetro.Workflow.AppService {
                                 }
                             }
                         }
+                        if(_dependencyPaths.Count > 0)
+                            AppDomain.CurrentDomain.SetData("dependencyPaths", _dependencyPaths);
 
                         foreach(String exportedtype in task_type_mapping.ExportTypes) {
                             // Each exported type name must be resolvable by Type.GetType, normally
@@ -158,6 +163,10 @@ namespace Obvetro.Workflow.AppService {
             }
 
             List<TaskTypeMapping> tt_map = (AppDomain.CurrentDomain.GetData("task_types") as List<TaskTypeMapping>);
+            if(tt_map == null) {
+                tt_map = new List<TaskTypeMapping>();
+                AppDomain.CurrentDomain.SetData("task_types", tt_map);
+            }
 
             nodePluginList.ForEach(delegate (PluginReg pluginObj) {
                 // Only the stored SID is lowercased. A registry sid containing capitals never
@@ -329,7 +338,7 @@ namespace Obvetro.Workflow.AppService {
                         TaskType = new TaskType() {
                             SID = tasktype_sid,
                             Name = tasktype_name,
-                            Language = CodeLanguage.CSharp,
+                            Language = code_lang,
                             Template = templateDoc.ToString(),
                             ExecutionMode = executemode,
                             IsConfigurable = tasktype_configurable,
