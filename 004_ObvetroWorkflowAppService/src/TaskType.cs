@@ -171,7 +171,7 @@ namespace Obvetro.Workflow.AppService
         }
 
         /// <summary>
-        /// Always returns the caller-supplied SID, even when the insert failed and was only logged.
+        /// Returns the caller-supplied SID. A failed insert is logged and the exception is rethrown.
         /// </summary>
         public Object Insert(TaskType tasktype)
         {
@@ -199,6 +199,7 @@ namespace Obvetro.Workflow.AppService
             catch (Exception ex)
             {
                 LogError(ex, sql + " (" + tasktype.SID + ")");
+                throw;
             }
 
             return tasktype.SID;
@@ -234,7 +235,7 @@ namespace Obvetro.Workflow.AppService
 
 
         /// <summary>
-        /// PluginID and TASK_TYPE_ID are not updated. As with Insert, the SID is returned whether
+        /// PluginID and TASK_TYPE_ID are not updated. The SID is returned whether
         /// or not the update succeeded.
         /// </summary>
         public Object Update(TaskType tasktype)
