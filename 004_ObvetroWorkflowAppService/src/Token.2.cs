@@ -352,6 +352,7 @@ namespace Obvetro.Workflow.AppService
 						// Constructed inside a request, this first fills from any existing cookie
 						// before the fields below overwrite it.
 						ret_val = new Token();
+						ret_val._siteid = null;
 						ret_val._userid = ParseGuid(dr["CONTACT_GUID"]);
 						ret_val._username = dr["USER_NAME"].ToString();
 						ret_val._first = dr["FIRST_NAME"].ToString();
@@ -505,7 +506,7 @@ namespace Obvetro.Workflow.AppService
 				sql = @"select password_reset_date
                         from contact_auth join contact on contact_auth.contact_guid = contact.contact_guid
                         where contact.deleted_date is null
-                        and user_name = @username ";
+                        and " + (inst.IgnoreUIDCase ? "UPPER(user_name)" : "user_name") + " = @username ";
 				dataservice.Provider.AddParameter("@username", DbType.String, uname);
 				try
 				{
