@@ -334,10 +334,9 @@ namespace Obvetro.Workflow.AppService
         {
             get
             {
-                // This has the same rules as IgnoreUIDCase: empty means false, and unparsable text
-                // throws.
+                // An empty setting means true, the declared default, and unparsable text throws.
                 if (string.IsNullOrEmpty(GetSystemSettingValue("LimitTaskReassignment")))
-                    return false;
+                    return true;
                 else
                     return Convert.ToBoolean(GetSystemSettingValue("LimitTaskReassignment"));
             }
@@ -671,11 +670,11 @@ namespace Obvetro.Workflow.AppService
                                             // by reflection into the private field named "_" plus
                                             // its Format, so Format must match a field name
                                             // exactly, including case. For example, Format
-                                            // "connection" writes _connection. A missing field
-                                            // makes GetField return null, and the SetValue call
-                                            // then throws. The value is taken from an attribute of
+                                            // "connection" writes _connection. A missing field,
+                                            // or one whose type does not match the value, is
+                                            // skipped. The value is taken from an attribute of
                                             // the same name when one is present.
-                                            t.GetField("_" + att[0].Format, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(di, GetProperty(att[0], thisNode.Attributes[att[0].Format].Value.Trim()));
+                                            SetDIField(t, di, att[0].Format, GetProperty(att[0], thisNode.Attributes[att[0].Format].Value.Trim()));
                                         }
                                         else if (thisNode.HasChildNodes)
                                         {
@@ -691,11 +690,11 @@ namespace Obvetro.Workflow.AppService
                                                 {
                                                     XmlCDataSection xmlCDataSection;
                                                     xmlCDataSection = (XmlCDataSection)result.ChildNodes[0];
-                                                    t.GetField("_" + att[0].Format, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(di, GetProperty(att[0], xmlCDataSection.Value));
+                                                    SetDIField(t, di, att[0].Format, GetProperty(att[0], xmlCDataSection.Value));
                                                 }
                                                 else
                                                 {
-                                                    t.GetField("_" + att[0].Format, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(di, GetProperty(att[0], result.InnerXml));
+                                                    SetDIField(t, di, att[0].Format, GetProperty(att[0], result.InnerXml));
                                                 }
                                             }
                                             else if (att[0].Required)
@@ -769,6 +768,13 @@ namespace Obvetro.Workflow.AppService
                     instanceHashtableSorted = (System.Collections.SortedList)AppDomain.CurrentDomain.GetData("DATA_INTANCES_HASH_TABLE");
                 }
                 return (instanceHashtableSorted);
+            }
+
+            private static void SetDIField(Type t, DataInstance di, string format, object value)
+            {
+                FieldInfo fi = t.GetField("_" + format, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (fi != null && (value == null || fi.FieldType.IsInstanceOfType(value)))
+                    fi.SetValue(di, value);
             }
 
             public object GetProperty(DIPropAttribute propattr, string propvalue)
