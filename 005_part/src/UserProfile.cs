@@ -271,9 +271,13 @@ public class UserProfile: Task_Base
         if (!_bUserInsert && _completedTasks != null && _sFormForAttributes!=null)
         {
             // The completer's row is matched on column 2 against the chosen task, ignoring case;
-            // column 1 of that row is taken as the user's SID. First throws if no completed task
-            // matches.
-            var iaFormData = _completedTasks.First(ct => ct[2].ToString().Equals(_sFormForAttributes, StringComparison.OrdinalIgnoreCase));
+            // column 1 of that row is taken as the user's SID. If no completed task matches, there is
+            // no user to update, and no data is returned (without a SID the profile service would insert).
+            var iaFormData = _completedTasks.FirstOrDefault(ct => ct[2].ToString().Equals(_sFormForAttributes, StringComparison.OrdinalIgnoreCase));
+            if (iaFormData == null)
+            {
+                return null;
+            }
 
             // The extra "SID" column is added only when updating, never when inserting, so the
             // profile service can tell which user to change.
@@ -285,9 +289,14 @@ public class UserProfile: Task_Base
 
     public void LoadUpdatedProfiles(Object updatedProfiles)
     {
-        // A null or non-matching input leaves _updatedProfiles null, and indexing it below would
-        // throw.
+        // A null, non-matching or empty input leaves _updatedProfiles null, and the updates below
+        // are skipped.
         _updatedProfiles = updatedProfiles as Object[][];
+        if (_updatedProfiles == null || _updatedProfiles.Length == 0)
+        {
+            _updatedProfiles = null;
+            return;
+        }
 
         // Update user with Make Admin or Add to Group if 'Error' field is empty
         if (_bMakeOwner && String.IsNullOrEmpty(_updatedProfiles[0][4] as String))
