@@ -225,7 +225,7 @@ public class CommandLineRunner : Task_Base
                 var p = LoadParameters[i];
 
                 var paramName = p.ParameterName;
-                var paramValue = p.Value.ToString();
+                var paramValue = p.Value == null ? string.Empty : p.Value.ToString();
 
                 retVal = retVal.Replace(paramName, paramValue);
             }
