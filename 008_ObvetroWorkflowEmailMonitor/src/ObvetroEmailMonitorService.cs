@@ -42,7 +42,17 @@ namespace Obvetro.Workflow.EmailMonitor
             {
                 LoadConfiguration();
                 if (_bConfigured)
-                    LaunchRequests();
+                    System.Threading.ThreadPool.QueueUserWorkItem(o =>
+                    {
+                        try
+                        {
+                            LaunchRequests();
+                        }
+                        catch (Exception ex)
+                        {
+                            Log(ex.Message + "\n" + ex.StackTrace, true);
+                        }
+                    });
 
             }
             catch (Exception ex)
