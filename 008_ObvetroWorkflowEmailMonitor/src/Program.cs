@@ -47,7 +47,7 @@ namespace Obvetro.Workflow.EmailMonitor
                     }
 
 
-                    var log = new System.Diagnostics.EventLog();
+                    var log = new System.Diagnostics.EventLog { Source = "Obvetro Email Monitor 5.5" };
                     log.WriteEntry(ex.Message, System.Diagnostics.EventLogEntryType.Error);
 
                 }
