@@ -249,7 +249,7 @@ namespace MelreTix.TaskPlugin.OpenURL
 
 			// There's a 50 character limit in Obvetro metadata MetaValue1 - so truncate it and make note of that
 			if (sTitle != null && sTitle.Length > 50)
-				sTitle = "Redirect URL - " + sTitle.Substring(0, 34) + "...";
+				sTitle = "Redirect URL - " + sTitle.Substring(0, 32) + "...";
 
 			// The attribute names must match the keys used in the AppendToRuntimeData pairs that
 			// follow.
