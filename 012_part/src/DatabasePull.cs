@@ -214,7 +214,7 @@ public class DatabasePull : Task_Base
                 string coordinates = null, tag = null;
                 if (_resultMappings != null)
                 {
-                    ResultMapping mapping = _resultMappings.Where(m => m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    ResultMapping mapping = _resultMappings.Where(m => m.QuestionSID != null && m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     if (mapping != null)
                     {
                         // Coordinates hold "column|bookmark" and must contain the pipe.
