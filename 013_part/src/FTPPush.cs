@@ -317,8 +317,8 @@ public class FTPPush : Task_Base
 
                 //we get the last instance of the task
                 string[] arFileIDs = ((((Object[][])CallServiceAction("iapi.completedlatesttaskdata", sTaskSIDValue))
-                    .Where(ta => ta[2] != null && ta[2].ToString().Equals(sQuestionSID, StringComparison.OrdinalIgnoreCase))).FirstOrDefault()[13] as string)
-                    .Split(',');
+                    .Where(ta => ta[2] != null && ta[2].ToString().Equals(sQuestionSID, StringComparison.OrdinalIgnoreCase))).FirstOrDefault()?[13] as string)
+                    ?.Split(',') ?? new string[0];
                 for(int i = 0; i < arFileIDs.Length; i++)
                 {
                     settingsString.Add(arFileIDs[i]);
