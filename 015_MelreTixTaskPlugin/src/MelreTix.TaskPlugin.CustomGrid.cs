@@ -498,10 +498,14 @@ namespace MelreTix.TaskPlugin
 
             foreach (var mappingDict in outboundMappings)
             {
-                // colIndex is -1 when the mapping's column was not posted. The "colIndex <
-                // pd.Length" guards below do not exclude -1, so indexing a row with it would
-                // throw.
+                // colIndex is -1 when the mapping's column was not posted. Such a mapping is
+                // skipped, since the "colIndex < pd.Length" guards below do not exclude -1 and
+                // indexing a row with it would throw.
                 var colIndex = newHeaderRow.IndexOf(mappingDict[OUTBOUNDMAPPING] as string);
+                if (colIndex == -1)
+                {
+                    continue;
+                }
 
                 //Apply default values
                 var defaultValue = mappingDict.ContainsKey(DEFAULTVALUE) ? mappingDict[DEFAULTVALUE] as string : null;
