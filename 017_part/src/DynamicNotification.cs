@@ -415,7 +415,7 @@ using Obvetro.Common;
             bool bOnlyFailed = false;
 
             //send single email instead of combining to keep people from replying to each other
-            if (@"Yes" == (GetConfigVal("SingleEmail")).ToString())
+            if ((GetConfigVal("SingleEmail") != null) && (@"Yes" == GetConfigVal("SingleEmail").ToString()))
             {
             // If _sRuntimeEmailAddresses is empty, Split returns one empty entry, so a single send
             // is still attempted.
