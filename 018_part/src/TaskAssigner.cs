@@ -59,9 +59,9 @@ public class TaskAssigner : Task_Base
         // the right task SID
         if (_assignedTaskSID != null)
         {
-            // This match is case sensitive, unlike the lookups in GetAssignedTaskInfo and
+            // This match ignores case, like the lookups in GetAssignedTaskInfo and
             // SaveData.
-            Task processTask = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID)).FirstOrDefault();
+            Task processTask = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             configSettings.Add(new object[] { "AssignedTask", processTask.SID});
             configSettings.Add(new object[] { "QueueIndividuals", _queueIndividuals});
             configSettings.Add(new object[] { "ForceSelection", _forceSelection});
@@ -159,12 +159,12 @@ public class TaskAssigner : Task_Base
         AppendToRuntimeData(new object[] { "Property", "Assigned Task",
                                               "Value", _assignedTaskSID,
                                               "Label", "Assigned Task",
-                                              "MetaValue2", _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault().Name});
+                                              "MetaValue2", _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).Select(t => t.Name).FirstOrDefault()});
 
 
         // Each selected assignee row is read as SID, ID, label, type, where type 1 means User and
         // any other value Group.
-        for (int i = 0; i < _selectedAssignees.Length; i++)
+        for (int i = 0; _selectedAssignees != null && i < _selectedAssignees.Length; i++)
         {
             AppendToRuntimeData(new object[] { "Property", "Assigned Recipients",
                                            "Value", (int)_selectedAssignees[i][3] == 1 ? "User" : "Group",
