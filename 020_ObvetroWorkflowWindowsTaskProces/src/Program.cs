@@ -91,6 +91,7 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                 catch (Exception e)
                 {
                     EventLog log = new EventLog();
+                    log.Source = Assembly.GetExecutingAssembly().GetName().Name;
                     log.WriteEntry(e.Message, EventLogEntryType.Error);
                 }
 
