@@ -321,9 +321,9 @@ namespace Obvetro.Workflow.IPlugIn.ITask
 
                             if (((PlugInPropertyAttribute)att).ExtendedData)
                             {
-                                // A null property value throws on ToString when ExtendedData is
+                                // A null property value leaves ExtValue null when ExtendedData is
                                 // set.
-                                d.ExtValue = o.ToString();
+                                d.ExtValue = o != null ? o.ToString() : null;
                                 d.Value = string.Empty;
                             }
 
@@ -379,8 +379,9 @@ namespace Obvetro.Workflow.IPlugIn.ITask
                                     foreach (object oi in o)
                                     {
                                         PlugInDataItem d = new PlugInDataItem();
-                                        // Array elements here get no Key, unlike the single-value
+                                        // Array elements here get the same Key as the single-value
                                         // branch.
+                                        d.Key = att.KeyName;
                                         d.Value = oi;              
                                         d.DataType = att.DataType;
                                         d.Ordinal = j;
@@ -527,7 +528,9 @@ namespace Obvetro.Workflow.IPlugIn.ITask
 
                             // An array property is always overwritten, with an empty array when
                             // nothing matched.
-                            p.SetValue(this, o, null);
+                            Array a = Array.CreateInstance(p.PropertyType.GetElementType(), o.Length);
+                            Array.Copy(o, a, o.Length);
+                            p.SetValue(this, a, null);
                         }
                         else
                         {
