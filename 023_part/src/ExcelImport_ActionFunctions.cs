@@ -334,10 +334,9 @@ public partial class ExcelImport
             // after the loop, so within the loop this guard is always true.
             if (!int.TryParse(c.ToString(), out integerCheck) && fromRowOrd == 0)
             {
-                // Letters are weighted by their position rather than by powers of 26, and 'A'
-                // counts as 0, so "A" gives 0 and "C" gives 2, while "AB" gives 0*1 + 1*2 = 2 as
-                // well. Multi-letter columns therefore do not get unique ordinals.
-                fromColOrd += (c - 65 ) * shiftCount;
+                // Letters are read as a base-26 column name with 'A' counting as 0, so "A" gives
+                // 0, "Z" gives 25 and "AA" gives 26.
+                fromColOrd = (shiftCount == 1 ? 0 : (fromColOrd + 1) * 26) + (c - 65);
                 shiftCount++;
             }
             else if(int.TryParse(c.ToString(), out integerCheck))
@@ -364,7 +363,7 @@ public partial class ExcelImport
         {
             if (!int.TryParse(c.ToString(), out integerCheck) && toRowOrd == 0)
             {
-                toColOrd += (c - 65 ) * shiftCount;
+                toColOrd = (shiftCount == 1 ? 0 : (toColOrd + 1) * 26) + (c - 65);
                 shiftCount++;
             }
             else if (int.TryParse(c.ToString(), out integerCheck))
@@ -461,9 +460,12 @@ public partial class ExcelImport
             var mappedData = ReturnValuesFromSheet(em.Coordinates);
             string mappedValue = String.Join(",", mappedData.Select(r => r[0].ToString()).ToArray());
 
-            // Expects every mapping to match a form question, because a null question throws on
-            // the next line.
+            // A mapping that matches no form question is skipped.
             var question = _formQuestions.Where(qu => qu.SID.Equals(em.QuestionSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            if (question == null)
+            {
+                return;
+            }
 
             AppendToRuntimeData(count, new object[]{
                                 "DataSID", question.SID,
