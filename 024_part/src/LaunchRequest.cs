@@ -164,7 +164,7 @@ public class LaunchRequest : Task_Base
         string name = GetConfigVal("RequestName") as string;
         // Placeholders are only substituted when source form data was loaded through
         // GetFormDataToPass and the name contains "{".
-        if (_fdOldFormData != null && _fdOldFormData.Length > 0 && name.IndexOf("{") > -1)
+        if (_fdOldFormData != null && _fdOldFormData.Length > 0 && name != null && name.IndexOf("{") > -1)
         {
             foreach (object[] td in _fdOldFormData)
             {
