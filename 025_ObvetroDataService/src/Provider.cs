@@ -505,6 +505,11 @@ namespace Obvetro.DataService
       if (this.m_oITransaction != null)
       {
         this.m_oITransaction.Commit();
+        this.m_oITransaction = null;
+        if (this.m_oICommand != null)
+        {
+          this.m_oICommand.Transaction = null;
+        }
       }
     }
 
@@ -516,6 +521,11 @@ namespace Obvetro.DataService
       if (this.m_oITransaction != null)
       {
         this.m_oITransaction.Rollback();
+        this.m_oITransaction = null;
+        if (this.m_oICommand != null)
+        {
+          this.m_oICommand.Transaction = null;
+        }
       }
     }
 
@@ -1054,23 +1064,17 @@ namespace Obvetro.DataService
       StringBuilder sb = new StringBuilder("update " + table.TableName + " set ");
       // Builds the SET list from non-key columns only. E.g. columns id (key), name and age give
       // "update t set name = @name,age = @age where id = @id".
-      for (int nt = 0; nt < table.Columns.Count; )
+      bool bFirstSet = true;
+      for (int nt = 0; nt < table.Columns.Count; nt++)
       {
-        foreach (DataColumn dc in table.PrimaryKey)
+        if (Array.IndexOf(table.PrimaryKey, table.Columns[nt]) < 0)
         {
-          if (dc != table.Columns[nt])
+          if (!bFirstSet)
           {
-            sb.Append(table.Columns[nt].ColumnName + " = @" + table.Columns[nt].ColumnName);
-            nt++;
-            if (nt < table.Columns.Count)
-            {
-              sb.Append(",");
-            }
+            sb.Append(",");
           }
-          else
-          {
-            nt++;
-          }
+          sb.Append(table.Columns[nt].ColumnName + " = @" + table.Columns[nt].ColumnName);
+          bFirstSet = false;
         }
       }
       sb.Append(" where ");
@@ -1095,7 +1099,11 @@ namespace Obvetro.DataService
 
       m_OIDataAdapter.UpdateCommand = m_oICommand;
       //ADO.NET will update only the modified rows ( Not the old way of updating all rows.)
-      ((DbDataAdapter) m_OIDataAdapter).Update(ds.GetChanges(DataRowState.Modified), table.TableName);
+      DataSet dsChanges = ds.GetChanges(DataRowState.Modified);
+      if (dsChanges != null)
+      {
+        ((DbDataAdapter) m_OIDataAdapter).Update(dsChanges, table.TableName);
+      }
             this.CloseConnection();
     }
 
@@ -1231,7 +1239,7 @@ namespace Obvetro.DataService
       {
         parameterValue = DBNull.Value;
       }
-      else if (this.m_GuidParamNames != null && this.m_GuidParamNames.Contains(parameter.ParameterName) && this.m_sProviderName.Equals("Oracle", System.StringComparison.OrdinalIgnoreCase))
+      else if (this.m_GuidParamNames != null && this.m_GuidParamNames.Contains(parameter.ParameterName) && (this.m_sProviderName.Equals("Oracle", System.StringComparison.OrdinalIgnoreCase) || this.m_sProviderName.Equals("MySql", System.StringComparison.OrdinalIgnoreCase)))
       {
         parameterValue = value.ToString().Replace("-", "").ToUpperInvariant();
       }
