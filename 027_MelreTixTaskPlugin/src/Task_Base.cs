@@ -877,7 +877,7 @@ namespace MelreTix.TaskPlugin
                 {
                     // Unknown keys are ignored.
                     var colIndex = _configSettingKeys.ContainsKey(key) ? _configSettingKeys[key] : -1;
-                    if (colIndex != -1)
+                    if (colIndex != -1 && colIndex < cd.Length)
                         cd[colIndex] = null;
                 }
             });
@@ -925,7 +925,7 @@ namespace MelreTix.TaskPlugin
         {
             SetRuntimeDataAttributes("Property", "Value");
             AppendToRuntimeData("Property", "Error", "Value", e.Message);
-            AppendToRuntimeData(1, "Property", "ErrorStack", e.StackTrace);
+            AppendToRuntimeData(1, "Property", "ErrorStack", "Value", e.StackTrace);
             return ExportRuntimeData();
         }
 
