@@ -188,10 +188,11 @@ public class FormAssigner : Task_Base
 
             if (!string.IsNullOrEmpty(_assignedTaskSID))
             {
-                // The assigned task is matched case-sensitively here.
-                var task = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID)).FirstOrDefault();
+                // The assigned task is matched case-insensitively here.
+                var task = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-                settings.Add(new object[] { "AssignedTask", task.SID });
+                if (task != null)
+                    settings.Add(new object[] { "AssignedTask", task.SID });
 
             }
 
@@ -328,7 +329,7 @@ public class FormAssigner : Task_Base
 
         // Question mappings are written only when the form task equals the value read back from
         // config data, and only when mappings are loaded.
-        if (_formAssignmentTask.Equals(priorFormTaskSID,StringComparison.CurrentCultureIgnoreCase) && _assignmentMappings != null)
+        if (string.Equals(_formAssignmentTask, priorFormTaskSID, StringComparison.CurrentCultureIgnoreCase) && _assignmentMappings != null)
         {
             for (int i = 0; i < _assignmentMappings.Count; i++)
             {
@@ -467,10 +468,9 @@ public class FormAssigner : Task_Base
                 }
                 catch
                 {//not a guid
-                    // The whole comma-separated string is parsed here, not just its first entry. A
-                    // value containing a comma never parses as one int, so this path marks it as a
-                    // name list.
-                    isIdList = int.TryParse(rm.MappedValue, out assignedFieldInt);
+                    // Only the first entry is parsed here. An int first entry marks the value as an
+                    // id list, and anything else marks it as a name list.
+                    isIdList = int.TryParse(testFirst, out assignedFieldInt);
                     isNameList = !isIdList;
                 }
 
@@ -538,7 +538,7 @@ public class FormAssigner : Task_Base
                 {
                     object[][] contactGrabberReturn = (object[][])CallServiceAction("iapi.contactmultisearch", new object[][] { new object[]
                             {   
-                                isNameList ? "NAME" : "ID"
+                                isNameList ? "NAME" : "CONTACT_ID"
                             },
                             new object[]
                             {
@@ -593,7 +593,7 @@ public class FormAssigner : Task_Base
                 "Property", "Assigned Task",
                 "Value", _assignedTaskSID,
                 "Label", "Assigned Task",
-                "MetaValue2", _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault().Name
+                "MetaValue2", _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).Select(t => t.Name).FirstOrDefault()
             });
 
         var loadableAssignmentMappings = _assignmentMappings.Where(am => am.MappingType == "Assignment" && !string.IsNullOrEmpty(am.MappedValue)).ToArray();
