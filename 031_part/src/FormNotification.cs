@@ -127,7 +127,7 @@ public class FormNotification : Task_Base
                 tmpVal = taskDatum[FormNotification.eTaskData.Value] != null ? taskDatum[FormNotification.eTaskData.Value].ToString() : string.Empty;
                 if (_formQuestions[i].QuestionType.Equals("LongText", StringComparison.OrdinalIgnoreCase))
                 {
-                    formContents.Append(dbFormat.Replace("{Label}", _formQuestions[i].Label).Replace("{Value}", tmpVal + "%"));
+                    formContents.Append(dbFormat.Replace("{Label}", _formQuestions[i].Label).Replace("{Value}", tmpVal));
                 }
                 else
                 {
@@ -241,9 +241,9 @@ public class FormNotification : Task_Base
             //From this point on, all other scenarios are partial or failed attempts, so the failure status is determined
             else 
             {
-                // This reads the setting again without the default. It is compared by exact,
+                // This uses the setting with its default applied. It is compared by exact,
                 // case-sensitive text.
-                if (GetConfigVal("EmailFailure") as string == "Any Address")
+                if (emailFailure == "Any Address")
                 {
                     _tsTaskStatus = TaskState.Failed;
                     AppendToRuntimeData("Property", "Notification Status", "Label", "Detail", "Value", "Email failed to some recipients, please see logs", "Ordinal", 0);
