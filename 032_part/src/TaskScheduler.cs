@@ -42,7 +42,7 @@ using System.Linq;
                     {keyKey, DateTime.Now.ToString("yyyy-MM-dd")},
                     {hourKey, "9"},
                     {ampmKey, "AM"},
-                    {timeZoneKey, System.TimeZone.CurrentTimeZone.StandardName}
+                    {timeZoneKey, TimeZoneInfo.Local.Id}
                 };
 
             return settings.Select(c => new object[] { c.Key, c.Value }).ToArray();
@@ -67,7 +67,7 @@ using System.Linq;
 
         var selectedHour = selectedTaskData[1] as string;
         var selectedAMPM = selectedTaskData[2] as string;
-        var selectedTimeZone = selectedTaskData[3] as string; //this will be the standard name for the time zone
+        var selectedTimeZone = selectedTaskData[3] as string; //this will be the system id for the time zone
 
 
         // If the selection carries a time part, as in "yyyy-MM-ddTHH:mm", only the date before the
