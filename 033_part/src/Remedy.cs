@@ -295,7 +295,7 @@ public class Remedy : WebService
             bool filtered = ((GetConfigVal("FilterQuestions")) != null && (GetConfigVal("FilterQuestions") as string).Equals("FilterQuestions")) ? true : false;
             // With filtering on, only answers whose DataSID is in the stored QuestionSID list are
             // written. With filtering off, every answer from the chosen forms is written.
-            List<string> questionSIDs = filtered ? GetConfigValueList("QuestionSID").Select(o => o as string).ToList() : null;
+            List<string> questionSIDs = filtered ? GetConfigValueList("Question ID").Select(o => o as string).ToList() : null;
             string serviceUrl = CallServiceAction("iapi.instancesetting", "ServiceURL") as string;
             foreach (Dictionary<string, object> id in formTasks)
             {
