@@ -502,7 +502,7 @@ namespace MelreTix.TaskPlugin
             {
                 if (!int.TryParse(c.ToString(), out i_number) && y_index_start == 0)
                 {
-                    x_index = x_index + (c - 65) * charCount;
+                    x_index = (charCount == 1 ? 0 : (x_index + 1) * 26) + (c - 65);
                     charCount++;
                 }
                 else if(int.TryParse(c.ToString(), out i_number))
@@ -527,7 +527,7 @@ namespace MelreTix.TaskPlugin
             {
                 if (!int.TryParse(c.ToString(), out i_number) && x_index_end == 0)
                 {
-                    y_index = y_index + (c - 65) * charCount;
+                    y_index = (charCount == 1 ? 0 : (y_index + 1) * 26) + (c - 65);
                     charCount++;
                 }
                 else if (int.TryParse(c.ToString(), out i_number))
@@ -627,11 +627,11 @@ namespace MelreTix.TaskPlugin
             // then iRequestCount holds the full number of requests launched.
             for(int i = data.Rows.Count - 1; i >= startingRow; i--)
             {
-                // A row is launched and counted only when its first cell passes this null check;
-                // the other columns are not checked.
+                // A row is launched and counted only when its first cell passes this null and
+                // database-null check; the other columns are not checked.
                 var firstCell = data.Rows[i][0];
 
-                if(firstCell != null)
+                if(firstCell != null && firstCell != DBNull.Value)
                 {
                     iRequestCount++;
                     string sParentSID = Guid.NewGuid().ToString();
@@ -696,8 +696,8 @@ namespace MelreTix.TaskPlugin
             info.Add("ParentIRTSID", sParentIRT);
             // Parent and sibling view settings are added as integers, so 2 and 4 give "6". A
             // non-numeric value makes int.Parse throw.
-            int viewValue = int.Parse(GetConfigVal("ParentView") as string ?? "0");
-            viewValue += int.Parse(GetConfigVal("SiblingView") as string ?? "0");
+            int viewValue = int.Parse(string.IsNullOrEmpty(GetConfigVal("ParentView") as string) ? "0" : GetConfigVal("ParentView") as string);
+            viewValue += int.Parse(string.IsNullOrEmpty(GetConfigVal("SiblingView") as string) ? "0" : GetConfigVal("SiblingView") as string);
             info.Add("ViewPermissions", viewValue.ToString());
 
             return CallServiceAction("iapi.launchrequest", info).ToString();
