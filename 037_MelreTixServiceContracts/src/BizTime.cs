@@ -132,10 +132,10 @@ namespace MelreTix.Service.Contracts
                     var appBizTime = new Obvetro.Workflow.AppService.BizTime
                     {
                         Active = biztime.Active,
-                        EndHour = (endHour == 0) ? biztime.EndHour : endHour,
-                        EndMinute = (endMin == 0) ? biztime.EndMinute : endMin,
-                        StartHour = (startHour == 0) ? biztime.StartHour : startHour,
-                        StartMinute = (startMin == 0) ? biztime.StartMinute : startMin,
+                        EndHour = (endHour == 0 && String.IsNullOrEmpty(biztime.EndTimeF)) ? biztime.EndHour : endHour,
+                        EndMinute = (endMin == 0 && String.IsNullOrEmpty(biztime.EndTimeF)) ? biztime.EndMinute : endMin,
+                        StartHour = (startHour == 0 && String.IsNullOrEmpty(biztime.StartTimeF)) ? biztime.StartHour : startHour,
+                        StartMinute = (startMin == 0 && String.IsNullOrEmpty(biztime.StartTimeF)) ? biztime.StartMinute : startMin,
                         Weekday = biztime.Weekday
                     };
 
