@@ -111,9 +111,10 @@ namespace MelreTix.Service.Contracts
     }
 
     /// <summary>
-    /// Recipient has no DataContract attribute of its own, so its DataMember RuleCount depends on
-    /// how the serializer treats the derived type.
+    /// Recipient carries its own DataContract attribute, so its DataMember RuleCount is serialized
+    /// along with the members of the base type.
     /// </summary>
+    [DataContract]
     public class Recipient : GroupMember
     {
         [DataMember]
