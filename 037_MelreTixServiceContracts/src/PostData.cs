@@ -35,7 +35,7 @@ namespace MelreTix.Service.Contracts
         /// <summary>
         /// Reads the type map stored under "knownTypes" in the current AppDomain. It must be stored
         /// before the serializer for this type is first built. When nothing is stored it returns
-        /// null, and no extra types are known.
+        /// an empty array, and no extra types are known.
         /// </summary>
         static System.Type[] GetKnownTypes()
         {
@@ -45,7 +45,7 @@ namespace MelreTix.Service.Contracts
                 var items = (obj as Dictionary<string, Type>).Values.ToArray();
                 return items;
             }
-            return null;
+            return Type.EmptyTypes;
         }
     }
 
@@ -81,7 +81,7 @@ namespace MelreTix.Service.Contracts
                 var items = (obj as Dictionary<string, Type>).Values.ToArray();
                 return items;
             }
-            return null;
+            return Type.EmptyTypes;
         }
     }
 }
