@@ -43,7 +43,9 @@ namespace MelreTix.Service.Contracts
                         , Ordinal=tab.Ordinal
                         , Title=tab.Title
                         , DefaultTab=tab.DefaultTab
-                        , Widgets=new List<TabWidget>(tab.Widgets.Select(w=>TabWidget.Converter.Import(w)))
+                        , Widgets=tab.Widgets != null
+                            ? new List<TabWidget>(tab.Widgets.Select(w=>TabWidget.Converter.Import(w)))
+                            : new List<TabWidget>()
                     };
                     BaseContract.Converter.Import(tab, tb);
                     return tb;
