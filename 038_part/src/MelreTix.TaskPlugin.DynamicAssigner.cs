@@ -142,10 +142,10 @@ public class DynamicAssigner : Task_Base
 
         if (_assignedTaskSID != null)
         {
-            // This throws if the stored SID matches no task in _processTasks.
-            var relevantTask = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID)).FirstOrDefault();
+            // The assigned task is reported as null if the stored SID matches no task in _processTasks.
+            var relevantTask = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-            settings.Add(new Object[] { "AssignedTask", relevantTask.SID });
+            settings.Add(new Object[] { "AssignedTask", relevantTask != null ? relevantTask.SID : null });
 
             if (_queueIndividuals)
             {
@@ -314,7 +314,7 @@ public class DynamicAssigner : Task_Base
                 SetRuntimeDataAttributes(new[] { "Property", "Value", "DataSID", "DataID", "Label", "MetaValue1", "MetaValue2", "Ordinal" });
 
                 AppendToRuntimeData(
-                    new object[] { "Property", "Assigned Task", "Value", _assignedTaskSID, "Label", "Assigned Task", "MetaValue2", _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault().Name });
+                    new object[] { "Property", "Assigned Task", "Value", _assignedTaskSID, "Label", "Assigned Task", "MetaValue2", _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).Select(t => t.Name).FirstOrDefault() });
 
                 for (var i = 0; i < _selectedAssignees.Length; i++)
                 {
