@@ -203,6 +203,13 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { link["TableName"] + "_GUID", table + "_GUID", admin.Get("dotypes/" + typeB).Json["TableName"] + "_GUID" },
         DemoTenant.Rows("SELECT COLUMN_NAME FROM information_schema.columns WHERE table_schema = DATABASE() AND table_name = @t ORDER BY ORDINAL_POSITION", "@t", DbType.String, link["TableName"].ToString())
           .AsEnumerable().Select(r => r[0].ToString()).Take(3));
+      // The link saved again (its table rebuilt): its rows are kept.
+      string linkTable = link["TableName"].ToString(), linkRow = BaseObject.NewGuid();
+      DemoTenant.Execute("INSERT INTO `" + linkTable + "` (`" + linkTable + "_GUID`, `" + table + "_GUID`, CREATED_DATE, CREATED_BY) VALUES (@l, @o, UTC_TIMESTAMP(), @u)",
+        "@l", DbType.Guid, linkRow, "@o", DbType.Guid, first, "@u", DbType.Guid, token.UserID);
+      Assert.Equal(link["SID"].ToString(), admin.Post("dolinks/save", link).Text);
+      Assert.Equal(1L, DemoTenant.Rows("SELECT COUNT(*) FROM `" + linkTable + "` WHERE `" + linkTable + "_GUID` = @l AND CREATED_BY = @u",
+        "@l", DbType.Guid, linkRow, "@u", DbType.Guid, token.UserID).Rows[0][0]);
 
       // The ad-hoc query, with a parameter; a token of another endpoint level (an e-mail approval link's) may not run it.
       JToken rows = admin.Post("query", new { query = "SELECT DATABASE_CONNECTION_NAME FROM DATABASE_CONNECTION WHERE DATABASE_CONNECTION_GUID = @g",
