@@ -271,6 +271,9 @@ namespace Enterprise.Tests
       Ok(admin.Send("POST", "forms/" + form + "/pages/1/layout/save", custom, "text/plain", "import_questions", "false"));
       Assert.Contains("class=\"custom\"", Ok(admin.Get("forms/" + form + "/pages/1/layout/", "unformatted", "")).Json.Single(r => r[0].ToString() == "Layout")[1].ToString());
       Assert.DoesNotContain("class=\"custom\"", Ok(admin.Get("forms/" + form + "/pages/1/layout/restore")).Json.Single(r => r[0].ToString() == "Layout")[1].ToString());
+      // A layout of page 2 with its questions imported: a text input's maxlength becomes its question's.
+      Ok(admin.Send("POST", "forms/" + form + "/pages/2/layout/save", "<input type=\"text\" id=\"Title\" name=\"Title\" maxlength=\"50\"/>", "text/plain", "import_questions", "true"));
+      Assert.Equal(50, (int)((JArray)Ok(admin.Get("forms/page/" + form + "/2")).Json["Questions"]).Single(q => q["Label"].ToString() == "Title")["Maxlength"]);
 
       // The page rendered as HTML: the includes, then the page's fields.
       string html = Ok(admin.Get("forms/pagehtml/" + form + "/0")).Body;
