@@ -1114,9 +1114,9 @@ public class WebService : Task_Base
 
         try
         {
-            // A parameter with a null Value throws here, and so do duplicate names. Either one
-            // ends in the catch block below.
-            var webservicesParams = _mappingParams != null ? _mappingParams.ToDictionary(mp => mp.ParameterName, mp => mp.Value.ToString()) : new Dictionary<string, string>();
+            // A parameter with a null Value is merged as an empty string. Duplicate names throw
+            // here and end in the catch block below.
+            var webservicesParams = _mappingParams != null ? _mappingParams.ToDictionary(mp => mp.ParameterName, mp => mp.Value == null ? string.Empty : mp.Value.ToString()) : new Dictionary<string, string>();
             // "@taskid" is always available as a placeholder. It takes the recipient task SID from
             // LoadCurrentTaskInfo.
             webservicesParams.Add("@taskid", _ireciptasksid);
