@@ -250,9 +250,9 @@ public partial class ExcelImport
                 string maxRows = null;
                 if (_excelMappings != null)
                 {
-                    // Only the first mapping for a question is used. QuestionSID must be non-null,
-                    // or Equals throws.
-                    var mapping = _excelMappings.Where(m => m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    // Only the first mapping for a question is used. A mapping with no question ID
+                    // (a custom tag only) matches no question.
+                    var mapping = _excelMappings.Where(m => m.QuestionSID != null && m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     if (mapping != null)
                     {
                         var coords = mapping.Coordinates.Split('|');
