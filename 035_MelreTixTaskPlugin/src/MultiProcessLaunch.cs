@@ -320,7 +320,7 @@ namespace MelreTix.TaskPlugin
                 // Questions with no mapping get null sheet and range values.
                 mappings.AddRange((from q in _formQuestions
                                    let coordinates = (from m in _excelMappings ?? new List<ExcelMapping>()
-                                                      where m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)
+                                                      where m.QuestionSID != null && m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)
                                                       select m).FirstOrDefault()
                                    let sheetName = coordinates == null ? null : (coordinates.Coordinates.Split('|')[0])
                                    let cellRange = coordinates == null ? null : (coordinates.Coordinates.Split('|')[1])
@@ -331,7 +331,7 @@ namespace MelreTix.TaskPlugin
             {
                 mappings.AddRange((from q in _taskMappings
                                    let coordinates = (from m in _excelMappings ?? new List<ExcelMapping>()
-                                                      where m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)
+                                                      where m.QuestionSID != null && m.QuestionSID.Equals(q.SID, StringComparison.OrdinalIgnoreCase)
                                                       select m).FirstOrDefault()
                                    let sheetName = coordinates == null ? null : (coordinates.Coordinates.Split('|')[0])
                                    let cellRange = coordinates == null ? null : (coordinates.Coordinates.Split('|')[1])
