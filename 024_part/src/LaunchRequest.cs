@@ -183,9 +183,9 @@ public class LaunchRequest : Task_Base
         launch.Add("ProcessCompletesWhen", GetConfigVal("ProcessCompletesWhen") ?? "0");
         // Adding the two values combines the parent and sibling bits into one mask. For example,
         // "4" and "8" give "12". The sum matches a bitwise OR only while the two settings never
-        // share a bit. A missing setting counts as 0.
-        int iViews = Int32.Parse(GetConfigVal("ParentView") as string ?? "0"); // we already get this back as a bitmask so we dont even have to send siblings or parents separately
-        iViews += Int32.Parse(GetConfigVal("SiblingView") as string ?? "0");
+        // share a bit. A missing or empty setting counts as 0.
+        int iViews = Int32.Parse(string.IsNullOrEmpty(GetConfigVal("ParentView") as string) ? "0" : GetConfigVal("ParentView") as string); // we already get this back as a bitmask so we dont even have to send siblings or parents separately
+        iViews += Int32.Parse(string.IsNullOrEmpty(GetConfigVal("SiblingView") as string) ? "0" : GetConfigVal("SiblingView") as string);
         launch.Add("ViewPermissions", iViews.ToString());
         // "1" and "2" are the option codes offered by GetLauncherOptions, so with no loaded client
         // this falls back to "This request's client", and with no loaded requester to "This
