@@ -60,9 +60,9 @@ public class TaskAssigner : Task_Base
         if (_assignedTaskSID != null)
         {
             // This match ignores case, like the lookups in GetAssignedTaskInfo and
-            // SaveData.
+            // SaveData. A SID that matches no process task is reported as null.
             Task processTask = _processTasks.Where(t => t.SID.Equals(_assignedTaskSID, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-            configSettings.Add(new object[] { "AssignedTask", processTask.SID});
+            configSettings.Add(new object[] { "AssignedTask", processTask != null ? processTask.SID : null});
             configSettings.Add(new object[] { "QueueIndividuals", _queueIndividuals});
             configSettings.Add(new object[] { "ForceSelection", _forceSelection});
         }
