@@ -181,6 +181,32 @@ namespace Enterprise.Tests
         + " WHERE t.INSTANCE_GUID = @g AND t.TASK_GUID = @t", "@g", DbType.Guid, instance.SID, "@t", DbType.Guid, work.SID).Rows[0][0]));
     }
 
+    // 030: an answer listing contact ids, comma-separated, names the people of the later task.
+    [Fact]
+    public void TheFormAssignerGivesTheLaterTaskThePeopleOfAnAnsweredListOfContactIds()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("FormAssigner");
+      ContactProfile former = Engine.NewContact(token, marker.Replace("FormAssigner", "Former"));
+      ContactProfile first = Engine.NewContact(token, marker.Replace("FormAssigner", "NumberedA"));
+      ContactProfile second = Engine.NewContact(token, marker.Replace("FormAssigner", "NumberedB"));
+      string peopleQuestion = BaseObject.NewGuid();
+      DesignedProcess design = AskFirst(token, marker, former, out Task form);
+      Task assign = Then(token, design, "Assign", FormAssignerType, form);
+      Task work = Then(token, design, "Work", DesignedProcess.ApprovalType, assign);
+      design.Connect(work, design.End);
+      Configure(token, assign, new object[] { "Assigned Task", "FormAssignmentTask", "AssignmentMapping", "Question ID" },
+        new object[] { work.SID, form.SID, "Assignment", peopleQuestion });
+      AssignsRecipientsOf(token, assign, work);
+      design.Publish();
+
+      Instance instance = Engine.Start(token, design.Process, marker, out _);
+      Answer(former, Assigned(token, instance, form), new object[] { "Property", "Label", "DataSID", "Value" },
+        new object[] { "People", "People", peopleQuestion, first.ID + "," + second.ID });
+
+      Assert.Equal(new[] { first.SID, second.SID }.OrderBy(s => s), People(token, instance, work));
+    }
+
     // 038: the later task goes to the people a query on a database connection returns for an earlier answer.
     [Fact]
     public void TheDynamicAssignerGivesTheLaterTaskThePeopleItsQueryReturns()
