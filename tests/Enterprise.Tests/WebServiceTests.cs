@@ -338,6 +338,8 @@ namespace Enterprise.Tests
       admin.Post("roles/members/" + processRole["SID"] + "/Process/" + process + "/add", new[] { new { SID = member.SID, ContactType = 1 } });
       JToken reportRole = admin.Post("roles/save/Report", new { Name = DemoTenant.Unique("Readers"), OwnerType = 8, OwnerSID = report.SID }).Json;
       admin.Post("roles/members/" + reportRole["SID"] + "/Report/" + report.SID + "/addcheckobjecttype/Report", new[] { new { SID = member.SID, ContactType = 1 } });
+      Assert.Equal(new[] { processRole["SID"], reportRole["SID"] }.Select(r => r.ToString()).OrderBy(r => r),
+        ((JArray)admin.Get("roles/select/" + member.SID).Json["Items"]).Select(r => r["SID"].ToString()).OrderBy(r => r));
       Assert.Equal(200, user.Get("roles/permissions/user/cache/redis").Status);
       string cached = new OAuthService().GetRedisDB().StringGet("demo." + member.SID + ".userpermissions");
       Assert.Contains(processRole["SID"].ToString(), cached);
