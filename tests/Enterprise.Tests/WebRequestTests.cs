@@ -211,6 +211,12 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { flow.Approver.SID, colleague.SID }.OrderBy(u => u), open());
       admin.Post("request/tasks/" + approval + "/recipients/remove", new[] { new { SID = colleague.SID, ContactType = 1 } });
       Assert.Equal(new[] { flow.Approver.SID }, ((JArray)admin.Get("request/tasks/" + approval + "/recipients").Json["Items"]).Select(m => m["SID"].ToString()));
+      // Removed together with the requester, who has not the task, the colleague is counted off all the same.
+      Func<object> count = () => DemoTenant.Rows("SELECT RECIPIENT_COUNT FROM INSTANCE_TASK WHERE ITASK_GUID = @g", "@g", DbType.Guid, approval).Rows[0][0];
+      object recipients = count();
+      admin.Post("request/tasks/" + approval + "/recipients/add", new[] { new { SID = colleague.SID, ContactType = 1 } });
+      admin.Post("request/tasks/" + approval + "/recipients/remove", new[] { new { SID = colleague.SID, ContactType = 1 }, new { SID = flow.Requester.SID, ContactType = 1 } });
+      Assert.Equal(recipients, count());
 
       // Completed, then reset at the approval: it is open again; the evaluation after the request task re-fired
       // starts the approval anew.
