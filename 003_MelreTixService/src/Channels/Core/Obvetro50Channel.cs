@@ -79,7 +79,10 @@ namespace MelreTix.Service.Channels.Core
             Message incomingMessage = requestContext.RequestMessage;
             Message orginalIncomingMessage = incomingMessage;
 
-            this.OnReceive(ref incomingMessage);
+            if (incomingMessage != null)
+            {
+                this.OnReceive(ref incomingMessage);
+            }
 
             if (incomingMessage != null || orginalIncomingMessage == null)
             {
