@@ -68,7 +68,7 @@ namespace MelreTix.Service.OAuth
                         {
                             var kvp = par.Split('=');
                             kvp[1] = par.Replace(string.Format("{0}=", kvp[0].Trim()), string.Empty).Replace("\"", "");
-                            RequestParameters.Add(kvp[0], HttpUtility.UrlDecode(kvp[1]));
+                            RequestParameters.Add(kvp[0].Trim(), HttpUtility.UrlDecode(kvp[1]));
                         }
                     }
                     else
