@@ -242,6 +242,15 @@ namespace Enterprise.Tests
         JToken monday = admin.Get("biztimes/" + workdays[0]["SID"]).Json;
         Assert.Equal(new object[] { 9, 0, 17, 0, true }, new object[] { (int)monday["StartHour"], (int)monday["StartMinute"], (int)monday["EndHour"], (int)monday["EndMinute"], (bool)monday["Active"] });
         Assert.Equal("Permission denied", plain.Get("biztimes/" + workdays[0]["SID"]).Error);
+        // Monday's start, as read, edited to 09:30 and then back to the whole hour: the minutes follow the text.
+        foreach (string start in new[] { "09:30 AM", "09:00 AM" })
+        {
+          JToken edited = admin.Get("biztimes/" + workdays[0]["SID"]).Json;
+          edited["StartTimeF"] = start;
+          admin.Post("biztimes/save", edited);
+        }
+        monday = admin.Get("biztimes/" + workdays[0]["SID"]).Json;
+        Assert.Equal(new[] { 9, 0 }, new[] { (int)monday["StartHour"], (int)monday["StartMinute"] });
 
         // A holiday of the recipient's country on Monday 9 June (not added by the user without a role): listed, and
         // the due date moves from Monday 16:00 to Tuesday 16:00 in Berlin.
