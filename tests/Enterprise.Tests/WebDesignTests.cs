@@ -320,7 +320,7 @@ namespace Enterprise.Tests
       Assert.True((int)search["TotalItemCnt"] >= types.Length);
       Func<string, string> sidOf = type => questions().Skip(1).Single(q => q[3].ToString() == type)[0].ToString();
 
-      // Choices of a select list: added, listed, reordered, one deleted.
+      // Choices of a select list: added, listed, reordered, deleted (one in a list, one by its own address).
       string select = sidOf("MultiChoiceSelectList");
       Ok(admin.Post("forms/questions/" + select + "/choices/save", new[] { new object[] { "", "Red", "red", "No" }, new object[] { "", "Green", "green", "Yes" }, new object[] { "", "Blue", "blue", "No" } }));
       JArray choices = (JArray)Ok(admin.Get("forms/questions/" + select + "/choices")).Json;
@@ -329,6 +329,8 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { "Blue", "Green", "Red" }, ((JArray)Ok(admin.Get("forms/questions/" + select + "/choices")).Json).Select(c => c[1].ToString()));
       Ok(admin.Post("forms/questions/choices/delete", new[] { new object[] { choices[1][0].ToString() } }));
       Assert.Equal(new[] { "Blue|1", "Red|2" }, ((JArray)Ok(admin.Get("forms/questions/" + select + "/choices")).Json).Select(c => c[1] + "|" + c[4]));
+      Ok(admin.Get("forms/questions/choices/" + choices[0][0] + "/delete"));
+      Assert.Equal(new[] { "Blue|1" }, ((JArray)Ok(admin.Get("forms/questions/" + select + "/choices")).Json).Select(c => c[1] + "|" + c[4]));
 
       // Line-item columns: added, listed, reordered, one deleted.
       string lineItem = sidOf("LineItem");
