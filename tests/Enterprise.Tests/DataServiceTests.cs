@@ -81,5 +81,18 @@ namespace Enterprise.Tests
       Assert.False(provider.TableExists("T_NONE"));
       provider.CloseConnection();
     }
+
+    [Fact]
+    public void MySqlUpdatesTheModifiedRowOfATableWhoseKeyIsItsLastColumn()
+    {
+      Provider provider = new Provider(Live.TenantConnection, "MySql");
+      provider.ExecuteScript("DROP TABLE IF EXISTS T_UPDATE; CREATE TABLE T_UPDATE (NAME VARCHAR(20), ID INT PRIMARY KEY); INSERT INTO T_UPDATE VALUES ('one', 1), ('two', 2);");
+      DataTable table = new Provider(Live.TenantConnection, "MySql").DataSet("SELECT NAME, ID FROM T_UPDATE ORDER BY ID").Tables[0];
+      table.TableName = "T_UPDATE";
+      table.PrimaryKey = new[] { table.Columns["ID"] };
+      table.Rows[1]["NAME"] = "deux";
+      provider.UpdateDataSet(table.DataSet, table);
+      Assert.Equal("one,deux", new Provider(Live.TenantConnection, "MySql").GetSingleItem("SELECT GROUP_CONCAT(NAME ORDER BY ID) FROM T_UPDATE"));
+    }
   }
 }
