@@ -326,6 +326,31 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", Request(instance)["INSTANCE_STATE"]);
     }
 
+    // 005: a mapped answer left blank on the form (here the department) does not stop the update of the
+    // completer's profile.
+    [Fact]
+    public void UserProfileTaskUpdatesTheCompleterWhenAMappedAnswerIsLeftBlank()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("Blank");
+      string id = marker.Split(' ')[1];
+      Token applicantToken = SignIn(token, "Applicant" + id, out ContactProfile applicant);
+      var design = new DesignedProcess(token, marker);
+      Task form = design.AddTask("Form", DesignedProcess.ApprovalType, design.Start);
+      Task update = design.AddTask("Update profile", UserProfileType, form);
+      Engine.WhenCompleted(token, update);
+      design.Connect(update, design.End);
+      design.AddRecipients(form, DesignedProcess.User(applicant));
+      Configure(token, update, ProfileSettings(form.SID, false, false, null, form, "Phone", "phone", "Department", "department"));
+      design.Publish();
+      Instance instance = Engine.Start(token, design.Process, marker, out _);
+
+      Answer(applicantToken, Assigned(token, instance, form), Named("phone", "555-" + id));
+
+      Assert.Equal("555-" + id, ((ContactProfile)new Contact.ContactService(token).SelectDetail(applicant.SID)[0]).Phone);
+      Assert.Equal(TaskState.Completed, Assigned(token, instance, update).TaskState);
+    }
+
     // 017 DynamicNotification's settings as its configuration screens post them: the general settings, then
     // every question of the form with the role picked for it: none for the name on the first row, which must
     // not hide the role of the e-mail question on the next.
