@@ -218,6 +218,12 @@ namespace Enterprise.Tests
       admin.Post("request/tasks/" + approval + "/recipients/remove", new[] { new { SID = colleague.SID, ContactType = 1 }, new { SID = flow.Requester.SID, ContactType = 1 } });
       Assert.Equal(recipients, count());
 
+      // Its due date set for 12 PM: noon of that day.
+      admin.Post("processes/tasks/" + approval + "/timesettings/change", new[] { new object[] { "TimeBasedHour", "12" }, new object[] { "TimeBasedAMPM", "PM" },
+        new object[] { "TimeBasedZone", "UTC" }, new object[] { "duedate", "2030-01-15" } });
+      Assert.Equal(new DateTime(2030, 1, 15, 12, 0, 0), DemoTenant.Rows("SELECT DUE_DATE FROM INSTANCE_RECIP_DATES WHERE ITASK_RECIPIENT_GUID = @g",
+        "@g", DbType.Guid, flow.Assigned(token, request, flow.Approve).SID).Rows[0][0]);
+
       // Completed, then reset at the approval: it is open again; the evaluation after the request task re-fired
       // starts the approval anew.
       flow.AsApprover.Send("POST", "requests/tasks/" + flow.Assigned(token, request, flow.Approve).SID + "/complete/json", "[{\"approval\":\"Approve\"}]", "text/plain");
