@@ -131,6 +131,12 @@ namespace Enterprise.Tests
       admin.Post("tabs/widgets/saveall/" + tab, placed("b", "a"));
       Assert.Equal(new[] { "b@0,0,0", "a@1,0,1" }, arranged());
 
+      // A new tab saved with a widget placed on it holds the widget.
+      string placedTab = admin.Post("tabs/save", new { Title = name + " 3", Layout = "1col",
+        Widgets = new[] { new { ClientID = name + "-c", FileName = file, Position = "0,0", Name = "c" } } }).Json["SID"].ToString();
+      Assert.Equal(new[] { "c@0,0" }, admin.Get("tabs/" + placedTab).Json["Widgets"].Select(w => w["Name"] + "@" + w["Position"]));
+      Assert.Equal(1, (int)admin.Get("tabs/" + placedTab + "/delete").Json);
+
       // The tabs reordered and listed.
       Assert.Equal(2, (int)admin.Post("tabs/reorder", new[] { other, tab }).Json);
       JArray tabs = (JArray)admin.Get("tabs/user/all").Json["Items"];
