@@ -250,11 +250,11 @@ namespace Obvetro.DataService.Providers
       {
         // Each recorded GUID placeholder is wrapped, e.g. @id becomes UNHEX(REPLACE(@id,'-','')),
         // so a value set later with its hyphens still matches. Only whole names are replaced,
-        // once each, so @id leaves @idx alone.
+        // once each whatever their case, so @id leaves @idx alone.
         for (int i = 0; i < guidparams.Count; i++)
         {
           if (guidparams.IndexOf(guidparams[i]) != i) continue;
-          sqlString = Regex.Replace(sqlString, Regex.Escape((string)guidparams[i]) + @"(?!\w)", "UNHEX(REPLACE(" + (string)guidparams[i] + ",'-',''))");
+          sqlString = Regex.Replace(sqlString, Regex.Escape((string)guidparams[i]) + @"(?!\w)", "UNHEX(REPLACE(" + (string)guidparams[i] + ",'-',''))", RegexOptions.IgnoreCase);
         }
       }
       return sqlString;
