@@ -239,7 +239,7 @@ namespace Obvetro.Workflow.AppService
 
                         Type t = null;
 
-                        foreach (Type x in a.GetExportedTypes()) if (x.BaseType.FullName == "Obvetro.Workflow.IPlugIn.ITask.PlugIn") t = x;
+                        foreach (Type x in a.GetExportedTypes()) if (x.BaseType != null && x.BaseType.FullName == "Obvetro.Workflow.IPlugIn.ITask.PlugIn") t = x;
 
                         object o = Activator.CreateInstance(t, true);
 
