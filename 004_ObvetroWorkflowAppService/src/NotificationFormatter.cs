@@ -118,10 +118,10 @@ namespace Obvetro.Workflow.AppService
             int i = 0;
             foreach (Match m in matches)
             {
-                // The prefill attribute must be double-quoted and hold
+                // The prefill attribute, in double or single quotes, must hold
                 // "type|field[|taskSID[|linkText]]"; a tag without a prefill attribute or with
                 // fewer than two parts throws here.
-                var prefillParts = r2.Match(m.Value).Value.Split(new[] { "=\"" }, StringSplitOptions.None)[1].Replace("\"", "").Split(new[] { '|' });
+                var prefillParts = r2.Match(m.Value).Value.Split(new[] { '=' }, 2)[1].Replace("\"", "").Replace("'", "").Split(new[] { '|' });
                 var pf = new TaskPrefill() 
                                 { 
                                     Ordinal = i,
@@ -135,7 +135,7 @@ namespace Obvetro.Workflow.AppService
             }
             foreach (Match m in matchesSubj)
             {
-                var prefillParts = r2.Match(m.Value).Value.Split(new[] { "=\"" }, StringSplitOptions.None)[1].Replace("\"", "").Split(new[] { '|' });
+                var prefillParts = r2.Match(m.Value).Value.Split(new[] { '=' }, 2)[1].Replace("\"", "").Replace("'", "").Split(new[] { '|' });
                 var pf = new TaskPrefill() 
                                 { 
                                     Ordinal = i,
