@@ -163,6 +163,33 @@ namespace Enterprise.Tests
       Assert.Contains("Approve " + marker, MailTo(other.Email, marker).Subject);
     }
 
+    // A Sequential task's second recipient waits (Queued) behind the first; reassigned, the task
+    // the other user gets still waits, so the order is kept.
+    [Fact]
+    public void ReassigningAQueuedTaskOfASequentialTaskKeepsItQueued()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("Queued");
+      ContactProfile approver = Engine.NewContact(token, marker.Replace("Queued", "Approver"));
+      ContactProfile second = Engine.NewContact(token, marker.Replace("Queued", "Second"));
+      ContactProfile other = Engine.NewContact(token, marker.Replace("Queued", "Other"));
+      DesignedProcess design = ApprovalProcess(token, marker, approver, out Task approve);
+      GroupMember next = DesignedProcess.User(second);
+      next.Ordinal = 1;
+      design.AddRecipients(approve, next);
+      new Task.TaskService(token).UpdateRecipientProcessing("Sequential", approve.SID);
+      design.Publish();
+      Instance instance = Engine.Start(token, design.Process, marker, out _);
+      var service = new InstanceRecipientTask.InstanceRecipientTaskService(token);
+      InstanceRecipientTask queued = service.ListFromInstance(instance.SID).Single(t => t.UserSID == second.SID);
+      Assert.Equal(TaskState.Queued, queued.TaskState);
+
+      service.Reassign(service.Select(queued.SID), other.SID);
+
+      Assert.Equal(new[] { approver.SID + " Initialized", other.SID + " Queued", second.SID + " Reassigned" }.OrderBy(s => s),
+        service.ListFromInstance(instance.SID).Select(t => t.UserSID + " " + t.TaskState).OrderBy(s => s));
+    }
+
     // A child request launched from a task (024 LaunchRequest: iapi.launchrequest, then
     // iapi.evaluateinstance), with TaskCompletesWhen 1: the parent's task stays open while the child
     // runs, and completes when the child request completes (NotifyParentsChildrenAndTaskOfCompletion
