@@ -165,6 +165,13 @@ namespace Enterprise.Tests
         Assert.Equal(second, completed.Json["request"]["sid"].ToString());
         Assert.Equal(TaskState.Completed, flow.Assigned(token, second, flow.Approve).TaskState);
         Assert.Equal("Completed", State(second));
+
+        // Two more requests: the approver's inbox a task a page; page 1 holds one task, not pages 0 and 1.
+        flow.Start(marker + " 3", "Approve");
+        flow.Start(marker + " 4", "Approve");
+        JToken page = flow.AsApprover.Get("mytasks/1/1/CreatedDate/ASC/").Json;
+        Assert.Equal(2, (int)page["TotalItemCnt"]);
+        Assert.Single((JArray)page["Items"]);
       }
       finally
       {
