@@ -1628,7 +1628,7 @@ DELIMITER ;
 -- Soft-deleted rows stay visible where the code filters on a DELETED_DATE column of the view.
 -- ---------------------------------------------------------------------------------------------
 
--- Contacts with their sign-in name, manager and language (Contact.cs, Token.2.cs, Group.cs ...).
+-- Contacts with their sign-in name, manager and language (Contact.cs, Token.cs, Group.cs ...).
 -- CONTACT_AUTH is joined LEFT: the system and guest contacts have no sign-in row.
 CREATE VIEW VW_CONTACTS AS
 SELECT
@@ -2738,7 +2738,7 @@ INSERT INTO ENUM (ENUM_TYPE, ENUM_KEY, ENUM_STRING) VALUES
   ('Obvetro.Workflow.AppService.YesNo', 'Yes', 'Yes'),
   ('Obvetro.Workflow.AppService.YesNo', 'No', 'No');
 
--- The default language; its GUID is the one the code falls back to (ContactProfile.cs, Token.2.cs
+-- The default language; its GUID is the one the code falls back to (ContactProfile.cs, Token.cs
 -- guest token, 002, 003).
 INSERT INTO LANGUAGE (LANGUAGE_GUID, LANGUAGE_NAME, LANGUAGE_DESC, DEFAULT_LANGUAGE, ORDINAL, TRANSLATION_CODE, CREATED_DATE)
 VALUES (UNHEX('2A803D80DE6D4ADCA6424E3D831F5460'), 'English', 'English (United States)', 1, 1, 'en', UTC_TIMESTAMP());
