@@ -553,7 +553,7 @@ namespace MelreTix.Service
 
         // One SaveAdminGraph call's graph and the edges, task SIDs and transition SIDs it adds; the
         // service is created per call, so they hold one save's state. The steps below run the
-        // matching steps of GraphSync (ObvetroService.17.cs) on them.
+        // matching steps of GraphSync (ObvetroService.ClosureClasses.cs) on them.
         private mxGraphModel adminGraph;
         private List<mxCell> newTransitions;
         private List<string> newTaskSIDs;
