@@ -1608,7 +1608,7 @@ BEGIN
           FROM CONTACT WHERE CONTACT_GUID = p_contact_guid);
 END //
 
--- Hands out the next number of the named sequence (TaskEngine.6.cs GetNextSequence, called through
+-- Hands out the next number of the named sequence (TaskEngine.RequestsAndAttachments.cs GetNextSequence, called through
 -- MySql.Data with CommandType.StoredProcedure and the parameters "seqcol" and "seqid"). SEQUENCE_ID
 -- holds the next number to give out: the code creates a missing row with 1, so the first number of
 -- a sequence is 1; a missing row is created here as well. The single UPDATE with LAST_INSERT_ID(expr)
@@ -1947,7 +1947,7 @@ LEFT JOIN CONTACT_DYNAMIC d ON ptr.RECIP_TYPE = 'Dynamic' AND d.DYNA_GUID = ptr.
 LEFT JOIN PROCESS_TASK rt ON rt.PROCESS_TASK_GUID = ptr.REFERENCE_TASK_GUID
 WHERE ptr.DELETED_DATE IS NULL;
 
--- Requests with the copy of their process taken at the start (INSTANCE_PROCESS); Instance.2.cs
+-- Requests with the copy of their process taken at the start (INSTANCE_PROCESS); Instance.SelectAndEvaluate.cs
 -- GetInstanceDataRow and Process.cs GetProcessFromTable read its rows.
 CREATE VIEW VW_INSTANCE AS
 SELECT
@@ -2002,7 +2002,7 @@ LEFT JOIN PROCESS p ON p.PROCESS_GUID = i.PROCESS_GUID
 LEFT JOIN DATA_OBJECT_TYPE dot ON dot.DATA_OBJECT_TYPE_GUID = p.DATA_OBJECT_TYPE_GUID;
 
 -- Open requests (state Started or Pending, not deleted), with the process's current publish status
--- beside the request's own (Instance.7.cs).
+-- beside the request's own (Instance.ListsAndSearch.cs).
 CREATE VIEW VW_ACTIVE_INSTANCE AS
 SELECT
   v.*,
@@ -2690,8 +2690,8 @@ FROM REPORT r WHERE r.DELETED_DATE IS NULL;
 -- Rows the code needs from the start. No licence data and no passwords.
 -- ---------------------------------------------------------------------------------------------
 
--- Dynamic recipients (Group.cs DynamicMemberList/DynamicMemberSelect, Instance.6.cs
--- EvaluateDynamicRecipients, Instance.4.cs and TaskEngine.5.cs for 6). DYNA_ID is the number the code
+-- Dynamic recipients (Group.cs DynamicMemberList/DynamicMemberSelect, Instance.CompletionAndComments.cs
+-- EvaluateDynamicRecipients, Instance.SystemTasksAndRecipients.cs and TaskEngine.FormsAndFormatting.cs for 6). DYNA_ID is the number the code
 -- tests; 1, 2, 4 and 5 are the requester ones, 7 and 9-15 the ContactType members of Enumeration.cs;
 -- 6 holds the recipients chosen by an assigner task and is left out of the pick list (NOT IN (0,6)).
 -- The GUIDs are fixed so that processes keep pointing at the same rows in every tenant.

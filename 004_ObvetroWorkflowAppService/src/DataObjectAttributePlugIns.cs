@@ -1,6 +1,6 @@
 // Data-object attribute plug-ins (list and text attribute objects that a running request keeps per
 // instance and thread) belong to another product line and are not part of this product. The
-// !LLIST, !LATTVALINLIST, !TLIST, !TATTVALINLIST and !TTEXT prefill commands in TaskEngine.3.cs
+// !LLIST, !LATTVALINLIST, !TLIST, !TATTVALINLIST and !TTEXT prefill commands in TaskEngine.DbQueriesAndPrefills.cs
 // (SetPrefillValues) read them through the registries below. Nothing in this product registers such
 // plug-ins, so the registries stay empty and those branches are never taken.
 using System;

@@ -246,7 +246,7 @@ public enum ConditionDataType
 	Count = 6,
 	Sum = 7,
 	LineItem = 8,
-	// No data type given; condition matching treats it like Numeric (Instance.3.cs).
+	// No data type given; condition matching treats it like Numeric (Instance.ConditionMatching.cs).
 	UNDEFINED = 9
 }
 public enum DataType
@@ -448,7 +448,7 @@ public enum ContactType
 	Dynamic = 8,
 	Role = 4,
 	// The dynamic recipients below are CONTACT_DYNAMIC.DYNA_ID values; 1, 2, 4 and 5 are the
-	// requester ones that Instance.6.cs names by number.
+	// requester ones that Instance.CompletionAndComments.cs names by number.
 	TaskRecipient = 7,
 	TaskRecipientSupervisor = 9,
 	Initiator = 10,

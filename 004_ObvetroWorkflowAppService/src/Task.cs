@@ -1864,7 +1864,7 @@ namespace Obvetro.Workflow.AppService
         }
         /// <summary>
         /// SID of the library task this step was made from; a Task_State condition naming it also
-        /// matches the step (Instance.3.cs). PROCESS_TASK has no column for it in this product, so it
+        /// matches the step (Instance.ConditionMatching.cs). PROCESS_TASK has no column for it in this product, so it
         /// stays null unless a caller sets it.
         /// </summary>
         [WebServiceExpose(WSAttrType.Ignore)]
