@@ -81,7 +81,7 @@ namespace MelreTix.Service
             var xmlDoc = new XmlDocument();
             string serializedContract = Serialize(Contracts.Instance.Converter.Import(instance));
 
-            // Fix for escape character issue IRN-5014
+            // Fix for the escape character issue
             // unicode characters were getting converted to &#xB; or \u000B which aren't considered valid xml characters
             serializedContract = serializedContract.Replace( "&#xB;", "").Replace("\u000B","");
 

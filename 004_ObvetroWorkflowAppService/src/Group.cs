@@ -1538,7 +1538,7 @@ namespace Obvetro.Workflow.AppService
                 }
 
 
-                //Code edit 15 Sep 10 #2 - Reenable/Update if group already exists. Prevents Orphan
+                //Reenable/Update if group already exists. Prevents Orphan
                 string sql1 = "";
                 DataService ds1 = new DataService(_token);
                 ds1.Provider.DisposeParameters = false;

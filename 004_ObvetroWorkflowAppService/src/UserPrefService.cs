@@ -5,8 +5,8 @@ using StackExchange.Redis;
 namespace Obvetro.Workflow.AppService
 {
     /// <summary>
-    /// A user's interface preferences, as name/value pairs grouped under a parent key. Nothing in the
-    /// first commit stores them and the schema has no table for them, so they are kept in the Redis
+    /// A user's interface preferences, as name/value pairs grouped under a parent key. Nothing else
+    /// stores them and the schema has no table for them, so they are kept in the Redis
     /// hash "&lt;dataid&gt;.&lt;userid&gt;.userprefs.&lt;parent_key&gt;".
     /// </summary>
     public class UserPrefService : BaseService
