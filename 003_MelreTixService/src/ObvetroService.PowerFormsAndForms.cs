@@ -503,7 +503,7 @@ namespace MelreTix.Service
 				List<Obvetro.Workflow.AppService.FormBuilder.FormPage> formPages = service.GetFormPages();
 
 				System.ServiceModel.Channels.HttpResponseMessageProperty httpProp = new System.ServiceModel.Channels.HttpResponseMessageProperty();
-				httpProp.Headers.Add("Content-Type", "text/htm");
+				httpProp.Headers.Add("Content-Type", "text/html");
 				OperationContext.Current.OutgoingMessageProperties.Add(System.ServiceModel.Channels.HttpResponseMessageProperty.Name, httpProp);
 				var retStr = formPages[pageNumber].GetFormParser().GetFormDisplayHTML();
 

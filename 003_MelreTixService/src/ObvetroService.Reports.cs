@@ -351,9 +351,9 @@ namespace MelreTix.Service
             if (exptype.StartsWith("csv"))
                 httpResponse.Headers.Add("Content-Type", "application/csv");
             else if (exptype.Contains("txt"))
-                httpResponse.Headers.Add("Content-Type", "text/tab-delimited-values");
+                httpResponse.Headers.Add("Content-Type", "text/tab-separated-values");
             else
-                httpResponse.Headers.Add("Content-Type", "application/vns.ms-excel");
+                httpResponse.Headers.Add("Content-Type", "application/vnd.ms-excel");
 
             OperationContext.Current.OutgoingMessageProperties.Add(
                 HttpResponseMessageProperty.Name, httpResponse);

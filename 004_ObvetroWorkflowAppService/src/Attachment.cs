@@ -644,7 +644,7 @@ namespace Obvetro.Workflow.AppService
 
             public string GetMimeType(string Filename)
             {
-                string mime = @"application/octetstream";
+                string mime = @"application/octet-stream";
 
                 string ext = Path.GetExtension(Filename).ToLower();
 
