@@ -47,10 +47,10 @@ namespace Obvetro.Workflow.AppService
             
                 dynamic tempTaskObject = engine.Execute(temp_object_name, scope);
 
-                System.Reflection.EventInfo entalt_eventinfo = tempTaskObject.GetType().GetEvent("ExecuteServiceAction");
+                System.Reflection.EventInfo executeActionEvent = tempTaskObject.GetType().GetEvent("ExecuteServiceAction");
                     
-                if (entalt_eventinfo != null)
-                    entalt_eventinfo.AddEventHandler(tempTaskObject, System.Delegate.CreateDelegate(entalt_eventinfo.EventHandlerType, this, "ExecuteActionEventHandler", true, true));
+                if (executeActionEvent != null)
+                    executeActionEvent.AddEventHandler(tempTaskObject, System.Delegate.CreateDelegate(executeActionEvent.EventHandlerType, this, "ExecuteActionEventHandler", true, true));
 
                 dynamic execTaskResult = null;
 
@@ -207,8 +207,8 @@ namespace Obvetro.Workflow.AppService
             String oauth_token = _token.OAuthToken;
 
 
-            OAuthService ojo = new OAuthService(_token);
-            oauth_token = ojo.GenerateRestrictedAccessToken(_token.DataID,
+            OAuthService oauthService = new OAuthService(_token);
+            oauth_token = oauthService.GenerateRestrictedAccessToken(_token.DataID,
                                                        _token.UserID,
                                                        new int[] { (int)OAuthCommand.Command.TaskService_Including_UAPs, (int)OAuthCommand.Command.PrefillService });
 
