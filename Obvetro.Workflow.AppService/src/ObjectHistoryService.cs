@@ -126,8 +126,8 @@ namespace Obvetro.Workflow.AppService
         /// </summary>
         public ObjectHistoryList GetTopLevelObjectActivity(string ContactSID, string Keywords, DateTime StartRange, int maxResults)
         {
-            Type[] holder = { typeof(Form), typeof(Process), typeof(ContactProfile),typeof(Group), typeof(Instance) };
-            return GetObjectActivity(holder, ContactSID, Keywords, StartRange, maxResults);
+            Type[] objectTypes = { typeof(Form), typeof(Process), typeof(ContactProfile),typeof(Group), typeof(Instance) };
+            return GetObjectActivity(objectTypes, ContactSID, Keywords, StartRange, maxResults);
         }   
 
 
@@ -136,8 +136,8 @@ namespace Obvetro.Workflow.AppService
         /// </summary>
         public ObjectHistoryList GetObjectActivity(Type ObjectType, string ContactSID, DateTime StartRange, int maxResults)
         {
-            Type[] holder = { ObjectType};
-            return GetObjectActivity(holder, ContactSID, string.Empty, StartRange, maxResults);
+            Type[] objectTypes = { ObjectType};
+            return GetObjectActivity(objectTypes, ContactSID, string.Empty, StartRange, maxResults);
         }   
 
 
@@ -164,18 +164,18 @@ namespace Obvetro.Workflow.AppService
                 }
                 else
                 {
-                    string holder = string.Empty;
+                    string typeParams = string.Empty;
                     int typeIndex = 0;
                     foreach (Type t in ObjectTypes)
                     {
-                        holder += "@OBJECT_TYPE" + typeIndex + ",";
+                        typeParams += "@OBJECT_TYPE" + typeIndex + ",";
                         s.Provider.AddParameter("@OBJECT_TYPE" + typeIndex, DbType.String, t.ToString());
                         typeIndex++;
                     }
                     // Drops the trailing comma. Example: three types give
                     // "@OBJECT_TYPE0,@OBJECT_TYPE1,@OBJECT_TYPE2".
-                    holder = holder.Substring(0, holder.Length - 1);
-                    qry += " and object_type in (" + holder + ")";
+                    typeParams = typeParams.Substring(0, typeParams.Length - 1);
+                    qry += " and object_type in (" + typeParams + ")";
                 }
             }
 
@@ -247,7 +247,7 @@ namespace Obvetro.Workflow.AppService
         {
             DataService s = new DataService(_token);
             DataTable d = new DataTable();
-            ObjectHistoryList holder = new ObjectHistoryList();
+            ObjectHistoryList history = new ObjectHistoryList();
             string qry = "select OBJECT_SID, OBJECT_TYPE, OBJECT_NAME, ACTION, ACTION_DATE, CONTACT_SID,CONTACT_NAME FROM V_OBJECT_HISTORY WHERE OBJECT_SID = @OBJECT_SID";
             s.Provider.AddParameter("@OBJECT_SID", DbType.Guid, o.SID);
             if (ContactSID != string.Empty)
@@ -275,7 +275,7 @@ namespace Obvetro.Workflow.AppService
                 {
 
                     ObjectHistory h = GetObjectHistoryFromDataRow(r);
-                    holder.Add(h);
+                    history.Add(h);
 
                 }
             }
@@ -286,10 +286,10 @@ namespace Obvetro.Workflow.AppService
             // An empty sort string keeps the database order, which is newest first.
             if (sort != string.Empty)
             {
-                DynamicComparer<ObjectHistory> heh = new DynamicComparer<ObjectHistory>(sort);
-                holder.Sort(heh.Compare);
+                DynamicComparer<ObjectHistory> comparer = new DynamicComparer<ObjectHistory>(sort);
+                history.Sort(comparer.Compare);
             }
-            return holder;
+            return history;
         }
 
         /// <summary>
@@ -316,7 +316,7 @@ namespace Obvetro.Workflow.AppService
         {
             DataService s = new DataService(_token);
             DataTable d = new DataTable();
-            ObjectHistoryList holder = new ObjectHistoryList();
+            ObjectHistoryList history = new ObjectHistoryList();
             string qry = "select OBJECT_SID, OBJECT_TYPE, OBJECT_NAME, ACTION, ACTION_DATE, CONTACT_SID,CONTACT_NAME FROM V_OBJECT_HISTORY WHERE OBJECT_TYPE = @OBJECT_TYPE";
             s.Provider.AddParameter("@OBJECT_TYPE", DbType.String, t.ToString());
             if (ContactSid != string.Empty)
@@ -341,7 +341,7 @@ namespace Obvetro.Workflow.AppService
                 {
 
                     ObjectHistory h = GetObjectHistoryFromDataRow(r);
-                    holder.Add(h);
+                    history.Add(h);
 
                 }
             }
@@ -352,34 +352,34 @@ namespace Obvetro.Workflow.AppService
 
             if (sort != string.Empty)
             {
-                DynamicComparer<ObjectHistory> heh = new DynamicComparer<ObjectHistory>(sort);
-                holder.Sort(heh.Compare);
+                DynamicComparer<ObjectHistory> comparer = new DynamicComparer<ObjectHistory>(sort);
+                history.Sort(comparer.Compare);
             }
-            return holder;
+            return history;
         }
 
 
         private ObjectHistory GetObjectHistoryFromDataRow(DataRow r)
         {
-            ObjectHistory holder = new ObjectHistory();
-            holder.ObjectType = r["object_type"].ToString();
-            holder.ObjectSID = r["object_sid"].ToString();
-            holder.ContactSID = r["contact_sid"].ToString();
-            holder.ContactName = r["contact_name"].ToString();
+            ObjectHistory entry = new ObjectHistory();
+            entry.ObjectType = r["object_type"].ToString();
+            entry.ObjectSID = r["object_sid"].ToString();
+            entry.ContactSID = r["contact_sid"].ToString();
+            entry.ContactName = r["contact_name"].ToString();
             // The action column must hold an ObjectHistoryAction name. Otherwise Enum.Parse throws
             // and the caller's catch ends the read.
-            holder.Action = (ObjectHistoryAction)Enum.Parse(typeof(ObjectHistoryAction), r["action"].ToString());
+            entry.Action = (ObjectHistoryAction)Enum.Parse(typeof(ObjectHistoryAction), r["action"].ToString());
             // The date goes through its string form and DateTime.Parse, so it depends on the
             // current culture.
-            holder.ActionDate = DateTime.Parse(r["action_date"].ToString());
-            holder.ObjectName = r["object_name"].ToString();
-            return holder;
+            entry.ActionDate = DateTime.Parse(r["action_date"].ToString());
+            entry.ObjectName = r["object_name"].ToString();
+            return entry;
         }
 
         internal ObjectHistoryList CheckUserActivityCache(string user_sid)
         {
             object cache = null;
-            ObjectHistoryList holder = null;
+            ObjectHistoryList history = null;
             if (cache == null)
             {
                 AppDomain.CurrentDomain.SetData("activityCache_" + _token.DataID, new Dictionary<string, ObjectHistoryList>());
@@ -388,10 +388,10 @@ namespace Obvetro.Workflow.AppService
             {
                 Dictionary<string, ObjectHistoryList> activityCache = (Dictionary<string, ObjectHistoryList>)cache;
                 if (activityCache.ContainsKey(user_sid))
-                    holder = activityCache[user_sid];
+                    history = activityCache[user_sid];
             }
 
-            return holder;
+            return history;
         }
 
 
@@ -402,7 +402,7 @@ namespace Obvetro.Workflow.AppService
         internal ObjectHistoryList CheckObjectHistoryCache(string user_sid)
         {
             object cache = AppDomain.CurrentDomain.GetData("historyCache_" + _token.DataID);
-            ObjectHistoryList holder = null;
+            ObjectHistoryList history = null;
             if (cache == null)
             {
                 AppDomain.CurrentDomain.SetData("historyCache_" + _token.DataID, new Dictionary<string, ObjectHistoryList>());
@@ -411,10 +411,10 @@ namespace Obvetro.Workflow.AppService
             {
                 Dictionary<string, ObjectHistoryList> objectHistoryCache = (Dictionary<string, ObjectHistoryList>)cache;
                 if (objectHistoryCache.ContainsKey(user_sid))
-                    holder = objectHistoryCache[user_sid];
+                    history = objectHistoryCache[user_sid];
             }
 
-            return holder;
+            return history;
         }
 
         /// <summary>
@@ -424,23 +424,23 @@ namespace Obvetro.Workflow.AppService
         internal void UpdateUserActivityCache(ObjectHistoryList historyItems, string user_sid)
         {
             object cache = AppDomain.CurrentDomain.GetData("activityCache_" + _token.DataID);
-            Dictionary<string, ObjectHistoryList> holder = null;
+            Dictionary<string, ObjectHistoryList> activityCache = null;
             if (cache == null)
             {
-                holder = new Dictionary<string, ObjectHistoryList>();
+                activityCache = new Dictionary<string, ObjectHistoryList>();
             }
             else
             {
-                holder = (Dictionary<string, ObjectHistoryList>)cache;
+                activityCache = (Dictionary<string, ObjectHistoryList>)cache;
 
 
             }
 
-            lock (holder)
+            lock (activityCache)
             {
-                holder[user_sid] = historyItems;
+                activityCache[user_sid] = historyItems;
             }
-            AppDomain.CurrentDomain.SetData("activityCache_" + _token.DataID, holder);
+            AppDomain.CurrentDomain.SetData("activityCache_" + _token.DataID, activityCache);
         }
 
         /// <summary>
@@ -449,18 +449,18 @@ namespace Obvetro.Workflow.AppService
         internal void UpdateObjectHistoryCache(ObjectHistoryList historyItems, string user_sid)
         {
             object cache = AppDomain.CurrentDomain.GetData("historyCache_" + _token.DataID);
-            Dictionary<string, ObjectHistoryList> holder = null;
+            Dictionary<string, ObjectHistoryList> objectHistoryCache = null;
             if (cache == null)
             {
-                holder = new Dictionary<string, ObjectHistoryList>();
+                objectHistoryCache = new Dictionary<string, ObjectHistoryList>();
             }
             else
             {
-                holder = (Dictionary<string, ObjectHistoryList>)cache;
+                objectHistoryCache = (Dictionary<string, ObjectHistoryList>)cache;
             }
 
-            holder[user_sid] = historyItems;
-            AppDomain.CurrentDomain.SetData("historyCache_" + _token.DataID, holder);
+            objectHistoryCache[user_sid] = historyItems;
+            AppDomain.CurrentDomain.SetData("historyCache_" + _token.DataID, objectHistoryCache);
         }
 
 
@@ -476,13 +476,13 @@ namespace Obvetro.Workflow.AppService
         public ObjectHistoryList ListRecentUserActivity(string user_sid, bool refresh)
         {
             // Setting refresh to true skips the cache and always reads the database.
-            ObjectHistoryList holder = refresh ? null : CheckUserActivityCache(user_sid);
+            ObjectHistoryList history = refresh ? null : CheckUserActivityCache(user_sid);
 
-            if (holder == null)
+            if (history == null)
             {
                 DataService s = new DataService(_token);
                 DataTable d = new DataTable();
-                holder = new ObjectHistoryList();
+                history = new ObjectHistoryList();
                 string qry = @"SELECT URA_SID, OBJECT_SID, OBJECT_TYPE, USER_SID,ACTION, SOURCE,
                            SOURCE_TYPE, LOG_NOTE, DESCRIPTION, ORDINAL, ACTIVITY_COUNT, ACTION_DATE,ACTIVE_STATE
                            FROM USER_RECENT_ACTIVITY 
@@ -495,7 +495,7 @@ namespace Obvetro.Workflow.AppService
                     {
 
                         ObjectHistory h = GetRecentActivityFromDataRow(r);
-                        holder.Add(h);
+                        history.Add(h);
 
                     }
                 }
@@ -506,13 +506,13 @@ namespace Obvetro.Workflow.AppService
 
                 // Newest first. UpdateRecentUserActivity relies on this order to pick the oldest
                 // item in a full group.
-                DynamicComparer<ObjectHistory> heh = new DynamicComparer<ObjectHistory>("ActionDate DESC");
-                holder.Sort(heh.Compare);
+                DynamicComparer<ObjectHistory> comparer = new DynamicComparer<ObjectHistory>("ActionDate DESC");
+                history.Sort(comparer.Compare);
 
                 //update the cache for this user
-                UpdateUserActivityCache(holder, _token.UserID);
+                UpdateUserActivityCache(history, _token.UserID);
             }
-            return holder;
+            return history;
         }
 
 
@@ -569,15 +569,15 @@ namespace Obvetro.Workflow.AppService
             DataService s = new DataService(_token);
             DataTable d = new DataTable();
             // Reads fresh from the database so the lookups below see current rows.
-            ObjectHistoryList holder = ListRecentUserActivity(_token.UserID, true);
+            ObjectHistoryList history = ListRecentUserActivity(_token.UserID, true);
 
             bool isNew = false;
-            if (holder == null)
-                holder = new ObjectHistoryList();
+            if (history == null)
+                history = new ObjectHistoryList();
 
             // At most one row is kept per object, type and action. A repeat action updates that
             // row's date and source instead of adding a new row.
-            ObjectHistory h = holder.Find(delegate(ObjectHistory oh)
+            ObjectHistory h = history.Find(delegate(ObjectHistory oh)
             {
                 return oh.ObjectSID == obj_sid && oh.ObjectType == obj_type && oh.Action == action;
             });
@@ -587,7 +587,7 @@ namespace Obvetro.Workflow.AppService
                 //check the list of the current obj_type && action for 25, since we have 
                 //selected this list, we need only check to see if it is at 25, and then 
                 //we will overwrite the last one.
-                List<ObjectHistory> test = holder.FindAll(delegate(ObjectHistory oh)
+                List<ObjectHistory> test = history.FindAll(delegate(ObjectHistory oh)
                 {
                     return oh.ObjectType == obj_type && oh.Action == action;
                 });
@@ -629,8 +629,8 @@ namespace Obvetro.Workflow.AppService
 
 
             // Reloads after the write so the per-user cache holds the new state.
-            holder = ListRecentUserActivity(_token.UserID, true);
-            return holder;
+            history = ListRecentUserActivity(_token.UserID, true);
+            return history;
         }
 
         private ObjectHistory InsertRecentUserActivityRecord(ObjectHistory activityItem)
@@ -737,21 +737,21 @@ namespace Obvetro.Workflow.AppService
 
         private ObjectHistory GetRecentActivityFromDataRow(DataRow r)
         {
-            ObjectHistory holder = new ObjectHistory();
+            ObjectHistory entry = new ObjectHistory();
             // Recent-activity rows carry their own SID, which the update statement uses to target
             // the row.
-            holder.SID = ParseGuid(r["URA_SID"]);
+            entry.SID = ParseGuid(r["URA_SID"]);
 
-            holder.ObjectType = r["OBJECT_TYPE"].ToString();
-            holder.ObjectSID = ParseGuid(r["OBJECT_SID"]);
-            holder.ContactSID = ParseGuid(r["USER_SID"]);
-            holder.Action = (ObjectHistoryAction)Enum.Parse(typeof(ObjectHistoryAction), r["ACTION"].ToString());
-            holder.ActionDate = DateTime.Parse(r["ACTION_DATE"].ToString());
-            holder.ObjectName = r["DESCRIPTION"].ToString();
-            holder.Source = r["SOURCE"].ToString();
-            holder.SourceType = r["SOURCE_TYPE"].ToString();
+            entry.ObjectType = r["OBJECT_TYPE"].ToString();
+            entry.ObjectSID = ParseGuid(r["OBJECT_SID"]);
+            entry.ContactSID = ParseGuid(r["USER_SID"]);
+            entry.Action = (ObjectHistoryAction)Enum.Parse(typeof(ObjectHistoryAction), r["ACTION"].ToString());
+            entry.ActionDate = DateTime.Parse(r["ACTION_DATE"].ToString());
+            entry.ObjectName = r["DESCRIPTION"].ToString();
+            entry.Source = r["SOURCE"].ToString();
+            entry.SourceType = r["SOURCE_TYPE"].ToString();
 
-            return holder;
+            return entry;
         }
     }
 }
