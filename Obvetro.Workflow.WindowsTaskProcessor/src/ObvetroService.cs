@@ -89,9 +89,9 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                 {
 
                 // Load all data instances
-                SystemSettingsService sss = new SystemSettingsService();
+                SystemSettingsService settingsService = new SystemSettingsService();
                 // Only the values, which are DataInstance objects, are used. The keys are ignored.
-                IDictionary temp = sss.LoadAllDataInstancesFromDB();
+                IDictionary temp = settingsService.LoadAllDataInstancesFromDB();
 
                 DataInstance di = null;
 
