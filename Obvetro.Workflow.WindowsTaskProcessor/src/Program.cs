@@ -72,21 +72,21 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
             // service.
             if (parms != null && parms.ToLower() == "/install")
             {
-                TransactedInstaller stxi = new TransactedInstaller();
+                TransactedInstaller installer = new TransactedInstaller();
 
                 ProjectInstaller prjInstall = new ProjectInstaller();
-                stxi.Installers.Add(prjInstall);
+                installer.Installers.Add(prjInstall);
 
                 // The service registration points at this executable.
                 String[] cmdline = { string.Format("/assemblypath={0}", Assembly.GetExecutingAssembly().Location) };
                 InstallContext ctx = new InstallContext("", cmdline);
-                stxi.Context = ctx;
+                installer.Context = ctx;
 
                 // Install first removes any existing registration. A failure there is logged and
                 // installing continues.
                 try
                 {
-                    stxi.Uninstall(null);
+                    installer.Uninstall(null);
                 }
                 catch (Exception e)
                 {
@@ -96,20 +96,20 @@ namespace Obvetro.Workflow.WindowsTaskProcessor
                 }
 
                 // TransactedInstaller rolls back all of its installers if any one fails.
-                stxi.Install(new Hashtable());
+                installer.Install(new Hashtable());
             }
             else if (parms != null && parms.ToLower() == "/uninstall")
             {
-                TransactedInstaller stxi = new TransactedInstaller();
+                TransactedInstaller installer = new TransactedInstaller();
 
                 ProjectInstaller prjInstall = new ProjectInstaller();
-                stxi.Installers.Add(prjInstall);
+                installer.Installers.Add(prjInstall);
 
                 String[] cmdline = { string.Format("/assemblypath={0}", Assembly.GetExecutingAssembly().Location) };
                 InstallContext ctx = new InstallContext("", cmdline);
-                stxi.Context = ctx;
+                installer.Context = ctx;
 
-                stxi.Uninstall(null);
+                installer.Uninstall(null);
             }
             else
             {
