@@ -549,9 +549,9 @@ namespace MelreTix.Service
                 restructureStr.Append("<hr size='1' color='e5e5e5'>");
             }
 
-            var stryt = restructureStr.ToString();
+            var pagesHtml = restructureStr.ToString();
 
-            string transformHtml = linkCssString + stryt.ToString();
+            string transformHtml = linkCssString + pagesHtml.ToString();
 
             System.IO.MemoryStream ms = new System.IO.MemoryStream(pdfConverter.GetPdfBytesFromHtmlString(transformHtml));
 
