@@ -365,16 +365,16 @@ namespace Obvetro.Workflow.AppService
             // if the uploaded file exists in temp storage, move it to the dataobject folder
             if (File.Exists(System.IO.Path.Combine(tmpBasePath, fileKey)))
 			{
-				using (StreamReader twrudr = new StreamReader(tmppath + "_meta"))
+				using (StreamReader metaReader = new StreamReader(tmppath + "_meta"))
 				{
-					string str = twrudr.ReadLine();
+					string str = metaReader.ReadLine();
 					while (str != null)
 					{
 						meta[str.Split('|')[0]] = str.Split('|')[1];
-						str = twrudr.ReadLine();
+						str = metaReader.ReadLine();
 					}
-					twrudr.Close();
-					twrudr.Dispose();
+					metaReader.Close();
+					metaReader.Dispose();
 				}
 
 				// save data obj file on the proper location under the dataobjects folder
