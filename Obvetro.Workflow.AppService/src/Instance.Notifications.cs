@@ -30,7 +30,7 @@ namespace Obvetro.Workflow.AppService
 
                 var recipientsToBeNotifiedFinal = new List<GroupMember>();
 
-                InstanceRecipientTask returnzz = null;
+                InstanceRecipientTask resultTask = null;
 
                 // A null list means the caller supplied no recipients, so they are built from the
                 // task definition and its dynamic rules. An empty list is taken as given.
@@ -106,7 +106,7 @@ namespace Obvetro.Workflow.AppService
                     irecipTask.StartDate = DateTime.UtcNow;
                     irecipTask.EndDate = DateTime.UtcNow;
                     this._ireciptaskService.SetState(irecipTask, true);
-                    returnzz = irecipTask;
+                    resultTask = irecipTask;
                 }
                 else
                 {
@@ -311,7 +311,7 @@ namespace Obvetro.Workflow.AppService
                         else if (currentrecipient_sid == _token.UserID
                                  && irecipTask.TaskState != TaskState.None && irecipTask.TaskState != TaskState.Queued)
                         {
-                            returnzz = irecipTask;
+                            resultTask = irecipTask;
 
                             // The calling user is normally emailed only when
                             // NotifyPreviousTaskCompleter is set. In developer reassign mode the
@@ -455,7 +455,7 @@ namespace Obvetro.Workflow.AppService
                     }
                 }
 
-                return returnzz;
+                return resultTask;
             }
 
 		    /// <summary>
