@@ -592,7 +592,7 @@ namespace Obvetro.Workflow.AppService
                 TaskMappingService tms = new TaskMappingService(_token);
                 ConditionService cs = new ConditionService(_token);
                 RecipientService rs = new RecipientService(_token);
-                Role.RoleService rlss = new Role.RoleService(_token);
+                Role.RoleService roleService = new Role.RoleService(_token);
                 Form.FormService fs = new Form.FormService(_token);
                 mxGraphModel m = null;
 
@@ -602,11 +602,11 @@ namespace Obvetro.Workflow.AppService
                 p.Tasks = ts.ListDetail(sid, string.Empty);
                 // Only roles owned by this process are exported. Roles inherited from the category
                 // are left out.
-                p.Roles = rlss.List(p.SID, ObjectType.Process, string.Empty).FindAll(r => r.OwnerSID == p.SID);
+                p.Roles = roleService.List(p.SID, ObjectType.Process, string.Empty).FindAll(r => r.OwnerSID == p.SID);
 
                 foreach (Role r in p.Roles)
                 {
-                    r.Members = rlss.MemberList(r.SID, ObjectType.Process, p.SID);
+                    r.Members = roleService.MemberList(r.SID, ObjectType.Process, p.SID);
                 }
 
 
@@ -1205,8 +1205,8 @@ namespace Obvetro.Workflow.AppService
             public ProcessList ListByUserDefaultGroup(string filter, string contact_guid, PermissionType permissionType)
             {
                 DataService ds = new DataService(_token);
-                Role.RoleService rlss = new Role.RoleService(_token);
-                UserPermissionList permList = rlss.ListGroupPermissions(filter);
+                Role.RoleService roleService = new Role.RoleService(_token);
+                UserPermissionList permList = roleService.ListGroupPermissions(filter);
 
                 ProcessList outputList = new ProcessList();
                 string query = "SELECT * FROM VW_PROCESS WHERE PROCESS_DELETED_DATE IS NULL";
@@ -1656,7 +1656,7 @@ namespace Obvetro.Workflow.AppService
             /// </summary>
             private void SetProcessRoles(string sid)
             {
-                Role.RoleService rlss = new Role.RoleService(_token);
+                Role.RoleService roleService = new Role.RoleService(_token);
 
                 GroupMember gm = new GroupMember();
                 System.Collections.Generic.List<GroupMember> memlist = new System.Collections.Generic.List<GroupMember>();
@@ -2000,7 +2000,7 @@ namespace Obvetro.Workflow.AppService
 
                 TaskFlowService tfs = new TaskFlowService(_token);
                 Task.TaskService ts = new Task.TaskService(_token);
-                Role.RoleService rlss = new Role.RoleService(_token);
+                Role.RoleService roleService = new Role.RoleService(_token);
                 TaskAttributeService tas = new TaskAttributeService(_token);
                 TaskMappingService tms = new TaskMappingService(_token);
                 ConditionService cs = new ConditionService(_token);
@@ -2017,7 +2017,7 @@ namespace Obvetro.Workflow.AppService
                 ArrayList taKeyRef = new ArrayList();
                 ArrayList taCopyRef = new ArrayList();
 
-                List<Role> roles = rlss.ListObjectRoles(process.SID, ObjectType.Process, process.CategorySID, string.Empty);
+                List<Role> roles = roleService.ListObjectRoles(process.SID, ObjectType.Process, process.CategorySID, string.Empty);
                 RoleList roleCopies = new RoleList();
 
                 TaskList tCopyServerData = ts.ListDetail(process.SID, string.Empty);
@@ -2027,8 +2027,8 @@ namespace Obvetro.Workflow.AppService
                 TaskMappingList mappr = new TaskMappingList();
                 ArrayList mKeyRef = new ArrayList(), mCopyRef = new ArrayList();
                 ConditionList eventUpdateTasks = new ConditionList();
-                List<GroupMember> rtksr = new List<GroupMember>();
-                ConditionList rtkscrit = new ConditionList();
+                List<GroupMember> recipientCopies = new List<GroupMember>();
+                ConditionList recipientConditionCopies = new ConditionList();
                 mxGraphModel originalGraphModel = tfs.GetGraphModel(process.SID);
                 ArrayList roleKeyRef = new ArrayList();
                 ArrayList roleCopyRef = new ArrayList();
@@ -2040,7 +2040,7 @@ namespace Obvetro.Workflow.AppService
                 // copied; only their removable members are added with the copy's SID as scope.
                 foreach (Role r in roles)
                 {
-                    List<GroupMember> existingRoleMembers = rlss.MemberList(r.SID, ObjectType.Process, process.SID);
+                    List<GroupMember> existingRoleMembers = roleService.MemberList(r.SID, ObjectType.Process, process.SID);
                     //if role is owned by the process...
                     if (r.OwnerSID == process.SID)
                     {
@@ -2048,9 +2048,9 @@ namespace Obvetro.Workflow.AppService
                         // role recipients can be pointed at the copied role.
                         Role roleCopy = (Role)r.GetCopyForInsert(createNewLocalIds);
                         roleCopy.OwnerSID = id;
-                        rlss.Insert(roleCopy);
+                        roleService.Insert(roleCopy);
 
-                        rlss.AddMembers(existingRoleMembers, roleCopy.SID, ObjectType.Process, id);
+                        roleService.AddMembers(existingRoleMembers, roleCopy.SID, ObjectType.Process, id);
                         roleKeyRef.Add(r.SID);
                         roleCopyRef.Add(roleCopy.SID);
 
@@ -2059,7 +2059,7 @@ namespace Obvetro.Workflow.AppService
                         {
                             UserPermission upCopy = (UserPermission)up.GetCopyForInsert();
                             upCopy.RoleSID = roleCopy.SID;
-                            rlss.InsertPermission(upCopy);
+                            roleService.InsertPermission(upCopy);
                         }
                     }
                     else
@@ -2067,7 +2067,7 @@ namespace Obvetro.Workflow.AppService
                         // add specified members into copies of referenced roles
                         if (existingRoleMembers.Exists(m => m.Removable))
                         {
-                            rlss.AddMembers(
+                            roleService.AddMembers(
                                 existingRoleMembers.FindAll(m => m.Removable), 
                                 r.SID, ObjectType.Process, id);
                         }
@@ -2163,7 +2163,7 @@ namespace Obvetro.Workflow.AppService
                         // The recipient copy gets a fresh BaseObjectSID so that its copied
                         // conditions attach to it and not to the source recipient.
                         rCopy.BaseObjectSID = System.Guid.NewGuid().ToString();
-                        rtksr.Add(rCopy);
+                        recipientCopies.Add(rCopy);
 
                         foreach (Condition r in crit)
                         {
@@ -2173,7 +2173,7 @@ namespace Obvetro.Workflow.AppService
                             conditionRemap.Add(r.SID, rCopyC.SID);
 
                             rCopyC.RecipientSID = rCopy.BaseObjectSID;
-                            rtkscrit.Add(rCopyC);
+                            recipientConditionCopies.Add(rCopyC);
                         }
                     }
 
@@ -2341,7 +2341,7 @@ namespace Obvetro.Workflow.AppService
                 }
 
                 // map all dependent recipient sids / condition refs
-                foreach (GroupMember gm in rtksr)
+                foreach (GroupMember gm in recipientCopies)
                 {
                     // Recipient owners and reference objects still hold source task SIDs. Their
                     // position in tCopyServerData gives the new SID through pKeyRef.
@@ -2477,7 +2477,7 @@ namespace Obvetro.Workflow.AppService
                 // Recipient conditions are inserted one at a time, after their recipients were
                 // added above. MatchGuid is remapped to the copied condition when the matched
                 // condition was copied too.
-                foreach (Condition c in rtkscrit)
+                foreach (Condition c in recipientConditionCopies)
                 {
                     int index = tCopyServerData.FindIndex(tt => tt.SID.Equals(c.ReferenceID, StringComparison.InvariantCultureIgnoreCase));
                     if (index != -1)
@@ -2571,7 +2571,7 @@ namespace Obvetro.Workflow.AppService
 
                 Task.TaskService ts = new Task.TaskService(_token);
                 TaskFlowService tfs = new TaskFlowService(_token);
-                Role.RoleService rlss = new Role.RoleService(_token);
+                Role.RoleService roleService = new Role.RoleService(_token);
                 TaskAttributeService tas = new TaskAttributeService(_token);
                 TaskMappingService tms = new TaskMappingService(_token);
                 ConditionService cs = new ConditionService(_token);
@@ -2607,24 +2607,24 @@ namespace Obvetro.Workflow.AppService
                 TaskAttributeList mAttr = new TaskAttributeList();
                 TaskMappingList mappr = new TaskMappingList();
                 ConditionList eventUpdateTasks = new ConditionList();
-                List<GroupMember> rtksr = new List<GroupMember>();
-                ConditionList rtkscrit = new ConditionList();
+                List<GroupMember> recipientCopies = new List<GroupMember>();
+                ConditionList recipientConditionCopies = new ConditionList();
                 Hashtable conditionRemap = new Hashtable();
 
                 // Every exported role is recreated and owned by the new process. Export includes
                 // only roles owned by the source process.
                 foreach (Role r in roles)
                 {
-                        Role c2r = (Role)r.GetCopyForInsert(createNewLocalIds);
-                        c2r.OwnerSID = id;
-                        rlss.Insert(c2r);
+                        Role copiedRole = (Role)r.GetCopyForInsert(createNewLocalIds);
+                        copiedRole.OwnerSID = id;
+                        roleService.Insert(copiedRole);
 
                         // permissions copy
                         foreach (UserPermission up in r.Permissions)
                         {
-                            UserPermission upn = (UserPermission)up.GetCopyForInsert();
-                            upn.RoleSID = c2r.SID;
-                            rlss.InsertPermission(upn);
+                            UserPermission permissionCopy = (UserPermission)up.GetCopyForInsert();
+                            permissionCopy.RoleSID = copiedRole.SID;
+                            roleService.InsertPermission(permissionCopy);
                         }
 
                         List<GroupMember> gmList = null;
@@ -2639,13 +2639,13 @@ namespace Obvetro.Workflow.AppService
 
                         if (gmList != null)
                         {
-                            rlss.AddMembers(gmList, c2r.SID, ObjectType.Process, id);
+                            roleService.AddMembers(gmList, copiedRole.SID, ObjectType.Process, id);
                         }
 
                         roleOrg.Add(r.SID);
-                        roleCopy.Add(c2r.SID);
+                        roleCopy.Add(copiedRole.SID);
 
-                        roleCopyOrgSIDMap.Add(r.SID, c2r.SID);
+                        roleCopyOrgSIDMap.Add(r.SID, copiedRole.SID);
                 }
 
                 foreach (Form f in forms)
@@ -2783,7 +2783,7 @@ namespace Obvetro.Workflow.AppService
 
                         GroupMember rCopy = (GroupMember)rcr.GetCopy();
                         rCopy.BaseObjectSID = System.Guid.NewGuid().ToString();
-                        rtksr.Add(rCopy);
+                        recipientCopies.Add(rCopy);
 
                         foreach (Condition r in crit)
                         {
@@ -2792,7 +2792,7 @@ namespace Obvetro.Workflow.AppService
                             Condition rCopyC = (Condition)r.GetCopyForInsert(false);
                             conditionRemap.Add(r.SID, rCopyC.SID);
                             rCopyC.RecipientSID = rCopy.BaseObjectSID;
-                            rtkscrit.Add(rCopyC);
+                            recipientConditionCopies.Add(rCopyC);
                         }
                     }
 
@@ -3027,7 +3027,7 @@ namespace Obvetro.Workflow.AppService
                 }catch {}
 
                 // flatten recipient structure & map all dependent recipient sids / condition refs
-                foreach (GroupMember gm in rtksr)
+                foreach (GroupMember gm in recipientCopies)
                 {
                     int index = tCopyServerData.FindIndex(tt => tt.SID.Equals(gm.OwnerSID, StringComparison.InvariantCultureIgnoreCase));
                     if (index != -1)
@@ -3105,7 +3105,7 @@ namespace Obvetro.Workflow.AppService
                     cs.Insert(c);
                 }
 
-                foreach (Condition c in rtkscrit)
+                foreach (Condition c in recipientConditionCopies)
                 {
                     int index = tCopyServerData.FindIndex(tt => tt.SID.Equals(c.ReferenceID, StringComparison.InvariantCultureIgnoreCase));
                     if (index != -1)
