@@ -79,19 +79,19 @@ namespace Obvetro.Workflow.AppService
                             // a Date property is applied.
                             var splits = assignedHour.Split(new[] { "AM", "PM" }, StringSplitOptions.RemoveEmptyEntries);
 
-                            int chour = int.Parse(splits[0].Trim());
-                            TimeZoneInfo TverTime = TimeZoneInfo.FindSystemTimeZoneById(splits[1].Trim());
+                            int assignedHour12 = int.Parse(splits[0].Trim());
+                            TimeZoneInfo assignedZone = TimeZoneInfo.FindSystemTimeZoneById(splits[1].Trim());
 
                             // Replaces the parsed hour with the assigned one: hour % 12 maps 12 to
                             // 0, and PM then adds 12. Example: "12 PM" gives 0 + 12 = 12. The
                             // minutes of the parsed date are kept.
-                            dt = dt.Value.AddHours((chour % 12) - dt.Value.Hour);
+                            dt = dt.Value.AddHours((assignedHour12 % 12) - dt.Value.Hour);
                             if (assignedHour.IndexOf("PM") != -1) dt = dt.Value.AddHours(12);
 
                             // Kind must be Unspecified, or ConvertTimeToUtc throws when the kind
                             // does not match the source zone.
                             var specialDt = DateTime.SpecifyKind(dt.Value, DateTimeKind.Unspecified);
-                            dt = TimeZoneInfo.ConvertTimeToUtc(specialDt, TverTime);
+                            dt = TimeZoneInfo.ConvertTimeToUtc(specialDt, assignedZone);
 
                             if (td.Property.Equals("DueDate", StringComparison.OrdinalIgnoreCase))
                             {
@@ -346,8 +346,8 @@ namespace Obvetro.Workflow.AppService
                 if (baseTask.TaskTypeSID.Equals("B5AA194F-6A24-4C3E-949B-327413961AE8", StringComparison.OrdinalIgnoreCase)
                     || baseTask.TaskTypeSID.Equals("322ffece-654f-49e4-bb5c-4ae41768d5be", StringComparison.OrdinalIgnoreCase))
                 {
-                    TaskAttributeService _tataservice = new TaskAttributeService(_token);
-                    TaskAttribute ta = _tataservice.List(baseTask.SID).Where(t => t.KeyID.Equals("AutoComplete", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    TaskAttributeService taskAttributeService = new TaskAttributeService(_token);
+                    TaskAttribute ta = taskAttributeService.List(baseTask.SID).Where(t => t.KeyID.Equals("AutoComplete", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     if (ta == null || ta.Value == "0")
                         return false;
                     if (ta.Value == "1")
@@ -396,8 +396,8 @@ namespace Obvetro.Workflow.AppService
             }
             private Task GetChildProcessStartTask(string task_sid)
             {
-                string iskid = _taskAttributeService.List(task_sid).Find(a => a.KeyID == "Process ID").Value;
-                return _taskService.LaunchList(iskid).Find(t => t.TaskQueueRank == TaskQueueRank.Initialization);
+                string childProcessSid = _taskAttributeService.List(task_sid).Find(a => a.KeyID == "Process ID").Value;
+                return _taskService.LaunchList(childProcessSid).Find(t => t.TaskQueueRank == TaskQueueRank.Initialization);
             }
 
             public bool IsSystemTask(string task_type_sid)
