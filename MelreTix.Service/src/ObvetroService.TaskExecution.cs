@@ -185,12 +185,12 @@ namespace MelreTix.Service
                 }
                 else if (modeAct == TaskAction.StartRequest)
                 {
-                    Obvetro.Workflow.AppService.Instance.InstanceService _serviceir = new Obvetro.Workflow.AppService.Instance.InstanceService(_userToken);
+                    Obvetro.Workflow.AppService.Instance.InstanceService _serviceInstance = new Obvetro.Workflow.AppService.Instance.InstanceService(_userToken);
                     Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService _serviceReciptask = new Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService(_userToken);
                     string autoCompleteRequirements = (parent_sid == null) ? null : Obvetro.Common.Constants.InstanceCompletionReqs.CHILD_FIRST.ToString();
                     string viewLockTime = (parent_sid == null || isCopiedRequest) ? null : "1200"; //1200 seconds = 20 minutes
-                    Obvetro.Workflow.AppService.Instance _instance = _serviceir.Create(object_sid, _userToken.UserID, client_sid, request_name, parent_sid, null, autoCompleteRequirements, viewLockTime, dataSourceType, dataSourceSID);
-                    _irtask = _serviceir.Evaluate(_instance, (parent_sid == null)).FirstOrDefault();
+                    Obvetro.Workflow.AppService.Instance _instance = _serviceInstance.Create(object_sid, _userToken.UserID, client_sid, request_name, parent_sid, null, autoCompleteRequirements, viewLockTime, dataSourceType, dataSourceSID);
+                    _irtask = _serviceInstance.Evaluate(_instance, (parent_sid == null)).FirstOrDefault();
 					if(_irtask != null)
 					    _irtask = _serviceReciptask.Open(_irtask.SID);
                 }
@@ -380,7 +380,7 @@ namespace MelreTix.Service
             object[][] customData = new object[1][];
             customData[0] = new object[] { "script_restpost", info2 };
 
-            TaskEngine _engineer = new TaskEngine(_userToken);	
+            TaskEngine taskEngine = new TaskEngine(_userToken);	
 
             Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService _serviceReciptask = new Obvetro.Workflow.AppService.InstanceRecipientTask.InstanceRecipientTaskService(_userToken);
             Obvetro.Workflow.AppService.InstanceRecipientTask _irtask = _serviceReciptask.Select(ireciptask_sid);
@@ -393,7 +393,7 @@ namespace MelreTix.Service
                 if (_irtask.BaseTask.IsConfigured == "Yes")
                 {
                     _serviceReciptask.Open(_irtask.SID);
-                    object retVal =  _engineer.ExecTaskInEngine(_irtask, customData, TaskAction.Execute);
+                    object retVal =  taskEngine.ExecTaskInEngine(_irtask, customData, TaskAction.Execute);
                     if (retVal is InstanceRecipientTaskList && (retVal as InstanceRecipientTaskList).Count > 0)
                     {
                         IEnumerable<Object[]> recipients = new CollectionConverter().ConvertCollectionToFlatArray(retVal as InstanceRecipientTaskList, true, new string[] { "SID", "BaseTask.Name", "BaseTask.TaskTypeName" });
