@@ -180,38 +180,38 @@ namespace Obvetro.Workflow.AppService
                 List<object> footerRows = new List<object>();
                 int ctr = 0;
 
-                foreach (var gridpolatedItems in gridFooter)
+                foreach (var footerItem in gridFooter)
                 {
                     // Footer items read the definition at ctr with no offset. ctr advances for
                     // every footer item, including ones skipped for an empty name, so positions
                     // stay aligned with the footer array.
                     var gridColumn = grid.gridColumnDefs[ctr];
 
-                    if (gridpolatedItems.name != "")
+                    if (footerItem.name != "")
                     {
                         decimal d;
 
-                        if (gridpolatedItems.value != null && gridColumn["type"] != null && gridColumn["filter"] != null && gridColumn["type"].ToString() == "currency")
+                        if (footerItem.value != null && gridColumn["type"] != null && gridColumn["filter"] != null && gridColumn["type"].ToString() == "currency")
                         {
                             string countryCode = gridColumn["filter"].ToString().ToLower();
                             countryCode = countryCode.Substring(0, 3) + countryCode.Substring(3).ToUpper();
 
-                            if (decimal.TryParse(gridpolatedItems.value.ToString(), out d))
+                            if (decimal.TryParse(footerItem.value.ToString(), out d))
                             {
-                                gridpolatedItems.value = d.ToString("C", new CultureInfo(countryCode));
+                                footerItem.value = d.ToString("C", new CultureInfo(countryCode));
                             }
                         }
 
                         // This runs after the currency formatting, so the label is prefixed to the
                         // formatted amount, e.g. "Sum: " + "$1,234.50".
-                        if (gridpolatedItems.aggregationType != null)
+                        if (footerItem.aggregationType != null)
                         {
-                            gridpolatedItems.value = gridpolatedItems.aggregationType + ": " + gridpolatedItems.value;
+                            footerItem.value = footerItem.aggregationType + ": " + footerItem.value;
                         }
 
                         footerRows.Add(new
                         {
-                            value = gridpolatedItems.value
+                            value = footerItem.value
                         });
                     }
                     ctr++;
