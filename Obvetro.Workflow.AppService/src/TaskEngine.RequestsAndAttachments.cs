@@ -67,10 +67,10 @@ namespace Obvetro.Workflow.AppService
         /// </summary>
         public void CancelOutstandingTasks(string itask_recipient_sid, string instancetask_sid)
         {
-            InstanceTask.InstanceTaskService sivIT = new InstanceTask.InstanceTaskService(_token);
-            InstanceTask oITask = sivIT.Select(instancetask_sid);
+            InstanceTask.InstanceTaskService instanceTaskService = new InstanceTask.InstanceTaskService(_token);
+            InstanceTask oITask = instanceTaskService.Select(instancetask_sid);
             oITask.RecipientReq = 1;
-            sivIT.UpdateRecipientsRequired(oITask);
+            instanceTaskService.UpdateRecipientsRequired(oITask);
 
             InstanceRecipientTask.InstanceRecipientTaskService oService = new InstanceRecipientTask.InstanceRecipientTaskService(_token);
             List<InstanceRecipientTask> listIRT = oService.List(oITask.SID);
@@ -984,9 +984,9 @@ namespace Obvetro.Workflow.AppService
                     dsrv3.Provider.DbCommand.CommandType = CommandType.StoredProcedure;
                     dsrv3.Provider.ExecuteNonQuery("proc_newid");
 
-                    int vin = Convert.ToInt32(((IDbDataParameter)((IList)dsrv3.Provider.Parameters)[1]).Value);
+                    int nextId = Convert.ToInt32(((IDbDataParameter)((IList)dsrv3.Provider.Parameters)[1]).Value);
 
-                return vin;
+                return nextId;
             }
             catch
             {
