@@ -1231,9 +1231,9 @@ namespace Obvetro.Workflow.AppService
 
                 if (maxrecords > 0 && members.Count > maxrecords)
                 {
-                    List<GroupMember> mret = new List<GroupMember>();
-                    mret.AddRange(members.GetRange(0, maxrecords));
-                    return mret;
+                    List<GroupMember> limitedMembers = new List<GroupMember>();
+                    limitedMembers.AddRange(members.GetRange(0, maxrecords));
+                    return limitedMembers;
                 }
 
                 return members;
