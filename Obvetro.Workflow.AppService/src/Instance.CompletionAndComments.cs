@@ -768,10 +768,10 @@ namespace Obvetro.Workflow.AppService
                 // for admin visibility.
                 if (bCheckPermissions & bShowAdminsAll)
                 {
-                    var mymem = new Contact.ContactService(this._token).Select(this._token.UserID).FirstOrDefault();
+                    var currentContact = new Contact.ContactService(this._token).Select(this._token.UserID).FirstOrDefault();
                     // Admin status is decided by whether the user's group list contains this group
                     // SID, compared in upper case.
-                    if (!String.IsNullOrEmpty(mymem.Group) && mymem.Group.ToUpper().Contains("A03BDD24-A0BA-4071-9A5B-2833C865EC3D"))
+                    if (!String.IsNullOrEmpty(currentContact.Group) && currentContact.Group.ToUpper().Contains("A03BDD24-A0BA-4071-9A5B-2833C865EC3D"))
                         bIsAdmin = true;
                 }
 
