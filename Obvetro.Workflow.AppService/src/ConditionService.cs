@@ -986,64 +986,64 @@ namespace Obvetro.Workflow.AppService
                 cf.DataType = ConditionDataType.List;
                 lst.Add(cf);
 
-                ConditionField rlec = new ConditionField();
-                rlec.Name = "Role";
-                rlec.Type = "Contact";
-                rlec.ObjectKey = "Role";
-                rlec.DataType = ConditionDataType.List;
-                lst.Add(rlec);
+                ConditionField roleField = new ConditionField();
+                roleField.Name = "Role";
+                roleField.Type = "Contact";
+                roleField.ObjectKey = "Role";
+                roleField.DataType = ConditionDataType.List;
+                lst.Add(roleField);
 
 
-                ConditionField cfd = new ConditionField();
-                cfd.Name = "Language";
-                cfd.Type = "Contact";
-                cfd.ObjectKey = "LanguageID";
-                cfd.DataType = ConditionDataType.List;
-                lst.Add(cfd);
+                ConditionField languageField = new ConditionField();
+                languageField.Name = "Language";
+                languageField.Type = "Contact";
+                languageField.ObjectKey = "LanguageID";
+                languageField.DataType = ConditionDataType.List;
+                lst.Add(languageField);
 
-                ConditionField cfx = new ConditionField();
-                cfx.Name = "System ID";
-                cfx.Type = "Contact";
-                cfx.ObjectKey = "SID";
-                cfx.DataType = ConditionDataType.String;
-                lst.Add(cfx);
+                ConditionField sidField = new ConditionField();
+                sidField.Name = "System ID";
+                sidField.Type = "Contact";
+                sidField.ObjectKey = "SID";
+                sidField.DataType = ConditionDataType.String;
+                lst.Add(sidField);
 
-                ConditionField cf1 = new ConditionField();
-                ConditionField cf2 = new ConditionField();
-                ConditionField cf3 = new ConditionField();
-                ConditionField cf4 = new ConditionField();
-                ConditionField cf5 = new ConditionField();
-                ConditionField cf6 = new ConditionField();
+                ConditionField delegateUserField = new ConditionField();
+                ConditionField delegationStartField = new ConditionField();
+                ConditionField delegationEndField = new ConditionField();
+                ConditionField delegationStartTimeField = new ConditionField();
+                ConditionField delegationEndTimeField = new ConditionField();
+                ConditionField delegationProcessesField = new ConditionField();
 
-                cf1.Name = "Delegate User";
-                cf1.Type = "Contact";
-                cf1.ObjectKey = "DelegateSid";
-                cf1.DataType = ConditionDataType.String;
+                delegateUserField.Name = "Delegate User";
+                delegateUserField.Type = "Contact";
+                delegateUserField.ObjectKey = "DelegateSid";
+                delegateUserField.DataType = ConditionDataType.String;
 
-                cf2.Name = "Delegation Start";
-                cf2.Type = "Contact";
-                cf2.ObjectKey = "DelegationStart";
-                cf2.DataType = ConditionDataType.DateTime;
+                delegationStartField.Name = "Delegation Start";
+                delegationStartField.Type = "Contact";
+                delegationStartField.ObjectKey = "DelegationStart";
+                delegationStartField.DataType = ConditionDataType.DateTime;
 
-                cf4.Name = "Delegation Start Time";
-                cf4.Type = "Contact";
-                cf4.ObjectKey = "DelegationStartTime";
-                cf4.DataType = ConditionDataType.String;
+                delegationStartTimeField.Name = "Delegation Start Time";
+                delegationStartTimeField.Type = "Contact";
+                delegationStartTimeField.ObjectKey = "DelegationStartTime";
+                delegationStartTimeField.DataType = ConditionDataType.String;
 
-                cf3.Name = "Delegation End";
-                cf3.Type = "Contact";
-                cf3.ObjectKey = "DelegationEnd";
-                cf3.DataType = ConditionDataType.DateTime;
+                delegationEndField.Name = "Delegation End";
+                delegationEndField.Type = "Contact";
+                delegationEndField.ObjectKey = "DelegationEnd";
+                delegationEndField.DataType = ConditionDataType.DateTime;
 
-                cf5.Name = "Delegation End Time";
-                cf5.Type = "Contact";
-                cf5.ObjectKey = "DelegationEndTime";
-                cf5.DataType = ConditionDataType.String;
+                delegationEndTimeField.Name = "Delegation End Time";
+                delegationEndTimeField.Type = "Contact";
+                delegationEndTimeField.ObjectKey = "DelegationEndTime";
+                delegationEndTimeField.DataType = ConditionDataType.String;
 
-                cf6.Name = "Delegation Processes";
-                cf6.Type = "Contact";
-                cf6.ObjectKey = "DelegationProcesses";
-                cf6.DataType = ConditionDataType.String;
+                delegationProcessesField.Name = "Delegation Processes";
+                delegationProcessesField.Type = "Contact";
+                delegationProcessesField.ObjectKey = "DelegationProcesses";
+                delegationProcessesField.DataType = ConditionDataType.String;
 
                 ConditionField tz = new ConditionField();
                 tz.Name = "Time Zone";
@@ -1051,12 +1051,12 @@ namespace Obvetro.Workflow.AppService
                 tz.ObjectKey = "TimeZone";
                 tz.DataType = ConditionDataType.String;
 
-                lst.Add(cf1);
-                lst.Add(cf2);
-                lst.Add(cf4);
-                lst.Add(cf3);
-                lst.Add(cf5);
-                lst.Add(cf6);
+                lst.Add(delegateUserField);
+                lst.Add(delegationStartField);
+                lst.Add(delegationStartTimeField);
+                lst.Add(delegationEndField);
+                lst.Add(delegationEndTimeField);
+                lst.Add(delegationProcessesField);
                 lst.Add(tz);
             }
             if (type == "Request")
