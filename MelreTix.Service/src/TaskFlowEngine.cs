@@ -52,11 +52,11 @@ namespace MelreTix.Service
                 InstanceTaskList itasks = new InstanceTask.InstanceTaskService(_token).List(InstanceSID);
                 foreach (mxCell cell in taskCells)
                 {
-                    List<InstanceTask> mine = itasks.Where(it => it.TaskSID == cell.id).OrderBy(it => it.CreatedDate).ToList();
-                    if (mine.Count == 0)
+                    List<InstanceTask> cellTasks = itasks.Where(it => it.TaskSID == cell.id).OrderBy(it => it.CreatedDate).ToList();
+                    if (cellTasks.Count == 0)
                         continue;
-                    cell.itask_sids = string.Join(",", mine.Select(it => it.SID));
-                    cell.status = mine.Last().TaskState.ToString();
+                    cell.itask_sids = string.Join(",", cellTasks.Select(it => it.SID));
+                    cell.status = cellTasks.Last().TaskState.ToString();
                 }
             }
 
