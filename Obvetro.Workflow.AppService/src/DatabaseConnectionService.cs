@@ -226,8 +226,8 @@ namespace Obvetro.Workflow.AppService
                 dt = ds.Provider.DataTable(SQL);
                 foreach (DataRow r in dt.Rows)
                 {
-                    DatabaseConnection draft = GetDatabaseConnectionFromDataRow(r);
-                    list.Add(draft);
+                    DatabaseConnection connection = GetDatabaseConnectionFromDataRow(r);
+                    list.Add(connection);
                 }
             }
             catch (Exception e)
