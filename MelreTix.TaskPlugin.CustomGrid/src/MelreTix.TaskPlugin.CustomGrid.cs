@@ -167,16 +167,16 @@ namespace MelreTix.TaskPlugin
                 pSize = int.Parse(pSizeCfg);
             }
 
-            // The variable name reads inverted: the value is true when SourceFill is NOT "Yes". In
-            // that case the source grid reuses the destination height and title.
-            var bSourceFill = GetConfigVal("SourceFill") as string != "Yes";
+            // True when SourceFill is NOT "Yes". In that case the source grid reuses the
+            // destination height and title.
+            var bNoSourceFill = GetConfigVal("SourceFill") as string != "Yes";
             var use2Grids = GetConfigVal("Use2Grids") as string;
             var allowPaste = GetConfigVal("AllowPaste") as string;
 
             var destHeight = GetConfigVal("DestGridHeight") as string;
             var destTitle = GetConfigVal("DestGridTitle") as string;
-            var srcHeight = bSourceFill ? destHeight : GetConfigVal("SourceGridHeight") as string;
-            var srcTitle = bSourceFill ? destTitle : GetConfigVal("SourceGridTitle") as string;
+            var srcHeight = bNoSourceFill ? destHeight : GetConfigVal("SourceGridHeight") as string;
+            var srcTitle = bNoSourceFill ? destTitle : GetConfigVal("SourceGridTitle") as string;
 
             var allowUpd = GetConfigVal("AllowUpdate") as string;
             var allowIns = GetConfigVal("AllowInsert") as string;
