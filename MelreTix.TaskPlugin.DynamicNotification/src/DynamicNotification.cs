@@ -411,8 +411,8 @@ using Obvetro.Common;
                 args["EMAIL_ALT_SERVER_PASSWORD"] = GetConfigVal("EmailPassword") as string;
             }
             object result = 0;
-            bool bMixedResults = false;
-            bool bOnlyFailed = false;
+            bool bAnySent = false;
+            bool bAnyFailed = false;
 
             //send single email instead of combining to keep people from replying to each other
             if ((GetConfigVal("SingleEmail") != null) && (@"Yes" == GetConfigVal("SingleEmail").ToString()))
@@ -424,16 +424,14 @@ using Obvetro.Common;
             {
                     args["EMAIL_TO"] = aEmailAddresses[i];
                     result = CallServiceAction("iapi.sendemail", args);
-                    // A result of 0 counts as success. Despite its name, bMixedResults records
-                    // that at least one send succeeded, and bOnlyFailed records that at least one
-                    // send failed.
+                    // A result of 0 counts as success.
                     if (result != null && int.Parse(result.ToString()) == 0)
                     {
-                        bMixedResults = true;
+                        bAnySent = true;
                     }
                     else
                     {
-                        bOnlyFailed = true;
+                        bAnyFailed = true;
                     }
                 }
 
@@ -441,7 +439,7 @@ using Obvetro.Common;
                 // as 3. For example, with 3 recipients where 2 succeed and 1 fails, the result is
                 // 3. If every send succeeds or every send fails, result keeps the value from the
                 // last call.
-                if (bMixedResults && bOnlyFailed)
+                if (bAnySent && bAnyFailed)
                 {
                     result = 3; //return mixed results
                 }
