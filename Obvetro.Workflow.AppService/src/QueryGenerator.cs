@@ -1293,7 +1293,7 @@ namespace Obvetro.Workflow.AppService
             List<PropertyInfo> propInfoList = new List<PropertyInfo>(dt.Columns.Count);
             foreach (DataColumn dc in dt.Columns)
                 propInfoList.Add(type.GetProperty(dc.ColumnName));
-            List<ab<PropertyInfo,FieldMapping>> zippedValues = propInfoList.Select(pi => new ab<PropertyInfo, FieldMapping>(pi, 
+            List<PropertyMapping<PropertyInfo,FieldMapping>> zippedValues = propInfoList.Select(pi => new PropertyMapping<PropertyInfo, FieldMapping>(pi, 
                 _selectAliases.Find(f => f.Alias.Equals(pi.Name, StringComparison.OrdinalIgnoreCase)))).ToList();
             foreach (DataRow r in dt.Rows)
             {

@@ -3,12 +3,12 @@ using System;
 namespace Obvetro.Workflow.AppService
 {
     /// <summary>
-    /// A pair of a property and its field mapping (decompiler-named; used by
+    /// A pair of a property and its field mapping (used by
     /// QueryGenerator.MapDataToObjects).
     /// </summary>
-    internal sealed class ab<TPropInfo, TMapping>
+    internal sealed class PropertyMapping<TPropInfo, TMapping>
     {
-        public ab(TPropInfo propInfo, TMapping mapping)
+        public PropertyMapping(TPropInfo propInfo, TMapping mapping)
         {
             PropInfo = propInfo;
             Mapping = mapping;
