@@ -1,5 +1,5 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- The body of the FormNotification plug-in's (031) mail, transformed from the request's XML (iapi.instancexml);
+<!-- The body of the FormNotification plug-in's mail, transformed from the request's XML (iapi.instancexml);
      the plug-in then puts the form's answers in place of @formdata, the comments in place of @comments and its
      Version setting in place of @catalog_version. The build copies it to plugins/FormNotification/, under
      plugins_path, where the plug-in finds it. -->

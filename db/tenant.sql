@@ -7,7 +7,7 @@
 -- are handed out by proc_newid from SEQUENCES, so they are plain INT columns.
 -- The tables of the consumers database (DATA_INSTANCE, DATAINSTANCE_SETTINGS, MASTER_SETTINGS,
 -- OAUTH_*) are in db/consumers.sql.
--- Each table's comment names the 004 classes whose SQL uses it.
+-- Each table's comment names the Obvetro.Workflow.AppService classes whose SQL uses it.
 
 -- ATTACHMENTS: Attachment, Instance.6
 CREATE TABLE ATTACHMENTS (
@@ -2711,7 +2711,7 @@ INSERT INTO CONTACT_DYNAMIC (DYNA_GUID, DYNA_ID, DYNA_NAME) VALUES
   (UNHEX('D7A0000000004000800000000000000F'), 15, 'Task Assignee Supervisor');
 
 -- The object types that roles grant permissions on, with the PermissionType bits each offers (Role.cs
--- ListRolePermissions joins them and reads one by type, as 003 SaveRole does after adding a role;
+-- ListRolePermissions joins them and reads one by type, as MelreTix.Service SaveRole does after adding a role;
 -- ListBasePermissionObjects lists them). OBJECT_MODE (YesNo) is Yes where grants are kept per publish status.
 -- Run, Participate, Monitor and Publish (16, 32, 256, 512) are the process's; reports and tabs are run (16).
 INSERT INTO ROLE_OBJECT_TYPE (OBJECT_TYPE, CHILD_TYPE, OBJECT_MODE, PERMISSIONS) VALUES
@@ -2739,7 +2739,7 @@ INSERT INTO ENUM (ENUM_TYPE, ENUM_KEY, ENUM_STRING) VALUES
   ('Obvetro.Workflow.AppService.YesNo', 'No', 'No');
 
 -- The default language; its GUID is the one the code falls back to (ContactProfile.cs, Token.cs
--- guest token, 002, 003).
+-- guest token, Obvetro.Workflow.ADSynchService, MelreTix.Service).
 INSERT INTO LANGUAGE (LANGUAGE_GUID, LANGUAGE_NAME, LANGUAGE_DESC, DEFAULT_LANGUAGE, ORDINAL, TRANSLATION_CODE, CREATED_DATE)
 VALUES (UNHEX('2A803D80DE6D4ADCA6424E3D831F5460'), 'English', 'English (United States)', 1, 1, 'en', UTC_TIMESTAMP());
 

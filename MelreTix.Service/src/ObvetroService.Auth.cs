@@ -12,7 +12,7 @@ namespace MelreTix.Service
 {
     /// <summary>
     /// The operations of region "Token/Auth System" of IRestService, plus Precache and Healthcheck.
-    /// They are built from 004's OAuthService (request token, authorization, exchange, logout) and
+    /// They are built from Obvetro.Workflow.AppService's OAuthService (request token, authorization, exchange, logout) and
     /// Token.SecurityService (sign-in). A tenant is reachable only when it is loaded, which needs its
     /// licence, and every sign-in below also refuses a tenant without one.
     /// </summary>
@@ -196,7 +196,7 @@ namespace MelreTix.Service
         }
 
         // Only a licensed tenant is loaded (SystemSettings); one that is not has no system account or
-        // users, and 004's SystemToken fails on it, so an API token checks this first.
+        // users, and Obvetro.Workflow.AppService's SystemToken fails on it, so an API token checks this first.
         private static void RequireLicensedInstance(string location)
         {
             var instance = new SystemSettings.SystemSettingsService().LoadAllDataInstancesFromDB()[(location ?? string.Empty).ToLowerInvariant()] as DataInstance;

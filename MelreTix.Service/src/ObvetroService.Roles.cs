@@ -119,7 +119,7 @@ namespace MelreTix.Service
         }
 
         // Kept out of the build: TestReport is called by nothing (no IRestService operation) and
-        // needs an RTF report-template subsystem that exists nowhere in 004 or 037 (RTF folder and
+        // needs an RTF report-template subsystem that exists nowhere in Obvetro.Workflow.AppService or MelreTix.Service.Contracts (RTF folder and
         // path members of Report50.Service and the Report contract, ReportOptions, Contract.File,
         // DoStringReplacement, GetFileSystemRelativePath, Utilities). Define RTF_REPORT_TEMPLATES to
         // compile it once that subsystem is written.

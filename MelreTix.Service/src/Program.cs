@@ -40,7 +40,7 @@ namespace MelreTix.Service
                 throw new ConfigurationErrorsException("appSetting service_address (the service's base address) is missing.");
             }
 
-            // The types ReturnData.Data carries besides the plug-ins' (004's TaskEngine adds those), read by its KnownType method.
+            // The types ReturnData.Data carries besides the plug-ins' (Obvetro.Workflow.AppService's TaskEngine adds those), read by its KnownType method.
             var knownTypes = AppDomain.CurrentDomain.GetData("knownTypes") as System.Collections.Generic.Dictionary<string, Type> ?? new System.Collections.Generic.Dictionary<string, Type>();
             knownTypes["InstanceRecipientTask.List"] = typeof(Contracts.InstanceRecipientTask.List);
             knownTypes["ArrayOfArrayOfanyType"] = typeof(System.Collections.Generic.List<object[]>);

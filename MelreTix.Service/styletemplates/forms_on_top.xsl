@@ -3,7 +3,7 @@
 Template Name: Forms on Top
 Template Description: The request's name and process, then each task in order with its state.
 Preview Image: blank.gif
-  Applied by 003 GetRequestHtml to the request (the Instance contract as XmlSerializer writes it, with
+  Applied by MelreTix.Service GetRequestHtml to the request (the Instance contract as XmlSerializer writes it, with
   Application_Path appended); listed by StyleTemplateService from the first lines above.
 -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">

@@ -118,7 +118,7 @@ namespace Obvetro.Workflow.AppService
         /// </summary>
         public Condition MatchCondition { get { return _matchCondition; } set { _matchCondition = value; } }
         /// <summary>
-        /// Shown by the rule designer's rule list (003 ListRules). No column stores them, so they
+        /// Shown by the rule designer's rule list (MelreTix.Service ListRules). No column stores them, so they
         /// hold only what a caller sets on this object.
         /// </summary>
         public string AddtValueType { get; set; }

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for a MongoDB server (a standalone mongod), as the code's MongoDB.Driver 2.30 reaches it through
 # appSetting mongo_connection (mongodb://127.0.0.1:PORT): the file records of attachments, comments and the
-# PDF/Excel plug-ins, collection "files" in the database named after the tenant (004 and 027 Files.cs). It
+# PDF/Excel plug-ins, collection "files" in the database named after the tenant (Obvetro.Workflow.AppService and MelreTix.TaskPlugin Files.cs). It
 # speaks the MongoDB wire protocol on loopback (OP_QUERY for the driver's first handshake, OP_MSG after) and
 # serves only the commands those calls make: hello/isMaster, ping, buildInfo, insert, find (equality on
 # fields, null matching a missing field, $eq, $and), update ($set and $setOnInsert, upsert), delete, getMore,

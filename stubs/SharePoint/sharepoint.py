@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for a SharePoint document library, as the UploadToSharePoint plug-in (036, QuickUpload) reaches
+# Stand-in for a SharePoint document library, as the UploadToSharePoint plug-in (QuickUpload) reaches
 # it: an HTTP PUT of a file to <folder URL>/<file name> with the user's credentials (HTTP Basic, answered
 # to the 401 challenge). A PUT with the right user and password stores the file under the data folder at
 # its URL path (201); any other credential is refused (401). GET with the credentials returns a stored file.

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the SOAP services the WebService (026) and Remedy (033) plug-ins post to: a BMC Remedy
+# Stand-in for the SOAP services the WebService and Remedy plug-ins post to: a BMC Remedy
 # help desk's ticket web service (operations Clarity_Submit and Clarity_Get), on loopback over HTTP.
 # Clarity_Submit creates a ticket from the fields it is sent (Summary, Description, AssignedToGroup,
 # Requester, ..., a base64 attachment) and answers its new Ticket_ID; Clarity_Get answers a stored

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // 004 Obvetro.Workflow.AppService, without a database. Tests start behind the licence check: the
+  // Obvetro.Workflow.AppService, without a database. Tests start behind the licence check: the
   // tenant is put into the AppDomain cache the loader fills, with only the settings the code reads.
   internal static class AppTenant
   {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // 025 Obvetro.DataService: the provider's SQL adaptation, without a database.
+  // Obvetro.DataService: the provider's SQL adaptation, without a database.
   public class DataServiceTests
   {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // The directory sync (P3, 002) against the slapd of scripts/hosts.sh (ldap://127.0.0.1:3389/, the schema
+  // The directory sync (P3, Obvetro.Workflow.ADSynchService) against the slapd of scripts/hosts.sh (ldap://127.0.0.1:3389/, the schema
   // and entries of tests/ldap) and a table of the local MariaDB, for the demo tenant behind the licence check
   // (DemoTenant). The tenant's "synchs" setting is set on its cached DataInstance for the test only; a pass
   // for one tenant takes the steps of ADSynchService.timer_Elapsed (system token, all contacts, then

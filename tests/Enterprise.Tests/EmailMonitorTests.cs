@@ -66,7 +66,7 @@ namespace Enterprise.Tests
       }
     }
 
-    // The system token as the e-mail monitor service (008) takes it for the tenant: on the tenant's first
+    // The system token as the e-mail monitor service (Obvetro.Workflow.EmailMonitor) takes it for the tenant: on the tenant's first
     // load it adds the system account, the requester of the requests it starts, when missing.
     private static Token SystemToken()
     {

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // A process designed through 004's own services as the web service's design operations call them
-  // (003 CreateProcess, CreateTask, SaveAdminGraph's AddTransition, AddRecipients, SaveProcessDetail),
+  // A process designed through Obvetro.Workflow.AppService's own services as the web service's design operations call them
+  // (MelreTix.Service CreateProcess, CreateTask, SaveAdminGraph's AddTransition, AddRecipients, SaveProcessDetail),
   // then published, for the engine jobs (E1-E10) to start requests of.
   internal sealed class DesignedProcess
   {
@@ -25,7 +25,7 @@ namespace Enterprise.Tests
       _token = token;
       var category = new Category(token) { Name = DemoTenant.Unique("Category") };
       new CategoryService(token).Insert(category);
-      // 003 CreateProcess
+      // MelreTix.Service CreateProcess
       var process = new Process(token) { Name = name, CategorySID = category.SID, Version = 1, DisplayInStartMenu = true,
         AllowProcessComments = true, IgnoreIterationCnt = true, StyleTemplate = "forms_on_top.xsl", PublishStatus = PublishStatus.Development };
       Process = new Process.ProcessService(token).Insert(process, true, false);
@@ -34,7 +34,7 @@ namespace Enterprise.Tests
       End = tasks.Single(t => t.TaskQueueRank == TaskQueueRank.Completion);
     }
 
-    // 003 CreateTask with a SourceTaskSID: the task and its transition from the source.
+    // MelreTix.Service CreateTask with a SourceTaskSID: the task and its transition from the source.
     public Task AddTask(string name, string taskTypeSid, Task source)
     {
       var task = new Task { Name = name, TaskTypeSID = taskTypeSid, ProcessID = Process.SID, StyleTemplate = Process.StyleTemplate,
@@ -54,13 +54,13 @@ namespace Enterprise.Tests
       service.UpdateTransitions(stored);
     }
 
-    // 003 AddRecipients
+    // MelreTix.Service AddRecipients
     public void AddRecipients(Task task, params GroupMember[] members)
     {
       new RecipientService(_token).AddMembers(members.ToList(), task.SID);
     }
 
-    // 003 SaveProcessDetail with PublishStatus Production
+    // MelreTix.Service SaveProcessDetail with PublishStatus Production
     public void Publish()
     {
       new Process.ProcessService(_token).UpdateProcessDetail(new object[][] { new object[] { "SID", Process.SID }, new object[] { "PublishStatus", "Production" } }, false);
@@ -83,13 +83,13 @@ namespace Enterprise.Tests
       return contact;
     }
 
-    // A contact's token as 003's sign-in gives it (NewContact's password is "x").
+    // A contact's token as MelreTix.Service's sign-in gives it (NewContact's password is "x").
     public static Token SignIn(ContactProfile contact)
     {
       return new Token.SecurityService().Authenticate(contact.UserName, "x", "demo", AuthenticationType.Database);
     }
 
-    // 003 UpdateRule on the rule CreateTask stored with a task's transition from a user task ("do nothing",
+    // MelreTix.Service UpdateRule on the rule CreateTask stored with a task's transition from a user task ("do nothing",
     // Task_State None): the task starts when its source is completed.
     public static void WhenCompleted(Token token, Task task)
     {
@@ -99,7 +99,7 @@ namespace Enterprise.Tests
       service.Update(rule);
     }
 
-    // 003 UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
+    // MelreTix.Service UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is).
     public static void Rule(Token token, Task destination, Task source, string field, string value)
     {
       var service = new ConditionService(token);
@@ -111,7 +111,7 @@ namespace Enterprise.Tests
       service.Insert(rule);
     }
 
-    // A plug-in's settings saved as its settings page posts them (003 ExecutePostTaskAction in configuration mode,
+    // A plug-in's settings saved as its settings page posts them (MelreTix.Service ExecutePostTaskAction in configuration mode,
     // task/execute-submit/{task}/4/): the task's settings loaded, each Post*Settings member given its rows, then
     // the settings stored (iapi.configdata).
     public static void Settings(Token token, Task task, params (string member, object[][] rows)[] posts)
@@ -122,7 +122,7 @@ namespace Enterprise.Tests
       new TaskEngine(token).ExecTaskInEngine(new InstanceRecipientTask { BaseTask = new Task.TaskService(token).Select(task.SID)[0] }, lines.ToArray(), TaskAction.Config);
     }
 
-    // 003 StartRequest: Create, then Evaluate.
+    // MelreTix.Service StartRequest: Create, then Evaluate.
     public static Instance Start(Token token, Process process, string name, out InstanceRecipientTaskList next)
     {
       var service = new Instance.InstanceService(token);

@@ -9,10 +9,10 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // E2 (transitions and conditions) and E3 (recipients) on requests of processes designed through 004's services.
+  // E2 (transitions and conditions) and E3 (recipients) on requests of processes designed through Obvetro.Workflow.AppService's services.
   public class FlowTests
   {
-    // E2: the approver's choice (Approval's script_restpost, as 003 CompleteTask runs it) picks the branch
+    // E2: the approver's choice (Approval's script_restpost, as MelreTix.Service CompleteTask runs it) picks the branch
     // whose rule on the answer holds; the two parallel tasks of that branch both start, and the task they
     // join into starts only once both are completed.
     [Fact]
@@ -66,7 +66,7 @@ namespace Enterprise.Tests
       ContactProfile user = person("User"), deputy = person("Deputy"), grouped1 = person("GroupedA"), grouped2 = person("GroupedB"),
         roleMember = person("RoleMember"), manager = person("Manager"), requester = person("Requester");
       var contacts = new Contact.ContactService(token);
-      // 003 UpdateContact: the requester's manager, and the user's delegation to the deputy for now.
+      // MelreTix.Service UpdateContact: the requester's manager, and the user's delegation to the deputy for now.
       var profile = (ContactProfile)contacts.List(requester.SID, true, ContactSelectType.ById)[0];
       profile.ManagerSID = manager.SID;
       contacts.Update(profile, false);
@@ -79,12 +79,12 @@ namespace Enterprise.Tests
       var design = new DesignedProcess(token, marker);
       Task review = design.AddTask("Review", DesignedProcess.ApprovalType, design.Start);
       design.Connect(review, design.End);
-      // 003 SaveGroup, AddGroupMembers.
+      // MelreTix.Service SaveGroup, AddGroupMembers.
       var groups = new Group.GroupService(token);
       var group = new Group(token) { Name = marker + " group" };
       groups.Insert(group);
       groups.AddMembers(new List<GroupMember> { DesignedProcess.User(grouped1), DesignedProcess.User(grouped2) }, group.SID);
-      // 003 SaveRole (the role, its Run permission on processes, read back), AddRoleMembers in the process's scope.
+      // MelreTix.Service SaveRole (the role, its Run permission on processes, read back), AddRoleMembers in the process's scope.
       var roles = new Role.RoleService(token);
       var role = new Role(token) { Name = marker + " role", OwnerType = ObjectType.Process, OwnerSID = design.Process.SID };
       roles.Insert(role);
@@ -124,7 +124,7 @@ namespace Enterprise.Tests
     }
 
 
-    // 003 CompleteTask as the recipient: Select, Open, then the task's script_restpost with the posted choice.
+    // MelreTix.Service CompleteTask as the recipient: Select, Open, then the task's script_restpost with the posted choice.
     private static object Complete(ContactProfile recipient, InstanceRecipientTask assigned, string choice)
     {
       Token token = Engine.SignIn(recipient);

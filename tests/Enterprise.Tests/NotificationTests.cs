@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // E7, notifications by e-mail: 004 BaseService.SendEmail through System.Net.Mail to the demo tenant's
+  // E7, notifications by e-mail: Obvetro.Workflow.AppService BaseService.SendEmail through System.Net.Mail to the demo tenant's
   // EmailServer/EmailPort (127.0.0.1:2525, seeded), the SMTP sink of scripts/hosts.sh (aiosmtpd), which
   // stores every message in the maildir .run/smtp/mail. The tenant is loaded behind the licence check
   // (DemoTenant); App.config's email_sync_send names "demo", so the send is synchronous and logged.

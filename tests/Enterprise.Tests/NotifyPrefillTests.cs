@@ -15,14 +15,14 @@ namespace Enterprise.Tests
   // E8 prefills, on requests started by a signed-in requester from a DesignedProcess.
   public class NotifyPrefillTests
   {
-    // A new contact, signed in as 003's log-in does.
+    // A new contact, signed in as MelreTix.Service's log-in does.
     private static Token SignIn(Token token, string name, out ContactProfile contact)
     {
       contact = Engine.NewContact(token, name);
       return Engine.SignIn(contact);
     }
 
-    // 003 SaveTaskNotification: the task's mail settings and text as the notification editor posts them.
+    // MelreTix.Service SaveTaskNotification: the task's mail settings and text as the notification editor posts them.
     private static void SaveNotification(Token token, Task task, string subject, string body, bool notifyPreviousCompleter)
     {
       new Task.TaskService(token).UpdateTaskNotification(new object[][] { new object[] { "SID", task.SID },
@@ -124,7 +124,7 @@ namespace Enterprise.Tests
         new[] { new object[] { "Label", "Property", "Value" }, new object[] { "Approval", "Approval", "Approved " + marker } }, "SET");
       engine.ExecuteCoreServiceAction(approval, "iapi.taskstatus", "Completed", "SET");
 
-      // 003 GetTaskPrefillValuesByPriority, as the review's form opens.
+      // MelreTix.Service GetTaskPrefillValuesByPriority, as the review's form opens.
       PrefillValue[] values = new TaskEngine(approverToken).GetTaskPrefillValuesByPriority(review.SID, irts.Single(t => t.TaskSID == review.SID).SID, null, null);
       Assert.Equal(new object[] { "decision", "Approved " + marker, "email", requester.Email }, values.SelectMany(v => new[] { v.ClientID, v.Value }));
     }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // 001 Obvetro.ObjConversionService
+  // Obvetro.ObjConversionService
   public class StreamMessageConverterTests
   {
     private static Stream Body(string text)

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // Issue 17: the PDF plug-ins (009 PDFMerge, 021 PDFGenerator) on the Aspose.Pdf stand-in (PDFsharp), run by
+  // The PDF plug-ins (PDFMerge, PDFGenerator) on the Aspose.Pdf stand-in (PDFsharp), run by
   // the engine through their templates as system tasks of a request after the worker's Review task; each
   // generated file is left in temp with its _meta and recorded in MongoDB (the stand-in of stubs/MongoServer).
   public class PdfPlugInTests
@@ -63,7 +63,7 @@ namespace Enterprise.Tests
 
     // The worker's answers on the Review task, each saved on its own as a form post saves it (a file answer
     // uploaded and moved into the request's data folder, TaskEngine.UpdateDataAttachment), a second apart so
-    // that their creation times keep their order; then the task completed as 003 CompleteTask does.
+    // that their creation times keep their order; then the task completed as MelreTix.Service CompleteTask does.
     private static void AnswerAndComplete(Token token, ContactProfile worker, Instance instance, Task review, params (string question, string text, string file, byte[] content)[] answers)
     {
       InstanceRecipientTask irt = new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(instance.SID).Single(t => t.TaskSID == review.SID);
@@ -110,7 +110,7 @@ namespace Enterprise.Tests
         + string.Join(",", new InstanceTaskData.InstanceTaskDataService(token).ListByRecipient(t.SID).Select(x => x.Label + ":" + x.Value))));
     }
 
-    // 009 PDFMerge: the PDFs of two file answers of the Review task (FirstPDF, SecondPDF: "task;question")
+    // PDFMerge: the PDFs of two file answers of the Review task (FirstPDF, SecondPDF: "task;question")
     // merged into one, their pages in order, named from an answer ({Customer}); the file is in temp with its
     // _meta, its GeneratedPDF row on the task, and its MongoDB record owned by that row.
     [Fact]
@@ -139,7 +139,7 @@ namespace Enterprise.Tests
         new object[] { record.originalFilename, record.contentType, record.size, record.owners.Single().ownerType, record.owners.Single().ownerSid });
     }
 
-    // 021 PDFGenerator: the task's PDF form template filled from the Review task's answers: a text field, the
+    // PDFGenerator: the task's PDF form template filled from the Review task's answers: a text field, the
     // repeating group Item_1..Item_3 from the three answers to one question ("Item (multiple values)", in the
     // order given), and the signature field with the image of a file answer. One task flattens the form (no
     // fields left, their appearances drawn on the page), one keeps it editable (KeepEditable Yes: the values

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // Issue 17: the plug-ins that reach outside hosts, each run by the engine through its template as a
+  // The plug-ins that reach outside hosts, each run by the engine through its template as a
   // system task of a request started from a DesignedProcess, against the loopback hosts of scripts/hosts.sh
   // (MariaDB, the FTP server, the SOAP and SharePoint stand-ins of stubs/).
   public class PlugInHostTests
@@ -55,7 +55,7 @@ namespace Enterprise.Tests
 
     // The worker's Review task of the request, with a file answer to the question: the file and its _meta put in
     // temp as an upload (AttachmentService.MakeMetaFile), moved into the request's data folder as the engine
-    // stores a posted file answer (TaskEngine.UpdateDataAttachment), the answer saved; then completed as 003
+    // stores a posted file answer (TaskEngine.UpdateDataAttachment), the answer saved; then completed as MelreTix.Service
     // CompleteTask does (Select, Open, the Approval's script_restpost), which runs the system task after it.
     private static void AttachAndComplete(Token token, ContactProfile worker, Instance instance, Task review, string question, string fileName, string content)
     {
@@ -102,7 +102,7 @@ namespace Enterprise.Tests
       return DemoTenant.Rows("SELECT INSTANCE_STATE FROM INSTANCE WHERE INSTANCE_GUID = @g", "@g", DbType.Guid, instance.SID).Rows[0][0] as string;
     }
 
-    // 003 SaveDatabaseConnection: a MySql connection by its own connection string to the database plugin_data of
+    // MelreTix.Service SaveDatabaseConnection: a MySql connection by its own connection string to the database plugin_data of
     // the local MariaDB, with its table orders.
     private static DatabaseConnection OrdersDatabase(Token token, string marker)
     {
@@ -114,7 +114,7 @@ namespace Enterprise.Tests
       return connection;
     }
 
-    // 012 DatabasePull and 019 DatabasePush in one request: Pull reads an order by its code (a fixed parameter)
+    // DatabasePull and DatabasePush in one request: Pull reads an order by its code (a fixed parameter)
     // into two answers, by column name and by column number; Push writes a new order named after the request
     // (the Request's Name prefill). A second request whose statement names a missing table fails its Push task
     // with the database's error stored.
@@ -169,8 +169,8 @@ namespace Enterprise.Tests
       Assert.Equal("Started", State(failing));
     }
 
-    // 013 FTPPush: the file answer of the request's Review task is uploaded to the FTP server with the configured
-    // login and the task completes with its status; the site's folders are listed (script_restdiscover, as 003's
+    // FTPPush: the file answer of the request's Review task is uploaded to the FTP server with the configured
+    // login and the task completes with its status; the site's folders are listed (script_restdiscover, as MelreTix.Service's
     // discovery runs it). With a wrong password the upload fails and the task is Failed with the server's answer.
     [Fact]
     public void FtpPushUploadsTheRequestsAttachmentAndListsTheFoldersOrFailsOnAWrongPassword()
@@ -210,7 +210,7 @@ namespace Enterprise.Tests
       Assert.Contains("530", Stored(token, failed)["Error"]);
     }
 
-    // 036 UploadToSharePoint: the Review task's file answer is PUT into the SharePoint folder with the configured
+    // UploadToSharePoint: the Review task's file answer is PUT into the SharePoint folder with the configured
     // credentials; the stand-in stores it and the task completes. A refused credential leaves the task incomplete
     // (Started) with the server's refusal stored.
     [Fact]
@@ -254,7 +254,7 @@ namespace Enterprise.Tests
         return web.DownloadString(SoapService + "/tickets/" + id);
     }
 
-    // 026 WebService: the configured SOAP 1.1 message, the request's name merged in as a parameter (Request Name
+    // WebService: the configured SOAP 1.1 message, the request's name merged in as a parameter (Request Name
     // prefill), is posted to the help desk's Clarity_Submit; the reply's Ticket_ID and Status are mapped by
     // XPath into the task's data and the task completes.
     [Fact]
@@ -286,7 +286,7 @@ namespace Enterprise.Tests
       Assert.Contains("\"Task_SID\": \"" + called.SID + "\"", Ticket(mapped["Ticket ID"]));
     }
 
-    // 033 Remedy: a ticket opened by SOAP (remedy_* appSettings, the envelope of stubs/SoapService) from the
+    // Remedy: a ticket opened by SOAP (remedy_* appSettings, the envelope of stubs/SoapService) from the
     // configured summary and group, the requester's network id, the answers of the Review task (its file answer
     // as a link) and the request's comments; the stand-in creates it and the Ticket_ID is mapped into the task.
     [Fact]
@@ -386,7 +386,7 @@ namespace Enterprise.Tests
       return (string)new TaskEngine(token).ExecuteCoreServiceAction(new InstanceRecipientTask { BaseTask = task }, "iapi.attachment", key, "GET");
     }
 
-    // A form with the questions of the given labels (003 SaveForm, SaveQuestion); returns the questions' SIDs.
+    // A form with the questions of the given labels (MelreTix.Service SaveForm, SaveQuestion); returns the questions' SIDs.
     private static string[] OrderForm(Token token, string marker, out string formSid, params string[] labels)
     {
       var category = new Category(token) { Name = DemoTenant.Unique("Category") };
@@ -405,7 +405,7 @@ namespace Enterprise.Tests
 
     private static readonly string[][] Orders = { new[] { "Customer", "Amount" }, new[] { "Acme", "10" }, new[] { "Globex", "20" } };
 
-    // 023 ExcelImport: the ranges (sheet|TL|BR) of the task's workbook, read by ExcelDataReader, become the
+    // ExcelImport: the ranges (sheet|TL|BR) of the task's workbook, read by ExcelDataReader, become the
     // answers of the mapped form questions: a cell, and a column range joined by commas; the workbook is
     // recorded as the task's file.
     [Fact]
@@ -433,7 +433,7 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", State(instance));
     }
 
-    // 035 MultiProcessLaunch: one child request of the configured process per row of the workbook's first sheet
+    // MultiProcessLaunch: one child request of the configured process per row of the workbook's first sheet
     // (the header row skipped), named from its row ({sheet|A1|A1}), each with its row's mapped cell stored as the
     // answer of the receiving task's form question; the number launched is stored with the task.
     [Fact]

@@ -11,10 +11,10 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // Issue 16 (part A): task plug-ins doing their jobs as tasks of requests started from a DesignedProcess,
+  // Task plug-ins doing their jobs as tasks of requests started from a DesignedProcess,
   // configured through the task's settings as the design operations store them (iapi.configdata SET:
   // TaskEngine.UpdateTaskConfig), run through their templates by the engine (system tasks:
-  // script_systemexecute during Evaluate) or by the task inbox as 003 runs it (script_restdiscover when a
+  // script_systemexecute during Evaluate) or by the task inbox as MelreTix.Service runs it (script_restdiscover when a
   // task is opened, script_restpost when it is completed).
   public class PlugInJobTestsA
   {
@@ -27,7 +27,7 @@ namespace Enterprise.Tests
     private const string DynamicNotificationType = "b9a3ff29-93e7-4de4-b5cd-3f6fbf3407a0";
     private const string FormNotificationType = "a89e203e-6ef9-4f9f-bc06-b9ec425015ba";
 
-    // A new contact, signed in as 003's log-in does (Engine.NewContact's password is "x").
+    // A new contact, signed in as MelreTix.Service's log-in does (Engine.NewContact's password is "x").
     private static Token SignIn(Token token, string name, out ContactProfile contact)
     {
       contact = Engine.NewContact(token, name);
@@ -41,7 +41,7 @@ namespace Enterprise.Tests
       new TaskEngine(token).UpdateTaskConfig(task.SID, task.PlugInID, rows);
     }
 
-    // 003 SaveTaskNotification: the task's mail text and settings as the notification editor posts them.
+    // MelreTix.Service SaveTaskNotification: the task's mail text and settings as the notification editor posts them.
     private static void SaveNotification(Token token, Task task, string subject, string body)
     {
       new Task.TaskService(token).UpdateTaskNotification(new object[][] { new object[] { "SID", task.SID },
@@ -97,14 +97,14 @@ namespace Enterprise.Tests
       return new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(instance.SID).Single(t => t.TaskSID == task.SID);
     }
 
-    // 003 GetRecipientTaskDetail as the recipient opens the task: Select, then the task's script_restdiscover.
+    // MelreTix.Service GetRecipientTaskDetail as the recipient opens the task: Select, then the task's script_restdiscover.
     private static object Discover(Token recipient, InstanceRecipientTask assigned)
     {
       InstanceRecipientTask task = new InstanceRecipientTask.InstanceRecipientTaskService(recipient).Select(assigned.SID);
       return new TaskEngine(recipient).ExecTaskInEngine(task, new[] { new object[] { "script_restdiscover", null } }, TaskAction.Execute);
     }
 
-    // 003 CompleteTask as the recipient: Select, Open, then the task's script_restpost with the posted JSON.
+    // MelreTix.Service CompleteTask as the recipient: Select, Open, then the task's script_restpost with the posted JSON.
     private static object Complete(Token recipient, InstanceRecipientTask assigned, string json)
     {
       object posted = new StreamMessageConverter().ConvertStreamMessageToDictionary(new MemoryStream(Encoding.UTF8.GetBytes(json)));
@@ -127,7 +127,7 @@ namespace Enterprise.Tests
         .GroupBy(d => d.Label ?? d.Property).ToDictionary(g => g.Key, g => g.First().Value);
     }
 
-    // 016 Milestone: with no recipients the engine runs it (script_systemexecute) and the request gets the
+    // Milestone: with no recipients the engine runs it (script_systemexecute) and the request gets the
     // first configured milestone; with a recipient, the milestone the recipient picks (script_restpost).
     [Fact]
     public void MilestoneTasksGiveTheRequestTheFirstMilestoneWhenRunBySystemAndThePickedOneWhenChosen()
@@ -157,7 +157,7 @@ namespace Enterprise.Tests
       Assert.Equal("Build", Answers(token, instance, phase)["Milestone"]);
     }
 
-    // 010 GeneralNotification: the engine mails the task's recipients its notification (the text saved for
+    // GeneralNotification: the engine mails the task's recipients its notification (the text saved for
     // the task, which needs the notification row a task insert makes for this SystemWithNotification type)
     // and completes the task without waiting for them.
     [Fact]
@@ -182,7 +182,7 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", Request(instance)["INSTANCE_STATE"]);
     }
 
-    // 011 OpenURL: the URL the recipient's client opens (script_restdiscover) and the one stored when the
+    // OpenURL: the URL the recipient's client opens (script_restdiscover) and the one stored when the
     // task is completed (script_restpost) carry the mapped value URL-encoded for {Param}, raw for {!Param}.
     [Fact]
     public void AnOpenUrlTaskBuildsItsUrlWithTheParameterEncodedAndRaw()
@@ -212,7 +212,7 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", Request(instance)["INSTANCE_STATE"]);
     }
 
-    // 028 DataReceiver: its one setting, stored as the designer stores it, is what the plug-in reads in the
+    // DataReceiver: its one setting, stored as the designer stores it, is what the plug-in reads in the
     // engine when the waiting task is opened.
     [Fact]
     public void ADataReceiverReadsItsStoredSettingInTheEngine()
@@ -234,7 +234,7 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { new object[] { "ReceiverType", "Form" } }, (IEnumerable<object[]>)Discover(ownerToken, waiting));
     }
 
-    // 006 CommandLineRunner as the engine runs it: a process on this machine with the mapped value
+    // CommandLineRunner as the engine runs it: a process on this machine with the mapped value
     // substituted in its arguments.
     private static Instance RunCommand(Token token, string marker, string command, out Task run)
     {
@@ -274,7 +274,7 @@ namespace Enterprise.Tests
       Assert.Equal("Started", Request(instance)["INSTANCE_STATE"]);
     }
 
-    // 005 UserProfile's settings as its SaveSettings lays them out: the task settings on the first row,
+    // UserProfile's settings as its SaveSettings lays them out: the task settings on the first row,
     // one (profile field, answer of the form task) mapping per row.
     private static object[][] ProfileSettings(string completerOf, bool insert, bool makeOwner, string group, Task form, params string[] fieldAnswer)
     {
@@ -351,7 +351,7 @@ namespace Enterprise.Tests
       Assert.Equal(TaskState.Completed, Assigned(token, instance, update).TaskState);
     }
 
-    // 017 DynamicNotification's settings as its configuration screens post them: the general settings, then
+    // DynamicNotification's settings as its configuration screens post them: the general settings, then
     // every question of the form with the role picked for it: none for the name on the first row, which must
     // not hide the role of the e-mail question on the next.
     private static void NotificationSettings(Token token, Task task, Task form, Obvetro.Workflow.AppService.FormBuilder.Question[] questions, params object[] settings)
@@ -408,7 +408,7 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", Request(instance)["INSTANCE_STATE"]);
     }
 
-    // 031 FormNotification: the form's answers and the request's comments, in the body made from
+    // FormNotification: the form's answers and the request's comments, in the body made from
     // form_notification.xsl, mailed to the task's recipients.
     [Fact]
     public void AFormNotificationMailsTheFormsAnswersAndTheCommentsThroughItsStylesheet()

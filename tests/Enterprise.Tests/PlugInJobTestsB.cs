@@ -7,11 +7,11 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // Issue 16, part B: the task plug-ins 015 CustomGrid, 018 TaskAssigner, 030 FormAssigner, 038 DynamicAssigner,
-  // 039 ManageDataObject and 040 PickDataObject doing their jobs as tasks of requests started from a
+  // The task plug-ins CustomGrid, TaskAssigner, FormAssigner, DynamicAssigner,
+  // ManageDataObject and PickDataObject doing their jobs as tasks of requests started from a
   // DesignedProcess, configured as the design operations store task settings (iapi.configdata SET,
   // iapi.dynamicrecip SET) and run through their templates by the engine (script_systemexecute) or by the
-  // task inbox (003 ExecutePostTaskAction: Open, then the task's script with the posted rows).
+  // task inbox (MelreTix.Service ExecutePostTaskAction: Open, then the task's script with the posted rows).
   public class PlugInJobTestsB : IClassFixture<WebService>
   {
     private const string CustomGridType = "4264555f-6c68-4f76-b448-0ee124737b82";
@@ -43,7 +43,7 @@ namespace Enterprise.Tests
         .Single(t => t.TaskSID == task.SID && (t.TaskState == TaskState.Initialized || t.TaskState == TaskState.Started));
     }
 
-    // 003 ExecutePostTaskAction in Execute mode, as the task inbox posts a task's script with its rows: the
+    // MelreTix.Service ExecutePostTaskAction in Execute mode, as the task inbox posts a task's script with its rows: the
     // recipient's task opened, then the script run on it.
     private static object Post(ContactProfile recipient, InstanceRecipientTask assigned, string script, object[][] rows)
     {
@@ -59,7 +59,7 @@ namespace Enterprise.Tests
     }
 
     // The local database grid_demo (tables of each test named t_<marker>...), and a DATABASE_CONNECTION to it as
-    // 003 SaveDatabaseConnection stores it (a MySql connection by its own connection string).
+    // MelreTix.Service SaveDatabaseConnection stores it (a MySql connection by its own connection string).
     private static DatabaseConnection GridDatabase(Token token, string marker)
     {
       DemoTenant.Execute("CREATE DATABASE IF NOT EXISTS grid_demo");
@@ -80,7 +80,7 @@ namespace Enterprise.Tests
       engine.ExecuteCoreServiceAction(task, "iapi.taskstatus", "Completed", "SET");
     }
 
-    // A data object type as 003 SaveAndCreateDataObjectTable makes it: its table on the connection's database,
+    // A data object type as MelreTix.Service SaveAndCreateDataObjectTable makes it: its table on the connection's database,
     // with the columns every type has (<table>_GUID is the object's id, _NAME and _DESC are shown on forms).
     private static DataObjectType NewDataObjectType(Token token, string marker, DatabaseConnection connection)
     {
@@ -238,7 +238,7 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { red1.SID, red2.SID }.OrderBy(s => s), People(token, instance, work));
     }
 
-    // 039 and 040: a data object made from a request's answers, picked in a later task and set as the request's
+    // ManageDataObject and PickDataObject: a data object made from a request's answers, picked in a later task and set as the request's
     // object; then a second request edits it from its answer.
     [Fact]
     public void ADataObjectIsMadeFromAnswersPickedAsTheRequestsObjectAndEditedFromAnswers()

@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // Issue 16, the plug-ins 007 Approval, 024 LaunchRequest, 034 ChildProcess and 032 TaskScheduler doing their
-  // jobs as tasks of requests started by the engine from processes designed through 004's services.
+  // The plug-ins Approval, LaunchRequest, ChildProcess and TaskScheduler doing their
+  // jobs as tasks of requests started by the engine from processes designed through Obvetro.Workflow.AppService's services.
   public class PlugInJobTestsC
   {
     private const string LaunchRequestType = "30baf3f9-59a2-4288-a1ce-e139447ff39e"; // plugins/LaunchRequest/task_launchrequest.xml
@@ -20,7 +20,7 @@ namespace Enterprise.Tests
     private const string TaskSchedulerType = "786edbd7-3ccd-42cf-82da-1ac265f7132d"; // plugins/TaskScheduler/task_taskscheduler.xml
 
 
-    // 003 CompleteTask / ExecuteTask as the recipient: the task selected and opened, then the named script of its
+    // MelreTix.Service CompleteTask / ExecuteTask as the recipient: the task selected and opened, then the named script of its
     // template run in the engine with the posted data.
     private static object Run(ContactProfile recipient, InstanceRecipientTask assigned, string script, object posted)
     {
@@ -31,7 +31,7 @@ namespace Enterprise.Tests
       return new TaskEngine(token).ExecTaskInEngine(task, new[] { new object[] { script, posted } }, TaskAction.Execute);
     }
 
-    // The body of 003 CompleteTask as its StreamMessageConverter reads it.
+    // The body of MelreTix.Service CompleteTask as its StreamMessageConverter reads it.
     private static object Posted(string json)
     {
       return new StreamMessageConverter().ConvertStreamMessageToDictionary(new MemoryStream(Encoding.UTF8.GetBytes(json)));
@@ -63,7 +63,7 @@ namespace Enterprise.Tests
 
 
     // 007: the approver's choice completes the task and picks its branch; with RequireComments Required or Optional
-    // (Approval.SaveOptions' key) the inbox's post (003 CompleteTask, script_restpost) saves the comment posted beside
+    // (Approval.SaveOptions' key) the inbox's post (MelreTix.Service CompleteTask, script_restpost) saves the comment posted beside
     // the choice, and with Optional a choice posted without one completes the task too.
     [Fact]
     public void AnInboxChoiceWithItsCommentCompletesTheApprovalAndPicksItsBranch()
@@ -115,7 +115,7 @@ namespace Enterprise.Tests
 
     // 024: a Launch Request task starts a request of another process with the answers of the form it names
     // (FormContainingData, passed by PassFormData and stored on the launch task), which the child's receiving task
-    // (FormReceivingData) is prefilled from ("2": its parent's data, 003 GetTaskPrefillValuesByPriority as the
+    // (FormReceivingData) is prefilled from ("2": its parent's data, MelreTix.Service GetTaskPrefillValuesByPriority as the
     // task opens); with TaskCompletesWhen 0 the launch task completes at once and the parent request moves on.
     [Fact]
     public void ALaunchedRequestStartsWithThePassedAnswersAndTheLaunchTaskCompletesAtOnce()
@@ -164,7 +164,7 @@ namespace Enterprise.Tests
 
     // 034: a Child Process task (its Process ID, as ChildProcess.SaveSettings stores it) runs the other process
     // inside the same request: the transition into it leads to the child process's start task, the child's tasks
-    // are tasks of this request, and the task drawn after the Child Process task (003 AddTransition: from the child
+    // are tasks of this request, and the task drawn after the Child Process task (MelreTix.Service AddTransition: from the child
     // process's end task, "do nothing" until its rule says when) starts when the child's end is completed, then the
     // request completes at its own end.
     [Fact]
@@ -206,7 +206,7 @@ namespace Enterprise.Tests
       Assert.Equal("Completed", RequestState(request.SID));
     }
 
-    // 003 CreateTask without a source: the task alone.
+    // MelreTix.Service CreateTask without a source: the task alone.
     private static Task NewTask(Token token, DesignedProcess design, string name)
     {
       var task = new Task { Name = name, TaskTypeSID = DesignedProcess.ApprovalType, ProcessID = design.Process.SID, StyleTemplate = design.Process.StyleTemplate,
@@ -214,7 +214,7 @@ namespace Enterprise.Tests
       return new Task.TaskService(token).Insert(task, true);
     }
 
-    // 003 SaveAdminGraph's AddTransition from a Child Process task: the transition leaves the child process's end
+    // MelreTix.Service SaveAdminGraph's AddTransition from a Child Process task: the transition leaves the child process's end
     // task (GetChildProcessEndTask), with the Child Process task as its parent source.
     private static void ConnectFrom(Token token, Task childProcessTask, Task target)
     {

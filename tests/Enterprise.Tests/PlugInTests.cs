@@ -11,7 +11,7 @@ using Xunit;
 namespace Enterprise.Tests
 {
   // The task templates that the build copies with the plug-ins to plugins/ (plugins_path), as the
-  // engine (004 TaskEngine) loads them. Task types are cached in AppDomain data "task_types" for the
+  // engine (Obvetro.Workflow.AppService TaskEngine) loads them. Task types are cached in AppDomain data "task_types" for the
   // whole test process, so every test here reads the same mappings.
   public class PlugInTests
   {
@@ -39,7 +39,7 @@ namespace Enterprise.Tests
       Assert.NotNull(mappings);
       Assert.Equal(templates.Length, mappings.Count(m => m.TaskType.Language == CodeLanguage.CSharp));
       Assert.Equal(mappings.Count, mappings.Select(m => m.SID.ToLowerInvariant()).Distinct().Count());
-      // Task types the code names by SID (004 Instance*.cs, License.cs free tier, 029 Constants).
+      // Task types the code names by SID (Obvetro.Workflow.AppService Instance*.cs, License.cs free tier, Obvetro.Common Constants).
       Assert.Equal("GeneralNotification", mappings.Single(m => m.SID.Equals("5FF9C103-405E-4A30-82BE-35BAADC8675F", StringComparison.OrdinalIgnoreCase)).RuntimeObject);
       Assert.Equal("FormAssigner", mappings.Single(m => m.SID == "e5407240-ba69-4a5d-a0a2-638e09ff6158").RuntimeObject);
       Assert.Equal("DynamicAssigner", mappings.Single(m => m.SID == "a07fe9c4-be8b-4435-acc0-936ed7c0efdf").RuntimeObject);

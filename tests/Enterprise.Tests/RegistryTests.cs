@@ -10,7 +10,7 @@ namespace Enterprise.Tests
 {
   // The plug-in registry (E10). The engine's task types come from the templates (TaskEngine, see
   // PlugInTests); the task types offered to the designer are the TASK_TYPE rows (TaskTypeService,
-  // licence-filtered) that also have a template (003 GetTaskTypes). TASK_TYPE rows are written only by
+  // licence-filtered) that also have a template (MelreTix.Service GetTaskTypes). TASK_TYPE rows are written only by
   // PlugInLoaderService.RefreshPlugIns, through TaskTypeService Insert/Update/IsMarkedDeleted/UnDelete.
   public class RegistryTests
   {

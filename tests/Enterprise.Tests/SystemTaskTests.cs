@@ -71,7 +71,7 @@ namespace Enterprise.Tests
     }
 
     // A started request of Start -> Approve -> End whose Approve task is the approver's, opened as
-    // 003 CompleteTask opens it before running the task's scripts.
+    // MelreTix.Service CompleteTask opens it before running the task's scripts.
     private static InstanceRecipientTask OpenedTask(Token token, string marker, out Instance instance)
     {
       ContactProfile approver = Engine.NewContact(token, marker.Replace("Api", "Approver"));
@@ -144,7 +144,7 @@ namespace Enterprise.Tests
       Assert.Equal(new object[] { 1, 2 }, new[] { engine.ExecuteCoreServiceAction(irt, "iapi.nextsequence", sequence, "GET"),
         engine.ExecuteCoreServiceAction(irt, "iapi.nextsequence", sequence, "GET") });
 
-      // 003 SaveDatabaseConnection: a MySql connection by its own connection string, here to the consumers database.
+      // MelreTix.Service SaveDatabaseConnection: a MySql connection by its own connection string, here to the consumers database.
       var connection = new DatabaseConnection(token) { Name = marker, DBProvider = "MySql", UseCustomConnString = "Yes", DBUserName = "app", DBPassword = "app",
         CustomConnString = "Server=127.0.0.1;Port=3307;Database=consumers;Uid=app;Pwd=app;SslMode=None" };
       new DatabaseConnectionService(token).Insert(connection);

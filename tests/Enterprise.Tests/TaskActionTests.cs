@@ -12,7 +12,7 @@ namespace Enterprise.Tests
 {
   // E6: completing, cancelling and reassigning tasks of requests started by the engine, the
   // milestone a completed task sets on its request, and a child request whose completion completes
-  // the parent's task. Each step calls 004 as the web service (003) does.
+  // the parent's task. Each step calls Obvetro.Workflow.AppService as the web service (MelreTix.Service) does.
   public class TaskActionTests
   {
     private const string LaunchRequestType = "30baf3f9-59a2-4288-a1ce-e139447ff39e"; // plugins/LaunchRequest/task_launchrequest.xml
@@ -40,7 +40,7 @@ namespace Enterprise.Tests
       return design;
     }
 
-    // 003 CompleteTask: the posted body read by StreamMessageConverter, the task opened (only a
+    // MelreTix.Service CompleteTask: the posted body read by StreamMessageConverter, the task opened (only a
     // configured task, i.e. one with task attributes, as the recipient task's view counts them), then
     // the template's script_restpost run in the engine.
     private static object CompleteTask(Token token, string irtSid, string body)
@@ -78,7 +78,7 @@ namespace Enterprise.Tests
     }
 
     // Completing an Approval task with the posted choice writes the answer as the task's data,
-    // completes the task, and moves the request on to its end; the task's milestone (003
+    // completes the task, and moves the request on to its end; the task's milestone (MelreTix.Service
     // SaveTaskDetail: SetMilestone, MilestoneText) is set on the request as the task completes.
     [Fact]
     public void CompletingAnApprovalTaskWritesTheChoiceSetsTheMilestoneAndCompletesTheRequest()
@@ -103,7 +103,7 @@ namespace Enterprise.Tests
       Assert.Equal(new object[] { "Completed", "Approved " + marker }, Request(instance.SID));
     }
 
-    // 003 CancelRequest: the request cancelled with its milestone, then its open tasks ended
+    // MelreTix.Service CancelRequest: the request cancelled with its milestone, then its open tasks ended
     // (InstanceService.CancelAllOutstandingTasks of InstanceTaskService.SelectOpen).
     [Fact]
     public void CancellingARequestCancelsItAndEndsItsOpenTasks()
@@ -137,7 +137,7 @@ namespace Enterprise.Tests
       Assert.Equal("6380", System.Configuration.ConfigurationManager.AppSettings["redis_port"]);
     }
 
-    // 003 ReassignTask: the task leaves its recipient (Reassigned) and a new task of the same
+    // MelreTix.Service ReassignTask: the task leaves its recipient (Reassigned) and a new task of the same
     // instance task is given to the other user, who is mailed the task's notification.
     [Fact]
     public void ReassigningATaskGivesItToTheOtherUserAndMailsThem()
@@ -190,7 +190,7 @@ namespace Enterprise.Tests
         service.ListFromInstance(instance.SID).Select(t => t.UserSID + " " + t.TaskState).OrderBy(s => s));
     }
 
-    // A child request launched from a task (024 LaunchRequest: iapi.launchrequest, then
+    // A child request launched from a task (LaunchRequest: iapi.launchrequest, then
     // iapi.evaluateinstance), with TaskCompletesWhen 1: the parent's task stays open while the child
     // runs, and completes when the child request completes (NotifyParentsChildrenAndTaskOfCompletion
     // runs the task's script_completetaskafterprocess).

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // P1, the task processor (020): one pass of ObvetroService.timer_Elapsed, the handler its timer runs, in
+  // P1, the task processor (Obvetro.Workflow.WindowsTaskProcessor): one pass of ObvetroService.timer_Elapsed, the handler its timer runs, in
   // this process, over requests started through the engine. First with the tenants as the pass loads them from
   // the database (demo has no licence, so it is left alone), then with demo licensed by the test (DemoTenant).
   public class TaskProcessorTests
@@ -61,7 +61,7 @@ namespace Enterprise.Tests
       var scheduling = new DesignedProcess(token, marker + " scheduled");
       Task schedule = scheduling.AddTask("Schedule " + marker, "786edbd7-3ccd-42cf-82da-1ac265f7132d", scheduling.Start);
       Task followUp = scheduling.AddTask("Follow-up " + marker, DesignedProcess.ApprovalType, schedule);
-      Engine.WhenCompleted(token, followUp); // 003 UpdateRule: Follow-up starts when Schedule completes
+      Engine.WhenCompleted(token, followUp); // MelreTix.Service UpdateRule: Follow-up starts when Schedule completes
       scheduling.Connect(followUp, scheduling.End);
       scheduling.AddRecipients(schedule, DesignedProcess.User(worker));
       scheduling.AddRecipients(followUp, DesignedProcess.User(worker));
@@ -69,7 +69,7 @@ namespace Enterprise.Tests
         new[] { new object[] { "Task Scheduled", "NameOfScheduledTask" }, new object[] { followUp.SID, "Follow-up" } });
       scheduling.Publish();
       Instance scheduled = Engine.Start(token, scheduling.Process, "Scheduled " + marker, out _);
-      // 003 ExecuteTask as the worker: the task's script_restpost with the picked [date, hour, AM/PM, zone].
+      // MelreTix.Service ExecuteTask as the worker: the task's script_restpost with the picked [date, hour, AM/PM, zone].
       Token workerToken = Engine.SignIn(worker);
       InstanceRecipientTask scheduler = new InstanceRecipientTask.InstanceRecipientTaskService(workerToken).Select(Assigned(token, scheduled, schedule).SID);
       new TaskEngine(workerToken).ExecTaskInEngine(scheduler, new[] { new object[] { "script_restpost",

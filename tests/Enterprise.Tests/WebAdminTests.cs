@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // The web service's administration jobs W19-W23 over HTTP (issue 15): e-mail monitors, system settings and updates,
+  // The web service's administration jobs W19-W23 over HTTP: e-mail monitors, system settings and updates,
   // the business calendar, localisation and navigation, search.
   public class WebAdminTests : IClassFixture<WebService>
   {

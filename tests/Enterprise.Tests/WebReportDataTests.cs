@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // Web service jobs W16 reports, W17 dashboards and W18 data objects (issue 15), over HTTP as callers use them.
+  // Web service jobs W16 reports, W17 dashboards and W18 data objects, over HTTP as callers use them.
   public class WebReportDataTests : IClassFixture<WebService>
   {
     // A published process with a request of each requester, named "<name> 0", "<name> 1"...

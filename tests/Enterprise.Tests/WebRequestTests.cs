@@ -11,7 +11,7 @@ using Xunit;
 namespace Enterprise.Tests
 {
   // Web service jobs W9 (start a request), W12 (task inbox and completion) and W13 (request tracking and admin) over
-  // HTTP, on processes designed through 004 as the engine tests design them.
+  // HTTP, on processes designed through Obvetro.Workflow.AppService as the engine tests design them.
   public class WebRequestTests : IClassFixture<WebService>
   {
     // Start -> Request (the requester's own Approval, dynamic recipient Requestor) -> Approve (the approver's) -> End;
@@ -115,7 +115,7 @@ namespace Enterprise.Tests
       string marker = DemoTenant.Unique("Inbox");
       var flow = new Flow(token, marker.Replace(" ", ""), new KeyValuePair<string, string>("AllowEmail", "Yes"));
       ContactProfile colleague = WebServiceTests.NewUser(token, marker.Replace(" ", "") + "Colleague");
-      // The approval's mail carries the link of its Approve choice (003 SaveTaskNotification; the link needs the
+      // The approval's mail carries the link of its Approve choice (MelreTix.Service SaveTaskNotification; the link needs the
       // tenant's ServiceURL, set in this process only).
       string approveChoice = new TaskAttributeService(token).List(flow.Approve.SID, null).Single(a => a.KeyID == "Approval" && a.Value == "Approve").SID;
       new Task.TaskService(token).UpdateTaskNotification(new object[][] { new object[] { "SID", flow.Approve.SID },

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-  // The web service (003) opened in this process by its own start (Program.Open, appSetting service_address), after
+  // The web service (MelreTix.Service) opened in this process by its own start (Program.Open, appSetting service_address), after
   // the demo tenant is licensed here: the service reads its tenants from this process's cache.
   public sealed class WebService : IDisposable
   {
@@ -179,7 +179,7 @@ namespace Enterprise.Tests
     private const string RootCategory = "BB6CB26B-D179-4763-B2CB-69D107DFD1D8";
 
     // A user in a role of its own that grants every permission on every object type across the root category, as
-    // the tenant's administrators hold it; made through RoleService as 003's role operations make roles.
+    // the tenant's administrators hold it; made through RoleService as MelreTix.Service's role operations make roles.
     internal static ContactProfile NewAdmin(Token token, string name)
     {
       ContactProfile admin = NewUser(token, name);
@@ -227,7 +227,7 @@ namespace Enterprise.Tests
       Caller.Reply refused = caller.SignIn(user.UserName, "wrong");
       Assert.Equal(401, refused.Status);
       Assert.Equal("Invalid user name or password.", refused.Error);
-      // A tenant that is not loaded (no licence) refuses the sign-in as 004 does every other (null), not by throwing.
+      // A tenant that is not loaded (no licence) refuses the sign-in as Obvetro.Workflow.AppService does every other (null), not by throwing.
       Assert.Null(new Token.SecurityService().Authenticate(user.UserName, Password, "unlicensed", AuthenticationType.Database));
 
       // request token, its verifier, authenticate, exchange; a signed call as the user; log-out, then refused.

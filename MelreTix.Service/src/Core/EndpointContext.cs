@@ -4,7 +4,7 @@ namespace MelreTix.Service.Core
 {
     /// <summary>
     /// Endpoint access levels: bit indexes into a restricted OAuth token's Permissions, which
-    /// 004 OAuthService.GenerateRestrictedAccessToken sets from Constants.EndpointAccess numbers.
+    /// Obvetro.Workflow.AppService OAuthService.GenerateRestrictedAccessToken sets from Constants.EndpointAccess numbers.
     /// The pairing follows the tokens the code makes and the endpoints they must reach: the
     /// tokens of mailed file links and of the plug-ins' FileAccessToken (ATTACHMENT_ENDPOINT) open
     /// files/streamexternal, whose only level is GuestUser; guest tokens (GUEST_ENDPOINT) reach the

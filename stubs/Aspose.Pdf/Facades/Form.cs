@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Pdf.Facades.Form of the paid Aspose.Pdf library (not servable here): the
-// AcroForm members that 021 PDFGenerator calls (field names and kinds, filling, images,
+// AcroForm members that PDFGenerator calls (field names and kinds, filling, images,
 // flattening, saving), done with PDFsharp (MIT). XFA-only forms (no AcroForm fields) have no
 // fields here.
 using System;

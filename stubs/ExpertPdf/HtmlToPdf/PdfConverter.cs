@@ -1,5 +1,5 @@
 // Stand-in for ExpertPdf.HtmlToPdf.PdfConverter of the paid ExpertPdf library (not servable here),
-// with just the members that 003 calls (ExportFormPDF, TransformRequestPDF). The HTML is written to
+// with just the members that MelreTix.Service calls (ExportFormPDF, TransformRequestPDF). The HTML is written to
 // a temporary file and turned into PDF by Debian's wkhtmltopdf, or by headless chromium when
 // wkhtmltopdf is not on the PATH. Neither needs a licence, so the licence key is kept and unused.
 using System;
