@@ -271,7 +271,6 @@ namespace Obvetro.Workflow.AppService
             {
                 fromSQL += "(" + this.DerivedTableStatement + ") derived\n";
             }
-            int fieldCnt = 0;
             List<FieldMapping> selectAliasFlds = selectFields.Where(sf => sf.AliasMatches.Count > 0).ToList();
 
             _applyGroupBy = selectAliasFlds.Exists(sf => sf.IsAggregate) || ManualAggregates != null;
@@ -347,16 +346,13 @@ namespace Obvetro.Workflow.AppService
                     field == "INSTANCE_RECIPIENT_TASK.END_DATE" && arSelects.Contains("INSTANCE_RECIPIENT_TASK.END_DATE \"END_DATE\""))
                     field = "INSTANCE_RECIPIENT_TASK.END_DATE \"END_DATE2\"";
 
-                bool commaOutput = false;
                 if (!arSelects.Contains(field))
                 {
                     if (arSelects.Count > 0)
                         sbQuery.AppendLine(",");
                     arSelects.Add(field);
                     sbQuery.Append(field);
-                    commaOutput = true;
                 }
-                fieldCnt++;
             });
             _selectAliases = selectAliasFlds;
             sbQuery.AppendLine();
