@@ -321,35 +321,6 @@ namespace Enterprise.Tests
       Assert.Contains("/files/streamexternal/?owner_sid=" + instance.SID + "&object_sid=" + answer, ticket);
     }
 
-    // 035: a blank row among the workbook's rows launches no request.
-    [Fact]
-    public void MultiProcessLaunchStartsNoRequestForABlankRow()
-    {
-      Token token = DemoTenant.Token();
-      string marker = DemoTenant.Unique("MultiLaunch");
-      string amount = OrderForm(token, marker, out string formSid, "Amount")[0];
-      var child = new DesignedProcess(token, marker + " child");
-      Task order = child.AddTask("Order", DesignedProcess.ApprovalType, child.Start);
-      child.Connect(order, child.End);
-      child.AddRecipients(order, DesignedProcess.User(Engine.NewContact(token, marker.Replace("MultiLaunch", "Worker"))));
-      Configure(token, order, new[] { "Form ID" }, new object[] { formSid });
-      child.Publish();
-      var design = new DesignedProcess(token, marker);
-      Task launch = design.AddTask("Launch", MultiProcessLaunchType, design.Start);
-      design.Connect(launch, design.End);
-      string workbook = TaskWorkbook(token, launch, Orders[0], Orders[1], new string[0], Orders[2]);
-      Configure(token, launch, new[] { "ProcessSID", "RequestName", "FormReceivingData", "SampleSpreadsheetSID", "LaunchClient", "LaunchRequester",
-          "SkipFirstRow", "Sheets", "Coordinates", "Question ID" },
-        new object[] { child.Process.SID, "Order {Sheet1$|A1|A1} " + marker, order.SID, workbook, "1", "2", "Yes", "Sheet1$", "Sheet1$|B1|B1", amount });
-      design.Publish();
-
-      Instance instance = Engine.Start(token, design.Process, marker, out _);
-
-      InstanceRecipientTask launched = RecipientTask(token, instance, launch);
-      Assert.True(launched.TaskState == TaskState.Completed, Trace(token, instance, design));
-      Assert.Equal("2", Stored(token, launched)["Number of requests launched"]);
-    }
-
     // A workbook of one sheet, Sheet1, with the rows given (all cells inline strings), as an .xlsx file.
     private static void Workbook(string path, params string[][] rows)
     {
@@ -452,7 +423,8 @@ namespace Enterprise.Tests
       var design = new DesignedProcess(token, marker);
       Task launch = design.AddTask("Launch", MultiProcessLaunchType, design.Start);
       design.Connect(launch, design.End);
-      string workbook = TaskWorkbook(token, launch, Orders);
+      // A blank row among the rows launches no request.
+      string workbook = TaskWorkbook(token, launch, Orders[0], Orders[1], new string[0], Orders[2]);
       Configure(token, launch, new[] { "ProcessSID", "RequestName", "FormReceivingData", "SampleSpreadsheetSID", "LaunchClient", "LaunchRequester",
           "SkipFirstRow", "Sheets", "Coordinates", "Question ID" },
         new object[] { child.Process.SID, "Order {Sheet1$|A1|A1} " + marker, order.SID, workbook, "1", "2", "Yes", "Sheet1$", "Sheet1$|B1|B1", amount });

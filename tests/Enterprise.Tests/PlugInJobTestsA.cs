@@ -308,7 +308,8 @@ namespace Enterprise.Tests
       design.AddRecipients(form, DesignedProcess.User(applicant));
       Configure(token, create, ProfileSettings(null, true, true, group.SID, form,
         "UserName", "login", "NameFirst", "first", "NameLast", "last", "Email", "mail", "Password", "secret"));
-      Configure(token, update, ProfileSettings(form.SID, false, false, null, form, "Phone", "phone"));
+      // The department is mapped but left blank on the form, which must not stop the update.
+      Configure(token, update, ProfileSettings(form.SID, false, false, null, form, "Phone", "phone", "Department", "department"));
       design.Publish();
       Instance instance = Engine.Start(token, design.Process, marker, out _);
 
@@ -324,31 +325,6 @@ namespace Enterprise.Tests
       Assert.Equal(hired.Name, Answers(token, instance, create)["User Updated"]);
       Assert.Equal(new[] { TaskState.Completed, TaskState.Completed }, new[] { Assigned(token, instance, create).TaskState, Assigned(token, instance, update).TaskState });
       Assert.Equal("Completed", Request(instance)["INSTANCE_STATE"]);
-    }
-
-    // 005: a mapped answer left blank on the form (here the department) does not stop the update of the
-    // completer's profile.
-    [Fact]
-    public void UserProfileTaskUpdatesTheCompleterWhenAMappedAnswerIsLeftBlank()
-    {
-      Token token = DemoTenant.Token();
-      string marker = DemoTenant.Unique("Blank");
-      string id = marker.Split(' ')[1];
-      Token applicantToken = SignIn(token, "Applicant" + id, out ContactProfile applicant);
-      var design = new DesignedProcess(token, marker);
-      Task form = design.AddTask("Form", DesignedProcess.ApprovalType, design.Start);
-      Task update = design.AddTask("Update profile", UserProfileType, form);
-      Engine.WhenCompleted(token, update);
-      design.Connect(update, design.End);
-      design.AddRecipients(form, DesignedProcess.User(applicant));
-      Configure(token, update, ProfileSettings(form.SID, false, false, null, form, "Phone", "phone", "Department", "department"));
-      design.Publish();
-      Instance instance = Engine.Start(token, design.Process, marker, out _);
-
-      Answer(applicantToken, Assigned(token, instance, form), Named("phone", "555-" + id));
-
-      Assert.Equal("555-" + id, ((ContactProfile)new Contact.ContactService(token).SelectDetail(applicant.SID)[0]).Phone);
-      Assert.Equal(TaskState.Completed, Assigned(token, instance, update).TaskState);
     }
 
     // DynamicNotification's settings as its configuration screens post them: the general settings, then
