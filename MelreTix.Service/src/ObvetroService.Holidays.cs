@@ -76,7 +76,7 @@ namespace MelreTix.Service
             }
             else
             {
-                if (bizhours.CheckPermissions(ObjectType.Holiday, PermissionType.Edit))
+                if (bizhours.CheckPermissions(ObjectType.Holiday, holiday.SID, PermissionType.Edit))
                     hol = bizhours.UpdateHoliday(MelreTix.Service.Contracts.Holiday.Converter.Export(holiday));
                 else
                     throw new Exception("Permission to update denied");
@@ -98,7 +98,7 @@ namespace MelreTix.Service
 
             if (hol != null)
             {
-                if (Convert.ToBoolean(bizhours.CheckPermissions(ObjectType.Holiday, PermissionType.Delete)))
+                if (Convert.ToBoolean(bizhours.CheckPermissions(ObjectType.Holiday, hol.SID, PermissionType.Delete)))
                     re = bizhours.DeleteHoliday(hol);
                 else
                     throw new Exception("Permission to delete denied");
