@@ -168,7 +168,7 @@ namespace MelreTix.Service
             {
                 throw new Exception("Object not found");
             }
-            else if ((emonitor.ObjectPermissions & (int)PermissionType.ViewConfig) != (int)PermissionType.ViewConfig)
+            else if ((emonitor.ObjectPermissions & (int)PermissionType.Delete) != (int)PermissionType.Delete)
             {
                 throw new Exception("Permission denied");
             }
@@ -184,6 +184,14 @@ namespace MelreTix.Service
         {
             EmailMonitorService service = new EmailMonitorService(_userToken);
             Obvetro.Workflow.AppService.EmailMonitor emonitor = service.Select(sid);
+            if (emonitor == null)
+            {
+                throw new Exception("Object not found");
+            }
+            else if ((emonitor.ObjectPermissions & (int)PermissionType.Run) != (int)PermissionType.Run)
+            {
+                throw new Exception("Permission denied");
+            }
             return service.ProcessAllEmails(emonitor);
         }
 
@@ -267,6 +275,10 @@ namespace MelreTix.Service
             AttachmentService service = new AttachmentService(_userToken);
             string tempStPath = service.TempStoragePath;
             List<String[]> fileData = new List<string[]>();
+            if (!IsWithinFolder(tempStPath, Path.Combine(tempStPath, key)))
+            {
+                throw new ArgumentException("Invalid file key");
+            }
 
             if (File.Exists(Path.Combine(tempStPath, key)))
             {
@@ -285,6 +297,10 @@ namespace MelreTix.Service
 
             if (!String.IsNullOrEmpty(moveTo))
             {
+                if (moveTo != Path.GetFileName(moveTo))
+                {
+                    throw new ArgumentException("Invalid location");
+                }
                 string networkPath = ConfigurationManager.AppSettings[moveTo.ToLower() + "_path"]
                     ?? System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, moveTo.ToLower());
                 networkPath = networkPath + service.StorageDelimeter + _userToken.DataID;
