@@ -94,9 +94,13 @@ namespace MelreTix.Service
                 Obvetro.Workflow.AppService.FormBuilder.Question insertQuestion = (Obvetro.Workflow.AppService.FormBuilder.Question)service.Insert(Contracts.Question.Converter.Export(question));
                 question = Contracts.Question.Converter.Import(service.Select(insertQuestion.SID)[0]);
             }
-            else
+            else if (service.CheckPermissions(ObjectType.Form, PermissionType.Edit))
             {
                 service.Update(Contracts.Question.Converter.Export(question));
+            }
+            else
+            {
+                throw new Exception("Permisssion to update denied");
             }
 
             return question;
@@ -284,6 +288,11 @@ namespace MelreTix.Service
 
                 if (existingReport != null)
                 {
+                    if (!service.CheckPermissions(ObjectType.Report, existingReport.SID, PermissionType.ViewConfig) && !service.CheckPermissions(ObjectType.Report, existingReport.CategorySID, PermissionType.ViewConfig))
+                    {
+                        throw new Exception("Permission to view denied");
+                    }
+
                     report.ReportType = existingReport.ReportType;
                     report.DataType = existingReport.DataType;
                     report.Description = existingReport.Description;
@@ -387,7 +396,7 @@ namespace MelreTix.Service
             else
             {
                 if (service.CheckPermissions(ObjectType.Report, report.SID, PermissionType.Edit) ||
-                    service.CheckPermissions(ObjectType.Report, report.CategorySID, PermissionType.Edit))
+                    service.CheckPermissions(ObjectType.Report, service.Select(report.SID, true).CategorySID, PermissionType.Edit))
                 {
                     wfReport = service.Update(Contracts.Report.Converter.Export(report), properties != null ? properties.Split(',') : null);
                 }
