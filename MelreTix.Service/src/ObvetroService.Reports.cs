@@ -259,18 +259,18 @@ namespace MelreTix.Service
 
             var filterSvc = new FilterSvc.Service(_userToken);
 
+            //Grab the report
+            var rpt = filterSvc.Select(sReportSID);
+
+            //CHECK FOR PERMISSIONS to user EXEC query configuration
+            if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Run) &&
+                !filterSvc.CheckPermissions(ObjectType.Report, rpt.CategorySID, PermissionType.Run))
+            {
+                throw new Exception("Permission to run denied");
+            }
+
             if(string.IsNullOrEmpty(sObjectType))
             {
-                //Grab the report
-                var rpt = filterSvc.Select(sReportSID);
-
-                //CHECK FOR PERMISSIONS to user EXEC query configuration
-                if (!filterSvc.CheckPermissions(ObjectType.Report, sReportSID, PermissionType.Run) &&
-                    !filterSvc.CheckPermissions(ObjectType.Report, rpt.CategorySID, PermissionType.Run))
-                {
-                    throw new Exception("Permission to run denied");
-                }
-
                 filterSvc.GeneratingChart = bForChart;
             }
 
