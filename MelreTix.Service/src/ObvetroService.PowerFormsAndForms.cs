@@ -121,7 +121,7 @@ namespace MelreTix.Service
 
 			if (pf == null)
 				throw new Exception("Object not found");
-			else if ((pf.ObjectPermissions & 1) != 1)
+			else if ((pf.ObjectPermissions & (int)PermissionType.Delete) != (int)PermissionType.Delete)
 				throw new Exception("Permission denied");
 			else
 			{
@@ -146,7 +146,11 @@ namespace MelreTix.Service
 			{
 				Obvetro.Workflow.AppService.PowerForm.PowerFormService service = new Obvetro.Workflow.AppService.PowerForm.PowerFormService(this._userToken);
 
-				if (setting_name.Equals("PowerFormType", StringComparison.InvariantCultureIgnoreCase))
+				if (!service.CheckPermissions(ObjectType.PowerForm, service.Select(sid)?.CategorySID, PermissionType.Edit))
+				{
+					throw new Exception("You do not have permission to update power forms");
+				}
+				else if (setting_name.Equals("PowerFormType", StringComparison.InvariantCultureIgnoreCase))
 				{
 					object[][] inParams = new object[][] { new object[] { "SID", sid }, new object[] { "PowerFormType", value } };
 					return PowerForm.Converter.Import(service.UpdatePowerFormDetail(inParams));
