@@ -78,6 +78,7 @@ namespace MelreTix.Service
             {
                 c.DBPassword = string.Empty;
                 c.DBUserName = string.Empty;
+                c.CustomConnString = string.Empty;
                 c.Server = string.Empty;
             });
 
