@@ -224,8 +224,9 @@ namespace MelreTix.Service
             }
 
             // Launch tasks go in at index 2, after the header row at 0 and the first non-launch
-            // row at 1. This depends on the non-launch rows having been added first.
-            lstTasks.InsertRange(2, filtered.Select(t => new object[]{
+            // row at 1 (after the header alone when there is no non-launch row). This depends on
+            // the non-launch rows having been added first.
+            lstTasks.InsertRange(Math.Min(2, lstTasks.Count), filtered.Select(t => new object[]{
                     t.SID, t.ID, t.Name, 
                     (t.PersistentTask ? t.TaskTypeName + 
                         " (Request Record)" : t.TaskTypeName), 
