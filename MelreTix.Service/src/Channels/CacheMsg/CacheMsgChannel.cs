@@ -110,8 +110,10 @@ namespace MelreTix.Service.Channels.CacheMsg {
 
                 MsgCacheService client = new MsgCacheService((Obvetro.Workflow.AppService.Token)message.Properties["iapi_user_token"]);
 
-                //just do a redirect back to the client with the cache ID in the URL
-                if (endpointSettings.Access == EndpointAccessible.ByUser && message.Properties.ContainsKey("iapi_rdir") && message.Properties["iapi_rdir"] != null) {
+                //just do a redirect back to the client with the cache ID in the URL, on the host the message came to
+                Uri redirectUri;
+                if (endpointSettings.Access == EndpointAccessible.ByUser && message.Properties.ContainsKey("iapi_rdir") && message.Properties["iapi_rdir"] != null
+                    && Uri.TryCreate(new Uri(iapiCep), (String)message.Properties["iapi_rdir"], out redirectUri) && redirectUri.Host == new Uri(iapiCep).Host) {
                     String cacheId = client.CacheMessage(msg);
 
                     String redirectUrl = (String)message.Properties["iapi_rdir"];
