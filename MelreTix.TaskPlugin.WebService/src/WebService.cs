@@ -531,7 +531,7 @@ public class WebService : Task_Base
         foreach (string param in parameters.Keys)
         {
             // need to escape parameter values first
-            mergedContent = mergedContent.Replace(param, parameters[param].Replace("&", "&amp;"));
+            mergedContent = mergedContent.Replace(param, System.Security.SecurityElement.Escape(parameters[param]));
         }
 
         return mergedContent;
