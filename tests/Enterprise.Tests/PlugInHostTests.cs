@@ -255,7 +255,7 @@ namespace Enterprise.Tests
     }
 
     // WebService: the configured SOAP 1.1 message, the request's name merged in as a parameter (Request Name
-    // prefill), is posted to the help desk's Clarity_Submit; the reply's Ticket_ID and Status are mapped by
+    // prefill; its angle brackets escaped), is posted to the help desk's Clarity_Submit; the reply's Ticket_ID and Status are mapped by
     // XPath into the task's data and the task completes.
     [Fact]
     public void WebServicePostsItsSoapMessageAndMapsTheReplyByXPath()
@@ -275,14 +275,14 @@ namespace Enterprise.Tests
         new object[] { null, null, null, null, null, null, null, "Status", response + "Status", "string", "Response" });
       design.Publish();
 
-      Instance instance = Engine.Start(token, design.Process, marker, out _);
+      Instance instance = Engine.Start(token, design.Process, marker + " <urgent>", out _);
 
       InstanceRecipientTask called = RecipientTask(token, instance, call);
       Assert.True(called.TaskState == TaskState.Completed, Trace(token, instance, design));
       Dictionary<string, string> mapped = Stored(token, called);
       Assert.StartsWith("INC", mapped["Ticket ID"]);
       Assert.Equal("Assigned", mapped["Status"]);
-      Assert.Contains("\"Summary\": \"" + marker + "\"", Ticket(mapped["Ticket ID"]));
+      Assert.Contains("\"Summary\": \"" + marker + " <urgent>\"", Ticket(mapped["Ticket ID"]));
       Assert.Contains("\"Task_SID\": \"" + called.SID + "\"", Ticket(mapped["Ticket ID"]));
     }
 

@@ -54,6 +54,11 @@ namespace Enterprise.Tests
       Assert.Equal("You do not have permission to update email monitors", plain.Post("emailmons/save", read).Error);
       Assert.Equal("1", admin.Post("emailmons/save", read).Text);
       Assert.Equal("edited", admin.Get("emailmons/" + sid).Json["Description"].ToString());
+      // A user who may only view it neither processes nor deletes it.
+      Caller viewer = WebServiceTests.Granted(token, ObjectType.EmailMonitor, sid, PermissionType.ViewConfig);
+      Assert.Equal("monitor", viewer.Get("emailmons/" + sid).Json["LoginName"].ToString());
+      Assert.Equal("Permission denied", viewer.Get("emailmons/" + sid + "/processemails").Error);
+      Assert.Equal("Permission denied", viewer.Get("emailmons/" + sid + "/delete").Error);
 
       // Process now: the mail in the Dovecot mailbox starts one request of the process, marked read.
       string subject = DemoTenant.Unique("Order");
@@ -265,9 +270,13 @@ namespace Enterprise.Tests
         {
           Assert.Equal(Utc(10, 14), due());
 
-          // Edited; deleted (not by the user without a role): the due date is Monday's again.
+          // Edited; deleted (not by the user without a role): the due date is Monday's again. A user with these rights
+          // on another holiday only may do neither.
           holiday["SID"] = sid;
           holiday["HolidayName"] = "Renamed " + country;
+          Caller other = WebServiceTests.Granted(token, ObjectType.Holiday, BaseObject.NewGuid(), PermissionType.Edit | PermissionType.Delete);
+          Assert.Equal("Permission to update denied", other.Post("holidays/save", holiday).Error);
+          Assert.Equal("Permission to delete denied", other.Get("holidays/" + sid + "/delete").Error);
           admin.Post("holidays/save", holiday);
           Assert.Contains((JArray)admin.Get("holidays/" + sid).Json, p => p[0].ToString() == "HolidayName" && p[1].ToString() == "Renamed " + country);
           Assert.Equal("Permission to delete denied", plain.Get("holidays/" + sid + "/delete").Error);

@@ -179,6 +179,10 @@ namespace Enterprise.Tests
 
       Assert.Equal(types.Count - 1, (int)Ok(admin.Post("processes/tasks/deletemultiple", added.Values.Where(t => t != review).ToArray())).Json);
       Assert.Equal(new[] { start.SID, review, end.SID }.OrderBy(t => t), tasks.List(sid).Select(t => t.SID).OrderBy(t => t));
+      // A process left with its Start task alone lists just that.
+      string lone = NewProcess(token, admin, DemoTenant.Unique("Lone"))["SID"].ToString();
+      Ok(admin.Post("processes/tasks/deletemultiple", new[] { tasks.List(lone).Single(t => t.TaskQueueRank == TaskQueueRank.Completion).SID }));
+      Assert.Equal(new[] { "SID", tasks.List(lone).Single().SID }, ((JArray)Ok(admin.Get("processes/" + lone + "/tasks/", "sort", "", "dir", "")).Json["Items"]).Select(t => t[0].ToString()));
 
       // Settings: detail, advanced settings; the Approval plug-in's configuration (its choices) saved through the
       // engine in configuration mode and read back by the task's discovery; a line no setting allows is refused.
@@ -294,10 +298,14 @@ namespace Enterprise.Tests
       JToken fetched = Ok(admin.Get("powerform/" + powerSid)).Json;
       Assert.Equal(new[] { name + " power", category }, new[] { fetched["Name"].ToString(), fetched["CategorySID"].ToString() });
       Assert.Equal(category, Ok(admin.Post("powerform/save", fetched)).Json["CategorySID"].ToString());
+      Assert.Equal("You do not have permission to update power forms", plain.Get("powerform/" + powerSid + "/setting/", "name", "PowerFormType", "value", "1").Error);
       Ok(admin.Get("powerform/" + powerSid + "/setting/", "name", "PowerFormType", "value", "1"));
       JToken powerDetail = Ok(admin.Post("powerform/detail/save", new[] { new object[] { "SID", powerSid }, new object[] { "Description", "edited" } })).Json;
       Assert.Equal("edited", Row(powerDetail, "Description")[2].ToString());
       Assert.Equal(1, (int)Row(powerDetail, "PowerFormType")[4]);
+      Caller viewer = WebServiceTests.Granted(token, ObjectType.PowerForm, powerSid, PermissionType.ViewConfig);
+      Assert.Equal(name + " power", Ok(viewer.Get("powerform/" + powerSid)).Json["Name"].ToString());
+      Assert.Equal("Permission denied", viewer.Get("powerform/" + powerSid + "/delete").Error);
       Assert.Equal(1, (int)Ok(admin.Get("powerform/" + powerSid + "/delete")).Json);
     }
 
@@ -334,6 +342,8 @@ namespace Enterprise.Tests
 
       // Line-item columns: added, listed, reordered, one deleted.
       string lineItem = sidOf("LineItem");
+      // A question as read, saved back by a user without a role: refused.
+      Assert.Equal("Permisssion to update denied", WebServiceTests.Plain(token).Post("question/save", Ok(admin.Get("question/" + lineItem + "/select")).Json).Error);
       Ok(admin.Post("forms/questions/" + lineItem + "/lineitems/save", new[] { new object[] { "", "Item", "ShortText", 200, "", "" }, new object[] { "", "Qty", "Number", 80, "", "" }, new object[] { "", "Price", "Number", 80, "", "" } }));
       JArray columns = (JArray)Ok(admin.Get("forms/questions/" + lineItem + "/lineitems")).Json;
       Assert.Equal(new[] { "Item", "Qty", "Price" }, columns.Select(c => c[1].ToString()));

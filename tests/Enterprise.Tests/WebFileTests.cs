@@ -179,8 +179,11 @@ namespace Enterprise.Tests
       Assert.Equal("You do not have access to this file.", Error(external(new OAuthService().GenerateRestrictedAccessToken(token.DataID, token.UserID, new[] { Obvetro.Common.Constants.EndpointAccess.GUEST_ENDPOINT }))));
       Assert.StartsWith("Invalid token access attempted.", Error(external(Guid.NewGuid().ToString("N"))));
 
-      // Verified with a place to move it to: moved into that folder (attachments_path) of the tenant.
+      // Verified with a place to move it to: moved into that folder (attachments_path) of the tenant; a key or a
+      // place outside their folders is refused.
       string third = upload();
+      Assert.Equal("Invalid file key", admin.Get("files/verify/", "file_key", "../" + third, "moveto", "", "owner_type", "ignore", "owner_sid", "").Error);
+      Assert.Equal("Invalid location", admin.Get("files/verify/", "file_key", third, "moveto", "../escaped", "owner_type", "ignore", "owner_sid", "").Error);
       JArray moved = (JArray)admin.Get("files/verify/", "file_key", third, "moveto", "attachments", "owner_type", "Instance", "owner_sid", instance.SID).Json;
       Assert.Equal(new[] { "location", "attachments/demo/" + name }, moved[0].Select(v => v.ToString()));
       Assert.Equal(content, File.ReadAllBytes(Path.Combine(attachments.AttachmentsBasePath, "demo", name)));

@@ -67,6 +67,13 @@ namespace Enterprise.Tests
       Assert.Equal(createdBy, summary.Single(r => r[0] == "ModifiedByName")[2]);
       // Listed among the reports, found by its name (reports/list/, not reports/{report_sid}/).
       Assert.Equal(sid, admin.Get("reports/list/", "report_type", "0", "search", added.Name, "start", "0", "count", "25").Json["Items"].Single()["SID"].ToString());
+      // A user with report rights in another category only may neither save it into that category nor import a copy there.
+      string own = BaseObject.NewGuid();
+      Caller other = WebServiceTests.Granted(token, ObjectType.Report, own, PermissionType.Edit | PermissionType.Create);
+      JToken moved = report.DeepClone();
+      moved["CategorySID"] = own;
+      Assert.Equal("Permission to update denied", other.Post("reports/save/", moved, "properties", "").Error);
+      Assert.Equal("Permission to view denied", other.Post("reports/import", new[] { new object[] { "ImportSID", sid }, new object[] { "CategorySID", own }, new object[] { "Name", name + " taken" } }).Error);
 
       // Run: the process's requests of the window that the filter keeps, in the column's sort, then sorted by
       // the caller on the computed Requester; a user without a role may not run it.
@@ -77,6 +84,7 @@ namespace Enterprise.Tests
       run = admin.Post(path + "query/", new[] { new[] { "limit", "10" }, new[] { "sort", "Requester" }, new[] { "dir", "DESC" } }, "object_type", "").Json;
       Assert.Equal(new[] { "Requester", bobName, bobName, annName }, Rows(run["Items"]).Select(r => r[2]));
       Assert.Equal("Permission to run denied", plain.Post(path + "query/", new[] { new[] { "limit", "10" } }, "object_type", "").Error);
+      Assert.Equal("Permission to run denied", plain.Post(path + "query/", new[] { new[] { "limit", "10" } }, "object_type", "Process").Error);
 
       // Export of the rows as CSV.
       string[] csv = admin.Get(path + "export/csv/", "start", "0", "count", "0", "total", "0", "filters", "").Body.Trim().Split('\n');
@@ -172,6 +180,9 @@ namespace Enterprise.Tests
       Assert.Equal("app", Obvetro.Workflow.AppService.Common.Encryption.Decrypt(stored));
       JToken read = admin.Get("dbconns/" + connectionSid).Json;
       Assert.Equal(new[] { name, "app", connection.CustomConnString }, new[] { read["Name"], read["DBPassword"], read["CustomConnString"] }.Select(v => v.ToString()));
+      // The users' list names it without its server, credentials or connection string.
+      JToken simple = ((JArray)plain.Get("dbconns/list/simple").Json["Items"]).Single(c => c["SID"].ToString() == connectionSid);
+      Assert.Equal(new[] { name, "", "" }, new[] { simple["Name"], simple["DBPassword"], simple["CustomConnString"] }.Select(v => v.ToString()));
 
       // A data object type on that connection: its table made in object_data, then an attribute (a column)
       // added and the table rebuilt with it. A user without a role may not add a type.

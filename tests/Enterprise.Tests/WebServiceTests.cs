@@ -192,6 +192,21 @@ namespace Enterprise.Tests
       return admin;
     }
 
+    // Signed in as a new user in a role of its own that grants the permissions on the object type for one owner (an
+    // object or a category) only.
+    internal static Caller Granted(Token token, ObjectType type, string owner, PermissionType permissions)
+    {
+      ContactProfile user = NewUser(token, DemoTenant.Unique("Granted"));
+      var roles = new Role.RoleService(token);
+      var role = new Role(token) { Name = DemoTenant.Unique("Grantees"), OwnerType = type, OwnerSID = owner };
+      roles.Insert(role);
+      roles.InsertPermission(new UserPermission { RoleSID = role.SID, ObjectType = type, ChildType = type, Mode = PublishStatus.Any, Permissions = (int)permissions });
+      roles.AddMembers(new List<GroupMember> { DesignedProcess.User(user) }, role.SID, type, owner);
+      var caller = new Caller();
+      caller.SignIn(user.UserName, Password);
+      return caller;
+    }
+
     // Signed in as a new administrator / a new user without roles.
     internal static Caller Admin(Token token)
     {
