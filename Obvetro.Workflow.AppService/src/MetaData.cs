@@ -465,10 +465,9 @@ namespace Obvetro.Workflow.AppService
     public void SaveMetaData(BaseObject obj)
     {
       MetaDataValueList mdvl = obj.MetaData;
-      // Without loaded metadata, only system elements for the owner are fetched. They come back
-      // without values, so new ones insert nothing and existing ones are updated with a null
-      // value.
-      if (mdvl == null) mdvl = this.EmptyValueList(obj.SID, this.ObjectTypeFromTypeString(obj.GetType().ToString()), true);
+      // Without loaded metadata, only system elements for the owner are fetched, with their stored
+      // values, so new ones insert nothing and existing ones are written back with the values read.
+      if (mdvl == null) mdvl = this.ValueList(obj.SID, this.ObjectTypeFromTypeString(obj.GetType().ToString()), true);
       foreach (MetaDataValue m in mdvl)
       {
         try

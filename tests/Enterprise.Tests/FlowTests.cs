@@ -75,6 +75,8 @@ namespace Enterprise.Tests
       delegating.DelegationStart = DateTime.UtcNow.AddDays(-1);
       delegating.DelegationEnd = DateTime.UtcNow.AddDays(1);
       contacts.Update(delegating, true);
+      // The user's metadata saved without being loaded first (as the directory sync saves a new manager) keeps the stored delegation.
+      new MetaDataService(token).SaveMetaData(new ContactProfile(token) { SID = user.SID });
 
       var design = new DesignedProcess(token, marker);
       Task review = design.AddTask("Review", DesignedProcess.ApprovalType, design.Start);
