@@ -332,6 +332,7 @@ namespace Obvetro.Workflow.AppService
             XmlDocument doc = new XmlDocument();
             int instanceCount = 0;
             List<string> changedProps = new List<string>();
+            _updateInstance = false;
             if (!File.Exists(_dataInstanceConfigFiles[0]))
             {
                 return (new string[] { "File: " + _dataInstanceConfigFiles[0] + " does not exist" });

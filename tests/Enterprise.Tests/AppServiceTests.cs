@@ -261,6 +261,29 @@ namespace Enterprise.Tests
     }
   }
 
+  public class DataInstanceCreatorTests
+  {
+    // Two DataInstances files: A is in both, B only in the first.
+    [Fact]
+    public void AnInstanceMissingFromAFileLeavesNoInstanceToUpdate()
+    {
+      string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+      System.IO.Directory.CreateDirectory(dir);
+      string web = System.IO.Path.Combine(dir, "web.config"), processor = System.IO.Path.Combine(dir, "processor.config");
+      System.IO.File.WriteAllText(web, "<DataInstances><DataInstance id=\"A\"><connection>a</connection></DataInstance>"
+        + "<DataInstance id=\"B\"><connection>b</connection></DataInstance></DataInstances>");
+      System.IO.File.WriteAllText(processor, "<DataInstances><DataInstance id=\"A\" /></DataInstances>");
+      var creator = new DataInstanceCreator(new[] { web, processor });
+
+      Assert.Equal("Success", creator.LoadDataInstance("A"));
+      Assert.Equal("Datainstance: B was not found in all files", creator.LoadDataInstance("B"));
+      // B's values are loaded, but A is no longer the instance to update.
+      Assert.Equal("No instance data loaded", creator.UpdateInstance());
+      Assert.Contains("<connection>a</connection>", System.IO.File.ReadAllText(web));
+      System.IO.Directory.Delete(dir, true);
+    }
+  }
+
   // On the MariaDB and Redis of scripts/hosts.sh.
   public class TenantTests
   {
