@@ -444,7 +444,7 @@ namespace Obvetro.Workflow.AppService
                                     });
                                 }
                                 if (mergeSID != null)
-                                    mergeSID = mergeSID.Substring(0, (mergeSID.Length - 3));
+                                    mergeSID = mergeSID.Substring(0, (mergeSID.Length - 2));
                                 break;
                             case ConditionFieldType.Requester:
                             case ConditionFieldType.Client:

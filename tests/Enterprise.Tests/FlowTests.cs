@@ -34,6 +34,8 @@ namespace Enterprise.Tests
       design.Connect(join, design.End);
       design.Connect(rejected, design.End);
       Engine.Rule(token, left, approve, "Approval", "Approve");
+      // Left also needs the approval completed by the approver (a Task_Completer rule).
+      Engine.Rule(token, left, approve, "Name", approver.NameFirst, ConditionFieldType.Task_Completer);
       Engine.Rule(token, right, approve, "Approval", "Approve");
       Engine.Rule(token, rejected, approve, "Approval", "Reject");
       design.AddRecipients(approve, DesignedProcess.User(approver));
