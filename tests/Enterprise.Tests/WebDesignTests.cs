@@ -257,6 +257,10 @@ namespace Enterprise.Tests
       // Create (refused to a plain user), listed in its category, detail saved.
       Assert.Equal("Permission to insert denied", plain.Post("form/save", new { Name = name, Description = "x" }).Error);
       string form = NewForm(token, admin, name);
+      // The form list filtered by name (FormService.FilteredCacheList, for an administrator): the new form only.
+      Token adminToken = new Token.SecurityService().Authenticate(WebServiceTests.NewAdmin(token, DemoTenant.Unique("Admin")).UserName, WebServiceTests.Password, "demo", AuthenticationType.Database);
+      var byName = new List<Filter> { new Filter { Field = "Name", Data = new FilterData { Type = "string", Value = name, Comparison = "eq" } } };
+      Assert.Equal(new[] { form }, new Obvetro.Workflow.AppService.FormBuilder.Form.FormService(adminToken).FilteredCacheList(byName, PermissionType.ViewConfig).Select(f => f.SID));
       string category = Ok(admin.Get("form/" + form + "/select")).Json["CategorySID"].ToString();
       Assert.Contains((JArray)Ok(admin.Get("forms/adminbycategory/" + category)).Json["Items"], f => f["SID"].ToString() == form);
       JToken detail = Ok(admin.Post("forms/detail/save", new[] { new object[] { "SID", form }, new object[] { "Description", "edited" } })).Json;

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Text.RegularExpressions;
 using System.Web.Services;
 
@@ -327,6 +328,10 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 				if (string.IsNullOrEmpty(FilterService.GetLinqQuery(filterList)))
             {
                List = source;
+            }
+            else
+            {
+               List = source.AsQueryable().Where(FilterService.GetLinqQuery(filterList));
             }
 
             var permissions = GetUserPermissionsList();
