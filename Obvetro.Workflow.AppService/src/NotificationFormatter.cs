@@ -66,10 +66,11 @@ namespace Obvetro.Workflow.AppService
             string subj2 = null;
             object att = null;
             
-            // Switch it over so attachments are formatted as links
+            // Switch it over so attachments are formatted as links, then back for later notifications
             baseTask.AttachmentsAsLinks = true;
             
             Format(out subj2, out bodyAttsAsLinks, out att, baseTask, instance, threadSID, irTask, itask, out newFileSids, out newOauthAccessTokens);            
+            baseTask.AttachmentsAsLinks = false;
         }
         
         /// <summary>

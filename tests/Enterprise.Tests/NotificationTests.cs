@@ -146,6 +146,10 @@ namespace Enterprise.Tests
       DataRow row = SmtpSink.History(message.Subject);
       Assert.Equal(new object[] { recipient.Email, "True", DBNull.Value }, new[] { row["EMAIL_TO"], row["SUCCESS"], row["ERROR_MESSAGE"] });
       Assert.Contains("Please look at the request " + marker + ".", (string)row["EMAIL_BODY"]);
+
+      // The assignment mail's Format, which also renders the body with attachments as links, leaves the task's attachments as configured.
+      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out _, out _, out _, start, new Instance.InstanceService(token).Select(instanceSid), null, irt, null);
+      Assert.False(start.AttachmentsAsLinks);
     }
   }
 }
