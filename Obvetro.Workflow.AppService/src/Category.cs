@@ -40,6 +40,7 @@ namespace Obvetro.Workflow.AppService
 		public Category(Token t, string sid )
 		{
 			_token = t;
+			_sid = sid;
 		}
 
 		[XmlAttribute]

@@ -83,6 +83,9 @@ namespace Enterprise.Tests
       // A SID set empty stays empty: callers test it to add nobody.
       var member = new GroupMember { SID = "" };
       Assert.Equal("", member.SID);
+      // A SID given to the constructor is the object's own.
+      string sid = BaseObject.NewGuid();
+      Assert.Equal(sid, new Category(null, sid).SID);
     }
 
     [Fact]
