@@ -357,6 +357,17 @@ namespace Enterprise.Tests
       Ok(admin.Get("forms/questions/columns/" + columns[1][0] + "/delete"));
       Assert.Equal(new[] { "Price|0", "Item|1" }, ((JArray)Ok(admin.Get("forms/questions/" + lineItem + "/lineitems")).Json).Select(c => c[1] + "|" + c[5]));
 
+      // A search box whose query reads the request's client: the results of a client named O'Brien give the name as it is.
+      string searchBox = sidOf("SearchBox");
+      JToken searchQuestion = Ok(admin.Get("question/" + searchBox + "/select")).Json;
+      searchQuestion["DbSourceQuery"] = "SELECT '{Request.Client.NameLast}' AS client";
+      Ok(admin.Post("question/update", searchQuestion));
+      string clientUser = DemoTenant.Unique("Client").Replace(" ", "");
+      var client = new ContactProfile(token) { UserName = clientUser, NameFirst = "Siobhan", NameLast = "O'Brien", Email = clientUser.ToLower() + "@example.test", Password = "x", PasswordConfirm = "x" };
+      new Contact.ContactService(token).Insert(client);
+      JToken found = Ok(admin.Get("forms/questions/" + searchBox + "/search/undefined/0/", "keyword", "", "client_sid", client.SID, "start", "0", "count", "10", "sort", "", "dir", "")).Json;
+      Assert.Equal("O'Brien", found["Items"][1][0].ToString());
+
       // Reorder: the last question moved first; then the first deleted, the rest renumbered.
       string last = questions().Last()[0].ToString(), first = questions()[1][0].ToString();
       Ok(admin.Post("forms/" + form + "/pages/1/questions/reorder", new[] { new object[] { last, 1 }, new object[] { first, types.Length } }));

@@ -427,6 +427,8 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 formsearchquery = re.Replace(formsearchquery, m => m.Value.Replace("{", "<xsl:value-of select=\"").Replace("}", "\" />").Replace(".", "/"));
 
                 formsearchquery = formsearchquery.Replace("Request/", "Instance/").Replace("/ID", "/@ID");
+                List<string> formFields = new List<string>();
+                formsearchquery = BindFormPlaceholders(formsearchquery, concatenateStr, formFields);
 
                 XmlDocument xslDoc = new XmlDocument();
                 xslDoc.LoadXml(strGraft + formsearchquery + endGraft);
@@ -452,8 +454,9 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 if (reParams.Matches(searchquery).Count - reParams2.Matches(searchquery).Count > 0 && (oParams == null || oParams.Length == 0)) {
                     //There are params in the query that are not in the oParams. If oParams are supplied, can't really know for sure what the params are in advance. 
                     //Best to null these out.
-                    searchquery = reParams.Replace(searchquery, m => m.Value.ToLowerInvariant() == "@search" ? m.Value : "null");
+                    searchquery = reParams.Replace(searchquery, m => m.Value.ToLowerInvariant() == "@search" || m.Value.StartsWith("@formfield") ? m.Value : "null");
                 }
+                oParams = (oParams ?? new object[0][]).Concat(formFields.Select((f, i) => new object[] { "@formfield" + i, "String", xmlInstance.CreateNavigator().Evaluate("string(" + f + ")") })).ToArray();
 
                 DatabaseConnectionService dbsvc = new DatabaseConnectionService(this._token);
                 try {
@@ -1047,6 +1050,15 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                     .Replace("'@search'", "@search");
             }
 
+            // Each form placeholder, an xsl:value-of by now, becomes the parameter @formfieldN (the quotes or the '%' of a like
+            // pattern around it dropped, as for @search); its select, read from the request, goes into fields.
+            private static string BindFormPlaceholders(string query, string concatenateStr, List<string> fields) {
+                return Regex.Replace(query, "'(?<l>%?)<xsl:value-of select=\"(?<x>[^\"]*)\" />(?<r>%?)'|<xsl:value-of select=\"(?<x>[^\"]*)\" />", m => {
+                    fields.Add(m.Groups["x"].Value.Replace("&gt;", ">").Replace("&lt;", "<").Replace("&amp;", "&"));
+                    return (m.Groups["l"].Value == "%" ? "'%' " + concatenateStr + " " : "") + "@formfield" + (fields.Count - 1) + (m.Groups["r"].Value == "%" ? " " + concatenateStr + " '%'" : "");
+                });
+            }
+
             public System.Data.DataTable ExecuteSearch(Question q, string keyword) {
                 DataTable dt = new DataTable();
 
@@ -1077,6 +1089,8 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 Regex re = new Regex("{.*}", RegexOptions.IgnoreCase);
                 string formsearchquery = re.Replace(query, m => m.Value.Replace("{", "<xsl:value-of select=\"").Replace("}", "\" />").Replace(".", "/"));
                 formsearchquery = formsearchquery.Replace("Request/", "Instance/").Replace("/ID", "/@ID");
+                List<string> formFields = new List<string>();
+                formsearchquery = BindFormPlaceholders(formsearchquery, GetConcatenateOperator(con), formFields);
 
                 XmlDocument xslDoc = new XmlDocument();
                 xslDoc.LoadXml(strGraft + formsearchquery + endGraft);
@@ -1111,11 +1125,15 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                             p = dbsvc.GetDatabaseConnectionProvider(con);
                         }
                         p.AddParameter("@search", DbType.String, keyword ?? string.Empty);
+                        for (int i = 0; i < formFields.Count; i++)
+                            p.AddParameter("@formfield" + i, DbType.String, xmlInstance.CreateNavigator().Evaluate("string(" + formFields[i] + ")"));
                         dt = p.DataTable(query);
                     }
                     else {
                         Obvetro.DataService.Provider svc = dbsvc.GetDatabaseConnectionProvider(con);
                         svc.AddParameter("@search", DbType.String, keyword ?? string.Empty);
+                        for (int i = 0; i < formFields.Count; i++)
+                            svc.AddParameter("@formfield" + i, DbType.String, xmlInstance.CreateNavigator().Evaluate("string(" + formFields[i] + ")"));
                         dt = svc.DataTable(query);
                     }
                 }
