@@ -964,10 +964,7 @@ namespace Obvetro.Workflow.AppService
                             val = val.Replace("|", "','");
                         if (!val.StartsWith("'"))
                             val = "'" + val + "'";
-                        if (dbType == DbType.Guid && this.Provider.Name.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
-                            val = "HEXTORAW(" + val.Replace("-", "").Replace(",", "),HEXTORAW(").ToUpperInvariant() + ")";
-                        else if (dbType == DbType.Guid && this.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase))
-                            val = "UNHEX(" + val.Replace("-", "").Replace(",", "),UNHEX(").ToUpperInvariant() + ")";
+                        val = string.Join(",", Regex.Replace(val, "^'|'$", "").Split(new[] { "','" }, StringSplitOptions.None).Select(v => { string name; AddObjectParam(v, null, dbType, out name); return "@" + name; }));
                     }
                     else
                         sWhereClause = "{0} " + comparison + "({1})";
@@ -1007,10 +1004,7 @@ namespace Obvetro.Workflow.AppService
                             val = val.Replace("|", "','");
                         if (!val.StartsWith("'"))
                             val = "'" + val + "'";
-                        if (dbType == DbType.Guid && this.Provider.Name.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
-                            val = "HEXTORAW(" + val.Replace("-", "").Replace(",", "),HEXTORAW(").ToUpperInvariant() + ")";
-                        else if (dbType == DbType.Guid && this.Provider.Name.Equals("MySql", StringComparison.OrdinalIgnoreCase))
-                            val = "UNHEX(" + val.Replace("-", "").Replace(",", "),UNHEX(").ToUpperInvariant() + ")";
+                        val = string.Join(",", Regex.Replace(val, "^'|'$", "").Split(new[] { "','" }, StringSplitOptions.None).Select(v => { string name; AddObjectParam(v, null, dbType, out name); return "@" + name; }));
                         whereClause = "(" + val + ")";
                     }
                     else
