@@ -255,8 +255,8 @@ namespace Enterprise.Tests
     }
 
     // WebService: the configured SOAP 1.1 message, the request's name merged in as a parameter (Request Name
-    // prefill; its angle brackets escaped), is posted to the help desk's Clarity_Submit; the reply's Ticket_ID and Status are mapped by
-    // XPath into the task's data and the task completes.
+    // prefill; its angle brackets escaped), is posted to the help desk's Clarity_Submit; the reply's Ticket_ID and
+    // Status are mapped by XPath into the task's data and the task completes.
     [Fact]
     public void WebServicePostsItsSoapMessageAndMapsTheReplyByXPath()
     {

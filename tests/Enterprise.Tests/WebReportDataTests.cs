@@ -72,7 +72,7 @@ namespace Enterprise.Tests
       Caller other = WebServiceTests.Granted(token, ObjectType.Report, own, PermissionType.Edit | PermissionType.Create);
       JToken moved = report.DeepClone();
       moved["CategorySID"] = own;
-      Assert.Equal("Permission to update denied", other.Post("reports/save/", moved, "properties", "").Error);
+      Assert.Equal("Permission to update denied", other.Post("reports/save/", moved, "properties", "CategorySID").Error);
       Assert.Equal("Permission to view denied", other.Post("reports/import", new[] { new object[] { "ImportSID", sid }, new object[] { "CategorySID", own }, new object[] { "Name", name + " taken" } }).Error);
 
       // Run: the process's requests of the window that the filter keeps, in the column's sort, then sorted by
