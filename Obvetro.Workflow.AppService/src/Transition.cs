@@ -24,13 +24,13 @@ namespace Obvetro.Workflow.AppService
         public Transition(Token t)
         {
             _token = t;
-            // Sets tv only in this constructor; the (Token, string) overload sets the token alone
-            // and ignores the id.
+            // Sets tv only in this constructor: a transition built with an id is an existing one.
             tv = true;
         }
         public Transition(Token t, string id)
         {
             _token = t;
+            _sid = id;
         }
 
         /// <summary>

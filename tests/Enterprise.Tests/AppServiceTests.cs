@@ -86,6 +86,7 @@ namespace Enterprise.Tests
       // A SID given to the constructor is the object's own.
       string sid = BaseObject.NewGuid();
       Assert.Equal(sid, new Category(null, sid).SID);
+      Assert.Equal(sid, new Transition(null, sid).SID);
     }
 
     [Fact]
