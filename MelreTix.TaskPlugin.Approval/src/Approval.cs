@@ -140,11 +140,12 @@ public class Approval : Task_Base
     }
     public object[][] SaveOptions()
     {
-        // A missing AllowEmail or RequireComments is stored as "No".
+        // A missing AllowEmail or RequireComments is stored as "No"; forms kept under the older
+        // FormToShow key are stored under FormsToShow, as GetAdvancedSettings reads them.
         return SaveAllOptions(GetConfigVal("AllowEmail") as string ?? "No"//No is the default (if None chosen, treat as No)
                                 , GetConfigVal("ApprovalConfirmText") as string
                                 , GetConfigVal("RequireComments") as string ?? "No"
-                                , GetConfigVal("FormsToShow") as string
+                                , string.IsNullOrEmpty(GetConfigVal("FormsToShow") as string) ? GetConfigVal("FormToShow") as string : GetConfigVal("FormsToShow") as string
                                 , GetConfigVal("CHECK_LABEL") as string
                                 , GetConfigVal("CHECK_VALUE") as string
                                 );
@@ -412,9 +413,9 @@ public class Approval : Task_Base
             for (var i = 1; i < _configDataWithGuids.Length; i++)
             {
                 // Each Guid cell is read as [0] = property name, [1] = link id, [2] = choice
-                // label. If no column is named Approval, index stays -1, the lookup throws, and
-                // the catch turns it into an error row.
-                if ((_configDataWithGuids[i])[index][0] as string == "Approval" && (_configDataWithGuids[i])[index][1] as string == data[0].ToString())
+                // label; a row with no Approval cell is skipped. If no column is named Approval,
+                // index stays -1, the lookup throws, and the catch turns it into an error row.
+                if ((_configDataWithGuids[i])[index]?[0] as string == "Approval" && (_configDataWithGuids[i])[index][1] as string == data[0].ToString())
                 {
                     _selectedValue = (_configDataWithGuids[i])[index][2] as string;
                     break;

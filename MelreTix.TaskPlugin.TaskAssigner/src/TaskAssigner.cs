@@ -112,14 +112,18 @@ public class TaskAssigner : Task_Base
             _queueIndividuals = Convert.ToBoolean(taskProperties["QueueIndividuals"]);
         else
             _queueIndividuals = false;
+        // A missing ForceSelection entry keeps the loaded value.
+        if (taskProperties.ContainsKey("ForceSelection"))
+            _forceSelection = Convert.ToBoolean(taskProperties["ForceSelection"]);
     }
 
     public object[][] SaveSettings()
     {
-        SetConfigDataAttributes(new string[] { "Assigned Task", "Queue Individuals", "AllowableAssignee"});
+        SetConfigDataAttributes(new string[] { "Assigned Task", "Queue Individuals", "AllowableAssignee", "ForceSelection"});
 
-        // need to check for queue individuals for backwards compatiblity
-        AppendToConfigData(new object[] { "Assigned Task", _assignedTaskSID, "Queue Individuals", _queueIndividuals ? _queueIndividuals.ToString() : null });
+        // need to check for queue individuals for backwards compatiblity; ForceSelection is always
+        // written, as a missing entry reads back as true
+        AppendToConfigData(new object[] { "Assigned Task", _assignedTaskSID, "Queue Individuals", _queueIndividuals ? _queueIndividuals.ToString() : null, "ForceSelection", _forceSelection.ToString() });
 
         if (_allowableAssigneeSIDs != null)
         {

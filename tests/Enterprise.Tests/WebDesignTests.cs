@@ -154,11 +154,11 @@ namespace Enterprise.Tests
       Assert.Equal("ftp://127.0.0.1:2121", settings(ftp, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.GetFileSettings()" } })
         .Single(r => r[0].ToString() == "FTPSite")[1].ToString());
       Assert.Contains(settings(ftp, new object[] { new { Action = "script_restdiscover" } }), f => f[0].ToString() == "incoming");
-      settings(assigner, new object[] { new { Action = "_.LoadOptions(iapi.configdata)" }, new { Action = "_.PostTaskSettings([data])", Data = new[] { new[] { "AssignedTask", counter } } },
+      settings(assigner, new object[] { new { Action = "_.LoadOptions(iapi.configdata)" }, new { Action = "_.PostTaskSettings([data])", Data = new[] { new[] { "AssignedTask", counter }, new[] { "ForceSelection", "False" } } },
         new { Action = "_.PostAllowableAssignees([data])", Data = new[] { new object[] { approver.SID, approver.UserName, 1 } } },
         new { Action = "iapi.configdata = _.SaveSettings()" }, new { Action = "iapi.dynamicrecip = _.UpdateRecipsForTasks()" } });
       Assert.Equal(approver.SID, settings(assigner, new object[] { new { Action = "script_restdiscover" } }).Single()[0].ToString());
-      Assert.Equal(counter, new TaskAttributeService(token).List(assigner, null).Single(a => a.KeyID == "Assigned Task").Value);
+      Assert.Equal(new[] { counter, "False" }, new[] { "Assigned Task", "ForceSelection" }.Select(k => new TaskAttributeService(token).List(assigner, null).Single(a => a.KeyID == k).Value));
       settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostGeneralSettings([data])", Data = new[] {
         new[] { "ProcessSID", sid }, new[] { "RequestName", "Child" }, new[] { "FormContainingData", review }, new[] { "FormReceivingData", review } } },
         new { Action = "_.PostPermissionSettings([data])", Data = new[] { new[] { "TaskCompletesWhen", "0" } } },
@@ -190,10 +190,13 @@ namespace Enterprise.Tests
       Assert.Equal("Pick one", Ok(admin.Get("processes/tasks/" + review)).Json["HelpNotes"].ToString());
       JToken advanced = Ok(admin.Post("processes/tasks/advancedsettings/save", new[] { new object[] { "SID", review }, new object[] { "IndependentEval", true } })).Json;
       Assert.True((bool)advanced.Single(r => r[0].ToString() == "IndependentEval")[2]);
+      // The task's form chosen under the older key (FormToShow) is kept, under FormsToShow.
+      new TaskEngine(token).UpdateTaskConfig(review, tasks.List(sid).Single(t => t.SID == review).PlugInID, new[] { new object[] { "FormToShow" }, new object[] { start.SID } });
       Ok(admin.Post("task/execute-submit/" + review + "/4/", new { Items = new object[] {
         new { Action = "_.LoadOptions(iapi.configdata)" },
         new { Action = "_.UpdateOptions([data])", Data = new[] { new[] { "Approve", "Yes" }, new[] { "Reject", "No" } } },
         new { Action = "iapi.configdata = _.SaveOptions()" } } }, "request_name", "", "client_sid", ""));
+      Assert.Equal(start.SID, new TaskAttributeService(token).List(review, null).Single(a => a.KeyID == "FormsToShow").Value);
       JToken options = Ok(admin.Get("processes/tasks/configuration/discover/json", "process_sid", sid, "task_sid", review, "ireciptask_sid", "")).Json["task"]["data"]["approvaloptions"];
       Assert.Equal(new[] { "Yes", "No" }, new[] { options["approve"].ToString(), options["reject"].ToString() });
       Assert.Contains("Illegal action", admin.Post("task/execute-submit/" + review + "/4/", new { Items = new object[] { new { Action = "_.CompleteTask()" } } }, "request_name", "", "client_sid", "").Error);
