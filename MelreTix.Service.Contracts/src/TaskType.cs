@@ -51,7 +51,7 @@ namespace MelreTix.Service.Contracts
                     IsSystem = tasktype.IsSystem
                 };
 
-                BaseContract.Converter.Import(t, tasktype);
+                BaseContract.Converter.Import(tasktype, t);
 
                 return t;
             }

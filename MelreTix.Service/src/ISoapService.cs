@@ -6,11 +6,11 @@ using MelreTix.Service.Core;
 
 namespace MelreTix.Service {
     /// <summary>
-    /// Process listing contract; GetProcesses carries no OperationContract, so WCF does not expose
-    /// it as an operation.
+    /// Process listing contract.
     /// </summary>
     [ServiceContract(Namespace = "api.obvetro.com")]
     public interface ISoapService {
+        [OperationContract]
         Contracts.Process.List GetProcesses(string permissionType);
 
 

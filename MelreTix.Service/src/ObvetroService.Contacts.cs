@@ -64,7 +64,7 @@ namespace MelreTix.Service
                         string strculture = OperationContext.Current.IncomingMessageProperties["iapi_culture"] as string;
                         if (!string.IsNullOrEmpty(strculture))
                         {
-                            strculture = strculture.Substring(0, 5);
+                            strculture = strculture.Substring(0, Math.Min(5, strculture.Length));
                             var ci = new CultureInfo(strculture);
                             dateformat = ci.DateTimeFormat.ShortDatePattern + " " + ci.DateTimeFormat.ShortTimePattern;
                         }

@@ -243,9 +243,9 @@ namespace MelreTix.Service
                 string wcfCulture = System.ServiceModel.OperationContext.Current.IncomingMessageProperties["iapi_culture"] as string;
                 if (!String.IsNullOrEmpty(wcfCulture))
                 {
-                    // Only the first five characters are kept, so "en-US-x" becomes "en-US". A
-                    // value shorter than five characters throws ArgumentOutOfRangeException.
-                    return wcfCulture.Substring(0, 5);
+                    // At most the first five characters are kept, so "en-US-x" becomes "en-US"
+                    // and "de" stays "de".
+                    return wcfCulture.Substring(0, Math.Min(5, wcfCulture.Length));
                 }
             }
             return System.Threading.Thread.CurrentThread.CurrentCulture.Name;

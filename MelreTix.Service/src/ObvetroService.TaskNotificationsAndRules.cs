@@ -394,9 +394,9 @@ namespace MelreTix.Service
                 {
                     c.ReferenceID = props["MSource"] as string;
 
-                    if (cond.ReferenceID != null)
+                    if (c.ReferenceID != null)
                     {
-                        c.ParentRefID = tasks.Where(t => t.SID.Equals(cond.ReferenceID)).FirstOrDefault().ParentTaskSID;
+                        c.ParentRefID = tasks.Where(t => t.SID.Equals(c.ReferenceID)).FirstOrDefault().ParentTaskSID;
                     }
                 }
                 c.Field = props.ContainsKey("MField") ? props["MField"] as string : null;
@@ -749,7 +749,7 @@ namespace MelreTix.Service
                 formattedRules[rulecount][9] = ((Condition)Condition.Converter.Import(c)).FormatReferences;
                 if (c.DataType == ConditionDataType.DateTime)
                 {
-                    string param = formattedRules[rulecount][rule.DataType] as string;
+                    string param = formattedRules[rulecount][rule.Type] as string;
                     if (param == "ToDate" || param == "FromDate")
                     {
                         DateTime dt = DateTime.Parse(c.Value);

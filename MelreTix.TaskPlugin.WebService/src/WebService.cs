@@ -1147,7 +1147,7 @@ public class WebService : Task_Base
             bool ret = false;
             response = LoadError(response, ex, out ret);
             AssignData(response, "Response", out assignedData);
-            _taskState = TaskState.Started;
+            _taskState = TaskState.Failed;
         }
 
         return assignedData;

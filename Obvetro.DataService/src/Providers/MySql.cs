@@ -82,8 +82,7 @@ namespace Obvetro.DataService.Providers
 		/// <returns>A MySql command object</returns>
 		public IDbCommand CreateCommand(string cmdText, IDbConnection connection, IDbTransaction transaction)
 		{
-			// Builds the command on the given connection only.
-			return new MySqlCommand(cmdText, (MySqlConnection)connection);
+			return new MySqlCommand(cmdText, (MySqlConnection)connection, (MySqlTransaction)transaction);
 		}
 
 		/// <summary>
