@@ -208,7 +208,9 @@ namespace Obvetro.ObjConversionService
                                         for (int j = 0; j < si.Length; j++)
                                         {
                                             messageWriter.WriteStartElement((itemName + "_" + j).ToLowerInvariant());
-                                            messageWriter.WriteValue(si[j]);
+                                            // As in the top-level cells: a null stays an empty element.
+                                            if (si[j] != null)
+                                                messageWriter.WriteValue(si[j] is Guid || si[j] is DBNull ? si[j].ToString() : si[j]);
                                             messageWriter.WriteEndElement();
                                         }
                                         messageWriter.WriteEndElement();

@@ -1214,7 +1214,8 @@ namespace Obvetro.Workflow.AppService
                         if (mdv.IsNew)
                         {
                             metaDataService.Insert(mdv);
-                            mdv.IsNew = false;
+                            // An empty value is not stored, so it stays new until a value is inserted.
+                            mdv.IsNew = mdv.Value == null || (string)mdv.Value == string.Empty;
                         }
                         else
                         {

@@ -74,6 +74,7 @@ namespace Obvetro.Workflow.AppService
 			catch (Exception e)
 			{
 				LogError(e, sql_insert);
+				throw;
 			}
 
 			return dataobj.ObjectID;
@@ -104,6 +105,7 @@ namespace Obvetro.Workflow.AppService
 			catch (Exception e)
 			{
 				LogError(e, sql_update);
+				throw;
 			}
 
 			return dataobj.ObjectID;

@@ -50,8 +50,8 @@ namespace Obvetro.Workflow.AppService
 		}
 
 		/// <summary>
-		/// Inserts a link row stamped with the current UTC time and user. A failed insert is only
-		/// logged, so the history entry is still written and the SID is still returned.
+		/// Inserts a link row stamped with the current UTC time and user. A failed insert is logged
+		/// and thrown again, so no history entry is written and no SID is returned.
 		/// </summary>
 		public object Insert( DataObjectLink dataobjlink)
 		{
@@ -83,6 +83,7 @@ namespace Obvetro.Workflow.AppService
 			catch ( Exception ex )
 			{
 				LogError(ex, sSQL);
+				throw;
 			}
 			
 			LogHistory(_token, dataobjlink, ObjectHistoryAction.Insert);

@@ -575,11 +575,11 @@ namespace Obvetro.Workflow.AppService
                                 transitions_eval = _sourceInstanceTasks.Count();
                                 cnt = transitions_eval;
                             }
-                            // For Is_Not the counts are not inverted. cnt only becomes 1 when "not
-                            // Evaluated" is checked and no matching task exists, and
-                            // transitions_cnt is cleared.
+                            // For Is_Not the match is inverted: cnt is 1 only when no task counted
+                            // above is in the state, and transitions_cnt is cleared.
                             if (c.Operator == ConditionOperator.Is_Not)
                             {
+                                cnt = cnt == 0 ? 1 : 0;
                                 transitions_cnt = 0;
                                 if (compareState == TaskState.Evaluated && _latests.Count() == 0)
                                     cnt = 1; 

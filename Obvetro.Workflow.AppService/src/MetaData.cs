@@ -475,7 +475,8 @@ namespace Obvetro.Workflow.AppService
           if (m.IsNew)
           {
             this.Insert(m);
-            m.IsNew = false;
+            // An empty value is not stored, so it stays new until a value is inserted.
+            m.IsNew = m.Value == null || (string)m.Value == string.Empty;
           }
           else this.Update(m);
         }
@@ -504,10 +505,10 @@ namespace Obvetro.Workflow.AppService
       if (r.Table.Columns.Contains("owner_sid")) m.OwnerSid = this.ParseGuid(r["owner_sid"]);
       m.Label = r["label"].ToString();
       m.ElementSid = this.ParseGuid(r["metadata_element_guid"]);
-      if (m.DataType == DataType.String)
+      // String values are loaded, and the stored text of other types, so that a save writes them
+      // back. IndexOf > 0 relies on VALUE never being the first column, which both queries satisfy.
+      if (m.DataType == DataType.String || (r.Table.Columns.IndexOf("value") > 0 && r["value"] != DBNull.Value))
       {
-        // Only String values are loaded. IndexOf > 0 relies on VALUE never being the first column,
-        // which both queries satisfy.
         if (r.Table.Columns.IndexOf("value") > 0)
           m.Value = r["value"].ToString();
       }

@@ -155,9 +155,9 @@ namespace Obvetro.Workflow.AppService
             var temporaryFileSids = new List<string>();
             var temporaryOauthAccessTokens = new List<string>();
             
-            // Values are loaded only when at least one placeholder was found; otherwise the
-            // templates are returned as they are.
-            if (i > 0)
+            // Values are loaded only when at least one placeholder was found or the task has its
+            // own attachments; otherwise the templates are returned as they are.
+            if (i > 0 || !string.IsNullOrEmpty(baseTask.NotifyAttachmentSIDs))
             {
                 // Note: we're overwriting the "prefills" variable with the prefills that have their values and impacts loaded
                 prefills = _taskEngine.SetPrefillValues(prefills, instance.SID, irTask, threadSID, null) as List<TaskPrefill>;
@@ -680,14 +680,16 @@ namespace Obvetro.Workflow.AppService
 
         /// <summary>
         /// Keeps the opening tag and the closing tag and swaps the text between them, e.g. "&lt;a
-        /// href=x&gt;x&lt;/a&gt;" with "Open" gives "&lt;a href=x&gt;Open&lt;/a&gt;". The input
-        /// must contain both '&gt;' and '&lt;'.
+        /// href=x&gt;x&lt;/a&gt;" with "Open" gives "&lt;a href=x&gt;Open&lt;/a&gt;". A plain-text
+        /// link, with no tags, is returned as it is.
         /// </summary>
         private static string ReplaceLinkWithCustomText(string input, string customLinkText)
         {
             int index = input.IndexOf('>') + 1;
             int lastIndex = input.LastIndexOf('<');;
 
+            // A plain-text link has no tags: it stays the address itself.
+            if (lastIndex < 0) return input;
             return input.Substring(0, index) + customLinkText + input.Substring(lastIndex);
         }
 

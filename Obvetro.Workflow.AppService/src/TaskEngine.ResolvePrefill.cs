@@ -139,16 +139,16 @@ namespace Obvetro.Workflow.AppService
 								var daService = new DataObjectAttributeValueService(_token);
 								var sDataObjectProperty = tp.PrefillField.Replace("DATAOBJECT;", "");
 								// Attribute lists are cached in dAttVals for this object, keyed by
-								// data-object type SID here but by data-object SID in the
-								// Process_Data_Object case. Both share one dictionary.
-								if(dAttVals.ContainsKey(taTypes.Value))
+								// data-object SID, as in the Process_Data_Object case. Both share one
+								// dictionary.
+								if(dAttVals.ContainsKey(idaf.Value))
 								{
-									doavl = dAttVals[taTypes.Value];
+									doavl = dAttVals[idaf.Value];
 								}
 								else
 								{
 									doavl = daService.ListAttributesForDataObject(taTypes.Value, idaf.Value, null);
-									dAttVals.Add(taTypes.Value, doavl);
+									dAttVals.Add(idaf.Value, doavl);
 								}
 								
 								// FirstOrDefault returns null when no column matches, and reading

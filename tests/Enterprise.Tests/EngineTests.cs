@@ -100,13 +100,14 @@ namespace Enterprise.Tests
     }
 
     // MelreTix.Service UpdateRule: a start rule of the destination on the source task's answer (Task_Input, Is), or on
-    // another of its fields (e.g. Task_Completer).
-    public static void Rule(Token token, Task destination, Task source, string field, string value, ConditionFieldType fieldType = ConditionFieldType.Task_Input)
+    // another of its fields (e.g. Task_Completer, Task_State) and with another operator.
+    public static void Rule(Token token, Task destination, Task source, string field, string value, ConditionFieldType fieldType = ConditionFieldType.Task_Input,
+      ConditionOperator op = ConditionOperator.Is)
     {
       var service = new ConditionService(token);
       var rule = new Condition { ConditionType = ConditionType.Transition, MatchOrder = 0, DestinationTaskSID = destination.SID,
         DestinationAction = TransitionType.Initiating, ReferenceID = source.SID, ReferenceType = ConditionReferenceType.Task,
-        FieldType = fieldType.ToString(), Field = field, Operator = ConditionOperator.Is, Value = value,
+        FieldType = fieldType.ToString(), Field = field, Operator = op, Value = value,
         DataType = ConditionDataType.String };
       rule.Ordinal = service.List(destination.SID, rule.DestinationAction).Count(c => string.IsNullOrEmpty(c.MatchGuid)) + 1;
       service.Insert(rule);

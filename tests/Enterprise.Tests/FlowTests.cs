@@ -36,6 +36,8 @@ namespace Enterprise.Tests
       Engine.Rule(token, left, approve, "Approval", "Approve");
       // Left also needs the approval completed by the approver (a Task_Completer rule).
       Engine.Rule(token, left, approve, "Name", approver.NameFirst, ConditionFieldType.Task_Completer);
+      // Right also needs the approval not Failed (a Task_State rule with Is Not).
+      Engine.Rule(token, right, approve, null, TaskState.Failed.ToString(), ConditionFieldType.Task_State, ConditionOperator.Is_Not);
       Engine.Rule(token, right, approve, "Approval", "Approve");
       Engine.Rule(token, rejected, approve, "Approval", "Reject");
       design.AddRecipients(approve, DesignedProcess.User(approver));

@@ -148,8 +148,27 @@ namespace Enterprise.Tests
       Assert.Contains("Please look at the request " + marker + ".", (string)row["EMAIL_BODY"]);
 
       // The assignment mail's Format, which also renders the body with attachments as links, leaves the task's attachments as configured.
-      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out _, out _, out _, start, new Instance.InstanceService(token).Select(instanceSid), null, irt, null);
+      Instance instance = new Instance.InstanceService(token).Select(instanceSid);
+      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out _, out _, out _, start, instance, null, irt, null);
       Assert.False(start.AttachmentsAsLinks);
+
+      // In a plain-text mail a task link with its own text (the placeholder's fourth part) stays the link.
+      start.NotifyBody = "Open <pf prefill=\"Task_Input|TaskLink|" + start.SID + "|the task\" />";
+      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out string body, out _, start, instance, null, irt, null, out _, out _);
+      Assert.Contains("/recipienttask/", body);
+
+      // The task's own attachment (its row, and its file where the task's files are kept) goes with the mail, though
+      // neither subject nor body holds a placeholder.
+      var files = new Attachment.AttachmentService(token);
+      var file = new Attachment { SID = BaseObject.NewGuid(), OwnerSID = start.SID, OwnerType = "task", Name = "terms.txt" };
+      files.Insert(file);
+      string folder = files.StoragePathCombine(files.AttachmentsBasePath, token.DataID, "process", start.ProcessID, "task", start.SID);
+      Directory.CreateDirectory(folder);
+      File.WriteAllText(Path.Combine(folder, file.SID), "terms");
+      start.NotifyBody = "Please look at the request.";
+      start.NotifyAttachmentSIDs = file.SID;
+      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out _, out object attachments, start, instance, null, irt, null, out _, out _);
+      Assert.NotNull(attachments);
     }
   }
 }

@@ -65,6 +65,9 @@ namespace Enterprise.Tests
       var id = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e");
       var rows = new List<object[]> { new object[] { "ID", "Note" }, new object[] { id, DBNull.Value } };
       Assert.Contains("<user><id>0f8fad5b-d9cb-469f-a165-70867728950e</id><note /></user>", Text(new StreamMessageConverter().ConvertEnumerableToMessage(rows, MessageConvertFormat.List, "xml", "users")));
+      // A nested table's cells the same way.
+      var nested = new List<object[]> { new object[] { "Orders" }, new object[] { new List<object[]> { new object[] { id, null } } } };
+      Assert.Contains("<order><order_0>0f8fad5b-d9cb-469f-a165-70867728950e</order_0><order_1 /></order>", Text(new StreamMessageConverter().ConvertEnumerableToMessage(nested, MessageConvertFormat.List, "xml", "users")));
     }
 
     [Fact]

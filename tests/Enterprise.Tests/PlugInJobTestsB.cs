@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -251,22 +252,31 @@ namespace Enterprise.Tests
 
       DesignedProcess design = AskFirst(token, marker, asker, out Task ask);
       Task make = Then(token, design, "Make", ManageDataObjectType, ask);
-      Task pick = Then(token, design, "Pick", PickDataObjectType, make);
+      Task again = Then(token, design, "Again", ManageDataObjectType, make);
+      Task pick = Then(token, design, "Pick", PickDataObjectType, again);
       design.Connect(pick, design.End);
       design.AddRecipients(pick, DesignedProcess.User(picker));
       // The object's name and description from the answers "Name" and "Desc" of Ask.
       Configure(token, make, new object[] { "DataObjectTypeSid", "ParameterName", "PrefillType", "PrefillField", "TaskSID" },
         new object[] { type.SID, type.NameColumn, "Task Input", "Name", ask.SID }, new object[] { null, type.DescColumn, "Task Input", "Desc", ask.SID });
+      // A second object of the type, named by the answer "Desc".
+      Configure(token, again, new object[] { "DataObjectTypeSid", "ParameterName", "PrefillType", "PrefillField", "TaskSID" },
+        new object[] { type.SID, type.NameColumn, "Task Input", "Desc", ask.SID });
       Engine.Settings(token, pick, ("PostGeneralSettings", new[] { new object[] { "DataObjectTypeSid", type.SID }, new object[] { "SetProcessObject", "Yes" } }));
       design.Publish();
 
       Instance instance = Engine.Start(token, design.Process, marker, out _);
       Answer(asker, Assigned(token, instance, ask), new object[] { "Property", "Label", "Value" },
         new object[] { "Name", "Name", marker }, new object[] { "Desc", "Desc", "made" });
-      string made = new InstanceTaskData.InstanceTaskDataService(token).List(instance.SID).Single(d => d.Property == "DataObjectId").Value;
+      string made = new InstanceTaskData.InstanceTaskDataService(token).List(instance.SID).Single(d => d.Property == "DataObjectId" && d.TaskSID == make.SID).Value;
       Func<object[]> stored = () => DemoTenant.Rows("SELECT " + type.NameColumn + ", " + type.DescColumn + " FROM grid_demo." + type.TableName + " WHERE " + type.IDColumn + " = @g",
         "@g", DbType.Guid, made).Rows.Cast<DataRow>().Single().ItemArray;
       Assert.Equal(new object[] { marker, "made" }, stored());
+      // Each task's object named in one evaluation of prefills (a DATAOBJECT field of each task, as a notification reads them).
+      string nameColumn = new DataObjectTypeColumnService(token).List(type.SID).Single(c => c.Name == type.NameColumn).SID;
+      var names = (List<TaskPrefill>)new TaskEngine(token).SetPrefillValues(new[] { make, again }.Select(t =>
+        new TaskPrefill { PrefillType = "Task_Input", PrefillField = "DATAOBJECT;" + nameColumn, TaskSID = t.SID }).ToList(), instance.SID, null, null);
+      Assert.Equal(new object[] { marker, "made" }, names.Select(p => p.Value));
 
       // The picker's task shows the type's columns; the picked object becomes the request's.
       var columns = (object[][])Post(picker, Assigned(token, instance, pick), "script_restdiscover", null);

@@ -1087,6 +1087,9 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 string endGraft = "</xsl:template></xsl:stylesheet>";
 
                 Regex re = new Regex("{.*}", RegexOptions.IgnoreCase);
+                query = query.Replace("&", "&amp;");
+                query = query.Replace(">", "&gt;");
+                query = query.Replace("<", "&lt;");
                 string formsearchquery = re.Replace(query, m => m.Value.Replace("{", "<xsl:value-of select=\"").Replace("}", "\" />").Replace(".", "/"));
                 formsearchquery = formsearchquery.Replace("Request/", "Instance/").Replace("/ID", "/@ID");
                 List<string> formFields = new List<string>();
