@@ -507,11 +507,8 @@ namespace Obvetro.Workflow.AppService
       m.ElementSid = this.ParseGuid(r["metadata_element_guid"]);
       // String values are loaded, and the stored text of other types, so that a save writes them
       // back. IndexOf > 0 relies on VALUE never being the first column, which both queries satisfy.
-      if (m.DataType == DataType.String || (r.Table.Columns.IndexOf("value") > 0 && r["value"] != DBNull.Value))
-      {
-        if (r.Table.Columns.IndexOf("value") > 0)
-          m.Value = r["value"].ToString();
-      }
+      if (r.Table.Columns.IndexOf("value") > 0 && (m.DataType == DataType.String || r["value"] != DBNull.Value))
+        m.Value = r["value"].ToString();
 
       // A missing value creation date marks the row as not yet stored, so a later save inserts it.
       m.IsNew = r["value_created_Date"] == DBNull.Value;

@@ -149,12 +149,13 @@ namespace Enterprise.Tests
 
       // The assignment mail's Format, which also renders the body with attachments as links, leaves the task's attachments as configured.
       Instance instance = new Instance.InstanceService(token).Select(instanceSid);
-      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out _, out _, out _, start, instance, null, irt, null);
+      var formatter = new NotificationFormatter(new TaskEngine(token), token);
+      formatter.Format(out _, out _, out _, out _, start, instance, null, irt, null);
       Assert.False(start.AttachmentsAsLinks);
 
       // In a plain-text mail a task link with its own text (the placeholder's fourth part) stays the link.
       start.NotifyBody = "Open <pf prefill=\"Task_Input|TaskLink|" + start.SID + "|the task\" />";
-      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out string body, out _, start, instance, null, irt, null, out _, out _);
+      formatter.Format(out _, out string body, out _, start, instance, null, irt, null, out _, out _);
       Assert.Contains("/recipienttask/", body);
 
       // The task's own attachment (its row, and its file where the task's files are kept) goes with the mail, though
@@ -167,7 +168,7 @@ namespace Enterprise.Tests
       File.WriteAllText(Path.Combine(folder, file.SID), "terms");
       start.NotifyBody = "Please look at the request.";
       start.NotifyAttachmentSIDs = file.SID;
-      new NotificationFormatter(new TaskEngine(token), token).Format(out _, out _, out object attachments, start, instance, null, irt, null, out _, out _);
+      formatter.Format(out _, out _, out object attachments, start, instance, null, irt, null, out _, out _);
       Assert.NotNull(attachments);
     }
   }

@@ -158,7 +158,8 @@ namespace Enterprise.Tests
         new { Action = "_.PostAllowableAssignees([data])", Data = new[] { new object[] { approver.SID, approver.UserName, 1 } } },
         new { Action = "iapi.configdata = _.SaveSettings()" }, new { Action = "iapi.dynamicrecip = _.UpdateRecipsForTasks()" } });
       Assert.Equal(approver.SID, settings(assigner, new object[] { new { Action = "script_restdiscover" } }).Single()[0].ToString());
-      Assert.Equal(new[] { counter, "False" }, new[] { "Assigned Task", "ForceSelection" }.Select(k => new TaskAttributeService(token).List(assigner, null).Single(a => a.KeyID == k).Value));
+      TaskAttributeList stored = new TaskAttributeService(token).List(assigner, null);
+      Assert.Equal(new[] { counter, "False" }, new[] { "Assigned Task", "ForceSelection" }.Select(k => stored.Single(a => a.KeyID == k).Value));
       settings(launch, new object[] { new { Action = "_.InitializeConfigData(iapi.configdata)" }, new { Action = "_.PostGeneralSettings([data])", Data = new[] {
         new[] { "ProcessSID", sid }, new[] { "RequestName", "Child" }, new[] { "FormContainingData", review }, new[] { "FormReceivingData", review } } },
         new { Action = "_.PostPermissionSettings([data])", Data = new[] { new[] { "TaskCompletesWhen", "0" } } },
