@@ -508,7 +508,7 @@ namespace MelreTix.Service
                     if (System.Configuration.ConfigurationManager.AppSettings["mime_ext_overrides"] != null)
                     {
                         var extMimeOverrides = System.Configuration.ConfigurationManager.AppSettings["mime_ext_overrides"].Split(',').ToList();
-                        var fileExt = System.IO.Path.GetExtension(System.ServiceModel.OperationContext.Current.OutgoingMessageProperties["iapi_attachment"] as string);
+                        var fileExt = System.IO.Path.GetExtension(data["formatted_filename"]);
                         var overriden = extMimeOverrides.Where(eo => eo.ToLowerInvariant().StartsWith(fileExt.ToLowerInvariant()));
                         var mime = overriden.FirstOrDefault();
                         if(mime != null) { 

@@ -486,7 +486,9 @@ namespace MelreTix.Service
             graphModel.cells.RemoveAll(gc => gc.parent != "0" && gc.parent != "1");
             adminGraph = graphModel;
 
-            //delete all tasks that are in the database but no longer in the graph
+            //delete all tasks that are in the database but no longer in the graph, and each
+            //transition into a stored task that no edge carries, by SID as id or (for imported
+            //layouts, whose edges have fresh ids) by its source and target
             var tasksFromDatabase = taskService.List(process_sid);
             var tasksToDelete = new List<Obvetro.Workflow.AppService.Task>();
             var transitionsToDelete = new List<Transition>();
@@ -497,6 +499,8 @@ namespace MelreTix.Service
                 {
                     tasksToDelete.Add(task);
                 }
+                transitionsToDelete.AddRange(transitionService.List(task.SID).Where(tr => !graphModel.cells.Exists(gc => gc.edge == "1" &&
+                    (gc.id == tr.SID || gc.target == task.SID && gc.source == (string.IsNullOrEmpty(tr.SourceParentTaskID) ? tr.SourceTaskID : tr.SourceParentTaskID)))));
             }
 
             //first delete transitions in case one of the tasks attached to it needs to be deleted first

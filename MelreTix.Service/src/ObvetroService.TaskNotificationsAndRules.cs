@@ -141,24 +141,31 @@ namespace MelreTix.Service
             // it. The +5 adds a little right padding.
             w = (int)workingGraphic.MeasureString(prefillFormat, f).Width + 5;
             h = (int)workingGraphic.MeasureString(prefillFormat, f).Height;
+            workingGraphic.Dispose();
 
-            bm = new Bitmap(bm, new Size(w, h));
+            // The 1x1 measuring bitmap is released once the sized copy is made.
+            using (Bitmap measureBM = bm)
+                bm = new Bitmap(measureBM, new Size(w, h));
 
             Graphics backDrop = Graphics.FromImage(bm);
             backDrop.Clear(Color.Yellow);
             // The border uses w-1 and h-1 so the 1px outline stays inside the bitmap.
-            backDrop.DrawRectangle(new Pen(Color.Black, 1), new Rectangle(0, 0, w - 1, h - 1));
+            using (Pen pen = new Pen(Color.Black, 1))
+                backDrop.DrawRectangle(pen, new Rectangle(0, 0, w - 1, h - 1));
             backDrop.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
 
-            backDrop.DrawString(prefillFormat, f, new SolidBrush(Color.Black), 0, 0);
+            using (SolidBrush brush = new SolidBrush(Color.Black))
+                backDrop.DrawString(prefillFormat, f, brush, 0, 0);
             backDrop.Flush();
+            backDrop.Dispose();
+            f.Dispose();
 
             MemoryStream stream = new MemoryStream();
             try
             {
                 /*** work around for a gdi bitmap bug reported by microsoft ***/
-                Bitmap newBM = new Bitmap(bm);
-                newBM.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                using (Bitmap newBM = new Bitmap(bm))
+                    newBM.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                 stream.Position = 0;
             }
             catch (Exception exp)
@@ -166,6 +173,7 @@ namespace MelreTix.Service
                 // If saving fails, the error is logged and an empty stream is returned.
                 new ExceptionLogger().LogError(exp);
             }
+            bm.Dispose();
 
             return stream;
         }
@@ -656,7 +664,7 @@ namespace MelreTix.Service
                                 formattedRules[rulecount][rule.SourceType] = "Task_Attribute";
                             }
                         }
-                        if ((t as Obvetro.Workflow.AppService.Task).TaskQueueRank != TaskQueueRank.Initialization)
+                        if (t != null && t.TaskQueueRank != TaskQueueRank.Initialization)
                         {
                             // For tasks that are not launch tasks, the field key is shown through
                             // the task's name mapping when a mapping exists.

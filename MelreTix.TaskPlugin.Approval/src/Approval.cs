@@ -326,14 +326,13 @@ public class Approval : Task_Base
             // option carries no choice list.
             rule_options[0] = new object[] { "Approval", "Approval Choice", "string", null };//approval - includes options which we are not doing for the below ones
 
-            // Slots run from 1 to length-2 and read configWithGuids rows by the same number, so
-            // they line up with the counted link rows only when every non-empty row comes first. A
-            // row whose cell is not an Approval link leaves its slot null.
-            for (var i = 1; i < rule_options_length - 1; i++)
+            // Slots run from 1 to length-2 and take the Approval link rows in order; an empty row
+            // is skipped. A counted cell that is not an Approval link leaves a slot null.
+            for (int i = 1, row = 1; row < configWithGuids.Length; row++)
             {
-                if((configWithGuids[i])[index][0] as string == "Approval")
+                if((configWithGuids[row])[index]?[0] as string == "Approval")
                 {
-                    rule_options[i] = new object[] { "ApprovalLink" + (configWithGuids[i])[index][1].ToString(), "Link to " + (configWithGuids[i])[index][2].ToString(), "string" };//Setting this task instead of another
+                    rule_options[i++] = new object[] { "ApprovalLink" + (configWithGuids[row])[index][1].ToString(), "Link to " + (configWithGuids[row])[index][2].ToString(), "string" };//Setting this task instead of another
                 }   
             }
         }

@@ -414,6 +414,8 @@ public class FormAssigner : Task_Base
 
     public void LoadAssignmentDataFromForm(IEnumerable<Dictionary<string, object>> taskData)
     {
+        // A task configured with no mapping rows has none loaded; the run goes on with none.
+        if (_assignmentMappings == null) _assignmentMappings = new List<AssignmentMapping>();
         _assignmentMappings.ForEach(am =>
             {
 

@@ -319,7 +319,7 @@ namespace Obvetro.Workflow.ADSynchService
 								foreach (string blockedGroupName in blockedGroups)
 								{
 									LogMessage("Testing group: " + blockedGroupName);
-									bool groupTest = IsInGroup(blockedGroupName, user);
+									bool groupTest = IsInGroup(blockedGroupName, user, true);
 									if (groupTest)
 									{
 										passedGroupTest = false;
@@ -834,14 +834,15 @@ namespace Obvetro.Workflow.ADSynchService
 		/// </summary>
 		/// <param name="groupPath">Must be LDAP:// or GC:// root path of group.</param>
 		/// <param name="user">Must be a user object.</param>
+		/// <param name="onError">The answer when the check fails: true for a blocked group.</param>
 		/// <returns></returns>
-		public bool IsInGroup(string groupPath, DirectoryEntry user)
+		public bool IsInGroup(string groupPath, DirectoryEntry user, bool onError = false)
 		{
 			try
 			{
-				// Any error here is treated as "not a member". A failing blocked-group check
-				// therefore lets the user through. The group's path ends with one of the user's
-				// memberOf values when the user is a member.
+				// Any error here gives onError, so a failing blocked-group check keeps the user out.
+				// The group's path ends with one of the user's memberOf values when the user is a
+				// member.
 				user.RefreshCache();
 				foreach (string memberOf in user.Properties["memberOf"])
 					if (groupPath.EndsWith("/" + memberOf, StringComparison.OrdinalIgnoreCase)) return true;
@@ -851,7 +852,7 @@ namespace Obvetro.Workflow.ADSynchService
 			{
 				LogMessage("Error checking group membership for group " + groupPath + 
 					" " + e.Message);
-				return false;
+				return onError;
 			}
 		}
 

@@ -632,9 +632,12 @@ namespace Obvetro.Workflow.AppService
             if (dip.RenderAsElement && (renderAttributeOverride == false))
             {
                 XmlElement newele = doc.CreateElement(dip.Format, doc.DocumentElement.NamespaceURI);
-                // InnerXml parses val as markup, so a bare '<' or '&' in a value throws an
-                // XmlException.
-                newele.InnerXml = val;
+                // A value with '<' or '&' goes in a CDATA section, which is read back as it is;
+                // others stay plain element text.
+                if (val.IndexOfAny(new char[] { '<', '&' }) == -1)
+                    newele.InnerXml = val;
+                else
+                    newele.AppendChild(doc.CreateCDataSection(val));
                 ele.AppendChild(newele);
             }
             else
@@ -662,7 +665,10 @@ namespace Obvetro.Workflow.AppService
                     n.RemoveChild(eleList[0]);
                 }
                 XmlElement newele = doc.CreateElement(dip.Format, doc.DocumentElement.NamespaceURI);
-                newele.InnerXml = val;
+                if (val.IndexOfAny(new char[] { '<', '&' }) == -1)
+                    newele.InnerXml = val;
+                else
+                    newele.AppendChild(doc.CreateCDataSection(val));
                 n.AppendChild(newele);
                 if (n.Attributes[dip.Format] != null)
                 {

@@ -234,6 +234,7 @@ namespace Obvetro.Workflow.AppService
 			catch (Exception e)
 			{
 				LogError(e, sql_list);
+				throw;
 			}
 
 			return dataObjects;

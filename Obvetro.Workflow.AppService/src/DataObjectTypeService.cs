@@ -52,8 +52,8 @@ namespace Obvetro.Workflow.AppService
 		}
 
 		/// <summary>
-		/// A failed insert is only logged, so the history entry is still written and the SID is
-		/// still returned.
+		/// A failed insert is logged and thrown again, so no history entry is written and no SID
+		/// is returned.
 		/// </summary>
 		public object Insert( DataObjectType dataobjtype)
 		{
@@ -88,6 +88,7 @@ namespace Obvetro.Workflow.AppService
 			catch ( Exception ex )
 			{
 				LogError(ex, sSQL);
+				throw;
 			}
 			
 			LogHistory(_token, dataobjtype, ObjectHistoryAction.Insert);
@@ -131,6 +132,7 @@ namespace Obvetro.Workflow.AppService
 			catch (Exception ex )
 			{
 				LogError( ex, sSQL);
+				throw;
 			}
 
 			LogHistory(_token, dataobjtype, ObjectHistoryAction.Update);

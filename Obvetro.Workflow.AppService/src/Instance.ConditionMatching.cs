@@ -170,10 +170,10 @@ namespace Obvetro.Workflow.AppService
                             else if (c.DataType == ConditionDataType.Sum)
                             {
                                 var sField = c.Field.Split(';')[0];
-                                // If no answer exists for the field, input is null and the next
-                                // line throws; this branch has no catch.
+                                // If no answer exists for the field, input is null and the
+                                // condition counts as no match.
                                 var input = idatalist.Where(id => id.DataSID.Equals(sField)).FirstOrDefault();
-                                if (!String.IsNullOrEmpty(input.Value))
+                                if (input != null && !String.IsNullOrEmpty(input.Value))
                                 {
                                     string[] separator = { ";;" };
                                     var lineItemValues = input.Value.Split(separator, StringSplitOptions.None);
@@ -250,17 +250,17 @@ namespace Obvetro.Workflow.AppService
                                 cnt = 0;
                         }
 
-                        /* if majority of responses are the same, then ok fail - since we do not have a value to compare to, this will be true if response is repeated greater then 
-                         * or equal to the number of loops for the task */
+                        /* if majority of responses are the same, then ok else fail - since we do not have a value to compare to, this will be true if one response is repeated by
+                         * more than half of the completed recipients */
                         if (origConditionOperator == ConditionOperator.Majority)
                         {
                             var answers = idatalist.Where(id => id.DataSID  == c.Field).OrderBy(id => id.Value);
                             string[] answeractuals = answers.Select(id => id.Value).Distinct().ToArray();
                             cnt = recipientComplete;
-                            // This returns true when completed responses exceed twice the number
-                            // of answers for the field. For example, 5 completed and 2 answers
-                            // gives 5 - 2 = 3 > 2, which is true.
-                            if (((cnt - answers.Count()) > answers.Count()))
+                            // True when one distinct answer was given by more than half of the
+                            // completed recipients. For example, 3 completed with answers A, A, B
+                            // gives A twice, 2 * 2 > 3, which is true.
+                            if (cnt > 0 && answeractuals.Any(a => answers.Count(id => id.Value == a) * 2 > cnt))
                                 return true;
                             return false;
                         }

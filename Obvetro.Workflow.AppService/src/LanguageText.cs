@@ -195,6 +195,7 @@ namespace Obvetro.Workflow.AppService
                         catch (Exception e)
                         {
                             LogError(e , sql);
+                            throw;
                         }
                     }
                     else

@@ -183,8 +183,8 @@ namespace Obvetro.Workflow.AppService
                       METADATA_VALUE.OWNER_SID
                     FROM         METADATA_ELEMENT LEFT OUTER JOIN
                                           METADATA_VALUE 
-					                    ON METADATA_ELEMENT.METADATA_ELEMENT_GUID = METADATA_VALUE.METADATA_ELEMENT_GUID
-			      WHERE     (METADATA_ELEMENT.DELETED_DATE IS NULL) and METADATA_ELEMENT.owner_object_type = @objecttype AND METADATA_VALUE.DELETED_DATE IS NULL";
+					                    ON METADATA_ELEMENT.METADATA_ELEMENT_GUID = METADATA_VALUE.METADATA_ELEMENT_GUID AND METADATA_VALUE.DELETED_DATE IS NULL
+			      WHERE     (METADATA_ELEMENT.DELETED_DATE IS NULL) and METADATA_ELEMENT.owner_object_type = @objecttype";
 
       ds.Provider.AddParameter("@objecttype", DbType.String, objecttype);
 
@@ -227,8 +227,8 @@ namespace Obvetro.Workflow.AppService
                     FROM         METADATA_ELEMENT LEFT OUTER JOIN
                                           METADATA_VALUE 
 					                    ON METADATA_ELEMENT.METADATA_ELEMENT_GUID = METADATA_VALUE.METADATA_ELEMENT_GUID
-					                    and METADATA_VALUE.owner_sID = @ownersid
-                    WHERE     (METADATA_ELEMENT.DELETED_DATE IS NULL) and METADATA_ELEMENT.owner_object_type = @objecttype AND METADATA_VALUE.DELETED_DATE IS NULL";
+					                    and METADATA_VALUE.owner_sID = @ownersid AND METADATA_VALUE.DELETED_DATE IS NULL
+                    WHERE     (METADATA_ELEMENT.DELETED_DATE IS NULL) and METADATA_ELEMENT.owner_object_type = @objecttype";
 
       ds.Provider.AddParameter("@ownersid", DbType.Guid, ownerSid);
       ds.Provider.AddParameter("@objecttype", DbType.String, objecttype);

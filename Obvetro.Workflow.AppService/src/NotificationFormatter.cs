@@ -229,10 +229,10 @@ namespace Obvetro.Workflow.AppService
                                     string temp1 = "";
                                     string[] valueLinkArr = currPrefill.Value.ToString().Split(',');
                                     string[] valueSidArr = currPrefill.Meta2.Split(',');
-                                    // Value and Meta2 are both split on commas and paired by
-                                    // position, so they must list files in the same order and
-                                    // Value must not have more entries than Meta2.
-                                    for (int v = 0; v < valueLinkArr.Length; v++)
+                                    // One link per SID in Meta2. A name from Value is paired by
+                                    // position only when both list as many entries; a name with a
+                                    // comma splits into more, and then each link shows its SID.
+                                    for (int v = 0; v < valueSidArr.Length; v++)
                                     {
                                        // generate the app authentication token
                                         Guid appAuthToken = Guid.ParseExact(
@@ -244,14 +244,14 @@ namespace Obvetro.Workflow.AppService
                                         string eachLink = emailLinks["attachment_link"]
                                             .Replace("#owner_sid#", instance.SID)
                                             .Replace("#object_sid#", valueSidArr[v])
-                                            .Replace("#href_title#", EncodeForFormat(baseTask.EmailFormat, valueLinkArr[v]));
+                                            .Replace("#href_title#", EncodeForFormat(baseTask.EmailFormat, valueLinkArr.Length == valueSidArr.Length ? valueLinkArr[v] : valueSidArr[v]));
                                         if (!string.IsNullOrEmpty(formattedAppAuthToken))
                                         {
                                             eachLink = eachLink.Replace("#appauthtoken#", formattedAppAuthToken);
                                         }
 
                                         temp1 = temp1 + eachLink;
-                                        if (v < valueLinkArr.Length - 1)
+                                        if (v < valueSidArr.Length - 1)
                                         {
                                             temp1 = temp1 + ", ";
                                         }
@@ -585,14 +585,16 @@ namespace Obvetro.Workflow.AppService
 
         /// <summary>
         /// Builds the link templates keyed by name. Tokens such as "#owner_sid#" are filled in
-        /// later by the caller. Keys are added only when their base URL is set.
+        /// later by the caller. Keys are added only when their base URL is set, except the task,
+        /// request and completed-form links, which the prefills always read: without EmailLinkURL
+        /// or an override they are relative to the dashboard route.
         /// </summary>
         internal Dictionary<string, string> GetFormattedEmailLinks(Task baseTask, Instance instance)
         {
             var data = _token.GetDataInstance();
 
             // Handle email link
-            var emailLink = data.GetSystemSettingValue("EmailLinkURL");
+            var emailLink = data.GetSystemSettingValue("EmailLinkURL") ?? string.Empty;
 
             string emailUrlOverride = null;
             // A task override wins over a process override, and either one replaces both the

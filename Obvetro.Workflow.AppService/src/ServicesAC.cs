@@ -564,7 +564,7 @@ namespace Obvetro.Workflow.AppService
                         });
                         dil.AddRange(dilist);
                     }
-                    else
+                    else if (pdi.Value != null)
                     {
                         InstanceTaskData idata = new InstanceTaskData();
                         idata.InstanceRecipTaskSID = plugin.InstanceRecipientTaskSID;
@@ -573,8 +573,8 @@ namespace Obvetro.Workflow.AppService
                         idata.TaskSID = plugin.DataID;
                         idata.UserSID = _token.UserID;
                         idata.Property = pdi.Key;
-                        // A scalar value must be non-null here, unlike in GetPluginOutputData, and
-                        // its data type name must also exist in DataType.
+                        // As in GetPluginOutputData, a null value is skipped rather than stored;
+                        // the data type name must exist in DataType.
                         idata.Value = pdi.Value.ToString();
                         idata.DataType = (DataType)Enum.Parse(typeof(DataType), pdi.DataType.ToString());
                         idata.Label = pdi.Key;

@@ -694,8 +694,8 @@ namespace Obvetro.Workflow.AppService
             /// <summary>
             /// Inserts one row per master setting for a new tenant. A value comes first from a
             /// matching attribute, then from a matching child element; when neither exists or the
-            /// value is empty, the master default is used. Errors are logged and stop the remaining
-            /// inserts without rethrowing.
+            /// value is empty, the master default is used. Errors are logged and thrown again, so the
+            /// remaining inserts stop and config.processed is not written.
             /// </summary>
             private void CreateMasterSettings(string DataInstanceGUID, List<XAttribute> atts, List<XElement> elList)
             {
@@ -760,6 +760,7 @@ namespace Obvetro.Workflow.AppService
                 catch (Exception e)
                 {
                     LogError(e, "CreateMasterSettings()");
+                    throw;
                 }
 
             }
@@ -819,6 +820,7 @@ namespace Obvetro.Workflow.AppService
                 catch (Exception e)
                 {
                     LogError(e, "UpdateMasterSettings()");
+                    throw;
                 }
 
             }

@@ -571,6 +571,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder
 				catch(Exception ex)
 				{
 					string msg = ex.Message;
+					throw;
 				}
 
 			}

@@ -416,7 +416,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 string strGraft = @"<?xml version=""1.0"" encoding=""utf-8""?><xsl:stylesheet version=""1.0"" xmlns:xsl=""http://www.w3.org/1999/XSL/Transform""><xsl:output method=""text"" /><xsl:template match=""/"">";
                 string endGraft = "</xsl:template></xsl:stylesheet>";
 
-                Regex re = new Regex("{.*}", RegexOptions.IgnoreCase);
+                Regex re = new Regex("{.*?}", RegexOptions.IgnoreCase);
 
                 string formsearchquery = searchquery;
 
@@ -948,7 +948,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                     try {
                         foreach (string query in queryList) {
                             curQuery = query;
-                            result = ds.Provider.ExecuteNonQuery(query);
+                            result += ds.Provider.ExecuteNonQuery(query);
                         }
                     }
                     catch (Exception ex) {
@@ -1086,7 +1086,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 string strGraft = @"<?xml version=""1.0"" encoding=""utf-8""?><xsl:stylesheet version=""1.0"" xmlns:xsl=""http://www.w3.org/1999/XSL/Transform""><xsl:output method=""text"" /><xsl:template match=""/"">";
                 string endGraft = "</xsl:template></xsl:stylesheet>";
 
-                Regex re = new Regex("{.*}", RegexOptions.IgnoreCase);
+                Regex re = new Regex("{.*?}", RegexOptions.IgnoreCase);
                 query = query.Replace("&", "&amp;");
                 query = query.Replace(">", "&gt;");
                 query = query.Replace("<", "&lt;");
@@ -1201,7 +1201,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
             }
 
             private static List<Filter> MapFilters(List<Filter> filterList) {
-                filterList.ForEach(f => {
+                filterList?.ForEach(f => {
                     FieldMapping mapping = FieldMapper.GetMatch("QuestionDetail", f.Field);
                     if (mapping != null) {
                         f.Field = mapping.ColumnName;
