@@ -255,6 +255,9 @@ namespace Obvetro.Workflow.AppService
                         if (origConditionOperator == ConditionOperator.Majority)
                         {
                             var answers = idatalist.Where(id => id.DataSID  == c.Field).OrderBy(id => id.Value);
+                            // As for the other operators, answers are matched by field id, else by label.
+                            if (answers.Count() == 0)
+                                answers = idatalist.Where(id => id.Label == c.Field).OrderBy(id => id.Value);
                             string[] answeractuals = answers.Select(id => id.Value).Distinct().ToArray();
                             cnt = recipientComplete;
                             // True when one distinct answer was given by more than half of the

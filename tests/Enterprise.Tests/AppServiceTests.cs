@@ -284,6 +284,13 @@ namespace Enterprise.Tests
       // B's values are loaded, but A is no longer the instance to update.
       Assert.Equal("No instance data loaded", creator.UpdateInstance());
       Assert.Contains("<connection>a</connection>", System.IO.File.ReadAllText(web));
+
+      // A value with '&', as a CDATA section gives it, is written back as the same text.
+      var doc = new System.Xml.XmlDocument();
+      doc.LoadXml("<DataInstances><DataInstance id=\"C\"><connection><![CDATA[Pwd=a&b]]></connection></DataInstance></DataInstances>");
+      System.Xml.XmlNode c = doc.SelectSingleNode("/DataInstances/DataInstance");
+      creator.UpdatePropertyValue(ref c, creator.GetProperties().Find(p => p.Format == "connection"), ref doc, creator.GetPropValue(c, "connection"));
+      Assert.Equal("Pwd=a&b", creator.GetPropValue(c, "connection"));
       System.IO.Directory.Delete(dir, true);
     }
   }

@@ -58,6 +58,67 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { "Join" }, Open(token, instance, design));
     }
 
+    // E2: a rule on the sum of a line item's column that the approver left unanswered does not hold; the other branch starts.
+    [Fact]
+    public void ASumRuleOnAnUnansweredFieldDoesNotHoldAndTheOtherBranchStarts()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("Sum");
+      ContactProfile approver = Engine.NewContact(token, marker.Replace("Sum", "Approver"));
+      var design = new DesignedProcess(token, marker);
+      Task approve = design.AddTask("Approve", DesignedProcess.ApprovalType, design.Start);
+      Task large = design.AddTask("Large", DesignedProcess.ApprovalType, approve);
+      Task other = design.AddTask("Other", DesignedProcess.ApprovalType, approve);
+      foreach (Task t in new[] { large, other })
+      {
+        Engine.WhenCompleted(token, t);
+        design.Connect(t, design.End);
+        design.AddRecipients(t, DesignedProcess.User(approver));
+      }
+      // Large also needs the total of the Amount column over 100 (a Sum rule, field "<sum question>;Amount").
+      Engine.Rule(token, large, approve, BaseObject.NewGuid() + ";Amount", "100", op: ConditionOperator.Greater_Than);
+      var rules = new ConditionService(token);
+      Condition sum = rules.List(large.SID, TransitionType.Initiating).Single(c => c.Operator == ConditionOperator.Greater_Than);
+      sum.DataType = ConditionDataType.Sum;
+      rules.Update(sum);
+      design.AddRecipients(approve, DesignedProcess.User(approver));
+      Choices(token, approve, "Approve", "Reject");
+      design.Publish();
+
+      Instance instance = Engine.Start(token, design.Process, marker, out _);
+      Complete(approver, Assigned(token, instance, approve), "Approve");
+      Assert.Equal(new[] { "Other" }, Open(token, instance, design));
+    }
+
+    // E2: a majority rule on the approvers' choices holds when one choice was made by more than half of them, not when they all differ.
+    [Fact]
+    public void AMajorityRuleHoldsWhenMostRecipientsGiveTheSameAnswer()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("Majority");
+      ContactProfile[] voters = new[] { "A", "B", "C" }.Select(v => Engine.NewContact(token, marker.Replace("Majority", "Voter" + v))).ToArray();
+      var design = new DesignedProcess(token, marker);
+      Task vote = design.AddTask("Vote", DesignedProcess.ApprovalType, design.Start);
+      Task agreed = design.AddTask("Agreed", DesignedProcess.ApprovalType, vote);
+      Engine.WhenCompleted(token, agreed);
+      design.Connect(agreed, design.End);
+      Engine.Rule(token, agreed, vote, "Approval", "", op: ConditionOperator.Majority);
+      design.AddRecipients(vote, voters.Select(DesignedProcess.User).ToArray());
+      design.AddRecipients(agreed, DesignedProcess.User(voters[0]));
+      Choices(token, vote, "Approve", "Reject", "Hold");
+      // Vote waits for all its recipients (MelreTix.Service SaveAdvancedSettings, RecipientProcessing All).
+      new Task.TaskService(token).UpdateRecipientProcessing("All", vote.SID);
+      design.Publish();
+
+      foreach (var (choices, open) in new[] { (new[] { "Approve", "Approve", "Reject" }, new[] { "Agreed" }), (new[] { "Approve", "Reject", "Hold" }, new string[0]) })
+      {
+        Instance instance = Engine.Start(token, design.Process, marker, out _);
+        foreach (var (voter, choice) in voters.Zip(choices, (v, a) => (v, a)))
+          Complete(voter, new InstanceRecipientTask.InstanceRecipientTaskService(token).ListFromInstance(instance.SID).Single(t => t.TaskSID == vote.SID && t.UserSID == voter.SID), choice);
+        Assert.Equal(open, Open(token, instance, design));
+      }
+    }
+
     // E3: one task's recipients of each kind, each resolved to its people when the task starts: a user (who
     // delegates, so the task goes to the delegate), a group's members, a role's members in the process's scope,
     // and the dynamic recipients "Requestor" and "Requestor Supervisor" (CONTACT_DYNAMIC 1 and 4).

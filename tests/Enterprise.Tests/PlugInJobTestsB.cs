@@ -208,6 +208,28 @@ namespace Enterprise.Tests
       Assert.Equal(new[] { first.SID, second.SID }.OrderBy(s => s), People(token, instance, work));
     }
 
+    // 030: an assigner configured with no mapping rows completes, and the request moves on to the later task's own people.
+    [Fact]
+    public void TheFormAssignerWithNoMappingsLetsTheRequestMoveOn()
+    {
+      Token token = DemoTenant.Token();
+      string marker = DemoTenant.Unique("FormAssigner");
+      ContactProfile former = Engine.NewContact(token, marker.Replace("FormAssigner", "Former"));
+      ContactProfile worker = Engine.NewContact(token, marker.Replace("FormAssigner", "Worker"));
+      DesignedProcess design = AskFirst(token, marker, former, out Task form);
+      Task assign = Then(token, design, "Assign", FormAssignerType, form);
+      Task work = Then(token, design, "Work", DesignedProcess.ApprovalType, assign);
+      design.Connect(work, design.End);
+      design.AddRecipients(work, DesignedProcess.User(worker));
+      Configure(token, assign, new object[] { "Assigned Task", "FormAssignmentTask" }, new object[] { work.SID, form.SID });
+      design.Publish();
+
+      Instance instance = Engine.Start(token, design.Process, marker, out _);
+      Answer(former, Assigned(token, instance, form), new object[] { "Property", "Label", "Value" }, new object[] { "Note", "Note", "done" });
+
+      Assert.Equal(new[] { worker.SID }, People(token, instance, work));
+    }
+
     // 038: the later task goes to the people a query on a database connection returns for an earlier answer.
     [Fact]
     public void TheDynamicAssignerGivesTheLaterTaskThePeopleItsQueryReturns()

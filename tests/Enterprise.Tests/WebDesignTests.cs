@@ -239,6 +239,11 @@ namespace Enterprise.Tests
       Assert.Contains(transitions.List(end.SID), t => t.SourceTaskID == count.SID);
       // The drawn edge from Start kept its source: a request of the published process reaches the review.
       Assert.Contains(transitions.List(review), t => t.SourceTaskID == start.SID);
+      // The edge from Count to End removed and the whole graph saved back: its transition is gone, the others kept.
+      reloaded.Descendants("mxCell").Single(c => (string)c.Attribute("source") == count.SID && (string)c.Attribute("target") == end.SID).Remove();
+      Ok(admin.Send("POST", "taskflow/graph/" + sid + "/save", reloaded.ToString(), "text/plain"));
+      Assert.DoesNotContain(transitions.List(end.SID), t => t.SourceTaskID == count.SID);
+      Assert.Contains(transitions.List(count.SID), t => t.SourceTaskID == review);
       Reaches(token, admin, sid, approver);
     }
 
@@ -286,6 +291,8 @@ namespace Enterprise.Tests
       // A layout of page 2 with its questions imported: a text input's maxlength becomes its question's.
       Ok(admin.Send("POST", "forms/" + form + "/pages/2/layout/save", "<input type=\"text\" id=\"Title\" name=\"Title\" maxlength=\"50\"/>", "text/plain", "import_questions", "true"));
       Assert.Equal(50, (int)((JArray)Ok(admin.Get("forms/page/" + form + "/2")).Json["Questions"]).Single(q => q["Label"].ToString() == "Title")["Maxlength"]);
+      // An import that fails (a radio input without a value) is reported, not shown as saved.
+      Assert.NotNull(admin.Send("POST", "forms/" + form + "/pages/2/layout/save", "<input type=\"radio\" name=\"Size\" value=\"S\"/><input type=\"radio\" name=\"Size\"/>", "text/plain", "import_questions", "true").Error);
 
       // The page rendered as HTML: the includes, then the page's fields.
       string html = Ok(admin.Get("forms/pagehtml/" + form + "/0")).Body;
@@ -371,6 +378,11 @@ namespace Enterprise.Tests
       new Contact.ContactService(token).Insert(client);
       JToken found = Ok(admin.Get("forms/questions/" + searchBox + "/search/undefined/0/", "keyword", "", "client_sid", client.SID, "start", "0", "count", "10", "sort", "", "dir", "")).Json;
       Assert.Equal("O'Brien", found["Items"][1][0].ToString());
+      // Two placeholders with a table-qualified column between them: each placeholder filled, the column kept.
+      searchQuestion["DbSourceQuery"] = "SELECT '{Request.Client.NameFirst}' AS client UNION SELECT c.client FROM (SELECT '{Request.Client.NameLast}' AS client) c";
+      Ok(admin.Post("question/update", searchQuestion));
+      found = Ok(admin.Get("forms/questions/" + searchBox + "/search/undefined/0/", "keyword", "", "client_sid", client.SID, "start", "0", "count", "10", "sort", "", "dir", "")).Json;
+      Assert.Equal(new[] { "Siobhan", "O'Brien" }, ((JArray)found["Items"]).Skip(1).Select(r => r[0].ToString()));
 
       // Reorder: the last question moved first; then the first deleted, the rest renumbered.
       string last = questions().Last()[0].ToString(), first = questions()[1][0].ToString();

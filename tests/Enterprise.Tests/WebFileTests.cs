@@ -153,6 +153,8 @@ namespace Enterprise.Tests
       // The no-security link (image tags of the request's pages): the same bytes with nothing but the tenant.
       Tuple<int, byte[], WebHeaderCollection> open = Raw("GET", "files/stream-open/", null, null, "owner_sid", instance.SID, "owner_type", "instance",
         "object_sid", first, "object_type", "comment", "file_id", "", "di", "demo");
+      // Served with a content type override set for its extension (appSetting mime_ext_overrides).
+      Assert.Equal(200, open.Item1);
       Assert.Equal(content, open.Item2);
       Assert.Equal("attachment; filename=\"" + name + "\"", open.Item3["Content-Disposition"]);
 
