@@ -487,8 +487,10 @@ namespace MelreTix.Service
 
             internal void CheckTransition(global::Obvetro.Workflow.AppService.Transition loopTransition)
             {
-                // A transition survives only when an edge cell carries its SID as id.
-                if (!graphModel.cells.Exists(gc => gc.edge == "1" && gc.id == loopTransition.SID))
+                // A transition survives only when an edge cell carries it: by its SID as id, or (for
+                // imported layouts, whose edges have fresh ids) by its source and target.
+                if (!graphModel.cells.Exists(gc => gc.edge == "1" && (gc.id == loopTransition.SID || gc.target == loopTransition.DestinationTaskID
+                    && gc.source == (string.IsNullOrEmpty(loopTransition.SourceParentTaskID) ? loopTransition.SourceTaskID : loopTransition.SourceParentTaskID))))
                 {
                     transitionsToDelete.Add(loopTransition);
                 }

@@ -487,11 +487,12 @@ namespace MelreTix.Service
             adminGraph = graphModel;
 
             //delete all tasks that are in the database but no longer in the graph, and each
-            //transition into a stored task that no edge carries, by SID as id or (for imported
-            //layouts, whose edges have fresh ids) by its source and target
+            //transition into a stored task that no edge carries (GraphSync.CheckTransition)
             var tasksFromDatabase = taskService.List(process_sid);
             var tasksToDelete = new List<Obvetro.Workflow.AppService.Task>();
             var transitionsToDelete = new List<Transition>();
+            GraphSync sync = AdminGraphSync(process_sid);
+            sync.transitionsToDelete = transitionsToDelete;
             foreach (var task in tasksFromDatabase)
             {
                 var flowCell = graphModel.cells.FirstOrDefault(gc => gc.id == task.SID);
@@ -499,8 +500,7 @@ namespace MelreTix.Service
                 {
                     tasksToDelete.Add(task);
                 }
-                transitionsToDelete.AddRange(transitionService.List(task.SID).Where(tr => !graphModel.cells.Exists(gc => gc.edge == "1" &&
-                    (gc.id == tr.SID || gc.target == task.SID && gc.source == (string.IsNullOrEmpty(tr.SourceParentTaskID) ? tr.SourceTaskID : tr.SourceParentTaskID)))));
+                transitionService.List(task.SID).ForEach(sync.CheckTransition);
             }
 
             //first delete transitions in case one of the tasks attached to it needs to be deleted first

@@ -627,18 +627,23 @@ namespace Obvetro.Workflow.AppService
             return result;
         }
 
+        // The element form of a value. A value with '<' or '&' goes in a CDATA section, which is
+        // read back as it is; others stay plain element text.
+        private static XmlElement NewValueElement(DIProperty dip, XmlDocument doc, string val)
+        {
+            XmlElement newele = doc.CreateElement(dip.Format, doc.DocumentElement.NamespaceURI);
+            if (val.IndexOfAny(new char[] { '<', '&' }) == -1)
+                newele.InnerXml = val;
+            else
+                newele.AppendChild(doc.CreateCDataSection(val));
+            return newele;
+        }
+
         public void CreatePropertyValue(ref XmlElement ele, DIProperty dip, ref XmlDocument doc, string val)
         {
             if (dip.RenderAsElement && (renderAttributeOverride == false))
             {
-                XmlElement newele = doc.CreateElement(dip.Format, doc.DocumentElement.NamespaceURI);
-                // A value with '<' or '&' goes in a CDATA section, which is read back as it is;
-                // others stay plain element text.
-                if (val.IndexOfAny(new char[] { '<', '&' }) == -1)
-                    newele.InnerXml = val;
-                else
-                    newele.AppendChild(doc.CreateCDataSection(val));
-                ele.AppendChild(newele);
+                ele.AppendChild(NewValueElement(dip, doc, val));
             }
             else
             {
@@ -664,12 +669,7 @@ namespace Obvetro.Workflow.AppService
                 {
                     n.RemoveChild(eleList[0]);
                 }
-                XmlElement newele = doc.CreateElement(dip.Format, doc.DocumentElement.NamespaceURI);
-                if (val.IndexOfAny(new char[] { '<', '&' }) == -1)
-                    newele.InnerXml = val;
-                else
-                    newele.AppendChild(doc.CreateCDataSection(val));
-                n.AppendChild(newele);
+                n.AppendChild(NewValueElement(dip, doc, val));
                 if (n.Attributes[dip.Format] != null)
                 {
                     n.Attributes.RemoveNamedItem(dip.Format);
