@@ -337,15 +337,14 @@ public class Approval : Task_Base
             }
         }
         //This condition is good for the plugin info section when editing an approval task besides from within the process open to edit
-        else if (ApprovalOptions != null)
+        // Without loaded options (a task not configured yet) the choice carries no list.
+        else
         {
             rule_options = new object[rule_options_length][];//Just approval and approval comments, no options needed for the comments
 
-            rule_options[0] = new object[] { "Approval", "Approval Choice", "string", ApprovalOptions.Select(a => new object[] { a[0], a[0] }).ToArray() };//approval - includes options which we are not doing for the below ones
+            rule_options[0] = new object[] { "Approval", "Approval Choice", "string", ApprovalOptions?.Select(a => new object[] { a[0], a[0] }).ToArray() };//approval - includes options which we are not doing for the below ones
         }
 
-        // If neither branch ran, rule_options is still null and this line throws, so
-        // ApprovalOptions must be loaded before rules are listed.
         rule_options[rule_options_length - 1] = new object[] { "ApprovalComments", "Comments", "string" };//Approval comments
         return rule_options;
     }
@@ -514,11 +513,10 @@ public class Approval : Task_Base
     {
         if(_selectedValue != null)
         {
-            // Labels are compared trimmed and case-insensitively. If no label matches,
-            // FirstOrDefault gives null and indexing it throws, so a selected value must be one of
-            // the configured choices.
-            var foundapprov = ApprovalOptions.Where(o => (o[0] as string).Trim().Equals(_selectedValue.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault()[1].ToString();
-            return foundapprov.Equals("Yes", StringComparison.OrdinalIgnoreCase);
+            // Labels are compared trimmed and case-insensitively. A value that matches no label
+            // cancels nothing.
+            var foundapprov = ApprovalOptions.Where(o => (o[0] as string).Trim().Equals(_selectedValue.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?[1].ToString();
+            return foundapprov?.Equals("Yes", StringComparison.OrdinalIgnoreCase) == true;
         }
         return false;
         

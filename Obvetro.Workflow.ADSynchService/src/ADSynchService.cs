@@ -259,7 +259,7 @@ namespace Obvetro.Workflow.ADSynchService {
                 // A failing row is logged and skipped, and the remaining rows still run. Clearing
                 // DetailLog drops all detail gathered so far in this pass.
                 foreach (DataRow row in externalResults.Rows) {
-                    AppendDetailLog("<user><keyfield>" + CommentXML(row[sourceKey].ToString()) + "</keyfield>");
+                    AppendDetailLog("<user><keyfield>" + CommentXML(row.Table.Columns.Contains(sourceKey) ? row[sourceKey].ToString() : string.Empty) + "</keyfield>");
                     try {
                         ContactProfile iUser = null;
                         Contact existingUser = null;

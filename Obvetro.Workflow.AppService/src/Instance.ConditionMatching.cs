@@ -368,9 +368,8 @@ namespace Obvetro.Workflow.AppService
                         DataObjectAttributeValueList doavl = doavs.ListAttributesForDataObject(data_object_type_sid, data_object_id, null);
                         var sDataObjectProperty = c.Field.Replace("DATAOBJECT;", "");
                         DataObjectAttributeValue doav = doavl.Where(x => x.AttributeName.Equals(sDataObjectProperty)).FirstOrDefault();
-                        // If the data object has no attribute with that name, doav is null and
-                        // this throws.
-                        return CompareTaskInput(c, doav.AttributeValue);
+                        // If the data object has no attribute with that name, the value is empty.
+                        return CompareTaskInput(c, doav?.AttributeValue ?? string.Empty);
                     case ConditionFieldType.Request:
                         var requestValue = String.Empty;
                         Instance pInstance;

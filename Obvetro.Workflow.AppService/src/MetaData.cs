@@ -321,8 +321,9 @@ namespace Obvetro.Workflow.AppService
       }
       catch (Exception ex)
       {
-        // Failures are logged and swallowed, so the element is returned as if inserted.
+        // Failures are logged and thrown again, so no element is returned as if inserted.
         this.LogError(ex);
+        throw;
       }
       return m;
     }
@@ -484,6 +485,7 @@ namespace Obvetro.Workflow.AppService
         {
           BaseService b = new BaseService(this._token);
           b.LogError(ex);
+          throw;
         }
       }
     }

@@ -105,7 +105,7 @@ namespace Obvetro.Workflow.AppService
             // Placeholders are any "<pf ...>" tag; without a recipient task, tags whose text after
             // "<pf " contains "Current Task" are left unmatched so they stay in the output
             // untouched.
-            Regex r = new Regex(@"<pf\s(?!.*Current Task.*)[^>]*>");
+            Regex r = new Regex(@"<pf\s(?![^>]*Current Task)[^>]*>");
             if (irTask != null)
             {
                 r = new Regex(@"<pf\s[^>]*>");

@@ -194,7 +194,10 @@ namespace Enterprise.Tests
       ContactProfile carl = NewContact(token, prefix + "carl", "Stale");
       string columns = "SELECT login, mail, first_name, last_name, department, title, manager_login FROM people WHERE ";
 
-      RunPass(token, "<synchs><Database connection=\"" + Source + "\"><UserMappings ObvetroKey=\"UserName\" SourceKey=\"login\" SourceManagerKey=\"manager_login\">"
+      // A first source whose SourceKey names no column of its query: its rows are skipped, and the next source still runs.
+      RunPass(token, "<synchs><Database connection=\"" + Source + "\"><UserMappings ObvetroKey=\"UserName\" SourceKey=\"user_login\" SourceManagerKey=\"manager_login\">"
+        + "<UserName insert=\"true\">login</UserName></UserMappings><Query>" + columns + "batch = '" + batch + "'</Query><ManagerQuery>" + columns + "login = @SourceManagerKey</ManagerQuery></Database>"
+        + "<Database connection=\"" + Source + "\"><UserMappings ObvetroKey=\"UserName\" SourceKey=\"login\" SourceManagerKey=\"manager_login\">"
         + "<UserName insert=\"true\">login</UserName><Email insert=\"true\">mail</Email><NameFirst insert=\"true\">first_name</NameFirst>"
         + "<NameLast insert=\"true\">last_name</NameLast><Department insert=\"true\" update=\"true\">department</Department>"
         + "<Title insert=\"true\" update=\"true\">title</Title></UserMappings>"

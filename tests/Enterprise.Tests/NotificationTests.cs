@@ -157,6 +157,10 @@ namespace Enterprise.Tests
       start.NotifyBody = "Open <pf prefill=\"Task_Input|TaskLink|" + start.SID + "|the task\" />";
       formatter.Format(out _, out string body, out _, start, instance, null, irt, null, out _, out _);
       Assert.Contains("/recipienttask/", body);
+      // Without a recipient task, a placeholder before a Current Task one on the same line is filled; the Current Task one stays.
+      start.NotifyBody = "<pf prefill=\"Request|Name\" /> for <pf prefill=\"Current Task|Name\" />";
+      formatter.Format(out _, out body, out _, start, instance, null, null, null, out _, out _);
+      Assert.Equal(instance.Name + " for <pf prefill=\"Current Task|Name\" />", body);
 
       // The task's own attachment (its row, and its file where the task's files are kept) goes with the mail, though
       // neither subject nor body holds a placeholder.

@@ -111,6 +111,11 @@ namespace Enterprise.Tests
         }
         Assert.Equal(TaskState.Completed, Assigned(token, instance.SID, approve).TaskState);
       }
+      // A choice no longer among the configured ones completes the task and picks no branch.
+      Instance held = Engine.Start(token, design.Process, marker + "Held", out _);
+      Run(approver, Assigned(token, held.SID, approve), "script_restpost", Posted("[{\"approval\": \"Hold\"}]"));
+      Assert.Equal(TaskState.Completed, Assigned(token, held.SID, approve).TaskState);
+      Assert.Empty(Open(token, held.SID));
     }
 
     // 024: a Launch Request task starts a request of another process with the answers of the form it names

@@ -185,6 +185,9 @@ namespace Enterprise.Tests
       Ok(admin.Post("processes/tasks/deletemultiple", new[] { tasks.List(lone).Single(t => t.TaskQueueRank == TaskQueueRank.Completion).SID }));
       Assert.Equal(new[] { "SID", tasks.List(lone).Single().SID }, ((JArray)Ok(admin.Get("processes/" + lone + "/tasks/", "sort", "", "dir", "")).Json["Items"]).Select(t => t[0].ToString()));
 
+      // The rule options of the Approval task before its choices are set: the choice, without a list, and the comments.
+      Assert.Equal("[[\"Approval\",\"Approval Choice\",\"string\",null],[\"ApprovalComments\",\"Comments\",\"string\"]]",
+        Ok(admin.Get("task/config/ruleoptions/" + review + "/", "op", "_.ListRuleOptions(iapi.configdatawithguid)")).Json.ToString(Newtonsoft.Json.Formatting.None));
       // Settings: detail, advanced settings; the Approval plug-in's configuration (its choices) saved through the
       // engine in configuration mode and read back by the task's discovery; a line no setting allows is refused.
       Ok(admin.Post("processes/tasks/detail/save", new[] { new object[] { "SID", review }, new object[] { "Name", "Review" }, new object[] { "HelpNotes", "Pick one" } }));

@@ -745,7 +745,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 if (val.GetType().FullName != "System.DBNull") {
                     int i = Int32.Parse(val.ToString());
                     ds.Provider.Parameters.Clear();
-                    if (i > question.ID) {
+                    if (i >= question.ID) {
                         question.ID = i + 1;
                     }
                 }
@@ -796,6 +796,7 @@ namespace Obvetro.Workflow.AppService.FormBuilder {
                 }
                 catch (Exception ex) {
                     LogError(ex, query);
+                    throw;
                 }
                 if (result > 0) {
                     BaseService.LogHistory(this._token, question, ObjectHistoryAction.Insert);
